@@ -41,7 +41,7 @@ namespace CompetitiveRounds
                 Photon.Realtime.Player owner = view.Owner;
                 if (owner == null || HasIds(owner)) return true; // nothing to wait for
 
-                Plugin instance = Plugin.Instance;
+                MonoBehaviour instance = Plugin.Instance;
                 if (instance == null) return true;
 
                 VanillaFixSupport.DiagLimited(

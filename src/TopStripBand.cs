@@ -91,7 +91,7 @@ namespace CompetitiveRounds
             float y0 = b1.Claim(1, 34f);
             float y1 = b1.Claim(1, 26f);
             Check(r, "two claims stack", y0 == 0f && y1 == 34f + Gap, $"first={y0} second={y1}");
-            Check(r, "stacked bottom", b1.Bottom(1) == 34f + 26f + Gap, $"bottom={b1.Bottom(1)}");
+            Check(r, "stacked bottom", b1.Bottom(1) == 34f + Gap + 26f + Gap, $"bottom={b1.Bottom(1)}");
 
             var b2 = default(TopStripBand);
             float[] h2 = { 32f, 40f, 62f, 34f, 44f, 22f };

@@ -1,0 +1,42 @@
+// The example host: does BepInEx's and Unity's part and no more. It roots BepInEx's Paths in a
+// folder, registers the plugin as the chainloader would, creates the plugin's object (Awake runs),
+// steps frames, quits and prints the log.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using CompetitiveRounds;
+using UnityEngine;
+
+namespace CompetitiveRounds.Example
+{
+    public static class ExampleHost
+    {
+        public static string LogPath => Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
+
+        // Loads the plugin as BepInEx does; the root folder stands for the game's BepInEx folder.
+        public static Plugin Start(string bepInExRoot)
+        {
+            Paths.SetRoot(bepInExRoot);
+            File.Delete(LogPath);
+            BepInPlugin meta = typeof(Plugin).GetCustomAttribute<BepInPlugin>();
+            Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = typeof(Plugin).Assembly.Location };
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            return manager.AddComponent<Plugin>();
+        }
+
+        public static int Main(string[] args)
+        {
+            string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "competitiverounds-example", "BepInEx");
+            float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 5f;
+            Start(root);
+            EngineLoop.Run(seconds);
+            Application.Quit();
+            Console.WriteLine("----- " + LogPath + " -----");
+            Console.Write(File.ReadAllText(LogPath));
+            return 0;
+        }
+    }
+}
