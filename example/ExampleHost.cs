@@ -1,6 +1,6 @@
 // The example host: does BepInEx's and Unity's part and no more. It roots BepInEx's Paths in a
 // folder, registers the plugin as the chainloader would, creates the plugin's object (Awake runs),
-// steps frames, quits and prints the log.
+// steps frames and quits; the plugin's log lines reach the console as they are written.
 using System;
 using System.IO;
 using System.Reflection;
@@ -34,8 +34,7 @@ namespace CompetitiveRounds.Example
             Start(root);
             EngineLoop.Run(seconds);
             Application.Quit();
-            Console.WriteLine("----- " + LogPath + " -----");
-            Console.Write(File.ReadAllText(LogPath));
+            Console.WriteLine("(log kept in " + LogPath + ")");
             return 0;
         }
     }
