@@ -21,8 +21,6 @@ namespace CompetitiveRounds
 
         internal static ConfigFile ConfigFileForLevers;
 
-        internal static Harmony HarmonyInstance;
-
         private void Awake()
         {
             Log = Logger;
@@ -36,14 +34,14 @@ namespace CompetitiveRounds
         // and the others still stand.
         private static void ApplyPatches()
         {
-            HarmonyInstance = new Harmony(PluginGuid);
+            var harmony = new Harmony(PluginGuid);
             int applied = 0, failed = 0;
             foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
             {
                 if (!type.IsDefined(typeof(HarmonyPatch), false)) continue;
                 try
                 {
-                    HarmonyInstance.CreateClassProcessor(type).Patch();
+                    harmony.CreateClassProcessor(type).Patch();
                     applied++;
                 }
                 catch (Exception ex)

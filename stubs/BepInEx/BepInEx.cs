@@ -20,12 +20,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     public class PluginInfo
@@ -109,14 +107,11 @@ namespace BepInEx.Configuration
         private readonly ConfigFile file;
         private T value;
 
-        internal ConfigEntry(ConfigFile file, T defaultValue, T value)
+        internal ConfigEntry(ConfigFile file, T value)
         {
             this.file = file;
-            DefaultValue = defaultValue;
             this.value = value;
         }
-
-        public T DefaultValue { get; }
 
         // Setting a value saves the file, as BepInEx does with SaveOnConfigSet.
         public T Value
@@ -154,7 +149,7 @@ namespace BepInEx.Configuration
             {
                 try { value = (T)Parse(text, typeof(T)); } catch (FormatException) { }
             }
-            var entry = new ConfigEntry<T>(this, defaultValue, value);
+            var entry = new ConfigEntry<T>(this, value);
             entries.Add((section, key, () => entry.Text));
             if (SaveOnConfigSet) Save();
             return entry;
