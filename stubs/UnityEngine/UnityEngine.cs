@@ -9,18 +9,10 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags
-    {
-        None = 0,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
-
     public class Object
     {
         internal bool destroyed;
         public string name;
-        public HideFlags hideFlags;
 
         // As in Unity, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
@@ -48,8 +40,6 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -76,8 +66,6 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-
-        public T GetComponent<T>() where T : Component => gameObject != null ? gameObject.GetComponent<T>() : null;
     }
 
     public class Behaviour : Component
