@@ -21,13 +21,56 @@ namespace CompetitiveRounds
 
         internal static ConfigFile ConfigFileForLevers;
 
+        // Set when another mod is found (the mod then stands down) and once that check is done.
+        internal static bool modDisabled;
+        internal static bool compatCheckComplete;
+
+        internal static ConfigEntry<bool> ShowBlockDebug;
+        internal static ConfigEntry<bool> PerfOptimizations;
+        internal static ConfigEntry<bool> PerfStunPlayerNullGuard;
+        internal static ConfigEntry<bool> PerfDespawnOffscreenBullets;
+        internal static ConfigEntry<bool> PerfSwallowHitSoundNREs;
+        internal static ConfigEntry<bool> PerfSwallowEdgeBounceNREs;
+        internal static ConfigEntry<bool> PerfSkipMenuUpdateInMatch;
+        internal static ConfigEntry<bool> PerfBulletHitParticleCap;
+        internal static ConfigEntry<bool> PerfClampObjectPoolInit;
+
         private void Awake()
         {
             Log = Logger;
             Instance = this;
             ConfigFileForLevers = Config;
             Log.LogInfo("[INIT] Awake");
+            BindConfig(Config);
             ApplyPatches();
+            var host = new GameObject("CompetitiveRounds_Host");
+            DontDestroyOnLoad(host);
+            AttachPersistentCompanions(host);
+        }
+
+        // The game state is followed every frame.
+        private void Update()
+        {
+            try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
+        }
+
+        private static void BindConfig(ConfigFile config)
+        {
+            ShowBlockDebug = config.Bind("Debug", "ShowBlockDebug", false, "Log block windows, block team lines and friendly-fire hits.");
+            PerfOptimizations = config.Bind("Performance", "PerfOptimizations", true, "Master switch of the performance patches below.");
+            PerfStunPlayerNullGuard = config.Bind("Performance", "PerfStunPlayerNullGuard", true, "Skip a stun whose instance is gone or has no player.");
+            PerfDespawnOffscreenBullets = config.Bind("Performance", "PerfDespawnOffscreenBullets", false, "Despawn own bullets that stay far off screen.");
+            PerfSwallowHitSoundNREs = config.Bind("Performance", "PerfSwallowHitSoundNREs", true, "Swallow null-reference errors of bullet hit sounds.");
+            PerfSwallowEdgeBounceNREs = config.Bind("Performance", "PerfSwallowEdgeBounceNREs", true, "Swallow null-reference errors of screen-edge bounces.");
+            PerfSkipMenuUpdateInMatch = config.Bind("Performance", "PerfSkipMenuUpdateInMatch", true, "Skip the menu controller's update during a match.");
+            PerfBulletHitParticleCap = config.Bind("Performance", "PerfBulletHitParticleCap", true, "At most two bullet-hit particle bursts a frame.");
+            PerfClampObjectPoolInit = config.Bind("Performance", "PerfClampObjectPoolInit", true, "Pools made during a match start with at most four objects.");
+        }
+
+        // The companions that live on the persistent host object, here and again when it respawns.
+        internal static void AttachPersistentCompanions(GameObject host)
+        {
+            host.AddComponent<PlayerNicknameRepairDriver>();
         }
 
         // Each [HarmonyPatch] class is applied on its own, so one that fails to bind is logged

@@ -124,7 +124,8 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal string Text => Convert.ToString(value, CultureInfo.InvariantCulture);
+        // Booleans are written lower-case, as BepInEx writes them.
+        internal string Text => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
     public class ConfigFile

@@ -11,8 +11,21 @@ namespace UnityEngine
 {
     public class Object
     {
+        private static int lastId;
+        private readonly int instanceId = ++lastId;
         internal bool destroyed;
         public string name;
+
+        public int GetInstanceID() => instanceId;
+
+        // Live components of T on active objects, as Unity's scene-wide search finds them.
+        public static T[] FindObjectsOfType<T>() where T : Component
+        {
+            var found = new List<T>();
+            foreach (GameObject go in EngineLoop.gameObjects)
+                if (go.activeInHierarchy) found.AddRange(go.GetComponents<T>());
+            return found.ToArray();
+        }
 
         // As in Unity, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
@@ -44,6 +57,22 @@ namespace UnityEngine
         {
             this.name = name;
             EngineLoop.gameObjects.Add(this);
+            transform = AddComponent<Transform>();
+        }
+
+        public Transform transform { get; }
+        public bool activeSelf { get; private set; } = true;
+        public bool activeInHierarchy => activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        // As in Unity, behaviours on the object and below it get OnEnable or OnDisable when it
+        // changes state.
+        public void SetActive(bool value)
+        {
+            if (activeSelf == value) return;
+            activeSelf = value;
+            if (transform.parent != null && !transform.parent.gameObject.activeInHierarchy) return;
+            foreach (MonoBehaviour mb in transform.GetComponentsInChildren<MonoBehaviour>(true))
+                if (mb.enabled && (!value || mb.gameObject.activeInHierarchy)) EngineLoop.Call(mb, value ? "OnEnable" : "OnDisable");
         }
 
         public T AddComponent<T>() where T : Component, new()
@@ -61,11 +90,127 @@ namespace UnityEngine
                 if (c is T t && !c.destroyed) return t;
             return null;
         }
+
+        public T[] GetComponents<T>() where T : Component
+        {
+            var found = new List<T>();
+            foreach (Component c in components)
+                if (c is T t && !c.destroyed) found.Add(t);
+            return found.ToArray();
+        }
     }
 
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        public Transform transform => gameObject.transform;
+
+        public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
+
+        public T[] GetComponents<T>() where T : Component => gameObject.GetComponents<T>();
+
+        // This object first, then each parent up to the root.
+        public T GetComponentInParent<T>() where T : Component
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T c = t.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return null;
+        }
+
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            T[] all = GetComponentsInChildren<T>(includeInactive);
+            return all.Length > 0 ? all[0] : default(T);
+        }
+
+        // This object and its descendants, depth first.
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            Collect(transform, includeInactive, found);
+            return found.ToArray();
+        }
+
+        private static void Collect<T>(Transform t, bool includeInactive, List<T> found)
+        {
+            if (!includeInactive && !t.gameObject.activeInHierarchy) return;
+            foreach (Component c in t.gameObject.components)
+                if (c is T match && !c.destroyed) found.Add(match);
+            foreach (Transform child in t.children) Collect(child, includeInactive, found);
+        }
+    }
+
+    public class Transform : Component
+    {
+        internal readonly List<Transform> children = new List<Transform>();
+        private Transform parentTransform;
+        public Vector3 position;
+        public Vector3 localScale = new Vector3(1f, 1f, 1f);
+
+        public Transform parent
+        {
+            get => parentTransform;
+            set
+            {
+                parentTransform?.children.Remove(this);
+                parentTransform = value;
+                value?.children.Add(this);
+            }
+        }
+
+        public Transform root => parentTransform == null ? this : parentTransform.root;
+    }
+
+    public struct Vector2
+    {
+        public float x, y;
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public static Vector2 zero => new Vector2(0f, 0f);
+        public float magnitude => (float)Math.Sqrt(x * x + y * y);
+    }
+
+    public struct Vector3
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
+    }
+
+    public static class Mathf
+    {
+        public static float Max(float a, float b) => a > b ? a : b;
+        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), 1E-45f * 8f);
+    }
+
+    public struct Keyframe
+    {
+        public float time, value, inTangent, outTangent;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
+    }
+
+    public class AnimationCurve
+    {
+        public Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+    }
+
+    public class Collider2D : Behaviour { }
+
+    public static class Screen
+    {
+        public static int width = 1920;
+        public static int height = 1080;
+    }
+
+    // A fixed orthographic view: world units map to pixels around the screen centre.
+    public class Camera : Behaviour
+    {
+        public float pixelsPerUnit = 30f;
+        public Vector3 WorldToScreenPoint(Vector3 p) =>
+            new Vector3(Screen.width / 2f + (p.x - transform.position.x) * pixelsPerUnit, Screen.height / 2f + (p.y - transform.position.y) * pixelsPerUnit, p.z);
     }
 
     public class Behaviour : Component
@@ -131,6 +276,9 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
+        // No time scale and no pause here, so the unscaled and real clocks follow the frame clock.
+        public static float unscaledTime => time;
+        public static float realtimeSinceStartup => time;
         public static float deltaTime { get; internal set; }
         public static int frameCount { get; internal set; }
     }
@@ -168,7 +316,7 @@ namespace UnityEngine
             Time.frameCount++;
             foreach (MonoBehaviour mb in behaviours.ToArray())
             {
-                if (mb.destroyed || !mb.enabled || mb.started) continue;
+                if (mb.destroyed || !mb.enabled || mb.started || !mb.gameObject.activeInHierarchy) continue;
                 mb.started = true;
                 Call(mb, "Start");
             }
@@ -188,7 +336,7 @@ namespace UnityEngine
         private static void ForEachLive(string method)
         {
             foreach (MonoBehaviour mb in behaviours.ToArray())
-                if (!mb.destroyed && mb.enabled && mb.started) Call(mb, method);
+                if (!mb.destroyed && mb.enabled && mb.started && mb.gameObject.activeInHierarchy) Call(mb, method);
         }
 
         internal static void Attach(MonoBehaviour mb)
@@ -203,13 +351,16 @@ namespace UnityEngine
             if ((object)obj == null || obj.destroyed) return;
             if (obj is GameObject go)
             {
+                foreach (Transform child in go.transform.children.ToArray()) Destroy(child.gameObject);
                 foreach (Component c in go.components.ToArray()) Destroy(c);
+                go.transform.parent = null;
                 go.destroyed = true;
                 gameObjects.Remove(go);
                 return;
             }
             if (obj is MonoBehaviour mb)
             {
+                if (mb.enabled && mb.gameObject.activeInHierarchy) Call(mb, "OnDisable");
                 mb.StopAllCoroutines();
                 behaviours.Remove(mb);
                 mb.destroyed = true;
@@ -268,6 +419,12 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Console.Error.WriteLine("[Unity] " + type.Name + "." + method + ": " + e.InnerException); }
         }
     }
+}
+
+namespace UnityEngine.Networking
+{
+    // Files import the namespace; its members come with the files that call them.
+    public class UnityWebRequest { }
 }
 
 namespace UnityEngine.SceneManagement

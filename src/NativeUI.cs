@@ -1,0 +1,14 @@
+namespace CompetitiveRounds
+{
+    // The mod's own menu: whether it is open, and whether its view must be rebuilt.
+    internal static class NativeUI
+    {
+        internal static bool IsOpen { get; private set; }
+        internal static bool Dirty { get; private set; }
+
+        internal static void MarkDirty()
+        {
+            Dirty = true;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace CompetitiveRounds
+{
+    // The fighters' colour cosmetic.
+    internal static class PlayerColorCosmetic
+    {
+        // Re-decorates the fighters a rematch rebuilt; no colour is applied while no source of
+        // colours is loaded.
+        internal static void OnRoundStart()
+        {
+        }
+    }
+}

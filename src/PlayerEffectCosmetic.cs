@@ -1,0 +1,12 @@
+namespace CompetitiveRounds
+{
+    // The fighters' effect cosmetic.
+    internal static class PlayerEffectCosmetic
+    {
+        // Re-decorates the fighters a rematch rebuilt; no effect is applied while no source of
+        // effects is loaded.
+        internal static void OnRoundStart()
+        {
+        }
+    }
+}

@@ -1,0 +1,246 @@
+// Stand-in for Photon (PUN, Realtime and the ExitGames Hashtable), not a Photon server: the client
+// and its room live in this process. PhotonHost does the server's and the other clients' part;
+// property writes and room changes call the registered MonoBehaviourPunCallbacks.
+using System;
+using System.Collections.Generic;
+using ExitGames.Client.Photon;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace ExitGames.Client.Photon
+{
+    // As Photon's, a missing key reads as null rather than throwing.
+    public class Hashtable : Dictionary<object, object>
+    {
+        public new object this[object key]
+        {
+            get { TryGetValue(key, out object value); return value; }
+            set { base[key] = value; }
+        }
+
+        // Writes the changes in; a null value removes its key.
+        internal void Merge(Hashtable changes)
+        {
+            foreach (KeyValuePair<object, object> kv in changes)
+                if (kv.Value == null) Remove(kv.Key);
+                else base[kv.Key] = kv.Value;
+        }
+
+        // Compare-and-set: every expected key must hold the expected value.
+        internal bool Holds(Hashtable expected)
+        {
+            if (expected != null)
+                foreach (KeyValuePair<object, object> kv in expected)
+                    if (!Equals(this[kv.Key], kv.Value)) return false;
+            return true;
+        }
+    }
+}
+
+namespace Photon.Realtime
+{
+    public enum ClientState
+    {
+        PeerCreated,
+        Joined,
+        Disconnected,
+        ConnectedToMasterServer,
+        JoinedLobby
+    }
+
+    public static class ActorProperties
+    {
+        public const byte PlayerName = 255;
+    }
+
+    public class Player
+    {
+        private string nickName;
+        internal Room room;
+
+        public Player(int actorNumber, string nickName, bool isLocal)
+        {
+            ActorNumber = actorNumber;
+            this.nickName = nickName;
+            IsLocal = isLocal;
+        }
+
+        public int ActorNumber { get; internal set; }
+        public bool IsLocal { get; }
+        public Hashtable CustomProperties { get; } = new Hashtable();
+        public bool IsMasterClient => room != null && room.MasterClientId == ActorNumber;
+
+        // The name rides the actor's properties, so a change reaches the room as one.
+        public string NickName
+        {
+            get => nickName;
+            set
+            {
+                if (nickName == value) return;
+                nickName = value;
+                if (room != null) Photon.Pun.PhotonNetwork.Dispatch(cb => cb.OnPlayerPropertiesUpdate(this, new Hashtable { { ActorProperties.PlayerName, value } }));
+            }
+        }
+
+        public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedValues = null)
+        {
+            if (propertiesToSet == null || !CustomProperties.Holds(expectedValues)) return false;
+            CustomProperties.Merge(propertiesToSet);
+            if (room != null) Photon.Pun.PhotonNetwork.Dispatch(cb => cb.OnPlayerPropertiesUpdate(this, propertiesToSet));
+            return true;
+        }
+
+        public override string ToString() => "#" + ActorNumber + " '" + nickName + "'";
+    }
+
+    public class Room
+    {
+        public Room(string name) { Name = name; }
+
+        public string Name { get; }
+        public Hashtable CustomProperties { get; } = new Hashtable();
+        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+        public int PlayerCount => Players.Count;
+        public int MasterClientId { get; internal set; }
+
+        public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null)
+        {
+            if (propertiesToSet == null || !CustomProperties.Holds(expectedProperties)) return false;
+            CustomProperties.Merge(propertiesToSet);
+            Photon.Pun.PhotonNetwork.Dispatch(cb => cb.OnRoomPropertiesUpdate(propertiesToSet));
+            return true;
+        }
+
+        internal void Add(Player p)
+        {
+            Players[p.ActorNumber] = p;
+            p.room = this;
+        }
+    }
+}
+
+namespace Photon.Pun
+{
+    public class MonoBehaviourPunCallbacks : MonoBehaviour
+    {
+        public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
+        public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
+        public virtual void OnJoinedRoom() { }
+        public virtual void OnLeftRoom() { }
+        public virtual void OnPlayerEnteredRoom(Player newPlayer) { }
+        public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
+        public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
+        public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
+    }
+
+    public class PhotonView : MonoBehaviour
+    {
+        private int viewId;
+
+        public int ViewID
+        {
+            get => viewId;
+            set
+            {
+                PhotonNetwork.views.Remove(viewId);
+                viewId = value;
+                if (value != 0) PhotonNetwork.views[value] = this;
+            }
+        }
+
+        // Null for a room object, which the master client controls.
+        public Player Owner { get; set; }
+
+        public bool IsMine => PhotonNetwork.OfflineMode || (Owner == null ? PhotonNetwork.IsMasterClient : Owner.IsLocal);
+
+        private void OnDestroy()
+        {
+            if (PhotonNetwork.views.TryGetValue(viewId, out PhotonView v) && v == (object)this) PhotonNetwork.views.Remove(viewId);
+        }
+    }
+
+    public static class PhotonNetwork
+    {
+        internal static readonly Dictionary<int, PhotonView> views = new Dictionary<int, PhotonView>();
+        private static readonly List<MonoBehaviourPunCallbacks> callbackTargets = new List<MonoBehaviourPunCallbacks>();
+
+        public static bool OfflineMode { get; set; }
+        public static Room CurrentRoom { get; internal set; }
+        public static bool InRoom => CurrentRoom != null;
+        public static Player LocalPlayer { get; } = new Player(-1, "", true);
+        public static bool IsMasterClient => OfflineMode || (InRoom && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber);
+        public static ClientState NetworkClientState { get; internal set; } = ClientState.PeerCreated;
+
+        public static string NickName
+        {
+            get => LocalPlayer.NickName;
+            set => LocalPlayer.NickName = value;
+        }
+
+        public static PhotonView GetPhotonView(int viewID) => views.TryGetValue(viewID, out PhotonView v) && v != null ? v : null;
+
+        public static void Destroy(GameObject targetGo) => UnityEngine.Object.Destroy(targetGo);
+
+        public static void AddCallbackTarget(MonoBehaviourPunCallbacks target)
+        {
+            if (!callbackTargets.Contains(target)) callbackTargets.Add(target);
+        }
+
+        public static void RemoveCallbackTarget(MonoBehaviourPunCallbacks target) => callbackTargets.Remove(target);
+
+        public static bool LeaveRoom(bool becomeInactive = true)
+        {
+            if (!InRoom) return false;
+            foreach (Player p in CurrentRoom.Players.Values) p.room = null;
+            CurrentRoom = null;
+            NetworkClientState = ClientState.ConnectedToMasterServer;
+            Dispatch(cb => cb.OnLeftRoom());
+            return true;
+        }
+
+        internal static void Dispatch(Action<MonoBehaviourPunCallbacks> call)
+        {
+            foreach (MonoBehaviourPunCallbacks cb in callbackTargets.ToArray())
+                if (cb != null) call(cb);
+        }
+    }
+
+    // The server's and the other clients' side, which the example host and the tests drive.
+    public static class PhotonHost
+    {
+        // The local client joins (or creates) a room and is its master client.
+        public static Room EnterRoom(string name, Hashtable roomProperties = null, int localActor = 1)
+        {
+            if (PhotonNetwork.InRoom) PhotonNetwork.LeaveRoom();
+            var room = new Room(name) { MasterClientId = localActor };
+            if (roomProperties != null) room.CustomProperties.Merge(roomProperties);
+            PhotonNetwork.LocalPlayer.ActorNumber = localActor;
+            room.Add(PhotonNetwork.LocalPlayer);
+            PhotonNetwork.CurrentRoom = room;
+            PhotonNetwork.NetworkClientState = ClientState.Joined;
+            PhotonNetwork.Dispatch(cb => cb.OnJoinedRoom());
+            return room;
+        }
+
+        public static Player AddRemotePlayer(int actorNumber, string nickName, Hashtable properties = null)
+        {
+            var p = new Player(actorNumber, nickName, false);
+            if (properties != null) p.CustomProperties.Merge(properties);
+            PhotonNetwork.CurrentRoom.Add(p);
+            PhotonNetwork.Dispatch(cb => cb.OnPlayerEnteredRoom(p));
+            return p;
+        }
+
+        // A departing master hands the room to the lowest remaining actor, as the server does.
+        public static void RemovePlayer(Player p)
+        {
+            Room room = PhotonNetwork.CurrentRoom;
+            room.Players.Remove(p.ActorNumber);
+            p.room = null;
+            if (room.MasterClientId == p.ActorNumber)
+                foreach (int actor in room.Players.Keys)
+                    if (room.MasterClientId == p.ActorNumber || actor < room.MasterClientId) room.MasterClientId = actor;
+            PhotonNetwork.Dispatch(cb => cb.OnPlayerLeftRoom(p));
+        }
+    }
+}
