@@ -80,7 +80,7 @@ namespace CompetitiveRounds.Tests
         public void OwnBulletFarOffScreenIsDespawnedAfterTwoChecks()
         {
             PerfPatches.SetPatch("OOB", true);
-            if (MainCam.instance == null) new GameObject("MainCamera").AddComponent<MainCam>().gameObject.AddComponent<Camera>();
+            World.MainCamera();
             Photon.Pun.PhotonHost.EnterRoom("ranked_oob");
             Player me = World.Fighter(World.Local, 1001);
             ProjectileHit bullet = new GameObject("Bullet").AddComponent<ProjectileHit>();

@@ -92,13 +92,13 @@ namespace CompetitiveRounds.Tests
             CharacterData crate = new GameObject("Crate").AddComponent<CharacterData>();
             blast.HitPlayer(crate);
             blast.HitPlayer(me.data);
-            Assert.Equal(100f, me.data.healthHandler.health);
+            Assert.Equal(100f, me.data.health);
             Assert.Contains("Overpower skipped a non-player target in the blast (no HealthHandler)", Host.Log);
             Assert.Contains("Overpower skipped a hit with no spawner data (spawned=False)", Host.Log);
 
             blast.gameObject.AddComponent<SpawnedAttack>().spawner = me;
             blast.HitPlayer(me.data);
-            Assert.Equal(70f, me.data.healthHandler.health);
+            Assert.Equal(70f, me.data.health);
         }
 
         [Fact]

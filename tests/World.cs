@@ -55,6 +55,14 @@ namespace CompetitiveRounds.Tests
             return player;
         }
 
+        internal static void MainCamera()
+        {
+            if (MainCam.instance != null) return;
+            var go = new GameObject("MainCamera");
+            go.AddComponent<Camera>();
+            go.AddComponent<MainCam>();
+        }
+
         internal static Hashtable Ids(int id) => new Hashtable { { Player.VAR_PLAYERID, id }, { Player.VAR_TEAMID, id } };
     }
 }

@@ -46,7 +46,7 @@ public class PlayerManager : MonoBehaviour
         foreach (Player p in players)
         {
             p.data.dead = false;
-            p.data.healthHandler.health = p.data.healthHandler.maxHealth;
+            p.data.health = p.data.maxHealth;
         }
     }
 
@@ -116,6 +116,8 @@ public class CharacterData : MonoBehaviour
     public CharacterStatModifiers stats;
     public WeaponHandler weaponHandler;
     public PlayerActions playerActions = new PlayerActions();
+    public float maxHealth = 100f;
+    public float health = 100f;
     public bool dead;
     public bool isStunned;
 }
@@ -134,15 +136,28 @@ public class ChildRPC : MonoBehaviour
 
 public class HealthHandler : MonoBehaviour
 {
-    public float maxHealth = 100f;
-    public float health = 100f;
+    public CharacterData data;
     public int forcesTaken;
+
+    private void Awake() => data = GetComponent<CharacterData>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true, bool ignoreBlock = false)
     {
-        health -= damage.magnitude;
-        if (health <= 0f && lethal) GetComponent<CharacterData>().dead = true;
+        DoDamage(damage, position, Color.white, damagingWeapon, damagingPlayer, false, lethal, ignoreBlock);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DoDamage(Vector2 damage, Vector2 position, Color blinkColor, GameObject damagingWeapon = null, Player damagingPlayer = null, bool healthRemoval = false, bool lethal = true, bool ignoreBlock = false)
+    {
+        data.health -= damage.magnitude;
+        if (data.health <= 0f && lethal) data.dead = true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Heal(float healAmount)
+    {
+        data.health = Math.Min(data.maxHealth, data.health + healAmount);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -447,8 +462,13 @@ public class ObjectPool
 public class MainCam : MonoBehaviour
 {
     public static MainCam instance;
+    public Camera cam;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        cam = GetComponent<Camera>();
+    }
 }
 
 public class BlockTrigger : MonoBehaviour

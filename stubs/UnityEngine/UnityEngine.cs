@@ -162,6 +162,9 @@ namespace UnityEngine
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
+
+        // Nothing here rotates, so a transform's up is the world's.
+        public Vector3 up => Vector3.up;
     }
 
     public struct Vector2
@@ -169,6 +172,7 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
+        public static Vector2 one => new Vector2(1f, 1f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
     }
 
@@ -176,12 +180,23 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public static Vector3 up => new Vector3(0f, 1f, 0f);
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
     }
 
     public static class Mathf
     {
         public static float Max(float a, float b) => a > b ? a : b;
+        public static float Abs(float f) => Math.Abs(f);
+        public static float Sqrt(float f) => (float)Math.Sqrt(f);
+        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+        public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), 1E-45f * 8f);
     }
 
@@ -199,6 +214,84 @@ namespace UnityEngine
 
     public class Collider2D : Behaviour { }
 
+    public struct Color
+    {
+        public float r, g, b, a;
+        public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static Color white => new Color(1f, 1f, 1f);
+        public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+    }
+
+    public struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
+        public float yMin => y;
+    }
+
+    public class SpriteRenderer : Behaviour
+    {
+        public Color color = Color.white;
+        public int sortingOrder;
+    }
+
+    public enum EventType { Layout, Repaint }
+
+    public class Event
+    {
+        public EventType type;
+        public static Event current { get; internal set; }
+    }
+
+    public enum FontStyle { Normal, Bold }
+
+    public enum TextAnchor { UpperLeft, MiddleCenter }
+
+    public enum TextClipping { Overflow, Clip }
+
+    public class GUIStyleState
+    {
+        public Color textColor;
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+        public GUIStyle(GUIStyle other) { fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; wordWrap = other.wordWrap; clipping = other.clipping; normal.textColor = other.normal.textColor; }
+        public int fontSize;
+        public FontStyle fontStyle;
+        public TextAnchor alignment;
+        public bool wordWrap;
+        public TextClipping clipping;
+        public GUIStyleState normal = new GUIStyleState();
+    }
+
+    public class GUISkin
+    {
+        public GUIStyle label = new GUIStyle();
+    }
+
+    // Immediate-mode GUI: what OnGUI drew in the current frame is kept in Drawn, so a run can
+    // read the screen.
+    public static class GUI
+    {
+        public struct Drawing
+        {
+            public Rect rect;
+            public string text;
+            public Color color;
+            public int fontSize;
+        }
+
+        public static readonly List<Drawing> Drawn = new List<Drawing>();
+        public static Color color = Color.white;
+        public static GUISkin skin { get; } = new GUISkin();
+
+        public static void Label(Rect position, string text, GUIStyle style) =>
+            Drawn.Add(new Drawing { rect = position, text = text, color = color, fontSize = style.fontSize });
+    }
+
     public static class Screen
     {
         public static int width = 1920;
@@ -208,9 +301,10 @@ namespace UnityEngine
     // A fixed orthographic view: world units map to pixels around the screen centre.
     public class Camera : Behaviour
     {
+        public static Camera main => FindObjectsOfType<Camera>().Length > 0 ? FindObjectsOfType<Camera>()[0] : null;
         public float pixelsPerUnit = 30f;
         public Vector3 WorldToScreenPoint(Vector3 p) =>
-            new Vector3(Screen.width / 2f + (p.x - transform.position.x) * pixelsPerUnit, Screen.height / 2f + (p.y - transform.position.y) * pixelsPerUnit, p.z);
+            new Vector3(Screen.width / 2f + (p.x - transform.position.x) * pixelsPerUnit, Screen.height / 2f + (p.y - transform.position.y) * pixelsPerUnit, p.z - transform.position.z);
     }
 
     public class Behaviour : Component
@@ -325,7 +419,10 @@ namespace UnityEngine
                 if (!co.done && co.waitingOn == null && Time.time >= co.resumeAt) Advance(co);
             coroutines.RemoveAll(c => c.done);
             ForEachLive("LateUpdate");
+            GUI.Drawn.Clear();
+            Event.current = new Event { type = EventType.Repaint };
             ForEachLive("OnGUI");
+            Event.current = null;
         }
 
         public static void Run(float seconds, float deltaTime = 1f / 60f)
