@@ -182,9 +182,10 @@ namespace CompetitiveRounds
             private static long draws;
 
             /// <summary>
-            /// A fresh 16-digit nonce per grant; drawn from a counter so a run repeats.
+            /// A fresh 16-digit nonce per grant, drawn from a counter: distinct within a run, and the
+            /// same run draws the same nonces.
             /// </summary>
-            private static string DrawNonce()
+            internal static string DrawNonce()
             {
                 ulong n = (ulong)Interlocked.Increment(ref draws);
                 return (n * 0x9E3779B97F4A7C15UL).ToString("x16", CultureInfo.InvariantCulture);
@@ -192,27 +193,25 @@ namespace CompetitiveRounds
         }
 
         /// <summary>
-        /// The game itself starts its next game in the room: each seat gets the start hook, then
-        /// reads the reset score.
+        /// The game itself starts its next game in the room: each seat gets its start hook.
         /// </summary>
         private static void Rematch(string room, TokenSeat[] seats)
         {
             foreach (TokenSeat s in seats)
             {
                 s.GmStart(room);
-                s.Tick(room, Reset);
             }
         }
 
         /// <summary>
         /// The host's game start. With publish it puts out the first anchor it was just granted,
-        /// else the token its tracker chains for this game; countSeed (a control) instead numbers
-        /// the token by the host's recorded count when it holds the series' anchor. Returns the
-        /// room's token after the start.
+        /// else the token its tracker chains for this game. countSeed (a control) instead numbers
+        /// a token by the host's recorded count, chained from the series' anchor when it holds
+        /// it and on a nonce of its own when not. Returns the room's token after the start.
         /// </summary>
         private static string HostStart(TokenSeat h, string series, string room, string value, bool publish, bool countSeed)
         {
-            h.Start(series, room);
+            SeatStart(h, series, room);
             if (!publish)
             {
                 return value;
@@ -223,12 +222,13 @@ namespace CompetitiveRounds
                 string why;
                 tok = h.T.TokenToPublish(true, true, value, out why);
             }
-            string anchor;
-            if (countSeed && h.Anchors.TryGetValue(series, out anchor))
+            if (countSeed)
             {
+                string anchor;
                 int named = h.T.For(series, room);
                 long epoch = Math.Max(EpochOf(value), EpochOf(tok)) + 1;
-                string seeded = MakeToken(ChainNonce(anchor, named, epoch), named, epoch);
+                string nonce = h.Anchors.TryGetValue(series, out anchor) ? ChainNonce(anchor, named, epoch) : TokenServer.DrawNonce();
+                string seeded = MakeToken(nonce, named, epoch);
                 tok = TokenValid(seeded) ? seeded : tok;
             }
             if (tok.Length == 0)
@@ -247,8 +247,12 @@ namespace CompetitiveRounds
             return TryParseToken(v, out nonce, out ordinal, out epoch) ? epoch : 0;
         }
 
+        /// <summary>
+        /// A seat sees its game start: the reset score, then its own game start.
+        /// </summary>
         private static void SeatStart(TokenSeat s, string series, string room)
         {
+            s.Tick(room, Reset);
             s.Start(series, room);
         }
 
@@ -273,13 +277,18 @@ namespace CompetitiveRounds
         /// </summary>
         private static string KeptBoot(TokenSeat h, string value)
         {
-            foreach (string anchor in h.Anchors.Values)
+            string anchor = "";
+            foreach (string a in h.Anchors.Values)
             {
-                string tok = MakeToken(anchor, 1, EpochOf(value) + 1);
-                h.Arm(tok);
-                return tok;
+                anchor = a;
             }
-            return value;
+            if (anchor.Length == 0)
+            {
+                return value;
+            }
+            string tok = MakeToken(anchor, 1, EpochOf(value) + 1);
+            h.Arm(tok);
+            return tok;
         }
 
         /// <summary>
@@ -401,6 +410,97 @@ namespace CompetitiveRounds
                 + " issuedToLater=" + Num(r.IssuedToLater) + " carrying=" + Num(r.Carrying) + " named=" + Num(r.Named);
         }
 
+        private static string Counts(TokenTally r)
+        {
+            return "timelines=" + Num(r.Timelines) + " settled=" + Num(r.Settled) + " genuine settled=" + Num(r.CleanSettled)
+                + "/" + Num(r.Clean) + " fromAnother=" + Num(r.FromAnother);
+        }
+
+        // Production settles each genuine case and nothing else.
+        private static bool Settles(TokenTally r)
+        {
+            return r.CleanSettled == r.Clean && r.Settled == r.CleanSettled && r.FromAnother == 0;
+        }
+
+        private static void Count(TokenTally r, bool genuine, bool settled, bool fromAnother)
+        {
+            r.Timelines++;
+            if (settled) r.Settled++;
+            if (settled && fromAnother) r.FromAnother++;
+            if (genuine) r.Clean++;
+            if (genuine && settled) r.CleanSettled++;
+        }
+
+        /// <summary>
+        /// Game 2's result is genuine when the first anchor's own result lands (landMode 0), game
+        /// 2's token is the chained one (no prefix twin), and a settling reporter still holds the
+        /// session it was issued (restartBetween restarts seat 1).
+        /// </summary>
+        private static TokenTally SweepF31Fresh(bool readsPrefix, bool readsPrefixAnchor, bool readsIssued)
+        {
+            TokenTally r = new TokenTally();
+            for (int reporter = 0; reporter < 3; reporter++)
+            for (int restart = 0; restart < 2; restart++)
+            for (int prefix = 0; prefix < 2; prefix++)
+            for (int landMode = 0; landMode < 4; landMode++)
+            {
+                bool fromAnother;
+                int carrying;
+                bool ok = SimulateF31Fresh(reporter, restart != 0, prefix != 0, readsPrefix, landMode, readsPrefixAnchor, readsIssued, out fromAnother, out carrying);
+                Count(r, landMode == 0 && prefix == 0 && !(restart != 0 && reporter == 1), ok, fromAnother);
+            }
+            return r;
+        }
+
+        /// <summary>
+        /// Only entry 0 is genuine: the reporter asks from the session the queue poll handed the
+        /// room to. Entry 1 restarts it after the hand-out, entry 2 never had one.
+        /// </summary>
+        private static TokenTally SweepF31Entry(int m1, bool readsSession)
+        {
+            TokenTally r = new TokenTally();
+            for (int reporter = 0; reporter < 3; reporter++)
+            for (int entry = 0; entry < 3; entry++)
+            {
+                bool issued, fromAnother;
+                int carrying;
+                bool holds = SimulateF31Entry(reporter, entry, m1, readsSession, out issued, out fromAnother, out carrying);
+                Count(r, entry == 0, holds, fromAnother);
+            }
+            return r;
+        }
+
+        /// <summary>
+        /// A last game settles when a game before it landed (dcIn above 1) and the reporter landed
+        /// each result from the session it was issued (rejoin 4 restarts seat 2 in game 2, which
+        /// lands when a game follows). misnumbered and wrong add up every seat's start named with
+        /// another game and every settle of another game.
+        /// </summary>
+        private static TokenTally SweepRouteA(int m1, out int misnumbered, out int wrongs)
+        {
+            TokenTally r = new TokenTally();
+            misnumbered = 0;
+            wrongs = 0;
+            for (int reporter = 0; reporter < 4; reporter++)
+            for (int dcIn = 1; dcIn <= 4; dcIn++)
+            for (int rejoin = 0; rejoin <= 4; rejoin++)
+            {
+                bool wrong, issued;
+                int starts, numbered, mis, unnumbered, carrying;
+                string numbers;
+                bool settled = SimulateRouteA(reporter, m1, dcIn, rejoin, out wrong, out starts, out numbered, out mis, out unnumbered, out carrying, out issued, out numbers);
+                Count(r, dcIn > 1 && !(rejoin == 4 && reporter == 2 && dcIn > 2), settled, false);
+                misnumbered += mis;
+                if (wrong) wrongs++;
+            }
+            return r;
+        }
+
+        /// <summary>
+        /// Runs each sweep under the production settings (every server read and hand-out rule
+        /// on, hooks live, no count seed or kept boot, no twin) and under controls that drop one
+        /// of them or add the fault a twin models; a control passes when it shows its fault.
+        /// </summary>
         internal static string RunSentinel(out bool pass)
         {
             pass = true;
@@ -408,45 +508,67 @@ namespace CompetitiveRounds
 
             F28Tally f28 = SweepF28(true);
             Line(report, ref pass, "F28 production", f28.Across == 0 && f28.Carried == f28.Carry && f28.CarriedGap == f28.CarryGap, Counts(f28));
-            F28Tally f28c = SweepF28(false);
-            Line(report, ref pass, "F28 control: no game hooks", f28c.Across > 0, Counts(f28c));
+            f28 = SweepF28(false);
+            Line(report, ref pass, "F28 control, no game hooks: a token crosses into the next game", f28.Across > 0, Counts(f28));
 
             F29Tally f29 = SweepF29(false, true, true);
             Line(report, ref pass, "F29 production", f29.Wrong == 0 && f29.LiveSettled == f29.Live, Counts(f29));
-            F29Tally f29c = SweepF29(true, true, true);
-            Line(report, ref pass, "F29 control: count seed", f29c.Wrong > 0, Counts(f29c));
-            f29c = SweepF29(false, false, true);
-            Line(report, ref pass, "F29 control: sitting unread", f29c.Wrong > 0, Counts(f29c));
-            f29c = SweepF29(false, true, false);
-            Line(report, ref pass, "F29 control: anchor unread", f29c.Wrong > 0, Counts(f29c));
+            F29Tally seeded = SweepF29(true, true, true);
+            Line(report, ref pass, "F29 control, count seed: a lagging record settles the wrong game", seeded.Wrong > 0, Counts(seeded));
+            f29 = SweepF29(true, false, true);
+            Line(report, ref pass, "F29 control, count seed and sitting unread: more wrong settles", f29.Wrong > seeded.Wrong, Counts(f29));
+            f29 = SweepF29(true, true, false);
+            Line(report, ref pass, "F29 control, count seed and anchor unread: more wrong settles", f29.Wrong > seeded.Wrong, Counts(f29));
 
             F30Tally f30 = SweepF30(true, true);
-            Line(report, ref pass, "F30 production", f30.Across == 0 && f30.FromAnother == 0 && f30.FreshMissed == 0 && f30.FreshDue > 0, Counts(f30));
-            F30Tally f30c = SweepF30(false, true);
-            Line(report, ref pass, "F30 control: hooks dead but taken as live", f30c.Across > 0, Counts(f30c));
-            f30c = SweepF30(false, false);
-            Line(report, ref pass, "F30 control: hooks dead", f30c.Across > 0, Counts(f30c));
+            Line(report, ref pass, "F30 production", f30.Across == 0 && f30.FromAnother == 0 && f30.FreshDue > 0 && f30.FreshMissed == 0, Counts(f30));
+            f30 = SweepF30(false, false);
+            Line(report, ref pass, "F30 production, hooks dead and known dead", f30.Across == 0 && f30.FromAnother == 0, Counts(f30));
+            f30 = SweepF30(false, true);
+            Line(report, ref pass, "F30 control, hooks dead but taken as live: a token crosses", f30.Across > 0, Counts(f30));
 
-            F31Tally f31 = SweepF31(false, true, true, M1Production, 0);
-            Line(report, ref pass, "F31 production", f31.Settled == 0 && f31.IssuedToLater == 0, Counts(f31));
-            f31 = SweepF31(true, true, true, M1Production, 0);
-            Line(report, ref pass, "F31 control: kept boot", f31.Wrong > 0, Counts(f31));
-            f31 = SweepF31(false, false, true, M1Production, 0);
-            Line(report, ref pass, "F31 control: anchor unread", f31.Wrong > 0, Counts(f31));
-            f31 = SweepF31(false, true, false, M1Production, 0);
-            Line(report, ref pass, "F31 control: session unread", f31.Wrong > 0 || f31.IssuedToLater > 0, Counts(f31));
-            for (int bit = 1; bit <= 32; bit <<= 1)
+            for (int twin = 0; twin <= 3; twin++)
             {
-                f31 = SweepF31(false, true, true, M1Production ^ bit, 0);
-                Line(report, ref pass, "F31 control: m1 bit " + Num(bit), f31.Wrong > 0 || f31.IssuedToLater > 0, Counts(f31));
-            }
-            for (int twin = 1; twin <= 4; twin++)
-            {
-                f31 = SweepF31(false, true, true, M1Production, twin);
-                Line(report, ref pass, "F31 twin " + Num(twin), f31.Settled == 0 && f31.IssuedToLater == 0, Counts(f31));
+                F31Tally f31 = SweepF31(false, true, true, M1Production, twin);
+                Line(report, ref pass, "F31 production, twin " + Num(twin), f31.Wrong == 0 && f31.IssuedToLater == 0, Counts(f31));
+                if (twin == 0) continue;
                 f31 = SweepF31(false, true, true, 0, twin);
-                Line(report, ref pass, "F31 twin " + Num(twin) + " control: m1 0", f31.Wrong > 0 || f31.IssuedToLater > 0, Counts(f31));
+                Line(report, ref pass, "F31 control, twin " + Num(twin) + " with no server read or hand-out rule: game 1 issued to it",
+                    f31.Wrong > 0 && f31.IssuedToLater > 0, Counts(f31));
             }
+            F31Tally f31c = SweepF31(false, true, true, M1Production ^ 8, 3);
+            Line(report, ref pass, "F31 control, twin 3 and a hand-out that voids nothing", f31c.Wrong > 0, Counts(f31c));
+            f31c = SweepF31(false, true, true, M1Production, 4);
+            Line(report, ref pass, "F31 control, twin 4 (never reached the server before its twin): game 1 issued to it",
+                f31c.Wrong > 0 && f31c.IssuedToLater > 0, Counts(f31c));
+            f31c = SweepF31(true, false, true, M1Production, 0);
+            Line(report, ref pass, "F31 control, kept boot and anchor unread", f31c.Wrong > 0, Counts(f31c));
+            f31c = SweepF31(true, true, true, M1Production ^ 4, 0);
+            Line(report, ref pass, "F31 control, kept boot and issued session unread", f31c.Wrong > 0, Counts(f31c));
+
+            TokenTally t = SweepF31Fresh(false, false, true);
+            Line(report, ref pass, "F31 fresh production", Settles(t), Counts(t));
+            t = SweepF31Fresh(true, false, true);
+            Line(report, ref pass, "F31 fresh control, chain read by prefix: a twin token settles", t.Settled > t.CleanSettled, Counts(t));
+            t = SweepF31Fresh(false, true, true);
+            Line(report, ref pass, "F31 fresh control, anchor landed by prefix: a forged result lands", t.Settled > t.CleanSettled, Counts(t));
+            t = SweepF31Fresh(false, false, false);
+            Line(report, ref pass, "F31 fresh control, issued session unread: a later session settles", t.Settled > t.CleanSettled, Counts(t));
+
+            t = SweepF31Entry(M1Production, true);
+            Line(report, ref pass, "F31 entry production", Settles(t), Counts(t));
+            t = SweepF31Entry(M1Production ^ M1HandoutBinds, true);
+            Line(report, ref pass, "F31 entry control, hand-out binds nothing: a room never handed settles", t.Settled > t.CleanSettled, Counts(t));
+            t = SweepF31Entry(M1Production ^ M1HandoutBinds ^ 8, false);
+            Line(report, ref pass, "F31 entry control, session unread and no hand-out rule: a restarted reporter settles", t.Settled > t.CleanSettled, Counts(t));
+
+            int misnumbered, wrongs;
+            t = SweepRouteA(M1Production, out misnumbered, out wrongs);
+            Line(report, ref pass, "route A production", Settles(t) && misnumbered == 0 && wrongs == 0,
+                Counts(t) + " misnumbered=" + Num(misnumbered) + " wrong=" + Num(wrongs));
+            t = SweepRouteA(M1Production | 32, out misnumbered, out wrongs);
+            Line(report, ref pass, "route A control, nothing issues game 1: no game settles", t.Settled == 0 && t.Clean > 0,
+                Counts(t) + " misnumbered=" + Num(misnumbered) + " wrong=" + Num(wrongs));
 
             report.Insert(0, SentinelTag + " " + (pass ? "PASS" : "FAIL"));
             return report.ToString();
