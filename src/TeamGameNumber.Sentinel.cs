@@ -292,15 +292,14 @@ namespace CompetitiveRounds
         }
 
         /// <summary>
-        /// Seat y (on the other team with pick) at the end of game 2, the last game the server
-        /// recorded before it. Kinds 0 to 2 end game 2 and start game 3 while y gets only part of
-        /// the boundary: the game-over hook (0), the next start hook (1) or both (2), and its own
-        /// game start comes after it sends. last gives y a later reading of game 2 first; late
-        /// holds the host's game 3 token back until after y sends; gap is how many of game 3's
-        /// readings y missed (0 reads the reset, 2 reads nothing) and step the score it sends at
-        /// (Played, TwoEach, Later). Kind 3 has no boundary: y stays in game 2, its room view is
-        /// lost for gap readings while play goes on, and it sends at Continue (Later without
-        /// last). Returns the token y sends.
+        /// Seat y (on the other team with pick) once game 2 is posted and game 1 recorded. Kinds 0
+        /// to 2 end game 2 and start game 3 while y gets only part of the boundary: the game-over
+        /// hook (0), the next start hook (1) or both (2), and its own game start comes after it
+        /// sends. last gives y a later reading of game 2 first; late holds the host's game 3
+        /// token back until after y sends; gap is how many of game 3's readings y missed (0 reads
+        /// the reset, 2 reads nothing) and step the score it sends at (Played, TwoEach, Later).
+        /// Kind 3 has no boundary: y stays in game 2, its room view is lost for gap readings while
+        /// play goes on, and it sends at Continue (Later without last). Returns the token y sends.
         /// </summary>
         private static string SimulateF28(bool pick, int kind, int gap, bool late, int step, bool last, bool hooks, out bool settled, out bool fromAnother)
         {
@@ -417,7 +416,7 @@ namespace CompetitiveRounds
         }
 
         // Production settles each genuine case and nothing else.
-        private static bool Settles(TokenTally r)
+        private static bool SettlesGenuineOnly(TokenTally r)
         {
             return r.CleanSettled == r.Clean && r.Settled == r.CleanSettled && r.FromAnother == 0;
         }
@@ -547,7 +546,7 @@ namespace CompetitiveRounds
             Line(report, ref pass, "F31 control, kept boot and issued session unread", f31c.Wrong > 0, Counts(f31c));
 
             TokenTally t = SweepF31Fresh(false, false, true);
-            Line(report, ref pass, "F31 fresh production", Settles(t), Counts(t));
+            Line(report, ref pass, "F31 fresh production", SettlesGenuineOnly(t), Counts(t));
             t = SweepF31Fresh(true, false, true);
             Line(report, ref pass, "F31 fresh control, chain read by prefix: a twin token settles", t.Settled > t.CleanSettled, Counts(t));
             t = SweepF31Fresh(false, true, true);
@@ -556,7 +555,7 @@ namespace CompetitiveRounds
             Line(report, ref pass, "F31 fresh control, issued session unread: a later session settles", t.Settled > t.CleanSettled, Counts(t));
 
             t = SweepF31Entry(M1Production, true);
-            Line(report, ref pass, "F31 entry production", Settles(t), Counts(t));
+            Line(report, ref pass, "F31 entry production", SettlesGenuineOnly(t), Counts(t));
             t = SweepF31Entry(M1Production ^ M1HandoutBinds, true);
             Line(report, ref pass, "F31 entry control, hand-out binds nothing: a room never handed settles", t.Settled > t.CleanSettled, Counts(t));
             t = SweepF31Entry(M1Production ^ M1HandoutBinds ^ 8, false);
@@ -564,7 +563,7 @@ namespace CompetitiveRounds
 
             int misnumbered, wrongs;
             t = SweepRouteA(M1Production, out misnumbered, out wrongs);
-            Line(report, ref pass, "route A production", Settles(t) && misnumbered == 0 && wrongs == 0,
+            Line(report, ref pass, "route A production", SettlesGenuineOnly(t) && misnumbered == 0 && wrongs == 0,
                 Counts(t) + " misnumbered=" + Num(misnumbered) + " wrong=" + Num(wrongs));
             t = SweepRouteA(M1Production | 32, out misnumbered, out wrongs);
             Line(report, ref pass, "route A control, nothing issues game 1: no game settles", t.Settled == 0 && t.Clean > 0,
