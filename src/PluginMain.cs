@@ -26,6 +26,11 @@ namespace CompetitiveRounds
         internal static bool compatCheckComplete;
 
         internal static ConfigEntry<bool> ShowBlockDebug;
+        internal static ConfigEntry<bool> ShowPlayerColors;
+        internal static ConfigEntry<bool> AvatarAutoSwitch;
+        internal static ConfigEntry<int> AvatarModdedPreset;
+        internal static ConfigEntry<int> AvatarVanillaPreset;
+        internal static ConfigEntry<int> AvatarHomeSlot;
         internal static ConfigEntry<bool> PerfOptimizations;
         internal static ConfigEntry<bool> PerfStunPlayerNullGuard;
         internal static ConfigEntry<bool> PerfDespawnOffscreenBullets;
@@ -57,6 +62,11 @@ namespace CompetitiveRounds
         private static void BindConfig(ConfigFile config)
         {
             ShowBlockDebug = config.Bind("Debug", "ShowBlockDebug", false, "Log block windows, block team lines and friendly-fire hits.");
+            ShowPlayerColors = config.Bind("UI", "ShowPlayerColors", true, "Team colours on fighters; off falls everyone back to orange/blue.");
+            AvatarAutoSwitch = config.Bind("Avatar", "AvatarAutoSwitch", true, "Wear the vanilla preset where an opponent cannot render the modded one.");
+            AvatarModdedPreset = config.Bind("Avatar", "AvatarModdedPreset", -1, "Preset slot worn everywhere else (-1: not set).");
+            AvatarVanillaPreset = config.Bind("Avatar", "AvatarVanillaPreset", -1, "Preset slot worn for unmodded opponents (-1: not set).");
+            AvatarHomeSlot = config.Bind("Avatar", "AvatarHomeSlot", -1, "The preset slot the face returns to after a switch (-1: not set).");
             PerfOptimizations = config.Bind("Performance", "PerfOptimizations", true, "Master switch of the performance patches below.");
             PerfStunPlayerNullGuard = config.Bind("Performance", "PerfStunPlayerNullGuard", true, "Skip a stun whose instance is gone or has no player.");
             PerfDespawnOffscreenBullets = config.Bind("Performance", "PerfDespawnOffscreenBullets", false, "Despawn own bullets that stay far off screen.");

@@ -13,6 +13,8 @@ namespace CompetitiveRounds
             return p != null && p.CustomProperties[SpectatorProp] is bool spec && spec;
         }
 
+        internal static bool LocalIsSpectator => PhotonNetwork.InRoom && IsSpectator(PhotonNetwork.LocalPlayer);
+
         internal static Photon.Realtime.Player[] ActiveFighters()
         {
             var fighters = new List<Photon.Realtime.Player>();
