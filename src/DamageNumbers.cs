@@ -508,5 +508,9 @@ namespace CompetitiveRounds {
                 VanillaFixSupport.DiagLimited("DmgNum-tick", "[DMGNUM] tick failed: " + e.Message, 5);
             }
         }
+
+        private void OnGUI() {
+            DamageNumbers.Draw();
+        }
     }
 }

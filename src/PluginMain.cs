@@ -80,6 +80,7 @@ namespace CompetitiveRounds
         // The companions that live on the persistent host object, here and again when it respawns.
         internal static void AttachPersistentCompanions(GameObject host)
         {
+            host.AddComponent<DamageNumberDriver>();
             host.AddComponent<PlayerNicknameRepairDriver>();
         }
 
