@@ -10,5 +10,16 @@ namespace CompetitiveRounds
         {
             Dirty = true;
         }
+
+        // The keyboard prompts of the character select screen, naming the bound ready key.
+        internal static string KeybindJoinPrompt()
+        {
+            return "PRESS " + Keybinds.Bound(Keybinds.ReadyAction).ToUpperInvariant() + " TO JOIN";
+        }
+
+        internal static string KeybindReadyPrompt()
+        {
+            return "PRESS " + Keybinds.Bound(Keybinds.ReadyAction).ToUpperInvariant() + " TO READY";
+        }
     }
 }

@@ -66,11 +66,22 @@ public class PlayerManager : MonoBehaviour
 public class PlayerSkin
 {
     public int index;
+    public Color color;
 }
 
-public static class PlayerSkinBank
+// The four team skins: orange, blue, red, green.
+public class PlayerSkinBank : MonoBehaviour
 {
-    private static readonly PlayerSkin[] skins = { new PlayerSkin { index = 0 }, new PlayerSkin { index = 1 }, new PlayerSkin { index = 2 }, new PlayerSkin { index = 3 } };
+    public static PlayerSkinBank instance;
+    private static readonly PlayerSkin[] skins =
+    {
+        new PlayerSkin { index = 0, color = new Color(0.95f, 0.45f, 0.2f) },
+        new PlayerSkin { index = 1, color = new Color(0.2f, 0.5f, 0.95f) },
+        new PlayerSkin { index = 2, color = new Color(0.9f, 0.2f, 0.2f) },
+        new PlayerSkin { index = 3, color = new Color(0.3f, 0.8f, 0.3f) }
+    };
+
+    private void Awake() => instance = this;
 
     public static PlayerSkin GetPlayerSkinColors(int team) => skins[team];
 }
@@ -116,6 +127,7 @@ public class CharacterData : MonoBehaviour
     public CharacterStatModifiers stats;
     public WeaponHandler weaponHandler;
     public PlayerActions playerActions = new PlayerActions();
+    public GeneralInput input;
     public float maxHealth = 100f;
     public float health = 100f;
     public bool dead;
@@ -487,5 +499,74 @@ public class BlockTrigger : MonoBehaviour
     public void DoBlock(BlockTriggerType triggerType)
     {
         blockEvent(triggerType);
+    }
+}
+
+public class GeneralInput : MonoBehaviour
+{
+    public enum InputType
+    {
+        Keyboard,
+        Controller
+    }
+
+    public InputType inputType;
+}
+
+// A localized label: while enabled it writes its reference's text for the current language.
+public class UILocalizedString : MonoBehaviour
+{
+    public object m_text;
+    public string reference;
+
+    public void SetReference(string newReference)
+    {
+        reference = newReference;
+        m_text?.GetType().GetProperty("text")?.SetValue(m_text, newReference);
+    }
+
+    private void OnEnable() => SetReference(reference);
+}
+
+// One seat of the character select screen: its join prompt until a player takes it, then its
+// ready prompt.
+public class CharacterSelectionInstance : MonoBehaviour
+{
+    public Player currentPlayer;
+    public GameObject joinObj;
+    public GameObject getReadyObj;
+    public bool isReady;
+    public string m_localizedReady = "READY";
+    public string m_localizedReadySpace = "PRESS SPACE TO READY";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnEnable()
+    {
+        joinObj?.SetActive(currentPlayer == null);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ResetMenu()
+    {
+        currentPlayer = null;
+        isReady = false;
+        joinObj?.SetActive(true);
+        getReadyObj?.SetActive(false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartPicking(Player pickingPlayer)
+    {
+        currentPlayer = pickingPlayer;
+        joinObj?.SetActive(false);
+        getReadyObj?.SetActive(true);
+        getReadyObj?.GetComponentInChildren<UILocalizedString>(true)?.SetReference(m_localizedReadySpace);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReadyUp()
+    {
+        isReady = !isReady;
+        getReadyObj?.GetComponentInChildren<UILocalizedString>(true)?.SetReference(isReady ? m_localizedReady : m_localizedReadySpace);
     }
 }

@@ -98,6 +98,10 @@ namespace UnityEngine
                 if (c is T t && !c.destroyed) found.Add(t);
             return found.ToArray();
         }
+
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Component : Object
@@ -220,6 +224,46 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+    }
+
+    public static class ColorUtility
+    {
+        // "#RRGGBB" or "#RRGGBBAA".
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = default(Color);
+            if (htmlString == null || htmlString.Length != 7 && htmlString.Length != 9 || htmlString[0] != '#') return false;
+            if (!uint.TryParse(htmlString.Substring(1), System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
+            if (htmlString.Length == 7) v = v << 8 | 0xFF;
+            color = new Color((v >> 24 & 0xFF) / 255f, (v >> 16 & 0xFF) / 255f, (v >> 8 & 0xFF) / 255f, (v & 0xFF) / 255f);
+            return true;
+        }
+    }
+
+    // A particle emitter: its start colour and whether it plays; nothing is simulated.
+    public class ParticleSystem : Component
+    {
+        public struct MinMaxGradient
+        {
+            public Color color;
+        }
+
+        public struct MainModule
+        {
+            internal ParticleSystem system;
+            public MinMaxGradient startColor
+            {
+                get => system.startColor;
+                set => system.startColor = value;
+            }
+        }
+
+        internal MinMaxGradient startColor;
+        public bool isPlaying { get; private set; }
+        public int particleCount;
+        public MainModule main => new MainModule { system = this };
+
+        public void Play(bool withChildren) => isPlaying = true;
     }
 
     public struct Rect

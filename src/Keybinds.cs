@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using BepInEx.Configuration;
+
+namespace CompetitiveRounds
+{
+    // The mod's key bindings, one per action, kept in the config by key name; an empty name
+    // leaves the action unbound. Action 13 readies up and joins (the game's own key is Space).
+    internal static class Keybinds
+    {
+        internal const int ReadyAction = 13;
+        private static readonly Dictionary<int, ConfigEntry<string>> _entries = new Dictionary<int, ConfigEntry<string>>();
+
+        // The mapping is read once the config is there.
+        internal static bool MappingReady => Plugin.ConfigFileForLevers != null;
+
+        internal static string Bound(int action)
+        {
+            if (!_entries.TryGetValue(action, out ConfigEntry<string> e))
+            {
+                if (!MappingReady) return "";
+                e = Plugin.ConfigFileForLevers.Bind("Keybinds", "Action" + action, action == ReadyAction ? KeybindRules.VanillaReadyKey : "", "Key name bound to this action; empty: unbound.");
+                _entries[action] = e;
+            }
+            return (e.Value ?? "").Trim();
+        }
+    }
+}
