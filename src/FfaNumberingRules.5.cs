@@ -311,7 +311,7 @@ namespace CompetitiveRounds
                 private static void RefusedD(Model m, Room r, Seat[] s)
                 {
                     m.Join(s[0], r, "ready"); m.Join(s[1], r, "ready"); m.Join(s[2], r, "ready");
-                    m.Join(s[3], r, "ready", refuse: true);
+                    m.Join(s[3], r, "ready", refuseStage: true);
                     m.Advance(1.0);
                     m.Games(r, 3, "G 0");
                 }

@@ -108,13 +108,13 @@ namespace CompetitiveRounds
                     Opts opts = new Opts();
                     opts.Order[B] = '1';
                     opts.Order[C] = '1';
-                    // Order inside the hook: D rejoins with meVoice first, then A enters and one
+                    // Order inside the hook: D rejoins with refuseStage first, then A enters and one
                     // tick passes. B, C and D are started as seats before any of them enters.
                     opts.Entries = (k) =>
                     {
                         if (k != 1)
                             return false;
-                        m.Join(D, room, "ready", meVoice: true);
+                        m.Join(D, room, "ready", refuseStage: true);
                         m.Enter(A);
                         m.Tick();
                         m.StartSeat(B);
@@ -181,7 +181,7 @@ namespace CompetitiveRounds
                     Seat C = m.NewSeat("C");
                     m.Join(A, room, "ready");
                     m.Join(B, room, "ready");
-                    m.Join(C, room, "ready", meVoice: true);
+                    m.Join(C, room, "ready", refuseStage: true);
                     m.Advance(1.0);
                     // Three games run before C gets its injected values, and the expected score
                     // line shows C one ahead of A and B (5 against 4).
@@ -221,9 +221,9 @@ namespace CompetitiveRounds
                     // helper receives the spectator apart from the seated players.
                     S.Spectator = true;
                     Seat A = p[0], B = p[1], C = p[2], D = p[3];
-                    WithKeeper(m, room, p, S, false);
+                    WithKeeper(m, room, p, S, false, null);
                     // A, B and C leave and rejoin, while D is relaunched instead. D rejoins with
-                    // meVoice only inside the entry hook.
+                    // refuseStage only inside the entry hook.
                     foreach (Seat ca in new Seat[] { A, B, C })
                     {
                         m.Leave(ca);
@@ -238,7 +238,7 @@ namespace CompetitiveRounds
                     {
                         if (k != 1)
                             return false;
-                        m.Join(D, room, "ready", meVoice: true);
+                        m.Join(D, room, "ready", refuseStage: true);
                         m.Enter(A);
                         m.Tick();
                         m.StartSeat(C);
@@ -382,7 +382,7 @@ namespace CompetitiveRounds
                     Room room = m.NewRoom("ffa_2");
                     Seat[] p = m.Abcd();
                     m.Join(p[0], room, "ready");
-                    m.Join(p[1], room, "ready", meVoice: true);
+                    m.Join(p[1], room, "ready", refuseStage: true);
                     m.Join(p[2], room, "ready");
                     m.Join(p[3], room, "ready");
                     m.Advance(1.0);
@@ -399,7 +399,7 @@ namespace CompetitiveRounds
                     m.Join(p[0], room, "ready");
                     m.Join(p[1], room, "ready");
                     m.Join(p[2], room, "ready");
-                    m.Join(p[3], room, "ready", meVoice: true);
+                    m.Join(p[3], room, "ready", refuseStage: true);
                     m.Advance(1.0);
                     m.Games(room, 3, "G 0");
                 }
