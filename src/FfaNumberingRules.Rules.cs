@@ -51,8 +51,8 @@ namespace CompetitiveRounds
         }
 
         /// <summary>
-        /// A candidate is held unless the master's witness or, with the gate open, a seat
-        /// advertising this room names another game.
+        /// A candidate is held when a seat advertising this room holds it, unless the master's
+        /// witness or, with the gate open, another such seat names another game.
         /// </summary>
         internal static bool HeldByRoom(int candidate, bool gate, bool masterPresent, int masterGame,
             IList<int> values, out string verdict)
@@ -63,15 +63,14 @@ namespace CompetitiveRounds
                 verdict = "master holds " + I(masterGame);
                 return false;
             }
-            if (gate)
+            bool seen = false;
+            foreach (int v in values)
             {
-                foreach (int v in values)
-                {
-                    if (v >= 1 && v != candidate) { verdict = "seat holds " + I(v); return false; }
-                }
+                if (gate && v >= 1 && v != candidate) { verdict = "seat holds " + I(v); return false; }
+                if (v == candidate) seen = true;
             }
-            verdict = "held " + I(candidate);
-            return true;
+            verdict = seen ? "held " + I(candidate) : "no seat holds " + I(candidate);
+            return seen;
         }
 
         // The next game to carry, or -1 when nothing is carried.

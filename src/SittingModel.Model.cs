@@ -11,6 +11,8 @@ namespace CompetitiveRounds
             private sealed partial class Model
             {
                 private int _epochN;
+                // The game each seat latches its card sequence to, fixed at its start.
+                private readonly Dictionary<Seat, int> _latchWant = new Dictionary<Seat, int>();
 
                 internal void Enter(Seat s)
                 {
@@ -47,12 +49,10 @@ namespace CompetitiveRounds
                     s.HeldAtFreeze = false;
                     s.EdgeE = null;
                     CardSeqReset(s);
-                    int game;
                     if (s.Current)
                     {
                         s.GameNumber++;
                         s.LocalGameSeq++;
-                        game = s.GameNumber;
                     }
                     else
                     {
@@ -74,12 +74,19 @@ namespace CompetitiveRounds
                         s.LastGameRoom = s.Obj;
                         s.LastGameRoomName = room.Name;
                         WriteOwn(s, KGw, WitnessToPublish(RoomGameOf(s)));
-                        game = StartSeedGame(gate, RoomGameOf(s), s.GameNumber);
                     }
-                    if (game >= 1)
+                    // An older seat or one outside the gate latches its own counter; inside the gate
+                    // the seat latches the game of the cycles it takes.
+                    int game = s.Current || !gate ? s.GameNumber : -1;
+                    _latchWant[s] = game;
+                    int seed = game >= 1 ? game : RoomGameOf(s);
+                    if (seed >= 1) MasterPublishSeed(s, seed);
+                    if (game >= 1) LatchForGame(s, game);
+                    if (room.Checked && _game != null)
                     {
-                        MasterPublishSeed(s, game);
-                        LatchForGame(s, game);
+                        bool older = false, newer = false;
+                        foreach (Seat f in Fighters(room)) { if (f.Current) older = true; else newer = true; }
+                        _game.Mixed = older && newer;
                     }
                     if (room.Checked && _game != null && !_game.Starters.Contains(s))
                     {
@@ -121,27 +128,56 @@ namespace CompetitiveRounds
                         if (f.Current) ph.SawOlder = true;
                     ph.LegacyForm = ph.SawOlder;
                     ph.RawAtEntry = Raw(s, KCyc);
-                    // A cycle value already acted on in the last phase is not adopted again.
-                    ph.RawAtResultEntry = prev != null ? prev.RawAtResultEntry : null;
+                    ph.RawAtResultEntry = ph.RawAtEntry;
                     s.Ph = ph;
                     s.PendingPick = null;
                     s.HeldPick = null;
+                    Cyc seen = ParseCyc(ph.RawAtEntry);
                     if (IsMaster(s))
                     {
                         ph.WasMaster = true;
-                        int g = s.Current || RoomGameOf(s) < 1 ? s.GameNumber : RoomGameOf(s);
-                        Cyc seen = ParseCyc(ph.RawAtEntry);
+                        int g = OpenerGame(s);
                         int c = seen != null && seen.G == g ? seen.C + 1 : 1;
                         Adopt(s, ph, g, c, null, true, null, " as master (open)");
                     }
+                    else if (seen != null && (prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
+                        : seen.G > prev.Game || seen.G == prev.Game && seen.C > prev.Cycle))
+                    {
+                        // A cycle issued before this seat entered is taken on entry, with its epoch,
+                        // unless the last phase already acted on it.
+                        if (!s.Current) EpochChangeCheck(s, ph);
+                        Adopt(s, ph, seen.G, seen.C, seen.Ids, false, null, " (entry)");
+                    }
+                    LatchStep(s);
+                }
+
+                // The game a master issues: its own counter when older, else the room game, else
+                // the counter, else the first game.
+                private static int OpenerGame(Seat s)
+                {
+                    int g = s.Current || RoomGameOf(s) < 1 ? s.GameNumber : RoomGameOf(s);
+                    return g >= 1 ? g : 1;
                 }
 
                 // One beat of an open phase.
                 private void StepPhase(Seat s)
                 {
-                    Phase ph = s.Ph;
-                    if (!s.Current && ph.Game >= 1 && s.LatchedGame < 0) LatchForGame(s, ph.Gate ? ph.Game : s.GameNumber);
-                    ResultBody(s, ph);
+                    LatchStep(s);
+                    ResultBody(s, s.Ph);
+                }
+
+                // Until the seat latched in this game, it retries the game fixed at its start, or
+                // the game of the cycle it took.
+                private void LatchStep(Seat s)
+                {
+                    if (s.FirstLatchPhys == s.R.PhysGame && ReferenceEquals(s.FirstLatchObj, s.Obj)) return;
+                    bool started = s.LastStartPhys == s.R.PhysGame && ReferenceEquals(s.LastStartObj, s.Obj);
+                    int want;
+                    if (!started || !_latchWant.TryGetValue(s, out want) || want < 1)
+                        want = s.Ph != null ? s.Ph.Game : -1;
+                    if (want < 1) return;
+                    if (Raw(s, KSeq) != I(want)) MasterPublishSeed(s, want);
+                    LatchForGame(s, want);
                 }
 
                 private void PublishPick(Seat s, Phase ph)
@@ -309,7 +345,7 @@ namespace CompetitiveRounds
                 // A master promoted into a phase it never opened issues it afresh.
                 private string OpenOnPromotion(Seat s, Phase ph)
                 {
-                    int g = ph.RgNow >= 1 ? ph.RgNow : s.GameNumber;
+                    int g = OpenerGame(s);
                     int c = ph.Cycle >= 1 ? ph.Cycle : _phaseN;
                     Adopt(s, ph, g, c, null, true, null, " as master (promotion reopen)");
                     return CycValue(g, c, ph.Pickers);
