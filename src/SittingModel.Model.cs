@@ -59,7 +59,8 @@ namespace CompetitiveRounds
                         int published = PublishedGameNumber(s);
                         bool carryHere = s.Carry >= 1 && SameIncarnation(s.CarryRoom, s.Obj);
                         int rg, counter;
-                        StartNumbers(carryHere, s.Carry, false, -1, false,
+                        // Without a carry, a room game held from the last start here goes on.
+                        StartNumbers(carryHere, s.Carry, s.HeldRGAtStart && RoomGameOf(s) >= 1, RoomGameOf(s), false,
                             !SameIncarnation(s.StartedInRoom, s.Obj), published < 1, published, gate,
                             s.LocalGameSeq, out rg, out counter);
                         s.RoomGame = rg;
@@ -148,14 +149,19 @@ namespace CompetitiveRounds
                         if (!s.Current) EpochChangeCheck(s, ph);
                         Adopt(s, ph, seen.G, seen.C, seen.Ids, false, null, " (entry)");
                     }
+                    else if (prev != null && prev.Game >= 1 && _phaseN > 1)
+                    {
+                        // Otherwise the seat picks for the cycle it expects next in its game, which
+                        // is the evidence a master behind it adopts from.
+                        Adopt(s, ph, prev.Game, prev.Cycle + 1, null, false, null, " (expected)");
+                    }
                     LatchStep(s);
                 }
 
-                // The game a master issues: its own counter when older, else the room game, else
-                // the counter, else the first game.
+                // The game a master issues: its counter, else the room game, else the first game.
                 private static int OpenerGame(Seat s)
                 {
-                    int g = s.Current || RoomGameOf(s) < 1 ? s.GameNumber : RoomGameOf(s);
+                    int g = s.Current || s.GameNumber >= 1 ? s.GameNumber : RoomGameOf(s);
                     return g >= 1 ? g : 1;
                 }
 
@@ -330,6 +336,8 @@ namespace CompetitiveRounds
                     EpochRec rec;
                     s.PE = e;
                     s.PEIssuer = _epochs.TryGetValue(e, out rec) && rec.Issuer.R == s.R ? rec.Issuer.Actor : -1;
+                    // A pick already out goes again under the new epoch.
+                    if (s.PendingPick != null) PublishPick(s, ph);
                 }
 
                 // An epoch from a master that is gone is dropped before it is used.
