@@ -127,7 +127,6 @@ namespace CompetitiveRounds
                         if (f.Actor != winnerActor) ph.Pickers.Add(f.Actor);
                     foreach (Seat f in Fighters(room))
                         if (f.Current) ph.SawOlder = true;
-                    ph.LegacyForm = ph.SawOlder;
                     ph.RawAtEntry = Raw(s, KCyc);
                     ph.RawAtResultEntry = ph.RawAtEntry;
                     s.Ph = ph;
@@ -137,23 +136,22 @@ namespace CompetitiveRounds
                     if (IsMaster(s))
                     {
                         ph.WasMaster = true;
-                        int g = OpenerGame(s);
-                        int c = seen != null && seen.G == g ? seen.C + 1 : 1;
-                        Adopt(s, ph, g, c, null, true, null, " as master (open)");
+                        Adopt(s, ph, OpenerGame(s), _phaseN, null, true, null, " as master (open)");
                     }
-                    else if (seen != null && (prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
+                    else if (seen != null && (ph.Gate || prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
                         : seen.G > prev.Game || seen.G == prev.Game && seen.C > prev.Cycle))
                     {
-                        // A cycle issued before this seat entered is taken on entry, with its epoch,
-                        // unless the last phase already acted on it.
+                        // A cycle issued before this seat entered is taken on entry, with its epoch:
+                        // inside the gate while it is live, outside only when it is ahead of the last
+                        // phase.
                         if (!s.Current) EpochChangeCheck(s, ph);
                         Adopt(s, ph, seen.G, seen.C, seen.Ids, false, null, " (entry)");
                     }
-                    else if (prev != null && prev.Game >= 1 && _phaseN > 1)
+                    else if (s.GameNumber >= 1)
                     {
-                        // Otherwise the seat picks for the cycle it expects next in its game, which
-                        // is the evidence a master behind it adopts from.
-                        Adopt(s, ph, prev.Game, prev.Cycle + 1, null, false, null, " (expected)");
+                        // Otherwise the seat picks for this cycle of the game it holds, which is the
+                        // evidence a master behind it adopts from.
+                        Adopt(s, ph, s.GameNumber, _phaseN, ph.Pickers, false, null, " (expected)");
                     }
                     LatchStep(s);
                 }
@@ -192,7 +190,8 @@ namespace CompetitiveRounds
                     string card = "C" + s.Name + I(ph.Cycle);
                     if (s.HoldPick) { s.HeldPick = card; return; }
                     s.PendingPick = card;
-                    ph.LegacyForm = ph.LegacyForm || OlderMasterNow(s, ph);
+                    // The legacy form is written only for an older master, the one reader of it.
+                    ph.LegacyForm = OlderMasterNow(s, ph);
                     if (s.Current)
                     {
                         WriteOwn(s, KPick, ph.Nonce + ":" + I(ph.Game) + ":" + I(ph.Cycle) + ":" + card);
@@ -348,6 +347,8 @@ namespace CompetitiveRounds
                     ph.LastMaster = master;
                     if (s.PE != null && s.PEIssuer != master) { s.PE = null; s.PEIssuer = -1; }
                     EpochChangeCheck(s, ph);
+                    // A pick already out goes again in the form the new master reads.
+                    if (s.PendingPick != null) PublishPick(s, ph);
                 }
 
                 // A master promoted into a phase it never opened issues it afresh.
