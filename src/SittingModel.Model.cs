@@ -48,6 +48,7 @@ namespace CompetitiveRounds
                     s.PinFrozen = -1;
                     s.HeldAtFreeze = false;
                     s.EdgeE = null;
+                    s.CycleNumber = 0;
                     CardSeqReset(s);
                     if (s.Current)
                     {
@@ -136,7 +137,10 @@ namespace CompetitiveRounds
                     if (IsMaster(s))
                     {
                         ph.WasMaster = true;
-                        Adopt(s, ph, OpenerGame(s), _phaseN, null, true, null, " as master (open)");
+                        // The cycle after the last this master took in the game, so picks left from
+                        // a cycle it already closed are never ahead of it.
+                        Adopt(s, ph, OpenerGame(s), Math.Max(_phaseN, s.CycleNumber + 1), null, true, null,
+                            " as master (open)");
                     }
                     else if (seen != null && (ph.Gate || prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
                         : seen.G > prev.Game || seen.G == prev.Game && seen.C > prev.Cycle))
