@@ -142,12 +142,13 @@ namespace CompetitiveRounds
                         Adopt(s, ph, OpenerGame(s), Math.Max(_phaseN, s.CycleNumber + 1), null, true, null,
                             " as master (open)");
                     }
-                    else if (seen != null && (ph.Gate || prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
+                    else if (seen != null && (prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
+                        : ph.Gate ? LiveNow(s, seen.G, seen.C) && (seen.G != prev.Game || seen.C != prev.Cycle)
                         : seen.G > prev.Game || seen.G == prev.Game && seen.C > prev.Cycle))
                     {
                         // A cycle issued before this seat entered is taken on entry, with its epoch:
-                        // inside the gate while it is live, outside only when it is ahead of the last
-                        // phase.
+                        // inside the gate while it is live and not the last phase's, outside only when
+                        // it is ahead of the last phase.
                         if (!s.Current) EpochChangeCheck(s, ph);
                         Adopt(s, ph, seen.G, seen.C, seen.Ids, false, null, " (entry)");
                     }
