@@ -89,12 +89,12 @@ namespace CompetitiveRounds
         /// </summary>
         internal static void StartNumbers(bool roomGameHeld, int roomGame, bool carryHere, int carried,
             bool carrySpent, bool firstInRoom, bool roomFresh, int published, bool counterFollows,
-            int localSeq, out int game, out int counter)
+            int last, out int game, out int counter)
         {
             if (roomGameHeld) game = roomGame;
             else if (carryHere) game = carried >= 1 && !carrySpent ? carried + 1 : -1;
             else game = firstInRoom && roomFresh ? 1 : -1;
-            counter = counterFollows ? game : localSeq + 1;
+            counter = counterFollows ? game : last + 1;
         }
 
         internal static bool SameIncarnation(object stamped, object live)

@@ -63,7 +63,7 @@ namespace CompetitiveRounds
                         // Without a carry, a room game held from the last start here goes on.
                         StartNumbers(carryHere, s.Carry, s.HeldRGAtStart && RoomGameOf(s) >= 1, RoomGameOf(s), false,
                             !SameIncarnation(s.StartedInRoom, s.Obj), published < 1, published, gate,
-                            s.LocalGameSeq, out rg, out counter);
+                            s.GameNumber, out rg, out counter);
                         s.RoomGame = rg;
                         s.RoomGameRoom = rg >= 1 ? s.Obj : null;
                         s.HeldRGAtStart = rg >= 1;
