@@ -51,8 +51,8 @@ namespace CompetitiveRounds
         }
 
         /// <summary>
-        /// A candidate is held when a seat advertising this room holds it, unless the master's
-        /// witness or, with the gate open, another such seat names another game.
+        /// A candidate is held when the master's witness or a seat advertising this room holds it,
+        /// unless the master's witness or, with the gate open, another such seat names another game.
         /// </summary>
         internal static bool HeldByRoom(int candidate, bool gate, bool masterPresent, int masterGame,
             IList<int> values, out string verdict)
@@ -63,7 +63,7 @@ namespace CompetitiveRounds
                 verdict = "master holds " + I(masterGame);
                 return false;
             }
-            bool seen = false;
+            bool seen = masterPresent && masterGame == candidate;
             foreach (int v in values)
             {
                 if (gate && v >= 1 && v != candidate) { verdict = "seat holds " + I(v); return false; }
