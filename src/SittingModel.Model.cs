@@ -142,14 +142,14 @@ namespace CompetitiveRounds
                         Adopt(s, ph, OpenerGame(s), Math.Max(_phaseN, s.CycleNumber + 1), null, true, null,
                             " as master (open)");
                     }
-                    else if (seen != null && (prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
+                    else if (!s.Current && seen != null && (prev == null || prev.Game < 1 ? LiveNow(s, seen.G, seen.C)
                         : ph.Gate ? LiveNow(s, seen.G, seen.C) && (seen.G != prev.Game || seen.C != prev.Cycle)
                         : seen.G > prev.Game || seen.G == prev.Game && seen.C > prev.Cycle))
                     {
-                        // A cycle issued before this seat entered is taken on entry, with its epoch:
-                        // inside the gate while it is live and not the last phase's, outside only when
-                        // it is ahead of the last phase.
-                        if (!s.Current) EpochChangeCheck(s, ph);
+                        // A newer seat takes a cycle issued before it entered, with its epoch: inside
+                        // the gate while it is live and not the last phase's, outside only when it is
+                        // ahead of the last phase.
+                        EpochChangeCheck(s, ph);
                         Adopt(s, ph, seen.G, seen.C, seen.Ids, false, null, " (entry)");
                     }
                     else if (s.GameNumber >= 1)
