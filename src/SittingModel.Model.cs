@@ -44,6 +44,8 @@ namespace CompetitiveRounds
                     s.GateLatchRoom = s.Obj;
                     s.LastStartObj = s.Obj;
                     s.LastStartPhys = room.PhysGame;
+                    // Whether the last game here ended with a freeze, before the snapshot re-arms.
+                    bool froze = s.Snap.Candidate(s.Obj) >= 0;
                     s.Snap.Clear(s.Obj);
                     s.PinFrozen = -1;
                     s.HeldAtFreeze = false;
@@ -60,8 +62,9 @@ namespace CompetitiveRounds
                         int published = PublishedGameNumber(s);
                         bool carryHere = s.Carry >= 1 && SameIncarnation(s.CarryRoom, s.Obj);
                         int rg, counter;
-                        // Without a carry, a room game held from the last start here goes on.
-                        StartNumbers(carryHere, s.Carry, s.HeldRGAtStart && RoomGameOf(s) >= 1, RoomGameOf(s), false,
+                        // Without a carry, a room game held from the last start here goes on, unless
+                        // that game ended without a freeze.
+                        StartNumbers(carryHere, s.Carry, s.HeldRGAtStart && RoomGameOf(s) >= 1, RoomGameOf(s), !froze,
                             !SameIncarnation(s.StartedInRoom, s.Obj), published < 1, published, gate,
                             s.GameNumber, out rg, out counter);
                         s.RoomGame = rg;
