@@ -84,15 +84,16 @@ namespace CompetitiveRounds
         }
 
         /// <summary>
-        /// The room game a start takes: the held room game, else one past the carried game, else 1
-        /// in a fresh room. The counter follows the game unless told to step its own sequence.
+        /// The room game a start takes: the live carry, else one past the room game held at the last
+        /// start when that game froze, else 1 for a first start in a room that shows no game. The
+        /// counter follows the game inside the gate and steps on from the last one outside it.
         /// </summary>
-        internal static void StartNumbers(bool roomGameHeld, int roomGame, bool carryHere, int carried,
-            bool carrySpent, bool firstInRoom, bool roomFresh, int published, bool counterFollows,
+        internal static void StartNumbers(bool carryHere, int carry, bool roomGameHeld, int roomGame,
+            bool unfrozen, bool firstInRoom, bool roomFresh, int published, bool counterFollows,
             int last, out int game, out int counter)
         {
-            if (roomGameHeld) game = roomGame;
-            else if (carryHere) game = carried >= 1 && !carrySpent ? carried + 1 : -1;
+            if (carryHere) game = carry;
+            else if (roomGameHeld) game = roomGame >= 1 && !unfrozen ? roomGame + 1 : -1;
             else game = firstInRoom && roomFresh ? 1 : -1;
             counter = counterFollows ? game : last + 1;
         }

@@ -76,8 +76,6 @@ namespace CompetitiveRounds
                         s.CarryRoom = null;
                         ClearTicket(s);
                         s.StartedInRoom = s.Obj;
-                        s.LastGameRoom = s.Obj;
-                        s.LastGameRoomName = room.Name;
                         WriteOwn(s, KGw, WitnessToPublish(RoomGameOf(s)));
                     }
                     // An older seat or one outside the gate latches its own counter; inside the gate
@@ -87,14 +85,12 @@ namespace CompetitiveRounds
                     int seed = game >= 1 ? game : RoomGameOf(s);
                     if (seed >= 1) MasterPublishSeed(s, seed);
                     if (game >= 1) LatchForGame(s, game);
-                    if (room.Checked && _game != null)
+                    if (room.Checked && _game != null && !_game.Starters.Contains(s))
                     {
+                        // A game with older and newer seats is compared deck by deck.
                         bool older = false, newer = false;
                         foreach (Seat f in Fighters(room)) { if (f.Current) older = true; else newer = true; }
                         _game.Mixed = older && newer;
-                    }
-                    if (room.Checked && _game != null && !_game.Starters.Contains(s))
-                    {
                         _game.Starters.Add(s);
                         _game.StartRG[s] = RoomGameOf(s);
                         _game.StartG[s] = gate;
@@ -102,8 +98,9 @@ namespace CompetitiveRounds
                 }
 
                 /// <summary>
-                /// Opens this cycle's pick phase on a seat: the master issues the cycle, the others
-                /// take it from the room once it changes.
+                /// Opens this cycle's pick phase on a seat: the master issues the cycle; the others take
+                /// one issued before they entered, else pick for the cycle they expect and take the
+                /// master's once the room's value changes.
                 /// </summary>
                 private void EnterPhase(Seat s, int winnerActor)
                 {
@@ -120,7 +117,6 @@ namespace CompetitiveRounds
                     ph.AdoptedAt = T;
                     ph.LastPublishedDl = -1d;
                     ph.Game = -1;
-                    ph.Winner = winnerActor;
                     ph.Nonce = room.Name;
                     ph.Gate = GateNow(s);
                     ph.RgNow = RoomGameOf(s);
@@ -312,8 +308,7 @@ namespace CompetitiveRounds
                 /// </summary>
                 private string EpochForWrite(Seat s, out bool fresh)
                 {
-                    fresh = s.PE == null || s.PEIssuer != s.Actor || s.Finalized.Contains(s.PE) ||
-                        !SameIncarnation(_epochs[s.PE].Issuer.Obj, s.Obj);
+                    fresh = s.PE == null || s.PEIssuer != s.Actor || s.Finalized.Contains(s.PE);
                     if (fresh)
                     {
                         _epochN++;
