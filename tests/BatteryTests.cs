@@ -10,6 +10,7 @@ namespace CompetitiveRounds.Tests
         [Theory]
         [InlineData(typeof(BinderSortRules))]
         [InlineData(typeof(DamageNumberRules))]
+        [InlineData(typeof(FfaReportRules))]
         [InlineData(typeof(MusicLevels))]
         [InlineData(typeof(PcQuickShardRules))]
         [InlineData(typeof(PcTradeRules))]
