@@ -218,6 +218,8 @@ namespace CompetitiveRounds
 
         internal static bool LeftInGame(int stamp, int localSeq) { return stamp == localSeq; }
 
+        // Inside the gate a seat without a room game, following the host or holding an acquired
+        // game takes only live cycles.
         internal static bool LiveRegime(bool gate, int roomGame, bool follow, int acquired)
         {
             return gate && (roomGame < 1 || follow || acquired >= 1);
@@ -307,7 +309,7 @@ namespace CompetitiveRounds
             return PickValue(nonce, epoch, game, cycle, card);
         }
 
-        // The legacy form is kept only before any epoch is held and while the host's game leads.
+        // The legacy form: no epoch held, nothing newer seen, and a game below the host's.
         internal static bool LegacyPickForm(bool epochHeld, int game, int hostGame, bool sawNewer)
         {
             return !epochHeld && !sawNewer && game >= 1 && game < hostGame;
