@@ -10,5 +10,11 @@ namespace CompetitiveRounds
         {
             return _engineActive;
         }
+
+        // The fighter ahead on points; none while the engine does not run the room.
+        internal static Player CurrentLeader()
+        {
+            return null;
+        }
     }
 }

@@ -20,6 +20,10 @@ namespace CompetitiveRounds
         internal static int LocalBlocksActivatedThisMatch { get; private set; }
         internal static int LocalBlocksSuccessfulThisMatch { get; private set; }
         internal static int LocalUserBlocksSuccessfulThisMatch { get; private set; }
+        internal static int LocalAbyssalActivationsThisMatch { get; private set; }
+
+        // Instinct: set once the local picker's selection leaves the left-most card this match.
+        internal static bool achLeftmostViolated;
 
         internal static void Poll()
         {
@@ -34,6 +38,8 @@ namespace CompetitiveRounds
             LocalBulletsFiredThisMatch = LocalBulletsHitThisMatch = LocalHitsTakenThisMatch = 0;
             LocalBlocksActivatedThisMatch = LocalBlocksSuccessfulThisMatch = LocalUserBlocksSuccessfulThisMatch = 0;
             LocalDamageTakenThisMatch = 0f;
+            LocalAbyssalActivationsThisMatch = 0;
+            achLeftmostViolated = false;
             IsTracking = true;
             Plugin.Log.LogInfo("[MATCH] tracking started in room " + PhotonNetwork.CurrentRoom.Name);
         }
@@ -76,6 +82,12 @@ namespace CompetitiveRounds
             if (!IsTracking) return;
             LocalBlocksSuccessfulThisMatch++;
             if (userChain) LocalUserBlocksSuccessfulThisMatch++;
+        }
+
+        // Deep End: the local fighter's abyssal eye opened.
+        internal static void OnAbyssalActivatedLocal()
+        {
+            if (IsTracking) LocalAbyssalActivationsThisMatch++;
         }
 
         // A name as a player sees it: rich-text tags and control characters dropped, trimmed.
