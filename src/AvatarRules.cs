@@ -10,6 +10,9 @@ namespace CompetitiveRounds
     /// </summary>
     internal class AvatarRules
     {
+        /// <summary>The stored value of a preset or home slot that is not set.</summary>
+        internal const int DefaultNotSet = -1;
+
         /// <summary>
         /// An unreadable state counts as live, so Census locks instead of acting on unknown data.
         /// With no manager, only a local body makes the game live.

@@ -53,9 +53,11 @@ namespace CompetitiveRounds
             AttachPersistentCompanions(host);
         }
 
-        // The game state is followed every frame.
+        // The avatar rings and restoration, the popup-face retry and the game state, every frame.
         private void Update()
         {
+            try { AvatarDefaults.Tick(); } catch { }
+            try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
         }
 
@@ -64,9 +66,9 @@ namespace CompetitiveRounds
             ShowBlockDebug = config.Bind("Debug", "ShowBlockDebug", false, "Log block windows, block team lines and friendly-fire hits.");
             ShowPlayerColors = config.Bind("UI", "ShowPlayerColors", true, "Team colours on fighters; off falls everyone back to orange/blue.");
             AvatarAutoSwitch = config.Bind("Avatar", "AvatarAutoSwitch", true, "Wear the vanilla preset where an opponent cannot render the modded one.");
-            AvatarModdedPreset = config.Bind("Avatar", "AvatarModdedPreset", -1, "Preset slot worn everywhere else (-1: not set).");
-            AvatarVanillaPreset = config.Bind("Avatar", "AvatarVanillaPreset", -1, "Preset slot worn for unmodded opponents (-1: not set).");
-            AvatarHomeSlot = config.Bind("Avatar", "AvatarHomeSlot", -1, "The preset slot the face returns to after a switch (-1: not set).");
+            AvatarModdedPreset = config.Bind("Avatar", "AvatarModdedPreset", AvatarRules.DefaultNotSet, "Preset slot worn everywhere else (-1: not set).");
+            AvatarVanillaPreset = config.Bind("Avatar", "AvatarVanillaPreset", AvatarRules.DefaultNotSet, "Preset slot worn for unmodded opponents (-1: not set).");
+            AvatarHomeSlot = config.Bind("Avatar", "AvatarHomeSlot", AvatarRules.DefaultNotSet, "The preset slot the face returns to after a switch (-1: not set).");
             PerfOptimizations = config.Bind("Performance", "PerfOptimizations", true, "Master switch of the performance patches below.");
             PerfStunPlayerNullGuard = config.Bind("Performance", "PerfStunPlayerNullGuard", true, "Skip a stun whose instance is gone or has no player.");
             PerfDespawnOffscreenBullets = config.Bind("Performance", "PerfDespawnOffscreenBullets", false, "Despawn own bullets that stay far off screen.");

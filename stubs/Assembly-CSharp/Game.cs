@@ -9,7 +9,7 @@ using Photon.Pun;
 using UnityEngine;
 
 // The singletons below take their instance in Awake, as the game's do.
-public class GameManager : MonoBehaviour
+public partial class GameManager : MonoBehaviour
 {
     public static GameManager instance;
     public bool isPlaying;
@@ -17,7 +17,7 @@ public class GameManager : MonoBehaviour
     private void Awake() => instance = this;
 }
 
-public class GM_ArmsRace : MonoBehaviour
+public partial class GM_ArmsRace : MonoBehaviour
 {
     public static GM_ArmsRace instance;
 

@@ -48,6 +48,8 @@ namespace Photon.Realtime
         JoinedLobby
     }
 
+    public class WebFlags { }
+
     public static class ActorProperties
     {
         public const byte PlayerName = 255;
@@ -82,7 +84,7 @@ namespace Photon.Realtime
             }
         }
 
-        public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedValues = null)
+        public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedValues = null, WebFlags webFlags = null)
         {
             if (propertiesToSet == null || !CustomProperties.Holds(expectedValues)) return false;
             CustomProperties.Merge(propertiesToSet);
@@ -121,6 +123,12 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
+    public enum RpcTarget
+    {
+        All,
+        Others
+    }
+
     public class MonoBehaviourPunCallbacks : MonoBehaviour
     {
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
@@ -152,6 +160,15 @@ namespace Photon.Pun
         public Player Owner { get; set; }
 
         public bool IsMine => PhotonNetwork.OfflineMode || (Owner == null ? PhotonNetwork.IsMasterClient : Owner.IsLocal);
+
+        // The named method runs on this view's components when this client is among the targets;
+        // the other clients are not in this process.
+        public void RPC(string methodName, RpcTarget target, params object[] parameters)
+        {
+            if (target == RpcTarget.Others) return;
+            foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
+                mb.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(mb, parameters);
+        }
 
         private void OnDestroy()
         {

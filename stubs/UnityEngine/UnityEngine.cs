@@ -15,6 +15,7 @@ namespace UnityEngine
         private readonly int instanceId = ++lastId;
         internal bool destroyed;
         public string name;
+        public HideFlags hideFlags;
 
         public int GetInstanceID() => instanceId;
 
@@ -53,11 +54,14 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
 
-        public GameObject(string name)
+        // As in Unity, a RectTransform among the types takes the Transform's place.
+        public GameObject(string name, params Type[] components)
         {
             this.name = name;
             EngineLoop.gameObjects.Add(this);
-            transform = AddComponent<Transform>();
+            transform = (Transform)AddComponent(Array.IndexOf(components, typeof(RectTransform)) >= 0 ? typeof(RectTransform) : typeof(Transform));
+            foreach (Type t in components)
+                if (t != typeof(RectTransform)) AddComponent(t);
         }
 
         public Transform transform { get; }
@@ -75,21 +79,31 @@ namespace UnityEngine
                 if (mb.enabled && (!value || mb.gameObject.activeInHierarchy)) EngineLoop.Call(mb, value ? "OnEnable" : "OnDisable");
         }
 
-        public T AddComponent<T>() where T : Component, new()
+        // Every object here lives in the one loaded scene.
+        public SceneManagement.Scene scene => new SceneManagement.Scene(true);
+
+        public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
         {
-            var c = new T { name = name };
+            var c = (Component)Activator.CreateInstance(componentType);
+            c.name = name;
             c.gameObject = this;
             components.Add(c);
             if (c is MonoBehaviour mb) EngineLoop.Attach(mb);
             return c;
         }
 
-        public T GetComponent<T>() where T : Component
+        public T GetComponent<T>() where T : Component => (T)GetComponent(typeof(T));
+
+        public Component GetComponent(Type type)
         {
             foreach (Component c in components)
-                if (c is T t && !c.destroyed) return t;
+                if (type.IsInstanceOfType(c) && !c.destroyed) return c;
             return null;
         }
+
+        public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponents<T>() where T : Component
         {
@@ -119,6 +133,8 @@ namespace UnityEngine
             }
             return null;
         }
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -162,6 +178,21 @@ namespace UnityEngine
         }
 
         public Transform root => parentTransform == null ? this : parentTransform.root;
+
+        public void SetParent(Transform p, bool worldPositionStays) => parent = p;
+
+        public Transform Find(string n) => children.Find(c => c.gameObject.name == n);
+
+        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
+
+        public void SetAsLastSibling()
+        {
+            if (parentTransform == null) return;
+            parentTransform.children.Remove(this);
+            parentTransform.children.Add(this);
+        }
+
+        public Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(p, localScale);
 
         // Nothing here rotates, so a transform's up is the world's.
         public Vector3 up => Vector3.up;
@@ -528,4 +559,102 @@ namespace UnityEngine.SceneManagement
 {
     // Files import the namespace; its members come with the files that call them.
     public static class SceneManager { }
+
+    public struct Scene
+    {
+        private readonly bool loaded;
+        internal Scene(bool loaded) { this.loaded = loaded; }
+        public bool IsValid() => loaded;
+    }
+}
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+
+    public enum TextureFormat { ARGB32 = 5 }
+
+    public enum FilterMode { Point, Bilinear }
+
+    public enum TextureWrapMode { Repeat, Clamp }
+
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public struct Vector4
+    {
+        public float x, y, z, w;
+        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+    }
+
+    public class Texture2D : Object
+    {
+        public FilterMode filterMode;
+        public TextureWrapMode wrapMode;
+        private Color[] pixels;
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
+
+        public void SetPixels(Color[] colors) => pixels = colors;
+
+        // Nothing is uploaded here.
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture;
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
+            new Sprite { texture = texture };
+    }
+
+    // A UI object's transform: its rect, by the anchors' offsets, pivot and size.
+    public class RectTransform : Transform
+    {
+        public Vector2 offsetMin, offsetMax, pivot, sizeDelta;
+        public Rect rect;
+    }
+
+    public static class Resources
+    {
+        // Loaded objects of T, inactive ones too.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object
+        {
+            var found = new List<T>();
+            foreach (GameObject go in EngineLoop.gameObjects)
+                foreach (Component c in go.components)
+                    if (c is T t && !c.destroyed) found.Add(t);
+            return found.ToArray();
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    // The uGUI components the mod adds by type name.
+    public class Image : MonoBehaviour
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; }
+        public bool raycastTarget { get; set; } = true;
+    }
+
+    public class LayoutElement : MonoBehaviour
+    {
+        public bool ignoreLayout { get; set; }
+    }
+}
+
+namespace TMPro
+{
+    public enum TextAlignmentOptions { Top = 258 }
+
+    public class TextMeshProUGUI : UnityEngine.MonoBehaviour
+    {
+        public string text { get; set; }
+        public float fontSize { get; set; }
+        public UnityEngine.Color color { get; set; }
+        public TextAlignmentOptions alignment { get; set; }
+        public bool richText { get; set; }
+    }
 }
