@@ -51,6 +51,18 @@ namespace CompetitiveRounds
             Set(text, "text", value);
         }
 
+        // The text a label shows now; null when it is not a text component.
+        internal static string GetTmpText(object text)
+        {
+            return text?.GetType().GetProperty("text", BindingFlags.Public | BindingFlags.Instance)?.GetValue(text) as string;
+        }
+
+        // Writes a label the game owns; the text goes in as given, untranslated.
+        internal static void SetTextNoHook(object text, string value)
+        {
+            Set(text, "text", value);
+        }
+
         private static GameObject UIObject(string name, Transform parent)
         {
             var go = new GameObject(name, typeof(RectTransform));

@@ -132,6 +132,7 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<string, Dictionary<string, string>> read = new Dictionary<string, Dictionary<string, string>>();
         private readonly List<(string section, string key, Func<string> text)> entries = new List<(string, string, Func<string>)>();
+        private readonly Dictionary<(string, string), object> bound = new Dictionary<(string, string), object>();
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -143,8 +144,10 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
+        // A key bound again gets the entry it already has, as BepInEx does.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
+            if (bound.TryGetValue((section, key), out object existing)) return (ConfigEntry<T>)existing;
             T value = defaultValue;
             if (read.TryGetValue(section, out var keys) && keys.TryGetValue(key, out string text))
             {
@@ -152,6 +155,7 @@ namespace BepInEx.Configuration
             }
             var entry = new ConfigEntry<T>(this, value);
             entries.Add((section, key, () => entry.Text));
+            bound[(section, key)] = entry;
             if (SaveOnConfigSet) Save();
             return entry;
         }
