@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
 
 namespace CompetitiveRounds
@@ -5,6 +6,16 @@ namespace CompetitiveRounds
     // The in-game stats overlay.
     internal static class TabStatsOverlay
     {
+        // Cards each player held at its last full reset, by player id: the overlay counts the
+        // cards taken since.
+        private static readonly Dictionary<int, int> _cardBaseline = new Dictionary<int, int>();
+
+        internal static void RecordCardBaseline(Player player)
+        {
+            if (player == null || player.data == null) return;
+            _cardBaseline[player.PlayerID] = player.data.currentCards.Count;
+        }
+
         // How health reads on screen: Rounded (whole points) or Decimals (one decimal place),
         // for when a card leaves max health on a fraction. Damage numbers follow it.
         internal static class HealthPrecisionSetting

@@ -106,7 +106,7 @@ public class PlayerAssigner : MonoBehaviour
 }
 
 // The card-pick popup that shows the picker.
-public class CardChoiceVisuals : MonoBehaviour
+public partial class CardChoiceVisuals : MonoBehaviour
 {
     public static CardChoiceVisuals instance;
 

@@ -30,7 +30,7 @@ public partial class GM_ArmsRace : MonoBehaviour
     }
 }
 
-public class PlayerManager : MonoBehaviour
+public partial class PlayerManager : MonoBehaviour
 {
     public static PlayerManager instance;
     public List<Player> players = new List<Player>();
@@ -88,7 +88,7 @@ public class PlayerSkinBank : MonoBehaviour
 
 // A fighter: Player, CharacterData, HealthHandler, Block and PhotonView sit on one object, the
 // gun on a child, as whoever builds the fighter puts them.
-public class Player : MonoBehaviour
+public partial class Player : MonoBehaviour
 {
     public const string VAR_PLAYERID = "p_id";
     public const string VAR_TEAMID = "t_id";
@@ -118,7 +118,7 @@ public class PlayerActions
     public bool Enabled { get; set; } = true;
 }
 
-public class CharacterData : MonoBehaviour
+public partial class CharacterData : MonoBehaviour
 {
     public Player player;
     public PhotonView view;
@@ -358,7 +358,7 @@ public class StunPlayer : MonoBehaviour
 }
 
 // The card offer: each deal replaces the spawned cards with a new set, one a frame.
-public class CardChoice : MonoBehaviour
+public partial class CardChoice : MonoBehaviour
 {
     public List<GameObject> spawnedCards = new List<GameObject>();
     public int picks = 1;

@@ -12,12 +12,46 @@ namespace UnityEngine
     public class Object
     {
         private static int lastId;
-        private readonly int instanceId = ++lastId;
+        private int instanceId = ++lastId;
         internal bool destroyed;
         public string name;
         public HideFlags hideFlags;
 
         public int GetInstanceID() => instanceId;
+
+        // A copy of the object, its components (fields copied as they are) and its children,
+        // under the given parent; the copy's behaviours wake as new ones do.
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            GameObject copy = Clone((GameObject)(Object)original, parent);
+            copy.name = original.name + "(Clone)";
+            return (T)(Object)copy;
+        }
+
+        private static GameObject Clone(GameObject source, Transform parent)
+        {
+            var copy = new GameObject(source.name);
+            copy.transform.parent = parent;
+            copy.transform.position = source.transform.position;
+            copy.transform.localPosition = source.transform.localPosition;
+            copy.transform.localScale = source.transform.localScale;
+            copy.SetActive(source.activeSelf);
+            foreach (Component c in source.components)
+            {
+                if (c is Transform || c.destroyed) continue;
+                var clone = (Component)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, null);
+                clone.instanceId = ++lastId;
+                clone.gameObject = copy;
+                copy.components.Add(clone);
+                if (clone is MonoBehaviour mb)
+                {
+                    mb.started = false;
+                    EngineLoop.Attach(mb);
+                }
+            }
+            foreach (Transform child in source.transform.children.ToArray()) Clone(child.gameObject, copy.transform);
+            return copy;
+        }
 
         // Live components of T on active objects, as Unity's scene-wide search finds them.
         public static T[] FindObjectsOfType<T>() where T : Component
@@ -52,6 +86,7 @@ namespace UnityEngine
 
     public sealed class GameObject : Object
     {
+        public int layer;
         internal readonly List<Component> components = new List<Component>();
 
         // As in Unity, a RectTransform among the types takes the Transform's place.
@@ -161,12 +196,20 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component
+    // Positions are kept as set; nothing here composes them down the hierarchy.
+    public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
         public Vector3 position;
+        public Vector3 localPosition;
         public Vector3 localScale = new Vector3(1f, 1f, 1f);
+
+        public int childCount => children.Count;
+
+        public Transform GetChild(int index) => children[index];
+
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Transform parent
         {
