@@ -70,9 +70,9 @@ public class CharacterCreatorPortrait : MonoBehaviour
 }
 
 // A cosmetic item; the loader's tables hold the base game's by id.
-public class CharacterItem : MonoBehaviour { }
+public partial class CharacterItem : MonoBehaviour { }
 
-public class CharacterCreatorItemLoader : MonoBehaviour
+public partial class CharacterCreatorItemLoader : MonoBehaviour
 {
     public static CharacterCreatorItemLoader instance;
     public CharacterItem[] eyes;

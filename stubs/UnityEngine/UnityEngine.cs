@@ -140,6 +140,8 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
 
+        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>(false);
+
         public T[] GetComponents<T>() where T : Component
         {
             var found = new List<T>();
@@ -249,6 +251,8 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
+        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
     }
 
@@ -346,10 +350,14 @@ namespace UnityEngine
         public float yMin => y;
     }
 
+    public class Material : Object { }
+
     public class SpriteRenderer : Behaviour
     {
         public Color color = Color.white;
         public int sortingOrder;
+        public Sprite sprite;
+        public Material sharedMaterial;
     }
 
     public enum EventType { Layout, Repaint }
