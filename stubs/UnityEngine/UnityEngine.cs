@@ -425,7 +425,7 @@ namespace UnityEngine
     // A fixed orthographic view: world units map to pixels around the screen centre.
     public class Camera : Behaviour
     {
-        public static Camera main => FindObjectsOfType<Camera>().Length > 0 ? FindObjectsOfType<Camera>()[0] : null;
+        public static Camera main => Array.Find(FindObjectsOfType<Camera>(), c => true);
         public float pixelsPerUnit = 30f;
         public Vector3 WorldToScreenPoint(Vector3 p) =>
             new Vector3(Screen.width / 2f + (p.x - transform.position.x) * pixelsPerUnit, Screen.height / 2f + (p.y - transform.position.y) * pixelsPerUnit, p.z - transform.position.z);
