@@ -1,6 +1,7 @@
 // The example host: does BepInEx's and Unity's part and no more. It roots BepInEx's Paths in a
 // folder, registers the plugin as the chainloader would, creates the plugin's object (Awake runs),
-// steps frames and quits; the plugin's log lines reach the console as they are written.
+// steps frames (pressing the keys it is given) and quits; the plugin's log lines reach the
+// console as they are written.
 using System;
 using System.IO;
 using System.Reflection;
@@ -27,12 +28,22 @@ namespace CompetitiveRounds.Example
             return manager.AddComponent<Plugin>();
         }
 
+        // Arguments after the seconds are keys (Unity's KeyCode names), pressed one a second from
+        // the first second on, as a player would press them.
         public static int Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "competitiverounds-example", "BepInEx");
             float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 5f;
             Start(root);
-            EngineLoop.Run(seconds);
+            // The game's main menu, where the mod adds its entry.
+            new GameObject("MainMenu").AddComponent<MainMenuHandler>();
+            int pressed = 0;
+            for (float t = 0f; t < seconds && Application.isPlaying; t += 1f / 60f)
+            {
+                if (args.Length > 2 + pressed && t >= pressed + 1f)
+                    Input.PressKey(Enum.Parse<KeyCode>(args[2 + pressed++], true));
+                EngineLoop.Step();
+            }
             Application.Quit();
             Console.WriteLine("(log kept in " + LogPath + ")");
             return 0;

@@ -1,9 +1,12 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace CompetitiveRounds
 {
-    // The mod's overlay: toasts shown for a while, and whether chat input holds the keyboard.
+    // The mod's overlay: F5 opens and closes the mod's menu (NativeUI); OnGUI draws the toasts
+    // and every top-of-screen strip, stacked by TopStripBand, and whether chat input holds the
+    // keyboard.
     internal static class CompetitiveUI
     {
         private sealed class Toast
@@ -13,16 +16,48 @@ namespace CompetitiveRounds
             internal float Until;
         }
 
+        // How chat shows in game: Muted also tells the room this player cannot read chat.
+        internal enum ChatOverlayMode { Normal, Off, Muted }
+
+        private const float ToastHeight = 28f;
+
         private static readonly List<Toast> _toasts = new List<Toast>();
+        private static TopStripBand _band;
+        private static GUIStyle _style;
 
         internal static bool IsChatInputOpen { get; private set; }
 
+        // The quick-chat wheel's page (-1: closed) and whether the dance wheel is open.
+        internal static int QuickChatWheelPage { get; private set; } = -1;
+        internal static bool DanceWheelOpen { get; private set; }
+
+        internal static ChatOverlayMode ChatMode =>
+            Enum.TryParse(Plugin.ChatOverlayMode?.Value, out ChatOverlayMode m) ? m : ChatOverlayMode.Normal;
+
+        internal static void SetChatOverlayMode(ChatOverlayMode mode)
+        {
+            Plugin.ChatOverlayMode.Value = mode.ToString();
+            Plugin.Log.LogInfo("[CHAT] overlay mode " + mode);
+        }
+
+        // Shown while the notifications setting is on; the log keeps every one.
         internal static void ShowNotification(string message, Color color, float seconds)
+        {
+            Show(message, color, seconds, Plugin.ShowNotifications == null || Plugin.ShowNotifications.Value);
+        }
+
+        // Shown whatever the notifications setting says.
+        internal static void ShowNotificationCritical(string message, Color color, float seconds)
+        {
+            Show(message, color, seconds, true);
+        }
+
+        private static void Show(string message, Color color, float seconds, bool onScreen)
         {
             float now = Time.unscaledTime;
             _toasts.RemoveAll(t => t.Until <= now);
-            _toasts.Add(new Toast { Text = message, Color = color, Until = now + seconds });
-            Plugin.Log.LogInfo("[NOTIFY] " + message);
+            if (onScreen) _toasts.Add(new Toast { Text = message, Color = color, Until = now + seconds });
+            Plugin.Log.LogInfo("[NOTIFY] " + message + (onScreen ? "" : " (notifications off)"));
         }
 
         // Whether this message is on screen now, so a caller does not stack the same toast.
@@ -30,6 +65,76 @@ namespace CompetitiveRounds
         {
             float now = Time.unscaledTime;
             return _toasts.Exists(t => t.Text == message && t.Until > now);
+        }
+
+        // The top of a strip of this height, below every strip claimed before it this frame.
+        internal static float ClaimTopStrip(float height)
+        {
+            return _band.Claim(Time.frameCount, height);
+        }
+
+        internal static void Tick()
+        {
+            float now = Time.unscaledTime;
+            _toasts.RemoveAll(t => t.Until <= now);
+            NativeUI.Tick();
+        }
+
+        internal static void ToggleOverlay()
+        {
+            if (NativeUI.IsOpen) NativeUI.Close();
+            else NativeUI.Open(NativeUI.SettingsTab);
+        }
+
+        internal static void DrawUI()
+        {
+            if (_style == null) _style = new GUIStyle(GUI.skin.label) { fontSize = 16, alignment = TextAnchor.MiddleCenter };
+            Color previous = GUI.color;
+            try
+            {
+                if (Plugin.ShowFps.Value && Time.deltaTime > 0f)
+                    GUI.Label(new Rect(8f, Screen.height - 28f, 120f, 24f), "FPS " + Mathf.RoundToInt(1f / Time.deltaTime), _style);
+                foreach (Toast t in _toasts)
+                {
+                    float y = ClaimTopStrip(ToastHeight);
+                    GUI.color = t.Color;
+                    GUI.Label(new Rect(Screen.width / 2f - 400f, y, 800f, ToastHeight), t.Text, _style);
+                }
+                GUI.color = Color.white;
+                if (QuickChatWheelPage >= 0)
+                    GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f - 14f, 300f, 28f), I18n.Tr(QuickChatWheelPage == 0 ? "QUICK CHAT" : "QUICK CHAT — MORE"), _style);
+                if (DanceWheelOpen)
+                    GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f + 20f, 300f, 28f), I18n.Tr("DANCES"), _style);
+            }
+            finally
+            {
+                GUI.color = previous;
+            }
+        }
+
+        // Test levers: hold a wheel open as its key would, and let it go.
+        internal static void DevForceQuickChatWheel(int page)
+        {
+            QuickChatWheelPage = page;
+            Plugin.Log.LogInfo("[QUICKCHAT] wheel forced open, page " + page);
+        }
+
+        internal static void DevReleaseQuickChatWheel()
+        {
+            QuickChatWheelPage = -1;
+            Plugin.Log.LogInfo("[QUICKCHAT] wheel released");
+        }
+
+        internal static void DevForceDanceWheel()
+        {
+            DanceWheelOpen = true;
+            Plugin.Log.LogInfo("[DANCE] wheel forced open");
+        }
+
+        internal static void DevReleaseDanceWheel()
+        {
+            DanceWheelOpen = false;
+            Plugin.Log.LogInfo("[DANCE] wheel released");
         }
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace CompetitiveRounds
 {
@@ -8,12 +10,24 @@ namespace CompetitiveRounds
         private static readonly Dictionary<string, Dictionary<string, string>> catalogues =
             new Dictionary<string, Dictionary<string, string>>();
 
-        // English until a setting chooses another locale.
-        private static string locale = "en";
+        // Raised after the locale changes, so what shows or caches texts can renew them.
+        internal static event Action LocaleChanged;
 
         static I18n()
         {
             I18nCatalogues.Install();
+        }
+
+        // English until a setting chooses another locale.
+        internal static string Locale => Plugin.Language?.Value ?? "en";
+
+        // English first, then every locale a catalogue is registered for.
+        internal static List<string> Codes()
+        {
+            var codes = new List<string> { "en" };
+            foreach (string code in catalogues.Keys)
+                if (code != "en") codes.Add(code);
+            return codes;
         }
 
         internal static void RegisterCatalogue(string code, Dictionary<string, string> table)
@@ -21,10 +35,25 @@ namespace CompetitiveRounds
             catalogues[code] = table;
         }
 
+        internal static void SetLocale(string code)
+        {
+            if (code == Locale || !Codes().Contains(code)) return;
+            Plugin.Language.Value = code;
+            Plugin.Log.LogInfo("[I18N] locale " + code);
+            LocaleChanged?.Invoke();
+        }
+
+        // The OS language where a catalogue has it, else English.
+        internal static string SuggestFromOs()
+        {
+            string os = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            return Codes().Contains(os) ? os : "en";
+        }
+
         // A text missing from the locale's catalogue stays in English.
         internal static string Tr(string key)
         {
-            return catalogues.TryGetValue(locale, out Dictionary<string, string> table)
+            return catalogues.TryGetValue(Locale, out Dictionary<string, string> table)
                 && table.TryGetValue(key, out string text) ? text : key;
         }
 

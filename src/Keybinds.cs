@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
+using UnityEngine;
 
 namespace CompetitiveRounds
 {
@@ -12,6 +14,16 @@ namespace CompetitiveRounds
 
         // The mapping is read once the config is there.
         internal static bool MappingReady => Plugin.ConfigFileForLevers != null;
+
+        // No settings row of this build rebinds a key, so no capture ever holds the keyboard.
+        internal static bool CaptureOwnsInput => false;
+
+        // True in the frame the action's key goes down; an unbound action never fires.
+        internal static bool Down(int action)
+        {
+            string name = Bound(action);
+            return name.Length > 0 && Enum.TryParse(name, true, out KeyCode key) && Input.GetKeyDown(key);
+        }
 
         internal static string Bound(int action)
         {

@@ -8,5 +8,11 @@ namespace CompetitiveRounds
         internal static void OnRoundStart()
         {
         }
+
+        // Off falls every fighter back to orange/blue (Plugin.ShowPlayerColors).
+        internal static void SetShowPlayerColors(bool on)
+        {
+            Plugin.ShowPlayerColors.Value = on;
+        }
     }
 }

@@ -8,5 +8,12 @@ namespace CompetitiveRounds
         internal static void OnRoundStart()
         {
         }
+
+        internal static bool Animated => Plugin.AnimatedCosmetics.Value;
+
+        internal static void SetAnimatedCosmetics(bool on)
+        {
+            Plugin.AnimatedCosmetics.Value = on;
+        }
     }
 }

@@ -40,6 +40,37 @@ namespace CompetitiveRounds
         internal static ConfigEntry<bool> PerfBulletHitParticleCap;
         internal static ConfigEntry<bool> PerfClampObjectPoolInit;
 
+        // The settings menu's values that live in the config (SettingsDescriptors' rows).
+        internal static ConfigEntry<bool> DeepIdleUnfocused;
+        internal static ConfigEntry<bool> CapFpsUnfocused;
+        internal static ConfigEntry<bool> ShowFps;
+        internal static ConfigEntry<bool> ShowNotifications;
+        internal static ConfigEntry<bool> ShowInputOverlay;
+        internal static ConfigEntry<bool> ShowRegionPing;
+        internal static ConfigEntry<bool> ShowInactiveOnBoards;
+        internal static ConfigEntry<bool> UiHeavyFont;
+        internal static ConfigEntry<string> Language;
+        internal static ConfigEntry<string> DateFormat;
+        internal static ConfigEntry<float> ChatOverlaySeconds;
+        internal static ConfigEntry<string> ChatOverlayMode;
+        internal static ConfigEntry<string> MenuMusicMode;
+        internal static ConfigEntry<bool> MusicCreditToast;
+        internal static ConfigEntry<bool> MuteAudioInBackground;
+        internal static ConfigEntry<bool> AnimatedCosmetics;
+        internal static ConfigEntry<bool> ShowTrails;
+        internal static ConfigEntry<string> CursorShape;
+        internal static ConfigEntry<string> BloomStrength;
+        internal static ConfigEntry<bool> ChromaticAberration;
+        internal static ConfigEntry<bool> MapLighting;
+        internal static ConfigEntry<bool> MapShadows;
+        internal static ConfigEntry<string> ScreenShake;
+        internal static ConfigEntry<bool> LagNoticesEnabled;
+        internal static ConfigEntry<bool> DataConsent;
+        internal static ConfigEntry<bool> AutoLogUploadEnabled;
+
+        // The player's own grant in the settings row "SCT"; nothing grants it by default.
+        internal static bool DataConsentGranted => DataConsent != null && DataConsent.Value;
+
         private void Awake()
         {
             Log = Logger;
@@ -53,12 +84,26 @@ namespace CompetitiveRounds
             AttachPersistentCompanions(host);
         }
 
-        // The avatar rings and restoration, the popup-face retry and the game state, every frame.
+        // The main-menu entry, the game's labels in the mod's language, the overlay (F5 or
+        // keybind 0) and its idle close, the avatar rings and restoration, the popup-face retry
+        // and the game state, every frame, as the host behaviour will run them.
         private void Update()
         {
+            try { MainMenuInjector.TryInject(); } catch { }
+            try { GameLocaleInjector.Step(); } catch { }
+            try { CompetitiveUI.Tick(); } catch { }
+            bool overlayKey;
+            try { overlayKey = (Input.GetKeyDown(KeyCode.F5) && !Keybinds.CaptureOwnsInput) || Keybinds.Down(0); } catch { overlayKey = false; }
+            if (overlayKey) CompetitiveUI.ToggleOverlay();
+            try { OverlayIdleClose.Tick(); } catch { }
             try { AvatarDefaults.Tick(); } catch { }
             try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
+        }
+
+        private void OnGUI()
+        {
+            CompetitiveUI.DrawUI();
         }
 
         private static void BindConfig(ConfigFile config)
@@ -77,6 +122,43 @@ namespace CompetitiveRounds
             PerfSkipMenuUpdateInMatch = config.Bind("Performance", "PerfSkipMenuUpdateInMatch", true, "Skip the menu controller's update during a match.");
             PerfBulletHitParticleCap = config.Bind("Performance", "PerfBulletHitParticleCap", true, "At most two bullet-hit particle bursts a frame.");
             PerfClampObjectPoolInit = config.Bind("Performance", "PerfClampObjectPoolInit", true, "Pools made during a match start with at most four objects.");
+            DeepIdleUnfocused = config.Bind("Performance", "DeepIdleUnfocused", true, "Idle deeper after a minute unfocused, never in a room.");
+            CapFpsUnfocused = config.Bind("Performance", "CapFpsUnfocused", true, "Cap the frame rate while the window is unfocused.");
+            ShowFps = config.Bind("UI", "ShowFps", true, "Show the frame rate in a corner.");
+            ShowNotifications = config.Bind("UI", "ShowNotifications", true, "Show the mod's notifications; critical ones always show.");
+            ShowInputOverlay = config.Bind("UI", "ShowInputOverlay", false, "Show the pressed inputs on screen.");
+            ShowRegionPing = config.Bind("UI", "ShowRegionPing", true, "Show the ping to the region.");
+            ShowInactiveOnBoards = config.Bind("UI", "ShowInactiveOnBoards", false, "List inactive players on the boards.");
+            UiHeavyFont = config.Bind("UI", "UiHeavyFont", true, "Heavier weight for the mod's text.");
+            Language = config.Bind("UI", "Language", "en", "Language of the mod's texts.");
+            DateFormat = config.Bind("UI", "DateFormat", "MDY", "Date order in menus: MDY, DMY or YMD.");
+            ChatOverlaySeconds = config.Bind("Chat", "ChatOverlaySeconds", 25f, "Seconds a chat line stays in game; 0: chat never shows in game.");
+            ChatOverlayMode = config.Bind("Chat", "ChatOverlayMode", "Normal", "Chat in game: Normal, Off or Muted.");
+            MenuMusicMode = config.Bind("Sound", "MenuMusicMode", "vanilla", "Menu music: vanilla, mod or off.");
+            MusicCreditToast = config.Bind("Sound", "MusicCreditToast", false, "Name each track as it starts.");
+            MuteAudioInBackground = config.Bind("Sound", "MuteAudioInBackground", false, "Mute while the window is unfocused.");
+            AnimatedCosmetics = config.Bind("Visuals", "AnimatedCosmetics", true, "Animate cosmetic effects.");
+            ShowTrails = config.Bind("Visuals", "ShowTrails", true, "Show trail cosmetics.");
+            CursorShape = config.Bind("Visuals", "CursorShape", "default", "Cursor shape.");
+            BloomStrength = config.Bind("Visuals", "BloomStrength", "Full", "Map bloom: Full, Half or Off.");
+            ChromaticAberration = config.Bind("Visuals", "ChromaticAberration", true, "Map chromatic aberration.");
+            MapLighting = config.Bind("Visuals", "MapLighting", true, "Map lighting.");
+            MapShadows = config.Bind("Visuals", "MapShadows", true, "Map shadows.");
+            ScreenShake = config.Bind("Visuals", "ScreenShake", "Full", "Screen shake: Full, Half or Off.");
+            LagNoticesEnabled = config.Bind("UI", "LagNotices", true, "Notices when the connection lags.");
+            DataConsent = config.Bind("Privacy", "DataConsent", false, "Your consent to send match data; ranked and chat need it.");
+            AutoLogUploadEnabled = config.Bind("Privacy", "AutoLogUpload", false, "Send your logs when you leave a room, as the report form would.");
+        }
+
+        internal static void SetChatOverlaySeconds(float seconds)
+        {
+            ChatOverlaySeconds.Value = Mathf.Clamp(seconds, 0f, 60f);
+        }
+
+        // 0 is a mode, not a timer: chat then never shows in game.
+        internal static string ChatOverlaySecondsLabel(float seconds)
+        {
+            return seconds <= 0f ? I18n.Tr("NEVER IN GAME") : I18n.TrF("{0} S", Mathf.RoundToInt(seconds));
         }
 
         // The companions that live on the persistent host object, here and again when it respawns.

@@ -12,6 +12,91 @@ namespace CompetitiveRounds
         internal static Type tImage = AccessTools.TypeByName("UnityEngine.UI.Image");
         internal static Type tLE = AccessTools.TypeByName("UnityEngine.UI.LayoutElement");
         private static Type tText = AccessTools.TypeByName("TMPro.TextMeshProUGUI");
+        internal static Type tCanvas = AccessTools.TypeByName("UnityEngine.Canvas");
+        internal static Type tMask = AccessTools.TypeByName("UnityEngine.UI.Mask");
+        internal static Type tRectMask2D = AccessTools.TypeByName("UnityEngine.UI.RectMask2D");
+
+        // TextMeshPro's font weights: the heavy setting keeps thin glyphs of the SDF face visible.
+        private const int RegularWeight = 400;
+        private const int HeavyWeight = 600;
+
+        private static object _font;
+        private static bool _weightChecked;
+
+        // Looked up again once Unity has loaded every assembly.
+        internal static void InitTypes()
+        {
+            tImage = AccessTools.TypeByName("UnityEngine.UI.Image");
+            tLE = AccessTools.TypeByName("UnityEngine.UI.LayoutElement");
+            tText = AccessTools.TypeByName("TMPro.TextMeshProUGUI");
+            tCanvas = AccessTools.TypeByName("UnityEngine.Canvas");
+            tMask = AccessTools.TypeByName("UnityEngine.UI.Mask");
+            tRectMask2D = AccessTools.TypeByName("UnityEngine.UI.RectMask2D");
+            Plugin.Log.LogInfo("[UI] types: canvas=" + (tCanvas != null) + " image=" + (tImage != null) + " text=" + (tText != null) + " mask=" + (tMask != null));
+        }
+
+        // The first TextMeshPro font asset loaded becomes the font of every text made here;
+        // without one, texts keep TextMeshPro's default.
+        internal static void InitFont()
+        {
+            Type tFont = AccessTools.TypeByName("TMPro.TMP_FontAsset");
+            if (tFont != null)
+            {
+                foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll<UnityEngine.Object>())
+                    if (tFont.IsInstanceOfType(o)) { _font = o; break; }
+            }
+            Plugin.Log.LogInfo("[UI] font: " + (_font is UnityEngine.Object f ? f.name : "TextMeshPro default"));
+        }
+
+        // Once text can be made: a text made now carries the weight the heavy-font setting asks for.
+        internal static void EnsureWeightSelfTest()
+        {
+            if (_weightChecked || tText == null) return;
+            _weightChecked = true;
+            var probe = new GameObject("CR_WeightProbe");
+            object text = CreateText("probe", probe.transform, "Aa", 14f, Color.white, 0, new Vector2(10f, 10f));
+            int want = Plugin.UiHeavyFont.Value ? HeavyWeight : RegularWeight;
+            object got = text?.GetType().GetProperty("fontWeight")?.GetValue(text);
+            UnityEngine.Object.Destroy(probe);
+            bool pass = got != null && Convert.ToInt32(got) == want;
+            if (pass) Plugin.Log.LogInfo("[UI] weight self-test pass (" + want + ")");
+            else Plugin.Log.LogWarning("[UI] weight self-test FAIL: want " + want + ", text has " + (got ?? "no weight"));
+        }
+
+        // A 1x1 blank sprite, standing in for art this repository does not carry.
+        internal static Sprite BlankSprite()
+        {
+            return Sprite.Create(new Texture2D(1, 1, TextureFormat.ARGB32, false), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, default(Vector4));
+        }
+
+        // A panel that runs onClick when clicked (ClickHandler's hit test).
+        internal static void AddClick(GameObject go, Action onClick)
+        {
+            ClickHandler click = go.GetComponent<ClickHandler>() ?? go.AddComponent<ClickHandler>();
+            click.onClick = onClick;
+        }
+
+        // A clickable panel with its label as its first child.
+        internal static GameObject CreateButton(string name, Transform parent, string label, float fontSize,
+            Color textColor, Color color, Action onClick, Vector2 size)
+        {
+            GameObject go = CreatePanel(name, parent, color);
+            ((RectTransform)go.transform).sizeDelta = size;
+            CreateText(name + "Text", go.transform, label, fontSize, textColor, 0, size, true);
+            AddClick(go, onClick);
+            return go;
+        }
+
+        internal static object GetButtonText(GameObject button)
+        {
+            if (button == null || tText == null) return null;
+            foreach (Transform child in button.transform)
+            {
+                Component text = child.gameObject.GetComponent(tText);
+                if (text != null) return text;
+            }
+            return null;
+        }
 
         internal static GameObject CreatePanel(string name, Transform parent, Color color, Sprite sprite = null)
         {
@@ -36,6 +121,8 @@ namespace CompetitiveRounds
             Set(tmp, "color", color);
             Set(tmp, "alignment", alignment);
             Set(tmp, "richText", richText);
+            Set(tmp, "fontWeight", Plugin.UiHeavyFont != null && Plugin.UiHeavyFont.Value ? HeavyWeight : RegularWeight);
+            if (_font != null) Set(tmp, "font", _font);
             return tmp;
         }
 

@@ -403,6 +403,12 @@ public class EscapeMenuHandler : MonoBehaviour
     }
 }
 
+// The game's main menu; the mod adds its own entry under it.
+public class MainMenuHandler : MonoBehaviour
+{
+    public void Close() => gameObject.SetActive(false);
+}
+
 public class MenuControllerHandler : MonoBehaviour
 {
     public int updates;

@@ -62,6 +62,12 @@ namespace UnityEngine
             return found.ToArray();
         }
 
+        public static T FindObjectOfType<T>() where T : Component
+        {
+            T[] found = FindObjectsOfType<T>();
+            return found.Length > 0 ? found[0] : null;
+        }
+
         // As in Unity, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
         {
@@ -159,6 +165,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
+        public Component GetComponent(Type type) => gameObject.GetComponent(type);
 
         public T[] GetComponents<T>() where T : Component => gameObject.GetComponents<T>();
 
@@ -271,6 +278,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Max(float a, float b) => a > b ? a : b;
+        public static float Min(float a, float b) => a < b ? a : b;
         public static float Abs(float f) => Math.Abs(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -422,6 +430,49 @@ namespace UnityEngine
         public static int height = 1080;
     }
 
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        RightShift = 303, LeftShift = 304,
+        JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5
+    }
+
+    // Keyboard and mouse as the host feeds them: a key or click pressed for a frame reads as
+    // down during that frame only; a held key stays held until the host lets it go.
+    public static class Input
+    {
+        private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        private static bool mouseDown;
+
+        public static Vector3 mousePosition;
+
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static bool GetKey(KeyCode key) => held.Contains(key) || down.Contains(key);
+        public static bool GetMouseButtonDown(int button) => button == 0 && mouseDown;
+        public static bool anyKeyDown => down.Count > 0 || mouseDown;
+
+        // The host's side: a press for the next frame, a held key, a click at a screen point.
+        public static void PressKey(KeyCode key) => down.Add(key);
+        public static void HoldKey(KeyCode key, bool on) { if (on) held.Add(key); else held.Remove(key); }
+        public static void Click(Vector3 position) { mousePosition = position; mouseDown = true; }
+
+        internal static void EndFrame() { down.Clear(); mouseDown = false; }
+    }
+
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
+        public int sortingOrder { get; set; }
+    }
+
     // A fixed orthographic view: world units map to pixels around the screen centre.
     public class Camera : Behaviour
     {
@@ -547,6 +598,7 @@ namespace UnityEngine
             Event.current = new Event { type = EventType.Repaint };
             ForEachLive("OnGUI");
             Event.current = null;
+            Input.EndFrame();
         }
 
         public static void Run(float seconds, float deltaTime = 1f / 60f)
@@ -706,6 +758,18 @@ namespace UnityEngine
     {
         public Vector2 offsetMin, offsetMax, pivot, sizeDelta;
         public Rect rect;
+
+        // The rect's corners (bottom-left, top-left, top-right, bottom-right) around its position,
+        // by pivot and size; on an overlay canvas these are screen pixels.
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            float x0 = position.x - pivot.x * sizeDelta.x, y0 = position.y - pivot.y * sizeDelta.y;
+            float x1 = x0 + sizeDelta.x, y1 = y0 + sizeDelta.y;
+            fourCornersArray[0] = new Vector3(x0, y0, 0f);
+            fourCornersArray[1] = new Vector3(x0, y1, 0f);
+            fourCornersArray[2] = new Vector3(x1, y1, 0f);
+            fourCornersArray[3] = new Vector3(x1, y0, 0f);
+        }
     }
 
     public static class Resources
@@ -742,6 +806,8 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { Top = 258 }
 
+    public enum FontWeight { Regular = 400, SemiBold = 600 }
+
     public class TextMeshProUGUI : UnityEngine.MonoBehaviour
     {
         public string text { get; set; }
@@ -749,5 +815,6 @@ namespace TMPro
         public UnityEngine.Color color { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public bool richText { get; set; }
+        public FontWeight fontWeight { get; set; } = FontWeight.Regular;
     }
 }
