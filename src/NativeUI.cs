@@ -24,11 +24,9 @@ namespace CompetitiveRounds
         private static int _subTab;
         private static int _focus;
         private static string _pinned;
-        // The row keys shown now, in order, and their label objects.
+        // The row keys shown now, in order.
         private static readonly List<string> _shown = new List<string>();
-        internal static readonly Dictionary<string, object> RowTexts = new Dictionary<string, object>();
 
-        internal static int SubTab => _subTab;
         internal static string FocusedKey => _focus < _shown.Count ? _shown[_focus] : null;
 
         internal static void MarkDirty()
@@ -64,7 +62,6 @@ namespace CompetitiveRounds
             Object.Destroy(_root);
             _root = null;
             _shown.Clear();
-            RowTexts.Clear();
             Plugin.Log.LogInfo("[UI] menu closed");
         }
 
@@ -209,7 +206,6 @@ namespace CompetitiveRounds
             Dirty = false;
             if (_root == null) return;
             foreach (Transform child in _root.transform) Object.Destroy(child.gameObject);
-            RowTexts.Clear();
             _shown.Clear();
             string home = SettingsModel.SubTabHomes[_subTab];
             // Rows of one group (the three deletion buttons) show as the group's first row.
@@ -245,7 +241,6 @@ namespace CompetitiveRounds
                 GameObject go = UIFactory.CreateButton("Row_" + key, _root.transform, text, 18f, C_TEXT,
                     i == _focus ? C_FOCUS : C_ROW, () => Click(row), new Vector2(RowWidth, RowHeight));
                 go.transform.position = new Vector3(left, y, 0f);
-                RowTexts[key] = UIFactory.GetButtonText(go);
                 y -= RowHeight + 4f;
                 if (key != _pinned) continue;
                 string help = SettingsDescriptors.WhenToPressTr(key) ?? SettingsDescriptors.ReasonTr(key);

@@ -46,7 +46,7 @@ namespace CompetitiveRounds.Tests
             EngineLoop.Run(1f);
             enemy.data.healthHandler.TakeDamage(new Vector2(25f, 0f), default(Vector2), null, null);
             EngineLoop.Run(0.5f);
-            Assert.Empty(Numbers("-25"));
+            Assert.All(GUI.Drawn, d => Assert.StartsWith("FPS ", d.text));
         }
 
         [Fact]

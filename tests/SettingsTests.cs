@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 using Xunit;
@@ -12,6 +13,10 @@ namespace CompetitiveRounds.Tests
     public class SettingsTests
     {
         private static string Cfg => File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"));
+
+        // The label a settings row shows now, null when the row is not on screen.
+        internal static string RowText(string key) =>
+            UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == "Row_" + key + "Text")?.text;
 
         private static void Press(KeyCode key)
         {
@@ -39,7 +44,7 @@ namespace CompetitiveRounds.Tests
                 Assert.Equal("SNT", NativeUI.FocusedKey);
                 Press(KeyCode.LeftArrow);
                 Assert.Contains("ShowNotifications = false", Cfg);
-                Assert.Equal("Notifications: OFF", UIFactory.GetTmpText(NativeUI.RowTexts["SNT"]));
+                Assert.Equal("Notifications: OFF", RowText("SNT"));
                 CompetitiveUI.ShowNotification("while off", Color.white, 1f);
                 EngineLoop.Step();
                 Assert.DoesNotContain(GUI.Drawn, d => d.text == "while off");
@@ -67,7 +72,7 @@ namespace CompetitiveRounds.Tests
                 Assert.Equal("Full", MapPhysicalColorPatch.BloomStrengthSetting.Value);
                 Assert.False(Plugin.AvatarAutoSwitch.Value);
                 EngineLoop.Step();
-                Assert.Equal("Animated cosmetics: ON", UIFactory.GetTmpText(NativeUI.RowTexts["SAnimCos"]));
+                Assert.Equal("Animated cosmetics: ON", RowText("SAnimCos"));
             }
             finally
             {
@@ -83,15 +88,15 @@ namespace CompetitiveRounds.Tests
             NativeUI.DevOpenTab(NativeUI.SettingsTab, -1f, "perf");
             try
             {
-                Assert.False(NativeUI.RowTexts.ContainsKey("SPerf_Stun"));
-                Assert.Equal("Performance patches: 6/7", UIFactory.GetTmpText(NativeUI.RowTexts["SPerfH"]));
+                Assert.Null(RowText("SPerf_Stun"));
+                Assert.Equal("Performance patches: 6/7", RowText("SPerfH"));
                 NativeUI.DevPressButton("SPerfH");
                 EngineLoop.Step();
-                Assert.True(NativeUI.RowTexts.ContainsKey("SPerf_Stun"));
+                Assert.NotNull(RowText("SPerf_Stun"));
                 NativeUI.DevPressButton("SPerf_Stun");
                 Assert.False(Plugin.PerfStunPlayerNullGuard.Value);
                 EngineLoop.Step();
-                Assert.Equal("Performance patches: 5/7", UIFactory.GetTmpText(NativeUI.RowTexts["SPerfH"]));
+                Assert.Equal("Performance patches: 5/7", RowText("SPerfH"));
             }
             finally
             {
