@@ -11,6 +11,8 @@ namespace CompetitiveRounds
         private sealed class Binding
         {
             internal Func<string> Value;
+            // A switch's state, beside its label.
+            internal Func<bool> On;
             internal Action<int> Step;
             internal Action Activate;
         }
@@ -85,7 +87,7 @@ namespace CompetitiveRounds
 
         private static Binding Switch(Func<bool> get, Action<bool> set)
         {
-            return new Binding { Value = () => I18n.Tr(get() ? "ON" : "OFF"), Step = d => set(!get()) };
+            return new Binding { Value = () => I18n.Tr(get() ? "ON" : "OFF"), On = get, Step = d => set(!get()) };
         }
 
         // A choice steps through its ids, wrapping; a press steps on as a dropdown would.
@@ -116,7 +118,7 @@ namespace CompetitiveRounds
         {
             int on = 0;
             foreach (string id in PerfIds)
-                if (Bindings["SPerf_" + id].Value() == I18n.Tr("ON")) on++;
+                if (Bindings["SPerf_" + id].On()) on++;
             return on + "/" + PerfIds.Length;
         }
 

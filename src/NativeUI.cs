@@ -74,9 +74,11 @@ namespace CompetitiveRounds
             SettingsDescriptor d = SettingsDescriptors.Find(article);
             int sub = SettingsModel.SubTabIndex(d != null ? d.Home : article);
             if (sub >= 0) SwitchSubTab(sub);
-            Rebuild();
-            if (d == null) return;
-            _focus = System.Math.Max(0, _shown.FindIndex(k => SettingsDescriptors.Find(k).RowGroup == d.RowGroup));
+            if (d != null)
+            {
+                ListRows();
+                _focus = System.Math.Max(0, _shown.FindIndex(k => SettingsDescriptors.Find(k).RowGroup == d.RowGroup));
+            }
             Rebuild();
         }
 
@@ -201,17 +203,23 @@ namespace CompetitiveRounds
             return line;
         }
 
+        // The open sub-tab's rows; rows of one group (the three deletion buttons) show as the
+        // group's first row.
+        private static void ListRows()
+        {
+            _shown.Clear();
+            string home = SettingsModel.SubTabHomes[_subTab];
+            var groups = new HashSet<string>();
+            foreach (SettingsDescriptor d in SettingsDescriptors.All)
+                if (d.Home == home && RowVisible(d.Key) && groups.Add(d.RowGroup)) _shown.Add(d.Key);
+        }
+
         private static void Rebuild()
         {
             Dirty = false;
             if (_root == null) return;
             foreach (Transform child in _root.transform) Object.Destroy(child.gameObject);
-            _shown.Clear();
-            string home = SettingsModel.SubTabHomes[_subTab];
-            // Rows of one group (the three deletion buttons) show as the group's first row.
-            var groups = new HashSet<string>();
-            foreach (SettingsDescriptor d in SettingsDescriptors.All)
-                if (d.Home == home && RowVisible(d.Key) && groups.Add(d.RowGroup)) _shown.Add(d.Key);
+            ListRows();
             _focus = Mathf.Clamp(_focus, 0, System.Math.Max(0, _shown.Count - 1));
 
             float left = (Screen.width - RowWidth) / 2f;
