@@ -1,5 +1,6 @@
 // The example host: does BepInEx's and Unity's part and no more. It roots BepInEx's Paths in a
-// folder, registers the plugin as the chainloader would, creates the plugin's object (Awake runs),
+// folder, registers the plugin as the chainloader would, starts the API server stand-in and points
+// the mod's ApiBaseUrl at it, creates the plugin's object (Awake runs),
 // steps frames (pressing the keys it is given) and quits; the plugin's log lines reach the
 // console as they are written.
 using System;
@@ -16,16 +17,34 @@ namespace CompetitiveRounds.Example
     {
         public static string LogPath => Path.Combine(Paths.BepInExRootPath, "LogOutput.log");
 
+        public static ApiServer.ApiServer Server { get; private set; }
+
         // Loads the plugin as BepInEx does; the root folder stands for the game's BepInEx folder.
         public static Plugin Start(string bepInExRoot)
         {
             Paths.SetRoot(bepInExRoot);
             File.Delete(LogPath);
+            Server = new ApiServer.ApiServer();
+            Server.Start();
+            SetApiBaseUrl(Server.BaseUrl);
             BepInPlugin meta = typeof(Plugin).GetCustomAttribute<BepInPlugin>();
             Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = typeof(Plugin).Assembly.Location };
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
             return manager.AddComponent<Plugin>();
+        }
+
+        // The mod's config entry, written into its config file before Awake binds it.
+        private static void SetApiBaseUrl(string url)
+        {
+            string cfg = Path.Combine(Paths.ConfigPath, "com.competitiverounds.mod.cfg");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            var lines = new System.Collections.Generic.List<string>(File.Exists(cfg) ? File.ReadAllLines(cfg) : new string[0]);
+            lines.RemoveAll(l => l.TrimStart().StartsWith("ApiBaseUrl", StringComparison.Ordinal));
+            int api = lines.IndexOf("[Api]");
+            if (api < 0) { lines.Add("[Api]"); api = lines.Count - 1; }
+            lines.Insert(api + 1, "ApiBaseUrl = " + url);
+            File.WriteAllLines(cfg, lines);
         }
 
         // Arguments after the seconds are keys (Unity's KeyCode names), pressed one a second from
@@ -45,6 +64,7 @@ namespace CompetitiveRounds.Example
                 EngineLoop.Step();
             }
             Application.Quit();
+            Server.Stop();
             Console.WriteLine("(log kept in " + LogPath + ")");
             return 0;
         }

@@ -1,13 +1,586 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net.Http;
+using System.Text;
+using UnityEngine;
+
 namespace CompetitiveRounds
 {
-    // The mod's client of its web API.
+    // The mod's client of its web API. Every request runs as a coroutine on the plugin's host
+    // object, so its answer is handled on the main thread. A refused answer reaches the caller as
+    // "HTTP 409: {json}", the shape ServerTextRules reads.
     internal static class ApiClient
     {
+        private const string SessionHeader = "X-Session-Token";
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+
+        internal static string BaseUrl { get; private set; } = "";
+
         // Seats of an FFA lobby: ten until the server's queue says otherwise.
         internal static int FfaLobbyMaxPlayers { get; private set; } = 10;
 
         // Whether the lone player of a one-against-two room gets a second opening pick, as the
         // server sets it; off until it says so.
         internal static bool OvtSoloExtraPick { get; private set; }
+
+        // Whether the server wants a join into the wrong region ended; its queue polls say.
+        internal static bool ServerJoinRegionGuard { get; private set; }
+
+        internal static string OvtQueueStatus = "";
+        internal static string FfaQueueStatus = "";
+        internal static string ActiveTeamSeriesId { get; private set; }
+        internal static int QueueCount { get; private set; }
+        internal static int TeamQueueCount { get; private set; }
+
+        internal static bool IsAdmin { get; private set; }
+        internal static string PlayerStats { get; private set; }
+        internal static string MatchHistory { get; private set; }
+        internal static List<string> BlockedPlayers { get; private set; } = new List<string>();
+        internal static int ShopBalance { get; private set; }
+        internal static List<ShopItemData> CachedShopItems { get; private set; }
+
+        internal sealed class ShopItemData
+        {
+            internal string sku;
+            internal int item_id;
+            internal string name;
+            internal int price;
+            internal bool owned;
+        }
+
+        internal static void Initialize(string baseUrl)
+        {
+            BaseUrl = (baseUrl ?? "").Trim().TrimEnd('/');
+            Plugin.Log.LogInfo("[API] server " + (BaseUrl.Length == 0 ? "(none set)" : BaseUrl));
+            _nextModePollAt = 0f;
+            SteamAuth.MaybeRefresh();
+        }
+
+        // === Transport ===
+
+        private static readonly ReadGateRules Gate = ReadGateRules.Current;
+
+        internal static void Get(string path, Action<long, string> done) => Send("GET", path, null, done, false);
+
+        internal static void Post(string path, string body, Action<long, string> done) => Send("POST", path, body, done, false);
+
+        // A durable write: when the server can't be reached it waits in the outbox.
+        private static void PostDurable(string path, string body, Action<long, string> done = null) => Send("POST", path, body, done, true);
+
+        private static void Send(string method, string path, string body, Action<long, string> done, bool durable)
+        {
+            if (Plugin.Instance == null) return;
+            Plugin.Instance.StartCoroutine(Exchange(method, path, body, done, durable));
+        }
+
+        private static IEnumerator Exchange(string method, string path, string body, Action<long, string> done, bool durable)
+        {
+            string url = BaseUrl + path;
+            var attempts = new ReadGateRules.Attempts();
+            float heldSince = Time.realtimeSinceStartup;
+            // A request made while the sign-in is out waits for its token.
+            while (SteamAuth.Refreshing && path != SteamAuth.SessionPath) yield return null;
+            while (true)
+            {
+                if (method == "GET")
+                {
+                    ReadGateRules.Hold hold = Gate.ShouldHold(url, url.StartsWith("https://", StringComparison.Ordinal),
+                        !string.IsNullOrEmpty(SteamAuth.SessionToken), Time.realtimeSinceStartup - heldSince);
+                    if (hold == ReadGateRules.Hold.Wait) { yield return new WaitForSecondsRealtime((float)ReadGateRules.HoldPollSeconds); continue; }
+                    if (hold == ReadGateRules.Hold.FailPending) { done?.Invoke(0, ReadGateRules.FailPendingWord); yield break; }
+                    if (hold == ReadGateRules.Hold.FailSecureRoute) { done?.Invoke(0, ReadGateRules.FailSecureRouteWord); yield break; }
+                }
+                var answer = new Answer();
+                var task = Transfer(method, url, body, answer);
+                while (!task.IsCompleted) yield return null;
+                if (Gate.TakePollRequest()) _nextModePollAt = 0f;
+                if (answer.Status == 0)
+                {
+                    if (durable) Outbox.Add(new Pending { Method = method, Path = path, Body = body, Done = done });
+                    else done?.Invoke(0, answer.Text);
+                    yield break;
+                }
+                ReadGateRules.Verdict v = Gate.OnRefusal(answer.Status, answer.Text, answer.CacheControl, attempts);
+                if (v.PassToSessionReject) SteamAuth.Reject();
+                if (v.Next == ReadGateRules.Next.ResessionRetry)
+                {
+                    Plugin.Log.LogInfo("[API] " + v.Refusal + " on " + path + ": new session, then again");
+                    SteamAuth.MaybeRefresh();
+                    float until = Time.realtimeSinceStartup + (float)ReadGateRules.HoldLimitSeconds;
+                    while (SteamAuth.Refreshing && Time.realtimeSinceStartup < until) yield return null;
+                    continue;
+                }
+                if (v.Next == ReadGateRules.Next.DelayRetry)
+                {
+                    yield return new WaitForSecondsRealtime((float)v.Delay);
+                    continue;
+                }
+                bool ok = answer.Status >= 200 && answer.Status < 300;
+                done?.Invoke(answer.Status, ok ? answer.Text : "HTTP " + answer.Status + ": " + answer.Text);
+                yield break;
+            }
+        }
+
+        private sealed class Answer
+        {
+            internal long Status;
+            internal string Text = "";
+            internal string CacheControl;
+        }
+
+        // Status 0 stands for no answer (the server can't be reached); Text then says why.
+        private static async System.Threading.Tasks.Task Transfer(string method, string url, string body, Answer answer)
+        {
+            try
+            {
+                using (var req = new HttpRequestMessage(new HttpMethod(method), url))
+                {
+                    string token = SteamAuth.SessionToken;
+                    if (!string.IsNullOrEmpty(token)) req.Headers.Add(SessionHeader, token);
+                    if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
+                    using (HttpResponseMessage res = await Http.SendAsync(req).ConfigureAwait(false))
+                    {
+                        answer.Text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
+                        answer.CacheControl = res.Headers.CacheControl?.ToString();
+                        answer.Status = (long)res.StatusCode;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                answer.Status = 0;
+                answer.Text = (ex.InnerException ?? ex).Message;
+            }
+        }
+
+        // === Outbox ===
+
+        private sealed class Pending
+        {
+            internal string Method;
+            internal string Path;
+            internal string Body;
+            internal Action<long, string> Done;
+        }
+
+        private static readonly List<Pending> Outbox = new List<Pending>();
+        private static bool _outboxSending;
+        private static float _nextOutboxAt;
+        private const float OutboxRetrySeconds = 5f;
+
+        internal static int OutboxCount => Outbox.Count;
+
+        // Writes that found no server wait here and go out in order once it answers again; a
+        // missing session is signed for on the same beat.
+        internal static void OutboxTick()
+        {
+            if (BaseUrl.Length == 0) return;
+            if (string.IsNullOrEmpty(SteamAuth.SessionToken)) SteamAuth.MaybeRefresh();
+            if (Outbox.Count == 0 || _outboxSending || Time.realtimeSinceStartup < _nextOutboxAt) return;
+            Pending p = Outbox[0];
+            _outboxSending = true;
+            Plugin.Instance.StartCoroutine(Exchange(p.Method, p.Path, p.Body, (status, text) =>
+            {
+                _outboxSending = false;
+                if (status == 0)
+                {
+                    _nextOutboxAt = Time.realtimeSinceStartup + OutboxRetrySeconds;
+                    return;
+                }
+                Outbox.Remove(p);
+                Plugin.Log.LogInfo("[API] outbox sent " + p.Method + " " + p.Path + " -> " + status + " (" + Outbox.Count + " left)");
+                p.Done?.Invoke(status, text);
+            }, false));
+        }
+
+        // === Read gate mode and the secure route ===
+
+        private static float _nextModePollAt;
+        private static bool _modePollInFlight;
+        private static bool _portalRequested;
+        private static bool _secureInFlight;
+        private const int SecureTimeoutSeconds = 10;
+
+        // The settings row's press: the portal opens only over a secure connection.
+        internal static void OpenPortal()
+        {
+            _portalRequested = true;
+        }
+
+        // The read gate's mode poll, and a portal press's secure-connection check.
+        internal static void SecureRouteTick()
+        {
+            if (BaseUrl.Length == 0) return;
+            if (!_modePollInFlight && Time.realtimeSinceStartup >= _nextModePollAt)
+            {
+                _modePollInFlight = true;
+                _nextModePollAt = Time.realtimeSinceStartup + (float)ReadGateRules.ModePollSeconds;
+                Get("/api/v1/mod-version", (status, body) =>
+                {
+                    _modePollInFlight = false;
+                    if (status != 200) return;
+                    string mode = Gate.OnModeAdvert(ExtractJsonString(body, "read_gate"), body);
+                    Plugin.Log.LogInfo("[API] read gate " + mode + (Gate.Enforcing ? " (enforcing)" : ""));
+                });
+            }
+            if (!_portalRequested || _secureInFlight) return;
+            _portalRequested = false;
+            if (!BaseUrl.StartsWith("https://", StringComparison.Ordinal))
+            {
+                Board(SecureRouteText.PlaintextOverride(BaseUrl));
+                return;
+            }
+            _secureInFlight = true;
+            Board(SecureRouteText.Checking());
+            Plugin.Instance.StartCoroutine(SecureCheck());
+        }
+
+        private static IEnumerator SecureCheck()
+        {
+            var uri = new Uri(BaseUrl);
+            string hostPort = uri.Host + ":" + uri.Port;
+            Exception error = null;
+            long code = 0;
+            string text = null;
+            var task = Http.GetAsync(BaseUrl + "/api/v1/mod-version");
+            float until = Time.realtimeSinceStartup + SecureTimeoutSeconds;
+            while (!task.IsCompleted && Time.realtimeSinceStartup < until) yield return null;
+            if (!task.IsCompleted) error = new TimeoutException();
+            else if (task.IsFaulted || task.IsCanceled) error = (Exception)task.Exception?.InnerException ?? new TimeoutException();
+            else
+            {
+                code = (long)task.Result.StatusCode;
+                var read = task.Result.Content.ReadAsStringAsync();
+                while (!read.IsCompleted) yield return null;
+                text = read.IsFaulted ? null : read.Result;
+            }
+            _secureInFlight = false;
+            SecureRouteRules.Outcome outcome = SecureRouteRules.Classify(error, code, ExtractJsonString(text, "version"));
+            Plugin.Log.LogInfo("[PORTAL] secure check " + hostPort + ": " + outcome);
+            if (outcome != SecureRouteRules.Outcome.Ok)
+            {
+                Board(SecureRouteText.Failure(outcome, hostPort, SecureTimeoutSeconds, code));
+                yield break;
+            }
+            Board(SecureRouteText.RestoredOpeningPortal());
+            Application.OpenURL(BaseUrl + "/translate");
+        }
+
+        private static void Board(string line)
+        {
+            Plugin.Log.LogInfo("[PORTAL] " + line);
+            CompetitiveUI.ShowNotification(line, Color.white, 8f);
+        }
+
+        // === Queues ===
+
+        private sealed class Queue
+        {
+            internal readonly string Mode;
+            internal bool Polling;
+            internal bool InFlight;
+            internal float NextPollAt;
+            internal float NextCountAt;
+            internal Queue(string mode) { Mode = mode; }
+        }
+
+        private static readonly Queue Ranked = new Queue("ranked");
+        private static readonly Queue Team = new Queue("team");
+        private static readonly Queue Ovt = new Queue("ovt");
+        private static readonly Queue Ffa = new Queue("ffa");
+        private const float PollSeconds = 2f;
+        private const float CountSeconds = 5f;
+
+        internal static bool IsQueuePolling => Ranked.Polling;
+        internal static bool IsTeamQueuePolling => Team.Polling;
+        internal static bool IsOvtQueuePolling => Ovt.Polling;
+        internal static bool IsFfaQueuePolling => Ffa.Polling;
+
+        // Ranked is the player's standing entry in the 1v1 queue; it needs data consent.
+        internal static void ToggleRanked(string steamId, bool enabled)
+        {
+            if (enabled && !Plugin.DataConsentGranted)
+            {
+                Plugin.Log.LogInfo("[QUEUE] ranked stays off: data consent is not granted");
+                enabled = false;
+            }
+            Ranked.Polling = enabled;
+            Ranked.NextPollAt = Time.realtimeSinceStartup + PollSeconds;
+            Plugin.Log.LogInfo("[QUEUE] ranked " + (enabled ? "on" : "off") + " for " + steamId);
+            PostDurable("/api/v1/queue/ranked/" + (enabled ? "join" : "leave"), SteamBody(steamId, null));
+        }
+
+        internal static void UpdateQueuePoll(string steamId) => Poll(Ranked, steamId, false);
+        internal static void UpdateTeamQueuePoll(string steamId) => Poll(Team, steamId, false);
+        internal static void UpdateOvtQueuePoll(bool force) => Poll(Ovt, MatchTracker.LocalSteamId, force);
+        internal static void UpdateFfaQueuePoll(bool force) => Poll(Ffa, MatchTracker.LocalSteamId, force);
+
+        private static void Poll(Queue q, string steamId, bool force)
+        {
+            if (q.InFlight || string.IsNullOrEmpty(steamId) || (!force && Time.realtimeSinceStartup < q.NextPollAt)) return;
+            q.InFlight = true;
+            q.NextPollAt = Time.realtimeSinceStartup + PollSeconds;
+            Get("/api/v1/queue/" + q.Mode + "?steam_id=" + Uri.EscapeDataString(steamId), (status, body) =>
+            {
+                q.InFlight = false;
+                if (status != 200 || !q.Polling) return;
+                ServerJoinRegionGuard = ExtractJsonBool(body, "region_guard");
+                string state = ExtractJsonString(body, "status") ?? "";
+                if (q == Ovt) { OvtQueueStatus = state; OvtSoloExtraPick = ExtractJsonBool(body, "extra_pick"); }
+                if (q == Ffa) { FfaQueueStatus = state; FfaLobbyMaxPlayers = ExtractJsonInt(body, "max_players", FfaLobbyMaxPlayers); }
+                if (state != "matched") return;
+                string room = ExtractJsonString(body, "room");
+                if (string.IsNullOrEmpty(room)) return;
+                string region = ExtractJsonString(body, "region") ?? "";
+                int slot = ExtractJsonInt(body, "slot", -1);
+                q.Polling = false;
+                if (!string.IsNullOrEmpty(region)) { RoomRegions[room] = region; _lastRegion = region; }
+                if (q == Team) { Plugin.Pending2v2Slot = slot; ActiveTeamSeriesId = ExtractJsonString(body, "series_id"); }
+                if (q == Ovt) Plugin.PendingOvtSlot = slot;
+                if (q == Ffa) { Plugin.PendingFfaSlot = slot; Plugin.PendingFfaCount = FfaLobbyMaxPlayers; }
+                Plugin.SetPendingRoom(room, region, true);
+                Plugin.Log.LogInfo("[QUEUE] " + q.Mode + " matched: room " + room + " region " + (region.Length == 0 ? "-" : region) + " slot " + slot);
+                CompetitiveUI.ShowNotification(I18n.Tr("Match found!"), Color.green, 5f);
+            });
+        }
+
+        internal static void UpdateQueueCount() => Count(Ranked, n => QueueCount = n);
+        internal static void UpdateTeamQueueCount() => Count(Team, n => TeamQueueCount = n);
+
+        private static void Count(Queue q, Action<int> set)
+        {
+            if (Time.realtimeSinceStartup < q.NextCountAt) return;
+            q.NextCountAt = Time.realtimeSinceStartup + CountSeconds;
+            Get("/api/v1/queue/" + q.Mode + "/count", (status, body) =>
+            {
+                if (status == 200) set(ExtractJsonInt(body, "count", 0));
+            });
+        }
+
+        // Once in the room, the player's queue entry goes; ranked itself stays on, and comes back
+        // into the queue when the room is left (TickLeaveRecovery).
+        internal static void LeaveQueue(string steamId)
+        {
+            Ranked.Polling = false;
+            Team.Polling = false;
+            _leftForRoom = Plugin.RankedEnabled.Value;
+            PostDurable("/api/v1/queue/ranked/leave", SteamBody(steamId, "joined"));
+            PostDurable("/api/v1/queue/team/leave", SteamBody(steamId, "joined"));
+        }
+
+        // An empty id leaves for the whole lobby this player was placed in.
+        internal static void OvtLeaveQueue(string steamId)
+        {
+            Ovt.Polling = false;
+            OvtQueueStatus = "";
+            PostDurable("/api/v1/queue/ovt/leave", SteamBody(steamId, null));
+        }
+
+        internal static void FfaLeaveQueue(string steamId, string reason)
+        {
+            Ffa.Polling = false;
+            FfaQueueStatus = "";
+            PostDurable("/api/v1/queue/ffa/leave", SteamBody(steamId, reason));
+        }
+
+        private static bool _leftForRoom;
+        private static bool _wasInRoom;
+
+        // After a ranked room is left, ranked (still on) queues the player again.
+        internal static void TickLeaveRecovery()
+        {
+            bool inRoom = Photon.Pun.PhotonNetwork.InRoom;
+            bool left = _wasInRoom && !inRoom;
+            _wasInRoom = inRoom;
+            if (!left || !_leftForRoom) return;
+            _leftForRoom = false;
+            string sid = MatchTracker.LocalSteamId;
+            if (Plugin.RankedEnabled.Value && !string.IsNullOrEmpty(sid))
+            {
+                Plugin.Log.LogInfo("[QUEUE] room left: back into the ranked queue");
+                ToggleRanked(sid, true);
+            }
+        }
+
+        internal static void SendTeamSpawnConfirm(string seriesId, string steamId)
+        {
+            PostDurable("/api/v1/team-series/" + Uri.EscapeDataString(seriesId) + "/spawn-confirm", SteamBody(steamId, null));
+        }
+
+        internal static string LiveOnlineRegion()
+        {
+            try { return Photon.Pun.PhotonNetwork.CloudRegion ?? ""; } catch { return ""; }
+        }
+
+        // The regions the queue named for its rooms; the last one stands for the tournament when
+        // a room has none and the fallback is allowed.
+        private static readonly Dictionary<string, string> RoomRegions = new Dictionary<string, string>(StringComparer.Ordinal);
+        private static string _lastRegion;
+
+        internal static string TournamentRegionForRoom(string room, bool allowTournamentFallback)
+        {
+            if (room != null && RoomRegions.TryGetValue(room, out string region)) return region;
+            return allowTournamentFallback ? _lastRegion : null;
+        }
+
+        internal static void RepollTournamentRegion()
+        {
+            string sid = MatchTracker.LocalSteamId;
+            if (string.IsNullOrEmpty(sid)) return;
+            Get("/api/v1/queue/ranked?steam_id=" + Uri.EscapeDataString(sid), (status, body) =>
+            {
+                string room = ExtractJsonString(body, "room");
+                string region = ExtractJsonString(body, "region");
+                if (status != 200 || string.IsNullOrEmpty(region)) return;
+                _lastRegion = region;
+                if (!string.IsNullOrEmpty(room)) RoomRegions[room] = region;
+            });
+        }
+
+        // === Player data ===
+
+        internal static void FetchPlayerStats(string steamId)
+        {
+            Get(PlayerPath(steamId, "stats"), (status, body) => { if (status == 200) PlayerStats = body; });
+        }
+
+        internal static void FetchMatchHistory(string steamId)
+        {
+            Get(PlayerPath(steamId, "matches"), (status, body) => { if (status == 200) MatchHistory = body; });
+        }
+
+        internal static void FetchBlockedPlayers(string steamId)
+        {
+            Get(PlayerPath(steamId, "blocked"), (status, body) =>
+            {
+                if (status != 200) return;
+                var ids = new List<string>();
+                foreach (string item in JsonArrayItems(body, "blocked"))
+                    ids.Add(SessionReportRules.Str(item));
+                BlockedPlayers = ids;
+            });
+        }
+
+        internal static void CheckAdminStatus(string steamId)
+        {
+            Get(PlayerPath(steamId, "admin"), (status, body) => { if (status == 200) IsAdmin = ExtractJsonBool(body, "admin"); });
+        }
+
+        private static string PlayerPath(string steamId, string what) => "/api/v1/players/" + Uri.EscapeDataString(steamId ?? "") + "/" + what;
+
+        // === Shop ===
+
+        internal static void FetchShopItems(string steamId)
+        {
+            Get("/api/v1/items?steam_id=" + Uri.EscapeDataString(steamId ?? ""), (status, body) =>
+            {
+                if (status != 200) return;
+                var items = new List<ShopItemData>();
+                foreach (string o in JsonArrayItems(body, "items"))
+                    items.Add(new ShopItemData
+                    {
+                        sku = ExtractJsonString(o, "sku"),
+                        item_id = ExtractJsonInt(o, "item_id", 0),
+                        name = ExtractJsonString(o, "name"),
+                        price = ExtractJsonInt(o, "price", 0),
+                        owned = ExtractJsonBool(o, "owned"),
+                    });
+                CachedShopItems = items;
+                ShopBalance = ExtractJsonInt(body, "balance", 0);
+                Plugin.Log.LogInfo("[SHOP] " + items.Count + " items, balance " + ShopBalance);
+            });
+        }
+
+        // The buy names the price the player saw, so a changed price is refused as
+        // "price_changed" instead of charged; any other refusal also goes to the shop's line.
+        internal static void PurchaseItem(string steamId, string sku, Action<bool, string> done)
+        {
+            ShopItemData seen = CachedShopItems?.Find(i => i != null && i.sku == sku);
+            string body = "{\"steam_id\":\"" + JsonEscapeFull(steamId) + "\"" + (seen != null ? ",\"price\":" + seen.price : "") + "}";
+            Post("/api/v1/items/" + Uri.EscapeDataString(sku ?? "") + "/purchase", body, (status, resp) =>
+            {
+                bool ok = status >= 200 && status < 300;
+                if (ok) FetchShopItems(steamId);
+                else if (ServerTextRules.Read(resp)?.Error == "price_changed") resp = "price_changed";
+                else NativeUI.SetShopStatus(NativeUI.TrShopRefusal(resp) ?? resp);
+                Plugin.Log.LogInfo("[SHOP] purchase " + sku + (ok ? " done" : " refused: " + resp));
+                done?.Invoke(ok, resp);
+            });
+        }
+
+        // === Language packs ===
+
+        // The server's texts for the current language join its catalogue.
+        internal static void FetchI18nPack()
+        {
+            string locale = I18n.Locale;
+            if (locale == "en" || BaseUrl.Length == 0) return;
+            Get("/api/v1/i18n/" + Uri.EscapeDataString(locale), (status, body) =>
+            {
+                if (status != 200) return;
+                int n = I18n.MergeCatalogue(locale, JsonStringMembers(body));
+                Plugin.Log.LogInfo("[I18N] pack " + locale + ": " + n + " texts");
+            });
+        }
+
+        internal static string SafeApplicationVersion()
+        {
+            try { return Application.version ?? "unknown"; } catch { return "unknown"; }
+        }
+
+        // === JSON ===
+
+        internal static string JsonEscapeFullPublic(string s) => JsonEscapeFull(s);
+
+        internal static int ExtractJsonIntPublic(string json, string key) => ExtractJsonInt(json, key, 0);
+
+        private static string SteamBody(string steamId, string reason)
+        {
+            return "{\"steam_id\":\"" + JsonEscapeFull(steamId) + "\"" + (reason != null ? ",\"reason\":\"" + JsonEscapeFull(reason) + "\"" : "") + "}";
+        }
+
+        // The escaping the evidence records use, without the quotes around it.
+        internal static string JsonEscapeFull(string s)
+        {
+            var sb = new StringBuilder();
+            SeatEvidenceCore.WriteString(sb, s ?? "");
+            return sb.ToString(1, sb.Length - 2);
+        }
+
+        // JSON is read with the session report's reader: a top-level member's raw text, or null.
+        internal static string ExtractJsonRaw(string json, string key)
+        {
+            foreach (var kv in SessionReportRules.Members(json))
+                if (kv.Key == key) return kv.Value;
+            return null;
+        }
+
+        internal static string ExtractJsonString(string json, string key)
+        {
+            string raw = ExtractJsonRaw(json, key);
+            return raw != null && raw.StartsWith("\"", StringComparison.Ordinal) ? SessionReportRules.Str(raw) : null;
+        }
+
+        internal static int ExtractJsonInt(string json, string key, int fallback)
+        {
+            string raw = ExtractJsonRaw(json, key);
+            return raw != null && int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : fallback;
+        }
+
+        internal static bool ExtractJsonBool(string json, string key) => ExtractJsonRaw(json, key) == "true";
+
+        // The raw items of a top-level array member.
+        internal static List<string> JsonArrayItems(string json, string key) => SessionReportRules.Elements(ExtractJsonRaw(json, key));
+
+        // The string-valued members of an object, as a table.
+        internal static Dictionary<string, string> JsonStringMembers(string json)
+        {
+            var table = new Dictionary<string, string>();
+            foreach (var kv in SessionReportRules.Members(json))
+                if (kv.Value.StartsWith("\"", StringComparison.Ordinal)) table[kv.Key] = SessionReportRules.Str(kv.Value);
+            return table;
+        }
     }
 }

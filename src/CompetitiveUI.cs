@@ -22,6 +22,7 @@ namespace CompetitiveRounds
         private const float ToastHeight = 28f;
 
         private static readonly List<Toast> _toasts = new List<Toast>();
+        private static readonly List<Toast> _chatLines = new List<Toast>();
         private static TopStripBand _band;
         private static GUIStyle _style;
 
@@ -60,6 +61,14 @@ namespace CompetitiveRounds
             Plugin.Log.LogInfo("[NOTIFY] " + message + (onScreen ? "" : " (notifications off)"));
         }
 
+        // A chat line shows for the chat setting's seconds, unless chat is kept out of the game.
+        internal static void ShowChatLine(string line)
+        {
+            float seconds = Plugin.ChatOverlaySeconds.Value;
+            if (ChatMode != ChatOverlayMode.Normal || seconds <= 0f) return;
+            _chatLines.Add(new Toast { Text = line, Color = Color.white, Until = Time.unscaledTime + seconds });
+        }
+
         // Whether this message is on screen now, so a caller does not stack the same toast.
         internal static bool IsShowing(string message)
         {
@@ -77,6 +86,7 @@ namespace CompetitiveRounds
         {
             float now = Time.unscaledTime;
             _toasts.RemoveAll(t => t.Until <= now);
+            _chatLines.RemoveAll(t => t.Until <= now);
             NativeUI.Tick();
         }
 
@@ -101,6 +111,8 @@ namespace CompetitiveRounds
                     GUI.Label(new Rect(Screen.width / 2f - 400f, y, 800f, ToastHeight), t.Text, _style);
                 }
                 GUI.color = Color.white;
+                for (int i = 0; i < _chatLines.Count; i++)
+                    GUI.Label(new Rect(8f, Screen.height - 60f - 24f * (_chatLines.Count - i), 600f, 24f), _chatLines[i].Text, _style);
                 if (QuickChatWheelPage >= 0)
                     GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f - 14f, 300f, 28f), I18n.Tr(QuickChatWheelPage == 0 ? "QUICK CHAT" : "QUICK CHAT — MORE"), _style);
                 if (DanceWheelOpen)

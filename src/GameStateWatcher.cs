@@ -11,6 +11,7 @@ namespace CompetitiveRounds
     {
         internal static bool IsInMatch { get; private set; }
         internal static bool IsTracking { get; private set; }
+        internal static string LocalSteamId => MatchTracker.LocalSteamId;
         internal static bool IsInOnlineRoom => PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
 
         internal static int LocalBulletsFiredThisMatch { get; private set; }

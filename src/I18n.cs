@@ -35,6 +35,15 @@ namespace CompetitiveRounds
             catalogues[code] = table;
         }
 
+        // A pack of texts joins the locale's catalogue (made if it has none); returns how many.
+        internal static int MergeCatalogue(string code, Dictionary<string, string> texts)
+        {
+            if (!catalogues.TryGetValue(code, out Dictionary<string, string> table))
+                catalogues[code] = table = new Dictionary<string, string>();
+            foreach (var kv in texts) table[kv.Key] = kv.Value;
+            return texts.Count;
+        }
+
         internal static void SetLocale(string code)
         {
             if (code == Locale || !Codes().Contains(code)) return;

@@ -77,8 +77,9 @@ namespace CompetitiveRounds
             { "SCT", new Binding
                 {
                     Value = () => I18n.Tr(Plugin.DataConsentGranted ? "Granted" : "Not granted"),
-                    Step = d => Plugin.DataConsent.Value = !Plugin.DataConsent.Value
+                    Step = d => SetDataConsent(!Plugin.DataConsent.Value)
                 } },
+            { "SPortal", new Binding { Activate = ApiClient.OpenPortal } },
         };
 
         private static Func<string[]> Fixed(params string[] ids) => () => ids;
@@ -210,6 +211,18 @@ namespace CompetitiveRounds
                 case "sv": return "Svenska";
                 default: return code;
             }
+        }
+
+        // Consent turns ranked on and connects chat; revoking it turns ranked back off (chat
+        // stops itself).
+        internal static void SetDataConsent(bool granted)
+        {
+            Plugin.DataConsent.Value = granted;
+            if (granted) ChatClient.Connect();
+            if (Plugin.RankedEnabled.Value == granted) return;
+            Plugin.RankedEnabled.Value = granted;
+            string sid = MatchTracker.LocalSteamId;
+            if (!string.IsNullOrEmpty(sid)) ApiClient.ToggleRanked(sid, granted);
         }
 
         internal static void SetShowBlockDebug(bool on) => Plugin.ShowBlockDebug.Value = on;

@@ -34,6 +34,27 @@ namespace CompetitiveRounds
             Dirty = true;
         }
 
+        // The shop's status line: a purchase's outcome, shown by the shop view.
+        internal static string ShopStatus { get; private set; } = "";
+
+        internal static void SetShopStatus(string status)
+        {
+            ShopStatus = status ?? "";
+            MarkDirty();
+            Plugin.Log.LogInfo("[SHOP] status: " + ShopStatus);
+        }
+
+        // A server's refusal in the player's language, or null when it is not one ServerTextRules
+        // knows.
+        internal static string TrShopRefusal(string resp) => ServerTextRules.TrRefusal(resp);
+
+        internal static void OnChatMessage(ChatClient.Message m)
+        {
+            string line = (string.IsNullOrEmpty(m.Name) ? m.SteamId : m.Name) + ": " + m.Text;
+            Plugin.Log.LogInfo("[CHAT] " + line);
+            CompetitiveUI.ShowChatLine(line);
+        }
+
         internal static void Open(int tab)
         {
             if (tab != SettingsTab)

@@ -67,6 +67,17 @@ namespace CompetitiveRounds
         internal static ConfigEntry<bool> LagNoticesEnabled;
         internal static ConfigEntry<bool> DataConsent;
         internal static ConfigEntry<bool> AutoLogUploadEnabled;
+        internal static ConfigEntry<string> ApiBaseUrl;
+        internal static ConfigEntry<bool> RankedEnabled;
+
+        // The room a queue assigned (with its region and this player's seat) until it is joined.
+        internal static string PendingRankedRoom { get; private set; }
+        internal static string PendingRankedRegion { get; private set; }
+        internal static int Pending2v2Slot = -1;
+        internal static int PendingOvtSlot = -1;
+        internal static int PendingFfaSlot = -1;
+        internal static int PendingFfaCount;
+        private static bool _steamInitDone;
 
         // The player's own grant in the settings row "SCT"; nothing grants it by default.
         internal static bool DataConsentGranted => DataConsent != null && DataConsent.Value;
@@ -82,6 +93,27 @@ namespace CompetitiveRounds
             var host = new GameObject("CompetitiveRounds_Host");
             DontDestroyOnLoad(host);
             AttachPersistentCompanions(host);
+            // The API client's start, as the host behaviour's init chain will run it.
+            ApiClient.Initialize(ApiBaseUrl.Value);
+            ChatClient.OnMessage = NativeUI.OnChatMessage;
+            I18n.LocaleChanged += ChatClient.ResubscribeAndRefresh;
+            I18n.LocaleChanged += ApiClient.FetchI18nPack;
+            ApiClient.FetchI18nPack();
+            if (DataConsentGranted) ChatClient.Connect();
+        }
+
+        // announce: a fresh assignment from a queue, not a region filled in later.
+        internal static void SetPendingRoom(string room, string region, bool announce)
+        {
+            PendingRankedRoom = room;
+            PendingRankedRegion = region;
+            if (announce) Log.LogInfo("[QUEUE] pending room " + room + " (" + (string.IsNullOrEmpty(region) ? "-" : region) + ")");
+        }
+
+        internal static void ClearPendingRoom()
+        {
+            PendingRankedRoom = null;
+            PendingRankedRegion = null;
         }
 
         // The main-menu entry, the game's labels in the mod's language, the overlay (F5 or
@@ -99,6 +131,35 @@ namespace CompetitiveRounds
             try { AvatarDefaults.Tick(); } catch { }
             try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
+            TickApi();
+        }
+
+        // The API client's upkeep and the Steam one-shot, as the host behaviour will run them.
+        private static void TickApi()
+        {
+            try { ApiClient.OutboxTick(); } catch { }
+            try { ApiClient.SecureRouteTick(); } catch { }
+            string sid = GameStateWatcher.LocalSteamId;
+            if (!_steamInitDone && !string.IsNullOrEmpty(sid))
+            {
+                _steamInitDone = true;
+                try { ApiClient.ToggleRanked(sid, RankedEnabled.Value); } catch (Exception ex) { Log.LogWarning("[INIT] ToggleRanked failed: " + ex.Message); }
+                try { ApiClient.FetchPlayerStats(sid); } catch { }
+                try { ApiClient.FetchMatchHistory(sid); } catch { }
+                try { ApiClient.FetchBlockedPlayers(sid); } catch { }
+                try { ApiClient.CheckAdminStatus(sid); } catch { }
+                try { ApiClient.FetchShopItems(sid); } catch { }
+            }
+            if (ApiClient.IsQueuePolling) { try { ApiClient.UpdateQueuePoll(sid); } catch { } }
+            if (ApiClient.IsTeamQueuePolling) { try { ApiClient.UpdateTeamQueuePoll(sid); } catch { } }
+            try { ApiClient.TickLeaveRecovery(); } catch { }
+            if (ApiClient.IsOvtQueuePolling) { try { ApiClient.UpdateOvtQueuePoll(false); } catch { } }
+            if (ApiClient.IsFfaQueuePolling) { try { ApiClient.UpdateFfaQueuePoll(false); } catch { } }
+            if (NativeUI.IsOpen)
+            {
+                try { ApiClient.UpdateQueueCount(); } catch { }
+                try { ApiClient.UpdateTeamQueueCount(); } catch { }
+            }
         }
 
         private void OnGUI()
@@ -147,6 +208,8 @@ namespace CompetitiveRounds
             ScreenShake = config.Bind("Visuals", "ScreenShake", "Full", "Screen shake: Full, Half or Off.");
             LagNoticesEnabled = config.Bind("UI", "LagNotices", true, "Notices when the connection lags.");
             DataConsent = config.Bind("Privacy", "DataConsent", false, "Your consent to send match data; ranked and chat need it.");
+            ApiBaseUrl = config.Bind("Api", "ApiBaseUrl", "", "The mod's web API server, as scheme://host[:port]; empty: none.");
+            RankedEnabled = config.Bind("Api", "RankedEnabled", true, "Stand in the ranked queue (needs data consent).");
             AutoLogUploadEnabled = config.Bind("Privacy", "AutoLogUpload", false, "Send your logs when you leave a room, as the report form would.");
         }
 

@@ -32,6 +32,7 @@ namespace CompetitiveRounds.Tests
         public void NotificationsStackAsTopStripsAndGoAfterTheirTime()
         {
             World.Reset();
+            EngineLoop.Run(10f); // earlier tests' toasts run out
             CompetitiveUI.ShowNotification("first toast", Color.white, 1f);
             CompetitiveUI.ShowNotificationCritical("second toast", Color.white, 2f);
             EngineLoop.Step();

@@ -182,6 +182,8 @@ namespace Photon.Pun
         private static readonly List<MonoBehaviourPunCallbacks> callbackTargets = new List<MonoBehaviourPunCallbacks>();
 
         public static bool OfflineMode { get; set; }
+        // The region the client is connected to; the host side sets it.
+        public static string CloudRegion { get; set; }
         public static Room CurrentRoom { get; internal set; }
         public static bool InRoom => CurrentRoom != null;
         public static Player LocalPlayer { get; } = new Player(-1, "", true);

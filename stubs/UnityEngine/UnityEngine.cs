@@ -307,6 +307,7 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
+        public static Color green => new Color(0f, 1f, 0f);
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
@@ -555,6 +556,11 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying { get; internal set; } = true;
+        public static string version = "1.0";
+
+        // The player opens a browser; here the last address asked for is kept.
+        public static string LastOpenedUrl;
+        public static void OpenURL(string url) => LastOpenedUrl = url;
 
         // Runs OnApplicationQuit on every behaviour, then tears every object down (OnDestroy),
         // as the player does when it exits.

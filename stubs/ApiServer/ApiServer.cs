@@ -1,0 +1,299 @@
+// Stand-in for the mod's web API server, not the server itself: a plain HTTP server on loopback
+// (127.0.0.1, a free port) that answers the routes the mod's ApiClient calls from its own state
+// (sessions, queues and room assignment, shop, chat relay, i18n packs) and keeps every POST it
+// receives in Received, where a run or a test can read it. Shop ownership and balance start
+// empty, so a purchase is refused unpaid; only a test's own call (Grant) gives gold.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace CompetitiveRounds.ApiServer
+{
+    public sealed class ApiServer
+    {
+        public sealed class Request
+        {
+            public string Method;
+            public string Path;
+            public string Body;
+        }
+
+        public sealed class Item
+        {
+            public string Sku;
+            public int ItemId;
+            public string Name;
+            public int Price;
+        }
+
+        private sealed class Assignment
+        {
+            public string Room;
+            public string Region;
+            public int Slot;
+            public string SeriesId;
+        }
+
+        private HttpListener listener;
+        private readonly object gate = new object();
+
+        public int Port { get; private set; }
+        public string BaseUrl => "http://127.0.0.1:" + Port;
+
+        // Settings of the stand-in: the region a match is placed in, the FFA lobby size, the
+        // read-gate mode it advertises and the version it names.
+        public string Region = "eu";
+        public int FfaLobbySize = 6;
+        public string ReadGateMode = "off";
+        public string ModVersion = "1.0.0";
+
+        public readonly List<Request> Received = new List<Request>();
+        public readonly Dictionary<string, Dictionary<string, string>> I18nPacks = new Dictionary<string, Dictionary<string, string>>();
+        public readonly List<Item> Items = new List<Item>
+        {
+            new Item { Sku = "title_rookie_1", ItemId = 1001, Name = "Rookie", Price = 100 },
+            new Item { Sku = "title_veteran_1", ItemId = 1002, Name = "Veteran", Price = 500 },
+        };
+        // The server's quick-chat phrases, by id.
+        public readonly List<string> QuickPhrases = new List<string> { "Good game!", "Nice shot!", "Well played!", "Thanks!", "Oops!" };
+
+        private readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
+        private readonly Dictionary<string, List<string>> queues = new Dictionary<string, List<string>>();
+        private readonly Dictionary<(string, string), Assignment> assigned = new Dictionary<(string, string), Assignment>();
+        private readonly Dictionary<string, int> balance = new Dictionary<string, int>();
+        private readonly Dictionary<string, HashSet<string>> owned = new Dictionary<string, HashSet<string>>();
+        private readonly List<JsonObject> chat = new List<JsonObject>();
+        private int rooms;
+
+        // Starts on the given port, or on a free one.
+        public void Start(int port = 0)
+        {
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            Port = port;
+            listener = new HttpListener();
+            listener.Prefixes.Add(BaseUrl + "/");
+            listener.Start();
+            listener.BeginGetContext(OnContext, listener);
+        }
+
+        public void Stop()
+        {
+            try { listener?.Close(); } catch { }
+            listener = null;
+        }
+
+        // A test's own call: gold for a player, as a real purchase of gold would give.
+        public void Grant(string steamId, int gold)
+        {
+            lock (gate) balance[steamId] = Balance(steamId) + gold;
+        }
+
+        public List<Request> Posts(string path)
+        {
+            lock (gate) return Received.Where(r => r.Path == path).ToList();
+        }
+
+        public string SessionOf(string steamId)
+        {
+            lock (gate) return sessions.FirstOrDefault(s => s.Value == steamId).Key;
+        }
+
+        // Another client's call, as it would reach the server over HTTP.
+        public (int status, string body) Call(string method, string pathAndQuery, string body, string token)
+        {
+            var headers = new Dictionary<string, string> { ["X-Session-Token"] = token };
+            lock (gate) return Handle(method, pathAndQuery, body, headers);
+        }
+
+        private void OnContext(IAsyncResult ar)
+        {
+            var l = (HttpListener)ar.AsyncState;
+            HttpListenerContext ctx;
+            try { ctx = l.EndGetContext(ar); }
+            catch { return; }
+            try { l.BeginGetContext(OnContext, l); } catch { }
+            try
+            {
+                string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                var headers = new Dictionary<string, string> { ["X-Session-Token"] = ctx.Request.Headers["X-Session-Token"] };
+                (int status, string text) answer;
+                lock (gate) answer = Handle(ctx.Request.HttpMethod, ctx.Request.RawUrl, body, headers);
+                byte[] bytes = Encoding.UTF8.GetBytes(answer.text);
+                ctx.Response.StatusCode = answer.status;
+                ctx.Response.ContentType = "application/json";
+                if (answer.status == 401) ctx.Response.Headers["Cache-Control"] = "no-store";
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            }
+            catch { try { ctx.Response.Abort(); } catch { } }
+        }
+
+        private (int, string) Handle(string method, string rawUrl, string body, Dictionary<string, string> headers)
+        {
+            string path = rawUrl, query = "";
+            int q = rawUrl.IndexOf('?');
+            if (q >= 0) { path = rawUrl.Substring(0, q); query = rawUrl.Substring(q + 1); }
+            var args = query.Split('&', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split('=', 2))
+                .ToDictionary(p => Uri.UnescapeDataString(p[0]), p => p.Length > 1 ? Uri.UnescapeDataString(p[1]) : "");
+            if (method == "POST") Received.Add(new Request { Method = method, Path = path, Body = body });
+            JsonObject json = null;
+            if (!string.IsNullOrEmpty(body)) { try { json = JsonNode.Parse(body) as JsonObject; } catch { } }
+            string[] seg = path.Trim('/').Split('/');
+            if (seg.Length < 3 || seg[0] != "api" || seg[1] != "v1") return (404, Detail("Not found"));
+            string route = string.Join("/", seg.Skip(2));
+
+            if (route == "mod-version")
+                return (200, new JsonObject { ["version"] = ModVersion, ["read_gate"] = ReadGateMode, ["read_gate_open"] = new JsonArray() }.ToJsonString());
+            if (route == "session" && method == "POST")
+            {
+                string sid = Str(json, "steam_id");
+                if (sid.Length == 0 || Str(json, "ticket").Length == 0) return (400, Detail("A Steam ticket is required"));
+                string token = Guid.NewGuid().ToString("N");
+                sessions[token] = sid;
+                return (200, new JsonObject { ["token"] = token, ["steam_id"] = sid }.ToJsonString());
+            }
+            headers.TryGetValue("X-Session-Token", out string tok);
+            if (tok == null || !sessions.TryGetValue(tok, out string me))
+                return (401, Detail("player_session_required"));
+
+            if (seg.Length >= 4 && seg[2] == "queue") return Queue(method, seg, json, args, me);
+            if (seg.Length == 6 && seg[2] == "team-series" && seg[4] == "spawn-confirm")
+                return (200, "{\"ok\":true}");
+            if (seg.Length == 4 && seg[2] == "i18n")
+            {
+                if (!I18nPacks.TryGetValue(seg[3], out var pack)) return (404, Detail("No pack for this language"));
+                var o = new JsonObject();
+                foreach (var kv in pack) o[kv.Key] = kv.Value;
+                return (200, o.ToJsonString());
+            }
+            if (route == "items" && method == "GET")
+            {
+                string sid = args.TryGetValue("steam_id", out string s) ? s : me;
+                var list = new JsonArray();
+                foreach (Item i in Items)
+                    list.Add(new JsonObject { ["sku"] = i.Sku, ["item_id"] = i.ItemId, ["name"] = i.Name, ["price"] = i.Price, ["owned"] = Owned(sid).Contains(i.Sku) });
+                return (200, new JsonObject { ["balance"] = Balance(sid), ["items"] = list }.ToJsonString());
+            }
+            if (seg.Length == 5 && seg[2] == "items" && seg[4] == "purchase" && method == "POST")
+            {
+                Item item = Items.FirstOrDefault(i => i.Sku == seg[3]);
+                if (item == null) return (404, Detail("Item not found"));
+                if (json?["price"] != null && (int)json["price"] != item.Price) return (409, "{\"error\":\"price_changed\"}");
+                if (Owned(me).Contains(item.Sku)) return (409, Detail("Already owned"));
+                if (Balance(me) < item.Price) return (402, Detail("Insufficient gold"));
+                balance[me] = Balance(me) - item.Price;
+                Owned(me).Add(item.Sku);
+                return (200, new JsonObject { ["balance"] = balance[me] }.ToJsonString());
+            }
+            if (seg.Length == 5 && seg[2] == "players")
+            {
+                switch (seg[4])
+                {
+                    case "stats": return (200, new JsonObject { ["steam_id"] = seg[3], ["rating"] = 1000, ["wins"] = 0, ["losses"] = 0 }.ToJsonString());
+                    case "matches": return (200, "{\"matches\":[]}");
+                    case "blocked": return (200, "{\"blocked\":[]}");
+                    case "admin": return (200, "{\"admin\":false}");
+                }
+            }
+            if (route == "chat" && method == "POST")
+            {
+                string text = Str(json, "text");
+                if (json?["quick_id"] != null)
+                {
+                    int id = (int)json["quick_id"];
+                    if (id < 0 || id >= QuickPhrases.Count) return (400, Detail("Unknown quick chat"));
+                    text = QuickPhrases[id];
+                }
+                if (text.Trim().Length == 0) return (400, Detail("Message can't be empty"));
+                var m = new JsonObject { ["id"] = chat.Count + 1, ["steam_id"] = me, ["name"] = Str(json, "name"), ["locale"] = Str(json, "locale"), ["text"] = text };
+                chat.Add(m);
+                return (200, new JsonObject { ["id"] = chat.Count }.ToJsonString());
+            }
+            if (route == "chat" && method == "GET")
+            {
+                int after = args.TryGetValue("after", out string a) && int.TryParse(a, out int n) ? n : 0;
+                string locale = args.TryGetValue("locale", out string lc) ? lc : "";
+                var list = new JsonArray();
+                foreach (JsonObject m in chat)
+                    if ((int)m["id"] > after && Str(m, "locale") == locale) list.Add(m.DeepClone());
+                return (200, new JsonObject { ["messages"] = list }.ToJsonString());
+            }
+            if (method == "POST") return (200, "{\"ok\":true}");
+            return (404, Detail("Not found"));
+        }
+
+        // Queues pair their players into one room as soon as enough are queued: two for ranked,
+        // four for teams, three for one-against-two, the lobby size for FFA.
+        private (int, string) Queue(string method, string[] seg, JsonObject json, Dictionary<string, string> args, string me)
+        {
+            string mode = seg[3];
+            int size = mode == "ranked" ? 2 : mode == "team" ? 4 : mode == "ovt" ? 3 : mode == "ffa" ? FfaLobbySize : 0;
+            if (size == 0) return (404, Detail("Unknown queue"));
+            if (!queues.TryGetValue(mode, out var queue)) queues[mode] = queue = new List<string>();
+            string sid = Str(json, "steam_id");
+            if (sid.Length == 0) sid = args.TryGetValue("steam_id", out string s) && s.Length > 0 ? s : me;
+            string action = seg.Length > 4 ? seg[4] : "";
+            if (method == "POST" && action == "join")
+            {
+                assigned.Remove((mode, sid));
+                if (!queue.Contains(sid)) queue.Add(sid);
+                if (queue.Count >= size)
+                {
+                    string room = mode + "_" + (++rooms) + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+                    for (int i = 0; i < size; i++)
+                        assigned[(mode, queue[i])] = new Assignment { Room = room, Region = Region, Slot = i, SeriesId = mode == "team" ? "series_" + rooms : "" };
+                    queue.RemoveRange(0, size);
+                }
+                return (200, "{\"status\":\"queued\"}");
+            }
+            if (method == "POST" && action == "leave")
+            {
+                queue.Remove(sid);
+                // An empty id leaves for the whole lobby the caller was placed in.
+                if (Str(json, "steam_id").Length == 0 && assigned.TryGetValue((mode, sid), out var mine))
+                    foreach (var key in assigned.Where(k => k.Value.Room == mine.Room).Select(k => k.Key).ToList()) assigned.Remove(key);
+                assigned.Remove((mode, sid));
+                return (200, "{\"status\":\"left\"}");
+            }
+            if (method == "GET" && action == "count") return (200, new JsonObject { ["count"] = queue.Count }.ToJsonString());
+            if (method == "GET" && action == "")
+            {
+                var o = new JsonObject { ["queued"] = queue.Count, ["max_players"] = size, ["region_guard"] = false, ["extra_pick"] = false };
+                if (assigned.TryGetValue((mode, sid), out var a))
+                {
+                    o["status"] = "matched"; o["room"] = a.Room; o["region"] = a.Region; o["slot"] = a.Slot; o["series_id"] = a.SeriesId;
+                }
+                else o["status"] = queue.Contains(sid) ? "queued" : "idle";
+                return (200, o.ToJsonString());
+            }
+            return (404, Detail("Not found"));
+        }
+
+        private int Balance(string sid) => balance.TryGetValue(sid, out int b) ? b : 0;
+
+        private HashSet<string> Owned(string sid)
+        {
+            if (!owned.TryGetValue(sid, out var set)) owned[sid] = set = new HashSet<string>();
+            return set;
+        }
+
+        private static string Str(JsonObject o, string key)
+        {
+            try { return o?[key]?.GetValue<string>() ?? ""; } catch { return ""; }
+        }
+
+        private static string Detail(string d) => new JsonObject { ["detail"] = d }.ToJsonString();
+    }
+}
