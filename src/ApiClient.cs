@@ -325,25 +325,32 @@ namespace CompetitiveRounds
             Get("/api/v1/queue/" + q.Mode + "?steam_id=" + Uri.EscapeDataString(steamId), (status, body) =>
             {
                 q.InFlight = false;
-                if (status != 200 || !q.Polling) return;
-                ServerJoinRegionGuard = ExtractJsonBool(body, "region_guard");
-                string state = ExtractJsonString(body, "status") ?? "";
-                if (q == Ovt) { OvtQueueStatus = state; OvtSoloExtraPick = ExtractJsonBool(body, "extra_pick"); }
-                if (q == Ffa) { FfaQueueStatus = state; FfaLobbyMaxPlayers = ExtractJsonInt(body, "max_players", FfaLobbyMaxPlayers); }
-                if (state != "matched") return;
-                string room = ExtractJsonString(body, "room");
-                if (string.IsNullOrEmpty(room)) return;
-                string region = ExtractJsonString(body, "region") ?? "";
-                int slot = ExtractJsonInt(body, "slot", -1);
-                q.Polling = false;
-                if (!string.IsNullOrEmpty(region)) { RoomRegions[room] = region; _lastRegion = region; }
-                if (q == Team) { Plugin.Pending2v2Slot = slot; ActiveTeamSeriesId = ExtractJsonString(body, "series_id"); }
-                if (q == Ovt) Plugin.PendingOvtSlot = slot;
-                if (q == Ffa) { Plugin.PendingFfaSlot = slot; Plugin.PendingFfaCount = FfaLobbyMaxPlayers; }
-                Plugin.SetPendingRoom(room, region, true);
-                Plugin.Log.LogInfo("[QUEUE] " + q.Mode + " matched: room " + room + " region " + (region.Length == 0 ? "-" : region) + " slot " + slot);
-                CompetitiveUI.ShowNotification(I18n.Tr("Match found!"), Color.green, 5f);
+                OnPollAnswer(q, status, body);
             });
+        }
+
+        // An answer that comes back after its queue was left is dropped: it must not place the
+        // player in a room.
+        private static void OnPollAnswer(Queue q, long status, string body)
+        {
+            if (status != 200 || !q.Polling) return;
+            ServerJoinRegionGuard = ExtractJsonBool(body, "region_guard");
+            string state = ExtractJsonString(body, "status") ?? "";
+            if (q == Ovt) { OvtQueueStatus = state; OvtSoloExtraPick = ExtractJsonBool(body, "extra_pick"); }
+            if (q == Ffa) { FfaQueueStatus = state; FfaLobbyMaxPlayers = ExtractJsonInt(body, "max_players", FfaLobbyMaxPlayers); }
+            if (state != "matched") return;
+            string room = ExtractJsonString(body, "room");
+            if (string.IsNullOrEmpty(room)) return;
+            string region = ExtractJsonString(body, "region") ?? "";
+            int slot = ExtractJsonInt(body, "slot", -1);
+            q.Polling = false;
+            if (!string.IsNullOrEmpty(region)) { RoomRegions[room] = region; _lastRegion = region; }
+            if (q == Team) { Plugin.Pending2v2Slot = slot; ActiveTeamSeriesId = ExtractJsonString(body, "series_id"); }
+            if (q == Ovt) Plugin.PendingOvtSlot = slot;
+            if (q == Ffa) { Plugin.PendingFfaSlot = slot; Plugin.PendingFfaCount = FfaLobbyMaxPlayers; }
+            Plugin.SetPendingRoom(room, region, true);
+            Plugin.Log.LogInfo("[QUEUE] " + q.Mode + " matched: room " + room + " region " + (region.Length == 0 ? "-" : region) + " slot " + slot);
+            CompetitiveUI.ShowNotification(I18n.Tr("Match found!"), Color.green, 5f);
         }
 
         internal static void UpdateQueueCount() => Count(Ranked, n => QueueCount = n);
@@ -437,6 +444,59 @@ namespace CompetitiveRounds
                 _lastRegion = region;
                 if (!string.IsNullOrEmpty(room)) RoomRegions[room] = region;
             });
+        }
+
+        // === Test levers (the behaviour's open-tab tick runs them, on the broadcast identity) ===
+
+        private static string _lastQueueReport;
+        private static string _lastStaleToken;
+
+        // A new lever value logs the queues' state once; the value at startup is only recorded.
+        internal static void TickTestQueueReport()
+        {
+            if (!LeverChanged(Plugin.BroadcastTestQueueReport, ref _lastQueueReport)) return;
+            Plugin.Log.LogInfo("[QUEUE] report: ranked=" + Ranked.Polling + " team=" + Team.Polling + " ovt=" + Ovt.Polling + "/" + OvtQueueStatus
+                + " ffa=" + Ffa.Polling + "/" + FfaQueueStatus + " counts=" + QueueCount + "/" + TeamQueueCount
+                + " pending=" + (Plugin.PendingRankedRoom ?? "-") + " outbox=" + Outbox.Count);
+        }
+
+        // A new lever value swaps the session for one the server never gave, so the next request
+        // takes the refused-session path.
+        internal static void TickTestStaleToken()
+        {
+            if (!LeverChanged(Plugin.BroadcastTestStaleToken, ref _lastStaleToken)) return;
+            SteamAuth.DevStaleToken();
+            Plugin.Log.LogInfo("[API] test lever: session token made stale");
+        }
+
+        private static bool LeverChanged(BepInEx.Configuration.ConfigEntry<string> lever, ref string last)
+        {
+            if (lever == null) return false;
+            string v = (lever.Value ?? "").Trim();
+            if (last == null) { last = v; return false; }
+            if (v == last) return false;
+            last = v;
+            return v.Length > 0;
+        }
+
+        // Sentinel: a ranked poll answer arriving after the queue was left is dropped, and the
+        // same answer while polling is taken; the pending state is put back afterwards.
+        internal static void DevHeartbeatAbortSentinelTest()
+        {
+            string room = Plugin.PendingRankedRoom, region = Plugin.PendingRankedRegion;
+            bool polling = Ranked.Polling;
+            const string answer = "{\"status\":\"matched\",\"room\":\"sentinel_room\",\"region\":\"eu\",\"slot\":0}";
+            Ranked.Polling = false;
+            OnPollAnswer(Ranked, 200, answer);
+            bool dropped = Plugin.PendingRankedRoom == room;
+            Ranked.Polling = true;
+            OnPollAnswer(Ranked, 200, answer);
+            bool taken = Plugin.PendingRankedRoom == "sentinel_room";
+            Ranked.Polling = polling;
+            RoomRegions.Remove("sentinel_room");
+            if (room == null) Plugin.ClearPendingRoom();
+            else Plugin.SetPendingRoom(room, region, false);
+            Plugin.Log.LogInfo("[HEARTBEAT-ABORT-SENTINEL] " + (dropped && taken ? "PASS" : "FAIL") + " left-answer dropped=" + dropped + " live-answer taken=" + taken);
         }
 
         // === Player data ===

@@ -69,6 +69,8 @@ namespace CompetitiveRounds
         internal static ConfigEntry<bool> AutoLogUploadEnabled;
         internal static ConfigEntry<string> ApiBaseUrl;
         internal static ConfigEntry<bool> RankedEnabled;
+        internal static ConfigEntry<string> BroadcastTestQueueReport;
+        internal static ConfigEntry<string> BroadcastTestStaleToken;
 
         // The room a queue assigned (with its region and this player's seat) until it is joined.
         internal static string PendingRankedRoom { get; private set; }
@@ -210,6 +212,8 @@ namespace CompetitiveRounds
             DataConsent = config.Bind("Privacy", "DataConsent", false, "Your consent to send match data; ranked and chat need it.");
             ApiBaseUrl = config.Bind("Api", "ApiBaseUrl", "", "The mod's web API server, as scheme://host[:port]; empty: none.");
             RankedEnabled = config.Bind("Api", "RankedEnabled", true, "Stand in the ranked queue (needs data consent).");
+            BroadcastTestQueueReport = config.Bind("Test", "BroadcastTestQueueReport", "", "Test lever: a new value logs the queues' state.");
+            BroadcastTestStaleToken = config.Bind("Test", "BroadcastTestStaleToken", "", "Test lever: a new value makes the session token stale.");
             AutoLogUploadEnabled = config.Bind("Privacy", "AutoLogUpload", false, "Send your logs when you leave a room, as the report form would.");
         }
 

@@ -28,6 +28,12 @@ namespace CompetitiveRounds
             _retryAt = 0f;
         }
 
+        // Test lever: a token the server never gave.
+        internal static void DevStaleToken()
+        {
+            SessionToken = "stale-" + Guid.NewGuid().ToString("N");
+        }
+
         // Signs in when there is no session, at most once every ten seconds after a failure.
         internal static void MaybeRefresh()
         {

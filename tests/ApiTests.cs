@@ -166,6 +166,35 @@ namespace CompetitiveRounds.Tests
         }
 
         [Fact]
+        public void TheStaleTokenLeverEndsInANewSessionAndTheGateReleasedByTheModePoll()
+        {
+            SignedIn();
+            ApiClient.TickTestStaleToken();
+            Plugin.BroadcastTestStaleToken.Value = "now";
+            try
+            {
+                ApiClient.TickTestStaleToken();
+                Assert.StartsWith("stale-", SteamAuth.SessionToken);
+                ApiClient.FetchPlayerStats(Me);
+                Until(() => SteamAuth.SessionToken != null && !SteamAuth.SessionToken.StartsWith("stale-"));
+                Assert.Equal(Server.SessionOf(Me), SteamAuth.SessionToken);
+                Assert.Contains("[API] player_session_required on /api/v1/players/" + Me + "/stats", Host.Log);
+                Until(() => !ReadGateRules.Current.Enforcing);
+            }
+            finally { Plugin.BroadcastTestStaleToken.Value = ""; }
+        }
+
+        [Fact]
+        public void TheHeartbeatAbortSentinelPasses()
+        {
+            SignedIn();
+            ApiClient.DevHeartbeatAbortSentinelTest();
+            Assert.Contains("[HEARTBEAT-ABORT-SENTINEL] PASS", Host.Log);
+            Assert.Null(Plugin.PendingRankedRoom);
+            Settle();
+        }
+
+        [Fact]
         public void ReadGateHoldsRetriesAndResessionsByTheRules()
         {
             var gate = new ReadGateRules();

@@ -46,7 +46,8 @@ namespace CompetitiveRounds.Tests
             EngineLoop.Run(1f);
             enemy.data.healthHandler.TakeDamage(new Vector2(25f, 0f), default(Vector2), null, null);
             EngineLoop.Run(0.5f);
-            Assert.All(GUI.Drawn, d => Assert.StartsWith("FPS ", d.text));
+            // Toasts of other parts may be up (an avatar switch for the unmodded enemy); no number is.
+            Assert.DoesNotContain(GUI.Drawn, d => d.text == "-25");
         }
 
         [Fact]

@@ -107,7 +107,7 @@ namespace CompetitiveRounds.ApiServer
 
         public string SessionOf(string steamId)
         {
-            lock (gate) return sessions.FirstOrDefault(s => s.Value == steamId).Key;
+            lock (gate) return sessions.LastOrDefault(s => s.Value == steamId).Key;
         }
 
         // Another client's call, as it would reach the server over HTTP.
