@@ -181,7 +181,7 @@ namespace CompetitiveRounds
             if (Outbox.Count == 0 || _outboxSending || Time.realtimeSinceStartup < _nextOutboxAt) return;
             Pending p = Outbox[0];
             _outboxSending = true;
-            Plugin.Instance.StartCoroutine(Exchange(p.Method, p.Path, p.Body, (status, text) =>
+            Send(p.Method, p.Path, p.Body, (status, text) =>
             {
                 _outboxSending = false;
                 if (status == 0)
@@ -192,7 +192,7 @@ namespace CompetitiveRounds
                 Outbox.Remove(p);
                 Plugin.Log.LogInfo("[API] outbox sent " + p.Method + " " + p.Path + " -> " + status + " (" + Outbox.Count + " left)");
                 p.Done?.Invoke(status, text);
-            }, false));
+            }, false);
         }
 
         // === Read gate mode and the secure route ===
@@ -284,6 +284,7 @@ namespace CompetitiveRounds
             internal float NextPollAt;
             internal float NextCountAt;
             internal Queue(string mode) { Mode = mode; }
+            internal string Path => "/api/v1/queue/" + Mode;
         }
 
         private static readonly Queue Ranked = new Queue("ranked");
@@ -309,7 +310,7 @@ namespace CompetitiveRounds
             Ranked.Polling = enabled;
             Ranked.NextPollAt = Time.realtimeSinceStartup + PollSeconds;
             Plugin.Log.LogInfo("[QUEUE] ranked " + (enabled ? "on" : "off") + " for " + steamId);
-            PostDurable("/api/v1/queue/ranked/" + (enabled ? "join" : "leave"), SteamBody(steamId, null));
+            PostDurable(Ranked.Path + (enabled ? "/join" : "/leave"), SteamBody(steamId, null));
         }
 
         internal static void UpdateQueuePoll(string steamId) => Poll(Ranked, steamId, false);
@@ -322,7 +323,7 @@ namespace CompetitiveRounds
             if (q.InFlight || string.IsNullOrEmpty(steamId) || (!force && Time.realtimeSinceStartup < q.NextPollAt)) return;
             q.InFlight = true;
             q.NextPollAt = Time.realtimeSinceStartup + PollSeconds;
-            Get("/api/v1/queue/" + q.Mode + "?steam_id=" + Uri.EscapeDataString(steamId), (status, body) =>
+            Get(q.Path + "?steam_id=" + Uri.EscapeDataString(steamId), (status, body) =>
             {
                 q.InFlight = false;
                 OnPollAnswer(q, status, body);
@@ -344,7 +345,7 @@ namespace CompetitiveRounds
             string region = ExtractJsonString(body, "region") ?? "";
             int slot = ExtractJsonInt(body, "slot", -1);
             q.Polling = false;
-            if (!string.IsNullOrEmpty(region)) { RoomRegions[room] = region; _lastRegion = region; }
+            NoteRegion(room, region);
             if (q == Team) { Plugin.Pending2v2Slot = slot; ActiveTeamSeriesId = ExtractJsonString(body, "series_id"); }
             if (q == Ovt) Plugin.PendingOvtSlot = slot;
             if (q == Ffa) { Plugin.PendingFfaSlot = slot; Plugin.PendingFfaCount = FfaLobbyMaxPlayers; }
@@ -360,7 +361,7 @@ namespace CompetitiveRounds
         {
             if (Time.realtimeSinceStartup < q.NextCountAt) return;
             q.NextCountAt = Time.realtimeSinceStartup + CountSeconds;
-            Get("/api/v1/queue/" + q.Mode + "/count", (status, body) =>
+            Get(q.Path + "/count", (status, body) =>
             {
                 if (status == 200) set(ExtractJsonInt(body, "count", 0));
             });
@@ -370,26 +371,28 @@ namespace CompetitiveRounds
         // into the queue when the room is left (TickLeaveRecovery).
         internal static void LeaveQueue(string steamId)
         {
-            Ranked.Polling = false;
-            Team.Polling = false;
             _leftForRoom = Plugin.RankedEnabled.Value;
-            PostDurable("/api/v1/queue/ranked/leave", SteamBody(steamId, "joined"));
-            PostDurable("/api/v1/queue/team/leave", SteamBody(steamId, "joined"));
+            Leave(Ranked, steamId, "joined");
+            Leave(Team, steamId, "joined");
         }
 
         // An empty id leaves for the whole lobby this player was placed in.
         internal static void OvtLeaveQueue(string steamId)
         {
-            Ovt.Polling = false;
             OvtQueueStatus = "";
-            PostDurable("/api/v1/queue/ovt/leave", SteamBody(steamId, null));
+            Leave(Ovt, steamId, null);
         }
 
         internal static void FfaLeaveQueue(string steamId, string reason)
         {
-            Ffa.Polling = false;
             FfaQueueStatus = "";
-            PostDurable("/api/v1/queue/ffa/leave", SteamBody(steamId, reason));
+            Leave(Ffa, steamId, reason);
+        }
+
+        private static void Leave(Queue q, string steamId, string reason)
+        {
+            q.Polling = false;
+            PostDurable(q.Path + "/leave", SteamBody(steamId, reason));
         }
 
         private static bool _leftForRoom;
@@ -436,14 +439,17 @@ namespace CompetitiveRounds
         {
             string sid = MatchTracker.LocalSteamId;
             if (string.IsNullOrEmpty(sid)) return;
-            Get("/api/v1/queue/ranked?steam_id=" + Uri.EscapeDataString(sid), (status, body) =>
+            Get(Ranked.Path + "?steam_id=" + Uri.EscapeDataString(sid), (status, body) =>
             {
-                string room = ExtractJsonString(body, "room");
-                string region = ExtractJsonString(body, "region");
-                if (status != 200 || string.IsNullOrEmpty(region)) return;
-                _lastRegion = region;
-                if (!string.IsNullOrEmpty(room)) RoomRegions[room] = region;
+                if (status == 200) NoteRegion(ExtractJsonString(body, "room"), ExtractJsonString(body, "region"));
             });
+        }
+
+        private static void NoteRegion(string room, string region)
+        {
+            if (string.IsNullOrEmpty(region)) return;
+            _lastRegion = region;
+            if (!string.IsNullOrEmpty(room)) RoomRegions[room] = region;
         }
 
         // === Test levers (the behaviour's open-tab tick runs them, on the broadcast identity) ===

@@ -141,7 +141,9 @@ namespace CompetitiveRounds
         {
             try { ApiClient.OutboxTick(); } catch { }
             try { ApiClient.SecureRouteTick(); } catch { }
-            string sid = GameStateWatcher.LocalSteamId;
+            // The Steam id is read only while something waits for it.
+            bool polling = ApiClient.IsQueuePolling || ApiClient.IsTeamQueuePolling;
+            string sid = !_steamInitDone || polling ? GameStateWatcher.LocalSteamId : null;
             if (!_steamInitDone && !string.IsNullOrEmpty(sid))
             {
                 _steamInitDone = true;
