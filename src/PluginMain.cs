@@ -119,8 +119,8 @@ namespace CompetitiveRounds
         }
 
         // The main-menu entry, the game's labels in the mod's language, the overlay (F5 or
-        // keybind 0) and its idle close, the avatar rings and restoration, the popup-face retry
-        // and the game state, every frame, as the host behaviour will run them.
+        // keybind 0) and its idle close, the avatar rings and restoration, the popup-face retry,
+        // the game state and the poison sync, every frame, as the host behaviour will run them.
         private void Update()
         {
             try { MainMenuInjector.TryInject(); } catch { }
@@ -134,6 +134,7 @@ namespace CompetitiveRounds
             try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
             TickApi();
+            try { PoisonSync.Hook(); PoisonSync.Tick(); } catch { }
         }
 
         // The API client's upkeep and the Steam one-shot, as the host behaviour will run them.

@@ -47,6 +47,7 @@ namespace CompetitiveRounds.Tests
             data.healthHandler = go.AddComponent<HealthHandler>();
             data.block = go.AddComponent<Block>();
             data.stats = go.AddComponent<CharacterStatModifiers>();
+            go.AddComponent<DamageOverTime>();
             var arm = new GameObject("Gun");
             arm.transform.parent = go.transform;
             data.weaponHandler = arm.AddComponent<WeaponHandler>();

@@ -146,7 +146,7 @@ public class ChildRPC : MonoBehaviour
     public Dictionary<string, Action> childRPCs = new Dictionary<string, Action>();
 }
 
-public class HealthHandler : MonoBehaviour
+public partial class HealthHandler : MonoBehaviour
 {
     public CharacterData data;
     public int forcesTaken;
@@ -252,7 +252,7 @@ public class Gun : MonoBehaviour
     }
 }
 
-public class ProjectileHit : MonoBehaviour
+public partial class ProjectileHit : MonoBehaviour
 {
     public Player ownPlayer;
     public float damage = 55f;
@@ -269,6 +269,9 @@ public class ProjectileHit : MonoBehaviour
         PhotonView hit = viewID == -1 ? null : PhotonNetwork.GetPhotonView(viewID);
         if (hit != null && !wasBlocked)
             hit.GetComponent<HealthHandler>().TakeDamage(new Vector2(damage, 0f), hitPoint, gameObject, ownPlayer);
+        if (hit != null)
+            foreach (RayHitPoison effect in GetComponentsInChildren<RayHitPoison>(false))
+                effect.DoHitEffect(new HitInfo { transform = hit.transform, point = hitPoint, normal = hitNormal });
         Destroy(gameObject);
     }
 }

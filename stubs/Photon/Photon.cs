@@ -162,12 +162,18 @@ namespace Photon.Pun
         public bool IsMine => PhotonNetwork.OfflineMode || (Owner == null ? PhotonNetwork.IsMasterClient : Owner.IsLocal);
 
         // The named method runs on this view's components when this client is among the targets;
-        // the other clients are not in this process.
+        // the other clients are not in this process, so what goes to them is kept in PhotonHost.Sent.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
+            PhotonHost.Sent.Add(new PhotonHost.SentRpc { View = ViewID, Method = methodName, To = 0, Args = parameters });
             if (target == RpcTarget.Others) return;
-            foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
-                mb.GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.Invoke(mb, parameters);
+            PhotonNetwork.ExecuteRpc(PhotonNetwork.RpcEvent(ViewID, methodName, parameters), PhotonNetwork.LocalPlayer);
+        }
+
+        public void RPC(string methodName, Player targetPlayer, params object[] parameters)
+        {
+            if (targetPlayer.IsLocal) PhotonNetwork.ExecuteRpc(PhotonNetwork.RpcEvent(ViewID, methodName, parameters), targetPlayer);
+            else PhotonHost.Sent.Add(new PhotonHost.SentRpc { View = ViewID, Method = methodName, To = targetPlayer.ActorNumber, Args = parameters });
         }
 
         private void OnDestroy()
@@ -194,6 +200,35 @@ namespace Photon.Pun
         {
             get => LocalPlayer.NickName;
             set => LocalPlayer.NickName = value;
+        }
+
+        // The stand-in's server clock: the engine's game time in milliseconds.
+        public static int ServerTimestamp => (int)(Time.time * 1000f);
+
+        // An RPC as it travels: key 0 the view, 2 the server timestamp, 3 the method, 4 its arguments.
+        internal static Hashtable RpcEvent(int viewId, string method, object[] args) =>
+            new Hashtable { { (byte)0, viewId }, { (byte)2, ServerTimestamp }, { (byte)3, method }, { (byte)4, args ?? new object[0] } };
+
+        // Runs an arriving RPC on its view's components; a method whose last parameter is a
+        // PhotonMessageInfo gets the sender, and missing optional arguments take their defaults.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static void ExecuteRpc(Hashtable rpcData, Player sender)
+        {
+            PhotonView view = GetPhotonView((int)rpcData[(byte)0]);
+            if (view == null) return;
+            var args = (object[])rpcData[(byte)4];
+            foreach (MonoBehaviour mb in view.GetComponents<MonoBehaviour>())
+            {
+                var m = mb.GetType().GetMethod((string)rpcData[(byte)3], System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (m == null) continue;
+                var ps = m.GetParameters();
+                var call = new object[ps.Length];
+                for (int i = 0; i < ps.Length; i++)
+                    call[i] = ps[i].ParameterType == typeof(PhotonMessageInfo)
+                        ? new PhotonMessageInfo { Sender = sender, SentServerTimestamp = (int)rpcData[(byte)2], photonView = view }
+                        : i < args.Length ? args[i] : ps[i].DefaultValue;
+                m.Invoke(mb, call);
+            }
         }
 
         public static PhotonView GetPhotonView(int viewID) => views.TryGetValue(viewID, out PhotonView v) && v != null ? v : null;
@@ -224,9 +259,31 @@ namespace Photon.Pun
         }
     }
 
+    public struct PhotonMessageInfo
+    {
+        public Player Sender;
+        public int SentServerTimestamp;
+        public PhotonView photonView;
+    }
+
     // The server's and the other clients' side, which the example host and the tests drive.
     public static class PhotonHost
     {
+        // An RPC that left this client for the others (To 0) or for one actor.
+        public class SentRpc
+        {
+            public int View;
+            public string Method;
+            public int To;
+            public object[] Args;
+        }
+
+        public static readonly List<SentRpc> Sent = new List<SentRpc>();
+
+        // Another client's RPC arriving on a view, stamped now.
+        public static void Deliver(Player sender, int viewId, string method, params object[] args) =>
+            PhotonNetwork.ExecuteRpc(PhotonNetwork.RpcEvent(viewId, method, args), sender);
+
         // The local client joins (or creates) a room and is its master client.
         public static Room EnterRoom(string name, Hashtable roomProperties = null, int localActor = 1)
         {
