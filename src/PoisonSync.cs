@@ -92,8 +92,18 @@ namespace CompetitiveRounds
             if (_on) foreach (int view in Ledger.ViewsWithPending()) Ledger.Fill(view, true, Apply);
             Claims.FlushRate(now, false);
             DrainClaimLines();
+            DrainLateSilences();
+        }
+
+        // Claims unanswered past the silence time; at a point's end, every one still open.
+        internal static void DrainLateSilences() { Silences(SilenceMs); }
+        internal static void ReportUnansweredSilences() { Silences(0); }
+
+        private static void Silences(long olderThanMs)
+        {
+            long now = NowMs;
             foreach (Armed a in new List<Armed>(Arms.Values))
-                if (now - a.SentMs >= SilenceMs)
+                if (now - a.SentMs >= olderThanMs)
                 {
                     Arms.Remove(PoisonLedgerCore.Key(a.Victim, a.Proj));
                     V3("silence c=" + ClaimLine.N(a.ClaimId) + " proj=" + ClaimLine.N(a.Proj) + " victim=" + ClaimLine.N(a.Victim)
