@@ -109,6 +109,22 @@ namespace CompetitiveRounds
             Plugin.Log.LogInfo("[UI] compare metric " + metric + ": no compare tab in this build");
         }
 
+        // The idle showcase drives the overlay while it owns it; a lever or the player takes it
+        // back, and the showcase stops at its next view.
+        internal static bool ShowcaseOwned { get; private set; }
+
+        internal static void TakeShowcaseOwnership()
+        {
+            ShowcaseOwned = true;
+        }
+
+        internal static void ReleaseShowcaseOwnership()
+        {
+            if (!ShowcaseOwned) return;
+            ShowcaseOwned = false;
+            Plugin.Log.LogInfo("[SHOWCASE] overlay ownership released");
+        }
+
         // Test lever: presses a button of the open view by name (a row key, a sub-tab home,
         // "reset" or "close") and says what it did.
         internal static string DevPressButton(string button)

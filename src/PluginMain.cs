@@ -133,6 +133,9 @@ namespace CompetitiveRounds
             try { AvatarDefaults.Tick(); } catch { }
             try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
+            // The dances and the portraits they warm.
+            try { PortraitRender.DanceWarmTick(); } catch { }
+            try { DanceEmotes.Hook(); DanceEmotes.Tick(); } catch { }
             TickApi();
         }
 
