@@ -44,6 +44,8 @@ namespace CompetitiveRounds
         private static string _offWhy = "no-activation";
         private static string _offered;
         private static int _aid, _effectToken, _hitDepth, _claimStart, _summarySeq;
+        // A damage over time that no poison effect started gets a stream of its own (negative).
+        private static int _ownStreams;
         private static long _rosterChangedMs;
         private static int _contained;
         private static ClaimFacts _facts;
@@ -240,7 +242,7 @@ namespace CompetitiveRounds
                 Lethal = lethal,
                 Source = (byte)damageSource,
             };
-            return Stream(dot, data, view.ViewID, fx != null ? fx.Stream : -(++_summarySeq), fx != null ? fx.Arm : 0, ticks, interval, p);
+            return Stream(dot, data, view.ViewID, fx != null ? fx.Stream : -(++_ownStreams), fx != null ? fx.Arm : 0, ticks, interval, p);
         }
 
         private static IEnumerator Stream(DamageOverTime dot, CharacterData data, int view, int stream, int arm, int ticks, float interval, Payload p)
