@@ -556,6 +556,7 @@ namespace CompetitiveRounds
                 CachedShopItems = items;
                 ShopBalance = ExtractJsonInt(body, "balance", 0);
                 Plugin.Log.LogInfo("[SHOP] " + items.Count + " items, balance " + ShopBalance);
+                NativeUI.MarkDirty();
             });
         }
 
@@ -572,6 +573,121 @@ namespace CompetitiveRounds
                 else if (ServerTextRules.Read(resp)?.Error == "price_changed") resp = "price_changed";
                 else NativeUI.SetShopStatus(NativeUI.TrShopRefusal(resp) ?? resp);
                 Plugin.Log.LogInfo("[SHOP] purchase " + sku + (ok ? " done" : " refused: " + resp));
+                done?.Invoke(ok, resp);
+            });
+        }
+
+        // === Title ladders ===
+
+        // The player's ladders as the server last answered, and why there is none: null while
+        // the answer is awaited, "route" (the server lacks the route), "empty" (no ladder),
+        // "parse" (the answer did not read), anything else for no answer.
+        internal static TitleLadders CachedTitleLadders { get; private set; }
+        internal static string TitleLaddersError { get; private set; }
+
+        // A shop reopened soon after reads the board it has; a buy or an equip asks again at once.
+        private const float TitleLaddersCooldown = 30f;
+        private static float _titleLaddersAt = float.NegativeInfinity;
+        private static bool _titleLaddersPending;
+
+        internal sealed class TitleLadders
+        {
+            internal List<TitleLadderLine> lines = new List<TitleLadderLine>();
+        }
+
+        internal sealed class TitleLadderLine
+        {
+            internal string line;
+            internal string name;
+            internal string unit;
+            internal string condition;
+            internal int max_tier;
+            internal int games;
+            internal bool has_streak;
+            internal int streak;
+            internal List<TitleLadderRung> rungs = new List<TitleLadderRung>();
+        }
+
+        internal sealed class TitleLadderRung
+        {
+            internal string sku;
+            internal int item_id;
+            internal string name;
+            internal int tier;
+            internal int price;
+            internal int threshold;
+            internal string preview_color;
+            internal bool owned;
+            internal bool active;
+        }
+
+        internal static void FetchTitleLadders(string steamId, bool bypassCooldown = false)
+        {
+            if (!bypassCooldown && (_titleLaddersPending || Time.realtimeSinceStartup - _titleLaddersAt < TitleLaddersCooldown)) return;
+            _titleLaddersPending = true;
+            _titleLaddersAt = Time.realtimeSinceStartup;
+            if (CachedTitleLadders == null) TitleLaddersError = null;
+            Get("/api/v1/title-ladders?steam_id=" + Uri.EscapeDataString(steamId ?? ""), (status, body) =>
+            {
+                _titleLaddersPending = false;
+                TitleLadders board = status == 200 ? ParseTitleLadders(body) : null;
+                if (board != null && board.lines.Count > 0) { CachedTitleLadders = board; TitleLaddersError = null; }
+                else
+                {
+                    TitleLaddersError = status == 404 ? "route" : status != 200 ? "unreachable" : board == null ? "parse" : "empty";
+                    // An answer that reads drops the old board; no answer keeps it.
+                    if (status == 200) CachedTitleLadders = null;
+                }
+                Plugin.Log.LogInfo("[LADDER] board: " + (TitleLaddersError ?? CachedTitleLadders.lines.Count + " lines"));
+                NativeUI.MarkDirty();
+            });
+        }
+
+        // The board from the server's answer; null when it has no list of lines.
+        internal static TitleLadders ParseTitleLadders(string json)
+        {
+            string raw = ExtractJsonRaw(json, "lines");
+            if (raw == null || !raw.TrimStart().StartsWith("[", StringComparison.Ordinal)) return null;
+            var board = new TitleLadders();
+            foreach (string l in SessionReportRules.Elements(raw))
+            {
+                var line = new TitleLadderLine
+                {
+                    line = ExtractJsonString(l, "line"),
+                    name = ExtractJsonString(l, "name"),
+                    unit = ExtractJsonString(l, "unit"),
+                    condition = ExtractJsonString(l, "condition"),
+                    max_tier = ExtractJsonInt(l, "max_tier", 0),
+                    games = ExtractJsonInt(l, "games", 0),
+                    has_streak = ExtractJsonRaw(l, "streak") != null,
+                    streak = ExtractJsonInt(l, "streak", 0),
+                };
+                foreach (string r in JsonArrayItems(l, "rungs"))
+                    line.rungs.Add(new TitleLadderRung
+                    {
+                        sku = ExtractJsonString(r, "sku"),
+                        item_id = ExtractJsonInt(r, "item_id", 0),
+                        name = ExtractJsonString(r, "name"),
+                        tier = ExtractJsonInt(r, "tier", 0),
+                        price = ExtractJsonInt(r, "price", 0),
+                        threshold = ExtractJsonInt(r, "threshold", 0),
+                        preview_color = ExtractJsonString(r, "preview_color"),
+                        owned = ExtractJsonBool(r, "owned"),
+                        active = ExtractJsonBool(r, "active"),
+                    });
+                board.lines.Add(line);
+            }
+            return board;
+        }
+
+        // Wears an owned title; the server keeps which one is worn.
+        internal static void SetActiveTitle(string steamId, int itemId, Action<bool, string> done)
+        {
+            string body = "{\"steam_id\":\"" + JsonEscapeFull(steamId) + "\",\"item_id\":" + itemId.ToString(CultureInfo.InvariantCulture) + "}";
+            Post("/api/v1/titles/active", body, (status, resp) =>
+            {
+                bool ok = status >= 200 && status < 300;
+                Plugin.Log.LogInfo("[LADDER] set active " + itemId + (ok ? " done" : " refused: " + resp));
                 done?.Invoke(ok, resp);
             });
         }

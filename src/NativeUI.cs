@@ -21,6 +21,7 @@ namespace CompetitiveRounds
         internal static bool Dirty { get; private set; }
 
         private static GameObject _root;
+        private static int _tab;
         private static int _subTab;
         private static int _focus;
         private static string _pinned;
@@ -57,7 +58,7 @@ namespace CompetitiveRounds
 
         internal static void Open(int tab)
         {
-            if (tab != SettingsTab)
+            if (tab != SettingsTab && tab != ShopTab)
             {
                 Plugin.Log.LogInfo("[UI] tab " + tab + ": nothing to open in this build");
                 return;
@@ -72,6 +73,8 @@ namespace CompetitiveRounds
                 if (UIFactory.tCanvas != null) _root.AddComponent(UIFactory.tCanvas);
             }
             IsOpen = true;
+            _tab = tab;
+            if (tab == ShopTab) { OpenShop(); return; }
             Rebuild();
             Plugin.Log.LogInfo("[UI] settings opened (" + SettingsModel.SubTabHomes[_subTab] + ")");
         }
@@ -80,6 +83,7 @@ namespace CompetitiveRounds
         {
             if (!IsOpen) return;
             IsOpen = false;
+            if (_tab == ShopTab) TitleLaddersUI.CollapseDropdown();
             Object.Destroy(_root);
             _root = null;
             _shown.Clear();
@@ -129,7 +133,7 @@ namespace CompetitiveRounds
         {
             if (!IsOpen) return;
             SettingsModel.SettingsKey key = ReadKey();
-            if (key != SettingsModel.SettingsKey.None)
+            if (key != SettingsModel.SettingsKey.None && _tab == SettingsTab)
                 SettingsModel.DispatchKey(key, _subTab, SettingsModel.SubTabHomes.Length,
                     SwitchSubTab, MoveFocus, StepFocused, Activate, TogglePin);
             if (Dirty && IsOpen) Rebuild();
@@ -239,6 +243,7 @@ namespace CompetitiveRounds
         {
             Dirty = false;
             if (_root == null) return;
+            if (_tab == ShopTab) { PaintShop(); return; }
             foreach (Transform child in _root.transform) Object.Destroy(child.gameObject);
             ListRows();
             _focus = Mathf.Clamp(_focus, 0, System.Math.Max(0, _shown.Count - 1));
@@ -281,6 +286,9 @@ namespace CompetitiveRounds
             GameObject reset = UIFactory.CreateButton("Reset", _root.transform, I18n.Tr("Reset this tab"), 16f, C_TEXT, C_ROW,
                 () => ResetSubTab(), new Vector2(220f, RowHeight));
             reset.transform.position = new Vector3(left, 40f, 0f);
+            GameObject shop = UIFactory.CreateButton("Shop", _root.transform, I18n.Tr("Shop"), 16f, C_TEXT, C_ROW,
+                () => Open(ShopTab), new Vector2(160f, RowHeight));
+            shop.transform.position = new Vector3(left + 240f, 40f, 0f);
             GameObject close = UIFactory.CreateButton("Close", _root.transform, I18n.Tr("Close"), 16f, C_TEXT, C_ROW,
                 Close, new Vector2(160f, RowHeight));
             close.transform.position = new Vector3(left + RowWidth - 160f, 40f, 0f);

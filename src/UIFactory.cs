@@ -32,6 +32,8 @@ namespace CompetitiveRounds
             tCanvas = AccessTools.TypeByName("UnityEngine.Canvas");
             tMask = AccessTools.TypeByName("UnityEngine.UI.Mask");
             tRectMask2D = AccessTools.TypeByName("UnityEngine.UI.RectMask2D");
+            tHLG = AccessTools.TypeByName("UnityEngine.UI.HorizontalLayoutGroup");
+            tVLG = AccessTools.TypeByName("UnityEngine.UI.VerticalLayoutGroup");
             Plugin.Log.LogInfo("[UI] types: canvas=" + (tCanvas != null) + " image=" + (tImage != null) + " text=" + (tText != null) + " mask=" + (tMask != null));
         }
 
@@ -135,6 +137,7 @@ namespace CompetitiveRounds
         // The text as given, rich-text tags included.
         internal static void SetTextRaw(object text, string value)
         {
+            Set(text, "richText", true);
             Set(text, "text", value);
         }
 
@@ -148,6 +151,103 @@ namespace CompetitiveRounds
         internal static void SetTextNoHook(object text, string value)
         {
             Set(text, "text", value);
+        }
+
+        // === Layout and restyling (the shop's ladder section) ===
+
+        private static Type tHLG = AccessTools.TypeByName("UnityEngine.UI.HorizontalLayoutGroup");
+        private static Type tVLG = AccessTools.TypeByName("UnityEngine.UI.VerticalLayoutGroup");
+
+        // A row: children side by side; the two flags make them fill the width or the height.
+        internal static void AddHLG(GameObject go, float spacing, int left, int right, int top, int bottom, bool expandWidth, bool expandHeight)
+        {
+            AddGroup(go, tHLG, spacing, new RectOffset(left, right, top, bottom), expandWidth, expandHeight);
+        }
+
+        // A column, as AddHLG.
+        internal static void AddVLG(GameObject go, float spacing, int left, int right, int top, int bottom, bool expandWidth, bool expandHeight)
+        {
+            AddGroup(go, tVLG, spacing, new RectOffset(left, right, top, bottom), expandWidth, expandHeight);
+        }
+
+        // The group sizes its children from their layout elements.
+        private static void AddGroup(GameObject go, Type type, float spacing, RectOffset padding, bool expandWidth, bool expandHeight)
+        {
+            if (go == null || type == null) return;
+            Component g = go.GetComponent(type) ?? go.AddComponent(type);
+            Set(g, "spacing", spacing);
+            Set(g, "padding", padding);
+            Set(g, "childControlWidth", true);
+            Set(g, "childControlHeight", true);
+            Set(g, "childForceExpandWidth", expandWidth);
+            Set(g, "childForceExpandHeight", expandHeight);
+        }
+
+        // The sizes a layout group reads; -1 leaves one unset.
+        internal static void AddLE(GameObject go, float minWidth, float minHeight, float preferredWidth, float preferredHeight, float flexibleWidth, float flexibleHeight)
+        {
+            Component le = LayoutElementOf(go);
+            Set(le, "minWidth", minWidth);
+            Set(le, "minHeight", minHeight);
+            Set(le, "preferredWidth", preferredWidth);
+            Set(le, "preferredHeight", preferredHeight);
+            Set(le, "flexibleWidth", flexibleWidth);
+            Set(le, "flexibleHeight", flexibleHeight);
+        }
+
+        internal static void SetFlexW(GameObject go, float flexibleWidth) => Set(LayoutElementOf(go), "flexibleWidth", flexibleWidth);
+
+        internal static void SetPrefH(GameObject go, float preferredHeight) => Set(LayoutElementOf(go), "preferredHeight", preferredHeight);
+
+        private static Component LayoutElementOf(GameObject go)
+        {
+            if (go == null || tLE == null) return null;
+            return go.GetComponent(tLE) ?? go.AddComponent(tLE);
+        }
+
+        // A bar: its background panel, and the filled image SetFill moves, which is returned.
+        internal static Component CreateFillBar(string name, Transform parent, Color background, Color fill, float height)
+        {
+            GameObject bar = CreatePanel(name, parent, background);
+            AddLE(bar, -1, height, -1, height, 1f, 0f);
+            GameObject inner = CreatePanel(name + "Fill", bar.transform, fill);
+            Component image = tImage != null ? inner.GetComponent(tImage) : null;
+            Set(image, "type", 3);          // Filled
+            Set(image, "fillMethod", 0);    // Horizontal
+            Set(image, "fillAmount", 0f);
+            return image;
+        }
+
+        internal static void SetFill(Component fill, float share) => Set(fill, "fillAmount", Mathf.Clamp01(share));
+
+        internal static void SetBold(object text, bool bold) => Set(text, "fontStyle", bold ? 1 : 0);
+
+        // One line that shrinks to its box instead of wrapping.
+        internal static void FitOneLine(object text)
+        {
+            object size = text?.GetType().GetProperty("fontSize")?.GetValue(text);
+            Set(text, "enableWordWrapping", false);
+            if (size is float max)
+            {
+                Set(text, "fontSizeMax", max);
+                Set(text, "fontSizeMin", max / 2f);
+            }
+            Set(text, "enableAutoSizing", true);
+        }
+
+        // Plain words: a tag in the value shows as typed.
+        internal static void SetText(object text, string value)
+        {
+            Set(text, "richText", false);
+            Set(text, "text", value);
+        }
+
+        internal static void SetColor(object text, Color color) => Set(text, "color", color);
+
+        internal static void SetImageColor(GameObject go, Color color)
+        {
+            if (go == null || tImage == null) return;
+            Set(go.GetComponent(tImage), "color", color);
         }
 
         private static GameObject UIObject(string name, Transform parent)

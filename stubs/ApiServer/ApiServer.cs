@@ -59,9 +59,34 @@ namespace CompetitiveRounds.ApiServer
         {
             new Item { Sku = "title_rookie_1", ItemId = 1001, Name = "Rookie", Price = 100 },
             new Item { Sku = "title_veteran_1", ItemId = 1002, Name = "Veteran", Price = 500 },
+            new Item { Sku = "title_rookie_2", ItemId = 1003, Name = "Rookie II", Price = 300 },
+            new Item { Sku = "title_veteran_2", ItemId = 1004, Name = "Veteran II", Price = 1500 },
         };
         // The server's quick-chat phrases, by id.
         public readonly List<string> QuickPhrases = new List<string> { "Good game!", "Nice shot!", "Well played!", "Thanks!", "Oops!" };
+
+        // Title ladders: each line's rungs are shop items, a tier each; a player wears one owned
+        // title at a time (the active title, by player).
+        public sealed class Rung
+        {
+            public string Sku;
+            public int Tier;
+            public string Color;
+        }
+
+        public sealed class Ladder
+        {
+            public string Line;
+            public string Name;
+            public List<Rung> Rungs = new List<Rung>();
+        }
+
+        public readonly List<Ladder> Ladders = new List<Ladder>
+        {
+            new Ladder { Line = "rookie", Name = "Rookie", Rungs = { new Rung { Sku = "title_rookie_1", Tier = 1, Color = "#6FA8DC" }, new Rung { Sku = "title_rookie_2", Tier = 2, Color = "#3D85C6" } } },
+            new Ladder { Line = "veteran", Name = "Veteran", Rungs = { new Rung { Sku = "title_veteran_1", Tier = 1, Color = "#B45F06" }, new Rung { Sku = "title_veteran_2", Tier = 2, Color = "#783F04" } } },
+        };
+        private readonly Dictionary<string, string> activeTitle = new Dictionary<string, string>();
 
         private readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
         private readonly Dictionary<string, List<string>> queues = new Dictionary<string, List<string>>();
@@ -196,6 +221,32 @@ namespace CompetitiveRounds.ApiServer
                 balance[me] = Balance(me) - item.Price;
                 Owned(me).Add(item.Sku);
                 return (200, new JsonObject { ["balance"] = balance[me] }.ToJsonString());
+            }
+            if (route == "title-ladders" && method == "GET")
+            {
+                string sid = args.TryGetValue("steam_id", out string s) ? s : me;
+                var lines = new JsonArray();
+                foreach (Ladder l in Ladders)
+                {
+                    var rungs = new JsonArray();
+                    foreach (Rung r in l.Rungs)
+                    {
+                        Item i = Items.First(x => x.Sku == r.Sku);
+                        rungs.Add(new JsonObject { ["sku"] = i.Sku, ["item_id"] = i.ItemId, ["name"] = i.Name, ["tier"] = r.Tier, ["price"] = i.Price, ["preview_color"] = r.Color,
+                            ["owned"] = Owned(sid).Contains(i.Sku), ["active"] = activeTitle.TryGetValue(sid, out string a) && a == i.Sku });
+                    }
+                    lines.Add(new JsonObject { ["line"] = l.Line, ["name"] = l.Name, ["max_tier"] = l.Rungs.Max(r => r.Tier), ["rungs"] = rungs });
+                }
+                return (200, new JsonObject { ["lines"] = lines }.ToJsonString());
+            }
+            if (route == "titles/active" && method == "POST")
+            {
+                int id = json?["item_id"] != null ? (int)json["item_id"] : 0;
+                Item item = Items.FirstOrDefault(i => i.ItemId == id);
+                if (item == null) return (404, Detail("Item not found"));
+                if (!Owned(me).Contains(item.Sku)) return (403, Detail("You don't own this title"));
+                activeTitle[me] = item.Sku;
+                return (200, new JsonObject { ["active"] = item.Sku }.ToJsonString());
             }
             if (seg.Length == 5 && seg[2] == "players")
             {

@@ -239,6 +239,14 @@ namespace UnityEngine
 
         public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
 
+        // As in Unity, an index past the end places the object last.
+        public void SetSiblingIndex(int index)
+        {
+            if (parentTransform == null) return;
+            parentTransform.children.Remove(this);
+            parentTransform.children.Insert(Math.Max(0, Math.Min(index, parentTransform.children.Count)), this);
+        }
+
         public void SetAsLastSibling()
         {
             if (parentTransform == null) return;
@@ -308,6 +316,11 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
         public static Color green => new Color(0f, 1f, 0f);
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
@@ -323,6 +336,11 @@ namespace UnityEngine
             color = new Color((v >> 24 & 0xFF) / 255f, (v >> 16 & 0xFF) / 255f, (v >> 8 & 0xFF) / 255f, (v & 0xFF) / 255f);
             return true;
         }
+
+        public static string ToHtmlStringRGB(Color color) =>
+            Hex(color.r) + Hex(color.g) + Hex(color.b);
+
+        private static string Hex(float channel) => Mathf.RoundToInt(Mathf.Clamp01(channel) * 255f).ToString("X2");
     }
 
     // A particle emitter: its start colour and whether it plays; nothing is simulated.
@@ -706,6 +724,12 @@ namespace UnityEngine.Networking
     public class UnityWebRequest { }
 }
 
+namespace UnityEngine.Events
+{
+    // Files import the namespace; its members come with the files that call them.
+    public delegate void UnityAction();
+}
+
 namespace UnityEngine.SceneManagement
 {
     // Files import the namespace; its members come with the files that call them.
@@ -735,6 +759,13 @@ namespace UnityEngine
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+    }
+
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+        public RectOffset() { }
+        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     }
 
     public class Texture2D : Object
@@ -797,15 +828,45 @@ namespace UnityEngine.UI
     // The uGUI components the mod adds by type name.
     public class Image : MonoBehaviour
     {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+
         public Sprite sprite { get; set; }
         public Color color { get; set; }
         public bool raycastTarget { get; set; } = true;
+        // A filled image shows the share fillAmount of itself.
+        public Type type { get; set; }
+        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
+        public float fillAmount { get; set; } = 1f;
     }
 
+    // Sizes the layout reads; -1 leaves one unset, as in uGUI.
     public class LayoutElement : MonoBehaviour
     {
         public bool ignoreLayout { get; set; }
+        public float minWidth { get; set; } = -1f;
+        public float minHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
+        public float flexibleWidth { get; set; } = -1f;
+        public float flexibleHeight { get; set; } = -1f;
     }
+
+    // Layout groups keep their settings; no layout pass runs here, so children keep the
+    // positions they are given.
+    public abstract class HorizontalOrVerticalLayoutGroup : MonoBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public float spacing { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+        public bool childControlWidth { get; set; } = true;
+        public bool childControlHeight { get; set; } = true;
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 }
 
 namespace TMPro
@@ -813,6 +874,9 @@ namespace TMPro
     public enum TextAlignmentOptions { Top = 258 }
 
     public enum FontWeight { Regular = 400, SemiBold = 600 }
+
+    [System.Flags]
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
     public class TextMeshProUGUI : UnityEngine.MonoBehaviour
     {
@@ -822,5 +886,10 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; }
         public bool richText { get; set; }
         public FontWeight fontWeight { get; set; } = FontWeight.Regular;
+        public FontStyles fontStyle { get; set; }
+        public bool enableWordWrapping { get; set; } = true;
+        public bool enableAutoSizing { get; set; }
+        public float fontSizeMin { get; set; }
+        public float fontSizeMax { get; set; }
     }
 }
