@@ -16,11 +16,11 @@ namespace CompetitiveRounds.Tests
     // read-gate, secure-route and refusal-text rules they rest on.
     public class ApiTests
     {
-        private static ApiServer.ApiServer Server => ExampleHost.Server;
-        private static string Me => SteamUser.GetSteamID().ToString();
+        internal static ApiServer.ApiServer Server => ExampleHost.Server;
+        internal static string Me => SteamUser.GetSteamID().ToString();
 
         // Steps frames while the stand-in answers over real sockets.
-        private static void Until(Func<bool> done, int ms = 8000)
+        internal static void Until(Func<bool> done, int ms = 8000)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
@@ -40,9 +40,9 @@ namespace CompetitiveRounds.Tests
         }
 
         // Toasts and chat lines run out, so the next test's screen is its own.
-        private static void Settle() => EngineLoop.Run(Plugin.ChatOverlaySeconds.Value + 1f);
+        internal static void Settle() => EngineLoop.Run(Plugin.ChatOverlaySeconds.Value + 1f);
 
-        private static void SignedIn()
+        internal static void SignedIn()
         {
             World.Reset();
             Until(() => !string.IsNullOrEmpty(SteamAuth.SessionToken));

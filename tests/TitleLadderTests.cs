@@ -1,13 +1,9 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using BepInEx;
-using CompetitiveRounds.Example;
-using Steamworks;
 using UnityEngine;
 using Xunit;
 
@@ -18,37 +14,24 @@ namespace CompetitiveRounds.Tests
     // section's pool limits.
     public class TitleLadderTests
     {
-        private static ApiServer.ApiServer Server => ExampleHost.Server;
-        private static string Me => SteamUser.GetSteamID().ToString();
-
-        // Steps frames while the stand-in answers over real sockets.
-        private static void Until(Func<bool> done)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.ElapsedMilliseconds < 8000, "timed out");
-                EngineLoop.Step();
-                Thread.Sleep(2);
-            }
-        }
+        private static ApiServer.ApiServer Server => ApiTests.Server;
+        private static string Me => ApiTests.Me;
 
         // Opens the shop once the player is signed in and has the test's gold (the tests leave
         // none behind), and waits for both of the shop's answers.
         private static void OpenShop(int gold)
         {
-            World.Reset();
-            Until(() => !string.IsNullOrEmpty(SteamAuth.SessionToken));
+            ApiTests.SignedIn();
             Server.Grant(Me, gold);
             NativeUI.DevOpenTab(NativeUI.ShopTab);
-            Until(() => ApiClient.CachedTitleLadders != null && ApiClient.CachedShopItems != null && ApiClient.ShopBalance == gold);
+            ApiTests.Until(() => ApiClient.CachedTitleLadders != null && ApiClient.CachedShopItems != null && ApiClient.ShopBalance == gold);
             EngineLoop.Step();
         }
 
         private static void CloseShop()
         {
             NativeUI.Close();
-            EngineLoop.Run(Plugin.ChatOverlaySeconds.Value + 1f);
+            ApiTests.Settle();
         }
 
         private static GameObject[] Shown(string pattern) =>
@@ -102,7 +85,7 @@ namespace CompetitiveRounds.Tests
                 Server.Grant(Me, -100);
                 int sent = Server.Posts("/api/v1/items/title_rookie_1/purchase").Count;
                 Click("tlb0");
-                Until(() => NativeUI.ShopStatus.Contains("Purchase failed"));
+                ApiTests.Until(() => NativeUI.ShopStatus.Contains("Purchase failed"));
                 EngineLoop.Step();
                 Assert.Equal("<color=#FF8888>Purchase failed: Insufficient gold</color>", Text("ShopStatus"));
                 Assert.Equal(sent + 1, Server.Posts("/api/v1/items/title_rookie_1/purchase").Count);
@@ -117,11 +100,11 @@ namespace CompetitiveRounds.Tests
             try
             {
                 Click("tlb1");
-                Until(() => ApiClient.CachedTitleLadders.lines[1].rungs[0].owned);
+                ApiTests.Until(() => ApiClient.CachedTitleLadders.lines[1].rungs[0].owned);
                 Click("TLE1");
                 Assert.Equal("Set Active", Text("TLT0", "TLW0Text"));
                 Click("TLW0");
-                Until(() => Text("TLW0Text") == "In use");
+                ApiTests.Until(() => Text("TLW0Text") == "In use");
                 var (status, body) = Server.Call("GET", "/api/v1/title-ladders?steam_id=" + Me, null, Server.SessionOf(Me));
                 Assert.Equal(200, status);
                 Assert.True(ApiClient.ParseTitleLadders(body).lines[1].rungs[0].active);
