@@ -131,7 +131,7 @@ namespace CompetitiveRounds
         }
 
         // Status 0 stands for no answer (the server can't be reached); Text then says why.
-        private static async System.Threading.Tasks.Task Transfer(string method, string url, string body, Answer answer)
+        private static async System.Threading.Tasks.Task Transfer(string method, string url, string body, Answer answer, System.Threading.CancellationToken cancel = default)
         {
             try
             {
@@ -140,7 +140,7 @@ namespace CompetitiveRounds
                     string token = SteamAuth.SessionToken;
                     if (!string.IsNullOrEmpty(token)) req.Headers.Add(SessionHeader, token);
                     if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
-                    using (HttpResponseMessage res = await Http.SendAsync(req).ConfigureAwait(false))
+                    using (HttpResponseMessage res = await Http.SendAsync(req, cancel).ConfigureAwait(false))
                     {
                         answer.Text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
                         answer.CacheControl = res.Headers.CacheControl?.ToString();
@@ -594,6 +594,53 @@ namespace CompetitiveRounds
         internal static string SafeApplicationVersion()
         {
             try { return Application.version ?? "unknown"; } catch { return "unknown"; }
+        }
+
+        // === Automatic log upload (AutoLogUpload) ===
+
+        internal const string AutoLogPath = "/api/v1/logs/auto";
+
+        // The team series the current room plays, "" outside a team room.
+        internal static string SeriesIdForThisRoom()
+        {
+            string room = Photon.Pun.PhotonNetwork.CurrentRoom?.Name ?? "";
+            return room.StartsWith("team_", StringComparison.Ordinal) ? ActiveTeamSeriesId ?? "" : "";
+        }
+
+        // Built on the bundle's worker thread, so it reads nothing but its arguments.
+        internal static string BuildAutoLogBody(string steamId, string name, string modVersion, string gameVersion,
+            string mode, string room, string opponent, string series, string bundle)
+        {
+            string[] keys = { "steam_id", "name", "mod_version", "game_version", "mode", "room", "opponent_steam_id", "series_id", "log" };
+            string[] values = { steamId, name, modVersion, gameVersion, mode, room, opponent, series, bundle };
+            var sb = new StringBuilder((bundle ?? "").Length + 512).Append('{');
+            for (int i = 0; i < keys.Length; i++)
+                sb.Append(i == 0 ? "\"" : ",\"").Append(keys[i]).Append("\":\"").Append(JsonEscapeFull(values[i])).Append('"');
+            return sb.Append('}').ToString();
+        }
+
+        // One POST, never queued or retried. abortIf is read every frame while the transfer is out:
+        // true cancels it and answers "cancelled-locally".
+        internal static void SubmitAutoLogBody(byte[] body, Action<bool, long, string> done, Func<bool> abortIf)
+        {
+            if (Plugin.Instance == null || BaseUrl.Length == 0) { done(false, 0L, "no server"); return; }
+            Plugin.Instance.StartCoroutine(AutoLogExchange(Encoding.UTF8.GetString(body), done, abortIf));
+        }
+
+        private static IEnumerator AutoLogExchange(string body, Action<bool, long, string> done, Func<bool> abortIf)
+        {
+            var answer = new Answer();
+            var cancel = new System.Threading.CancellationTokenSource();
+            var task = abortIf() ? null : Transfer("POST", BaseUrl + AutoLogPath, body, answer, cancel.Token);
+            while (task != null && !task.IsCompleted && !abortIf()) yield return null;
+            if (task == null || !task.IsCompleted)
+            {
+                cancel.Cancel();
+                done(false, 0L, "cancelled-locally");
+                yield break;
+            }
+            bool ok = answer.Status >= 200 && answer.Status < 300;
+            done(ok, answer.Status, ok ? answer.Text : "HTTP " + answer.Status + ": " + answer.Text);
         }
 
         // === JSON ===

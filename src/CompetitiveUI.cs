@@ -76,6 +76,60 @@ namespace CompetitiveRounds
             return _toasts.Exists(t => t.Text == message && t.Until > now);
         }
 
+        // === The log bundle (the automatic upload's), composed by LogBundleCore ===
+
+        // Caps in chars of BepInEx's log, its previous run's, Unity's and the whole bundle.
+        private const int BundleCapBep = 400000, BundleCapBepPrev = 100000, BundleCapUnity = 200000, BundleCap = 700000;
+
+        // What the bundle needs from the main thread: where the logs are and the local identity
+        // the scrub takes out; the worker composes from these alone.
+        internal sealed class LogBundleInputs
+        {
+            internal string BepPath;
+            internal string BepPrevPath;
+            internal string UnityPath;
+            internal string[] Accounts;
+            internal string SteamId;
+            internal string SessionToken;
+        }
+
+        internal static LogBundleInputs CaptureLogBundleInputs()
+        {
+            LogBundleCore.RegisterMainThread();
+            string root = BepInEx.Paths.BepInExRootPath ?? "";
+            string profile = "";
+            try { profile = System.IO.Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd('/', '\\')); } catch { }
+            return new LogBundleInputs
+            {
+                BepPath = System.IO.Path.Combine(root, "LogOutput.log"),
+                BepPrevPath = System.IO.Path.Combine(root, "LogOutput-prev.log"),
+                UnityPath = Application.consoleLogPath,
+                Accounts = new[] { Environment.UserName, profile },
+                SteamId = MatchTracker.LocalSteamId,
+                SessionToken = SteamAuth.SessionToken,
+            };
+        }
+
+        // Runs on the bundle's worker. No audio self-check runs in this build, so the bundle says
+        // it was not captured.
+        internal static string ComposeLogBundle(LogBundleInputs inputs, LogBundleCore.ComposeInfo info)
+        {
+            return LogBundleCore.Compose(inputs.BepPath, inputs.BepPrevPath, inputs.UnityPath, null,
+                BundleCapBep, BundleCapBepPrev, BundleCapUnity, BundleCap,
+                (string text, out int n) => LogScrub.Scrub(text, inputs.Accounts, inputs.SteamId, inputs.SessionToken, out n), info);
+        }
+
+        // Where and how long a bundle was built; a bundle composed on the main thread is a fault.
+        internal static void LogBundleThreadLine(string who, int composeThreadId, int workerThreadId, double captureMs, double buildMs, double dispatchMs, int bytes)
+        {
+            int main = LogBundleCore.MainThreadId;
+            string line = string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                "[LOG-BUNDLE] {0}: composed on thread {1} (worker {2}, main {3}), capture {4:F1} ms, build {5:F1} ms, dispatch {6:F1} ms, {7:N0} bytes",
+                who, composeThreadId, workerThreadId, main, captureMs, buildMs, dispatchMs, bytes);
+            if (composeThreadId == main) Plugin.Log.LogWarning(line + ": built on the main thread");
+            else Plugin.Log.LogInfo(line);
+        }
+
         // The top of a strip of this height, below every strip claimed before it this frame.
         internal static float ClaimTopStrip(float height)
         {

@@ -14,6 +14,22 @@ namespace CompetitiveRounds
         internal static string LocalSteamId => MatchTracker.LocalSteamId;
         internal static bool IsInOnlineRoom => PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode;
 
+        // Another player's Steam id (the "u_id" property) in the current room, "" while none is
+        // known; a "photon_" id is not a Steam id.
+        internal static string OpponentSteamId
+        {
+            get
+            {
+                if (!PhotonNetwork.InRoom) return "";
+                foreach (Photon.Realtime.Player p in PhotonNetwork.CurrentRoom.Players.Values)
+                {
+                    string id = p.IsLocal ? null : p.CustomProperties["u_id"]?.ToString();
+                    if (!string.IsNullOrEmpty(id) && !id.StartsWith("photon_", System.StringComparison.Ordinal)) return id;
+                }
+                return "";
+            }
+        }
+
         internal static int LocalBulletsFiredThisMatch { get; private set; }
         internal static int LocalBulletsHitThisMatch { get; private set; }
         internal static int LocalHitsTakenThisMatch { get; private set; }

@@ -73,7 +73,7 @@ namespace CompetitiveRounds
             { "SHeavyFont", Switch(() => Plugin.UiHeavyFont.Value, SetUiHeavyFont) },
             { "SInactiveLb", Switch(() => Plugin.ShowInactiveOnBoards.Value, SetShowInactiveOnBoards) },
             { "SLang", Choice(() => I18n.Locale, I18n.SetLocale, () => I18n.Codes().ToArray(), LanguageName) },
-            { "SAutoLog", Switch(() => Plugin.AutoLogUploadEnabled.Value, v => Plugin.AutoLogUploadEnabled.Value = v) },
+            { "SAutoLog", Switch(() => AutoLogUpload.Enabled, AutoLogUpload.SetEnabled) },
             { "SCT", new Binding
                 {
                     Value = () => I18n.Tr(Plugin.DataConsentGranted ? "Granted" : "Not granted"),

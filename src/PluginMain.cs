@@ -67,6 +67,7 @@ namespace CompetitiveRounds
         internal static ConfigEntry<bool> LagNoticesEnabled;
         internal static ConfigEntry<bool> DataConsent;
         internal static ConfigEntry<bool> AutoLogUploadEnabled;
+        internal static ConfigEntry<string> BroadcastTestAutoLogConsentSentinel;
         internal static ConfigEntry<string> ApiBaseUrl;
         internal static ConfigEntry<bool> RankedEnabled;
         internal static ConfigEntry<string> BroadcastTestQueueReport;
@@ -95,6 +96,8 @@ namespace CompetitiveRounds
             var host = new GameObject("CompetitiveRounds_Host");
             DontDestroyOnLoad(host);
             AttachPersistentCompanions(host);
+            // The room exit that starts the automatic log upload, until Cr2v2DiagCallbacks is built.
+            host.AddComponent<AutoLogRoomExit>();
             // The API client's start, as the host behaviour's init chain will run it.
             ApiClient.Initialize(ApiBaseUrl.Value);
             ChatClient.OnMessage = NativeUI.OnChatMessage;
@@ -119,8 +122,9 @@ namespace CompetitiveRounds
         }
 
         // The main-menu entry, the game's labels in the mod's language, the overlay (F5 or
-        // keybind 0) and its idle close, the avatar rings and restoration, the popup-face retry
-        // and the game state, every frame, as the host behaviour will run them.
+        // keybind 0) and its idle close, the avatar rings and restoration, the popup-face retry,
+        // the game state, the automatic log upload and the log's clock line, every frame, as the
+        // host behaviour will run them.
         private void Update()
         {
             try { MainMenuInjector.TryInject(); } catch { }
@@ -133,6 +137,8 @@ namespace CompetitiveRounds
             try { AvatarDefaults.Tick(); } catch { }
             try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
+            try { AutoLogUpload.Tick(); } catch { }
+            try { LogClock.Tick(); } catch { }
             TickApi();
         }
 
@@ -212,6 +218,7 @@ namespace CompetitiveRounds
             ScreenShake = config.Bind("Visuals", "ScreenShake", "Full", "Screen shake: Full, Half or Off.");
             LagNoticesEnabled = config.Bind("UI", "LagNotices", true, "Notices when the connection lags.");
             DataConsent = config.Bind("Privacy", "DataConsent", false, "Your consent to send match data; ranked and chat need it.");
+            BroadcastTestAutoLogConsentSentinel = config.Bind("Test", "BroadcastTestAutoLogConsentSentinel", "", "Test lever: a new value runs the automatic log upload's consent sentinel.");
             ApiBaseUrl = config.Bind("Api", "ApiBaseUrl", "", "The mod's web API server, as scheme://host[:port]; empty: none.");
             RankedEnabled = config.Bind("Api", "RankedEnabled", true, "Stand in the ranked queue (needs data consent).");
             BroadcastTestQueueReport = config.Bind("Test", "BroadcastTestQueueReport", "", "Test lever: a new value logs the queues' state.");

@@ -20,7 +20,7 @@ namespace CompetitiveRounds.Tests
         private static string Me => SteamUser.GetSteamID().ToString();
 
         // Steps frames while the stand-in answers over real sockets.
-        private static void Until(Func<bool> done, int ms = 8000)
+        internal static void Until(Func<bool> done, int ms = 8000)
         {
             var clock = Stopwatch.StartNew();
             while (!done())

@@ -171,6 +171,14 @@ namespace CompetitiveRounds.ApiServer
             if (seg.Length >= 4 && seg[2] == "queue") return Queue(method, seg, json, args, me);
             if (seg.Length == 6 && seg[2] == "team-series" && seg[4] == "spawn-confirm")
                 return (200, "{\"ok\":true}");
+            // The automatic log upload: the bundle is filed as a bug report, numbered by arrival;
+            // the request stays in Received.
+            if (route == "logs/auto" && method == "POST")
+            {
+                string log = Str(json, "log");
+                if (log.Length == 0) return (400, Detail("A log is required"));
+                return (200, new JsonObject { ["bug_number"] = Received.Count(r => r.Path == path), ["log_bytes"] = Encoding.UTF8.GetByteCount(log) }.ToJsonString());
+            }
             if (seg.Length == 4 && seg[2] == "i18n")
             {
                 if (!I18nPacks.TryGetValue(seg[3], out var pack)) return (404, Detail("No pack for this language"));

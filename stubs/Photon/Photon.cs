@@ -189,6 +189,9 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; } = new Player(-1, "", true);
         public static bool IsMasterClient => OfflineMode || (InRoom && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber);
         public static ClientState NetworkClientState { get; internal set; } = ClientState.PeerCreated;
+        public static bool IsConnectedAndReady => NetworkClientState != ClientState.PeerCreated && NetworkClientState != ClientState.Disconnected;
+        // The server's millisecond clock: the server's part runs in this process, on its clock.
+        public static int ServerTimestamp => Environment.TickCount;
 
         public static string NickName
         {

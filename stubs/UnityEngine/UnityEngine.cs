@@ -557,6 +557,9 @@ namespace UnityEngine
     {
         public static bool isPlaying { get; internal set; } = true;
         public static string version = "1.0";
+        // The player's own log file; this stand-in writes none, so it is empty, as Unity reports
+        // it where the player keeps no log.
+        public static string consoleLogPath => "";
 
         // The player opens a browser; here the last address asked for is kept.
         public static string LastOpenedUrl;
