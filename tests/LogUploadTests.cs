@@ -75,8 +75,9 @@ namespace CompetitiveRounds.Tests
                 AutoLogUpload.SetEnabled(true);
                 // Past the skip line's 30-second window, so this room's reason is logged.
                 EngineLoop.Run(31f);
+                int logged = Host.Log.Length;
                 PlayAndLeave("ranked_noconsent");
-                Assert.Contains("[AUTO-LOG] no upload for that room: data reporting is not consented", Host.Log);
+                Assert.Contains("[AUTO-LOG] no upload for that room: data reporting is not consented", Host.Log.Substring(logged));
                 for (int i = 0; i < 50; i++) { EngineLoop.Step(); Thread.Sleep(2); }
                 Assert.Equal(before, Server.Posts(ApiClient.AutoLogPath).Count);
             }
