@@ -195,6 +195,7 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; } = new Player(-1, "", true);
         public static bool IsMasterClient => OfflineMode || (InRoom && CurrentRoom.MasterClientId == LocalPlayer.ActorNumber);
         public static ClientState NetworkClientState { get; internal set; } = ClientState.PeerCreated;
+        public static bool IsConnectedAndReady => NetworkClientState != ClientState.PeerCreated && NetworkClientState != ClientState.Disconnected;
 
         public static string NickName
         {
