@@ -475,7 +475,7 @@ namespace CompetitiveRounds
             Plugin.Log.LogInfo("[API] test lever: session token made stale");
         }
 
-        private static bool LeverChanged(BepInEx.Configuration.ConfigEntry<string> lever, ref string last)
+        internal static bool LeverChanged(BepInEx.Configuration.ConfigEntry<string> lever, ref string last)
         {
             if (lever == null) return false;
             string v = (lever.Value ?? "").Trim();

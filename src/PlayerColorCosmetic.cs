@@ -9,6 +9,22 @@ namespace CompetitiveRounds
         {
         }
 
+        // Nothing of the cosmetic runs on the host while no source of colours is loaded, so a host
+        // that goes leaves nothing to stop; the new host re-decorates as a round start does.
+        internal static void OnHostDestroyed(UnityEngine.MonoBehaviour host)
+        {
+        }
+
+        internal static void OnHostRespawned()
+        {
+            OnRoundStart();
+        }
+
+        // One fighter rebuilt after a rejoin, decorated as OnRoundStart decorates them all.
+        internal static void ReapplyForActor(int actorNumber)
+        {
+        }
+
         // Off falls every fighter back to orange/blue (Plugin.ShowPlayerColors).
         internal static void SetShowPlayerColors(bool on)
         {

@@ -102,6 +102,9 @@ namespace CompetitiveRounds
             I18n.LocaleChanged += ApiClient.FetchI18nPack;
             ApiClient.FetchI18nPack();
             if (DataConsentGranted) ChatClient.Connect();
+            // The music's start, as the host behaviour's init chain will run it.
+            try { MusicAssets.Initialize(); } catch (Exception ex) { Log.LogWarning("[MUSIC] assets init failed: " + ex.Message); }
+            try { MusicEngine.Initialize(); } catch (Exception ex) { Log.LogWarning("[MUSIC] engine init failed: " + ex.Message); }
         }
 
         // announce: a fresh assignment from a queue, not a region filled in later.
@@ -134,6 +137,11 @@ namespace CompetitiveRounds
             try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
             TickApi();
+            // The map art's and the music's upkeep and their test levers.
+            try { ArtHandlerNextArtPatch.TickTestLever(); } catch { }
+            try { MusicStreamProbe.Tick(); } catch { }
+            try { MusicEngine.PollHost(); } catch { }
+            try { MusicEngine.TickTestScript(); } catch { }
         }
 
         // The API client's upkeep and the Steam one-shot, as the host behaviour will run them.

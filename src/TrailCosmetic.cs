@@ -9,5 +9,11 @@ namespace CompetitiveRounds
         {
             Plugin.ShowTrails.Value = on;
         }
+
+        // A fighter rebuilt after a rejoin gets its trail again; no trail is attached while no
+        // source of trails is loaded.
+        internal static void ReattachForActor(int actorNumber)
+        {
+        }
     }
 }

@@ -38,6 +38,7 @@ namespace BepInEx
         // The host sets the root (the game folder's BepInEx directory) before any plugin loads.
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         public static void SetRoot(string bepInExRoot)
         {

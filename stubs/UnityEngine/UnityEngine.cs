@@ -703,7 +703,7 @@ namespace UnityEngine
 namespace UnityEngine.Networking
 {
     // Files import the namespace; its members come with the files that call them.
-    public class UnityWebRequest { }
+    public partial class UnityWebRequest { }
 }
 
 namespace UnityEngine.SceneManagement
