@@ -105,16 +105,19 @@ namespace CompetitiveRounds
             _tintEpoch++;
         }
 
-        // Every touched profile and light gets the values its art shipped with.
+        // Every touched profile and light still loaded gets the values its art shipped with.
         internal static void RestoreVanillaBackdrop(string reason)
         {
-            foreach (KeyValuePair<Object, float> kv in VanillaIntensity) ((Bloom)kv.Key).intensity.value = kv.Value;
+            foreach (KeyValuePair<Object, float> kv in VanillaIntensity)
+                if (kv.Key != null) ((Bloom)kv.Key).intensity.value = kv.Value;
             foreach (KeyValuePair<Object, bool> kv in VanillaActive)
             {
+                if (kv.Key == null) continue;
                 if (kv.Key is PostProcessEffectSettings fx) fx.active = kv.Value;
                 else if (kv.Key is Light light) light.enabled = kv.Value;
             }
-            foreach (KeyValuePair<Light, LightShadows> kv in VanillaShadows) kv.Key.shadows = kv.Value;
+            foreach (KeyValuePair<Light, LightShadows> kv in VanillaShadows)
+                if (kv.Key != null) kv.Key.shadows = kv.Value;
             Plugin.Log.LogInfo("[MAPCOLOR] vanilla backdrop restored (" + reason + ")");
         }
 
