@@ -105,6 +105,9 @@ namespace CompetitiveRounds
             I18n.LocaleChanged += ApiClient.FetchI18nPack;
             ApiClient.FetchI18nPack();
             if (DataConsentGranted) ChatClient.Connect();
+            // The music's start, as the host behaviour's init chain will run it.
+            try { MusicAssets.Initialize(); } catch (Exception ex) { Log.LogWarning("[MUSIC] assets init failed: " + ex.Message); }
+            try { MusicEngine.Initialize(); } catch (Exception ex) { Log.LogWarning("[MUSIC] engine init failed: " + ex.Message); }
         }
 
         // announce: a fresh assignment from a queue, not a region filled in later.
@@ -123,8 +126,8 @@ namespace CompetitiveRounds
 
         // The main-menu entry, the game's labels in the mod's language, the overlay (F5 or
         // keybind 0) and its idle close, the avatar rings and restoration, the popup-face retry,
-        // the game state, the dances, the automatic log upload and the log's clock line and the
-        // poison sync, every frame, as the host behaviour will run them.
+        // the game state, the dances, the automatic log upload and the log's clock line, the map
+        // art and the music, and the poison sync, every frame, as the host behaviour will run them.
         private void Update()
         {
             try { MainMenuInjector.TryInject(); } catch { }
@@ -143,6 +146,11 @@ namespace CompetitiveRounds
             try { AutoLogUpload.Tick(); } catch { }
             try { LogClock.Tick(); } catch { }
             TickApi();
+            // The map art's and the music's upkeep and their test levers.
+            try { ArtHandlerNextArtPatch.TickTestLever(); } catch { }
+            try { MusicStreamProbe.Tick(); } catch { }
+            try { MusicEngine.PollHost(); } catch { }
+            try { MusicEngine.TickTestScript(); } catch { }
             try { PoisonSync.Hook(); PoisonSync.Tick(); } catch { }
         }
 
