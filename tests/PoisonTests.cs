@@ -107,8 +107,7 @@ namespace CompetitiveRounds.Tests
         {
             // A stream for a life older than the victim's fence lands nothing.
             var (shooter, victim, two) = Client("ranked_poison_edges", 1, 2);
-            PoisonSync.NotePhoenixBoundary(victim.data.healthHandler);
-            victim.data.healthHandler.Revive();
+            victim.data.healthHandler.RPCA_Die_Phoenix(Vector2.zero);
             Deliver(two, 2001, V3Wire.Summary(2001, 2600, default(LifeEpoch), 10f, 0f, 0f, 1f, 0f, 1, true, 0, 2,
                 PoisonLedgerCore.Mask(new[] { 0, 1 }, 2), PoisonLedgerCore.Mask(new int[0], 2), 1));
             EngineLoop.Step();
