@@ -77,15 +77,17 @@ namespace CompetitiveRounds
             long now = NowMs;
             int[] fighters = Fighters();
             LifeEpoch point = Ledger.PointEpoch;
-            string key = point + "|" + string.Join(",", fighters);
-            bool settled = now - _rosterChangedMs >= 1000;
-            if (PhotonNetwork.IsMasterClient && !_revoked && !Plugin.modDisabled && key != _offered
-                && V3Targets.ShouldOffer(fighters, Cap3, settled))
+            if (PhotonNetwork.IsMasterClient && !_revoked && !Plugin.modDisabled)
             {
-                _offered = key;
-                object[] m = V3Wire.Activate(++_aid, fighters, point);
-                Send(m, null);
-                OnActivate(LocalActor, m);
+                // One offer for each point and roster; a roster change clears the mark.
+                string key = point + "|" + string.Join(",", fighters);
+                if (key != _offered && V3Targets.ShouldOffer(fighters, Cap3, now - _rosterChangedMs >= 1000))
+                {
+                    _offered = key;
+                    object[] m = V3Wire.Activate(++_aid, fighters, point);
+                    Send(m, null);
+                    OnActivate(LocalActor, m);
+                }
             }
             string why;
             _on = Activation.Evaluate(fighters, Cap3, now, point, out why);
@@ -221,7 +223,7 @@ namespace CompetitiveRounds
 
         // The vanilla damage over time plays its sound each tick; the scheduler replaces it, so
         // the cadence is kept here on every client (the sound object is the game's and opaque).
-        internal static IEnumerator LocalTickSound(DamageOverTime dot, CharacterData data, object sound, float slice, float time, float interval)
+        internal static IEnumerator LocalTickSound(DamageOverTime dot, CharacterData data, object sound, float magnitude, float time, float interval)
         {
             int ticks = Mathf.RoundToInt(time / interval);
             for (int k = 0; k < ticks && dot != null && !data.dead; k++) yield return new WaitForSeconds(interval);
