@@ -240,7 +240,7 @@ namespace CompetitiveRounds
             {
                 Slice = new Vector2(Quantise(damage.x / ticks), Quantise(damage.y / ticks)),
                 Color = color,
-                Attacker = damagingPlayer != null && damagingPlayer.data != null && damagingPlayer.data.view != null && damagingPlayer.data.view.Owner != null ? damagingPlayer.data.view.Owner.ActorNumber : -1,
+                Attacker = OwnerOf(damagingPlayer) != null ? OwnerOf(damagingPlayer).ActorNumber : -1,
                 Lethal = lethal,
                 Source = (byte)damageSource,
             };
@@ -515,14 +515,19 @@ namespace CompetitiveRounds
             return PhotonNetwork.CurrentRoom != null && PhotonNetwork.CurrentRoom.Players.TryGetValue(actor, out p) ? p : null;
         }
 
+        // The client that owns a fighter, null for none.
+        private static Photon.Realtime.Player OwnerOf(Player p)
+        {
+            return p != null && p.data != null && p.data.view != null ? p.data.view.Owner : null;
+        }
+
         // The actors with a fighter in the game, sorted.
         private static int[] Fighters()
         {
             var o = new List<int>();
             if (PlayerManager.instance != null)
                 foreach (Player p in PlayerManager.instance.players)
-                    if (p != null && p.data != null && p.data.view != null && p.data.view.Owner != null && !o.Contains(p.data.view.Owner.ActorNumber))
-                        o.Add(p.data.view.Owner.ActorNumber);
+                    if (OwnerOf(p) != null && !o.Contains(OwnerOf(p).ActorNumber)) o.Add(OwnerOf(p).ActorNumber);
             o.Sort();
             return o.ToArray();
         }
@@ -531,7 +536,7 @@ namespace CompetitiveRounds
         {
             if (PlayerManager.instance != null)
                 foreach (Player p in PlayerManager.instance.players)
-                    if (p != null && p.data != null && p.data.view != null && p.data.view.Owner != null && p.data.view.Owner.IsLocal) return p.data.view;
+                    if (OwnerOf(p) != null && OwnerOf(p).IsLocal) return p.data.view;
             return null;
         }
 
@@ -570,7 +575,7 @@ namespace CompetitiveRounds
             Player by = null;
             if (attacker != null && PlayerManager.instance != null)
                 foreach (Player f in PlayerManager.instance.players)
-                    if (f != null && f.data != null && f.data.view != null && f.data.view.Owner == attacker) by = f;
+                    if (OwnerOf(f) == attacker) by = f;
             hh.DoDamage(p.Slice, pv.transform.position, p.Color, null, by, false, p.Lethal);
         }
 
