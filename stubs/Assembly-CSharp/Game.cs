@@ -134,11 +134,11 @@ public partial class CharacterData : MonoBehaviour
     public bool isStunned;
 }
 
-public class CharacterStatModifiers : MonoBehaviour { }
+public partial class CharacterStatModifiers : MonoBehaviour { }
 
 public class PlayerCollision : MonoBehaviour { }
 
-public class PlayerVelocity : MonoBehaviour { }
+public partial class PlayerVelocity : MonoBehaviour { }
 
 // RPCs that cards register by name on the player.
 public class ChildRPC : MonoBehaviour
@@ -185,7 +185,7 @@ public partial class HealthHandler : MonoBehaviour
     }
 }
 
-public class Block : MonoBehaviour
+public partial class Block : MonoBehaviour
 {
     public float counter;
     public float cooldown = 4f;
@@ -224,7 +224,7 @@ public class WeaponHandler : MonoBehaviour
     public Gun gun;
 }
 
-public class Gun : MonoBehaviour
+public partial class Gun : MonoBehaviour
 {
     public Player player;
     public bool dontAllowAutoFire;
@@ -435,23 +435,23 @@ public class RayHitBulletSound : MonoBehaviour
 }
 
 // Bounces its bullet back from the side edges of the play area.
-public class ScreenEdgeBounce : MonoBehaviour
+public partial class ScreenEdgeBounce : MonoBehaviour
 {
-    public ProjectileHit projectile;
+    public ProjectileHit projHit;
     public float edge = 30f;
     public int bounces;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        if (Math.Abs(projectile.transform.position.x) > edge) DoHit();
+        if (Math.Abs(projHit.transform.position.x) > edge) DoHit();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoHit()
     {
         bounces++;
-        projectile.transform.position.x = -projectile.transform.position.x;
+        projHit.transform.position.x = -projHit.transform.position.x;
     }
 }
 
@@ -511,7 +511,7 @@ public class BlockTrigger : MonoBehaviour
     }
 }
 
-public class GeneralInput : MonoBehaviour
+public partial class GeneralInput : MonoBehaviour
 {
     public enum InputType
     {

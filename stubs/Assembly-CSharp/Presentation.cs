@@ -21,7 +21,7 @@ public partial class Player
     }
 }
 
-public class CardInfo : MonoBehaviour
+public partial class CardInfo : MonoBehaviour
 {
     public string cardName;
 }

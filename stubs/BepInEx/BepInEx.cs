@@ -39,6 +39,11 @@ namespace BepInEx
         public static string BepInExRootPath { get; private set; }
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
+        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
+        public static string BepInExAssemblyDirectory => Path.Combine(BepInExRootPath, "core");
+        // The game folder holds the BepInEx folder and the player's data with its managed assemblies.
+        public static string GameRootPath => Path.GetDirectoryName(BepInExRootPath);
+        public static string ManagedPath => Path.Combine(GameRootPath, "Game_Data", "Managed");
 
         public static void SetRoot(string bepInExRoot)
         {

@@ -3,6 +3,7 @@
 // property writes and room changes call the registered MonoBehaviourPunCallbacks.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using UnityEngine;
@@ -35,17 +36,37 @@ namespace ExitGames.Client.Photon
             return true;
         }
     }
+
+    // The connection to the server: its clock offset sits with the peer's inner state.
+    public class PhotonPeer
+    {
+        internal readonly PeerBase peerBase = new PeerBase();
+    }
+
+    internal class PeerBase
+    {
+        internal int serverTimeOffset;
+    }
 }
 
 namespace Photon.Realtime
 {
+    public class LoadBalancingPeer : PhotonPeer { }
+
+    public class LoadBalancingClient
+    {
+        public LoadBalancingPeer LoadBalancingPeer { get; } = new LoadBalancingPeer();
+    }
+
     public enum ClientState
     {
         PeerCreated,
         Joined,
         Disconnected,
         ConnectedToMasterServer,
-        JoinedLobby
+        JoinedLobby,
+        ConnectingToNameServer,
+        DisconnectingFromMasterServer
     }
 
     public class WebFlags { }
@@ -105,6 +126,8 @@ namespace Photon.Realtime
         public int PlayerCount => Players.Count;
         public int MasterClientId { get; internal set; }
 
+        public Player GetPlayer(int id, bool findMaster = false) => Players.TryGetValue(findMaster && id <= 0 ? MasterClientId : id, out Player p) ? p : null;
+
         public bool SetCustomProperties(Hashtable propertiesToSet, Hashtable expectedProperties = null)
         {
             if (propertiesToSet == null || !CustomProperties.Holds(expectedProperties)) return false;
@@ -123,10 +146,22 @@ namespace Photon.Realtime
 
 namespace Photon.Pun
 {
+    // The RPC names the project registers, which RPCs may send as a short index.
+    public class ServerSettings
+    {
+        public List<string> RpcList = new List<string>();
+    }
+
     public enum RpcTarget
     {
         All,
         Others
+    }
+
+    // A component that knows the view on its object.
+    public class MonoBehaviourPun : MonoBehaviour
+    {
+        public PhotonView photonView => GetComponent<PhotonView>();
     }
 
     public class MonoBehaviourPunCallbacks : MonoBehaviour
@@ -158,23 +193,20 @@ namespace Photon.Pun
 
         // Null for a room object, which the master client controls.
         public Player Owner { get; set; }
+        public int OwnerActorNr => Owner != null ? Owner.ActorNumber : 0;
+        // Nothing here changes hands: the owner controls the view and created it.
+        public int ControllerActorNr => Owner != null ? Owner.ActorNumber : PhotonNetwork.CurrentRoom != null ? PhotonNetwork.CurrentRoom.MasterClientId : 0;
+        public int CreatorActorNr => OwnerActorNr;
 
         public bool IsMine => PhotonNetwork.OfflineMode || (Owner == null ? PhotonNetwork.IsMasterClient : Owner.IsLocal);
 
         // The named method runs on this view's components when this client is among the targets;
         // the other clients are not in this process, so what goes to them is kept in PhotonHost.Sent.
-        public void RPC(string methodName, RpcTarget target, params object[] parameters)
-        {
-            PhotonHost.Sent.Add(new PhotonHost.SentRpc { View = ViewID, Method = methodName, To = 0, Args = parameters });
-            if (target == RpcTarget.Others) return;
-            PhotonNetwork.ExecuteRpc(PhotonNetwork.RpcEvent(ViewID, methodName, parameters), PhotonNetwork.LocalPlayer);
-        }
+        public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
+            PhotonNetwork.RPC(this, methodName, target, null, false, parameters);
 
-        public void RPC(string methodName, Player targetPlayer, params object[] parameters)
-        {
-            if (targetPlayer.IsLocal) PhotonNetwork.ExecuteRpc(PhotonNetwork.RpcEvent(ViewID, methodName, parameters), targetPlayer);
-            else PhotonHost.Sent.Add(new PhotonHost.SentRpc { View = ViewID, Method = methodName, To = targetPlayer.ActorNumber, Args = parameters });
-        }
+        public void RPC(string methodName, Player targetPlayer, params object[] parameters) =>
+            PhotonNetwork.RPC(this, methodName, RpcTarget.All, targetPlayer, false, parameters);
 
         private void OnDestroy()
         {
@@ -205,6 +237,26 @@ namespace Photon.Pun
 
         // The stand-in's server clock: the engine's game time in milliseconds.
         public static int ServerTimestamp => (int)(Time.time * 1000f);
+        // The round trip to the server, as the host side sets it.
+        public static int Ping { get; set; }
+        public static int GetPing() => Ping;
+        public static int SendRate { get; set; } = 30;
+        public static int SerializationRate { get; set; } = 10;
+        public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
+        public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
+        public static Player[] PlayerListOthers => InRoom ? CurrentRoom.Players.Values.Where(p => !p.IsLocal).ToArray() : new Player[0];
+        // The last RPC this client sent, as it went out.
+        public static Hashtable rpcEvent;
+
+        // Every RPC a view sends goes out here: it is stamped, kept for the others, and run here
+        // when this client is among its targets.
+        public static void RPC(PhotonView view, string methodName, RpcTarget target, Player player, bool encrypt, params object[] parameters)
+        {
+            rpcEvent = RpcEvent(view.ViewID, methodName, parameters);
+            if (player == null || !player.IsLocal)
+                PhotonHost.Sent.Add(new PhotonHost.SentRpc { View = view.ViewID, Method = methodName, To = player != null ? player.ActorNumber : 0, Args = parameters });
+            if (player != null ? player.IsLocal : target != RpcTarget.Others) ExecuteRpc(rpcEvent, LocalPlayer);
+        }
 
         // An RPC as it travels: key 0 the view, 2 the server timestamp, 3 the method, 4 its arguments.
         internal static Hashtable RpcEvent(int viewId, string method, object[] args) =>
@@ -257,6 +309,33 @@ namespace Photon.Pun
         {
             foreach (MonoBehaviourPunCallbacks cb in callbackTargets.ToArray())
                 if (cb != null) call(cb);
+        }
+    }
+
+    // The values a serialized view writes, in order, or reads back in the same order.
+    public class PhotonStream
+    {
+        private readonly List<object> values = new List<object>();
+        private int read;
+
+        public PhotonStream(bool write) => IsWriting = write;
+
+        public bool IsWriting { get; }
+        public bool IsReading => !IsWriting;
+        public int Count => values.Count;
+
+        public void SendNext(object obj) => values.Add(obj);
+        public object ReceiveNext() => values[read++];
+    }
+
+    // A bullet's position, sent by its owner and read by the others.
+    public class SyncProjectile : MonoBehaviourPun
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
+        {
+            if (stream.IsWriting) stream.SendNext((Vector2)transform.position);
+            else transform.position = (Vector2)stream.ReceiveNext();
         }
     }
 

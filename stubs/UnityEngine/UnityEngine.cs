@@ -256,8 +256,9 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(p, localScale);
 
-        // Nothing here rotates, so a transform's up is the world's.
+        // Nothing here rotates, so a transform's up and forward are the world's.
         public Vector3 up => Vector3.up;
+        public Vector3 forward => new Vector3(0f, 0f, 1f);
     }
 
     public struct Vector2
@@ -266,20 +267,32 @@ namespace UnityEngine
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
+        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
+        public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public override bool Equals(object o) => o is Vector2 v && v == this;
+        public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2;
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
+        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+        public override bool Equals(object o) => o is Vector3 v && v == this;
+        public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2;
+        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float Distance(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
         public string ToString(string format) => "(" + x.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + y.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ", " + z.ToString(format, System.Globalization.CultureInfo.InvariantCulture) + ")";
@@ -310,7 +323,26 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
     }
 
-    public class Collider2D : Behaviour { }
+    public class Collider2D : Behaviour
+    {
+        public Bounds bounds;
+    }
+
+    public struct Bounds
+    {
+        public Vector3 extents;
+    }
+
+    public struct LayerMask
+    {
+        public int value;
+        public static implicit operator int(LayerMask mask) => mask.value;
+    }
+
+    public struct RaycastHit2D
+    {
+        public Transform transform;
+    }
 
     public struct Color
     {
@@ -570,6 +602,7 @@ namespace UnityEngine
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
         public static float deltaTime { get; internal set; }
+        public static float unscaledDeltaTime => deltaTime;
         public static int frameCount { get; internal set; }
     }
 

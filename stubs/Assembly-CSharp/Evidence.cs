@@ -1,0 +1,232 @@
+// Stand-in for the game's own assembly (Assembly-CSharp), not the game: the projectile, ammo,
+// bounce, movement-sync and card-stat types the evidence patches bind, each patched method with
+// the exact name and parameters its patch binds, kept out of inlining.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+public class ProjectileInit : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_Init(int senderID)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_Init_noAmmoUse(int senderID)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_Init_SeparateGun(int senderID)
+    {
+    }
+}
+
+public class GunAmmo : MonoBehaviour
+{
+    public float reloadTime = 2f;
+    public float reloadTimeAdd;
+    public float reloadTimeMultiplier = 1f;
+    public float ammoReg;
+    public float freeReloadCounter;
+
+    public float ReloadTime() => (reloadTime + reloadTimeAdd) * reloadTimeMultiplier;
+
+    public Gun gun;
+    public int maxAmmo = 3;
+    public int currentAmmo = 3;
+    public float reloadCounter;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ReloadAmmo(bool playSound = true)
+    {
+        currentAmmo = maxAmmo;
+    }
+}
+
+public class MoveTransform : MonoBehaviour
+{
+    public Vector3 localForce;
+    public float gravity = 30f;
+    public float drag;
+    public float dragMinSpeed = 1f;
+    public float multiplier = 1f;
+    public float simulationSpeed = 1f;
+    public bool allowStop;
+    public int simulateGravity;
+
+    public Vector3 velocity;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        transform.position += velocity * Time.deltaTime;
+    }
+}
+
+public class MoveTransformGravity : MonoBehaviour { }
+
+public class BounceEffectRetarget : MonoBehaviour
+{
+    public MoveTransform move;
+    public PhotonView view;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Player FindTarget(HitInfo hit) => null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetNewVel(Vector2 newVel)
+    {
+    }
+}
+
+public class PlayerSyncPackage
+{
+    public Vector2 pos;
+    public Vector2 vel;
+    public Vector2 dir;
+    public Vector2 aim;
+    public bool jump;
+    public bool holdJump;
+    public float timeDelta;
+}
+
+public class SyncPlayerMovement : MonoBehaviourPun
+{
+    public List<PlayerSyncPackage> syncPackages = new List<PlayerSyncPackage>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
+    {
+    }
+}
+
+public class ApplyCardStats : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_Pick(int[] actorIDs)
+    {
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OFFLINE_Pick(Player[] players)
+    {
+    }
+}
+
+public partial class HealthHandler
+{
+    // A hit as it reaches every client: the struck fighter takes the damage from the given player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_SendTakeDamage(Vector2 damage, Vector2 position, bool lethal = true, int playerID = -1, DamageSource damageSource = DamageSource.Direct)
+    {
+        DoDamage(damage, position, Color.white, null, PlayerManager.instance.GetPlayerWithID(playerID), false, lethal);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_SendTakeForce(Vector2 force)
+    {
+        forcesTaken++;
+    }
+}
+
+public partial class Gun
+{
+    public GunAmmo gunAmmo;
+    public Transform shootPosition;
+    public GameObject[] projectiles;
+    public bool isReloading;
+    public bool lockGunToDefault;
+    public bool useCharge;
+    public int numberOfProjectiles = 1;
+    public int bursts;
+    public float attackSpeed = 0.3f;
+    public float attackSpeedMultiplier = 1f;
+    public float usedCooldown = 0.3f;
+    public float sinceAttack;
+    public float spread;
+    public float multiplySpread = 1f;
+    public float chargeSpreadTo;
+    public float projectileSpeed = 1f;
+    public float timeBetweenBullets;
+}
+
+public partial class ProjectileHit
+{
+    public MoveTransform move;
+}
+
+public partial class CharacterData
+{
+    public PlayerVelocity playerVel;
+    public Collider2D mainCol;
+    public bool isPlaying;
+
+    public float MaxHealth => maxHealth;
+}
+
+public partial class PlayerVelocity
+{
+    public Vector2 position;
+    public Vector2 velocity;
+    public float mass = 100f;
+}
+
+public partial class CharacterStatModifiers
+{
+    public bool automaticReload = true;
+    public bool refreshOnDamage;
+    public float secondsToTakeDamageOver;
+}
+
+public partial class GeneralInput
+{
+    public Vector3 direction;
+    public Vector3 aimDirection;
+}
+
+public partial class Block
+{
+    public bool delayOtherActions;
+    public float sinceBlock;
+}
+
+public partial class GM_ArmsRace
+{
+    public bool isTransitioning;
+    public int roundsToWinGame = 5;
+}
+
+public partial class PlayerManager
+{
+    public LayerMask canSeePlayerMask;
+    public AnimationCurve playerMoveCurve = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(1f, 1f));
+
+    public Player GetPlayerWithActorID(int actorID) => players.Find(p => p != null && p.data.view.OwnerActorNr == actorID);
+}
+
+public partial class CardInfo
+{
+    public enum Rarity
+    {
+        Common,
+        Uncommon,
+        Rare
+    }
+
+    public CardInfo sourceCard;
+    public Rarity rarity;
+    public bool allowMultiple = true;
+    public CardCategory[] categories = new CardCategory[0];
+    public CardCategory[] blacklistedCategories = new CardCategory[0];
+}
+
+// A tag that cards share; blacklists name the tags a card may not be drawn with.
+public class CardCategory : Object { }
+
+public partial class CardChoice
+{
+    public CardInfo[] cards = new CardInfo[0];
+}
