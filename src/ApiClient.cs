@@ -128,10 +128,11 @@ namespace CompetitiveRounds
             internal long Status;
             internal string Text = "";
             internal string CacheControl;
+            internal string RetryAfter;
         }
 
         // Status 0 stands for no answer (the server can't be reached); Text then says why.
-        private static async System.Threading.Tasks.Task Transfer(string method, string url, string body, Answer answer, System.Threading.CancellationToken cancel = default)
+        private static async System.Threading.Tasks.Task Transfer(string method, string url, string body, Answer answer, System.Threading.CancellationToken cancel = default, string clockHeader = null)
         {
             try
             {
@@ -139,11 +140,13 @@ namespace CompetitiveRounds
                 {
                     string token = SteamAuth.SessionToken;
                     if (!string.IsNullOrEmpty(token)) req.Headers.Add(SessionHeader, token);
+                    if (clockHeader != null) req.Headers.TryAddWithoutValidation(ClockHeaderName, clockHeader);
                     if (body != null) req.Content = new StringContent(body, Encoding.UTF8, "application/json");
                     using (HttpResponseMessage res = await Http.SendAsync(req, cancel).ConfigureAwait(false))
                     {
                         answer.Text = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
                         answer.CacheControl = res.Headers.CacheControl?.ToString();
+                        answer.RetryAfter = res.Headers.RetryAfter?.Delta?.TotalSeconds.ToString(CultureInfo.InvariantCulture);
                         answer.Status = (long)res.StatusCode;
                     }
                 }
@@ -757,6 +760,51 @@ namespace CompetitiveRounds
             }
             bool ok = answer.Status >= 200 && answer.Status < 300;
             done(ok, answer.Status, ok ? answer.Text : "HTTP " + answer.Status + ": " + answer.Text);
+        }
+
+        // === Match evidence (SeatEvidence's upload queue) ===
+
+        private const string ClockHeaderName = "X-Identity-Clock";
+        // The evidence sender's base: rebound while the mod is disabled, the client's otherwise.
+        private static string _evidenceBase = "";
+
+        internal static void SeatEvidenceCompatBase(string baseUrl) => _evidenceBase = (baseUrl ?? "").Trim().TrimEnd('/');
+
+        private static string EvidenceBase => _evidenceBase.Length > 0 ? _evidenceBase : BaseUrl;
+
+        internal static bool SeatEvidenceReady => Plugin.Instance != null && EvidenceBase.Length > 0 && !string.IsNullOrEmpty(SteamAuth.SessionToken);
+
+        // HMAC-SHA256 of the canonical text, keyed by the session token the server issued, so the
+        // server can tell the record came from that session; null without one.
+        internal static string SeatEvidenceSig(string canonical)
+        {
+            string token = SteamAuth.SessionToken;
+            return string.IsNullOrEmpty(token) ? null : SeatEvidenceCore.Hmac(Encoding.UTF8.GetBytes(token), canonical);
+        }
+
+        // One POST, never retried here: the queue decides from the answer. beforeSend counts the
+        // attempt just before the request leaves, and refusing it sends nothing. The answer says
+        // whether the request left, whether it was taken, the text ("HTTP nnn: body", with a
+        // Retry-After line last), and whether the status was carried by the API's own reply.
+        internal static bool SeatEvidencePost(string path, string body, Func<bool> beforeSend, Func<string> clockHeader,
+            Action<bool, bool, string, bool> answer)
+        {
+            if (!SeatEvidenceReady) return false;
+            Plugin.Instance.StartCoroutine(EvidenceExchange(path, body, beforeSend, clockHeader, answer));
+            return true;
+        }
+
+        private static IEnumerator EvidenceExchange(string path, string body, Func<bool> beforeSend, Func<string> clockHeader,
+            Action<bool, bool, string, bool> done)
+        {
+            if (!beforeSend()) { done(false, false, "not sent", false); yield break; }
+            var answer = new Answer();
+            var task = Transfer("POST", EvidenceBase + path, body, answer, default, clockHeader?.Invoke());
+            while (!task.IsCompleted) yield return null;
+            bool ok = answer.Status >= 200 && answer.Status < 300;
+            string text = ok || answer.Status == 0 ? answer.Text
+                : "HTTP " + answer.Status + ": " + answer.Text + (answer.RetryAfter != null ? "\nRetry-After: " + answer.RetryAfter : "");
+            done(true, ok, text, answer.Status != 0 && answer.Text.TrimStart().StartsWith("{", StringComparison.Ordinal));
         }
 
         // === JSON ===

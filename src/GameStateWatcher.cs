@@ -6,7 +6,8 @@ namespace CompetitiveRounds
 {
     // Follows the game's state and keeps the local player's counters for the match being
     // played: Poll sees a match start (GameManager playing in an online room), which resets
-    // the counters and opens them, and its end, which closes them.
+    // the counters and opens them, and its end, which closes them. The match evidence opens and
+    // is dispatched at the same edges; a room left mid-game freezes it instead.
     internal static class GameStateWatcher
     {
         internal static bool IsInMatch { get; private set; }
@@ -42,6 +43,20 @@ namespace CompetitiveRounds
         // Instinct: set once the local picker's selection leaves the left-most card this match.
         internal static bool achLeftmostViolated;
 
+        // Games started since the start; the card deal and the evidence keys count them.
+        internal static int GamesStarted { get; private set; }
+        private static string _gameRoom = "";
+        private static int _gamesInRoom;
+        private static int _t0;
+
+        // The server time the game started, as this client saw it ("o"); no master's mark
+        // reaches this client as a token.
+        internal static int SeatEvidenceT0(out bool fromToken)
+        {
+            fromToken = false;
+            return _t0;
+        }
+
         internal static void Poll()
         {
             IsInMatch = GameManager.instance != null && GameManager.instance.isPlaying;
@@ -59,6 +74,35 @@ namespace CompetitiveRounds
             achLeftmostViolated = false;
             IsTracking = true;
             Plugin.Log.LogInfo("[MATCH] tracking started in room " + PhotonNetwork.CurrentRoom.Name);
+            GamesStarted++;
+            string room = PhotonNetwork.CurrentRoom.Name ?? "";
+            _gamesInRoom = room == _gameRoom ? _gamesInRoom + 1 : 1;
+            _gameRoom = room;
+            _t0 = PhotonNetwork.ServerTimestamp;
+            bool oneVOne = RoomActors.ActiveFighterCount() == 2, ranked = CompetitiveRoomDetect.IsCompetitiveRoom();
+            try { SeatEvidence.BeginGame(oneVOne, ranked); } catch { }
+            try { CombatEvidence.BeginGame(oneVOne); } catch { }
+            try { IdentityClockEvidence.BeginGame(oneVOne, ranked); } catch { }
+        }
+
+        // The game's end in its room: each evidence record is dispatched under the game's key,
+        // the room name and its game number there.
+        private static void DispatchEvidence()
+        {
+            string seat = LocalSteamId, other = OpponentSteamId, attach = _gameRoom + "_r" + (_gamesInRoom % 100);
+            bool ranked = CompetitiveRoomDetect.IsCompetitiveRoom();
+            int roundsSelf = 0, roundsOther = 0;
+            GM_ArmsRace gm = GM_ArmsRace.instance;
+            Player me = PlayerManager.instance != null ? PlayerManager.instance.players.Find(p => p != null && p.data.view.IsMine) : null;
+            if (gm != null && me != null)
+            {
+                roundsSelf = me.TeamID == 0 ? gm.p1Rounds : gm.p2Rounds;
+                roundsOther = me.TeamID == 0 ? gm.p2Rounds : gm.p1Rounds;
+            }
+            try { SeatEvidence.Dispatch(seat, other, attach, roundsSelf, roundsOther, ranked); } catch { }
+            try { CombatEvidence.Dispatch(seat, other, attach, ranked); } catch { }
+            try { CardDrawEvidence.Dispatch(seat, other, attach, ranked); } catch { }
+            try { IdentityClockEvidence.Dispatch(seat, other, attach, ranked); } catch { }
         }
 
         private static void StopTracking()
@@ -68,6 +112,8 @@ namespace CompetitiveRounds
                 + " hits-taken=" + LocalHitsTakenThisMatch + " damage-taken=" + VanillaFixSupport.Float(LocalDamageTakenThisMatch)
                 + " blocks=" + LocalBlocksActivatedThisMatch + " successful=" + LocalBlocksSuccessfulThisMatch + " user=" + LocalUserBlocksSuccessfulThisMatch);
             PerfGate.DumpAndReset();
+            if (IsInOnlineRoom) DispatchEvidence();
+            else try { PointEvidence.ResetForRoomExit(); } catch { }
         }
 
         // The counters move only while a match is tracked; callers read the counter back to

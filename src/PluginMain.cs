@@ -124,12 +124,20 @@ namespace CompetitiveRounds
             PendingRankedRegion = null;
         }
 
-        // The main-menu entry, the game's labels in the mod's language, the overlay (F5 or
-        // keybind 0) and its idle close, the avatar rings and restoration, the popup-face retry,
-        // the game state, the dances, the automatic log upload and the log's clock line, the map
-        // art and the music, and the poison sync, every frame, as the host behaviour will run them.
+        // The match evidence, the main-menu entry, the game's labels in the mod's language, the
+        // overlay (F5 or keybind 0) and its idle close, the avatar rings and restoration, the
+        // popup-face retry, the game state, the dances, the automatic log upload and the log's
+        // clock line, the map art and the music, and the poison sync, every frame, as the host
+        // behaviour will run them.
         private void Update()
         {
+            try { PeerBuild.StageBuildProp("tick"); PeerBuild.Tick(); } catch { }
+            try { SeatEvidence.CompatTick(); } catch { }
+            try { PointEvidence.Drain(); } catch { }
+            try { SeatEvidence.Tick(); } catch { }
+            try { CardDrawEvidence.Tick(); } catch { }
+            try { CombatEvidence.Tick(); } catch { }
+            try { IdentityClockEvidence.Tick(); } catch { }
             try { MainMenuInjector.TryInject(); } catch { }
             try { GameLocaleInjector.Step(); } catch { }
             try { CompetitiveUI.Tick(); } catch { }
@@ -187,6 +195,15 @@ namespace CompetitiveRounds
         private void OnGUI()
         {
             CompetitiveUI.DrawUI();
+        }
+
+        // Finished evidence records that haven't reached the queue are parked for the next launch.
+        private void OnApplicationQuit()
+        {
+            try { SeatEvidence.FlushOnQuit(); } catch { }
+            try { CardDrawEvidence.FlushOnQuit(); } catch { }
+            try { CombatEvidence.FlushOnQuit(); } catch { }
+            try { IdentityClockEvidence.FlushOnQuit(); } catch { }
         }
 
         private static void BindConfig(ConfigFile config)

@@ -54,7 +54,7 @@ namespace CompetitiveRounds
         private static int LocalActor => PhotonNetwork.LocalPlayer.ActorNumber;
 
         private static bool AllPatchesLive =>
-            ReviveFenceLive && RpcStampLive && PhoenixBoundaryLive && DeathFlushLive && HitBracketLive && PoisonArmLive && PatchesLive;
+            ReviveFenceLive && RpcStampLive && PhoenixBoundaryLive && DeathFlushLive && HitBracketLive && PoisonArmLive && PatchesLive && PointBoundaryLive;
 
         // Per frame: a new room starts clean, every fighter carries the relay, and the capability
         // is published while the mod runs and every hook is attached.

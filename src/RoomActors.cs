@@ -29,5 +29,10 @@ namespace CompetitiveRounds
         {
             return ActiveFighters().Length;
         }
+
+        internal static Photon.Realtime.Player[] OtherActiveFighters()
+        {
+            return System.Array.FindAll(ActiveFighters(), p => !p.IsLocal);
+        }
     }
 }

@@ -103,11 +103,17 @@ public class SyncPlayerMovement : MonoBehaviourPun
     }
 }
 
+// A card's stats: picked, the card goes to each target fighter's hand.
 public class ApplyCardStats : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Pick(int[] actorIDs)
     {
+        foreach (int actor in actorIDs)
+        {
+            Player p = PlayerManager.instance.GetPlayerWithActorID(actor);
+            if (p != null) p.data.currentCards.Add(GetComponent<CardInfo>().sourceCard ?? GetComponent<CardInfo>());
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -229,4 +235,87 @@ public class CardCategory : Object { }
 public partial class CardChoice
 {
     public CardInfo[] cards = new CardInfo[0];
+}
+
+// A point's end as the master sends it to every client: the winner's team takes the point, a
+// round at pointsToWinRound and the game at roundsToWinGame, which ends play.
+public partial class GM_ArmsRace
+{
+    public int pointsToWinRound = 2;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_NextRound(int winningTeamID, int winningPlayerID, int p1Points, int p2Points, int p1Rounds, int p2Rounds)
+    {
+        this.p1Points = p1Points + (winningTeamID == 0 ? 1 : 0);
+        this.p2Points = p2Points + (winningTeamID == 1 ? 1 : 0);
+        this.p1Rounds = p1Rounds;
+        this.p2Rounds = p2Rounds;
+        if (this.p1Points >= pointsToWinRound || this.p2Points >= pointsToWinRound)
+        {
+            if (winningTeamID == 0) this.p1Rounds++;
+            else this.p2Rounds++;
+            this.p1Points = this.p2Points = 0;
+        }
+        if (this.p1Rounds >= roundsToWinGame || this.p2Rounds >= roundsToWinGame)
+        {
+            GameManager.instance.isPlaying = false;
+            GameManager.instance.battleOngoing = false;
+        }
+    }
+}
+
+public partial class Block
+{
+    public bool IsBlocking() => sinceBlock < 0.3f;
+
+    // A block the game starts for the fighter itself, as a card does.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TryBlockMe()
+    {
+        RPCA_DoBlock(false, true, BlockTrigger.BlockTriggerType.Default, transform.position, false);
+    }
+}
+
+public partial class HealthHandler
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CallTakeDamage(Vector2 damage, Vector2 position, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true)
+    {
+        TakeDamage(damage, position, damagingWeapon, damagingPlayer, lethal);
+    }
+}
+
+// What a fighter holds: its gun sits on the holdable.
+public class Holdable : MonoBehaviour { }
+
+public class Holding : MonoBehaviour
+{
+    public Holdable holdable;
+}
+
+public partial class CardInfo
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+    }
+}
+
+public partial class CardChoice
+{
+    // The picker's choice reaches every client: the chosen card (by view id) is given to the
+    // picker's fighter, whose stats apply it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_DoEndPick(int[] cardIDs, int targetCardID, int theInt, int pickId)
+    {
+        PhotonView card = PhotonNetwork.GetPhotonView(targetCardID);
+        Player picker = PlayerManager.instance.GetPlayerWithID(pickId);
+        if (card != null && picker != null) card.GetComponent<ApplyCardStats>()?.RPCA_Pick(new[] { picker.data.view.OwnerActorNr });
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_DonePicking()
+    {
+        IsPicking = false;
+    }
 }
