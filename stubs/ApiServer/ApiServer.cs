@@ -94,6 +94,7 @@ namespace CompetitiveRounds.ApiServer
         private readonly Dictionary<string, int> balance = new Dictionary<string, int>();
         private readonly Dictionary<string, HashSet<string>> owned = new Dictionary<string, HashSet<string>>();
         private readonly List<JsonObject> chat = new List<JsonObject>();
+        private readonly HashSet<string> recorded = new HashSet<string>();
         private int rooms;
 
         // Starts on the given port, or on a free one.
@@ -194,6 +195,18 @@ namespace CompetitiveRounds.ApiServer
                 return (401, Detail("player_session_required"));
 
             if (seg.Length >= 4 && seg[2] == "queue") return Queue(method, seg, json, args, me);
+            // Match evidence: one record a seat, route and game (attach key); a second copy is
+            // answered as already recorded. The compat outcome is taken as it comes.
+            if (seg.Length == 4 && seg[2] == "matches" && seg[3].EndsWith("-evidence") && method == "POST")
+            {
+                string seat = Str(json, "seat_steam_id"), attach = Str(json, "attach_key");
+                if (seat.Length == 0 || attach.Length == 0 || Str(json, "record").Length == 0) return (400, Detail("malformed"));
+                if (seat != me) return (403, Detail("seat_is_not_the_session"));
+                bool fresh = recorded.Add(seg[3] + "|" + seat + "|" + attach);
+                return (200, new JsonObject { ["status"] = fresh ? "recorded" : "already_recorded" }.ToJsonString());
+            }
+            if (route == "client/compat-outcome" && method == "POST")
+                return Str(json, "outcome").Length == 0 ? (400, Detail("malformed")) : (200, "{\"status\":\"recorded\"}");
             if (seg.Length == 6 && seg[2] == "team-series" && seg[4] == "spawn-confirm")
                 return (200, "{\"ok\":true}");
             // The automatic log upload: the bundle is filed as a bug report, numbered by arrival;
