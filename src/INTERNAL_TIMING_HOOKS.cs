@@ -252,9 +252,9 @@ namespace CompetitiveRounds
             __state = 0;
             try
             {
-                // Only the reflection source is passed on, as a flag; every other damage source
+                // Only the out-of-bounds source is passed on, as a flag; every other damage source
                 // arrives as false.
-                CombatEvidence.DamageEnter(__instance, damage, damageSource == HealthHandler.DamageSource.Reflection, out __state);
+                CombatEvidence.DamageEnter(__instance, damage, damageSource == HealthHandler.DamageSource.OutOfBounds, out __state);
             }
             catch {}
         }

@@ -2,12 +2,6 @@
 // checked by the compiler while the real classes are written. Each helper deletes its part.
 namespace CompetitiveRounds
 {
-    internal static partial class CombatEvidenceCore
-    {
-        internal class FixedRows { } internal class AimSet { } internal class Rec { } internal class PointClock { }
-        internal class GunAccount { } internal class FrameHist { }
-    }
-    internal static partial class CombatEvidenceWire { }
     internal static partial class IdentityClockCore
     {
         internal class ProcLedger { } internal class Privacy { } internal class FileTarget { } internal class Cost { }

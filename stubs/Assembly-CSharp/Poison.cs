@@ -17,7 +17,8 @@ public partial class HealthHandler
     public enum DamageSource
     {
         Direct,
-        Reflection
+        Reflection,
+        OutOfBounds
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

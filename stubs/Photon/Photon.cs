@@ -328,15 +328,35 @@ namespace Photon.Pun
         public object ReceiveNext() => values[read++];
     }
 
-    // A bullet's position, sent by its owner and read by the others.
+    // A bullet's position, sent by its owner and read by the others; each read is kept as a
+    // package with the velocity since the previous read over the server-time gap.
     public class SyncProjectile : MonoBehaviourPun
     {
+        public bool active = true;
+        public List<ProjectileSyncPackage> syncPackages = new List<ProjectileSyncPackage>();
+        int _lastStamp;
+        bool _hasStamp;
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
         {
-            if (stream.IsWriting) stream.SendNext((Vector2)transform.position);
-            else transform.position = (Vector2)stream.ReceiveNext();
+            if (stream.IsWriting) { stream.SendNext((Vector2)transform.position); return; }
+            Vector2 pos = (Vector2)stream.ReceiveNext();
+            float td = _hasStamp ? unchecked(info.SentServerTimestamp - _lastStamp) / 1000f : 0f;
+            Vector2 vel = td > 0f ? (pos - (Vector2)transform.position) / td : Vector2.zero;
+            syncPackages.Add(new ProjectileSyncPackage { pos = pos, vel = vel, timeDelta = td });
+            if (syncPackages.Count > 8) syncPackages.RemoveAt(0);
+            _lastStamp = info.SentServerTimestamp;
+            _hasStamp = true;
+            transform.position = pos;
         }
+    }
+
+    public class ProjectileSyncPackage
+    {
+        public Vector2 pos;
+        public Vector2 vel;
+        public float timeDelta;
     }
 
     public struct PhotonMessageInfo

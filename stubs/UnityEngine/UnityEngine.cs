@@ -270,6 +270,9 @@ namespace UnityEngine
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
@@ -288,6 +291,7 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && v == this;
@@ -342,6 +346,38 @@ namespace UnityEngine
     public struct RaycastHit2D
     {
         public Transform transform;
+    }
+
+    public static class Physics2D
+    {
+        // Hits along a ray against the live 2D colliders (each a box of its bounds' extents around
+        // its transform) on the mask's layers, nearest first, as many as the buffer holds.
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance, int layerMask)
+        {
+            var hits = new List<KeyValuePair<float, Transform>>();
+            foreach (Collider2D c in Object.FindObjectsOfType<Collider2D>())
+            {
+                if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                Vector3 p = c.transform.position, e = c.bounds.extents;
+                float near = 0f, far = distance;
+                if (Slab(origin.x, direction.x, p.x - e.x, p.x + e.x, ref near, ref far)
+                    && Slab(origin.y, direction.y, p.y - e.y, p.y + e.y, ref near, ref far))
+                    hits.Add(new KeyValuePair<float, Transform>(near, c.transform));
+            }
+            hits.Sort((a, b) => a.Key.CompareTo(b.Key));
+            int n = Math.Min(hits.Count, results.Length);
+            for (int i = 0; i < n; i++) results[i] = new RaycastHit2D { transform = hits[i].Value };
+            return n;
+        }
+
+        static bool Slab(float o, float d, float lo, float hi, ref float near, ref float far)
+        {
+            if (d == 0f) return o >= lo && o <= hi;
+            float t1 = (lo - o) / d, t2 = (hi - o) / d;
+            near = Math.Max(near, Math.Min(t1, t2));
+            far = Math.Min(far, Math.Max(t1, t2));
+            return near <= far;
+        }
     }
 
     public struct Color
