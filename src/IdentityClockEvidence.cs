@@ -592,7 +592,7 @@ namespace CompetitiveRounds
                 // At least 11 fields are required, and the fps is field 6. A short or non-integer
                 // value is booked through PubFps with the not-ok flag, not as a real zero.
                 bool ok = f.Length >= 11 && int.TryParse(f[6], NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
-                g.Book.LastPubFps = IdentityClockCore.PubFps(true, ok ? v : 0);
+                g.Book.LastPubFps = IdentityClockCore.PubFps(ok, ok ? v : 0);
             }
             catch { }
         }

@@ -8,10 +8,4 @@ namespace CompetitiveRounds
         internal class GunAccount { } internal class FrameHist { }
     }
     internal static partial class CombatEvidenceWire { }
-    internal static partial class IdentityClockCore
-    {
-        internal class ProcLedger { } internal class Privacy { } internal class FileTarget { } internal class Cost { }
-        internal class WitnessFs { } internal class Survey { } internal class RpcNames { } internal class PatchedIn { }
-        internal class KeySource { } internal class GameRuns { } internal class ClockBook { } internal class AsmIn { }
-    }
 }

@@ -100,6 +100,9 @@ public class SyncPlayerMovement : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
     {
+        // The owner sends where its fighter is; the others keep each package that arrives.
+        if (stream.IsWriting) stream.SendNext(new PlayerSyncPackage { pos = transform.position, timeDelta = Time.deltaTime });
+        else syncPackages.Add((PlayerSyncPackage)stream.ReceiveNext());
     }
 }
 

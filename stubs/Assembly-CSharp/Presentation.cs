@@ -163,7 +163,7 @@ public class SpawnPoint : MonoBehaviour
     public Vector3 localStartPos;
 }
 
-public class MapManager : MonoBehaviour
+public partial class MapManager : MonoBehaviour
 {
     public SpawnPoint[] spawnPoints = new SpawnPoint[0];
 
