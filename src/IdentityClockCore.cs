@@ -352,7 +352,8 @@ namespace CompetitiveRounds
             internal bool HasTarget;
             internal int Tx, Ty;
             internal long Pkgs, TdSum, Jumps, Shots, MaxAge = -1, EndAt = -1;
-            internal int FirstStamp, LastStamp, FirstPx, FirstPy, ShotFirst;
+            internal bool HasInput;
+            internal int FirstStamp, LastStamp, FirstPx, FirstPy, ShotFirst, InputStamp;
             internal PointO(bool has, int stamp, int arr, long sw) { HasStamp = has; Stamp = stamp; Arr = arr; StartSw = sw; }
             internal long[] Row(int t0)
             {
@@ -362,6 +363,7 @@ namespace CompetitiveRounds
                     SeatEvidenceCore.WrapDiff(Arr, t0), HasTarget ? 1 : 0, Tx, Ty, Cnt(Pkgs),
                     Pkgs > 0 ? SeatEvidenceCore.WrapDiff(FirstStamp, t0) : 0, Clamp(span, -BIG, BIG), Cnt(TdSum),
                     FirstPx, FirstPy, Clamp(MaxAge, -1, BIG), Cnt(Jumps), Cnt(Shots),
+                    HasInput ? SeatEvidenceCore.WrapDiff(InputStamp, t0) : 0, HasInput ? 1 : 0,
                     Shots > 0 ? SeatEvidenceCore.WrapDiff(ShotFirst, t0) : 0, EndAt };
             }
         }
@@ -401,6 +403,8 @@ namespace CompetitiveRounds
                 o.Pkgs++;
                 if (p.TdMs > 0) o.TdSum += p.TdMs;
                 if (p.Jump) o.Jumps++;
+                // The first package that steers is the other client's first input, as OwnInput is ours.
+                if (!o.HasInput && (p.Dx != 0 || p.Dy != 0)) { o.HasInput = true; o.InputStamp = p.Stamp; }
                 long age = SeatEvidenceCore.WrapDiff(p.ArrServer, p.Stamp);
                 if (age > o.MaxAge) o.MaxAge = age;
             }
