@@ -351,7 +351,7 @@ namespace CompetitiveRounds
             internal readonly long StartSw;
             internal bool HasTarget;
             internal int Tx, Ty;
-            internal long Pkgs, TdSum, Jumps, Shots, MaxAge = -1, EndAt = -1;
+            internal long Pkgs, TdSum, Jumps, Shots, MaxAge = -1, ShotAge = -1, EndAt = -1;
             internal bool HasInput;
             internal int FirstStamp, LastStamp, FirstPx, FirstPy, ShotFirst, InputStamp;
             internal PointO(bool has, int stamp, int arr, long sw) { HasStamp = has; Stamp = stamp; Arr = arr; StartSw = sw; }
@@ -363,7 +363,7 @@ namespace CompetitiveRounds
                     SeatEvidenceCore.WrapDiff(Arr, t0), HasTarget ? 1 : 0, Tx, Ty, Cnt(Pkgs),
                     Pkgs > 0 ? SeatEvidenceCore.WrapDiff(FirstStamp, t0) : 0, Clamp(span, -BIG, BIG), Cnt(TdSum),
                     FirstPx, FirstPy, Clamp(MaxAge, -1, BIG), Cnt(Jumps), Cnt(Shots),
-                    HasInput ? SeatEvidenceCore.WrapDiff(InputStamp, t0) : 0, HasInput ? 1 : 0,
+                    HasInput ? SeatEvidenceCore.WrapDiff(InputStamp, t0) : 0, HasInput ? 1 : 0, Clamp(ShotAge, -1, BIG),
                     Shots > 0 ? SeatEvidenceCore.WrapDiff(ShotFirst, t0) : 0, EndAt };
             }
         }
@@ -415,6 +415,8 @@ namespace CompetitiveRounds
                 if (o == null) { LooseShots++; return; }
                 if (o.Shots == 0) o.ShotFirst = stamp;
                 o.Shots++;
+                long age = SeatEvidenceCore.WrapDiff(serverNow, stamp);
+                if (age > o.ShotAge) o.ShotAge = age;
             }
 
             internal void EndOfPointSeen(long sw)
