@@ -1,6 +1,6 @@
 // Stand-in for the game's own assembly (Assembly-CSharp), not the game: the map call-in and the
 // player move the identity-clock patches bind, with the exact names and parameters, kept out of
-// inlining, and the game clock's frame time.
+// inlining.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -28,8 +28,3 @@ public partial class PlayerManager
     }
 }
 
-// The game's clock: the frame's scaled time.
-public partial class TimeHandler : MonoBehaviour
-{
-    public static float deltaTime => Time.deltaTime;
-}
