@@ -45,7 +45,7 @@ namespace ExitGames.Client.Photon
 
     internal class PeerBase
     {
-        internal int serverTimeOffset;
+        internal int serverTimeOffset = 0;
     }
 }
 
