@@ -774,12 +774,12 @@ namespace CompetitiveRounds
 
         internal static bool SeatEvidenceReady => Plugin.Instance != null && EvidenceBase.Length > 0 && !string.IsNullOrEmpty(SteamAuth.SessionToken);
 
-        // HMAC-SHA256 of the canonical text, keyed by the session token the server issued, so the
-        // server can tell the record came from that session; null without one.
+        // HMAC-SHA256 of the canonical text, keyed by the account's evidence key from the server;
+        // null before the server has given one.
         internal static string SeatEvidenceSig(string canonical)
         {
-            string token = SteamAuth.SessionToken;
-            return string.IsNullOrEmpty(token) ? null : SeatEvidenceCore.Hmac(Encoding.UTF8.GetBytes(token), canonical);
+            string key = SteamAuth.EvidenceKey;
+            return string.IsNullOrEmpty(key) ? null : SeatEvidenceCore.Hmac(Encoding.UTF8.GetBytes(key), canonical);
         }
 
         // One POST, never retried here: the queue decides from the answer. beforeSend counts the

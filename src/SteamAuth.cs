@@ -11,6 +11,10 @@ namespace CompetitiveRounds
     {
         internal static string SessionToken { get; private set; }
 
+        // The account's key for signing match evidence, as the server gave it at sign-in; it
+        // outlives the session, so a record made while signed out is still signed.
+        internal static string EvidenceKey { get; private set; }
+
         // The id to sign in with when Steam's own can't be read.
         internal static string FallbackIdentity;
 
@@ -71,6 +75,7 @@ namespace CompetitiveRounds
                     return;
                 }
                 SessionToken = token;
+                EvidenceKey = ApiClient.ExtractJsonString(resp, "evidence_key") ?? EvidenceKey;
                 Plugin.Log.LogInfo("[AUTH] signed in as " + steamId);
             });
         }

@@ -95,6 +95,8 @@ namespace CompetitiveRounds.ApiServer
         private readonly Dictionary<string, HashSet<string>> owned = new Dictionary<string, HashSet<string>>();
         private readonly List<JsonObject> chat = new List<JsonObject>();
         private readonly HashSet<string> recorded = new HashSet<string>();
+        // Each account's key for signing its match evidence, given at sign-in.
+        private readonly Dictionary<string, string> evidenceKeys = new Dictionary<string, string>();
         private int rooms;
 
         // Starts on the given port, or on a free one.
@@ -188,7 +190,8 @@ namespace CompetitiveRounds.ApiServer
                 if (sid.Length == 0 || Str(json, "ticket").Length == 0) return (400, Detail("A Steam ticket is required"));
                 string token = Guid.NewGuid().ToString("N");
                 sessions[token] = sid;
-                return (200, new JsonObject { ["token"] = token, ["steam_id"] = sid }.ToJsonString());
+                if (!evidenceKeys.ContainsKey(sid)) evidenceKeys[sid] = Guid.NewGuid().ToString("N");
+                return (200, new JsonObject { ["token"] = token, ["steam_id"] = sid, ["evidence_key"] = evidenceKeys[sid] }.ToJsonString());
             }
             headers.TryGetValue("X-Session-Token", out string tok);
             if (tok == null || !sessions.TryGetValue(tok, out string me))

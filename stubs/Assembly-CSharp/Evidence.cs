@@ -6,21 +6,31 @@ using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
 
+// A spawned bullet's start on every client: the sender's gun hands it its owner; a shot with
+// ammo takes a round from the magazine.
 public class ProjectileInit : MonoBehaviour
 {
+    private Gun GunOf(int senderID) => PlayerManager.instance.GetPlayerWithActorID(senderID)?.data.weaponHandler.gun;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Init(int senderID)
     {
+        Gun gun = GunOf(senderID);
+        if (gun == null) return;
+        gun.ApplyPlayerStuff(gameObject);
+        if (gun.gunAmmo != null) gun.gunAmmo.currentAmmo--;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Init_noAmmoUse(int senderID)
     {
+        GunOf(senderID)?.ApplyPlayerStuff(gameObject);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Init_SeparateGun(int senderID)
     {
+        GunOf(senderID)?.ApplyPlayerStuff(gameObject);
     }
 }
 

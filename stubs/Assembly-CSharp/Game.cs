@@ -234,15 +234,27 @@ public partial class Gun : MonoBehaviour
     {
     }
 
-    // One bullet, spawned at the gun and handed its owner.
+    private static int bulletsSpawned;
+
+    // One bullet, spawned at the gun on every client; its init RPC hands it its owner.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Attack(float charge, bool forceAttack = false, float damageM = 1f, float recoilMul = 1f, bool useAmmo = true)
     {
+        SpawnBullet().RPC(useAmmo ? "RPCA_Init" : "RPCA_Init_noAmmoUse", RpcTarget.All, player.data.view.OwnerActorNr);
+        return true;
+    }
+
+    // The bullet as the network spawns it, a view of the shooter's client.
+    public PhotonView SpawnBullet()
+    {
         var bullet = new GameObject("Bullet");
         bullet.transform.position = transform.position;
-        bullet.AddComponent<ProjectileHit>();
-        ApplyPlayerStuff(bullet);
-        return true;
+        PhotonView view = bullet.AddComponent<PhotonView>();
+        view.Owner = player.data.view.Owner;
+        view.ViewID = 100000 * Math.Max(1, view.OwnerActorNr) + ++bulletsSpawned;
+        bullet.AddComponent<ProjectileInit>();
+        bullet.AddComponent<ProjectileHit>().move = bullet.AddComponent<MoveTransform>();
+        return view;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
