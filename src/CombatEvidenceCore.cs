@@ -256,9 +256,10 @@ namespace CompetitiveRounds
                 // Shots with the same server stamp are one volley and extend the open group.
                 if (_group != null && _group[1] == stamp) { _group[2]++; _group[4] = ammo; return; }
                 _tot[1]++;
-                if (_sh.Count >= SH_CAP) { _group = null; GroupsOmitted++; return; }
                 _group = new long[SH_W] { Point, stamp, 1, ammo, ammo, reloading ? 1 : 0,
                     Clamp(reloadMs, -1, 600_000L), rep, Clamp(since, -1, 600_000L), fl, Clamp(msgMs, -600_000L, 600_000L) };
+                // Past the cap the group is still tracked, so the rest of its volley stays one volley.
+                if (_sh.Count >= SH_CAP) { GroupsOmitted++; return; }
                 _sh.Add(_group);
             }
             internal void AddKind(bool noAmmo) { _tot[noAmmo ? 2 : 3]++; }
