@@ -6,6 +6,7 @@ using System.Text.Json;
 using Xunit;
 using S = CompetitiveRounds.SeatEvidenceCore;
 using H = CompetitiveRounds.HitEvidenceCore;
+using C = CompetitiveRounds.CardDrawEvidenceCore;
 
 namespace CompetitiveRounds.Tests
 {
@@ -330,6 +331,56 @@ namespace CompetitiveRounds.Tests
             Assert.True(H.GameDecided(true, true, 0, 0, 3));
             Assert.True(H.GameDecided(false, true, 1, 3, 3) && H.GameDecided(false, false, 4, 0, 3));
             Assert.False(H.GameDecided(false, true, 2, 2, 3));
+        }
+        [Fact]
+        public void CardRecordBudgetKeepsEveryReferencedCardAndMarksCutGames()
+        {
+            C.CardGame Game(int inc)
+            {
+                var g = new C.CardGame(3, 2, 2, 10, new string('d', 64), Enumerable.Range(0, 10).Select(i => "card" + i).ToArray(),
+                    new int[10], null, new IList<int>[] { new[] { 1, 2 }, new[] { 3 } }) { Inc = inc };
+                var f = new C.DealFacts(0, 1, 1);
+                g.OpenPhase(0, 1, 0, 0, 0);
+                g.Spawn(4, 1, f, 0); g.Spawn(5, 1, f, 0);
+                g.EndPick(new long[] { 4, 5 }, 0, 7, 0, 0, 1, f, 0);
+                g.DonePicking(0);
+                foreach (int ix in new[] { 4, 6, 6 }) g.Apply(0, ix, 0, 7, C.APPLY_DONE);
+                return g;
+            }
+            string full = C.Budget(Game(0).Record(null, new C.Profile(), 0, 0, null));
+            int trims = 0;
+            for (int limit = full.Length - 1; ; limit--)
+            {
+                string text;
+                try { text = C.Budget(Game(0).Record(null, new C.Profile(), 0, 0, null), limit); }
+                catch (InvalidOperationException) { break; }
+                Assert.True(text.Length <= limit);
+                var r = JsonDocument.Parse(text).RootElement;
+                var cards = r.GetProperty("cards").EnumerateArray().Select(c => c[0].GetInt64()).ToHashSet();
+                var held = r.GetProperty("held0");
+                var refs = held[0].EnumerateArray().Concat(held[1].EnumerateArray())
+                    .Concat(r.GetProperty("ap").EnumerateArray().Select(a => a[1]))
+                    .Concat(r.GetProperty("hd").EnumerateArray().SelectMany(h => h[6].EnumerateArray().Concat(h[8].EnumerateArray())));
+                Assert.All(refs, ix => Assert.Contains(ix.GetInt64(), cards));     // a kept entry always resolves its card
+                var omit = r.GetProperty("omit");
+                Assert.Equal(3, r.GetProperty("ap").GetArrayLength() + omit.GetProperty("ap").GetInt64());
+                Assert.Equal(6, cards.Count + omit.GetProperty("cards").GetInt64());
+                if (held[0].GetArrayLength() < 2) Assert.Equal(0, held[1].GetArrayLength());   // stream 1 goes first
+                if (limit == full.Length - 1)                                                  // a tie trims ap first
+                    Assert.Equal((2, 3), (r.GetProperty("ap").GetArrayLength(), held[0].GetArrayLength() + held[1].GetArrayLength()));
+                trims++;
+            }
+            Assert.True(trims > 20, "trims=" + trims);
+
+            var first = JsonDocument.Parse(C.Budget(Game(C.INC_FIRST).Record(null, new C.Profile(), 0, 0, null))).RootElement;
+            Assert.Equal(JsonValueKind.Null, first.GetProperty("held0")[0].ValueKind);
+            Assert.Equal(3, first.GetProperty("cards").GetArrayLength());
+
+            // The card record of a game cut short is what the queue holds for the next launch on a 422.
+            string Env(string end) => C.Envelope(Seat, Other, "g1", "g1_r1", C.Budget(Game(0).Record(end, new C.Profile(), 0, 0, null)), Sig);
+            Assert.True(S.IsCutRecord(Item("k", 0, 0, Env("other_left"))));
+            Assert.False(S.IsCutRecord(Item("k", 0, 0, Env(null))));
+            Assert.Null(C.Envelope(Seat, Other, "g1", "g1_r1", "{\t}", Sig));
         }
     }
 }
