@@ -126,9 +126,9 @@ namespace CompetitiveRounds
 
         // The match evidence, the main-menu entry, the game's labels in the mod's language, the
         // overlay (F5 or keybind 0) and its idle close, the avatar rings and restoration, the
-        // popup-face retry, the game state, the dances, the automatic log upload and the log's
-        // clock line, the map art and the music, and the poison sync, every frame, as the host
-        // behaviour will run them.
+        // popup-face retry, the game state, the card census dump lever, the dances, the automatic
+        // log upload and the log's clock line, the map art and the music, and the poison sync,
+        // every frame, as the host behaviour will run them.
         private void Update()
         {
             try { PeerBuild.StageBuildProp("tick"); PeerBuild.Tick(); } catch { }
@@ -148,6 +148,7 @@ namespace CompetitiveRounds
             try { AvatarDefaults.Tick(); } catch { }
             try { PopupCarriers.Tick(); } catch { }
             try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
+            try { CardDrawEvidence.EnsureCensusDump(); } catch { }
             // The dances and the portraits they warm.
             try { PortraitRender.DanceWarmTick(); } catch { }
             try { DanceEmotes.Hook(); DanceEmotes.Tick(); } catch { }
