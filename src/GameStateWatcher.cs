@@ -93,7 +93,7 @@ namespace CompetitiveRounds
             bool ranked = CompetitiveRoomDetect.IsCompetitiveRoom();
             int roundsSelf = 0, roundsOther = 0;
             GM_ArmsRace gm = GM_ArmsRace.instance;
-            Player me = PlayerManager.instance != null ? PlayerManager.instance.players.Find(p => p != null && p.data.view.IsMine) : null;
+            Player me = DanceEmotes.LocalPlayer();
             if (gm != null && me != null)
             {
                 roundsSelf = me.TeamID == 0 ? gm.p1Rounds : gm.p2Rounds;

@@ -122,10 +122,11 @@ public class ApplyCardStats : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPCA_Pick(int[] actorIDs)
     {
+        CardInfo card = GetComponent<CardInfo>();
         foreach (int actor in actorIDs)
         {
             Player p = PlayerManager.instance.GetPlayerWithActorID(actor);
-            if (p != null) p.data.currentCards.Add(GetComponent<CardInfo>().sourceCard ?? GetComponent<CardInfo>());
+            if (p != null) p.data.currentCards.Add(card.sourceCard ?? card);
         }
     }
 
