@@ -445,6 +445,7 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
         public float yMin => y;
+        public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
     }
 
     public class Material : Object { }
@@ -457,17 +458,19 @@ namespace UnityEngine
         public Material sharedMaterial;
     }
 
-    public enum EventType { Layout, Repaint }
+    public enum EventType { MouseDown, Layout, Repaint, Used }
 
     public class Event
     {
         public EventType type;
+        public Vector2 mousePosition;
         public static Event current { get; internal set; }
+        public void Use() => type = EventType.Used;
     }
 
     public enum FontStyle { Normal, Bold }
 
-    public enum TextAnchor { UpperLeft, MiddleCenter }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
 
     public enum TextClipping { Overflow, Clip }
 
@@ -484,14 +487,27 @@ namespace UnityEngine
         public FontStyle fontStyle;
         public TextAnchor alignment;
         public bool wordWrap;
+        public bool richText;
         public TextClipping clipping;
         public GUIStyleState normal = new GUIStyleState();
+
+        // No font is measured here: a glyph is taken as half the font size wide.
+        public Vector2 CalcSize(GUIContent content) => new Vector2((content.text ?? "").Length * fontSize * 0.5f, fontSize * 1.5f);
+    }
+
+    public class GUIContent
+    {
+        public string text;
+        public GUIContent(string text) { this.text = text; }
     }
 
     public class GUISkin
     {
         public GUIStyle label = new GUIStyle();
+        public GUIStyle button = new GUIStyle();
     }
+
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
     // Immediate-mode GUI: what OnGUI drew in the current frame is kept in Drawn, so a run can
     // read the screen.
@@ -511,6 +527,19 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text, GUIStyle style) =>
             Drawn.Add(new Drawing { rect = position, text = text, color = color, fontSize = style.fontSize });
+
+        // Nothing is rendered here; a texture adds no text to the screen.
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend,
+            float imageAspect, Color color, float borderWidth, float borderRadius) { }
+
+        // A button is drawn as its label and reports the click the host made inside it this frame.
+        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
+        public static bool Button(Rect position, string text, GUIStyle style)
+        {
+            Label(position, text, style);
+            return Input.GetMouseButtonDown(0) && Event.current != null && position.Contains(Event.current.mousePosition);
+        }
     }
 
     public static class Screen
@@ -693,7 +722,8 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
             ForEachLive("LateUpdate");
             GUI.Drawn.Clear();
-            Event.current = new Event { type = EventType.Repaint };
+            // GUI space runs top-down, the mouse's screen space bottom-up.
+            Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
             ForEachLive("OnGUI");
             Event.current = null;
             Input.EndFrame();
@@ -842,8 +872,12 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     }
 
-    public class Texture2D : Object
+    public class Texture : Object { }
+
+    public class Texture2D : Texture
     {
+        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4, default(TextureFormat), false);
+
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
         private Color[] pixels;
