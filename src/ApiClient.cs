@@ -342,6 +342,7 @@ namespace CompetitiveRounds
             string state = ExtractJsonString(body, "status") ?? "";
             if (q == Ovt) { OvtQueueStatus = state; OvtSoloExtraPick = ExtractJsonBool(body, "extra_pick"); }
             if (q == Ffa) { FfaQueueStatus = state; FfaLobbyMaxPlayers = ExtractJsonInt(body, "max_players", FfaLobbyMaxPlayers); }
+            if (q == Ffa) FfaPollReadmit(body, state);
             if (state != "matched") return;
             string room = ExtractJsonString(body, "room");
             if (string.IsNullOrEmpty(room)) return;
@@ -390,6 +391,67 @@ namespace CompetitiveRounds
         {
             FfaQueueStatus = "";
             Leave(Ffa, steamId, reason);
+        }
+
+        // === FFA readmission ===
+
+        // The server's readmit offer for this player: a held seat of an FFA lobby it left.
+        internal static void FfaReadmitOffer(string steamId, Action<bool, string> done)
+        {
+            Get("/api/v1/ffa/readmit/offer?steam_id=" + Uri.EscapeDataString(steamId ?? ""), (status, body) => done(status == 200, body));
+        }
+
+        // One look at the player's FFA lobby: the seats held in it reseed the hold notices.
+        internal static void FfaProbeServerState()
+        {
+            string sid = MatchTracker.LocalSteamId;
+            if (string.IsNullOrEmpty(sid)) return;
+            Get("/api/v1/ffa/state?steam_id=" + Uri.EscapeDataString(sid), (status, body) =>
+            {
+                if (status == 200) FfaReadmit.OnHoldsAnswer(ExtractJsonRaw(body, "holds"));
+            });
+        }
+
+        // A claimed seat comes back through the FFA queue's poll: the server answers it matched
+        // into the lobby's room.
+        internal static void FfaStartReadmitPoll()
+        {
+            Ffa.Polling = true;
+            Plugin.Log.LogInfo("[FFA-RDM] readmit poll on");
+            UpdateFfaQueuePoll(true);
+        }
+
+        // The FFA queue poll's answer pins a matched lobby and delivers a readmit offer it names.
+        private static void FfaPollReadmit(string body, string state)
+        {
+            string lobby = ExtractJsonString(body, "lobby_id");
+            if (state == "matched" && !string.IsNullOrEmpty(lobby))
+                FfaAssembly.Pin(lobby, ExtractJsonString(body, "room"), ExtractJsonInt(body, "assembly", 0), ExtractJsonInt(body, "readmit", 0));
+            if (ExtractJsonInt(body, "readmissible", 0) == 1)
+                FfaReadmit.OfferFromPoll(lobby, ExtractJsonInt(body, "slot", -1), ExtractJsonInt(body, "n", 0), ExtractJsonInt(body, "hold_s", 0));
+        }
+
+        // An assembly-lane post to a full URL: timed out after timeoutS seconds (the exchange
+        // then fails), and handed to register, when given, to wrap on the host that runs it.
+        internal static void AsmPost(string url, string body, Action<bool, string> done, int timeoutS,
+                                     Func<object, IEnumerator, IEnumerator> register)
+        {
+            if (Plugin.Instance == null) return;
+            IEnumerator request = AsmExchange(url, body, done, timeoutS);
+            if (register != null) request = register(Plugin.Instance, request);
+            Plugin.Instance.StartCoroutine(request);
+        }
+
+        private static IEnumerator AsmExchange(string url, string body, Action<bool, string> done, int timeoutS)
+        {
+            var answer = new Answer();
+            using (var cancel = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(1, timeoutS))))
+            {
+                var task = Transfer("POST", url, body, answer, cancel.Token);
+                while (!task.IsCompleted) yield return null;
+            }
+            bool ok = answer.Status >= 200 && answer.Status < 300;
+            done?.Invoke(ok, ok || answer.Status == 0 ? answer.Text : "HTTP " + answer.Status + ": " + answer.Text);
         }
 
         private static void Leave(Queue q, string steamId, string reason)

@@ -21,5 +21,19 @@ namespace CompetitiveRounds
         {
             return null;
         }
+
+        // The name a seat goes by in notices: its fighter's player name while one sits in it,
+        // else its number counted from one.
+        internal static string SeatName(int slot)
+        {
+            try
+            {
+                Player p = PlayerManager.instance != null ? PlayerManager.instance.players.Find(x => x != null && x.PlayerID == slot) : null;
+                string name = p != null && p.data != null && p.data.view != null && p.data.view.Owner != null ? p.data.view.Owner.NickName : null;
+                if (!string.IsNullOrEmpty(name)) return name;
+            }
+            catch { }
+            return I18n.TrF("Seat {0}", new object[] { slot + 1 });
+        }
     }
 }

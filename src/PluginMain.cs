@@ -161,6 +161,8 @@ namespace CompetitiveRounds
             try { MusicEngine.PollHost(); } catch { }
             try { MusicEngine.TickTestScript(); } catch { }
             try { PoisonSync.Hook(); PoisonSync.Tick(); } catch { }
+            try { FfaAssembly.Tick(); } catch { }
+            try { FfaReadmit.Tick(); } catch { }
         }
 
         // The API client's upkeep and the Steam one-shot, as the host behaviour will run them.
@@ -196,6 +198,7 @@ namespace CompetitiveRounds
         private void OnGUI()
         {
             CompetitiveUI.DrawUI();
+            try { FfaReadmit.DrawBar(); } catch { }
         }
 
         // Finished evidence records that haven't reached the queue are parked for the next launch.
