@@ -38,6 +38,7 @@ namespace CompetitiveRounds.ApiServer
             public string Region;
             public int Slot;
             public string SeriesId;
+            public string Lobby;
         }
 
         private HttpListener listener;
@@ -198,6 +199,7 @@ namespace CompetitiveRounds.ApiServer
                 return (401, Detail("player_session_required"));
 
             if (seg.Length >= 4 && seg[2] == "queue") return Queue(method, seg, json, args, me);
+            if (seg.Length >= 4 && seg[2] == "ffa") return Ffa(method, seg, json, args, me);
             // Match evidence: one record a seat, route and game (attach key); a second copy is
             // answered as already recorded. The compat outcome is taken as it comes.
             if (seg.Length == 4 && seg[2] == "matches" && seg[3].EndsWith("-evidence") && method == "POST")
@@ -327,8 +329,9 @@ namespace CompetitiveRounds.ApiServer
                 if (queue.Count >= size)
                 {
                     string room = mode + "_" + (++rooms) + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+                    string lobby = mode == "ffa" ? NewFfaLobby(room, queue.Take(size)) : "";
                     for (int i = 0; i < size; i++)
-                        assigned[(mode, queue[i])] = new Assignment { Room = room, Region = Region, Slot = i, SeriesId = mode == "team" ? "series_" + rooms : "" };
+                        assigned[(mode, queue[i])] = new Assignment { Room = room, Region = Region, Slot = i, SeriesId = mode == "team" ? "series_" + rooms : "", Lobby = lobby };
                     queue.RemoveRange(0, size);
                 }
                 return (200, "{\"status\":\"queued\"}");
@@ -349,12 +352,154 @@ namespace CompetitiveRounds.ApiServer
                 if (assigned.TryGetValue((mode, sid), out var a))
                 {
                     o["status"] = "matched"; o["room"] = a.Room; o["region"] = a.Region; o["slot"] = a.Slot; o["series_id"] = a.SeriesId;
+                    if (mode == "ffa") { o["lobby_id"] = a.Lobby; o["assembly"] = 1; o["readmit"] = 1; }
                 }
                 else o["status"] = queue.Contains(sid) ? "queued" : "idle";
+                if (mode == "ffa" && Offer(sid) is JsonObject offer) foreach (var kv in offer) o[kv.Key] = kv.Value?.DeepClone();
                 return (200, o.ToJsonString());
             }
             return (404, Detail("Not found"));
         }
+
+        // FFA lobbies: a lobby is made when the FFA queue fills, its seats numbered as placed. A
+        // presence census from the lobby's room holds the seat of each member missing from it
+        // for FfaHoldSeconds under a new round n; while held and unclaimed the seat is offered
+        // for readmission; a claim gets the seat's token and the room (and the queue's poll
+        // answers it matched there); a bind from the room admits it late (kind "r") into the
+        // lobby's game, and its entry ends the hold. A hold that ends before the bind releases
+        // the seat, and later steps are refused "hold_lapsed".
+        public int FfaHoldSeconds = 30;
+
+        private sealed class FfaSeat
+        {
+            public string SteamId;
+            public int Slot, N, Actor;
+            public DateTime? HeldUntil;
+            public bool Claimed, Bound, Released;
+        }
+
+        private sealed class FfaLobby
+        {
+            public string Id, Room, Region;
+            public int Game = 1;
+            public List<FfaSeat> Seats = new List<FfaSeat>();
+        }
+
+        private readonly Dictionary<string, FfaLobby> ffaLobbies = new Dictionary<string, FfaLobby>();
+
+        private string NewFfaLobby(string room, IEnumerable<string> members)
+        {
+            var l = new FfaLobby { Id = "lobby_" + Guid.NewGuid().ToString("N").Substring(0, 12), Room = room, Region = Region };
+            foreach (string sid in members) l.Seats.Add(new FfaSeat { SteamId = sid, Slot = l.Seats.Count });
+            ffaLobbies[l.Id] = l;
+            return l.Id;
+        }
+
+        // A held seat whose hold ran out before it was bound is released for good.
+        private static bool Lapsed(FfaSeat s)
+        {
+            if (s.HeldUntil != null && !s.Bound && DateTime.UtcNow >= s.HeldUntil) s.Released = true;
+            return s.Released;
+        }
+
+        private static int HoldLeft(FfaSeat s) => s.HeldUntil == null ? 0 : Math.Max(0, (int)Math.Ceiling((s.HeldUntil.Value - DateTime.UtcNow).TotalSeconds));
+
+        private (FfaLobby, FfaSeat) SeatOf(string sid)
+        {
+            foreach (FfaLobby l in ffaLobbies.Values)
+                foreach (FfaSeat s in l.Seats)
+                    if (s.SteamId == sid) return (l, s);
+            return (null, null);
+        }
+
+        private JsonObject Offer(string sid)
+        {
+            var (l, s) = SeatOf(sid);
+            if (s == null || s.HeldUntil == null || s.Claimed || Lapsed(s)) return null;
+            return new JsonObject { ["readmissible"] = 1, ["lobby_id"] = l.Id, ["slot"] = s.Slot, ["n"] = s.N, ["hold_s"] = HoldLeft(s) };
+        }
+
+        private static JsonArray Holds(FfaLobby l, string except)
+        {
+            var holds = new JsonArray();
+            foreach (FfaSeat s in l.Seats)
+                if (s.SteamId != except && s.HeldUntil != null && !Lapsed(s))
+                    holds.Add(new JsonObject { ["slot"] = s.Slot, ["hold_s"] = HoldLeft(s) });
+            return holds;
+        }
+
+        private (int, string) Ffa(string method, string[] seg, JsonObject json, Dictionary<string, string> args, string me)
+        {
+            string route = string.Join("/", seg.Skip(3));
+            string sid = args.TryGetValue("steam_id", out string q) && q.Length > 0 ? q : me;
+            if (method == "GET" && route == "readmit/offer")
+                return (200, (Offer(sid) ?? new JsonObject { ["readmissible"] = 0 }).ToJsonString());
+            if (method == "GET" && route == "state")
+            {
+                var (mine, _) = SeatOf(sid);
+                return (200, new JsonObject { ["lobby_id"] = mine?.Id, ["game"] = mine?.Game ?? 0, ["holds"] = mine != null ? Holds(mine, sid) : new JsonArray() }.ToJsonString());
+            }
+            if (seg.Length != 6 || seg[3] != "lobby" || method != "POST") return (404, Detail("Not found"));
+            if (!ffaLobbies.TryGetValue(seg[4], out FfaLobby lobby))
+                return seg[5] == "readmit" ? Readmit(new JsonObject { ["status"] = "refused", ["reason"] = "lobby_closed" }) : (404, Detail("No such lobby"));
+            FfaSeat seat = lobby.Seats.FirstOrDefault(x => x.SteamId == me);
+            if (seg[5] == "presence")
+            {
+                if (seat == null) return (403, Detail("not_in_lobby"));
+                var present = new Dictionary<string, int>();
+                foreach (JsonNode p in json?["present"] as JsonArray ?? new JsonArray())
+                    present[Str(p as JsonObject, "steam_id")] = (int?)p?["actor"] ?? 0;
+                var seen = new JsonArray();
+                foreach (FfaSeat s in lobby.Seats)
+                {
+                    if (present.TryGetValue(s.SteamId, out int actor))
+                    {
+                        if (s.Bound) { s.HeldUntil = null; seen.Add(new JsonObject { ["actor"] = actor }); }
+                    }
+                    else if (s.HeldUntil == null && !s.Released)
+                    {
+                        s.N++; s.HeldUntil = DateTime.UtcNow.AddSeconds(FfaHoldSeconds); s.Claimed = s.Bound = false;
+                    }
+                }
+                return (200, new JsonObject { ["seen"] = seen, ["holds"] = Holds(lobby, null) }.ToJsonString());
+            }
+            if (seg[5] != "readmit") return (200, "{\"ok\":true}");
+            string step = Str(json, "step");
+            int n = (int?)json?["n"] ?? 0, act = (int?)json?["actor"] ?? 0;
+            if (seat == null) return Readmit(new JsonObject { ["status"] = "refused", ["reason"] = "other_lobby" });
+            var o = new JsonObject { ["n"] = seat.N, ["slot"] = seat.Slot };
+            if (step == "decline")
+            {
+                seat.Released = true;
+                o["status"] = "declined";
+                return Readmit(o);
+            }
+            o["status"] = "refused";
+            // The entry is taken once bound, even after the room's census has seen the seat back.
+            if (n != seat.N) o["reason"] = "not_held";
+            else if (step == "entered" && seat.Bound)
+            {
+                seat.HeldUntil = null; seat.Claimed = false;
+                o["status"] = "entered";
+            }
+            else if (seat.HeldUntil == null) o["reason"] = "not_held";
+            else if (Lapsed(seat)) o["reason"] = "hold_lapsed";
+            else if (step == "claim")
+            {
+                seat.Claimed = true;
+                assigned[("ffa", me)] = new Assignment { Room = lobby.Room, Region = lobby.Region, Slot = seat.Slot, SeriesId = "", Lobby = lobby.Id };
+                o["status"] = "claimed"; o["token"] = Guid.NewGuid().ToString("N"); o["room"] = lobby.Room; o["region"] = lobby.Region; o["hold_s"] = HoldLeft(seat);
+            }
+            else if (step == "bind" && seat.Claimed && act > 0)
+            {
+                seat.Bound = true; seat.Actor = act;
+                o["status"] = "admitted_late"; o["kind"] = "r"; o["game"] = lobby.Game; o["actor"] = act;
+            }
+            else o["reason"] = "not_held";
+            return Readmit(o);
+        }
+
+        private static (int, string) Readmit(JsonObject o) => (200, new JsonObject { ["readmit"] = o }.ToJsonString());
 
         private int Balance(string sid) => balance.TryGetValue(sid, out int b) ? b : 0;
 
