@@ -77,7 +77,8 @@ namespace CompetitiveRounds
             _wasInPinnedRoom = inPinned;
             if (_pinnedRoomLeft != null && !FfaReadmit.ClaimedFor(_pinnedRoomLeft))
                 FfaReadmit.DiscoverThenProbe();
-            if (inPinned) _pinnedRoomLeft = null;
+            // Any room joined since ends the candidacy.
+            if (CurrentRoomName() != null) _pinnedRoomLeft = null;
             FfaLateEntry.Tick();
             if (_owedPresent >= 0 && !SuppressGuardToast)
             {
