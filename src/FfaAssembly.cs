@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using Photon.Pun;
 using UnityEngine;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace CompetitiveRounds
 {
@@ -46,6 +48,12 @@ namespace CompetitiveRounds
         internal static void Pin(string lobby, string room, int assembly, int readmit)
         {
             ReadmitPin = FfaReadmitRules.PinFromLock(ReadmitPin, lobby, room, FfaReadmitRules.LockReadmit(assembly, readmit));
+            _assembly = assembly;
+            _arrival = null;
+            // A claimed readmission couriers its round and token on the join (cr_rdt).
+            StagedPrejoin = new Hashtable();
+            FfaReadmit.StageInto(StagedPrejoin, lobby);
+            PrejoinAtJoin = StagedPrejoin.Count > 0;
             Plugin.Log.LogInfo("[FFA-ASM] pinned lobby=" + JoinTimeline.Id8(lobby) + " room=" + room + " readmit=" + (ReadmitPin.Flag ? 1 : 0));
         }
 
@@ -93,8 +101,8 @@ namespace CompetitiveRounds
         // Tells the server who is in the lobby's room: each player's Steam id (u_id) and actor.
         internal static bool SendPresenceCensus(string lobby)
         {
-            if (string.IsNullOrEmpty(lobby) || !PhotonNetwork.InRoom || string.IsNullOrEmpty(ApiClient.BaseUrl)) return false;
-            var sb = new StringBuilder("{\"steam_id\":\"").Append(ApiClient.JsonEscapeFullPublic(MatchTracker.LocalSteamId ?? "")).Append("\",\"present\":[");
+            if (!PhotonNetwork.InRoom) return false;
+            var sb = new StringBuilder("\"present\":[");
             bool first = true;
             foreach (var p in PhotonNetwork.CurrentRoom.Players.Values)
             {
@@ -104,29 +112,94 @@ namespace CompetitiveRounds
                   .Append("\",\"actor\":").Append(p.ActorNumber).Append('}');
                 first = false;
             }
-            sb.Append("]}");
-            ApiClient.AsmPost(ApiClient.BaseUrl + "/api/v1/ffa/lobby/" + lobby + "/presence", sb.ToString(), (ok, resp) =>
+            sb.Append("]");
+            return LanePost(lobby, "presence", sb.ToString(), resp =>
             {
-                if (!ok) { Plugin.Log.LogWarning("[FFA-ASM] presence post failed: " + resp); return; }
                 // The server names the actors whose presence it has now seen; their grants resolve.
                 foreach (string a in JsonObjects(ExtractJsonRaw(Members(resp), "seen")))
                 {
                     int actor = ExtractJsonInt(Members(a), "actor", 0);
                     Granted.RemoveAll(g => g.Actor == actor);
                 }
-            }, 4, null);
-            return true;
+            });
         }
 
         // A join or spawn of the lobby's room that failed, told to the server.
         internal static void PostFailed(string step, int code)
         {
-            var pin = ReadmitPin;
-            if (pin == null || string.IsNullOrEmpty(pin.Lobby) || string.IsNullOrEmpty(ApiClient.BaseUrl)) return;
             Plugin.Log.LogWarning("[FFA-ASM] " + step + " failed code=" + code);
-            string body = "{\"steam_id\":\"" + ApiClient.JsonEscapeFullPublic(MatchTracker.LocalSteamId ?? "") + "\",\"step\":\""
-                + ApiClient.JsonEscapeFullPublic(step) + "\",\"code\":" + code + "}";
-            ApiClient.AsmPost(ApiClient.BaseUrl + "/api/v1/ffa/lobby/" + pin.Lobby + "/failed", body, (ok, resp) => { }, 4, null);
+            LanePost(ReadmitPin?.Lobby, "failed", "\"step\":\"" + ApiClient.JsonEscapeFullPublic(step) + "\",\"code\":" + code, null);
+        }
+
+        // ---- the room joiner's gate ----
+
+        // Player properties the joiner sets right before joining the lobby's room, once.
+        internal static bool PrejoinAtJoin;
+        internal static Hashtable StagedPrejoin;
+        private static int _assembly;
+        private static Answer _arrival;
+
+        // The pinned room of an assembled lobby: the joiner reports its attempts and arrival.
+        internal static bool IsGatedRoom(string room)
+        {
+            return _assembly == 1 && ReadmitPin != null && !string.IsNullOrEmpty(room) && room == ReadmitPin.Room;
+        }
+
+        // A readmitting lobby admits each arrival itself, so the spawn waits for its admission.
+        internal static bool IsAdmissionRoom(string room) { return IsGatedRoom(room) && ReadmitPin.Flag; }
+
+        internal static void PostAttempt(int ordinal, string step)
+        {
+            LanePost(ReadmitPin?.Lobby, "attempt", "\"ordinal\":" + ordinal + ",\"step\":\"" + ApiClient.JsonEscapeFullPublic(step) + "\"", null);
+        }
+
+        internal static void OnArrived(string room)
+        {
+            _arrival = null;
+            string lobby = ReadmitPin.Lobby;
+            int actor = 0;
+            try { actor = PhotonNetwork.LocalPlayer.ActorNumber; } catch { }
+            LanePost(lobby, "arrived", "\"room\":\"" + ApiClient.JsonEscapeFullPublic(room) + "\",\"actor\":" + actor, resp =>
+            {
+                var m = Members(resp);
+                _arrival = new Answer { Route = "arrive", Step = "arrived", Lobby = lobby, Room = room, Status = ExtractJsonString(m, "status") ?? "",
+                                        Assembly = _assembly, Game = ExtractJsonInt(m, "game", 0), Rt = Time.realtimeSinceStartup };
+                // A claimed readmission is admitted by its own bind, not by the arrival.
+                if (_arrival.Status == "admitted_late" && !FfaReadmit.ClaimedFor(lobby)) FfaLateEntry.OnAdmittedLate(_arrival);
+            });
+        }
+
+        // Spawns once admitted: by the arrival's answer, or for a claimed readmission by its bind;
+        // after twelve seconds without, the failure goes to the server.
+        internal static IEnumerator GatedSpawn(Func<IEnumerator> spawn)
+        {
+            string lobby = ReadmitPin != null ? ReadmitPin.Lobby : null;
+            float until = Time.realtimeSinceStartup + 12f;
+            while (Time.realtimeSinceStartup < until)
+            {
+                if (FfaReadmit.ClaimedFor(lobby) ? FfaReadmit.ReadmittedInto(lobby)
+                    : _arrival != null && (_arrival.Status == "admitted" || _arrival.Status == "admitted_late"))
+                {
+                    yield return spawn();
+                    yield break;
+                }
+                yield return null;
+            }
+            Plugin.Log.LogWarning("[FFA-ASM] no admission for lobby=" + JoinTimeline.Id8(lobby));
+            PostFailed("admission", int.MinValue);
+        }
+
+        // A post of the assembly lane to the lobby's route, with the player's id first.
+        private static bool LanePost(string lobby, string route, string fields, Action<string> answered)
+        {
+            if (string.IsNullOrEmpty(lobby) || string.IsNullOrEmpty(ApiClient.BaseUrl)) return false;
+            string body = "{\"steam_id\":\"" + ApiClient.JsonEscapeFullPublic(MatchTracker.LocalSteamId ?? "") + "\"," + fields + "}";
+            ApiClient.AsmPost(ApiClient.BaseUrl + "/api/v1/ffa/lobby/" + lobby + "/" + route, body, (ok, resp) =>
+            {
+                if (!ok) Plugin.Log.LogWarning("[FFA-ASM] " + route + " post failed: " + resp);
+                else if (answered != null) answered(resp);
+            }, 4, null);
+            return true;
         }
 
         // ---- JSON readers: an object's members by key (raw text), read once ----

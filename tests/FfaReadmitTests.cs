@@ -22,12 +22,18 @@ namespace CompetitiveRounds.Tests
         private static string SignIn(string sid) =>
             ApiClient.ExtractJsonString(Server.Call("POST", "/api/v1/session", "{\"steam_id\":\"" + sid + "\",\"ticket\":\"ab\"}", null).body, "token");
 
-        // QueueRoomJoiner (the room joiner, not built yet) joins the pending FFA room and clears
-        // the pending room on arrival; here the test does that join in the Photon stand-in, with
-        // the two rivals' clients in the room under actors 1 and 2.
+        // QueueRoomJoiner (the room joiner, not built yet) sets the staged pre-join properties,
+        // joins the pending FFA room and clears the pending room on arrival; here the test does
+        // that join in the Photon stand-in, with the two rivals' clients in the room under actors
+        // 1 and 2.
         private static void JoinPendingRoom(int localActor)
         {
             string room = Plugin.PendingRankedRoom;
+            if (FfaAssembly.PrejoinAtJoin)
+            {
+                FfaAssembly.PrejoinAtJoin = false;
+                PhotonNetwork.LocalPlayer.SetCustomProperties(FfaAssembly.StagedPrejoin);
+            }
             PhotonHost.EnterRoom(room, new Hashtable { { "C2", room }, { "cr_ffa_n", 3 } }, localActor);
             for (int i = 0; i < Rivals.Length; i++)
                 PhotonHost.AddRemotePlayer(i + 1, "Rival" + (i + 1), new Hashtable { { "u_id", Rivals[i] } });
@@ -80,6 +86,7 @@ namespace CompetitiveRounds.Tests
                 Assert.Contains(GUI.Drawn, d => d.text == "Your FFA match is still running. Rejoin? 30s");
                 ClickYes();
                 ApiTests.Until(() => Plugin.PendingRankedRoom == room);
+                Assert.Equal(RdtValue(1, FfaReadmit.State.Token), FfaAssembly.StagedPrejoin[RdtProp]);
                 JoinPendingRoom(4);
                 ApiTests.Until(() => FfaReadmit.State.State == RdmState.Admitted);
                 // The late entrant's fighter comes into the game; the entry then completes.
@@ -113,6 +120,8 @@ namespace CompetitiveRounds.Tests
                 Server.FfaLobbySize = size;
                 Server.FfaHoldSeconds = hold;
                 ApiClient.FfaLeaveQueue(ApiTests.Me, "test");
+                PhotonNetwork.LocalPlayer.CustomProperties.Remove("u_id");
+                PhotonNetwork.LocalPlayer.CustomProperties.Remove(RdtProp);
                 Plugin.ClearPendingRoom();
                 World.Reset();
                 ApiTests.Settle();

@@ -463,6 +463,9 @@ namespace CompetitiveRounds.ApiServer
                 }
                 return (200, new JsonObject { ["seen"] = seen, ["holds"] = Holds(lobby, null) }.ToJsonString());
             }
+            // An arrival in the lobby's room is admitted into its game; attempts and failures are kept.
+            if (seg[5] == "arrived")
+                return seat == null ? (403, Detail("not_in_lobby")) : (200, new JsonObject { ["status"] = "admitted", ["game"] = lobby.Game }.ToJsonString());
             if (seg[5] != "readmit") return (200, "{\"ok\":true}");
             string step = Str(json, "step");
             int n = (int?)json?["n"] ?? 0, act = (int?)json?["actor"] ?? 0;
