@@ -9,8 +9,9 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 namespace CompetitiveRounds
 {
     // The FFA lobby the server assembled for this client: the readmit pin of its room (from the
-    // queue's match answer), the grants still unresolved in it, the presence census and the
-    // failure posts of the assembly lane, and the JSON readers its answers are read with.
+    // queue's match answer), the grants still unresolved in it, the assembly lane's posts
+    // (presence census, the room joiner's attempts, arrival and failures) and the JSON readers
+    // its answers are read with.
     internal static class FfaAssembly
     {
         // An assembly-lane answer: what the server said to which step of which lobby, and when.
