@@ -15,5 +15,52 @@ namespace CompetitiveRounds
         {
             return DrawIndex.TryGetValue(playerId, out int index) ? index : -1;
         }
+
+        // The same-cards dealer's state as the team hold reads it: the seed, the opening draws
+        // kept as announced, the announced sets in order and the no-repeat cards they used
+        // (empty until a dealer announces a set).
+        private static uint _seed;
+        private static int _openingDraws;
+        private static readonly List<string[]> _sets = new List<string[]>();
+        private static readonly HashSet<string> _usedNoRepeat = new HashSet<string>(System.StringComparer.Ordinal);
+
+        internal static void SetDrawIndex(int playerId, int index)
+        {
+            DrawIndex[playerId] = index;
+        }
+
+        internal static FfaReadmitRules.SeqState SeqStateNow()
+        {
+            return new FfaReadmitRules.SeqState
+            {
+                Seed = _seed, OpeningDraws = _openingDraws, UsedNoRepeatFold = new HashSet<string>(_usedNoRepeat),
+                SetAt = i => i >= 0 && i < _sets.Count ? _sets[i] : null
+            };
+        }
+
+        // Every card the game offers, one weight each.
+        internal static FfaReadmitRules.OfferPool OfferPoolNow()
+        {
+            var pool = new FfaReadmitRules.OfferPool();
+            CardChoice cc = CardChoice.instance;
+            if (cc != null && cc.cards != null)
+                foreach (CardInfo card in cc.cards)
+                    if (card != null) pool.Add(FactsOf(card, weight: 1));
+            return pool;
+        }
+
+        // A card as the offer rules see it, under the name a deck logs it by (its source's).
+        internal static FfaReadmitRules.CardFacts FactsOf(CardInfo card, int weight)
+        {
+            CardInfo src = card.sourceCard != null ? card.sourceCard : card;
+            return new FfaReadmitRules.CardFacts
+            {
+                Name = src.gameObject != null ? src.gameObject.name : src.cardName,
+                Weight = weight,
+                Categories = System.Array.ConvertAll(src.categories ?? new CardCategory[0], c => c != null ? c.name : null),
+                Blacklisted = System.Array.ConvertAll(src.blacklistedCategories ?? new CardCategory[0], c => c != null ? c.name : null),
+                AllowMultiple = src.allowMultiple
+            };
+        }
     }
 }

@@ -21,5 +21,25 @@ namespace CompetitiveRounds
         {
             return null;
         }
+
+        // Drops the fighters whose owners have left the room, so the game counts only those
+        // still playing.
+        internal static void PurgeDepartedPlayers(string why)
+        {
+            PlayerManager pm = PlayerManager.instance;
+            if (pm == null || !Photon.Pun.PhotonNetwork.InRoom) return;
+            var room = Photon.Pun.PhotonNetwork.CurrentRoom;
+            int n = pm.players.RemoveAll(p => p == null || p.data == null || p.data.view == null
+                || !room.Players.ContainsKey(p.data.view.OwnerActorNr));
+            if (n > 0) Plugin.Log.LogInfo("[FFA] purged " + n + " departed fighter(s) (" + why + ")");
+        }
+
+        // A card put on a fighter's body here only, as a spectator replays a pick it saw.
+        internal static bool SpectatorApplyCard(Player body, CardInfo card)
+        {
+            if (body == null || body.data == null || card == null) return false;
+            body.data.currentCards.Add(card.sourceCard != null ? card.sourceCard : card);
+            return true;
+        }
     }
 }

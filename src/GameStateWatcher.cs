@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using Photon.Pun;
@@ -63,6 +64,7 @@ namespace CompetitiveRounds
             bool counting = IsInMatch && IsInOnlineRoom;
             if (counting && !IsTracking) StartTracking();
             else if (!counting && IsTracking) StopTracking();
+            if (IsTracking) NotePoints();
         }
 
         private static void StartTracking()
@@ -112,6 +114,7 @@ namespace CompetitiveRounds
                 + " hits-taken=" + LocalHitsTakenThisMatch + " damage-taken=" + VanillaFixSupport.Float(LocalDamageTakenThisMatch)
                 + " blocks=" + LocalBlocksActivatedThisMatch + " successful=" + LocalBlocksSuccessfulThisMatch + " user=" + LocalUserBlocksSuccessfulThisMatch);
             PerfGate.DumpAndReset();
+            if (IsInOnlineRoom) TallySeries();
             if (IsInOnlineRoom) DispatchEvidence();
             else try { PointEvidence.ResetForRoomExit(); } catch { }
         }
@@ -161,6 +164,64 @@ namespace CompetitiveRounds
             foreach (char c in Regex.Replace(name, "<[^<>]*>", ""))
                 if (!char.IsControl(c)) sb.Append(c);
             return sb.ToString().Trim();
+        }
+
+        // The team hold's reads: the game's last points, the games each team won in this room
+        // (a series plays in one room; team 0 is the solo seat of a one-versus-two series) and the
+        // deaths a departure counts.
+        internal static int LastP1Points { get; private set; }
+        internal static int LastP2Points { get; private set; }
+        internal static int OvtSoloWins => Wins(0);
+        internal static int OvtDuoWins => Wins(1);
+        internal static int CurrentSeriesGamesWon => LocalTeam() < 0 ? 0 : Wins(LocalTeam());
+        internal static int CurrentSeriesGamesLost => LocalTeam() < 0 ? 0 : Wins(1 - LocalTeam());
+        internal static int DeathsObserved { get; private set; }
+        private static readonly int[] _teamWins = new int[2];
+        private static string _tallyRoom = "";
+
+        private static int LocalTeam()
+        {
+            int t = DcReporterElection.ParseTeamId(PhotonNetwork.LocalPlayer.CustomProperties[Player.VAR_TEAMID]);
+            return t <= 1 ? t : -1;
+        }
+
+        private static int Wins(int team)
+        {
+            return PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.Name == _tallyRoom ? _teamWins[team] : 0;
+        }
+
+        private static void NotePoints()
+        {
+            GM_ArmsRace gm = GM_ArmsRace.instance;
+            if (gm == null) return;
+            LastP1Points = gm.p1Points;
+            LastP2Points = gm.p2Points;
+        }
+
+        // A game that ended in its room goes to the team with more rounds.
+        private static void TallySeries()
+        {
+            if (_tallyRoom != _gameRoom) { _teamWins[0] = _teamWins[1] = 0; _tallyRoom = _gameRoom; }
+            GM_ArmsRace gm = GM_ArmsRace.instance;
+            if (gm == null || gm.p1Rounds == gm.p2Rounds) return;
+            _teamWins[gm.p1Rounds > gm.p2Rounds ? 0 : 1]++;
+        }
+
+        // source: 1 a death in play (the death classifier), 0 a seat's departure.
+        internal static void RecordDeathObserved(bool local, int source)
+        {
+            if (!IsTracking) return;
+            DeathsObserved++;
+            Plugin.Log.LogInfo("[MATCH] death observed local=" + local + " source=" + source);
+        }
+
+        // A held seat's return: the points the hold's snapshot restored.
+        internal static void SeedFromHold(int r0, int r1, int p0, int p1, List<string> names)
+        {
+            LastP1Points = p0;
+            LastP2Points = p1;
+            Plugin.Log.LogInfo("[MATCH] seeded from the hold: rounds " + r0 + "-" + r1 + " points " + p0 + "-" + p1
+                + " cards " + (names != null ? names.Count : 0));
         }
     }
 }

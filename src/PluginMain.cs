@@ -124,6 +124,12 @@ namespace CompetitiveRounds
             PendingRankedRegion = null;
         }
 
+        // The seat a team (2v2) or one-versus-two room holds for this player, -1 when none.
+        internal static void SetPending2v2Slot(int slot) { Pending2v2Slot = slot; }
+        internal static void SetPendingOvtSlot(int slot) { PendingOvtSlot = slot; }
+        internal static void ClearPending2v2Slot() { Pending2v2Slot = -1; }
+        internal static void ClearPendingOvtSlot() { PendingOvtSlot = -1; }
+
         // The match evidence, the main-menu entry, the game's labels in the mod's language, the
         // overlay (F5 or keybind 0) and its idle close, the avatar rings and restoration, the
         // popup-face retry, the game state, the card census dump lever, the dances, the automatic

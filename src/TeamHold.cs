@@ -122,11 +122,11 @@ namespace CompetitiveRounds
                 {
                     switch (op)
                     {
-                        case TeamHoldRules.ExpiryOp.Forfeit:
-                        case TeamHoldRules.ExpiryOp.EndRound:
-                        case TeamHoldRules.ExpiryOp.EndMatch:
-                            // The Forfeit, EndRound and EndMatch ops all run the same plan; the op
-                            // type only chooses whether it runs.
+                        case TeamHoldRules.ExpiryOp.ReportPrompt:
+                        case TeamHoldRules.ExpiryOp.ReportFloor:
+                        case TeamHoldRules.ExpiryOp.ArmFallback:
+                            // The ReportPrompt, ReportFloor and ArmFallback ops all run the same
+                            // plan; the op type only chooses whether it runs.
                             Cr2v2DiagCallbacks.ExecuteDcPlan(cut.Plan as Cr2v2DiagCallbacks.DcPlan);
                             break;
                         case TeamHoldRules.ExpiryOp.VanillaLeave:

@@ -311,9 +311,9 @@ namespace CompetitiveRounds
             SeriesTally(cut.Mode, out w0, out w1);
             cut.W0 = w0; cut.W1 = w1;
 
-            RoomActors.DepartureKind k = SeatDeckLog.ClaimDeparture(slot, TeamHoldGlue.CurrentTuple());
-            // A death is recorded only when the claim reports a plain leave.
-            if (k == RoomActors.DepartureKind.Left) GameStateWatcher.RecordDeathObserved(false, 0);
+            SeatDeckLog.Claim k = SeatDeckLog.ClaimDeparture(slot, TeamHoldGlue.CurrentTuple());
+            // A death is recorded only when this seat wins the departure's claim, once a leave.
+            if (k == SeatDeckLog.Claim.Won) GameStateWatcher.RecordDeathObserved(false, 0);
 
             // A plan is built only in "team" mode. If it fails, Plan stays unset and the cut still
             // stands.

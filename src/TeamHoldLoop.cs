@@ -181,7 +181,7 @@ namespace CompetitiveRounds
                 // verification ends the hold.
                 var lv = TeamHoldRules.Verify(k, _server);
                 if (lv == TeamHoldRules.Verdict.End) { EndLocal(now, k, "unverified_" + k.State); return; }
-                if (lv == TeamHoldRules.Verdict.Use)
+                if (lv == TeamHoldRules.Verdict.Act)
                 {
                     // For bound and entered states the actor comes from the verified server
                     // answer, not the room property.

@@ -597,7 +597,7 @@ namespace CompetitiveRounds
             _snapWrittenFor = k.HoldId;
             var snapProps = new Hashtable();
             snapProps.Add("cr_tsn", snap.Format());
-            TeamHoldWriter.CasRoomProps(snapProps);
+            TeamHoldWriter.CasRoomProps(snapProps, null, null);
         }
 
         /// <summary>

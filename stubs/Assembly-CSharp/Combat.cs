@@ -16,7 +16,7 @@ public class RayHitDrill : MonoBehaviour { }
 public class Accelerate : MonoBehaviour { }
 
 // The game's time: the scale slow-motion effects set, and the frame's scaled delta.
-public class TimeHandler : MonoBehaviour
+public partial class TimeHandler : MonoBehaviour
 {
     public static TimeHandler instance;
     public static float timeScale = 1f;

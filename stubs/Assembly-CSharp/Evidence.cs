@@ -133,6 +133,9 @@ public class ApplyCardStats : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OFFLINE_Pick(Player[] players)
     {
+        CardInfo card = GetComponent<CardInfo>();
+        foreach (Player p in players)
+            if (p != null) p.data.currentCards.Add(card.sourceCard ?? card);
     }
 }
 

@@ -109,7 +109,7 @@ public partial class Player : MonoBehaviour
             if (props[VAR_PLAYERID] is int id) m_playerID = id;
             if (props[VAR_TEAMID] is int team) m_teamID = team;
         }
-        if (!PlayerManager.instance.players.Contains(this)) PlayerManager.instance.players.Add(this);
+        PlayerManager.instance.RegisterPlayer(this);
     }
 }
 

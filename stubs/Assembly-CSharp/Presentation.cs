@@ -46,10 +46,11 @@ public partial class GM_ArmsRace
     public int p2Points;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DoStartGame()
+    public IEnumerator DoStartGame()
     {
         p1Points = p2Points = p1Rounds = p2Rounds = 0;
         StartGame();
+        yield break;
     }
 }
 

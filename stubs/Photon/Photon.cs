@@ -245,6 +245,7 @@ namespace Photon.Pun
         public static ServerSettings PhotonServerSettings { get; } = new ServerSettings();
         public static LoadBalancingClient NetworkingClient { get; } = new LoadBalancingClient();
         public static Player[] PlayerListOthers => InRoom ? CurrentRoom.Players.Values.Where(p => !p.IsLocal).ToArray() : new Player[0];
+        public static Player[] PlayerList => InRoom ? CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : new Player[0];
         // The last RPC this client sent, as it went out.
         public static Hashtable rpcEvent;
 
