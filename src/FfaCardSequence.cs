@@ -16,26 +16,16 @@ namespace CompetitiveRounds
             return DrawIndex.TryGetValue(playerId, out int index) ? index : -1;
         }
 
-        // The same-cards dealer's state as the team hold reads it: the seed, the opening draws
-        // kept as announced, the announced sets in order and the no-repeat cards they used
-        // (empty until a dealer announces a set).
-        private static uint _seed;
-        private static int _openingDraws;
-        private static readonly List<string[]> _sets = new List<string[]>();
-        private static readonly HashSet<string> _usedNoRepeat = new HashSet<string>(System.StringComparer.Ordinal);
-
         internal static void SetDrawIndex(int playerId, int index)
         {
             DrawIndex[playerId] = index;
         }
 
+        // The sequence as the offer rules rebuild it: no same-cards dealer announces sets in this
+        // build, so no set is known and no no-repeat card is used yet.
         internal static FfaReadmitRules.SeqState SeqStateNow()
         {
-            return new FfaReadmitRules.SeqState
-            {
-                Seed = _seed, OpeningDraws = _openingDraws, UsedNoRepeatFold = new HashSet<string>(_usedNoRepeat),
-                SetAt = i => i >= 0 && i < _sets.Count ? _sets[i] : null
-            };
+            return new FfaReadmitRules.SeqState { SetAt = set => null, UsedNoRepeatFold = new HashSet<string>() };
         }
 
         // Every card the game offers, one weight each.

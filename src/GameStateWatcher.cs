@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using Photon.Pun;
@@ -166,16 +165,14 @@ namespace CompetitiveRounds
             return sb.ToString().Trim();
         }
 
-        // The team hold's reads: the game's last points, the games each team won in this room
-        // (a series plays in one room; team 0 is the solo seat of a one-versus-two series) and the
-        // deaths a departure counts.
+        // The team hold's reads: the game's last points and the games each team won in this room
+        // (a series plays in one room; team 0 is the solo seat of a one-versus-two series).
         internal static int LastP1Points { get; private set; }
         internal static int LastP2Points { get; private set; }
         internal static int OvtSoloWins => Wins(0);
         internal static int OvtDuoWins => Wins(1);
         internal static int CurrentSeriesGamesWon => LocalTeam() < 0 ? 0 : Wins(LocalTeam());
         internal static int CurrentSeriesGamesLost => LocalTeam() < 0 ? 0 : Wins(1 - LocalTeam());
-        internal static int DeathsObserved { get; private set; }
         private static readonly int[] _teamWins = new int[2];
         private static string _tallyRoom = "";
 
@@ -211,12 +208,11 @@ namespace CompetitiveRounds
         internal static void RecordDeathObserved(bool local, int source)
         {
             if (!IsTracking) return;
-            DeathsObserved++;
             Plugin.Log.LogInfo("[MATCH] death observed local=" + local + " source=" + source);
         }
 
         // A held seat's return: the points the hold's snapshot restored.
-        internal static void SeedFromHold(int r0, int r1, int p0, int p1, List<string> names)
+        internal static void SeedFromHold(int r0, int r1, int p0, int p1, System.Collections.Generic.List<string> names)
         {
             LastP1Points = p0;
             LastP2Points = p1;

@@ -312,7 +312,7 @@ namespace CompetitiveRounds
             cut.W0 = w0; cut.W1 = w1;
 
             SeatDeckLog.Claim k = SeatDeckLog.ClaimDeparture(slot, TeamHoldGlue.CurrentTuple());
-            // A death is recorded only when this seat wins the departure's claim, once a leave.
+            // A death is recorded only when this seat wins the departure's claim, once per departure.
             if (k == SeatDeckLog.Claim.Won) GameStateWatcher.RecordDeathObserved(false, 0);
 
             // A plan is built only in "team" mode. If it fails, Plan stays unset and the cut still
