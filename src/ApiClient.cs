@@ -66,6 +66,9 @@ namespace CompetitiveRounds
 
         internal static void Post(string path, string body, Action<long, string> done) => Send("POST", path, body, done, false);
 
+        // The same sender in the form the team hold's transport takes (TeamHoldNet.Bound): ok for a 2xx answer.
+        internal static void SendShared(string method, string path, string body, Action<bool, string> answer) => Send(method, path, body, (status, text) => answer(status >= 200 && status < 300, text), false);
+
         // A durable write: when the server can't be reached it waits in the outbox.
         private static void PostDurable(string path, string body, Action<long, string> done = null) => Send("POST", path, body, done, true);
 

@@ -100,6 +100,9 @@ namespace CompetitiveRounds
             host.AddComponent<AutoLogRoomExit>();
             // The API client's start, as the host behaviour's init chain will run it.
             ApiClient.Initialize(ApiBaseUrl.Value);
+            // The team hold's transport: the client's sender, only with a session and a server set.
+            // Nothing gives a key to sign a hold's open with, so TeamHoldNet.Sign stays unset.
+            TeamHoldNet.Send = TeamHoldNet.Bound(() => SteamAuth.SessionToken, path => ApiClient.BaseUrl.Length > 0, ApiClient.SendShared);
             ChatClient.OnMessage = NativeUI.OnChatMessage;
             I18n.LocaleChanged += ChatClient.ResubscribeAndRefresh;
             I18n.LocaleChanged += ApiClient.FetchI18nPack;

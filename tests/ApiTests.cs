@@ -32,7 +32,7 @@ namespace CompetitiveRounds.Tests
         }
 
         // A second player, signed in on the same server.
-        private static string Rival(string steamId)
+        internal static string Rival(string steamId)
         {
             var (status, body) = Server.Call("POST", "/api/v1/session", "{\"steam_id\":\"" + steamId + "\",\"ticket\":\"ab\"}", null);
             Assert.Equal(200, status);

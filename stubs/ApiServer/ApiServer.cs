@@ -198,6 +198,7 @@ namespace CompetitiveRounds.ApiServer
                 return (401, Detail("player_session_required"));
 
             if (seg.Length >= 4 && seg[2] == "queue") return Queue(method, seg, json, args, me);
+            if (seg.Length >= 5 && seg[2] == "match") return Match(method, seg, json, args, me);
             // Match evidence: one record a seat, route and game (attach key); a second copy is
             // answered as already recorded. The compat outcome is taken as it comes.
             if (seg.Length == 4 && seg[2] == "matches" && seg[3].EndsWith("-evidence") && method == "POST")
@@ -355,6 +356,164 @@ namespace CompetitiveRounds.ApiServer
             }
             return (404, Detail("Not found"));
         }
+
+        // === Match games and the team seat hold ===
+        // A game is numbered when its room's master starts it; a seat left in a team game is held
+        // for HoldSeconds, found by room and by the leaver's id while live, and moves through
+        // opened, claimed (the leaver takes a token), bound (a survivor's beat saw the leaver's
+        // actor) and entered, or closes when ended or out of time. Each step raises its seq.
+        public int HoldSeconds = 60;
+
+        private sealed class HoldRec
+        {
+            public string Id, RequestId, Mode, Room, Game, Held, Opener, Secret, ClosedReason;
+            public int Slot, Team, Seq = 1, BoundActor;
+            public string State = "opened";
+            public DateTime Deadline, ClaimedAt;
+            public DateTime? ClosedAt;
+            public bool Live => State == "opened" || State == "claimed" || State == "bound";
+        }
+
+        // A survivor's last beat in a room: when, and the actors it saw with their ids.
+        private sealed class BeatRec
+        {
+            public DateTime At;
+            public Dictionary<int, string> Seen = new Dictionary<int, string>();
+        }
+
+        private readonly Dictionary<string, string> gameRooms = new Dictionary<string, string>();
+        private readonly List<HoldRec> holds = new List<HoldRec>();
+        private readonly Dictionary<(string room, string sender), BeatRec> beats = new Dictionary<(string, string), BeatRec>();
+        private readonly Dictionary<string, string> boundaryDigests = new Dictionary<string, string>();
+
+        private (int, string) Match(string method, string[] seg, JsonObject json, Dictionary<string, string> args, string me)
+        {
+            DateTime now = DateTime.UtcNow;
+            foreach (HoldRec x in holds.Where(x => x.Live && now >= x.Deadline)) Close(x, "expired", now);
+            string route = string.Join("/", seg.Skip(3));
+            // Only the session's own seat acts: the id in the body or the query is the caller's.
+            string sid = json != null ? Str(json, json.ContainsKey("opener_steam_id") ? "opener_steam_id" : "steam_id")
+                : args.TryGetValue("steam_id", out string q) ? q : "";
+            if (sid != me) return (403, Reason("not_your_seat"));
+            if (route == "game/start" && method == "POST")
+            {
+                string room = Str(json, "room");
+                if (room.Length == 0) return (400, Reason("malformed"));
+                string g = "g" + (gameRooms.Count + 1) + "_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+                gameRooms[g] = room;
+                return (200, new JsonObject { ["game_id"] = g }.ToJsonString());
+            }
+            if (route == "hold/beat" && method == "POST")
+            {
+                string room = Str(json, "room");
+                if (room.Length == 0) return (400, Reason("malformed"));
+                var beat = new BeatRec { At = now };
+                foreach (JsonNode n in json["seen"] as JsonArray ?? new JsonArray())
+                    if (n?["actor"] != null) beat.Seen[(int)n["actor"]] = Str(n as JsonObject, "u_id");
+                beats[(room, me)] = beat;
+                if (Str(json, "boundary_digest").Length > 0) boundaryDigests[room] = Str(json, "boundary_digest");
+                return (200, "{\"status\":\"ok\"}");
+            }
+            if (route == "hold/open" && method == "POST")
+            {
+                string rid = Str(json, "request_id"), mode = Str(json, "mode"), room = Str(json, "room"), g = Str(json, "game_id"), held = Str(json, "held_steam_id");
+                HoldRec h = holds.FirstOrDefault(x => rid.Length > 0 && x.RequestId == rid && x.Opener == me);
+                if (h == null)
+                {
+                    int slot = Int(json, "slot"), team = Int(json, "team");
+                    if ((mode != "team" && mode != "ovt") || held.Length == 0 || slot < 0 || team < 0) return (400, Reason("malformed"));
+                    if (!gameRooms.TryGetValue(g, out string gameRoom) || gameRoom != room) return (200, Refused("unknown_game"));
+                    if (holds.Any(x => x.Room == room && x.Game == g && x.Slot == slot)) return (200, Refused("already_held"));
+                    h = new HoldRec { Id = "hold_" + (holds.Count + 1), RequestId = rid, Mode = mode, Room = room, Game = g, Held = held, Opener = me,
+                        Slot = slot, Team = team, Deadline = now.AddSeconds(HoldSeconds) };
+                    holds.Add(h);
+                }
+                return (200, new JsonObject { ["status"] = "opened", ["hold_id"] = h.Id, ["seq"] = h.Seq, ["hold_s"] = HoldSeconds }.ToJsonString());
+            }
+            if (route == "hold/mine" && method == "GET")
+            {
+                HoldRec h = holds.LastOrDefault(x => x.Held == me && (x.State == "opened" || x.State == "claimed"));
+                if (h == null) return (200, "{\"readmissible\":false}");
+                return (200, new JsonObject { ["readmissible"] = true, ["hold_id"] = h.Id, ["mode"] = h.Mode, ["room_name"] = h.Room, ["room_region"] = Region,
+                    ["slot"] = h.Slot, ["team"] = h.Team, ["hold_s"] = Left(h, now), ["series_tally"] = Tally() }.ToJsonString());
+            }
+            if (route == "hold/by-room" && method == "GET")
+            {
+                string room = args.TryGetValue("room", out string r) ? r : "", g = args.TryGetValue("game_id", out string gg) ? gg : "";
+                HoldRec h = holds.LastOrDefault(x => x.Live && x.Room == room && x.Game == g);
+                return h == null ? (404, Reason("no_hold")) : (200, StateOf(h, now));
+            }
+            if (seg.Length != 6 || seg[3] != "hold") return (404, Detail("Not found"));
+            HoldRec hold = holds.FirstOrDefault(x => x.Id == seg[4]);
+            if (hold == null) return (404, Reason("no_hold"));
+            switch (method + " " + seg[5])
+            {
+                case "GET state":
+                    return (200, StateOf(hold, now));
+                case "POST end":
+                    if (me != hold.Held && me != hold.Opener && !beats.ContainsKey((hold.Room, me))) return (403, Reason("not_in_room"));
+                    if (hold.Live) Close(hold, Str(json, "reason").Length > 0 ? Str(json, "reason") : "refused", now);
+                    return (200, StateOf(hold, now));
+                case "POST claim":
+                    if (me != hold.Held) return (403, Reason("not_your_seat"));
+                    if (hold.State != "opened" && hold.State != "claimed") return (409, Reason(hold.ClosedReason ?? "not_open"));
+                    hold.Secret = Guid.NewGuid().ToString("N");
+                    hold.State = "claimed"; hold.Seq++; hold.ClaimedAt = now;
+                    var roster = new JsonArray();
+                    foreach (string id in new[] { hold.Opener, hold.Held }.Concat(beats.Keys.Where(k => k.room == hold.Room).Select(k => k.sender)).Distinct())
+                        roster.Add(new JsonObject { ["steam_id"] = id });
+                    return (200, new JsonObject { ["status"] = "claimed", ["token"] = hold.Secret, ["room_name"] = hold.Room, ["room_region"] = Region,
+                        ["slot"] = hold.Slot, ["team"] = hold.Team, ["game_id"] = hold.Game, ["hold"] = true, ["series_id"] = "",
+                        ["boundary_digest"] = boundaryDigests.TryGetValue(hold.Room, out string bd) ? bd : null, ["roster"] = roster, ["series_tally"] = Tally() }.ToJsonString());
+                case "POST bind":
+                    if (me != hold.Held) return (403, Reason("not_your_seat"));
+                    int actor = Int(json, "actor");
+                    if (hold.State == "bound" && hold.BoundActor == actor) return (200, "{\"status\":\"bound\"}");
+                    if (hold.State != "claimed") return (409, Reason(hold.ClosedReason ?? "not_claimed"));
+                    // Bound only once another seat's beat, sent after the claim, saw this actor as the leaver.
+                    if (!beats.Any(b => b.Key.room == hold.Room && b.Key.sender != me && b.Value.At >= hold.ClaimedAt
+                        && b.Value.Seen.TryGetValue(actor, out string uid) && uid == me)) return (409, Reason("uncorroborated"));
+                    hold.State = "bound"; hold.Seq++; hold.BoundActor = actor;
+                    return (200, "{\"status\":\"bound\"}");
+                case "POST entered":
+                    if (me != hold.Held) return (403, Reason("not_your_seat"));
+                    if (hold.State != "bound") return (409, Reason(hold.ClosedReason ?? "not_bound"));
+                    if (Str(json, "game_id") != hold.Game || Int(json, "actor") != hold.BoundActor) return (409, Reason("mismatch"));
+                    hold.State = "entered"; hold.Seq++;
+                    return (200, "{\"status\":\"entered\"}");
+            }
+            return (404, Detail("Not found"));
+        }
+
+        private static void Close(HoldRec h, string reason, DateTime now)
+        {
+            h.State = "closed"; h.Seq++; h.ClosedAt = now; h.ClosedReason = reason;
+        }
+
+        private static int Left(HoldRec h, DateTime now) => Math.Max(0, (int)Math.Ceiling((h.Deadline - now).TotalSeconds));
+
+        // No route tells the stand-in who won a game, so every series stands at 0-0.
+        private static JsonArray Tally() => new JsonArray(0, 0);
+
+        private static string StateOf(HoldRec h, DateTime now)
+        {
+            var o = new JsonObject { ["hold_id"] = h.Id, ["game_id"] = h.Game, ["state"] = h.State, ["seq"] = h.Seq,
+                ["deadline_s"] = h.Live ? Left(h, now) : 0, ["bound_actor"] = h.BoundActor };
+            if (h.ClosedAt != null) { o["closed_at"] = h.ClosedAt.Value.ToString("o"); o["closed_reason"] = h.ClosedReason; }
+            // The survivors check the leaver's token against its hash.
+            if (h.Secret != null)
+                o["verifier"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(h.Secret))).ToLowerInvariant();
+            return o.ToJsonString();
+        }
+
+        private static int Int(JsonObject o, string key)
+        {
+            try { return o?[key]?.GetValue<int>() ?? -1; } catch { return -1; }
+        }
+
+        private static string Reason(string r) => new JsonObject { ["reason"] = r }.ToJsonString();
+
+        private static string Refused(string r) => new JsonObject { ["status"] = "refused", ["reason"] = r }.ToJsonString();
 
         private int Balance(string sid) => balance.TryGetValue(sid, out int b) ? b : 0;
 
