@@ -356,6 +356,8 @@ namespace CompetitiveRounds
             if (q == Team) { Plugin.Pending2v2Slot = slot; ActiveTeamSeriesId = ExtractJsonString(body, "series_id"); }
             if (q == Ovt) Plugin.PendingOvtSlot = slot;
             if (q == Ffa) { Plugin.PendingFfaSlot = slot; Plugin.PendingFfaCount = FfaLobbyMaxPlayers; }
+            // A team room the server holds seats in is pinned before it is joined.
+            if (q == Team || q == Ovt) TeamHoldNet.PinFromJoin(body, q.Mode, room, ExtractJsonString(body, "series_id"), TeamHoldNet.RosterIds(body));
             Plugin.SetPendingRoom(room, region, true);
             Plugin.Log.LogInfo("[QUEUE] " + q.Mode + " matched: room " + room + " region " + (region.Length == 0 ? "-" : region) + " slot " + slot);
             CompetitiveUI.ShowNotification(I18n.Tr("Match found!"), Color.green, 5f);

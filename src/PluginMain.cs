@@ -101,8 +101,10 @@ namespace CompetitiveRounds
             // The API client's start, as the host behaviour's init chain will run it.
             ApiClient.Initialize(ApiBaseUrl.Value);
             // The team hold's transport: the client's sender, only with a session and a server set.
-            // Nothing gives a key to sign a hold's open with, so TeamHoldNet.Sign stays unset.
+            // A hold's open is signed with the account's key from the session; without a key the
+            // signer gives null and the writer's unsigned path stands.
             TeamHoldNet.Send = TeamHoldNet.Bound(() => SteamAuth.SessionToken, path => ApiClient.BaseUrl.Length > 0, ApiClient.SendShared);
+            TeamHoldNet.Sign = ApiClient.SeatEvidenceSig;
             ChatClient.OnMessage = NativeUI.OnChatMessage;
             I18n.LocaleChanged += ChatClient.ResubscribeAndRefresh;
             I18n.LocaleChanged += ApiClient.FetchI18nPack;

@@ -27,7 +27,8 @@ namespace CompetitiveRounds.Tests
             string room = "team_hold_" + System.Guid.NewGuid().ToString("N");
             var (st, body) = Via("POST", TeamHoldNet.PathGameStart, TeamHoldNet.GameStartBody(Me, "team", "s1", room, null));
             Assert.True(TeamHoldNet.TryParseGameStart(st, body, out string g), body);
-            (st, body) = Via("POST", TeamHoldNet.PathOpen, TeamHoldNet.OpenBody("r1", "team", room, g, Leaver, 1, 0, Me, 2, 1, "sig"));
+            (st, body) = Via("POST", TeamHoldNet.PathOpen, TeamHoldNet.OpenBody("r1", "team", room, g, Leaver, 1, 0, Me, 2, 1,
+                TeamHoldNet.SignOrNull(TeamHoldNet.HoldOpenCanonical("team", room, g, Leaver, 1, 0, Me))));
             Assert.True(TeamHoldNet.TryParseOpen(st, body, out var open) && open.Opened, body);
 
             (st, body) = Via("GET", TeamHoldNet.PathByRoom(room, g, Me), null);

@@ -354,6 +354,13 @@ namespace CompetitiveRounds.ApiServer
                 {
                     o["status"] = "matched"; o["room"] = a.Room; o["region"] = a.Region; o["slot"] = a.Slot; o["series_id"] = a.SeriesId;
                     if (mode == "ffa") { o["lobby_id"] = a.Lobby; o["assembly"] = 1; o["readmit"] = 1; }
+                    // Team rooms hold a leaver's seat; the roster names who was placed there.
+                    if (mode == "team" || mode == "ovt")
+                    {
+                        o["hold"] = true;
+                        o["roster"] = new JsonArray(assigned.Where(k => k.Key.Item1 == mode && k.Value.Room == a.Room).OrderBy(k => k.Value.Slot)
+                            .Select(k => (JsonNode)new JsonObject { ["steam_id"] = k.Key.Item2 }).ToArray());
+                    }
                 }
                 else o["status"] = queue.Contains(sid) ? "queued" : "idle";
                 if (mode == "ffa" && Offer(sid) is JsonObject offer) foreach (var kv in offer) o[kv.Key] = kv.Value?.DeepClone();
@@ -570,6 +577,11 @@ namespace CompetitiveRounds.ApiServer
                 {
                     int slot = Int(json, "slot"), team = Int(json, "team");
                     if ((mode != "team" && mode != "ovt") || held.Length == 0 || slot < 0 || team < 0) return (400, Reason("malformed"));
+                    // The open is signed with the opener's evidence key over the hold's canonical fields.
+                    string canonical = "hold-open:" + mode + ":" + room + ":" + g + ":" + held + ":" + slot + ":" + team + ":" + me;
+                    using (var mac = new System.Security.Cryptography.HMACSHA256(Encoding.UTF8.GetBytes(evidenceKeys.TryGetValue(me, out string key) ? key : "")))
+                        if (key == null || Str(json, "hmac") != Convert.ToHexString(mac.ComputeHash(Encoding.UTF8.GetBytes(canonical))).ToLowerInvariant())
+                            return (403, Reason("bad_signature"));
                     if (!gameRooms.TryGetValue(g, out string gameRoom) || gameRoom != room) return (200, Refused("unknown_game"));
                     if (holds.Any(x => x.Room == room && x.Game == g && x.Slot == slot)) return (200, Refused("already_held"));
                     h = new HoldRec { Id = "hold_" + (holds.Count + 1), RequestId = rid, Mode = mode, Room = room, Game = g, Held = held, Opener = me,
