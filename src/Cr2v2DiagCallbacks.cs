@@ -204,9 +204,9 @@ namespace CompetitiveRounds
             // verdict; the attributed DC report itself only runs in a diag session.
             bool dcResult = false;
             // The plan is built inside the callback so the team hold can cut its start-eligibility
-            // verdict from the same plan kind; a null plan maps to DcKind.None. When the hold
+            // verdict from the same plan kind; a null plan maps to DcKind.Nothing. When the hold
             // reports it handled the leave, no second report is made here.
-            try { dcResult = TeamHold.OnLeave(p, cut => { var pl = BuildDcPlan(p, leaverIsSpectator); cut.Eligibility = pl != null ? pl.Kind : TeamHoldRules.DcKind.None; return pl; }); }
+            try { dcResult = TeamHold.OnLeave(p, cut => { var pl = BuildDcPlan(p, leaverIsSpectator); cut.Eligibility = pl != null ? pl.Kind : TeamHoldRules.DcKind.Nothing; return pl; }); }
             catch { dcResult = false; }
             // Outside a diag session the leave stops here, after the hold has seen it, so no
             // attributed DC report is ever sent without an active 2v2 diag session.

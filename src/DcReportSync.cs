@@ -6,6 +6,8 @@ using Photon.Realtime;
 
 namespace CompetitiveRounds
 {
+    using Player = Photon.Realtime.Player;
+
     // The client half of the one report per series after a disconnect.
     //
     // cr_dc2 advertises the report protocol and cr_dc3 the outcome protocol. Both are written together,

@@ -71,6 +71,43 @@ namespace Photon.Realtime
 
     public class WebFlags { }
 
+    public enum DisconnectCause { None, DisconnectByClientLogic, DisconnectByServerLogic, ClientTimeout, ServerTimeout, Exception }
+
+    public class RegionHandler { }
+
+    public class FriendInfo { }
+
+    // The callbacks a registered target takes, as Photon groups them.
+    public interface IInRoomCallbacks
+    {
+        void OnPlayerEnteredRoom(Player newPlayer);
+        void OnPlayerLeftRoom(Player otherPlayer);
+        void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged);
+        void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps);
+        void OnMasterClientSwitched(Player newMasterClient);
+    }
+
+    public interface IConnectionCallbacks
+    {
+        void OnConnected();
+        void OnConnectedToMaster();
+        void OnDisconnected(DisconnectCause cause);
+        void OnRegionListReceived(RegionHandler regionHandler);
+        void OnCustomAuthenticationResponse(Dictionary<string, object> data);
+        void OnCustomAuthenticationFailed(string debugMessage);
+    }
+
+    public interface IMatchmakingCallbacks
+    {
+        void OnFriendListUpdate(List<FriendInfo> friendList);
+        void OnCreatedRoom();
+        void OnCreateRoomFailed(short returnCode, string message);
+        void OnJoinedRoom();
+        void OnJoinRoomFailed(short returnCode, string message);
+        void OnJoinRandomFailed(short returnCode, string message);
+        void OnLeftRoom();
+    }
+
     public static class ActorProperties
     {
         public const byte PlayerName = 255;
@@ -101,7 +138,7 @@ namespace Photon.Realtime
             {
                 if (nickName == value) return;
                 nickName = value;
-                if (room != null) Photon.Pun.PhotonNetwork.Dispatch(cb => cb.OnPlayerPropertiesUpdate(this, new Hashtable { { ActorProperties.PlayerName, value } }));
+                if (room != null) Photon.Pun.PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnPlayerPropertiesUpdate(this, new Hashtable { { ActorProperties.PlayerName, value } }));
             }
         }
 
@@ -109,7 +146,7 @@ namespace Photon.Realtime
         {
             if (propertiesToSet == null || !CustomProperties.Holds(expectedValues)) return false;
             CustomProperties.Merge(propertiesToSet);
-            if (room != null) Photon.Pun.PhotonNetwork.Dispatch(cb => cb.OnPlayerPropertiesUpdate(this, propertiesToSet));
+            if (room != null) Photon.Pun.PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnPlayerPropertiesUpdate(this, propertiesToSet));
             return true;
         }
 
@@ -132,7 +169,7 @@ namespace Photon.Realtime
         {
             if (propertiesToSet == null || !CustomProperties.Holds(expectedProperties)) return false;
             CustomProperties.Merge(propertiesToSet);
-            Photon.Pun.PhotonNetwork.Dispatch(cb => cb.OnRoomPropertiesUpdate(propertiesToSet));
+            Photon.Pun.PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnRoomPropertiesUpdate(propertiesToSet));
             return true;
         }
 
@@ -164,7 +201,7 @@ namespace Photon.Pun
         public PhotonView photonView => GetComponent<PhotonView>();
     }
 
-    public class MonoBehaviourPunCallbacks : MonoBehaviour
+    public class MonoBehaviourPunCallbacks : MonoBehaviour, IInRoomCallbacks, IConnectionCallbacks, IMatchmakingCallbacks
     {
         public virtual void OnEnable() => PhotonNetwork.AddCallbackTarget(this);
         public virtual void OnDisable() => PhotonNetwork.RemoveCallbackTarget(this);
@@ -174,6 +211,18 @@ namespace Photon.Pun
         public virtual void OnPlayerLeftRoom(Player otherPlayer) { }
         public virtual void OnPlayerPropertiesUpdate(Player targetPlayer, Hashtable changedProps) { }
         public virtual void OnRoomPropertiesUpdate(Hashtable propertiesThatChanged) { }
+        public virtual void OnMasterClientSwitched(Player newMasterClient) { }
+        public virtual void OnConnected() { }
+        public virtual void OnConnectedToMaster() { }
+        public virtual void OnDisconnected(DisconnectCause cause) { }
+        public virtual void OnRegionListReceived(RegionHandler regionHandler) { }
+        public virtual void OnCustomAuthenticationResponse(Dictionary<string, object> data) { }
+        public virtual void OnCustomAuthenticationFailed(string debugMessage) { }
+        public virtual void OnFriendListUpdate(List<FriendInfo> friendList) { }
+        public virtual void OnCreatedRoom() { }
+        public virtual void OnCreateRoomFailed(short returnCode, string message) { }
+        public virtual void OnJoinRoomFailed(short returnCode, string message) { }
+        public virtual void OnJoinRandomFailed(short returnCode, string message) { }
     }
 
     public class PhotonView : MonoBehaviour
@@ -217,7 +266,7 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         internal static readonly Dictionary<int, PhotonView> views = new Dictionary<int, PhotonView>();
-        private static readonly List<MonoBehaviourPunCallbacks> callbackTargets = new List<MonoBehaviourPunCallbacks>();
+        private static readonly List<object> callbackTargets = new List<object>();
 
         public static bool OfflineMode { get; set; }
         // The region the client is connected to; the host side sets it.
@@ -289,12 +338,12 @@ namespace Photon.Pun
 
         public static void Destroy(GameObject targetGo) => UnityEngine.Object.Destroy(targetGo);
 
-        public static void AddCallbackTarget(MonoBehaviourPunCallbacks target)
+        public static void AddCallbackTarget(object target)
         {
             if (!callbackTargets.Contains(target)) callbackTargets.Add(target);
         }
 
-        public static void RemoveCallbackTarget(MonoBehaviourPunCallbacks target) => callbackTargets.Remove(target);
+        public static void RemoveCallbackTarget(object target) => callbackTargets.Remove(target);
 
         public static bool LeaveRoom(bool becomeInactive = true)
         {
@@ -302,14 +351,15 @@ namespace Photon.Pun
             foreach (Player p in CurrentRoom.Players.Values) p.room = null;
             CurrentRoom = null;
             NetworkClientState = ClientState.ConnectedToMasterServer;
-            Dispatch(cb => cb.OnLeftRoom());
+            Dispatch<IMatchmakingCallbacks>(cb => cb.OnLeftRoom());
             return true;
         }
 
-        internal static void Dispatch(Action<MonoBehaviourPunCallbacks> call)
+        // Calls each registered target that takes this group of callbacks.
+        internal static void Dispatch<T>(Action<T> call) where T : class
         {
-            foreach (MonoBehaviourPunCallbacks cb in callbackTargets.ToArray())
-                if (cb != null) call(cb);
+            foreach (object target in callbackTargets.ToArray())
+                if (target is T cb && !(target is UnityEngine.Object o && o == null)) call(cb);
         }
     }
 
@@ -395,7 +445,7 @@ namespace Photon.Pun
             room.Add(PhotonNetwork.LocalPlayer);
             PhotonNetwork.CurrentRoom = room;
             PhotonNetwork.NetworkClientState = ClientState.Joined;
-            PhotonNetwork.Dispatch(cb => cb.OnJoinedRoom());
+            PhotonNetwork.Dispatch<IMatchmakingCallbacks>(cb => cb.OnJoinedRoom());
             return room;
         }
 
@@ -404,7 +454,7 @@ namespace Photon.Pun
             var p = new Player(actorNumber, nickName, false);
             if (properties != null) p.CustomProperties.Merge(properties);
             PhotonNetwork.CurrentRoom.Add(p);
-            PhotonNetwork.Dispatch(cb => cb.OnPlayerEnteredRoom(p));
+            PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnPlayerEnteredRoom(p));
             return p;
         }
 
@@ -417,7 +467,7 @@ namespace Photon.Pun
             if (room.MasterClientId == p.ActorNumber)
                 foreach (int actor in room.Players.Keys)
                     if (room.MasterClientId == p.ActorNumber || actor < room.MasterClientId) room.MasterClientId = actor;
-            PhotonNetwork.Dispatch(cb => cb.OnPlayerLeftRoom(p));
+            PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnPlayerLeftRoom(p));
         }
     }
 }

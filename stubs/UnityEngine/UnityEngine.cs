@@ -849,6 +849,9 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine
 {
+    // Named by a using alias only.
+    public static class Random { }
+
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public enum TextureFormat { ARGB32 = 5 }
