@@ -1085,6 +1085,13 @@ namespace CompetitiveRounds
 
             CompetitiveUI.CacheRaycasters();
 
+            // Each part logs once which of its hooks stand.
+            try { DamageNumbers.BootLine(); } catch { }
+            try { TeamHoldGlue.BootLine(); } catch { }
+            try { CombatEvidence.BootLine(); } catch { }
+            try { CardDrawEvidence.BootLine(); } catch { }
+            try { IdentityClockEvidence.BootLine(); } catch { }
+
             // initialized is set before the font setup and Steam wait so per-frame work starts
             // even if they fail or are slow.
             initialized = true;

@@ -24,6 +24,8 @@ namespace CompetitiveRounds
         // Set when another mod is found (the mod then stands down) and once that check is done.
         internal static bool modDisabled;
         internal static bool compatCheckComplete;
+        // Set at application quit, so the destroyed host is not respawned.
+        internal static bool Quitting;
 
         internal static ConfigEntry<bool> ShowBlockDebug;
         internal static ConfigEntry<bool> ShowPlayerColors;
@@ -72,6 +74,27 @@ namespace CompetitiveRounds
         internal static ConfigEntry<bool> RankedEnabled;
         internal static ConfigEntry<string> BroadcastTestQueueReport;
         internal static ConfigEntry<string> BroadcastTestStaleToken;
+        // The broadcast seat's display levers and the host behaviour's test levers.
+        internal static ConfigEntry<bool> BroadcastWindowed1080;
+        internal static ConfigEntry<bool> BroadcastIdleFpsCap;
+        internal static ConfigEntry<int> BroadcastFpsCap;
+        internal static ConfigEntry<string> BroadcastTestGstatsSentinel;
+        internal static ConfigEntry<string> BroadcastTestReporterElectionSentinel;
+        internal static ConfigEntry<string> BroadcastTestChatRevokeSentinel;
+        internal static ConfigEntry<string> BroadcastTestHeartbeatAbortSentinel;
+        internal static ConfigEntry<string> BroadcastTestPresetSlotSentinel;
+        internal static ConfigEntry<string> BroadcastTestTeamGameNumberSentinel;
+        internal static ConfigEntry<string> BroadcastTestPlayerCards;
+        internal static ConfigEntry<string> BroadcastTestQuit;
+        internal static ConfigEntry<string> BroadcastTestPress;
+        internal static ConfigEntry<string> BroadcastTestOpenTab;
+        internal static ConfigEntry<string> BroadcastTestQuickChatWheel;
+        internal static ConfigEntry<string> BroadcastTestRoomRules;
+        internal static ConfigEntry<string> BroadcastTestDance;
+        internal static ConfigEntry<string> BroadcastTestShowcase;
+        internal static ConfigEntry<string> BroadcastTestWatchedSet;
+        internal static ConfigEntry<string> BroadcastTestSessionReport;
+        internal static ConfigEntry<bool> BroadcastTestSilence;
 
         // The room a queue assigned (with its region and this player's seat) until it is joined.
         internal static string PendingRankedRoom { get; private set; }
@@ -80,7 +103,6 @@ namespace CompetitiveRounds
         internal static int PendingOvtSlot = -1;
         internal static int PendingFfaSlot = -1;
         internal static int PendingFfaCount;
-        private static bool _steamInitDone;
 
         // The player's own grant in the settings row "SCT"; nothing grants it by default.
         internal static bool DataConsentGranted => DataConsent != null && DataConsent.Value;
@@ -93,26 +115,16 @@ namespace CompetitiveRounds
             Log.LogInfo("[INIT] Awake");
             BindConfig(Config);
             ApplyPatches();
+            // The persistent host: the behaviour runs everything from its Update, DoInitialize 3 s in.
             var host = new GameObject("CompetitiveRounds_Host");
             DontDestroyOnLoad(host);
+            host.AddComponent<CompetitiveRoundsBehaviour>();
             AttachPersistentCompanions(host);
-            // The room exit that starts the automatic log upload, until Cr2v2DiagCallbacks is built.
-            host.AddComponent<AutoLogRoomExit>();
-            // The API client's start, as the host behaviour's init chain will run it.
-            ApiClient.Initialize(ApiBaseUrl.Value);
             // The team hold's transport: the client's sender, only with a session and a server set.
             // A hold's open is signed with the account's key from the session; without a key the
             // signer gives null and the writer's unsigned path stands.
             TeamHoldNet.Send = TeamHoldNet.Bound(() => SteamAuth.SessionToken, path => ApiClient.BaseUrl.Length > 0, ApiClient.SendShared);
             TeamHoldNet.Sign = ApiClient.SeatEvidenceSig;
-            ChatClient.OnMessage = NativeUI.OnChatMessage;
-            I18n.LocaleChanged += ChatClient.ResubscribeAndRefresh;
-            I18n.LocaleChanged += ApiClient.FetchI18nPack;
-            ApiClient.FetchI18nPack();
-            if (DataConsentGranted) ChatClient.Connect();
-            // The music's start, as the host behaviour's init chain will run it.
-            try { MusicAssets.Initialize(); } catch (Exception ex) { Log.LogWarning("[MUSIC] assets init failed: " + ex.Message); }
-            try { MusicEngine.Initialize(); } catch (Exception ex) { Log.LogWarning("[MUSIC] engine init failed: " + ex.Message); }
         }
 
         // announce: a fresh assignment from a queue, not a region filled in later.
@@ -134,87 +146,12 @@ namespace CompetitiveRounds
         internal static void SetPendingOvtSlot(int slot) { PendingOvtSlot = slot; }
         internal static void ClearPending2v2Slot() { Pending2v2Slot = -1; }
         internal static void ClearPendingOvtSlot() { PendingOvtSlot = -1; }
-
-        // The match evidence, the main-menu entry, the game's labels in the mod's language, the
-        // overlay (F5 or keybind 0) and its idle close, the avatar rings and restoration, the
-        // popup-face retry, the game state, the card census dump lever, the dances, the automatic
-        // log upload and the log's clock line, the map art and the music, and the poison sync,
-        // every frame, as the host behaviour will run them.
-        private void Update()
-        {
-            try { PeerBuild.StageBuildProp("tick"); PeerBuild.Tick(); } catch { }
-            try { SeatEvidence.CompatTick(); } catch { }
-            try { PointEvidence.Drain(); } catch { }
-            try { SeatEvidence.Tick(); } catch { }
-            try { CardDrawEvidence.Tick(); } catch { }
-            try { CombatEvidence.Tick(); } catch { }
-            try { IdentityClockEvidence.Tick(); } catch { }
-            try { MainMenuInjector.TryInject(); } catch { }
-            try { GameLocaleInjector.Step(); } catch { }
-            try { CompetitiveUI.Tick(); } catch { }
-            bool overlayKey;
-            try { overlayKey = (Input.GetKeyDown(KeyCode.F5) && !Keybinds.CaptureOwnsInput) || Keybinds.Down(0); } catch { overlayKey = false; }
-            if (overlayKey) CompetitiveUI.ToggleOverlay();
-            try { OverlayIdleClose.Tick(); } catch { }
-            try { AvatarDefaults.Tick(); } catch { }
-            try { PopupCarriers.Tick(); } catch { }
-            try { GameStateWatcher.Poll(); } catch (Exception ex) { Log.LogError("[INIT] Poll error: " + ex.Message); }
-            try { CardDrawEvidence.EnsureCensusDump(); } catch { }
-            // The dances and the portraits they warm.
-            try { PortraitRender.DanceWarmTick(); } catch { }
-            try { DanceEmotes.Hook(); DanceEmotes.Tick(); } catch { }
-            try { AutoLogUpload.Tick(); } catch { }
-            try { LogClock.Tick(); } catch { }
-            TickApi();
-            // The map art's and the music's upkeep and their test levers.
-            try { ArtHandlerNextArtPatch.TickTestLever(); } catch { }
-            try { MusicStreamProbe.Tick(); } catch { }
-            try { MusicEngine.PollHost(); } catch { }
-            try { MusicEngine.TickTestScript(); } catch { }
-            try { PoisonSync.Hook(); PoisonSync.Tick(); } catch { }
-            try { FfaAssembly.Tick(); } catch { }
-            try { FfaReadmit.Tick(); } catch { }
-        }
-
-        // The API client's upkeep and the Steam one-shot, as the host behaviour will run them.
-        private static void TickApi()
-        {
-            try { ApiClient.OutboxTick(); } catch { }
-            try { ApiClient.SecureRouteTick(); } catch { }
-            // The Steam id is read only while something waits for it.
-            bool polling = ApiClient.IsQueuePolling || ApiClient.IsTeamQueuePolling;
-            string sid = !_steamInitDone || polling ? GameStateWatcher.LocalSteamId : null;
-            if (!_steamInitDone && !string.IsNullOrEmpty(sid))
-            {
-                _steamInitDone = true;
-                try { ApiClient.ToggleRanked(sid, RankedEnabled.Value); } catch (Exception ex) { Log.LogWarning("[INIT] ToggleRanked failed: " + ex.Message); }
-                try { ApiClient.FetchPlayerStats(sid); } catch { }
-                try { ApiClient.FetchMatchHistory(sid); } catch { }
-                try { ApiClient.FetchBlockedPlayers(sid); } catch { }
-                try { ApiClient.CheckAdminStatus(sid); } catch { }
-                try { ApiClient.FetchShopItems(sid); } catch { }
-            }
-            if (ApiClient.IsQueuePolling) { try { ApiClient.UpdateQueuePoll(sid); } catch { } }
-            if (ApiClient.IsTeamQueuePolling) { try { ApiClient.UpdateTeamQueuePoll(sid); } catch { } }
-            try { ApiClient.TickLeaveRecovery(); } catch { }
-            if (ApiClient.IsOvtQueuePolling) { try { ApiClient.UpdateOvtQueuePoll(false); } catch { } }
-            if (ApiClient.IsFfaQueuePolling) { try { ApiClient.UpdateFfaQueuePoll(false); } catch { } }
-            if (NativeUI.IsOpen)
-            {
-                try { ApiClient.UpdateQueueCount(); } catch { }
-                try { ApiClient.UpdateTeamQueueCount(); } catch { }
-            }
-        }
-
-        private void OnGUI()
-        {
-            CompetitiveUI.DrawUI();
-            try { FfaReadmit.DrawBar(); } catch { }
-        }
+        internal static void ClearPendingFfaSlot() { PendingFfaSlot = -1; }
 
         // Finished evidence records that haven't reached the queue are parked for the next launch.
         private void OnApplicationQuit()
         {
+            Quitting = true;
             try { SeatEvidence.FlushOnQuit(); } catch { }
             try { CardDrawEvidence.FlushOnQuit(); } catch { }
             try { CombatEvidence.FlushOnQuit(); } catch { }
@@ -268,6 +205,26 @@ namespace CompetitiveRounds
             BroadcastTestQueueReport = config.Bind("Test", "BroadcastTestQueueReport", "", "Test lever: a new value logs the queues' state.");
             BroadcastTestStaleToken = config.Bind("Test", "BroadcastTestStaleToken", "", "Test lever: a new value makes the session token stale.");
             AutoLogUploadEnabled = config.Bind("Privacy", "AutoLogUpload", false, "Send your logs when you leave a room, as the report form would.");
+            BroadcastWindowed1080 = config.Bind("Broadcast", "BroadcastWindowed1080", false, "While directing a broadcast, pin the window to 1920x1080 windowed.");
+            BroadcastIdleFpsCap = config.Bind("Broadcast", "BroadcastIdleFpsCap", true, "Drop the broadcast seat to 15 fps after 16 minutes out of play.");
+            BroadcastFpsCap = config.Bind("Broadcast", "BroadcastFpsCap", 60, "The broadcast seat's frame cap while directing; 0: none.");
+            BroadcastTestGstatsSentinel = config.Bind("Test", "BroadcastTestGstatsSentinel", "", "Test lever: a new value runs the game-stats sentinels.");
+            BroadcastTestReporterElectionSentinel = config.Bind("Test", "BroadcastTestReporterElectionSentinel", "", "Test lever: a new value runs the DC reporter election sentinel.");
+            BroadcastTestChatRevokeSentinel = config.Bind("Test", "BroadcastTestChatRevokeSentinel", "", "Test lever: a new value runs the chat revoke sentinel.");
+            BroadcastTestHeartbeatAbortSentinel = config.Bind("Test", "BroadcastTestHeartbeatAbortSentinel", "", "Test lever: a new value runs the heartbeat abort sentinel.");
+            BroadcastTestPresetSlotSentinel = config.Bind("Test", "BroadcastTestPresetSlotSentinel", "", "Test lever: a new value runs the preset slot sentinel.");
+            BroadcastTestTeamGameNumberSentinel = config.Bind("Test", "BroadcastTestTeamGameNumberSentinel", "", "Test lever: a new value runs the team game number sentinel.");
+            BroadcastTestPlayerCards = config.Bind("Test", "BroadcastTestPlayerCards", "", "Test lever: portrait:, shot:, motion:, ui:, act: or a tile seed.");
+            BroadcastTestQuit = config.Bind("Test", "BroadcastTestQuit", "", "Test lever: a new value quits the game.");
+            BroadcastTestPress = config.Bind("Test", "BroadcastTestPress", "", "Test lever: a new value presses the named overlay button.");
+            BroadcastTestOpenTab = config.Bind("Test", "BroadcastTestOpenTab", "", "Test lever: tab[:scroll|article|metric|catN[:ladder]] opens an overlay tab.");
+            BroadcastTestQuickChatWheel = config.Bind("Test", "BroadcastTestQuickChatWheel", "", "Test lever: main, more or send:id.");
+            BroadcastTestRoomRules = config.Bind("Test", "BroadcastTestRoomRules", "", "Test lever: ff=X;sc=Y latches the room rules; empty releases them.");
+            BroadcastTestDance = config.Bind("Test", "BroadcastTestDance", "", "Test lever: wheel, preview:, bodyprobe[:note] or play:id.");
+            BroadcastTestShowcase = config.Bind("Test", "BroadcastTestShowcase", "", "Test lever: a new value runs one showcase rotation.");
+            BroadcastTestWatchedSet = config.Bind("Test", "BroadcastTestWatchedSet", "", "Test lever: sets the session report's watched set (local API only).");
+            BroadcastTestSessionReport = config.Bind("Test", "BroadcastTestSessionReport", "", "Test lever: a session report directive, run with the overlay open.");
+            BroadcastTestSilence = config.Bind("Test", "BroadcastTestSilence", false, "Test lever: on silences the first live player for 3 s (offline only).");
         }
 
         internal static void SetChatOverlaySeconds(float seconds)
@@ -284,6 +241,8 @@ namespace CompetitiveRounds
         // The companions that live on the persistent host object, here and again when it respawns.
         internal static void AttachPersistentCompanions(GameObject host)
         {
+            host.AddComponent<QueueRoomJoiner>();
+            host.AddComponent<Cr2v2DiagCallbacks>();
             host.AddComponent<DamageNumberDriver>();
             host.AddComponent<PlayerNicknameRepairDriver>();
         }
@@ -307,6 +266,20 @@ namespace CompetitiveRounds
                     failed++;
                     Log.LogError("[PATCH] " + type.Name + " failed: " + (ex.InnerException ?? ex).Message);
                 }
+            }
+            // NCHConnectToRegionDiagPatch carries no [HarmonyPatch]: its targets are patched by hand.
+            try
+            {
+                Type nch = typeof(NCHConnectToRegionDiagPatch);
+                var prefix = new HarmonyMethod(AccessTools.Method(nch, "Prefix"));
+                foreach (System.Reflection.MethodBase m in (System.Collections.Generic.IEnumerable<System.Reflection.MethodBase>)AccessTools.Method(nch, "TargetMethods").Invoke(null, null))
+                    harmony.Patch(m, prefix);
+                applied++;
+            }
+            catch (Exception ex)
+            {
+                failed++;
+                Log.LogError("[PATCH] NCHConnectToRegionDiagPatch failed: " + (ex.InnerException ?? ex).Message);
             }
             Log.LogInfo("[PATCH] applied " + applied + " patch classes, " + failed + " failed");
         }
