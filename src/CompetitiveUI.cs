@@ -202,5 +202,63 @@ namespace CompetitiveRounds
             DanceWheelOpen = false;
             Plugin.Log.LogInfo("[DANCE] wheel released");
         }
+
+        // === The room's view of chat, the leaver banner, raycasters, the bug form ===
+
+        // Whether this player has chat muted, as the room reads it off the player.
+        internal const string ChatMuteProp = "cr_chat_muted";
+
+        // Muted tells the room this player cannot read chat. A player who never muted writes
+        // nothing; one who unmutes writes false over the old true.
+        internal static void PublishChatMuteState()
+        {
+            if (!Photon.Pun.PhotonNetwork.InRoom) return;
+            bool muted = ChatMode == ChatOverlayMode.Muted;
+            object carried = Photon.Pun.PhotonNetwork.LocalPlayer.CustomProperties[ChatMuteProp];
+            if (carried is bool b ? b == muted : !muted) return;
+            Photon.Pun.PhotonNetwork.LocalPlayer.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { ChatMuteProp, muted } });
+            Plugin.Log.LogInfo("[CHAT] room told chat is " + (muted ? "muted" : "read"));
+        }
+
+        // Sentinel: a chat line offered while chat is Off or Muted never shows, one offered in
+        // Normal shows while lines have seconds to stay; the setting and the screen are put back.
+        internal static void DevChatRevokeSentinelTest()
+        {
+            const string probe = "chat revoke sentinel";
+            string saved = Plugin.ChatOverlayMode.Value;
+            bool pass = true;
+            var seen = new List<string>();
+            try
+            {
+                foreach (ChatOverlayMode mode in new[] { ChatOverlayMode.Off, ChatOverlayMode.Muted, ChatOverlayMode.Normal })
+                {
+                    Plugin.ChatOverlayMode.Value = mode.ToString();
+                    ShowChatLine(probe);
+                    bool shown = _chatLines.RemoveAll(t => t.Text == probe) > 0;
+                    pass &= shown == (mode == ChatOverlayMode.Normal && Plugin.ChatOverlaySeconds.Value > 0f);
+                    seen.Add(mode + "=" + (shown ? "shown" : "held"));
+                }
+            }
+            finally { Plugin.ChatOverlayMode.Value = saved; }
+            string line = "[CHAT-REVOKE-SENTINEL] " + (pass ? "PASS " : "FAIL ") + string.Join(" ", seen);
+            if (pass) Plugin.Log.LogInfo(line);
+            else Plugin.Log.LogWarning(line);
+        }
+
+        // No leaver banner shows in this build, so a join has none to clear.
+        internal static void ClearLeaverBanner()
+        {
+        }
+
+        // The overlay hit-tests its own rows (NativeUI.PointerOverActive), so no scene raycaster
+        // needs caching.
+        internal static void CacheRaycasters()
+        {
+        }
+
+        // No bug form exists in this build, so no log bundle waits to be handed to one.
+        internal static void PumpBugFormBundle()
+        {
+        }
     }
 }

@@ -35,5 +35,20 @@ namespace CompetitiveRounds
             }
             return (e.Value ?? "").Trim();
         }
+
+        // Per frame: keys are read as they go down (Down) and no capture runs, so nothing carries
+        // over between frames.
+        internal static void FrameTick()
+        {
+        }
+
+        // The keyboard hook a key capture would install; none is installed in this build, so
+        // quitting has nothing to remove.
+        internal static class KeyboardEvents
+        {
+            internal static void Uninstall()
+            {
+            }
+        }
     }
 }

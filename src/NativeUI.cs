@@ -113,6 +113,11 @@ namespace CompetitiveRounds
             Plugin.Log.LogInfo("[UI] compare metric " + metric + ": no compare tab in this build");
         }
 
+        // No live series view is built in this build, so an open overlay has none to refresh.
+        internal static void MaybeRefreshLiveSeries()
+        {
+        }
+
         // The idle showcase drives the overlay while it owns it; a lever or the player takes it
         // back, and the showcase stops at its next view.
         internal static bool ShowcaseOwned { get; private set; }

@@ -9,6 +9,12 @@ namespace CompetitiveRounds
         {
         }
 
+        // One fighter rebuilt after a rejoin; as with OnRoundStart, no effect applies while no
+        // source of effects is loaded.
+        internal static void ReapplyForActor(int actorNumber)
+        {
+        }
+
         internal static bool Animated => Plugin.AnimatedCosmetics.Value;
 
         internal static void SetAnimatedCosmetics(bool on)

@@ -129,6 +129,14 @@ namespace CompetitiveRounds.ApiServer
             lock (gate) balance[steamId] = Balance(steamId) + gold;
         }
 
+        // A test's own call: the server names this account the broadcast identity (or stops).
+        public void SetBroadcast(string steamId, bool on)
+        {
+            lock (gate) { if (on) broadcastAccounts.Add(steamId); else broadcastAccounts.Remove(steamId); }
+        }
+
+        private readonly HashSet<string> broadcastAccounts = new HashSet<string>();
+
         public List<Request> Posts(string path)
         {
             lock (gate) return Received.Where(r => r.Path == path).ToList();
@@ -211,6 +219,9 @@ namespace CompetitiveRounds.ApiServer
                 bool fresh = recorded.Add(seg[3] + "|" + seat + "|" + attach);
                 return (200, new JsonObject { ["status"] = fresh ? "recorded" : "already_recorded" }.ToJsonString());
             }
+            // Whether the session's account is the broadcast identity.
+            if (route == "broadcast/identity" && method == "GET")
+                return (200, new JsonObject { ["steam_id"] = me, ["broadcast"] = broadcastAccounts.Contains(me) }.ToJsonString());
             if (route == "client/compat-outcome" && method == "POST")
                 return Str(json, "outcome").Length == 0 ? (400, Detail("malformed")) : (200, "{\"status\":\"recorded\"}");
             if (seg.Length == 6 && seg[2] == "team-series" && seg[4] == "spawn-confirm")
