@@ -36,14 +36,15 @@ namespace CompetitiveRounds
                 ApiClient.Get(IdentityPath, (status, body) =>
                 {
                     if (token != SteamAuth.SessionToken) return;
-                    if (status != 200)
+                    if (status == 0)
                     {
-                        // No answer keeps what the last one said, and asks again later.
+                        // No server: what the last answer said stands, and it is asked again later.
                         _askedWith = null;
                         _askAgainAt = Time.realtimeSinceStartup + RetrySeconds;
                         return;
                     }
-                    bool on = ApiClient.ExtractJsonBool(body, "broadcast");
+                    // A refusal is an answer too: not the broadcast identity.
+                    bool on = status == 200 && ApiClient.ExtractJsonBool(body, "broadcast");
                     if (on != IsBroadcastIdentity) Plugin.Log.LogInfo("[BROADCAST] this account is " + (on ? "" : "not ") + "the broadcast identity");
                     IsBroadcastIdentity = on;
                 });
