@@ -142,6 +142,8 @@ namespace CompetitiveRounds
             _toasts.RemoveAll(t => t.Until <= now);
             _chatLines.RemoveAll(t => t.Until <= now);
             NativeUI.Tick();
+            // The FFA readmit bar is the overlay's too.
+            try { FfaReadmit.Tick(); } catch { }
         }
 
         internal static void ToggleOverlay()
@@ -171,6 +173,7 @@ namespace CompetitiveRounds
                     GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f - 14f, 300f, 28f), I18n.Tr(QuickChatWheelPage == 0 ? "QUICK CHAT" : "QUICK CHAT — MORE"), _style);
                 if (DanceWheelOpen)
                     GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f + 20f, 300f, 28f), I18n.Tr("DANCES"), _style);
+                try { FfaReadmit.DrawBar(); } catch { }
             }
             finally
             {
