@@ -489,6 +489,98 @@ namespace CompetitiveRounds
             PostDurable("/api/v1/team-series/" + Uri.EscapeDataString(seriesId) + "/spawn-confirm", SteamBody(steamId, null));
         }
 
+        // === Team series: the assembly poll, the disconnect report, the room edges ===
+
+        // The last series state the assembly poll got, and the series it was for.
+        internal static string LastSeriesStateForId { get; private set; }
+        internal static string LastSeriesStateStatus { get; private set; }
+        internal static int LastSeriesStateConfirmations { get; private set; }
+
+        // The series state while it assembles: status, the reason of a cancel and how many seats
+        // confirmed their spawn. done hears every answer ("" for a failed one).
+        internal static void PollTeamSeriesStateAssemblyOnly(string seriesId, Action<string, string, int> done)
+        {
+            Get("/api/v1/team-series/" + Uri.EscapeDataString(seriesId) + "/state?assembly_only=1", (status, body) =>
+            {
+                string state = "", reason = "";
+                int conf = 0;
+                if (status == 200)
+                {
+                    state = ExtractJsonString(body, "status") ?? "";
+                    reason = ExtractJsonString(body, "reason") ?? "";
+                    conf = ExtractJsonInt(body, "confirmations", 0);
+                    LastSeriesStateForId = seriesId;
+                    LastSeriesStateStatus = state;
+                    LastSeriesStateConfirmations = conf;
+                }
+                done?.Invoke(state, reason, conf);
+            });
+        }
+
+        private const int DcReportAttempts = 3;
+
+        // The report of a 2v2 disconnect. The reporting seat publishes how its report went
+        // (DcReportSync's outcome: sent, answered, refused on every answered attempt, or an
+        // attempt unanswered) for the seats that watch it; the fallback's zero-total post is
+        // watched by nobody and publishes nothing.
+        internal static void ReportTeamSeriesDc(string seriesId, string reporterId, string dcSteamId, int t1Points, int t2Points,
+            string observedRoom, bool fallback)
+        {
+            if (string.IsNullOrEmpty(seriesId)) return;
+            string body = "{\"series_id\":\"" + JsonEscapeFull(seriesId) + "\",\"reporter_steam_id\":\"" + JsonEscapeFull(reporterId)
+                + "\",\"dc_steam_id\":\"" + JsonEscapeFull(dcSteamId) + "\",\"t1_points\":" + t1Points.ToString(CultureInfo.InvariantCulture)
+                + ",\"t2_points\":" + t2Points.ToString(CultureInfo.InvariantCulture) + ",\"observed_room\":\"" + JsonEscapeFull(observedRoom)
+                + "\",\"fallback\":" + (fallback ? "true" : "false") + "}";
+            if (!fallback) DcReportSync.PublishOutcome(seriesId, DcReportSync.OutcomeSent);
+            SendDcReport("/api/v1/team-series/" + Uri.EscapeDataString(seriesId) + "/dc-report", body, seriesId, fallback, 1, false);
+        }
+
+        // An unanswered attempt or a server error is tried again, up to DcReportAttempts.
+        private static void SendDcReport(string path, string body, string seriesId, bool fallback, int attempt, bool unanswered)
+        {
+            Post(path, body, (status, text) =>
+            {
+                bool ok = status >= 200 && status < 300;
+                unanswered |= status == 0;
+                if (!ok && (status == 0 || status >= 500) && attempt < DcReportAttempts)
+                {
+                    SendDcReport(path, body, seriesId, fallback, attempt + 1, unanswered);
+                    return;
+                }
+                Plugin.Log.LogInfo("[2v2-DC] report " + (fallback ? "(fallback) " : "") + "series=" + seriesId + " attempt " + attempt + ": "
+                    + (ok ? ExtractJsonString(text, "status") ?? "ok" : text));
+                if (!fallback)
+                    DcReportSync.PublishOutcome(seriesId, ok ? DcReportSync.OutcomeAnswered : unanswered ? DcReportSync.OutcomeUnknown : DcReportSync.OutcomeFailed);
+            });
+        }
+
+        // The master's check of the room's actors with the server when a spectator enters.
+        internal static void SpectateValidateActors()
+        {
+            if (!Photon.Pun.PhotonNetwork.InRoom) return;
+            var actors = new StringBuilder();
+            foreach (Photon.Realtime.Player p in Photon.Pun.PhotonNetwork.PlayerList)
+                actors.Append(actors.Length == 0 ? "" : ",").Append("{\"actor\":").Append(p.ActorNumber.ToString(CultureInfo.InvariantCulture))
+                    .Append(",\"steam_id\":\"").Append(JsonEscapeFull(RoomActors.SteamIdOf(p) ?? "")).Append("\",\"spectator\":")
+                    .Append(RoomActors.IsSpectator(p) ? "true" : "false").Append('}');
+            string room = Photon.Pun.PhotonNetwork.CurrentRoom.Name;
+            Post("/api/v1/spectate/validate", "{\"room\":\"" + JsonEscapeFull(room) + "\",\"actors\":[" + actors + "]}", (status, text) =>
+                Plugin.Log.LogInfo("[SPECTATE] actors of " + room + " validated: " + (status == 200 ? ExtractJsonRaw(text, "unknown") + " unknown" : text)));
+        }
+
+        // The room callbacks' edges: a join marks the room entered and the leave runs the requeue
+        // at once, so a leave and a join between two frames still bring ranked back.
+        internal static void OnRoomJoined(string room, bool hadRoom)
+        {
+            if (hadRoom) _wasInRoom = true;
+        }
+
+        internal static void OnRoomLeftReliableEdge()
+        {
+            _wasInRoom = true;
+            TickLeaveRecovery();
+        }
+
         internal static string LiveOnlineRegion()
         {
             try { return Photon.Pun.PhotonNetwork.CloudRegion ?? ""; } catch { return ""; }

@@ -55,5 +55,12 @@ namespace CompetitiveRounds
             body.data.currentCards.Add(card.sourceCard != null ? card.sourceCard : card);
             return true;
         }
+
+        // A master that left took its seat with it: the new master's game counts only the
+        // fighters still in the room.
+        internal static void OnMasterClientSwitched()
+        {
+            if (EngineActive()) PurgeDepartedPlayers("master switched");
+        }
     }
 }

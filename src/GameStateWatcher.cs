@@ -219,5 +219,96 @@ namespace CompetitiveRounds
             Plugin.Log.LogInfo("[MATCH] seeded from the hold: rounds " + r0 + "-" + r1 + " points " + p0 + "-" + p1
                 + " cards " + (names != null ? names.Count : 0));
         }
+
+        // Set by the room joiner while it leaves a room to join the ranked one the queue gave.
+        internal static bool LeavingForRanked;
+
+        // The room session: a new id on every join, none outside a room.
+        internal static string SessionUuid { get; private set; }
+        // A tournament room ("sct-" and not spectating) and its id.
+        internal static bool IsTournament { get; private set; }
+        internal static string TournamentId { get; private set; }
+        // The spectate attestation edges are armed on a join and disarmed on the leave.
+        internal static bool SpectateAttestArmed { get; private set; }
+
+        internal static void Initialize()
+        {
+            LeavingForRanked = false;
+            Plugin.Log.LogInfo("[MATCH] game state watcher started");
+        }
+
+        // The watcher's own per-frame work besides Poll: the FFA readmission watch over a left
+        // lobby room.
+        internal static void TickFrame()
+        {
+            try { FfaReadmit.Tick(); } catch { }
+        }
+
+        internal static void MintSessionUuid()
+        {
+            SessionUuid = System.Guid.NewGuid().ToString("N");
+        }
+
+        internal static void ClearSessionUuid()
+        {
+            SessionUuid = null;
+        }
+
+        internal static void SetTournamentContext(bool tournament, string id)
+        {
+            IsTournament = tournament;
+            TournamentId = id ?? "";
+        }
+
+        internal static void ClearTournamentContext()
+        {
+            IsTournament = false;
+            TournamentId = "";
+        }
+
+        internal static void ResetSpectateAttestEdges(bool joined)
+        {
+            SpectateAttestArmed = joined;
+        }
+
+        // A fighter left the room; a departure mid-game is noted in the match log.
+        internal static void NotifyPlayerLeftRoom(Photon.Realtime.Player p)
+        {
+            if (IsTracking && p != null)
+                Plugin.Log.LogInfo("[MATCH] fighter left mid-game: actor " + p.ActorNumber + " '" + CleanPlayerName(p.NickName) + "'");
+        }
+
+        // The self-check of how a peer's published game stats (cr_gstats) are read: fields 0 to
+        // 3 and 6 are required non-negative numbers, field 11 is optional.
+        internal static void DevGstatsSentinelTest()
+        {
+            var cases = new[] {
+                new { Name = "six-fields", Raw = "1|2|3|4|5|6", Want = "null" },
+                new { Name = "seven-fields", Raw = "1|2|3|4|0|0|60", Want = "60,0,1,2,3,4" },
+                new { Name = "negative", Raw = "1|-2|3|4|0|0|60", Want = "null" },
+                new { Name = "fps-garbled", Raw = "1|2|3|4|0|0|x", Want = "null" },
+                new { Name = "field-eleven", Raw = "1|2|3|4|0|0|60|0|0|0|0|7", Want = "60,7,1,2,3,4" },
+                new { Name = "field-eleven-garbled", Raw = "1|2|3|4|0|0|60|0|0|0|0|x", Want = "60,0,1,2,3,4" },
+            };
+            int checks = 0;
+            string failed = "";
+            foreach (var c in cases)
+            {
+                checks++;
+                long[] got = SeatEvidence.ParsePub(c.Raw);
+                string g = got == null ? "null" : string.Join(",", got);
+                if (g != c.Want) failed += " " + c.Name + ":" + g;
+            }
+            string line = "[GSTATS-SENTINEL] " + (failed.Length == 0 ? "PASS" : "FAIL") + ": " + checks + " checks" + failed;
+            if (failed.Length == 0) Plugin.Log.LogInfo(line); else Plugin.Log.LogWarning(line);
+        }
+
+        // The freeze-count epoch gate's self-check; this build publishes no payload to check.
+        internal static void DevFreezeEpochSentinelTest()
+        {
+            bool pass;
+            string line = PeerFreezeStats.RunSentinel(out pass);
+            if (pass) Plugin.Log.LogInfo(line); else Plugin.Log.LogWarning(line);
+        }
     }
 }

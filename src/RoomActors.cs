@@ -113,5 +113,84 @@ namespace CompetitiveRounds
             foreach (int a in RosterCensusRules.LatchesToRelease(Census(PhotonNetwork.CurrentRoom.Players.Values), _latched, _roster))
                 _latched.Remove(a);
         }
+
+        // The fighter identity fence: each actor's replicated Steam id as the room showed it,
+        // cached until a presence or identity change invalidates it.
+        private static Dictionary<int, string> _identities;
+        private static string _identitiesRoom;
+
+        internal static void InvalidateFighterCache()
+        {
+            _identities = null;
+        }
+
+        // A join the room callbacks skip (the broadcast fence) still finds no other room's ids.
+        private static Dictionary<int, string> Identities()
+        {
+            string room = PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.Name : null;
+            if (_identities != null && room == _identitiesRoom) return _identities;
+            var ids = new Dictionary<int, string>();
+            if (room != null)
+                foreach (Photon.Realtime.Player p in PhotonNetwork.CurrentRoom.Players.Values)
+                    if (p != null) ids[p.ActorNumber] = SteamIdOf(p);
+            _identitiesRoom = room;
+            return _identities = ids;
+        }
+
+        // Replication is complete when every actor in the room shows a Steam id or a spectator
+        // flag: only then does a missing fighter identity mean the actor is no fighter.
+        internal static bool ReplicatedIdentityGuaranteed()
+        {
+            if (!PhotonNetwork.InRoom) return false;
+            foreach (KeyValuePair<int, string> kv in Identities())
+                if (kv.Value == null && !IsSpectator(PhotonNetwork.CurrentRoom.GetPlayer(kv.Key))) return false;
+            return true;
+        }
+
+        // An actor carrying a Steam id that an actor with a lower number in the room already
+        // carries: the first holder keeps the id, as the census counts it.
+        internal static bool IsImpostorReplicated(Photon.Realtime.Player p)
+        {
+            string sid = SteamIdOf(p);
+            if (sid == null) return false;
+            foreach (KeyValuePair<int, string> kv in Identities())
+                if (kv.Key < p.ActorNumber && kv.Value == sid) return true;
+            return false;
+        }
+
+        internal static bool HasReplicatedFighterIdentity(Photon.Realtime.Player p)
+        {
+            return p != null && !IsSpectator(p) && SteamIdOf(p) != null && !IsImpostorReplicated(p);
+        }
+
+        // An identity prop moved: the fence is read again, and a latched actor the frozen roster
+        // now admits is released.
+        internal static void NoteRosterIdentityChange()
+        {
+            InvalidateFighterCache();
+            ReleaseCoveredLatches();
+        }
+
+        // The master asks the unauthorized entrant's client to leave; the close is cooperative,
+        // as only the entrant's own client carries it out.
+        internal static void CooperativeClose(Photon.Realtime.Player p)
+        {
+            if (p == null || p.IsLocal || !PhotonNetwork.IsMasterClient) return;
+            bool sent = PhotonNetwork.CloseConnection(p);
+            Plugin.Log.LogInfo("[SPECTATE] close " + (sent ? "sent to" : "refused for") + " actor " + p.ActorNumber);
+        }
+
+        internal static void OnJoinedNewRoom()
+        {
+            InvalidateFighterCache();
+        }
+
+        // The room is left: its roster, latches and identities go with it.
+        internal static void Reset()
+        {
+            _roster.Clear(); _assembly.Clear(); _latched.Clear();
+            _stateRoom = null;
+            InvalidateFighterCache();
+        }
     }
 }

@@ -213,8 +213,9 @@ namespace CompetitiveRounds.ApiServer
             }
             if (route == "client/compat-outcome" && method == "POST")
                 return Str(json, "outcome").Length == 0 ? (400, Detail("malformed")) : (200, "{\"status\":\"recorded\"}");
-            if (seg.Length == 6 && seg[2] == "team-series" && seg[4] == "spawn-confirm")
+            if (seg.Length == 5 && seg[2] == "team-series" && seg[4] == "spawn-confirm")
                 return (200, "{\"ok\":true}");
+            if ((seg.Length == 5 && seg[2] == "team-series") || route == "spectate/validate") return TeamSeries(method, seg, json, me);
             // The automatic log upload: the bundle is filed as a bug report, numbered by arrival;
             // the request stays in Received.
             if (route == "logs/auto" && method == "POST")
@@ -309,6 +310,50 @@ namespace CompetitiveRounds.ApiServer
                 return (200, new JsonObject { ["messages"] = list }.ToJsonString());
             }
             if (method == "POST") return (200, "{\"ok\":true}");
+            return (404, Detail("Not found"));
+        }
+
+        // Team series as the queue placed them: a series assembles until its four seats have
+        // confirmed their spawn, and is canceled (assembly_timeout) when that takes longer than
+        // SeriesAssemblySeconds from its first state read. One disconnect report settles it: zero
+        // totals as dc_incomplete, else dc_complete; a later report is ignored. The reports stay in
+        // Received. The spectator check names the actors whose Steam id no session signed in.
+        public int SeriesAssemblySeconds = 20;
+        private readonly Dictionary<string, (DateTime first, string status, string reason)> series = new Dictionary<string, (DateTime, string, string)>();
+
+        private (int, string) TeamSeries(string method, string[] seg, JsonObject json, string me)
+        {
+            if (seg[2] == "spectate")
+            {
+                var unknown = new JsonArray();
+                foreach (JsonNode n in json?["actors"] as JsonArray ?? new JsonArray())
+                    if (!sessions.ContainsValue(Str(n as JsonObject, "steam_id"))) unknown.Add(Int(n as JsonObject, "actor"));
+                return (200, new JsonObject { ["status"] = "ok", ["unknown"] = unknown }.ToJsonString());
+            }
+            string id = seg[3];
+            if (!series.TryGetValue(id, out var st))
+            {
+                // The queue numbers a team series by its room (series_N), whether or not its seats have left the queue since.
+                if (!id.StartsWith("series_") || !int.TryParse(id.Substring(7), out int n) || n < 1 || n > rooms) return (404, Reason("unknown_series"));
+                series[id] = st = (DateTime.UtcNow, "assembling", "");
+            }
+            int conf = Received.Where(r => r.Path == "/api/v1/team-series/" + id + "/spawn-confirm")
+                .Select(r => { try { return JsonNode.Parse(r.Body)?["steam_id"]?.GetValue<string>(); } catch { return null; } })
+                .Where(x => !string.IsNullOrEmpty(x)).Distinct().Count();
+            if (st.status == "assembling" && conf >= 4) st = (st.first, "active", "");
+            else if (st.status == "assembling" && (DateTime.UtcNow - st.first).TotalSeconds >= SeriesAssemblySeconds) st = (st.first, "canceled", "assembly_timeout");
+            series[id] = st;
+            if (seg[4] == "state" && method == "GET")
+                return (200, new JsonObject { ["series_id"] = id, ["status"] = st.status, ["reason"] = st.reason, ["confirmations"] = conf }.ToJsonString());
+            if (seg[4] == "dc-report" && method == "POST")
+            {
+                if (Str(json, "reporter_steam_id") != me) return (403, Reason("not_your_seat"));
+                if (Str(json, "dc_steam_id").Length == 0) return (400, Reason("malformed"));
+                if (st.status != "assembling" && st.status != "active") return (200, new JsonObject { ["status"] = "ignored", ["series_status"] = st.status }.ToJsonString());
+                bool zero = Int(json, "t1_points") == 0 && Int(json, "t2_points") == 0;
+                series[id] = (st.first, zero ? "dc_incomplete" : "dc_complete", "");
+                return (200, new JsonObject { ["status"] = "recorded", ["series_status"] = series[id].status }.ToJsonString());
+            }
             return (404, Detail("Not found"));
         }
 

@@ -355,6 +355,15 @@ namespace Photon.Pun
             return true;
         }
 
+        // The master's request that a client leave; the target's client carries it out, which
+        // here is the other client leaving the room.
+        public static bool CloseConnection(Player kickPlayer)
+        {
+            if (!InRoom || !IsMasterClient || kickPlayer == null || kickPlayer.IsLocal || !CurrentRoom.Players.ContainsKey(kickPlayer.ActorNumber)) return false;
+            PhotonHost.RemovePlayer(kickPlayer);
+            return true;
+        }
+
         // Calls each registered target that takes this group of callbacks.
         internal static void Dispatch<T>(Action<T> call) where T : class
         {
