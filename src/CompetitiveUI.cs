@@ -142,8 +142,6 @@ namespace CompetitiveRounds
             _toasts.RemoveAll(t => t.Until <= now);
             _chatLines.RemoveAll(t => t.Until <= now);
             NativeUI.Tick();
-            // The FFA readmit bar is the overlay's too.
-            try { FfaReadmit.Tick(); } catch { }
         }
 
         internal static void ToggleOverlay()
