@@ -42,6 +42,12 @@ public class CharacterCreatorHandler : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // The menus are the face editors under the handler.
+    public void CloseMenus()
+    {
+        foreach (CharacterCreator menu in GetComponentsInChildren<CharacterCreator>(true)) menu.gameObject.SetActive(false);
+    }
+
     // Each local player wears the preset of its selected slot.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadFaces()
@@ -98,8 +104,9 @@ public class PlayerAssigner : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // A player without a device is the keyboard's; the device is left out where none is named.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreatePlayer()
+    public void CreatePlayer(InControl.InputDevice inputDevice = null, bool isAI = false)
     {
         hasCreatedLocalPlayer = true;
     }

@@ -421,6 +421,10 @@ public class EscapeMenuHandler : MonoBehaviour
 // The game's main menu; the mod adds its own entry under it.
 public class MainMenuHandler : MonoBehaviour
 {
+    public static MainMenuHandler instance;
+
+    private void Awake() => instance = this;
+
     public void Close() => gameObject.SetActive(false);
 }
 

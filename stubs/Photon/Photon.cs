@@ -56,6 +56,8 @@ namespace Photon.Realtime
     public class LoadBalancingClient
     {
         public LoadBalancingPeer LoadBalancingPeer { get; } = new LoadBalancingPeer();
+        // Why the last connection ended.
+        public DisconnectCause DisconnectedCause { get; internal set; }
     }
 
     public enum ClientState
@@ -66,7 +68,8 @@ namespace Photon.Realtime
         ConnectedToMasterServer,
         JoinedLobby,
         ConnectingToNameServer,
-        DisconnectingFromMasterServer
+        DisconnectingFromMasterServer,
+        Joining
     }
 
     public class WebFlags { }
@@ -127,6 +130,8 @@ namespace Photon.Realtime
 
         public int ActorNumber { get; internal set; }
         public bool IsLocal { get; }
+        // The id the player signed in to Photon with, as the server reports it.
+        public string UserId { get; set; }
         public Hashtable CustomProperties { get; } = new Hashtable();
         public bool IsMasterClient => room != null && room.MasterClientId == ActorNumber;
 
@@ -153,15 +158,16 @@ namespace Photon.Realtime
         public override string ToString() => "#" + ActorNumber + " '" + nickName + "'";
     }
 
-    public class Room
+    public class Room : RoomInfo
     {
         public Room(string name) { Name = name; }
 
         public string Name { get; }
-        public Hashtable CustomProperties { get; } = new Hashtable();
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
         public int PlayerCount => Players.Count;
         public int MasterClientId { get; internal set; }
+        // The highest actor number given out here: the server never gives one twice.
+        internal int lastActor;
 
         public Player GetPlayer(int id, bool findMaster = false) => Players.TryGetValue(findMaster && id <= 0 ? MasterClientId : id, out Player p) ? p : null;
 
@@ -177,7 +183,34 @@ namespace Photon.Realtime
         {
             Players[p.ActorNumber] = p;
             p.room = this;
+            lastActor = Math.Max(lastActor, p.ActorNumber);
         }
+    }
+
+    // A room as the server lists it; 0 players at most means no limit.
+    public class RoomInfo
+    {
+        public Hashtable CustomProperties { get; } = new Hashtable();
+        public byte MaxPlayers { get; internal set; }
+    }
+
+    public class RoomOptions
+    {
+        public byte MaxPlayers;
+        public bool IsOpen = true;
+        public bool IsVisible = true;
+        public Hashtable CustomRoomProperties;
+        public string[] CustomRoomPropertiesForLobby;
+    }
+
+    public enum LobbyType { Default, SqlLobby, AsyncRandomLobby }
+
+    public class TypedLobby
+    {
+        public string Name;
+        public LobbyType Type;
+
+        public TypedLobby(string name, LobbyType type) { Name = name; Type = type; }
     }
 }
 
@@ -349,9 +382,69 @@ namespace Photon.Pun
         {
             if (!InRoom) return false;
             foreach (Player p in CurrentRoom.Players.Values) p.room = null;
+            // The server keeps a room while anyone is in it.
+            CurrentRoom.Players.Remove(LocalPlayer.ActorNumber);
+            if (CurrentRoom.PlayerCount == 0) PhotonHost.Rooms.Remove(CurrentRoom.Name);
             CurrentRoom = null;
             NetworkClientState = ClientState.ConnectedToMasterServer;
             Dispatch<IMatchmakingCallbacks>(cb => cb.OnLeftRoom());
+            return true;
+        }
+
+        // The connection: a disconnect lands at once; a connect, and a room join on the master
+        // server, are answered by the server on the next frame, as PhotonHandler delivers them.
+        public static bool IsConnected => OfflineMode || IsConnectedAndReady;
+
+        public static void Disconnect() => PhotonHost.DropConnection(DisconnectCause.DisconnectByClientLogic);
+
+        public static bool ConnectToRegion(string region)
+        {
+            if (string.IsNullOrEmpty(region) || IsConnectedAndReady) return false;
+            NetworkClientState = ClientState.ConnectingToNameServer;
+            PhotonHandler.NextFrame(() =>
+            {
+                if (NetworkClientState != ClientState.ConnectingToNameServer) return;
+                CloudRegion = region;
+                NetworkClientState = ClientState.ConnectedToMasterServer;
+                NetworkingClient.DisconnectedCause = DisconnectCause.None;
+                Dispatch<IConnectionCallbacks>(cb => cb.OnConnected());
+                Dispatch<IConnectionCallbacks>(cb => cb.OnConnectedToMaster());
+            });
+            return true;
+        }
+
+        // Joins the room of that name that the server keeps, or creates it with the options and
+        // this client as its master.
+        public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby, string[] expectedUsers = null)
+        {
+            if (NetworkClientState != ClientState.ConnectedToMasterServer && NetworkClientState != ClientState.JoinedLobby) return false;
+            NetworkClientState = ClientState.Joining;
+            PhotonHandler.NextFrame(() =>
+            {
+                if (NetworkClientState != ClientState.Joining) return;
+                if (PhotonHost.Rooms.TryGetValue(roomName, out Room room))
+                {
+                    if (room.MaxPlayers > 0 && room.PlayerCount >= room.MaxPlayers)
+                    {
+                        NetworkClientState = ClientState.ConnectedToMasterServer;
+                        Dispatch<IMatchmakingCallbacks>(cb => cb.OnJoinRoomFailed(32765, "Game full"));
+                        return;
+                    }
+                    PhotonHost.Join(room, room.lastActor + 1);
+                    return;
+                }
+                room = new Room(roomName) { MaxPlayers = roomOptions != null ? roomOptions.MaxPlayers : (byte)0, MasterClientId = 1 };
+                if (roomOptions?.CustomRoomProperties != null) room.CustomProperties.Merge(roomOptions.CustomRoomProperties);
+                PhotonHost.Join(room, 1, () => Dispatch<IMatchmakingCallbacks>(cb => cb.OnCreatedRoom()));
+            });
+            return true;
+        }
+
+        public static bool SetMasterClient(Player masterClientPlayer)
+        {
+            if (!InRoom || masterClientPlayer == null || CurrentRoom.GetPlayer(masterClientPlayer.ActorNumber) != masterClientPlayer) return false;
+            CurrentRoom.MasterClientId = masterClientPlayer.ActorNumber;
+            Dispatch<IInRoomCallbacks>(cb => cb.OnMasterClientSwitched(masterClientPlayer));
             return true;
         }
 
@@ -417,9 +510,61 @@ namespace Photon.Pun
         public PhotonView photonView;
     }
 
+    // Photon's own behaviour in the scene: what the server answers to this client arrives here on
+    // the frame after it was asked.
+    internal class PhotonHandler : MonoBehaviour
+    {
+        private static PhotonHandler instance;
+        private readonly List<KeyValuePair<int, Action>> due = new List<KeyValuePair<int, Action>>();
+
+        internal static void NextFrame(Action answer)
+        {
+            if (instance == null) instance = new GameObject("PhotonMono").AddComponent<PhotonHandler>();
+            instance.due.Add(new KeyValuePair<int, Action>(Time.frameCount, answer));
+        }
+
+        private void Update()
+        {
+            foreach (KeyValuePair<int, Action> kv in due.ToArray())
+                if (kv.Key < Time.frameCount)
+                {
+                    due.Remove(kv);
+                    kv.Value();
+                }
+        }
+    }
+
     // The server's and the other clients' side, which the example host and the tests drive.
     public static class PhotonHost
     {
+        // The rooms the server keeps, by name: a room lives while anyone is in it.
+        public static readonly Dictionary<string, Room> Rooms = new Dictionary<string, Room>();
+
+        // The connection ends for the cause given (a client's Disconnect, or the network); a
+        // room it was in is left first.
+        public static void DropConnection(DisconnectCause cause)
+        {
+            if (!PhotonNetwork.IsConnectedAndReady) return;
+            PhotonNetwork.LeaveRoom();
+            PhotonNetwork.NetworkClientState = ClientState.Disconnected;
+            PhotonNetwork.NetworkingClient.DisconnectedCause = cause;
+            PhotonNetwork.Dispatch<IConnectionCallbacks>(cb => cb.OnDisconnected(cause));
+        }
+
+        // The local client enters a room as the actor given; the players already there see it
+        // in their room again.
+        internal static void Join(Room room, int localActor, Action created = null)
+        {
+            PhotonNetwork.LocalPlayer.ActorNumber = localActor;
+            room.Add(PhotonNetwork.LocalPlayer);
+            foreach (Player p in room.Players.Values) p.room = room;
+            Rooms[room.Name] = room;
+            PhotonNetwork.CurrentRoom = room;
+            PhotonNetwork.NetworkClientState = ClientState.Joined;
+            created?.Invoke();
+            PhotonNetwork.Dispatch<IMatchmakingCallbacks>(cb => cb.OnJoinedRoom());
+        }
+
         // An RPC that left this client for the others (To 0) or for one actor.
         public class SentRpc
         {
@@ -441,32 +586,39 @@ namespace Photon.Pun
             if (PhotonNetwork.InRoom) PhotonNetwork.LeaveRoom();
             var room = new Room(name) { MasterClientId = localActor };
             if (roomProperties != null) room.CustomProperties.Merge(roomProperties);
-            PhotonNetwork.LocalPlayer.ActorNumber = localActor;
-            room.Add(PhotonNetwork.LocalPlayer);
-            PhotonNetwork.CurrentRoom = room;
-            PhotonNetwork.NetworkClientState = ClientState.Joined;
-            PhotonNetwork.Dispatch<IMatchmakingCallbacks>(cb => cb.OnJoinedRoom());
+            Join(room, localActor);
             return room;
         }
 
-        public static Player AddRemotePlayer(int actorNumber, string nickName, Hashtable properties = null)
+        public static Player AddRemotePlayer(int actorNumber, string nickName, Hashtable properties = null) =>
+            AddRemotePlayer(PhotonNetwork.CurrentRoom.Name, actorNumber, nickName, properties);
+
+        // Another client joins or creates the room of that name (the first one in is its master);
+        // this client sees it only when that room is its own.
+        public static Player AddRemotePlayer(string roomName, int actorNumber, string nickName, Hashtable properties = null)
         {
             var p = new Player(actorNumber, nickName, false);
             if (properties != null) p.CustomProperties.Merge(properties);
-            PhotonNetwork.CurrentRoom.Add(p);
-            PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnPlayerEnteredRoom(p));
+            if (!Rooms.TryGetValue(roomName, out Room room)) Rooms[roomName] = room = new Room(roomName) { MasterClientId = actorNumber };
+            room.Add(p);
+            if (room == PhotonNetwork.CurrentRoom) PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnPlayerEnteredRoom(p));
             return p;
         }
 
-        // A departing master hands the room to the lowest remaining actor, as the server does.
+        // A departing master hands the room to the lowest remaining actor, as the server does,
+        // and the room hears of the new master before the leave.
         public static void RemovePlayer(Player p)
         {
             Room room = PhotonNetwork.CurrentRoom;
             room.Players.Remove(p.ActorNumber);
             p.room = null;
             if (room.MasterClientId == p.ActorNumber)
+            {
                 foreach (int actor in room.Players.Keys)
                     if (room.MasterClientId == p.ActorNumber || actor < room.MasterClientId) room.MasterClientId = actor;
+                Player master = room.GetPlayer(room.MasterClientId);
+                if (master != null) PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnMasterClientSwitched(master));
+            }
             PhotonNetwork.Dispatch<IInRoomCallbacks>(cb => cb.OnPlayerLeftRoom(p));
         }
     }

@@ -30,11 +30,13 @@ namespace UnityEngine
 
         private static GameObject Clone(GameObject source, Transform parent)
         {
-            var copy = new GameObject(source.name);
+            // A UI object's copy keeps a RectTransform, as in Unity.
+            var copy = source.transform is RectTransform ? new GameObject(source.name, typeof(RectTransform)) : new GameObject(source.name);
             copy.transform.parent = parent;
             copy.transform.position = source.transform.position;
             copy.transform.localPosition = source.transform.localPosition;
             copy.transform.localScale = source.transform.localScale;
+            if (source.transform is RectTransform rt) ((RectTransform)copy.transform).anchoredPosition = rt.anchoredPosition;
             copy.SetActive(source.activeSelf);
             foreach (Component c in source.components)
             {
@@ -54,18 +56,22 @@ namespace UnityEngine
         }
 
         // Live components of T on active objects, as Unity's scene-wide search finds them.
-        public static T[] FindObjectsOfType<T>() where T : Component
+        public static T[] FindObjectsOfType<T>() where T : Component => Find<T>(false);
+
+        public static T FindObjectOfType<T>() where T : Component => FindObjectOfType<T>(false);
+
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Component
+        {
+            T[] found = Find<T>(includeInactive);
+            return found.Length > 0 ? found[0] : null;
+        }
+
+        private static T[] Find<T>(bool includeInactive) where T : Component
         {
             var found = new List<T>();
             foreach (GameObject go in EngineLoop.gameObjects)
-                if (go.activeInHierarchy) found.AddRange(go.GetComponents<T>());
+                if (includeInactive || go.activeInHierarchy) found.AddRange(go.GetComponents<T>());
             return found.ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Component
-        {
-            T[] found = FindObjectsOfType<T>();
-            return found.Length > 0 ? found[0] : null;
         }
 
         // As in Unity, a destroyed object compares equal to null.
@@ -121,7 +127,7 @@ namespace UnityEngine
         }
 
         // Every object here lives in the one loaded scene.
-        public SceneManagement.Scene scene => new SceneManagement.Scene(true);
+        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
 
@@ -392,6 +398,10 @@ namespace UnityEngine
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
+        public static bool operator !=(Color x, Color y) => !(x == y);
+        public override bool Equals(object o) => o is Color c && c == this;
+        public override int GetHashCode() => r.GetHashCode() ^ g.GetHashCode() << 2 ^ b.GetHashCode() >> 2 ^ a.GetHashCode() >> 1;
     }
 
     public static class ColorUtility
@@ -446,6 +456,10 @@ namespace UnityEngine
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
         public float yMin => y;
         public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
+        public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
+        public static bool operator !=(Rect a, Rect b) => !(a == b);
+        public override bool Equals(object o) => o is Rect r && r == this;
+        public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2 ^ width.GetHashCode() >> 2 ^ height.GetHashCode() >> 1;
     }
 
     public class Material : Object { }
@@ -546,6 +560,16 @@ namespace UnityEngine
     {
         public static int width = 1920;
         public static int height = 1080;
+        public static FullScreenMode fullScreenMode = FullScreenMode.FullScreenWindow;
+        // The monitor's mode, as the host sets it.
+        public static Resolution currentResolution = new Resolution { width = 1920, height = 1080, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
+
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
+        {
+            Screen.width = width;
+            Screen.height = height;
+            fullScreenMode = fullscreenMode;
+        }
     }
 
     public enum KeyCode
@@ -591,11 +615,25 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
     }
 
-    // A fixed orthographic view: world units map to pixels around the screen centre.
+    // A fixed orthographic view: world units map to pixels around the screen centre. The render
+    // settings are kept as set; nothing is drawn.
     public class Camera : Behaviour
     {
-        public static Camera main => Array.Find(FindObjectsOfType<Camera>(), c => true);
+        // Unity's main camera is the scene's tagged one: a hidden helper camera is never it.
+        public static Camera main => Array.Find(FindObjectsOfType<Camera>(), c => c.enabled && c.gameObject.hideFlags == HideFlags.None);
+        // The enabled cameras on active objects.
+        public static Camera[] allCameras => Array.FindAll(FindObjectsOfType<Camera>(), c => c.enabled);
         public float pixelsPerUnit = 30f;
+        public float depth { get; set; }
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+        public RenderTexture targetTexture { get; set; }
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public int cullingMask { get; set; } = -1;
+        public Color backgroundColor { get; set; }
+        public bool orthographic { get; set; }
+        public bool useOcclusionCulling { get; set; } = true;
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
         public Vector3 WorldToScreenPoint(Vector3 p) =>
             new Vector3(Screen.width / 2f + (p.x - transform.position.x) * pixelsPerUnit, Screen.height / 2f + (p.y - transform.position.y) * pixelsPerUnit, p.z - transform.position.z);
     }
@@ -674,6 +712,13 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isPlaying { get; internal set; } = true;
+        // Whether the window has focus; the host takes it away with EngineLoop.SetFocus.
+        public static bool isFocused { get; internal set; } = true;
+        // -1: no cap, the platform's default rate.
+        public static int targetFrameRate { get; set; } = -1;
+        private static readonly System.Threading.CancellationTokenSource exiting = new System.Threading.CancellationTokenSource();
+        // Cancelled when the player quits.
+        public static System.Threading.CancellationToken exitCancellationToken => exiting.Token;
         public static string version = "1.0";
         // The player's own log file; this stand-in writes none, so it is empty, as Unity reports
         // it where the player keeps no log.
@@ -688,6 +733,7 @@ namespace UnityEngine
         public static void Quit()
         {
             if (!isPlaying) return;
+            exiting.Cancel();
             foreach (MonoBehaviour mb in EngineLoop.behaviours.ToArray())
                 EngineLoop.Call(mb, "OnApplicationQuit");
             isPlaying = false;
@@ -733,6 +779,9 @@ namespace UnityEngine
         {
             for (float t = 0; t < seconds && Application.isPlaying; t += deltaTime) Step(deltaTime);
         }
+
+        // The host's side: the window gains or loses focus.
+        public static void SetFocus(bool focused) => Application.isFocused = focused;
 
         private static void ForEachLive(string method)
         {
@@ -836,14 +885,28 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.SceneManagement
 {
-    // Files import the namespace; its members come with the files that call them.
-    public static class SceneManager { }
+    // One scene is loaded here, and it is the active one.
+    public static class SceneManager
+    {
+        private static readonly Scene loaded = new Scene("Main", 1, 0);
+
+        public static int sceneCount => 1;
+        public static Scene GetActiveScene() => loaded;
+
+        public static Scene GetSceneAt(int index)
+        {
+            if (index != 0) throw new ArgumentException("Invalid scene index " + index);
+            return loaded;
+        }
+    }
 
     public struct Scene
     {
-        private readonly bool loaded;
-        internal Scene(bool loaded) { this.loaded = loaded; }
-        public bool IsValid() => loaded;
+        internal Scene(string name, int handle, int buildIndex) { this.name = name; this.handle = handle; this.buildIndex = buildIndex; }
+        public string name { get; }
+        public int handle { get; }
+        public int buildIndex { get; }
+        public bool IsValid() => handle != 0;
     }
 }
 
@@ -852,7 +915,7 @@ namespace UnityEngine
     // Named by a using alias only.
     public static class Random { }
 
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public enum TextureFormat { ARGB32 = 5 }
 
@@ -904,7 +967,7 @@ namespace UnityEngine
     // A UI object's transform: its rect, by the anchors' offsets, pivot and size.
     public class RectTransform : Transform
     {
-        public Vector2 offsetMin, offsetMax, pivot, sizeDelta;
+        public Vector2 offsetMin, offsetMax, pivot, sizeDelta, anchoredPosition;
         public Rect rect;
 
         // The rect's corners (bottom-left, top-left, top-right, bottom-right) around its position,
