@@ -104,7 +104,7 @@ public class PlayerAssigner : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    // A player without a device is the keyboard's; the device is left out where none is named.
+    // The game's parameters; a call that names no device spawns a keyboard player.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreatePlayer(InControl.InputDevice inputDevice = null, bool isAI = false)
     {
