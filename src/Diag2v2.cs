@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Text;
 using Photon.Pun;
 
 namespace CompetitiveRounds
@@ -41,5 +44,63 @@ namespace CompetitiveRounds
             if (IsOvt()) return slot == 0 ? 0 : 1;
             return slot / 2;
         }
+
+        // The seat the queue gave this client in a multi-seat room: the 2v2, one-against-two or
+        // FFA slot, whichever is pending; -1 when none is.
+        internal static int PendingSlot()
+        {
+            if (Plugin.Pending2v2Slot >= 0) return Plugin.Pending2v2Slot;
+            if (Plugin.PendingOvtSlot >= 0) return Plugin.PendingOvtSlot;
+            return Plugin.PendingFfaSlot >= 0 ? Plugin.PendingFfaSlot : -1;
+        }
+
+        // The room as a log line reads it: name, players, master and this client's actor and slot.
+        internal static string DescribeRoom()
+        {
+            if (!PhotonNetwork.InRoom || PhotonNetwork.CurrentRoom == null)
+                return "room=none state=" + PhotonNetwork.NetworkClientState + " slot=" + PendingSlot();
+            var room = PhotonNetwork.CurrentRoom;
+            return "room='" + room.Name + "' players=" + room.PlayerCount
+                + " master=" + room.MasterClientId
+                + " local=" + (PhotonNetwork.LocalPlayer != null ? PhotonNetwork.LocalPlayer.ActorNumber : -1)
+                + " slot=" + PendingSlot();
+        }
+
+        // Who called: the managed callers, innermost first, joined by " <- ". The diagnostics'
+        // own frames (this method, the Harmony patch and the patched method's wrapper) are left
+        // out, so the first entry is the code that asked for the logged call.
+        internal static string ShortStack()
+        {
+            var sb = new StringBuilder();
+            int kept = 0;
+            bool ownWrapperSkipped = false;
+            foreach (StackFrame frame in new StackTrace(1, false).GetFrames() ?? new StackFrame[0])
+            {
+                MethodBase m = frame.GetMethod();
+                if (m == null) continue;
+                Type t = m.DeclaringType;
+                if (t == typeof(Diag2v2) || (t != null && t.IsDefined(typeof(HarmonyLib.HarmonyPatch), false))) continue;
+                string name = t != null ? t.Name + "." + m.Name : m.Name;
+                // Harmony's wrapper of a patched method is typeless and named
+                // Namespace.Type.Method_PatchN: the logged method's own wrapper, the first, is no
+                // caller; a later one stands for its method.
+                if (t == null)
+                {
+                    int wrap = name.LastIndexOf("_Patch", StringComparison.Ordinal);
+                    if (wrap <= 0) continue;
+                    if (kept == 0 && !ownWrapperSkipped) { ownWrapperSkipped = true; continue; }
+                    name = name.Substring(0, wrap);
+                    int last = name.LastIndexOf('.');
+                    int prev = last > 0 ? name.LastIndexOf('.', last - 1) : -1;
+                    if (prev >= 0) name = name.Substring(prev + 1);
+                }
+                if (sb.Length > 0) sb.Append(" <- ");
+                sb.Append(name);
+                if (++kept == ShortStackFrames) break;
+            }
+            return sb.Length > 0 ? sb.ToString() : "-";
+        }
+
+        private const int ShortStackFrames = 6;
     }
 }
