@@ -10,19 +10,21 @@ namespace CompetitiveRounds
     {
         private const float DelaySeconds = 0.5f;
         private const int DiagLines = 4;
-        private static bool _scheduled;
+        // The object running the due sweep; a destroyed host (the behaviour respawning) lets the
+        // next edge schedule again.
+        private static MonoBehaviour _host;
 
         internal static void Schedule(string why)
         {
-            if (_scheduled || Plugin.Instance == null) return;
-            _scheduled = true;
-            Plugin.Instance.StartCoroutine(SweepLater(why));
+            if (_host != null || Plugin.Instance == null) return;
+            _host = Plugin.Instance;
+            _host.StartCoroutine(SweepLater(why));
         }
 
         private static IEnumerator SweepLater(string why)
         {
             yield return new WaitForSecondsRealtime(DelaySeconds);
-            _scheduled = false;
+            _host = null;
             int stopped = 0;
             try
             {
