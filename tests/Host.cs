@@ -22,7 +22,8 @@ namespace CompetitiveRounds.Tests
                 {
                     string root = Path.Combine(Path.GetTempPath(), "competitiverounds-tests-" + Environment.ProcessId, "BepInEx");
                     plugin = ExampleHost.Start(root);
-                    EngineLoop.Step();
+                    // The host behaviour's DoInitialize runs 3 s in.
+                    EngineLoop.Run(3.5f);
                 }
                 return plugin;
             }
