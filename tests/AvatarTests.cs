@@ -55,15 +55,16 @@ namespace CompetitiveRounds.Tests
             Assert.Equal(1, cch.selectedFaceID[0]);
             Assert.Equal(0, Plugin.AvatarHomeSlot.Value);
             Assert.Equal("2|0.000|0.000|1|0.000|0.000|0|0.000|0.000|0|0.000|0.000", World.Local.CustomProperties[FacePublisher.PROP_FACE]);
-            Assert.Contains("[AVATAR] E5-spawn applied slot 1 (facing Vanilla, nominee 1, other fighters 1, issued room yes, want 1, was 0, home -1->0)", Host.Log);
+            // The room callbacks evaluate at the entrance, before the spawn.
+            Assert.Contains("[AVATAR] E3-entered applied slot 1 (facing Vanilla, nominee 1, other fighters 1, issued room yes, want 1, was 0, home -1->0)", Host.Log);
             Assert.Contains("[NOTIFY] Switched to your vanilla avatar for this room.", Host.Log);
 
-            // Out of the room the tick puts the home preset back and lets the home go.
+            // The room leave puts the home preset back and lets the home go.
             PhotonNetwork.LeaveRoom();
             EngineLoop.Run(0.5f);
             Assert.Equal(0, cch.selectedFaceID[0]);
             Assert.Equal(AvatarRules.DefaultNotSet, Plugin.AvatarHomeSlot.Value);
-            Assert.Contains("[AVATAR] E13-deferred applied slot 0 (facing Undecided", Host.Log);
+            Assert.Contains("[AVATAR] E6-left applied slot 0 (facing Undecided", Host.Log);
             Object.Destroy(menu);
             Object.Destroy(loader.gameObject);
         }

@@ -125,16 +125,15 @@ namespace CompetitiveRounds.Tests
             Bullet(rival, 1504);
             Deliver(one, 1001, V3Wire.Claim(2001, 1504, 1, 0, 1, default(LifeEpoch)));
             EngineLoop.Run(3f);
-            var late = PhotonHost.AddRemotePlayer(3, "Late");
+            // The room callbacks hand each entrant to the sync.
             sent = PhotonHost.Sent.Count;
-            PoisonSync.V3RoomEvent("player-entered", late);
+            PhotonHost.AddRemotePlayer(3, "Late");
             object[] replay = Wire(sent).Single(m => (byte)m[0] == V3Wire.TypeSummary);
             Assert.Equal(new byte[] { 0b1111 }, (byte[])replay[15]);
             Assert.Equal(3, PhotonHost.Sent.Last().To);
             PoisonSync.NotePointBoundary(GM_ArmsRace.instance);
-            var later = PhotonHost.AddRemotePlayer(4, "Later");
             sent = PhotonHost.Sent.Count;
-            PoisonSync.V3RoomEvent("player-entered", later);
+            PhotonHost.AddRemotePlayer(4, "Later");
             Assert.Empty(Wire(sent));
         }
     }
