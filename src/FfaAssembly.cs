@@ -92,9 +92,7 @@ namespace CompetitiveRounds
             if (_owedPresent >= 0 && !SuppressGuardToast)
             {
                 if (!FfaLateEntry.ReadmitEntryCompleted(FfaReadmit.State.Lobby, FfaReadmit.State.Game))
-                    CompetitiveUI.ShowNotificationCritical(I18n.TrF(
-                        "Match could not start — only {0} of {1} players connected. Leave to the menu to requeue.",
-                        new object[] { _owedPresent, _owedWanted }), new Color(1f, 0.5f, 0.3f), 12f);
+                    Cr2v2DiagCallbacks.ShowGuardToast(_owedPresent, _owedWanted);
                 _owedPresent = -1;
             }
         }
