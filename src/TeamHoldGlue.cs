@@ -570,6 +570,14 @@ namespace CompetitiveRounds
             {
             }
         }
+
+        // The stock method revives the fighter: its seat moves on one life.
+        [HarmonyPostfix]
+        static void Postfix(HealthHandler __instance)
+        {
+            CharacterData d = __instance != null ? __instance.data : null;
+            if (d != null && d.player != null && !d.dead) TeamHoldGlue.OnPhoenixRevived(d.player.PlayerID);
+        }
     }
 
     /// <summary>
