@@ -1065,6 +1065,7 @@ namespace CompetitiveRounds
             catch { }
             try { SawTargetSync.ResetForRoomChange(); } catch { }
             try { DcReportSync.ResetForRoomChange(); } catch { }
+            try { TeamHoldGlue.OnRoomLeft(); } catch { }
             try { CardDrawEvidence.FreezeRoomFacts(); } catch { }
             try { RoomRules.ResetLatched(); } catch { }
             try { VanillaCardSequence.OnRoomLeft(); } catch { }
