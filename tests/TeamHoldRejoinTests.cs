@@ -1,8 +1,5 @@
-using ExitGames.Client.Photon;
 using Photon.Pun;
-using UnityEngine;
 using Xunit;
-using static CompetitiveRounds.Tests.ApiTests;
 
 namespace CompetitiveRounds.Tests
 {
@@ -36,24 +33,24 @@ namespace CompetitiveRounds.Tests
             r.Series = series;
             var leaver = DcReportTests.Room(room, Mate, foe: Foe, leaver: Leaver);
             GM_ArmsRace.instance.StartCoroutine(GM_ArmsRace.instance.DoStartGame());
-            Until(() => TeamHoldRules.GidStarted(TeamHoldWriter.RoomProp("cr_tgid"), out r.G));
+            ApiTests.Until(() => TeamHoldRules.GidStarted(TeamHoldWriter.RoomProp("cr_tgid"), out r.G));
 
             PhotonHost.RemovePlayer(leaver);
             Assert.Contains("[HOLD] cut slot=3 team=1 g=" + r.G + " eligibility=Prompt", Host.Log.Substring(mark));
-            Until(() => RoomKey()?.State == 'o');
+            ApiTests.Until(() => RoomKey()?.State == 'o');
 
-            r.Session = Rival(Leaver);
-            TeamHoldNet.TryParseMine(200, Server.Call("GET", TeamHoldNet.PathMineFor(Leaver), null, r.Session).body, out var offer);
+            r.Session = ApiTests.Rival(Leaver);
+            TeamHoldNet.TryParseMine(200, ApiTests.Server.Call("GET", TeamHoldNet.PathMineFor(Leaver), null, r.Session).body, out var offer);
             r.HoldId = offer.HoldId;
             Assert.Equal(RoomKey().HoldId, r.HoldId);
-            var (status, body) = Server.Call("POST", TeamHoldNet.PathClaim(r.HoldId), TeamHoldNet.ClaimBody(Leaver), r.Session);
+            var (status, body) = ApiTests.Server.Call("POST", TeamHoldNet.PathClaim(r.HoldId), TeamHoldNet.ClaimBody(Leaver), r.Session);
             Assert.True(TeamHoldNet.TryParseClaim(status, body, out var claim) && claim.Ok, body);
-            Hashtable seat = DcReportTests.Seat(3, Leaver);
+            var seat = DcReportTests.Seat(3, Leaver);
             seat["cr_rdt"] = r.HoldId + ":" + (token ?? claim.Token);
             World.Fighter(PhotonHost.AddRemotePlayer(5, "Leaver", seat), 5001);
 
             string bind = TeamHoldNet.BindBody(Leaver, 5, "eu");
-            Until(() => Server.Call("POST", TeamHoldNet.PathBind(r.HoldId), bind, r.Session).status == 200, 20000);
+            ApiTests.Until(() => ApiTests.Server.Call("POST", TeamHoldNet.PathBind(r.HoldId), bind, r.Session).status == 200, 20000);
             return r;
         }
 
@@ -62,21 +59,21 @@ namespace CompetitiveRounds.Tests
         [Fact]
         public void ALeaverOfAHeldTeamRoomIsBoundBackToItsSeatUnderItsSteamId()
         {
-            SignedIn();
+            ApiTests.SignedIn();
             int mark = Host.Log.Length;
             try
             {
                 Return r = DropAndComeBack(mark, null);
                 // The room carries the snapshot the token check lets through; the leaver's client
                 // then reports itself entered.
-                Until(() => RoomKey()?.State == 'b' && TeamHoldRules.TryParseSnapshot(TeamHoldWriter.RoomProp("cr_tsn"), out var snap) && snap.HoldId == r.HoldId);
-                Assert.Equal(200, Server.Call("POST", TeamHoldNet.PathEntered(r.HoldId), TeamHoldNet.EnteredBody(Leaver, r.G, 5), r.Session).status);
+                ApiTests.Until(() => RoomKey()?.State == 'b' && TeamHoldRules.TryParseSnapshot(TeamHoldWriter.RoomProp("cr_tsn"), out var snap) && snap.HoldId == r.HoldId);
+                Assert.Equal(200, ApiTests.Server.Call("POST", TeamHoldNet.PathEntered(r.HoldId), TeamHoldNet.EnteredBody(Leaver, r.G, 5), r.Session).status);
 
-                Until(() => Host.Log.Substring(mark).Contains("[HOLD] released slot=3 g=" + r.G));
+                ApiTests.Until(() => Host.Log.Substring(mark).Contains("[HOLD] released slot=3 g=" + r.G));
                 Assert.Null(TeamHold.Cut);
                 Assert.Equal(('e', 5), (RoomKey().State, RoomKey().BoundActor));
-                Assert.Equal("Leaver is back", TeamHoldBanner.Line(Time.unscaledTime));
-                Assert.Empty(Server.Posts(DcReports(r.Series)));
+                Assert.Equal("Leaver is back", TeamHoldBanner.Line(UnityEngine.Time.unscaledTime));
+                Assert.Empty(ApiTests.Server.Posts(DcReports(r.Series)));
             }
             finally { DcReportTests.Done(); }
         }
@@ -84,19 +81,19 @@ namespace CompetitiveRounds.Tests
         [Fact]
         public void AReturnerWithoutTheHoldsTokenEndsItAndTheLeaveIsReportedAsItWasJudged()
         {
-            SignedIn();
+            ApiTests.SignedIn();
             int mark = Host.Log.Length;
             try
             {
                 Return r = DropAndComeBack(mark, "another");
-                Until(() => Host.Log.Substring(mark).Contains("[HOLD] expiry ran (token_refused) ops=ReportPrompt,VanillaLeave"));
+                ApiTests.Until(() => Host.Log.Substring(mark).Contains("[HOLD] expiry ran (token_refused) ops=ReportPrompt,VanillaLeave"));
                 Assert.Null(TeamHold.Cut);
                 Assert.Null(TeamHoldWriter.RoomProp("cr_tsn"));
-                Until(() => Server.Posts(DcReports(r.Series)).Count == 1);
-                Assert.Contains("\"dc_steam_id\":\"" + Leaver + "\"", Server.Posts(DcReports(r.Series))[0].Body);
-                Until(() => TeamHoldNet.TryParseState(200, Server.Call("GET", TeamHoldNet.PathState(r.HoldId, Me), null, SteamAuth.SessionToken).body, out var s)
+                ApiTests.Until(() => ApiTests.Server.Posts(DcReports(r.Series)).Count == 1);
+                Assert.Contains("\"dc_steam_id\":\"" + Leaver + "\"", ApiTests.Server.Posts(DcReports(r.Series))[0].Body);
+                ApiTests.Until(() => TeamHoldNet.TryParseState(200, ApiTests.Server.Call("GET", TeamHoldNet.PathState(r.HoldId, ApiTests.Me), null, SteamAuth.SessionToken).body, out var s)
                     && s.Closed && s.ClosedReason == "token_refused");
-                Assert.Equal("Leaver did not return. The match ends as a disconnect.", TeamHoldBanner.Line(Time.unscaledTime));
+                Assert.Equal("Leaver did not return. The match ends as a disconnect.", TeamHoldBanner.Line(UnityEngine.Time.unscaledTime));
             }
             finally { DcReportTests.Done(); }
         }
