@@ -47,6 +47,18 @@ namespace CompetitiveRounds.Example
             File.WriteAllLines(cfg, lines);
         }
 
+        // The game's network side, as its scene has it for a queue run: the connection handler the
+        // queue joiner connects through and the player assigner that spawns the local fighter;
+        // false takes them away again.
+        public static void GameNetwork(bool on)
+        {
+            foreach (var nch in UnityEngine.Object.FindObjectsOfType<NetworkConnectionHandler>()) UnityEngine.Object.Destroy(nch.gameObject);
+            foreach (var pa in UnityEngine.Object.FindObjectsOfType<PlayerAssigner>()) UnityEngine.Object.Destroy(pa.gameObject);
+            if (!on) return;
+            new GameObject("NetworkConnectionHandler").AddComponent<NetworkConnectionHandler>();
+            new GameObject("PlayerAssigner").AddComponent<PlayerAssigner>();
+        }
+
         // Arguments after the seconds are keys (Unity's KeyCode names), pressed one a second from
         // the first second on, as a player would press them.
         public static int Main(string[] args)

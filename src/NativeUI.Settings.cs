@@ -219,7 +219,8 @@ namespace CompetitiveRounds
         {
             Plugin.DataConsent.Value = granted;
             if (granted) ChatClient.Connect();
-            if (Plugin.RankedEnabled.Value == granted) return;
+            // Ranked left on while consent was missing never reached the queue: granting puts it there.
+            if (Plugin.RankedEnabled.Value == granted && ApiClient.IsQueuePolling == granted) return;
             Plugin.RankedEnabled.Value = granted;
             string sid = MatchTracker.LocalSteamId;
             if (!string.IsNullOrEmpty(sid)) ApiClient.ToggleRanked(sid, granted);

@@ -1,0 +1,198 @@
+using System.Linq;
+using CompetitiveRounds.Example;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+namespace CompetitiveRounds.Tests
+{
+    // The queue join through the plugin as the example host starts it: two clients queued for
+    // ranked are placed in one room, and QueueRoomJoiner leaves the menu room, reconnects to the
+    // room's region, joins and latches the room's rules. Then the rules the join rests on.
+    public class QueueJoinTests
+    {
+        private static ApiServer.ApiServer Server => ApiTests.Server;
+
+        // Our client (ranked on once consent is granted) and a rival queue for ranked; the
+        // server pairs them into one room.
+        private static string Matched(string rival)
+        {
+            NativeUI.SetDataConsent(true);
+            ApiTests.Until(() => Server.Call("GET", "/api/v1/queue/ranked?steam_id=" + ApiTests.Me, null, SteamAuth.SessionToken).body.Contains("\"queued\""));
+            Server.Call("POST", "/api/v1/queue/ranked/join", "{\"steam_id\":\"" + rival + "\"}", ApiTests.Rival(rival));
+            ApiTests.Until(() => Plugin.PendingRankedRoom != null);
+            return Plugin.PendingRankedRoom;
+        }
+
+        private static void CleanUp()
+        {
+            NativeUI.SetDataConsent(false);
+            RoomRules.DevReleaseTest();
+            Plugin.ClearPendingRoom();
+            ExampleHost.GameNetwork(false);
+            World.Reset();
+            ApiTests.Settle();
+        }
+
+        [Fact]
+        public void TwoRankedQueuersAreJoinedIntoTheirRoomOnTheServersRegion()
+        {
+            ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
+            PhotonHost.EnterRoom("menu_room");
+            PhotonNetwork.CloudRegion = "us";
+            int mark = Host.Log.Length;
+            try
+            {
+                string room = Matched("76561190000000041");
+                ApiTests.Until(() => PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.Name == room && Plugin.PendingRankedRoom == null);
+                Assert.Equal("eu", PhotonNetwork.CloudRegion);
+                Assert.Equal(room, PhotonNetwork.CurrentRoom.CustomProperties["C2"]);
+                string log = Host.Log.Substring(mark);
+                Assert.Contains("[QUEUE-JOINER] Leaving current room before ranked join...", log);
+                Assert.Contains("[QUEUE-JOINER] Set RegionSelector.region = eu", log);
+                Assert.Contains("[QUEUE-JOINER] JoinOrCreateRoom(" + room + ") accepted", log);
+                Assert.Contains("[ROOM-RULES] fighter joined a room with the default rules", log);
+                Assert.Contains("[QUEUE] In ranked room: " + room + "!", log);
+                Assert.Contains(" in_ranked_room via=joining", log);
+                Assert.Contains("[JOIN-TL] disarmed (in_ranked_room)", log);
+                ApiTests.Until(() => Server.Posts("/api/v1/queue/ranked/leave").Exists(p => p.Body.Contains(ApiTests.Me) && p.Body.Contains("\"joined\"")));
+            }
+            finally { CleanUp(); }
+        }
+
+        // The room rules as a join latches them: no stamp plays the defaults, a stamp is latched,
+        // an unreadable stamp or one other than the rules asked for is a mismatch; the lever only
+        // chooses outside a room. A queue join that meets a mismatch leaves and drops the room.
+        [Fact]
+        public void RoomRulesLatchOnJoinAndAQueueJoinIntoMismatchedRulesLeavesTheRoom()
+        {
+            ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
+            try
+            {
+                Assert.Equal(RoomRules.LatchVerdict.Defaults, RoomRules.LatchOnJoin(PhotonHost.EnterRoom("rules_plain"), "fighter"));
+                Assert.Null(RoomRules.FriendlyFire);
+                Assert.False(RoomRules.DevLatchForTest("ff=0;sc=1"));
+                Assert.Equal(RoomRules.LatchVerdict.Latched, RoomRules.LatchOnJoin(PhotonHost.EnterRoom("rules_set", new Hashtable { { RoomRules.Prop, "ff=0;sc=1" } }), "fighter"));
+                Assert.False(RoomRules.FriendlyFire);
+                Assert.True(RoomRules.SameCards);
+                Assert.Equal(RoomRules.LatchVerdict.Mismatch, RoomRules.LatchOnJoin(PhotonHost.EnterRoom("rules_bad", new Hashtable { { RoomRules.Prop, "ff=0;ff=1" } }), "fighter"));
+                Assert.Null(RoomRules.LatchedProp);
+                PhotonNetwork.LeaveRoom();
+                Assert.True(RoomRules.DevLatchForTest("ff=0;sc=1"));
+
+                // The rival made the room first, with the default rules.
+                string room = Matched("76561190000000042");
+                PhotonHost.AddRemotePlayer(room, 1, "Rival", new Hashtable { { "u_id", "76561190000000042" } });
+                ApiTests.Until(() => Host.Log.Contains("[ROOM-RULES] fighter mismatch in room " + room + ": room '(defaults)' asked 'ff=0;sc=1'"));
+                ApiTests.Until(() => PhotonNetwork.IsConnectedAndReady && !PhotonNetwork.InRoom);
+                Assert.Null(Plugin.PendingRankedRoom);
+                Assert.Contains("[NOTIFY] Room settings did not match — left the room", Host.Log);
+            }
+            finally { CleanUp(); }
+        }
+
+        // A join whose connect never reaches the master server retries once when its 30 s run
+        // out, then gives up: the pending room goes, the player is told to requeue, and the
+        // attempt's timeline ends at the give-up.
+        [Fact]
+        public void AJoinThatNeverConnectsRetriesOnceThenGivesUp()
+        {
+            ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
+            try
+            {
+                string room = Matched("76561190000000043");
+                PhotonNetwork.OfflineMode = true;
+                EngineLoop.Run(31f);
+                Assert.Contains("[QUEUE-JOINER] Join attempt 1 timed out (state=Connecting, target='" + room + "') — retrying once", Host.Log);
+                Assert.Equal(room, Plugin.PendingRankedRoom);
+                EngineLoop.Run(31f);
+                Assert.Contains("[QUEUE-JOINER] Timed out waiting for room join after 2 attempts (state=Connecting, target='" + room + "')", Host.Log);
+                Assert.Null(Plugin.PendingRankedRoom);
+                Assert.Contains("[NOTIFY] Couldn't join the ranked match — please requeue.", Host.Log);
+                Assert.Contains("[JOIN-TL] disarmed (give_up)", Host.Log);
+            }
+            finally
+            {
+                PhotonNetwork.OfflineMode = false;
+                CleanUp();
+            }
+        }
+
+        // The room callbacks in a competitive room whose fighter roster the team hold froze: the
+        // master closes on an entrant the roster does not admit and keeps one it does; leaving
+        // the room drops its latched rules, roster and ESC guard and runs the log upload's exit.
+        [Fact]
+        public void TheMasterClosesOnAnUnauthorizedEntrantAndALeaveRunsTheRoomHousekeeping()
+        {
+            ApiTests.SignedIn();
+            int mark = Host.Log.Length;
+            try
+            {
+                PhotonHost.EnterRoom("ranked_cb_1", new Hashtable { { RoomRules.Prop, "ff=1;sc=1" } });
+                RoomRules.LatchOnJoin(PhotonNetwork.CurrentRoom, "fighter");
+                Assert.Contains("[ESC-GUARD] armed", Host.Log.Substring(mark));
+                RoomActors.FreezeFighterRoster(new System.Collections.Generic.List<string> { ApiTests.Me, "76561190000000044" });
+                var stranger = PhotonHost.AddRemotePlayer(2, "Stranger", new Hashtable { { "u_id", "76561190000000045" } });
+                Assert.Contains("[SPECTATE] close requested for unauthorized entrant actor 2 (cooperative)", Host.Log);
+                Assert.Contains("[SPECTATE] close sent to actor 2", Host.Log);
+                Assert.Null(PhotonNetwork.CurrentRoom.GetPlayer(stranger.ActorNumber));
+                PhotonHost.AddRemotePlayer(3, "Rival", new Hashtable { { "u_id", "76561190000000044" } });
+                Assert.NotNull(PhotonNetwork.CurrentRoom.GetPlayer(3));
+                Assert.DoesNotContain("close requested for unauthorized entrant actor 3", Host.Log);
+
+                PhotonNetwork.LeaveRoom();
+                Assert.Null(RoomRules.LatchedProp);
+                Assert.False(RoomRules.SameCards);
+                string log = Host.Log.Substring(mark);
+                Assert.EndsWith("[ESC-GUARD] disarmed", log.Split('\n').Last(l => l.Contains("[ESC-GUARD]")).TrimEnd());
+                Assert.Contains("[AUTO-LOG] no upload for that room", log);
+                PhotonHost.EnterRoom("ranked_cb_1");
+                Assert.False(RoomActors.RosterFrozen);
+            }
+            finally
+            {
+                World.Reset();
+                ApiTests.Settle();
+            }
+        }
+
+        // A queue that gives a seat (FFA here) has the joiner spawn the local fighter once the
+        // lobby admits its arrival; the attempt's timeline ends at the spawn, not at the room.
+        [Fact]
+        public void ASeatedJoinSpawnsTheLocalFighterAndItsTimelineEndsThere()
+        {
+            ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
+            int size = Server.FfaLobbySize;
+            Server.FfaLobbySize = 2;
+            int mark = Host.Log.Length;
+            try
+            {
+                PhotonNetwork.LocalPlayer.CustomProperties["u_id"] = ApiTests.Me;
+                Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"" + ApiTests.Me + "\"}", SteamAuth.SessionToken);
+                Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"76561190000000046\"}", ApiTests.Rival("76561190000000046"));
+                ApiClient.FfaStartReadmitPoll();
+                ApiTests.Until(() => Plugin.PendingRankedRoom != null);
+                string room = Plugin.PendingRankedRoom;
+                ApiTests.Until(() => PlayerAssigner.instance.hasCreatedLocalPlayer);
+                Assert.Equal(room, PhotonNetwork.CurrentRoom.Name);
+                string log = Host.Log.Substring(mark);
+                Assert.Contains("[2v2] Auto-spawning local player", log);
+                Assert.Contains("[JOIN-TL] disarmed (spawned)", log);
+                Assert.DoesNotContain("disarmed (in_ranked_room)", log);
+            }
+            finally
+            {
+                Server.FfaLobbySize = size;
+                ApiClient.FfaLeaveQueue(ApiTests.Me, "test");
+                PhotonNetwork.LocalPlayer.CustomProperties.Remove("u_id");
+                Plugin.ClearPendingFfaSlot();
+                CleanUp();
+            }
+        }
+    }
+}
