@@ -20,13 +20,15 @@ namespace CompetitiveRounds.Example
         public static ApiServer.ApiServer Server { get; private set; }
 
         // Loads the plugin as BepInEx does; the root folder stands for the game's BepInEx folder.
-        public static Plugin Start(string bepInExRoot)
+        public static Plugin Start(string bepInExRoot, bool consent = false)
         {
             Paths.SetRoot(bepInExRoot);
             File.Delete(LogPath);
             Server = new ApiServer.ApiServer();
             Server.Start();
-            SetApiBaseUrl(Server.BaseUrl);
+            SetConfig("Api", "ApiBaseUrl", Server.BaseUrl);
+            // A player who gave consent earlier: ranked goes into the queue at the start.
+            if (consent) SetConfig("Privacy", "DataConsent", "true");
             BepInPlugin meta = typeof(Plugin).GetCustomAttribute<BepInPlugin>();
             Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = typeof(Plugin).Assembly.Location };
             var manager = new GameObject("BepInEx_Manager");
@@ -34,16 +36,16 @@ namespace CompetitiveRounds.Example
             return manager.AddComponent<Plugin>();
         }
 
-        // The mod's config entry, written into its config file before Awake binds it.
-        private static void SetApiBaseUrl(string url)
+        // A mod config entry, written into its config file before Awake binds it.
+        private static void SetConfig(string section, string key, string value)
         {
             string cfg = Path.Combine(Paths.ConfigPath, "com.competitiverounds.mod.cfg");
             Directory.CreateDirectory(Paths.ConfigPath);
             var lines = new System.Collections.Generic.List<string>(File.Exists(cfg) ? File.ReadAllLines(cfg) : new string[0]);
-            lines.RemoveAll(l => l.TrimStart().StartsWith("ApiBaseUrl", StringComparison.Ordinal));
-            int api = lines.IndexOf("[Api]");
-            if (api < 0) { lines.Add("[Api]"); api = lines.Count - 1; }
-            lines.Insert(api + 1, "ApiBaseUrl = " + url);
+            lines.RemoveAll(l => l.TrimStart().StartsWith(key + " ", StringComparison.Ordinal));
+            int at = lines.IndexOf("[" + section + "]");
+            if (at < 0) { lines.Add("[" + section + "]"); at = lines.Count - 1; }
+            lines.Insert(at + 1, key + " = " + value);
             File.WriteAllLines(cfg, lines);
         }
 
@@ -59,21 +61,39 @@ namespace CompetitiveRounds.Example
             new GameObject("PlayerAssigner").AddComponent<PlayerAssigner>();
         }
 
+        // A second player, signed in on the server stand-in and queued for ranked.
+        private static void SecondRankedQueuer(string steamId)
+        {
+            var (_, session) = Server.Call("POST", "/api/v1/session", "{\"steam_id\":\"" + steamId + "\",\"ticket\":\"ab\"}", null);
+            string token = System.Text.Json.Nodes.JsonNode.Parse(session)?["token"]?.ToString();
+            Server.Call("POST", "/api/v1/queue/ranked/join", "{\"steam_id\":\"" + steamId + "\"}", token);
+        }
+
         // Arguments after the seconds are keys (Unity's KeyCode names), pressed one a second from
-        // the first second on, as a player would press them.
+        // the first second on, as a player would press them. "queue" first makes it a queue run:
+        // consent given, the game's network side, and a second player queued for ranked.
         public static int Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "competitiverounds-example", "BepInEx");
             float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 5f;
-            Start(root);
+            bool queue = args.Length > 2 && args[2] == "queue";
+            int keys = queue ? 3 : 2;
+            Start(root, queue);
             // The game's main menu, where the mod adds its entry.
             new GameObject("MainMenu").AddComponent<MainMenuHandler>();
+            if (queue)
+            {
+                GameNetwork(true);
+                SecondRankedQueuer("76561190000000002");
+            }
             int pressed = 0;
             for (float t = 0f; t < seconds && Application.isPlaying; t += 1f / 60f)
             {
-                if (args.Length > 2 + pressed && t >= pressed + 1f)
-                    Input.PressKey(Enum.Parse<KeyCode>(args[2 + pressed++], true));
+                if (args.Length > keys + pressed && t >= pressed + 1f)
+                    Input.PressKey(Enum.Parse<KeyCode>(args[keys + pressed++], true));
                 EngineLoop.Step();
+                // The server stand-in answers over real sockets while the queue run's frames pass.
+                if (queue) System.Threading.Thread.Sleep(2);
             }
             Application.Quit();
             Server.Stop();
