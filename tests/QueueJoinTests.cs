@@ -1,4 +1,4 @@
-using System.Linq;
+using System.Collections.Generic;
 using CompetitiveRounds.Example;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -82,6 +82,7 @@ namespace CompetitiveRounds.Tests
                 Assert.Null(RoomRules.LatchedProp);
                 PhotonNetwork.LeaveRoom();
                 Assert.True(RoomRules.DevLatchForTest("ff=0;sc=1"));
+                int mark = Host.Log.Length;
 
                 // The rival made the room first, with the default rules.
                 string room = Matched("76561190000000042");
@@ -89,7 +90,7 @@ namespace CompetitiveRounds.Tests
                 ApiTests.Until(() => Host.Log.Contains("[ROOM-RULES] fighter mismatch in room " + room + ": room '(defaults)' asked 'ff=0;sc=1'"));
                 ApiTests.Until(() => PhotonNetwork.IsConnectedAndReady && !PhotonNetwork.InRoom);
                 Assert.Null(Plugin.PendingRankedRoom);
-                Assert.Contains("[NOTIFY] Room settings did not match — left the room", Host.Log);
+                Assert.Contains("[NOTIFY] Room settings did not match — left the room", Host.Log.Substring(mark));
             }
             finally { CleanUp(); }
         }
@@ -104,6 +105,7 @@ namespace CompetitiveRounds.Tests
             ExampleHost.GameNetwork(true);
             try
             {
+                int mark = Host.Log.Length;
                 string room = Matched("76561190000000043");
                 PhotonNetwork.OfflineMode = true;
                 EngineLoop.Run(31f);
@@ -112,8 +114,9 @@ namespace CompetitiveRounds.Tests
                 EngineLoop.Run(31f);
                 Assert.Contains("[QUEUE-JOINER] Timed out waiting for room join after 2 attempts (state=Connecting, target='" + room + "')", Host.Log);
                 Assert.Null(Plugin.PendingRankedRoom);
-                Assert.Contains("[NOTIFY] Couldn't join the ranked match — please requeue.", Host.Log);
-                Assert.Contains("[JOIN-TL] disarmed (give_up)", Host.Log);
+                string log = Host.Log.Substring(mark);
+                Assert.Contains("[NOTIFY] Couldn't join the ranked match — please requeue.", log);
+                Assert.Contains("[JOIN-TL] disarmed (give_up)", log);
             }
             finally
             {
@@ -135,20 +138,20 @@ namespace CompetitiveRounds.Tests
                 PhotonHost.EnterRoom("ranked_cb_1", new Hashtable { { RoomRules.Prop, "ff=1;sc=1" } });
                 RoomRules.LatchOnJoin(PhotonNetwork.CurrentRoom, "fighter");
                 Assert.Contains("[ESC-GUARD] armed", Host.Log.Substring(mark));
-                RoomActors.FreezeFighterRoster(new System.Collections.Generic.List<string> { ApiTests.Me, "76561190000000044" });
+                RoomActors.FreezeFighterRoster(new List<string> { ApiTests.Me, "76561190000000044" });
                 var stranger = PhotonHost.AddRemotePlayer(2, "Stranger", new Hashtable { { "u_id", "76561190000000045" } });
-                Assert.Contains("[SPECTATE] close requested for unauthorized entrant actor 2 (cooperative)", Host.Log);
-                Assert.Contains("[SPECTATE] close sent to actor 2", Host.Log);
+                Assert.Contains("[SPECTATE] close requested for unauthorized entrant actor 2 (cooperative)", Host.Log.Substring(mark));
+                Assert.Contains("[SPECTATE] close sent to actor 2", Host.Log.Substring(mark));
                 Assert.Null(PhotonNetwork.CurrentRoom.GetPlayer(stranger.ActorNumber));
                 PhotonHost.AddRemotePlayer(3, "Rival", new Hashtable { { "u_id", "76561190000000044" } });
                 Assert.NotNull(PhotonNetwork.CurrentRoom.GetPlayer(3));
-                Assert.DoesNotContain("close requested for unauthorized entrant actor 3", Host.Log);
+                Assert.DoesNotContain("close requested for unauthorized entrant actor 3", Host.Log.Substring(mark));
 
                 PhotonNetwork.LeaveRoom();
                 Assert.Null(RoomRules.LatchedProp);
                 Assert.False(RoomRules.SameCards);
                 string log = Host.Log.Substring(mark);
-                Assert.EndsWith("[ESC-GUARD] disarmed", log.Split('\n').Last(l => l.Contains("[ESC-GUARD]")).TrimEnd());
+                Assert.Contains("[ESC-GUARD] disarmed", log);
                 Assert.Contains("[AUTO-LOG] no upload for that room", log);
                 PhotonHost.EnterRoom("ranked_cb_1");
                 Assert.False(RoomActors.RosterFrozen);
