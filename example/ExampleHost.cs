@@ -72,13 +72,17 @@ namespace CompetitiveRounds.Example
         // Arguments after the seconds are keys (Unity's KeyCode names), pressed one a second from
         // the first second on, as a player would press them. "queue" first makes it a queue run:
         // consent given, the game's network side, and a second player queued for ranked.
+        // "othermod" first gives consent and lists another BepInEx plugin beside the mod.
         public static int Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "competitiverounds-example", "BepInEx");
             float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 5f;
             bool queue = args.Length > 2 && args[2] == "queue";
-            int keys = queue ? 3 : 2;
-            Start(root, queue);
+            bool otherMod = args.Length > 2 && args[2] == "othermod";
+            int keys = queue || otherMod ? 3 : 2;
+            Start(root, queue || otherMod);
+            if (otherMod)
+                Chainloader.PluginInfos["com.example.othermod"] = new PluginInfo { Metadata = new BepInPlugin("com.example.othermod", "Other Mod", "1.0.0") };
             // The game's main menu, where the mod adds its entry.
             new GameObject("MainMenu").AddComponent<MainMenuHandler>();
             if (queue)
@@ -93,10 +97,11 @@ namespace CompetitiveRounds.Example
                     Input.PressKey(Enum.Parse<KeyCode>(args[keys + pressed++], true));
                 EngineLoop.Step();
                 // The server stand-in answers over real sockets while the queue run's frames pass.
-                if (queue) System.Threading.Thread.Sleep(2);
+                if (queue || otherMod) System.Threading.Thread.Sleep(2);
             }
             Application.Quit();
             Server.Stop();
+            Console.WriteLine("(server stand-in received: " + string.Join(", ", System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(Server.Received, r => r.Method + " " + r.Path))) + ")");
             Console.WriteLine("(log kept in " + LogPath + ")");
             return 0;
         }

@@ -120,6 +120,9 @@ namespace CompetitiveRounds
             DontDestroyOnLoad(host);
             host.AddComponent<CompetitiveRoundsBehaviour>();
             AttachPersistentCompanions(host);
+            // The API client starts at once, so the session and the account's evidence key, which signs
+            // a compat outcome, are there by the other-mod check; DoInitialize starts it again after.
+            ApiClient.Initialize(ApiBaseUrl.Value);
             // The team hold's transport: the client's sender, only with a session and a server set.
             // A hold's open is signed with the account's key from the session; without a key the
             // signer gives null and the writer's unsigned path stands.
