@@ -194,6 +194,10 @@ namespace CompetitiveRounds.Tests
                 ApiClient.FfaLeaveQueue(ApiTests.Me, "test");
                 PhotonNetwork.LocalPlayer.CustomProperties.Remove("u_id");
                 Plugin.ClearPendingFfaSlot();
+                // Going from the lobby's room straight into another ends its readmission
+                // candidacy, so no readmit discovery of this lobby outlives the test.
+                PhotonHost.EnterRoom("after_ffa");
+                EngineLoop.Step();
                 CleanUp();
             }
         }

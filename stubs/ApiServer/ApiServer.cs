@@ -468,9 +468,10 @@ namespace CompetitiveRounds.ApiServer
 
         private static int HoldLeft(FfaSeat s) => s.HeldUntil == null ? 0 : Math.Max(0, (int)Math.Ceiling((s.HeldUntil.Value - DateTime.UtcNow).TotalSeconds));
 
+        // A player's lobby is the newest one the queue placed it in.
         private (FfaLobby, FfaSeat) SeatOf(string sid)
         {
-            foreach (FfaLobby l in ffaLobbies.Values)
+            foreach (FfaLobby l in ffaLobbies.Values.Reverse())
                 foreach (FfaSeat s in l.Seats)
                     if (s.SteamId == sid) return (l, s);
             return (null, null);
