@@ -703,6 +703,11 @@ namespace CompetitiveRounds
                 };
                 var lobby = new TypedLobby("RoomCodeLobby", LobbyType.SqlLobby);
 
+                // The player's Steam id rides its own properties into the room (u_id), where the
+                // censuses and the roster read it, as the hold's return stages it.
+                string uid = MatchTracker.LocalSteamId;
+                if (!string.IsNullOrEmpty(uid) && uid != "unknown")
+                    try { PhotonNetwork.LocalPlayer?.SetCustomProperties(new Hashtable { { "u_id", uid } }); } catch { }
                 // Plain FFA rooms: the server-staged pre-join properties land as the
                 // local custom properties right before the room JOIN. One-shot.
                 if (isFfaJoin && FfaAssembly.PrejoinAtJoin && FfaAssembly.StagedPrejoin != null && !PhotonNetwork.InRoom)
