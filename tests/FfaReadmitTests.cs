@@ -22,10 +22,9 @@ namespace CompetitiveRounds.Tests
         private static string SignIn(string sid) =>
             ApiClient.ExtractJsonString(Server.Call("POST", "/api/v1/session", "{\"steam_id\":\"" + sid + "\",\"ticket\":\"ab\"}", null).body, "token");
 
-        // QueueRoomJoiner (the room joiner, not built yet) sets the staged pre-join properties,
-        // joins the pending FFA room and clears the pending room on arrival; here the test does
-        // that join in the Photon stand-in, with the two rivals' clients in the room under actors
-        // 1 and 2.
+        // The join QueueRoomJoiner makes (the staged pre-join properties, the pending FFA room,
+        // the pending room cleared on arrival), done here in the Photon stand-in so that the two
+        // rivals' clients are in the room under actors 1 and 2 while this client stays its master.
         private static void JoinPendingRoom(int localActor)
         {
             string room = Plugin.PendingRankedRoom;
