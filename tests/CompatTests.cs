@@ -31,6 +31,8 @@ namespace CompetitiveRounds.Tests
             Assert.Contains("[SEAT-EV] compat outcome queued: finding plugins=1", output);
             Assert.Contains("[SEAT-EV] compat outcome settled: recorded", output);
             Assert.Contains("POST /api/v1/client/compat-outcome", output);
+            // The host's quit destroys it without a respawn.
+            Assert.Contains("[PERSIST] host destroyed at application quit; no respawn", output);
         }
     }
 }
