@@ -5,6 +5,7 @@
 // console as they are written.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -101,7 +102,7 @@ namespace CompetitiveRounds.Example
             }
             Application.Quit();
             Server.Stop();
-            Console.WriteLine("(server stand-in received: " + string.Join(", ", System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(Server.Received, r => r.Method + " " + r.Path))) + ")");
+            Console.WriteLine("(server stand-in received: " + string.Join(", ", Server.Received.Select(r => r.Method + " " + r.Path).Distinct()) + ")");
             Console.WriteLine("(log kept in " + LogPath + ")");
             return 0;
         }

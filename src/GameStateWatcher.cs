@@ -223,14 +223,6 @@ namespace CompetitiveRounds
         // Set by the room joiner while it leaves a room to join the ranked one the queue gave.
         internal static bool LeavingForRanked;
 
-        // The room session: a new id on every join, none outside a room.
-        internal static string SessionUuid { get; private set; }
-        // A tournament room ("sct-" and not spectating) and its id.
-        internal static bool IsTournament { get; private set; }
-        internal static string TournamentId { get; private set; }
-        // The spectate attestation edges are armed on a join and disarmed on the leave.
-        internal static bool SpectateAttestArmed { get; private set; }
-
         internal static void Initialize()
         {
             LeavingForRanked = false;
@@ -244,32 +236,17 @@ namespace CompetitiveRounds
             try { FfaReadmit.Tick(); } catch { }
         }
 
-        internal static void MintSessionUuid()
-        {
-            SessionUuid = System.Guid.NewGuid().ToString("N");
-        }
+        // The room session's id, the tournament context and the spectate attestation edges feed
+        // parts this build does not have: nothing reads them, so the room edges keep none.
+        internal static void MintSessionUuid() { }
 
-        internal static void ClearSessionUuid()
-        {
-            SessionUuid = null;
-        }
+        internal static void ClearSessionUuid() { }
 
-        internal static void SetTournamentContext(bool tournament, string id)
-        {
-            IsTournament = tournament;
-            TournamentId = id ?? "";
-        }
+        internal static void SetTournamentContext(bool tournament, string id) { }
 
-        internal static void ClearTournamentContext()
-        {
-            IsTournament = false;
-            TournamentId = "";
-        }
+        internal static void ClearTournamentContext() { }
 
-        internal static void ResetSpectateAttestEdges(bool joined)
-        {
-            SpectateAttestArmed = joined;
-        }
+        internal static void ResetSpectateAttestEdges(bool joined) { }
 
         // A fighter left the room; a departure mid-game is noted in the match log.
         internal static void NotifyPlayerLeftRoom(Photon.Realtime.Player p)

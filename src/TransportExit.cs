@@ -2,13 +2,11 @@ using UnityEngine;
 
 namespace CompetitiveRounds
 {
-    // How this client last left the transport: the disconnect's cause and time, and the notice
+    // How this client last left the transport: the disconnect's cause, logged, and the notice
     // that told the player. A notice is raised once per exit: further disconnects stay silent
     // until the room is left (the leave ends the exit) or a new room is joined.
     internal static class TransportExit
     {
-        private static string _cause;
-        private static double _causeAt = -1d;
         private static bool _silenced;
 
         // Unscaled, so a paused or slowed game does not stretch the exit's timing.
@@ -19,8 +17,6 @@ namespace CompetitiveRounds
 
         internal static void NoteDisconnect(string cause, double now)
         {
-            _cause = cause;
-            _causeAt = now;
             Plugin.Log.LogInfo("[LAG-DIAG] transport exit cause=" + cause + " at=" + now.ToString("F1", System.Globalization.CultureInfo.InvariantCulture));
         }
 
@@ -40,13 +36,9 @@ namespace CompetitiveRounds
             return !string.IsNullOrEmpty(cause) && cause != "None" && cause != "DisconnectByClientLogic";
         }
 
-        // The cause stays for whoever reports the exit; a give-up that is no transport exit
-        // clears it first.
-        internal static void ClearCause()
-        {
-            _cause = null;
-            _causeAt = -1d;
-        }
+        // Nothing in this build reports the exit's cause beyond its log line, so none is kept
+        // for a give-up to clear.
+        internal static void ClearCause() { }
 
         internal static void ClearSilence()
         {
