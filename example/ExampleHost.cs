@@ -70,8 +70,8 @@ namespace CompetitiveRounds.Example
             Server.Call("POST", "/api/v1/queue/ranked/join", "{\"steam_id\":\"" + steamId + "\"}", token);
         }
 
-        // Arguments after the seconds are keys (Unity's KeyCode names), pressed one a second from
-        // the first second on, as a player would press them. "queue" first makes it a queue run:
+        // Arguments after the seconds are keys (Unity's KeyCode names), pressed one each half second
+        // once the host behaviour reads them (its start runs 3 s in), as a player would press them. "queue" first makes it a queue run:
         // consent given, the game's network side, and a second player queued for ranked.
         // "othermod" first gives consent and lists another BepInEx plugin beside the mod.
         public static int Main(string[] args)
@@ -92,9 +92,10 @@ namespace CompetitiveRounds.Example
                 SecondRankedQueuer("76561190000000002");
             }
             int pressed = 0;
+            const float KeysFrom = 3.5f;
             for (float t = 0f; t < seconds && Application.isPlaying; t += 1f / 60f)
             {
-                if (args.Length > keys + pressed && t >= pressed + 1f)
+                if (args.Length > keys + pressed && t >= KeysFrom + pressed * 0.5f)
                     Input.PressKey(Enum.Parse<KeyCode>(args[keys + pressed++], true));
                 EngineLoop.Step();
                 // The server stand-in answers over real sockets while the queue run's frames pass.

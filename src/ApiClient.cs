@@ -866,6 +866,8 @@ namespace CompetitiveRounds
                 if (status != 200) return;
                 int n = I18n.MergeCatalogue(locale, JsonStringMembers(body));
                 Plugin.Log.LogInfo("[I18N] pack " + locale + ": " + n + " texts");
+                // An open menu is rebuilt in the pack's words.
+                NativeUI.MarkDirty();
             });
         }
 

@@ -44,12 +44,13 @@ namespace CompetitiveRounds
             SpectatorCycle = 0;
         }
 
-        // Test lever: a new value loads the game's next art, as a round change does.
+        // Test lever (broadcast identity only): a new value loads the game's next art, as a round
+        // change does.
         internal static void TickTestLever()
         {
             if (_lever == null && Plugin.ConfigFileForLevers != null)
                 _lever = Plugin.ConfigFileForLevers.Bind("Test", "BroadcastTestNextArt", "", "Test lever: a new value loads the next map art.");
-            if (!ApiClient.LeverChanged(_lever, ref _lastLever)) return;
+            if (!BroadcastMode.IsBroadcastIdentity || !ApiClient.LeverChanged(_lever, ref _lastLever)) return;
             ArtHandler handler = ArtHandler.instance;
             if (handler == null)
             {

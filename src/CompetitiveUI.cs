@@ -5,8 +5,8 @@ using UnityEngine;
 namespace CompetitiveRounds
 {
     // The mod's overlay: F5 opens and closes the mod's menu (NativeUI); OnGUI draws the toasts
-    // and every top-of-screen strip, stacked by TopStripBand, and whether chat input holds the
-    // keyboard.
+    // and every top-of-screen strip (the map toast, the room's rules), stacked by TopStripBand,
+    // the corner lines (FPS, region ping, music credit), and whether chat input holds the keyboard.
     internal static class CompetitiveUI
     {
         private sealed class Toast
@@ -165,6 +165,16 @@ namespace CompetitiveRounds
                     GUI.Label(new Rect(Screen.width / 2f - 400f, y, 800f, ToastHeight), t.Text, _style);
                 }
                 GUI.color = Color.white;
+                // The map toast: the loaded art's name for its time (MapColorState.ShowToast).
+                if (Time.unscaledTime < MapColorState.ToastUntil)
+                    GUI.Label(new Rect(Screen.width / 2f - 400f, ClaimTopStrip(ToastHeight), 800f, ToastHeight), MapColorState.ToastText, _style);
+                DrawRoomRulesStrip();
+                // Region ping: in a room, the region the client is on and its ping.
+                if (Plugin.ShowRegionPing.Value && Photon.Pun.PhotonNetwork.InRoom)
+                    GUI.Label(new Rect(136f, Screen.height - 28f, 240f, 24f),
+                        RegionCatalog.Shown(Photon.Pun.PhotonNetwork.CloudRegion) + " " + Photon.Pun.PhotonNetwork.GetPing() + " ms", _style);
+                if (Time.unscaledTime < MusicEngine.CreditUntil)
+                    GUI.Label(new Rect(8f, Screen.height - 56f, 600f, 24f), "♪ " + MusicEngine.Credit, _style);
                 for (int i = 0; i < _chatLines.Count; i++)
                     GUI.Label(new Rect(8f, Screen.height - 60f - 24f * (_chatLines.Count - i), 600f, 24f), _chatLines[i].Text, _style);
                 if (QuickChatWheelPage >= 0)
@@ -176,6 +186,33 @@ namespace CompetitiveRounds
             finally
             {
                 GUI.color = previous;
+            }
+        }
+
+        // A room whose latched rules are not the defaults says so in a strip. Same cards fell
+        // back when the rule is on but the shared sequence does not deal the game, as the card
+        // evidence's verdict reads it; that line is amber.
+        private static void DrawRoomRulesStrip()
+        {
+            if (!Photon.Pun.PhotonNetwork.InRoom || RoomRules.LatchedProp == null) return;
+            RoomRulesStrip.SameCards same = !RoomRules.SameCards ? RoomRulesStrip.SameCards.Off
+                : GameStateWatcher.IsInMatch && !FfaCardSequence.ActiveThisGame ? RoomRulesStrip.SameCards.FellBack : RoomRulesStrip.SameCards.On;
+            RoomRulesStrip.Line line = RoomRulesStrip.Choose(RoomRules.FriendlyFire == false, same);
+            if (!RoomRulesStrip.Paints(Plugin.ShowRoomRules.Value, line)) return;
+            GUI.color = RoomRulesStrip.IsFallback(line) ? new Color(1f, 0.75f, 0.2f) : Color.white;
+            GUI.Label(new Rect(Screen.width / 2f - 400f, ClaimTopStrip(ToastHeight), 800f, ToastHeight), RulesLineText(line), _style);
+            GUI.color = Color.white;
+        }
+
+        private static string RulesLineText(RoomRulesStrip.Line line)
+        {
+            switch (line)
+            {
+                case RoomRulesStrip.Line.SameCards: return I18n.Tr("Same cards");
+                case RoomRulesStrip.Line.SameCardsOff: return I18n.Tr("Same cards off: the dealer fell back");
+                case RoomRulesStrip.Line.FriendlyFireOff: return I18n.Tr("Friendly fire off");
+                case RoomRulesStrip.Line.FriendlyFireOffSameCards: return I18n.Tr("Friendly fire off, same cards");
+                default: return I18n.Tr("Friendly fire off, same cards off: the dealer fell back");
             }
         }
 

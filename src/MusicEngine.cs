@@ -21,6 +21,9 @@ namespace CompetitiveRounds
         private static float _progress;
         private static bool _longFade;
         private static bool _inMenu;
+        // The music credit: the started track's name, shown bottom-left until CreditUntil.
+        internal static string Credit { get; private set; }
+        internal static float CreditUntil { get; private set; } = -999f;
 
         // Binds the volume and its migration flag, moves a stored legacy default once and makes
         // the source; a later call only runs the migration again, which the flag makes a no-op.
@@ -86,20 +89,29 @@ namespace CompetitiveRounds
             Source.clip = MusicAssets.Clips[clip];
             Source.volume = Level();
             Source.Play();
+            // Every track this engine plays is the mod's own (a custom track), so each may be credited.
+            if (Plugin.MusicCreditToast.Value)
+            {
+                Credit = System.IO.Path.GetFileNameWithoutExtension(clip);
+                CreditUntil = Time.unscaledTime + 6f;
+            }
             Plugin.Log.LogInfo("[MUSIC] playing " + clip + " (" + reason + "), " + (_longFade ? "long fade" : "short fade") + (why != null ? " after " + why : ""));
         }
 
         private static float Level()
         {
+            // Mute in background: an unfocused window silences the match's music; the menu stays
+            // audible either way.
+            if (Plugin.MuteAudioInBackground.Value && !_inMenu && !Application.isFocused) return 0f;
             MusicLevels.TryTrackGain(CurrentClip, out float gain);
             return MusicLevels.SliderGain(Volume.Value) * gain * MusicLevels.FadeGain(_progress, _longFade);
         }
 
-        // Test lever: a new value, a volume percent or a menu music mode, is applied and the
-        // resulting clip and level are logged.
+        // Test lever (broadcast identity only): a new value, a volume percent or a menu music
+        // mode, is applied and the resulting clip and level are logged.
         internal static void TickTestScript()
         {
-            if (!ApiClient.LeverChanged(_testScript, ref _lastTestScript)) return;
+            if (!BroadcastMode.IsBroadcastIdentity || !ApiClient.LeverChanged(_testScript, ref _lastTestScript)) return;
             string v = _testScript.Value.Trim();
             if (int.TryParse(v, out int percent)) Volume.Value = percent;
             else if (System.Array.IndexOf(MenuModes, v) >= 0) NativeUI.SetMenuMusicMode(v);

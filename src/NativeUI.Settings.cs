@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CompetitiveRounds
 {
@@ -15,7 +16,17 @@ namespace CompetitiveRounds
             internal Func<bool> On;
             internal Action<int> Step;
             internal Action Activate;
+            // The value as its setter takes it, for the rows whose recommendation is an operand.
+            internal Func<object> Operand;
         }
+
+        // The controls sub-tab's rows: the bound actions (0, the overlay; 13, ready), each
+        // pressed to capture its next key (Keybinds).
+        private static readonly int[] KeyActions = { 0, Keybinds.ReadyAction };
+        private static readonly List<SettingsDescriptor> KeyRows = Array.ConvertAll(KeyActions,
+            a => new SettingsDescriptor("Key" + a, "KEYBIND", "controls", false, true, "Key" + a, null, null, null)).ToList();
+
+        private static SettingsDescriptor Row(string key) => SettingsDescriptors.Find(key) ?? KeyRows.Find(d => d.Key == key);
 
         private static readonly string[] PerfIds = { "Stun", "OOB", "HitSnd", "EdgeBn", "Menu", "BulletCap", "PoolInit" };
 
@@ -29,12 +40,12 @@ namespace CompetitiveRounds
             { "SDmgNum", Choice(() => DamageNumbers.Level, DamageNumbers.Set, Fixed(DamageNumbers.OFF, DamageNumbers.ME, DamageNumbers.EVERYONE), Upper) },
             { "SHpPrec", Choice(() => TabStatsOverlay.HealthPrecisionSetting.Fmt == "F1" ? TabStatsOverlay.HealthPrecisionSetting.Decimals : TabStatsOverlay.HealthPrecisionSetting.Rounded,
                 TabStatsOverlay.HealthPrecisionSetting.Set, Fixed(TabStatsOverlay.HealthPrecisionSetting.Rounded, TabStatsOverlay.HealthPrecisionSetting.Decimals), Upper) },
-            { "SInpOv", Switch(() => Plugin.ShowInputOverlay.Value, SetShowInputOverlay) },
             { "SLagNotice", Switch(() => LagNotices.Enabled, LagNotices.SetEnabled) },
             { "SPing", Switch(() => Plugin.ShowRegionPing.Value, SetShowRegionPing) },
             { "SChatTtl", new Binding
                 {
                     Value = () => Plugin.ChatOverlaySecondsLabel(Plugin.ChatOverlaySeconds.Value),
+                    Operand = () => Plugin.ChatOverlaySeconds.Value,
                     Step = d => Plugin.SetChatOverlaySeconds(Plugin.ChatOverlaySeconds.Value + 5f * d)
                 } },
             { "SIgChat", Choice(() => CompetitiveUI.ChatMode.ToString(), v => CompetitiveUI.SetChatOverlayMode((CompetitiveUI.ChatOverlayMode)Enum.Parse(typeof(CompetitiveUI.ChatOverlayMode), v)),
@@ -68,10 +79,7 @@ namespace CompetitiveRounds
             { "SPerf_Menu", Switch(() => Plugin.PerfSkipMenuUpdateInMatch.Value, v => PerfPatches.SetPatch("Menu", v)) },
             { "SPerf_BulletCap", Switch(() => Plugin.PerfBulletHitParticleCap.Value, v => PerfPatches.SetPatch("BulletCap", v)) },
             { "SPerf_PoolInit", Switch(() => Plugin.PerfClampObjectPoolInit.Value, v => PerfPatches.SetPatch("PoolInit", v)) },
-            { "SDateFmt", Choice(() => Plugin.DateFormat.Value, v => Plugin.DateFormat.Value = v, Fixed("MDY", "DMY", "YMD"),
-                v => I18n.Tr(v == "DMY" ? "Day/Month/Year" : v == "YMD" ? "Year/Month/Day" : "Month/Day/Year (US)")) },
             { "SHeavyFont", Switch(() => Plugin.UiHeavyFont.Value, SetUiHeavyFont) },
-            { "SInactiveLb", Switch(() => Plugin.ShowInactiveOnBoards.Value, SetShowInactiveOnBoards) },
             { "SLang", Choice(() => I18n.Locale, I18n.SetLocale, () => I18n.Codes().ToArray(), LanguageName) },
             { "SAutoLog", Switch(() => AutoLogUpload.Enabled, AutoLogUpload.SetEnabled) },
             { "SCT", new Binding
@@ -80,7 +88,18 @@ namespace CompetitiveRounds
                     Step = d => SetDataConsent(!Plugin.DataConsent.Value)
                 } },
             { "SPortal", new Binding { Activate = ApiClient.OpenPortal } },
+            { "Key0", KeyBinding(0) },
+            { "Key13", KeyBinding(Keybinds.ReadyAction) },
         };
+
+        private static Binding KeyBinding(int action)
+        {
+            return new Binding
+            {
+                Value = () => Keybinds.Capturing == action ? I18n.Tr("press a key") : Keybinds.Bound(action).Length > 0 ? Keybinds.Bound(action) : I18n.Tr("none"),
+                Activate = () => Keybinds.BeginCapture(action)
+            };
+        }
 
         private static Func<string[]> Fixed(params string[] ids) => () => ids;
 
@@ -88,7 +107,7 @@ namespace CompetitiveRounds
 
         private static Binding Switch(Func<bool> get, Action<bool> set)
         {
-            return new Binding { Value = () => I18n.Tr(get() ? "ON" : "OFF"), On = get, Step = d => set(!get()) };
+            return new Binding { Value = () => I18n.Tr(get() ? "ON" : "OFF"), On = get, Step = d => set(!get()), Operand = () => get() };
         }
 
         // A choice steps through its ids, wrapping; a press steps on as a dropdown would.
@@ -100,18 +119,20 @@ namespace CompetitiveRounds
                 int at = Array.IndexOf(all, get());
                 set(all[((at < 0 ? 0 : at + d) % all.Length + all.Length) % all.Length]);
             };
-            return new Binding { Value = () => label(get()), Step = step, Activate = () => step(1) };
+            return new Binding { Value = () => label(get()), Step = step, Activate = () => step(1), Operand = () => get() };
         }
 
         // The avatar preset dropdowns: ids and names are AvatarDefaults' option lists.
         private static Binding Preset(Func<int> get, Action<int> set, Func<string[]> ids, Func<string[]> names)
         {
             Func<string> current = () => get().ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return Choice(current, id => set(AvatarDefaults.ParseSlot(id)), ids, id =>
+            Binding b = Choice(current, id => set(AvatarDefaults.ParseSlot(id)), ids, id =>
             {
                 int at = Array.IndexOf(ids(), id);
                 return at < 0 ? AvatarDefaults.PresetLabel(AvatarDefaults.ParseSlot(id)) : names()[at];
             });
+            b.Operand = () => get();
+            return b;
         }
 
         // How many of the seven performance patches are on, beside the disclosure row.
@@ -132,6 +153,41 @@ namespace CompetitiveRounds
         internal static string RowValue(string key)
         {
             return Bindings.TryGetValue(key, out Binding b) && b.Value != null ? b.Value() : null;
+        }
+
+        // The row's composed text: its label, and its value after the label's colon.
+        internal static string RowText(string key)
+        {
+            string value = RowValue(key);
+            return value == null ? RowLabel(key) : RowLabel(key) + ": " + value;
+        }
+
+        // Rows the player changed since the menu opened; a "painted_after_change" row waits for one.
+        private static readonly HashSet<string> _changed = new HashSet<string>();
+
+        // What the row recommends beside it, null for nothing: a when-to-press row its line, a
+        // row with a value its recommended value while the value shown is another. Rows that
+        // show their label alone recommend nothing.
+        internal static string RecommendedLine(string key)
+        {
+            SettingsDescriptor d = SettingsDescriptors.Find(key);
+            if (d == null || !Bindings.TryGetValue(key, out Binding b)) return null;
+            if (d.RecKind == "when_to_press") return SettingsDescriptors.WhenToPressTr(key);
+            if (!SettingsModel.SplitSettingLabel(RowText(key), out _, out string shown)) return null;
+            if (d.RecKind == "painted_after_change" && !_changed.Contains(key)) return null;
+            string rec;
+            bool at;
+            if (d.RecKind == "painted_runtime")
+            {
+                rec = SettingsDescriptorWriters.RenderExpression(key);
+                at = b.Operand != null && Equals(b.Operand(), SettingsDescriptorWriters.RecommendedOperand(key));
+            }
+            else
+            {
+                rec = I18n.Tr(d.RecValue);
+                at = SettingsModel.StripTags(shown) == SettingsModel.StripTags(rec);
+            }
+            return at || rec == null ? null : I18n.TrF("Recommended: {0}", rec);
         }
 
         internal static string RowLabel(string key)
@@ -164,6 +220,8 @@ namespace CompetitiveRounds
                 case "SInactiveLb": return I18n.Tr("Inactive players on boards");
                 case "SInfoOpen": return I18n.Tr("Open the Info library");
                 case "SInpOv": return I18n.Tr("Input overlay");
+                case "Key0": return I18n.Tr("Open the menu (besides F5)");
+                case "Key13": return I18n.Tr("Ready");
                 case "SLagNotice": return I18n.Tr("Lag notices");
                 case "SLang": return I18n.Tr("Language");
                 case "SLight": return I18n.Tr("Lighting");
@@ -231,8 +289,10 @@ namespace CompetitiveRounds
         internal static void SetShowFps(bool on) => Plugin.ShowFps.Value = on;
         internal static void SetCapFpsUnfocused(bool on) => Plugin.CapFpsUnfocused.Value = on;
         internal static void SetUiHeavyFont(bool on) => Plugin.UiHeavyFont.Value = on;
-        internal static void SetShowInactiveOnBoards(bool on) => Plugin.ShowInactiveOnBoards.Value = on;
-        internal static void SetShowInputOverlay(bool on) => Plugin.ShowInputOverlay.Value = on;
+        // The boards and the input overlay have no part in this build: their rows show the label
+        // alone and a reset has nothing to write.
+        internal static void SetShowInactiveOnBoards(bool on) { }
+        internal static void SetShowInputOverlay(bool on) { }
         internal static void SetMenuMusicMode(string mode) => Plugin.MenuMusicMode.Value = mode;
         internal static void SetMusicCreditToast(bool on) => Plugin.MusicCreditToast.Value = on;
         internal static void SetMuteAudioInBackground(bool on) => Plugin.MuteAudioInBackground.Value = on;

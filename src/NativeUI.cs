@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace CompetitiveRounds
@@ -87,6 +88,7 @@ namespace CompetitiveRounds
             Object.Destroy(_root);
             _root = null;
             _shown.Clear();
+            _changed.Clear();
             Plugin.Log.LogInfo("[UI] menu closed");
         }
 
@@ -153,7 +155,8 @@ namespace CompetitiveRounds
         internal static void Tick()
         {
             if (!IsOpen) return;
-            SettingsModel.SettingsKey key = ReadKey();
+            // A key capture (the controls rows) holds the keyboard.
+            SettingsModel.SettingsKey key = Keybinds.CaptureOwnsInput ? SettingsModel.SettingsKey.None : ReadKey();
             if (key != SettingsModel.SettingsKey.None && _tab == SettingsTab)
                 SettingsModel.DispatchKey(key, _subTab, SettingsModel.SubTabHomes.Length,
                     SwitchSubTab, MoveFocus, StepFocused, Activate, TogglePin);
@@ -197,6 +200,7 @@ namespace CompetitiveRounds
             string key = FocusedKey;
             if (key == null || !Bindings.TryGetValue(key, out Binding b) || b.Step == null) return;
             b.Step(delta);
+            _changed.Add(key);
             Plugin.Log.LogInfo("[SETTINGS] " + key + " = " + RowValue(key));
             MarkDirty();
         }
@@ -204,11 +208,12 @@ namespace CompetitiveRounds
         private static void Activate(SettingsModel.SettingsActivation source)
         {
             string key = FocusedKey;
-            SettingsDescriptor d = SettingsDescriptors.Find(key);
+            SettingsDescriptor d = Row(key);
             if (d == null || !SettingsModel.ActivationAccepts(d.Kind, source)) return;
             if (Bindings.TryGetValue(key, out Binding b) && b.Activate != null)
             {
                 b.Activate();
+                _changed.Add(key);
                 Plugin.Log.LogInfo("[SETTINGS] " + key + " pressed" + (RowValue(key) != null ? ": " + RowValue(key) : ""));
             }
             else Plugin.Log.LogInfo("[SETTINGS] " + key + ": nothing to do in this build");
@@ -228,7 +233,7 @@ namespace CompetitiveRounds
         private static void Click(int row)
         {
             _focus = row;
-            SettingsDescriptor d = SettingsDescriptors.Find(_shown[row]);
+            SettingsDescriptor d = Row(_shown[row]);
             if (SettingsModel.ActivationAccepts(d.Kind, SettingsModel.SettingsActivation.Enter))
                 Activate(SettingsModel.SettingsActivation.Enter);
             else StepFocused(1);
@@ -256,7 +261,7 @@ namespace CompetitiveRounds
             _shown.Clear();
             string home = SettingsModel.SubTabHomes[_subTab];
             var groups = new HashSet<string>();
-            foreach (SettingsDescriptor d in SettingsDescriptors.All)
+            foreach (SettingsDescriptor d in SettingsDescriptors.All.Concat(KeyRows))
                 if (d.Home == home && RowVisible(d.Key) && groups.Add(d.RowGroup)) _shown.Add(d.Key);
         }
 
@@ -291,14 +296,19 @@ namespace CompetitiveRounds
             {
                 int row = i;
                 string key = _shown[i];
-                string value = RowValue(key);
-                string text = value == null ? RowLabel(key) : RowLabel(key) + ": " + value;
-                GameObject go = UIFactory.CreateButton("Row_" + key, _root.transform, text, 18f, C_TEXT,
+                GameObject go = UIFactory.CreateButton("Row_" + key, _root.transform, RowText(key), 18f, C_TEXT,
                     i == _focus ? C_FOCUS : C_ROW, () => Click(row), new Vector2(RowWidth, RowHeight));
                 go.transform.position = new Vector3(left, y, 0f);
+                // The recommendation, at the row's right end.
+                string rec = RecommendedLine(key);
+                if (rec != null && UIFactory.CreateText("Rec_" + key, _root.transform, rec, 14f, C_TEXT, 0, new Vector2(300f, RowHeight)) is Component recText)
+                    recText.transform.position = new Vector3(left + RowWidth - 300f, y, 0f);
                 y -= RowHeight + 4f;
                 if (key != _pinned) continue;
                 string help = SettingsDescriptors.WhenToPressTr(key) ?? SettingsDescriptors.ReasonTr(key);
+                // A row kept out of "Reset this tab" says why.
+                string kept = SettingsDescriptors.ExclusionReasonTr(key);
+                if (kept != null) help = (help == null ? "" : help + " ") + I18n.TrF("Not reset with this tab: {0}", kept);
                 object helpText = UIFactory.CreateText("Help_" + key, _root.transform, help ?? "", 14f, C_TEXT, 0, new Vector2(RowWidth, RowHeight));
                 if (helpText is Component c) c.transform.position = new Vector3(left, y, 0f);
                 y -= RowHeight + 4f;

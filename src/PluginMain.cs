@@ -47,12 +47,10 @@ namespace CompetitiveRounds
         internal static ConfigEntry<bool> CapFpsUnfocused;
         internal static ConfigEntry<bool> ShowFps;
         internal static ConfigEntry<bool> ShowNotifications;
-        internal static ConfigEntry<bool> ShowInputOverlay;
         internal static ConfigEntry<bool> ShowRegionPing;
-        internal static ConfigEntry<bool> ShowInactiveOnBoards;
+        internal static ConfigEntry<bool> ShowRoomRules;
         internal static ConfigEntry<bool> UiHeavyFont;
         internal static ConfigEntry<string> Language;
-        internal static ConfigEntry<string> DateFormat;
         internal static ConfigEntry<float> ChatOverlaySeconds;
         internal static ConfigEntry<string> ChatOverlayMode;
         internal static ConfigEntry<string> MenuMusicMode;
@@ -181,12 +179,10 @@ namespace CompetitiveRounds
             CapFpsUnfocused = config.Bind("Performance", "CapFpsUnfocused", true, "Cap the frame rate while the window is unfocused.");
             ShowFps = config.Bind("UI", "ShowFps", true, "Show the frame rate in a corner.");
             ShowNotifications = config.Bind("UI", "ShowNotifications", true, "Show the mod's notifications; critical ones always show.");
-            ShowInputOverlay = config.Bind("UI", "ShowInputOverlay", false, "Show the pressed inputs on screen.");
             ShowRegionPing = config.Bind("UI", "ShowRegionPing", true, "Show the ping to the region.");
-            ShowInactiveOnBoards = config.Bind("UI", "ShowInactiveOnBoards", false, "List inactive players on the boards.");
+            ShowRoomRules = config.Bind("UI", "ShowRoomRules", true, "Name a room's rules in a strip when they are not the defaults.");
             UiHeavyFont = config.Bind("UI", "UiHeavyFont", true, "Heavier weight for the mod's text.");
             Language = config.Bind("UI", "Language", "en", "Language of the mod's texts.");
-            DateFormat = config.Bind("UI", "DateFormat", "MDY", "Date order in menus: MDY, DMY or YMD.");
             ChatOverlaySeconds = config.Bind("Chat", "ChatOverlaySeconds", 25f, "Seconds a chat line stays in game; 0: chat never shows in game.");
             ChatOverlayMode = config.Bind("Chat", "ChatOverlayMode", "Normal", "Chat in game: Normal, Off or Muted.");
             MenuMusicMode = config.Bind("Sound", "MenuMusicMode", "vanilla", "Menu music: vanilla, mod or off.");

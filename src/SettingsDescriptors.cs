@@ -318,6 +318,7 @@ namespace CompetitiveRounds
                 case "perf": return I18n.Tr("Performance");
                 case "langmenus": return I18n.Tr("Language & menus");
                 case "privacy": return I18n.Tr("Privacy & account");
+                case "controls": return I18n.Tr("Controls");
                 default: return home;
             }
         }
