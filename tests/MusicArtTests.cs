@@ -32,6 +32,16 @@ namespace CompetitiveRounds.Tests
 
         private static string Since(int mark) => Host.Log.Substring(mark);
 
+        // The test levers act only on the broadcast identity: the server makes this client it.
+        private static void BroadcastIdentity(bool on)
+        {
+            ApiTests.Until(() => !string.IsNullOrEmpty(SteamAuth.SessionToken));
+            ApiTests.Server.SetBroadcast(ApiTests.Me, on);
+            SteamAuth.Reject();
+            ApiTests.Until(() => BroadcastMode.IsBroadcastIdentity == on);
+            EngineLoop.Run(0.2f);
+        }
+
         private static float Expected(int percent)
         {
             MusicLevels.TryTrackGain(Track, out float gain);
@@ -47,24 +57,46 @@ namespace CompetitiveRounds.Tests
             MusicEngine.Initialize();
             Assert.Equal(MusicLevels.MigratedPercent(MusicLevels.LEGACY_DEFAULT_PERCENT, false), MusicEngine.Volume.Value);
             Assert.True(MusicEngine.VolumeMigrated.Value);
+            NativeUI.SetMusicCreditToast(true);
             try
             {
                 InMatch(true);
                 Assert.True(MusicEngine.Source.isPlaying);
                 Assert.Equal(Track, MusicEngine.Source.clip.name);
                 Assert.Equal(Expected(MusicLevels.DEFAULT_PERCENT), MusicEngine.Source.volume, 6);
+                // Music credits name the started track bottom-left; mute in background silences
+                // the match's music while the window is unfocused.
+                Assert.Contains(GUI.Drawn, d => d.text == "♪ mus_ar_07_another_round");
+                NativeUI.SetMuteAudioInBackground(true);
+                EngineLoop.SetFocus(false);
+                EngineLoop.Step();
+                Assert.Equal(0f, MusicEngine.Source.volume);
+                EngineLoop.SetFocus(true);
+                EngineLoop.Step();
+                Assert.Equal(Expected(MusicLevels.DEFAULT_PERCENT), MusicEngine.Source.volume, 6);
 
-                // A chosen 100 stays once the migration has run; the lever's level reaches the source.
+                // A chosen 100 stays once the migration has run; the lever's level reaches the
+                // source on the broadcast identity only.
                 MusicEngine.Volume.Value = MusicLevels.LEGACY_DEFAULT_PERCENT;
                 MusicEngine.Initialize();
                 Assert.Equal(MusicLevels.LEGACY_DEFAULT_PERCENT, MusicEngine.Volume.Value);
-                Plugin.ConfigFileForLevers.Bind("Test", "BroadcastTestMusicScript", "").Value = "40";
+                var lever = Plugin.ConfigFileForLevers.Bind("Test", "BroadcastTestMusicScript", "");
+                lever.Value = "40";
                 EngineLoop.Step();
-                Assert.Equal(Expected(40), MusicEngine.Source.volume, 6);
-                Assert.Contains("[MUSIC] test script '40': menu vanilla, volume 40%, clip " + Track, Host.Log);
+                Assert.Equal(MusicLevels.LEGACY_DEFAULT_PERCENT, MusicEngine.Volume.Value);
+                Assert.DoesNotContain("[MUSIC] test script '40'", Host.Log);
+                BroadcastIdentity(true);
+                lever.Value = "41";
+                EngineLoop.Step();
+                Assert.Equal(Expected(41), MusicEngine.Source.volume, 6);
+                Assert.Contains("[MUSIC] test script '41': menu vanilla, volume 41%, clip " + Track, Host.Log);
             }
             finally
             {
+                BroadcastIdentity(false);
+                NativeUI.SetMusicCreditToast(false);
+                NativeUI.SetMuteAudioInBackground(false);
+                EngineLoop.SetFocus(true);
                 MusicEngine.Volume.Value = MusicLevels.DEFAULT_PERCENT;
                 InMatch(false);
             }
@@ -169,7 +201,7 @@ namespace CompetitiveRounds.Tests
                 map.Handler.NextArt();
                 EngineLoop.Step();
                 Assert.Equal("Art0", MapColorState.CurrentSku);
-                Assert.Equal("Art0", MapColorState.ToastText);
+                Assert.Contains(GUI.Drawn, d => d.text == "Art0");
                 Assert.Equal(2f, map.Bloom[0].intensity.value);
                 Assert.True(map.Bloom[0].active);
                 Assert.False(map.Ca[0].active);
@@ -207,11 +239,16 @@ namespace CompetitiveRounds.Tests
                 Assert.True(map.Light[0].enabled);
                 Assert.Contains("[MAPCOLOR] vanilla backdrop restored (spectator session end)", Host.Log);
 
+                BroadcastIdentity(true);
                 Plugin.ConfigFileForLevers.Bind("Test", "BroadcastTestNextArt", "").Value = "go";
                 EngineLoop.Step();
                 Assert.Contains("[MAPCOLOR] test lever: next art 'Art1' (#1)", Host.Log);
             }
-            finally { Defaults(map); }
+            finally
+            {
+                BroadcastIdentity(false);
+                Defaults(map);
+            }
         }
 
         [Fact]

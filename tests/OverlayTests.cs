@@ -70,6 +70,66 @@ namespace CompetitiveRounds.Tests
         }
 
         [Fact]
+        public void AKeyReboundInTheControlsSubTabOpensTheOverlay()
+        {
+            void Press(KeyCode key) => SettingsTests.Press(key);
+            World.Reset();
+            NativeUI.Close();
+            Press(KeyCode.F5);
+            try
+            {
+                // Controls is the last sub-tab; its first row is the overlay's action.
+                Input.HoldKey(KeyCode.LeftShift, true);
+                Press(KeyCode.Tab);
+                Input.HoldKey(KeyCode.LeftShift, false);
+                Assert.Contains("Controls", MenuTexts());
+                Assert.Equal("Key0", NativeUI.FocusedKey);
+                Press(KeyCode.Return);
+                Assert.Contains("Open the menu (besides F5): press a key", MenuTexts());
+                Press(KeyCode.K);
+                Assert.True(NativeUI.IsOpen);
+                Assert.Equal("K", Keybinds.Bound(0));
+                EngineLoop.Step();
+                Assert.Contains("Open the menu (besides F5): K", MenuTexts());
+                Assert.Contains("[KEYBIND] Action0 = K", Host.Log);
+
+                Press(KeyCode.F5);
+                Assert.False(NativeUI.IsOpen);
+                Press(KeyCode.K);
+                Assert.True(NativeUI.IsOpen);
+            }
+            finally
+            {
+                Plugin.ConfigFileForLevers.Bind("Keybinds", "Action0", "").Value = "";
+                NativeUI.Close();
+            }
+        }
+
+        // The map's name and a room's rules other than the defaults are top strips.
+        [Fact]
+        public void TheMapToastAndTheRoomsRulesAreDrawnAsTopStrips()
+        {
+            World.Reset();
+            EngineLoop.Run(10f); // earlier tests' toasts run out
+            try
+            {
+                RoomRules.LatchOnJoin(Photon.Pun.PhotonHost.EnterRoom("rules_strip", new ExitGames.Client.Photon.Hashtable { { RoomRules.Prop, "ff=0;sc=1" } }), "fighter");
+                MapColorState.ShowToast("Map A");
+                EngineLoop.Step();
+                Assert.Equal(0f, Assert.Single(GUI.Drawn, d => d.text == "Map A").rect.y);
+                Assert.Equal(28f + TopStripBand.Gap, Assert.Single(GUI.Drawn, d => d.text == "Friendly fire off, same cards").rect.y);
+                // Region ping: in a room, the region and the ping.
+                Assert.Contains(GUI.Drawn, d => d.text.EndsWith(" ms"));
+
+                EngineLoop.Run(3f);
+                Assert.DoesNotContain(GUI.Drawn, d => d.text == "Map A");
+                Assert.Equal(0f, Assert.Single(GUI.Drawn, d => d.text == "Friendly fire off, same cards").rect.y);
+            }
+            finally { World.Reset(); }
+            Assert.DoesNotContain(GUI.Drawn, d => d.text == "Friendly fire off, same cards");
+        }
+
+        [Fact]
         public void AnOpenMenuWithNoInputClosesAfterFiveMinutes()
         {
             World.Reset();

@@ -15,10 +15,13 @@ namespace CompetitiveRounds.Tests
         private static string Cfg => File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"));
 
         // The label a settings row shows now, null when the row is not on screen.
-        internal static string RowText(string key) =>
-            UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == "Row_" + key + "Text")?.text;
+        internal static string RowText(string key) => Text("Row_" + key + "Text");
 
-        private static void Press(KeyCode key)
+        // A text of the view by its object's name, null when it is not on screen.
+        private static string Text(string name) =>
+            UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == name)?.text;
+
+        internal static void Press(KeyCode key)
         {
             Input.PressKey(key);
             EngineLoop.Step();
@@ -77,6 +80,32 @@ namespace CompetitiveRounds.Tests
             finally
             {
                 AvatarDefaults.SetAuto(true);
+                NativeUI.Close();
+            }
+        }
+
+        [Fact]
+        public void ARowShowsItsRecommendedValueAndPinnedWhyItIsKeptOutOfTheReset()
+        {
+            World.Reset();
+            Plugin.SetChatOverlaySeconds(60f);
+            NativeUI.DevOpenTab(NativeUI.SettingsTab, -1f, "SChatTtl");
+            try
+            {
+                Assert.Equal("Chat in game: 60 S", RowText("SChatTtl"));
+                Assert.Equal("Recommended: 25 S", Text("Rec_SChatTtl"));
+                Assert.Null(Text("Rec_SNT"));
+                NativeUI.DevPressButton("reset");
+                EngineLoop.Step();
+                Assert.Null(Text("Rec_SChatTtl"));
+
+                NativeUI.DevOpenTab(NativeUI.SettingsTab, -1f, "SCT");
+                Press(KeyCode.P);
+                Assert.Contains("Not reset with this tab: consent is the player's own decision, never bulk-written", Text("Help_SCT"));
+            }
+            finally
+            {
+                Plugin.SetChatOverlaySeconds(25f);
                 NativeUI.Close();
             }
         }
