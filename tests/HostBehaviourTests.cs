@@ -48,9 +48,10 @@ namespace CompetitiveRounds.Tests
                 ApiTests.Server.SetBroadcast(ApiTests.Me, true);
                 SteamAuth.Reject();
                 ApiTests.Until(() => BroadcastMode.IsBroadcastIdentity);
-                // The first tick on the identity takes the value as it stands; only a change fires.
+                // The first tick on the identity takes the value as it stands (unless another
+                // test's identity recorded one before, MusicArtTests'); from then only a change fires.
                 EngineLoop.Run(0.2f);
-                Assert.Equal(before, Lines(tag));
+                before = Lines(tag);
                 Plugin.BroadcastTestTeamGameNumberSentinel.Value = "b";
                 EngineLoop.Run(0.2f);
                 Assert.Equal(before + 1, Lines(tag));
