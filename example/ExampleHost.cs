@@ -62,23 +62,32 @@ namespace CompetitiveRounds.Example
             new GameObject("PlayerAssigner").AddComponent<PlayerAssigner>();
         }
 
-        // A second player, signed in on the server stand-in and queued for ranked.
-        private static void SecondRankedQueuer(string steamId)
+        // Another player, signed in on the server stand-in and queued for the mode.
+        private static void OtherQueuer(string mode, string steamId)
         {
             var (_, session) = Server.Call("POST", "/api/v1/session", "{\"steam_id\":\"" + steamId + "\",\"ticket\":\"ab\"}", null);
             string token = System.Text.Json.Nodes.JsonNode.Parse(session)?["token"]?.ToString();
-            Server.Call("POST", "/api/v1/queue/ranked/join", "{\"steam_id\":\"" + steamId + "\"}", token);
+            Server.Call("POST", "/api/v1/queue/" + mode + "/join", "{\"steam_id\":\"" + steamId + "\"}", token);
         }
 
-        // Arguments after the seconds are keys (Unity's KeyCode names), pressed one a second from
-        // the first second on, as a player would press them. "queue" first makes it a queue run:
-        // consent given, the game's network side, and a second player queued for ranked.
+        // A player's click on the showing object of that name (a button of the mod's menu).
+        public static void Click(string name)
+        {
+            RectTransform rt = UnityEngine.Object.FindObjectsOfType<RectTransform>().FirstOrDefault(t => t.gameObject.name == name);
+            if (rt != null) Input.Click(rt.position + new Vector3(rt.sizeDelta.x / 2f, rt.sizeDelta.y / 2f, 0f));
+        }
+
+        // Arguments after the seconds are keys (Unity's KeyCode names) or the names of the menu's
+        // buttons to click, one a second from the first second on, as a player would press them.
+        // "queue" first makes it a queue run: consent given, the game's network side, and a second
+        // player queued for ranked; "team" the same with three others queued for 2v2.
         // "othermod" first gives consent and lists another BepInEx plugin beside the mod.
         public static int Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "competitiverounds-example", "BepInEx");
             float seconds = args.Length > 1 ? float.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture) : 5f;
-            bool queue = args.Length > 2 && args[2] == "queue";
+            bool team = args.Length > 2 && args[2] == "team";
+            bool queue = args.Length > 2 && args[2] == "queue" || team;
             bool otherMod = args.Length > 2 && args[2] == "othermod";
             int keys = queue || otherMod ? 3 : 2;
             Start(root, queue || otherMod);
@@ -89,13 +98,18 @@ namespace CompetitiveRounds.Example
             if (queue)
             {
                 GameNetwork(true);
-                SecondRankedQueuer("76561190000000002");
+                if (!team) OtherQueuer("ranked", "76561190000000002");
+                else foreach (string id in new[] { "76561190000000003", "76561190000000004", "76561190000000005" }) OtherQueuer("team", id);
             }
             int pressed = 0;
             for (float t = 0f; t < seconds && Application.isPlaying; t += 1f / 60f)
             {
                 if (args.Length > keys + pressed && t >= pressed + 1f)
-                    Input.PressKey(Enum.Parse<KeyCode>(args[keys + pressed++], true));
+                {
+                    string press = args[keys + pressed++];
+                    if (Enum.TryParse(press, true, out KeyCode key)) Input.PressKey(key);
+                    else Click(press);
+                }
                 EngineLoop.Step();
                 // The server stand-in answers over real sockets while the queue run's frames pass.
                 if (queue || otherMod) System.Threading.Thread.Sleep(2);

@@ -306,17 +306,34 @@ namespace CompetitiveRounds
         internal static bool IsFfaQueuePolling => Ffa.Polling;
 
         // Ranked is the player's standing entry in the 1v1 queue; it needs data consent.
-        internal static void ToggleRanked(string steamId, bool enabled)
+        internal static void ToggleRanked(string steamId, bool enabled) => Enter(Ranked, steamId, enabled);
+
+        // The team (2v2), one-against-two and FFA queues are joined as ranked is, under the same
+        // consent rule; each is left through its own leave call. True when the join went out.
+        internal static bool TeamJoinQueue(string steamId) => Enter(Team, steamId, true);
+        internal static bool OvtJoinQueue(string steamId) => Enter(Ovt, steamId, true);
+
+        // A new FFA queue releases the previous lobby's claim, so that lobby's readmission ends
+        // and the next lobby's leave is offered its seat again.
+        internal static bool FfaJoinQueue(string steamId)
+        {
+            if (!Enter(Ffa, steamId, true)) return false;
+            FfaReadmit.Abandon(null, all: true);
+            return true;
+        }
+
+        private static bool Enter(Queue q, string steamId, bool enabled)
         {
             if (enabled && !Plugin.DataConsentGranted)
             {
-                Plugin.Log.LogInfo("[QUEUE] ranked stays off: data consent is not granted");
+                Plugin.Log.LogInfo("[QUEUE] " + q.Mode + " stays off: data consent is not granted");
                 enabled = false;
             }
-            Ranked.Polling = enabled;
-            Ranked.NextPollAt = Time.realtimeSinceStartup + PollSeconds;
-            Plugin.Log.LogInfo("[QUEUE] ranked " + (enabled ? "on" : "off") + " for " + steamId);
-            PostDurable(Ranked.Path + (enabled ? "/join" : "/leave"), SteamBody(steamId, null));
+            q.Polling = enabled;
+            q.NextPollAt = Time.realtimeSinceStartup + PollSeconds;
+            Plugin.Log.LogInfo("[QUEUE] " + q.Mode + " " + (enabled ? "on" : "off") + " for " + steamId);
+            PostDurable(q.Path + (enabled ? "/join" : "/leave"), SteamBody(steamId, null));
+            return enabled;
         }
 
         internal static void UpdateQueuePoll(string steamId) => Poll(Ranked, steamId, false);
@@ -346,6 +363,8 @@ namespace CompetitiveRounds
             if (q == Ovt) { OvtQueueStatus = state; OvtSoloExtraPick = ExtractJsonBool(body, "extra_pick"); }
             if (q == Ffa) { FfaQueueStatus = state; FfaLobbyMaxPlayers = ExtractJsonInt(body, "max_players", FfaLobbyMaxPlayers); }
             if (q == Ffa) FfaPollReadmit(body, state);
+            // A team or 1v2 answer for a player whose seat is held offers that seat back.
+            if ((q == Team || q == Ovt) && TeamHoldReturn.OfferFromPoll(body)) return;
             if (state != "matched") return;
             string room = ExtractJsonString(body, "room");
             if (string.IsNullOrEmpty(room)) return;

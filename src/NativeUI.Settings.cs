@@ -80,6 +80,7 @@ namespace CompetitiveRounds
                     Step = d => SetDataConsent(!Plugin.DataConsent.Value)
                 } },
             { "SPortal", new Binding { Activate = ApiClient.OpenPortal } },
+            { "SEBtn", new Binding { Activate = LeaveEveryQueue } },
         };
 
         private static Func<string[]> Fixed(params string[] ids) => () => ids;

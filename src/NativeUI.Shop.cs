@@ -21,11 +21,7 @@ namespace CompetitiveRounds
         {
             foreach (Transform child in _root.transform) Object.Destroy(child.gameObject);
             _shopRows.Clear();
-            float left = (Screen.width - RowWidth) / 2f;
-            GameObject panel = UIFactory.CreatePanel("Panel", _root.transform, C_PANEL);
-            ((RectTransform)panel.transform).sizeDelta = new Vector2(RowWidth + 40f, Screen.height - 40f);
-            panel.transform.position = new Vector3(left - 20f, 20f, 0f);
-            UIFactory.CreateText("Title", panel.transform, I18n.Tr("Shop"), 26f, C_TEXT, 0, new Vector2(RowWidth, 40f));
+            GameObject panel = ViewPanel(I18n.Tr("Shop"));
             _shopBalance = UIFactory.CreateText("ShopBalance", panel.transform, "", 18f, C_GOLD, 0, new Vector2(RowWidth, RowHeight));
             _shopStatus = UIFactory.CreateText("ShopStatus", panel.transform, "", 16f, C_TEXT, 0, new Vector2(RowWidth, RowHeight), true);
 
@@ -34,12 +30,7 @@ namespace CompetitiveRounds
             UIFactory.AddVLG(_shopList, 4f, 0, 0, 0, 0, true, false);
             TitleLaddersUI.BuildShopEntries(_shopList.transform);
 
-            GameObject settings = UIFactory.CreateButton("Settings", _root.transform, I18n.Tr("Settings"), 16f, C_TEXT, C_ROW,
-                () => Open(SettingsTab), new Vector2(160f, RowHeight));
-            settings.transform.position = new Vector3(left, 40f, 0f);
-            GameObject close = UIFactory.CreateButton("Close", _root.transform, I18n.Tr("Close"), 16f, C_TEXT, C_ROW,
-                Close, new Vector2(160f, RowHeight));
-            close.transform.position = new Vector3(left + RowWidth - 160f, 40f, 0f);
+            BackButtons();
 
             string sid = MatchTracker.LocalSteamId;
             if (!string.IsNullOrEmpty(sid)) ApiClient.FetchShopItems(sid);

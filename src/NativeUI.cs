@@ -58,7 +58,7 @@ namespace CompetitiveRounds
 
         internal static void Open(int tab)
         {
-            if (tab != SettingsTab && tab != ShopTab)
+            if (tab != SettingsTab && tab != ShopTab && tab != QueueTab)
             {
                 Plugin.Log.LogInfo("[UI] tab " + tab + ": nothing to open in this build");
                 return;
@@ -75,6 +75,7 @@ namespace CompetitiveRounds
             IsOpen = true;
             _tab = tab;
             if (tab == ShopTab) { OpenShop(); return; }
+            if (tab == QueueTab) { OpenQueues(); return; }
             Rebuild();
             Plugin.Log.LogInfo("[UI] settings opened (" + SettingsModel.SubTabHomes[_subTab] + ")");
         }
@@ -157,6 +158,7 @@ namespace CompetitiveRounds
             if (key != SettingsModel.SettingsKey.None && _tab == SettingsTab)
                 SettingsModel.DispatchKey(key, _subTab, SettingsModel.SubTabHomes.Length,
                     SwitchSubTab, MoveFocus, StepFocused, Activate, TogglePin);
+            TickQueues();
             if (Dirty && IsOpen) Rebuild();
         }
 
@@ -265,16 +267,14 @@ namespace CompetitiveRounds
             Dirty = false;
             if (_root == null) return;
             if (_tab == ShopTab) { PaintShop(); return; }
+            if (_tab == QueueTab) { PaintQueues(); return; }
             foreach (Transform child in _root.transform) Object.Destroy(child.gameObject);
             ListRows();
             _focus = Mathf.Clamp(_focus, 0, System.Math.Max(0, _shown.Count - 1));
 
             float left = (Screen.width - RowWidth) / 2f;
             float top = Screen.height - 80f;
-            GameObject panel = UIFactory.CreatePanel("Panel", _root.transform, C_PANEL);
-            ((RectTransform)panel.transform).sizeDelta = new Vector2(RowWidth + 40f, Screen.height - 40f);
-            panel.transform.position = new Vector3(left - 20f, 20f, 0f);
-            UIFactory.CreateText("Title", panel.transform, I18n.Tr("Settings"), 26f, C_TEXT, 0, new Vector2(RowWidth, 40f));
+            ViewPanel(I18n.Tr("Settings"));
 
             float tabWidth = RowWidth / SettingsModel.SubTabHomes.Length;
             for (int i = 0; i < SettingsModel.SubTabHomes.Length; i++)
@@ -310,6 +310,9 @@ namespace CompetitiveRounds
             GameObject shop = UIFactory.CreateButton("Shop", _root.transform, I18n.Tr("Shop"), 16f, C_TEXT, C_ROW,
                 () => Open(ShopTab), new Vector2(160f, RowHeight));
             shop.transform.position = new Vector3(left + 240f, 40f, 0f);
+            GameObject queues = UIFactory.CreateButton("Queues", _root.transform, I18n.Tr("Queues"), 16f, C_TEXT, C_ROW,
+                () => Open(QueueTab), new Vector2(160f, RowHeight));
+            queues.transform.position = new Vector3(left + 420f, 40f, 0f);
             GameObject close = UIFactory.CreateButton("Close", _root.transform, I18n.Tr("Close"), 16f, C_TEXT, C_ROW,
                 Close, new Vector2(160f, RowHeight));
             close.transform.position = new Vector3(left + RowWidth - 160f, 40f, 0f);

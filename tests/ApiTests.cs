@@ -39,6 +39,10 @@ namespace CompetitiveRounds.Tests
             return ApiClient.ExtractJsonString(body, "token");
         }
 
+        // The player's status in a queue on the server ("queued", "matched", "idle", ...).
+        internal static string QueueStatus(string mode) =>
+            ApiClient.ExtractJsonString(Server.Call("GET", "/api/v1/queue/" + mode + "?steam_id=" + Me, null, SteamAuth.SessionToken).body, "status");
+
         // Toasts and chat lines run out, so the next test's screen is its own.
         internal static void Settle() => EngineLoop.Run(Plugin.ChatOverlaySeconds.Value + 1f);
 
@@ -63,7 +67,7 @@ namespace CompetitiveRounds.Tests
             try
             {
                 NativeUI.SetDataConsent(true);
-                Until(() => Server.Call("GET", "/api/v1/queue/ranked?steam_id=" + Me, null, SteamAuth.SessionToken).body.Contains("\"queued\""));
+                Until(() => QueueStatus("ranked") == "queued");
                 string token = Rival("76561190000000002");
                 Server.Call("POST", "/api/v1/queue/ranked/join", "{\"steam_id\":\"76561190000000002\"}", token);
                 Until(() => Plugin.PendingRankedRoom != null);

@@ -19,7 +19,7 @@ namespace CompetitiveRounds.Tests
         private static string Matched(string rival)
         {
             NativeUI.SetDataConsent(true);
-            ApiTests.Until(() => Server.Call("GET", "/api/v1/queue/ranked?steam_id=" + ApiTests.Me, null, SteamAuth.SessionToken).body.Contains("\"queued\""));
+            ApiTests.Until(() => ApiTests.QueueStatus("ranked") == "queued");
             Server.Call("POST", "/api/v1/queue/ranked/join", "{\"steam_id\":\"" + rival + "\"}", ApiTests.Rival(rival));
             ApiTests.Until(() => Plugin.PendingRankedRoom != null);
             return Plugin.PendingRankedRoom;

@@ -34,14 +34,14 @@ namespace CompetitiveRounds.Tests
             ApiTests.Settle();
         }
 
-        private static GameObject[] Shown(string pattern) =>
+        internal static GameObject[] Shown(string pattern) =>
             UnityEngine.Object.FindObjectsOfType<RectTransform>().Select(t => t.gameObject).Where(g => Regex.IsMatch(g.name, "^" + pattern + "$")).ToArray();
 
         private static string Text(string name) =>
             UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == name)?.text;
 
         // A click on a showing object, away from any button on it, as its click handler takes it.
-        private static void Click(string name)
+        internal static void Click(string name)
         {
             ClickHandler click = Shown(name).Single().GetComponent<ClickHandler>();
             Assert.True(click.enabled);

@@ -418,6 +418,12 @@ namespace CompetitiveRounds.ApiServer
                             .Select(k => (JsonNode)new JsonObject { ["steam_id"] = k.Key.Item2 }).ToArray());
                     }
                 }
+                // A queued team or 1v2 player whose seat is held is offered it back.
+                else if ((mode == "team" || mode == "ovt") && queue.Contains(sid) && Mine(sid, mode, DateTime.UtcNow) is JsonObject held)
+                {
+                    foreach (var kv in held) o[kv.Key] = kv.Value?.DeepClone();
+                    o["status"] = "readmissible";
+                }
                 else o["status"] = queue.Contains(sid) ? "queued" : "idle";
                 if (mode == "ffa" && Offer(sid) is JsonObject offer) foreach (var kv in offer) o[kv.Key] = kv.Value?.DeepClone();
                 return (200, o.ToJsonString());
@@ -648,12 +654,7 @@ namespace CompetitiveRounds.ApiServer
                 return (200, new JsonObject { ["status"] = "opened", ["hold_id"] = h.Id, ["seq"] = h.Seq, ["hold_s"] = HoldSeconds }.ToJsonString());
             }
             if (route == "hold/mine" && method == "GET")
-            {
-                HoldRec h = holds.LastOrDefault(x => x.Held == me && (x.State == "opened" || x.State == "claimed"));
-                if (h == null) return (200, "{\"readmissible\":false}");
-                return (200, new JsonObject { ["readmissible"] = true, ["hold_id"] = h.Id, ["mode"] = h.Mode, ["room_name"] = h.Room, ["room_region"] = Region,
-                    ["slot"] = h.Slot, ["team"] = h.Team, ["hold_s"] = Left(h, now), ["series_tally"] = Tally() }.ToJsonString());
-            }
+                return (200, (Mine(me, null, now) ?? new JsonObject { ["readmissible"] = false }).ToJsonString());
             if (route == "hold/by-room" && method == "GET")
             {
                 string room = args.TryGetValue("room", out string r) ? r : "", g = args.TryGetValue("game_id", out string gg) ? gg : "";
@@ -700,6 +701,15 @@ namespace CompetitiveRounds.ApiServer
                     return (200, "{\"status\":\"entered\"}");
             }
             return (404, Detail("Not found"));
+        }
+
+        // The player's seat held and not yet bound (of the queue's mode, when given), as a readmit offer.
+        private JsonObject Mine(string sid, string mode, DateTime now)
+        {
+            HoldRec h = holds.LastOrDefault(x => x.Held == sid && (x.State == "opened" || x.State == "claimed") && now < x.Deadline && (mode == null || x.Mode == mode));
+            if (h == null) return null;
+            return new JsonObject { ["readmissible"] = true, ["hold_id"] = h.Id, ["mode"] = h.Mode, ["room_name"] = h.Room, ["room_region"] = Region,
+                ["slot"] = h.Slot, ["team"] = h.Team, ["hold_s"] = Left(h, now), ["series_tally"] = Tally() };
         }
 
         private static void Close(HoldRec h, string reason, DateTime now)
