@@ -17,6 +17,9 @@ namespace CompetitiveRounds
             internal Func<string> Status;
             internal Func<string, bool> Join;
             internal Action<string> Leave;
+            // The row's text and button while the view shows.
+            internal object Text;
+            internal GameObject Button;
         }
 
         // Ranked is the player's standing toggle (RankedEnabled), so its Join and Leave set it too.
@@ -32,7 +35,6 @@ namespace CompetitiveRounds
                 Join = ApiClient.FfaJoinQueue, Leave = sid => ApiClient.FfaLeaveQueue(sid, "player_left") },
         };
 
-        private static GameObject _queueList;
         private static object _queueCounts;
         private static object _queueStatus;
         private static string _queueLine = "";
@@ -79,9 +81,21 @@ namespace CompetitiveRounds
             if (_queueCounts is Component counts) counts.transform.position = new Vector3(left, top, 0f);
             _queueStatus = UIFactory.CreateText("QueueStatus", _root.transform, "", 16f, C_TEXT, 0, new Vector2(RowWidth, RowHeight), true);
             if (_queueStatus is Component status) status.transform.position = new Vector3(left, top - RowHeight - 4f, 0f);
-            // The rows are placed as the settings rows are, so a click lands on its own button.
-            _queueList = new GameObject("QueueList", typeof(RectTransform));
-            _queueList.transform.SetParent(_root.transform, false);
+            // The rows are placed as the settings rows are, so a click lands on its own button; a
+            // paint changes their words and leaves them in place.
+            float y = top - 2f * (RowHeight + 4f) - 12f;
+            foreach (QueueRow q in QueueRows)
+            {
+                GameObject row = UIFactory.CreatePanel("Queue_" + q.Mode, _root.transform, C_ROW);
+                ((RectTransform)row.transform).sizeDelta = new Vector2(RowWidth, RowHeight);
+                row.transform.position = new Vector3(left, y, 0f);
+                q.Text = UIFactory.CreateText("Queue_" + q.Mode + "Text", row.transform, "", 18f, C_TEXT, 0, new Vector2(RowWidth - 140f, RowHeight));
+                QueueRow target = q;
+                q.Button = UIFactory.CreateButton("QueueJoin_" + q.Mode, _root.transform, "", 16f, C_TEXT, C_FOCUS,
+                    () => PressQueue(target), new Vector2(120f, RowHeight));
+                q.Button.transform.position = new Vector3(left + RowWidth - 120f, y, 0f);
+                y -= RowHeight + 4f;
+            }
             BackButtons();
             PaintQueues();
             Plugin.Log.LogInfo("[UI] queues opened");
@@ -110,31 +124,23 @@ namespace CompetitiveRounds
         private static void PaintQueues()
         {
             _queuePainted = QueueSignature();
-            foreach (Transform child in _queueList.transform) UnityEngine.Object.Destroy(child.gameObject);
-            float left = (Screen.width - RowWidth) / 2f;
-            float y = Screen.height - 80f - 2f * (RowHeight + 4f) - 12f;
             foreach (QueueRow q in QueueRows)
             {
-                GameObject row = UIFactory.CreatePanel("Queue_" + q.Mode, _queueList.transform, C_ROW);
-                ((RectTransform)row.transform).sizeDelta = new Vector2(RowWidth, RowHeight);
-                row.transform.position = new Vector3(left, y, 0f);
-                UIFactory.CreateText("Queue_" + q.Mode + "Text", row.transform, I18n.Tr(q.Label) + "   " + QueueState(q), 18f, C_TEXT, 0,
-                    new Vector2(RowWidth - 140f, RowHeight));
                 bool leave = q.Polling();
-                QueueRow target = q;
-                GameObject button = UIFactory.CreateButton((leave ? "QueueLeave_" : "QueueJoin_") + q.Mode, _queueList.transform,
-                    I18n.Tr(leave ? "Leave" : "Join"), 16f, C_TEXT, C_FOCUS, () => PressQueue(target, leave), new Vector2(120f, RowHeight));
-                button.transform.position = new Vector3(left + RowWidth - 120f, y, 0f);
-                y -= RowHeight + 4f;
+                UIFactory.SetTextRaw(q.Text, I18n.Tr(q.Label) + "   " + QueueState(q));
+                q.Button.name = (leave ? "QueueLeave_" : "QueueJoin_") + q.Mode;
+                UIFactory.SetTextRaw(UIFactory.GetButtonText(q.Button), I18n.Tr(leave ? "Leave" : "Join"));
             }
             UIFactory.SetTextRaw(_queueCounts, I18n.TrF("Queued now: ranked {0}, 2v2 {1}", ApiClient.QueueCount, ApiClient.TeamQueueCount));
             UIFactory.SetTextRaw(_queueStatus, _queueLine);
         }
 
-        private static void PressQueue(QueueRow q, bool leave)
+        // A row's button leaves the queue it polls, else joins it.
+        private static void PressQueue(QueueRow q)
         {
             string sid = MatchTracker.LocalSteamId;
             if (string.IsNullOrEmpty(sid)) return;
+            bool leave = q.Polling();
             if (leave) q.Leave(sid);
             else if (!q.Join(sid)) _queueLine = I18n.Tr("Joining a queue needs data consent (Settings: Data consent)");
             else _queueLine = "";

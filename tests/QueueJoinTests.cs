@@ -62,6 +62,84 @@ namespace CompetitiveRounds.Tests
             finally { CleanUp(); }
         }
 
+        // The queue view as a player uses it: the settings' Queues button, then a row's button.
+        private static void QueueView(string button)
+        {
+            if (!NativeUI.IsOpen) NativeUI.Open(NativeUI.SettingsTab);
+            EngineLoop.Step();
+            ExampleHost.Click("Queues");
+            EngineLoop.Step();
+            ExampleHost.Click(button);
+            EngineLoop.Step();
+        }
+
+        // Three others queued for 2v2; the player's Join in the view makes the fourth, and the
+        // match lands it seated in the team room of the series the server numbered.
+        [Fact]
+        public void A2v2JoinThroughTheQueueViewEndsSeatedInTheTeamRoom()
+        {
+            ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
+            int mark = Host.Log.Length;
+            try
+            {
+                foreach (string id in new[] { "76561190000000051", "76561190000000052", "76561190000000053" })
+                    Server.Call("POST", "/api/v1/queue/team/join", "{\"steam_id\":\"" + id + "\"}", ApiTests.Rival(id));
+                NativeUI.SetDataConsent(true);
+                QueueView("QueueJoin_team");
+                ApiTests.Until(() => PlayerAssigner.instance.hasCreatedLocalPlayer);
+                string series = ApiClient.ActiveTeamSeriesId;
+                Assert.StartsWith("team_", PhotonNetwork.CurrentRoom.Name);
+                Assert.Contains("[QUEUE] team matched: room " + PhotonNetwork.CurrentRoom.Name, Host.Log.Substring(mark));
+                ApiTests.Until(() => Server.Posts("/api/v1/team-series/" + series + "/spawn-confirm").Exists(p => p.Body.Contains(ApiTests.Me)));
+                Assert.Equal("idle", ApiTests.QueueStatus("team"));
+            }
+            finally
+            {
+                NativeUI.Close();
+                Plugin.ClearPending2v2Slot();
+                DcReportTests.Done();
+                CleanUp();
+            }
+        }
+
+        // Without data consent a Join stays out of the queue and the view says why; with it, a
+        // row's Leave takes the player out of that queue, and the settings row "Leave every
+        // queue" out of the others.
+        [Fact]
+        public void TheViewJoinsNoQueueWithoutConsentAndItsLeavesTakeThePlayerOut()
+        {
+            ApiTests.SignedIn();
+            try
+            {
+                QueueView("QueueJoin_ovt");
+                Assert.False(ApiClient.IsOvtQueuePolling);
+                Assert.Equal("idle", ApiTests.QueueStatus("ovt"));
+                ApiTests.Until(() => TitleLadderTests.Text("QueueStatus") == "Joining a queue needs data consent (Settings: Data consent)");
+
+                NativeUI.SetDataConsent(true);
+                ExampleHost.Click("QueueJoin_ovt");
+                EngineLoop.Step();
+                ExampleHost.Click("QueueJoin_ffa");
+                ApiTests.Until(() => ApiTests.QueueStatus("ovt") == "queued" && ApiTests.QueueStatus("ffa") == "queued");
+                ApiTests.Until(() => TitleLadderTests.Text("Queue_ffaText") == "FFA   queued");
+                ExampleHost.Click("QueueLeave_ffa");
+                ApiTests.Until(() => ApiTests.QueueStatus("ffa") == "idle");
+                Assert.False(ApiClient.IsFfaQueuePolling);
+                Assert.True(ApiClient.IsOvtQueuePolling);
+
+                NativeUI.DevOpenTab(NativeUI.SettingsTab, -1f, "SEBtn");
+                NativeUI.DevPressButton("SEBtn");
+                ApiTests.Until(() => ApiTests.QueueStatus("ovt") == "idle" && ApiTests.QueueStatus("ranked") == "idle");
+                Assert.False(ApiClient.IsOvtQueuePolling || ApiClient.IsQueuePolling || ApiClient.IsTeamQueuePolling);
+            }
+            finally
+            {
+                NativeUI.Close();
+                CleanUp();
+            }
+        }
+
         // The room rules as a join latches them: no stamp plays the defaults, a stamp is latched,
         // an unreadable stamp or one other than the rules asked for is a mismatch; the lever only
         // chooses outside a room. A queue join that meets a mismatch leaves and drops the room.

@@ -37,7 +37,7 @@ namespace CompetitiveRounds.Tests
         internal static GameObject[] Shown(string pattern) =>
             UnityEngine.Object.FindObjectsOfType<RectTransform>().Select(t => t.gameObject).Where(g => Regex.IsMatch(g.name, "^" + pattern + "$")).ToArray();
 
-        private static string Text(string name) =>
+        internal static string Text(string name) =>
             UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().FirstOrDefault(t => t.gameObject.name == name)?.text;
 
         // A click on a showing object, away from any button on it, as its click handler takes it.
