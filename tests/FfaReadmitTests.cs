@@ -48,11 +48,11 @@ namespace CompetitiveRounds.Tests
             Assert.Equal(200, Server.Call("POST", "/api/v1/ffa/lobby/" + lobby + "/presence", census, rivalToken).status);
         }
 
-        // The bar's "Yes", clicked where it is drawn (GUI y runs down from the top).
-        private static void ClickYes()
+        // A button of a bar ("Yes"), clicked where it is drawn (GUI y runs down from the top).
+        internal static void ClickDrawn(string text)
         {
             EngineLoop.Step();
-            GUI.Drawing yes = Assert.Single(GUI.Drawn, d => d.text == "Yes");
+            GUI.Drawing yes = Assert.Single(GUI.Drawn, d => d.text == text);
             Input.Click(new Vector3(yes.rect.x + yes.rect.width / 2f, Screen.height - (yes.rect.y + yes.rect.height / 2f), 0f));
             EngineLoop.Step();
         }
@@ -83,7 +83,7 @@ namespace CompetitiveRounds.Tests
                 ApiTests.Until(() => FfaReadmit.BarVisible);
                 Assert.Equal(lobby, FfaReadmit.State.Lobby);
                 Assert.Contains(GUI.Drawn, d => d.text == "Your FFA match is still running. Rejoin? 30s");
-                ClickYes();
+                ClickDrawn("Yes");
                 ApiTests.Until(() => Plugin.PendingRankedRoom == room);
                 Assert.Equal(RdtValue(1, FfaReadmit.State.Token), FfaAssembly.StagedPrejoin[RdtProp]);
                 JoinPendingRoom(4);
@@ -107,7 +107,7 @@ namespace CompetitiveRounds.Tests
                 ApiTests.Until(() => FfaReadmit.BarVisible);
                 Assert.Equal(2, FfaReadmit.State.N);
                 Thread.Sleep(1100);
-                ClickYes();
+                ClickDrawn("Yes");
                 ApiTests.Until(() => FfaReadmit.State.State == RdmState.Refused);
                 EngineLoop.Step();
                 Assert.Equal("hold_lapsed", FfaReadmit.State.LastReason);

@@ -63,7 +63,7 @@ namespace CompetitiveRounds.Tests
         }
 
         // The queue view as a player uses it: the settings' Queues button, then a row's button.
-        private static void QueueView(string button)
+        internal static void QueueView(string button)
         {
             if (!NativeUI.IsOpen) NativeUI.Open(NativeUI.SettingsTab);
             EngineLoop.Step();

@@ -1,3 +1,4 @@
+using CompetitiveRounds.Example;
 using Photon.Pun;
 using Xunit;
 
@@ -52,6 +53,81 @@ namespace CompetitiveRounds.Tests
             string bind = TeamHoldNet.BindBody(Leaver, 5, "eu");
             ApiTests.Until(() => ApiTests.Server.Call("POST", TeamHoldNet.PathBind(r.HoldId), bind, r.Session).status == 200, 20000);
             return r;
+        }
+
+        // The survivors' part of a held seat, as their clients would set it on the server and in
+        // the room: a started game in a team room of three, this player's slot 3 held by the
+        // master's open, their beat's boundary and the snapshot of one point since, which both
+        // other survivors publish the digest of. Returns the hold's id.
+        private static string HeldForMe(string room, string mate, string key)
+        {
+            TeamHoldNet.TryParseGameStart(200, ApiTests.Server.Call("POST", "/api/v1/match/game/start", TeamHoldNet.GameStartBody(Mate, "team", "", room, ""), mate).body, out string g);
+            ApiTests.Server.Call("POST", "/api/v1/match/hold/beat", TeamHoldNet.BeatBody(Mate, "team", "", room, 1, null, TeamHoldRules.BoundaryDigest(0, 0, 0, 0, null)), mate);
+            string canonical = TeamHoldNet.HoldOpenCanonical("team", room, g, ApiTests.Me, 3, 1, Mate);
+            string sig;
+            using (var mac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(key)))
+                sig = System.Convert.ToHexString(mac.ComputeHash(System.Text.Encoding.UTF8.GetBytes(canonical))).ToLowerInvariant();
+            TeamHoldNet.TryParseOpen(200, ApiTests.Server.Call("POST", "/api/v1/match/hold/open",
+                TeamHoldNet.OpenBody("r1", "team", room, g, ApiTests.Me, 3, 1, Mate, 0, 1, sig), mate).body, out var open);
+            var snap = new TeamHoldRules.Snapshot { HoldId = open.HoldId, G = g, P1 = 1 };
+            snap.Slots.Add(new TeamHoldRules.SlotState { Slot = 3 });
+            string digest = TeamHoldRules.SnapshotDigest(snap);
+            PhotonHost.AddRemotePlayer(room, 1, "Mate", DcReportTests.Seat(2, Mate));
+            foreach (var (actor, slot, id) in new[] { (2, 0, Foe), (3, 1, "76561190000000045") })
+            {
+                var seat = DcReportTests.Seat(slot, id);
+                seat[TeamHoldReturn.KEY_TBD] = digest;
+                PhotonHost.AddRemotePlayer(room, actor, "Foe", seat);
+            }
+            PhotonHost.Rooms[room].CustomProperties["cr_tsn"] = snap.Format();
+            return open.HoldId;
+        }
+
+        // The leaver's own side: back in the menu, its client joins the 2v2 queue through the
+        // view; the team poll offers the held seat, and Rejoin claims it, joins the room, is
+        // bound once a survivor's beat sees it and reports itself entered.
+        [Fact]
+        public void TheLeaversOwnClientIsOfferedItsHeldSeatByTheTeamPollAndIsBackInIt()
+        {
+            ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
+            string room = "team_held_" + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            var (_, session) = ApiTests.Server.Call("POST", "/api/v1/session", "{\"steam_id\":\"" + Mate + "\",\"ticket\":\"ab\"}", null);
+            string mate = ApiClient.ExtractJsonString(session, "token");
+            int mark = Host.Log.Length;
+            try
+            {
+                string holdId = HeldForMe(room, mate, ApiClient.ExtractJsonString(session, "evidence_key"));
+                NativeUI.SetDataConsent(true);
+                QueueJoinTests.QueueView("QueueJoin_team");
+                ApiTests.Until(() => TeamHoldReturn.Offer != null);
+                Assert.Equal(holdId, TeamHoldReturn.Offer.HoldId);
+                NativeUI.Close();
+                FfaReadmitTests.ClickDrawn("Rejoin");
+
+                // In the room, the game builds this player's fighter in its seat and a survivor's
+                // beat sees it.
+                ApiTests.Until(() => PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.Name == room && PlayerAssigner.instance.hasCreatedLocalPlayer);
+                var me = World.Fighter(World.Local, 9001, team: 1);
+                me.m_playerID = 3;
+                var seen = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<int, string>> { new(World.Local.ActorNumber, ApiTests.Me) };
+                ApiTests.Server.Call("POST", "/api/v1/match/hold/beat", TeamHoldNet.BeatBody(Mate, "team", "", room, 1, seen, TeamHoldRules.BoundaryDigest(0, 0, 0, 0, null)), mate);
+
+                ApiTests.Until(() => TeamHoldReturn.Message == "You are back in the match", 20000);
+                string log = Host.Log.Substring(mark);
+                Assert.Contains("[HOLD] claimed slot=3", log);
+                Assert.Contains("[HOLD] entered slot=3", log);
+                Assert.True(TeamHoldNet.TryParseState(200, ApiTests.Server.Call("GET", TeamHoldNet.PathState(holdId, Mate), null, mate).body, out var state));
+                Assert.Equal('e', state.State);
+            }
+            finally
+            {
+                Plugin.ClearPending2v2Slot();
+                DcReportTests.Done();
+                NativeUI.SetDataConsent(false);
+                ExampleHost.GameNetwork(false);
+                World.Reset();
+            }
         }
 
         private static string DcReports(string series) => "/api/v1/team-series/" + series + "/dc-report";
