@@ -88,6 +88,7 @@ namespace CompetitiveRounds
                     Step = d => SetDataConsent(!Plugin.DataConsent.Value)
                 } },
             { "SPortal", new Binding { Activate = ApiClient.OpenPortal } },
+            { "SEBtn", new Binding { Activate = LeaveEveryQueue } },
             { "Key0", KeyBinding(0) },
             { "Key13", KeyBinding(Keybinds.ReadyAction) },
         };

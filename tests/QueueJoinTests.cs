@@ -19,7 +19,7 @@ namespace CompetitiveRounds.Tests
         private static string Matched(string rival)
         {
             NativeUI.SetDataConsent(true);
-            ApiTests.Until(() => Server.Call("GET", "/api/v1/queue/ranked?steam_id=" + ApiTests.Me, null, SteamAuth.SessionToken).body.Contains("\"queued\""));
+            ApiTests.Until(() => ApiTests.QueueStatus("ranked") == "queued");
             Server.Call("POST", "/api/v1/queue/ranked/join", "{\"steam_id\":\"" + rival + "\"}", ApiTests.Rival(rival));
             ApiTests.Until(() => Plugin.PendingRankedRoom != null);
             return Plugin.PendingRankedRoom;
@@ -60,6 +60,84 @@ namespace CompetitiveRounds.Tests
                 ApiTests.Until(() => Server.Posts("/api/v1/queue/ranked/leave").Exists(p => p.Body.Contains(ApiTests.Me) && p.Body.Contains("\"joined\"")));
             }
             finally { CleanUp(); }
+        }
+
+        // The queue view as a player uses it: the settings' Queues button, then a row's button.
+        internal static void QueueView(string button)
+        {
+            if (!NativeUI.IsOpen) NativeUI.Open(NativeUI.SettingsTab);
+            EngineLoop.Step();
+            ExampleHost.Click("Queues");
+            EngineLoop.Step();
+            ExampleHost.Click(button);
+            EngineLoop.Step();
+        }
+
+        // Three others queued for 2v2; the player's Join in the view makes the fourth, and the
+        // match lands it seated in the team room of the series the server numbered.
+        [Fact]
+        public void A2v2JoinThroughTheQueueViewEndsSeatedInTheTeamRoom()
+        {
+            ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
+            int mark = Host.Log.Length;
+            try
+            {
+                foreach (string id in new[] { "76561190000000051", "76561190000000052", "76561190000000053" })
+                    Server.Call("POST", "/api/v1/queue/team/join", "{\"steam_id\":\"" + id + "\"}", ApiTests.Rival(id));
+                NativeUI.SetDataConsent(true);
+                QueueView("QueueJoin_team");
+                ApiTests.Until(() => PlayerAssigner.instance.hasCreatedLocalPlayer);
+                string series = ApiClient.ActiveTeamSeriesId;
+                Assert.StartsWith("team_", PhotonNetwork.CurrentRoom.Name);
+                Assert.Contains("[QUEUE] team matched: room " + PhotonNetwork.CurrentRoom.Name, Host.Log.Substring(mark));
+                ApiTests.Until(() => Server.Posts("/api/v1/team-series/" + series + "/spawn-confirm").Exists(p => p.Body.Contains(ApiTests.Me)));
+                Assert.Equal("idle", ApiTests.QueueStatus("team"));
+            }
+            finally
+            {
+                NativeUI.Close();
+                Plugin.ClearPending2v2Slot();
+                DcReportTests.Done();
+                CleanUp();
+            }
+        }
+
+        // Without data consent a Join stays out of the queue and the view says why; with it, a
+        // row's Leave takes the player out of that queue, and the settings row "Leave every
+        // queue" out of the others.
+        [Fact]
+        public void TheViewJoinsNoQueueWithoutConsentAndItsLeavesTakeThePlayerOut()
+        {
+            ApiTests.SignedIn();
+            try
+            {
+                QueueView("QueueJoin_ovt");
+                Assert.False(ApiClient.IsOvtQueuePolling);
+                Assert.Equal("idle", ApiTests.QueueStatus("ovt"));
+                ApiTests.Until(() => TitleLadderTests.Text("QueueStatus") == "Joining a queue needs data consent (Settings: Data consent)");
+
+                NativeUI.SetDataConsent(true);
+                ExampleHost.Click("QueueJoin_ovt");
+                EngineLoop.Step();
+                ExampleHost.Click("QueueJoin_ffa");
+                ApiTests.Until(() => ApiTests.QueueStatus("ovt") == "queued" && ApiTests.QueueStatus("ffa") == "queued");
+                ApiTests.Until(() => TitleLadderTests.Text("Queue_ffaText") == "FFA   queued");
+                ExampleHost.Click("QueueLeave_ffa");
+                ApiTests.Until(() => ApiTests.QueueStatus("ffa") == "idle");
+                Assert.False(ApiClient.IsFfaQueuePolling);
+                Assert.True(ApiClient.IsOvtQueuePolling);
+
+                NativeUI.DevOpenTab(NativeUI.SettingsTab, -1f, "SEBtn");
+                NativeUI.DevPressButton("SEBtn");
+                ApiTests.Until(() => ApiTests.QueueStatus("ovt") == "idle" && ApiTests.QueueStatus("ranked") == "idle");
+                Assert.False(ApiClient.IsOvtQueuePolling || ApiClient.IsQueuePolling || ApiClient.IsTeamQueuePolling);
+            }
+            finally
+            {
+                NativeUI.Close();
+                CleanUp();
+            }
         }
 
         // The room rules as a join latches them: no stamp plays the defaults, a stamp is latched,
