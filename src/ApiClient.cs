@@ -717,6 +717,7 @@ namespace CompetitiveRounds
                     });
                 CachedShopItems = items;
                 ShopBalance = ExtractJsonInt(body, "balance", 0);
+                CustomCosmetics.SetOwned(items.FindAll(i => i.owned && i.item_id >= CustomCosmetics.FirstId).ConvertAll(i => i.item_id));
                 Plugin.Log.LogInfo("[SHOP] " + items.Count + " items, balance " + ShopBalance);
                 NativeUI.MarkDirty();
             });

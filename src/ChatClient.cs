@@ -32,6 +32,33 @@ namespace CompetitiveRounds
             Plugin.Instance.StartCoroutine(Listen(++_generation));
         }
 
+        // A typed line to the channel; a line that can't go, or that the server refuses, says
+        // why in a notification.
+        internal static void Send(string text)
+        {
+            if (!Plugin.DataConsentGranted) { Refused(I18n.Tr("Chat needs data consent")); return; }
+            Post("\"text\":\"" + ApiClient.JsonEscapeFull(text) + "\"", Refused);
+        }
+
+        private static void Refused(string why) => CompetitiveUI.ShowNotification(I18n.TrF("Chat: {0}", why), Color.white, 5f);
+
+        // A line to the relay, named and in the player's language: a typed text or a quick-chat
+        // id as its first member; refused hears a refusal in the player's words.
+        internal static void Post(string member, Action<string> refused)
+        {
+            string body = "{" + member + ",\"name\":\"" + ApiClient.JsonEscapeFull(MatchTracker.LocalDisplayName)
+                + "\",\"locale\":\"" + ApiClient.JsonEscapeFull(I18n.Locale) + "\"}";
+            ApiClient.Post("/api/v1/chat", body, (status, resp) => { if (status != 200) refused(RefusalWords(resp)); });
+        }
+
+        // A refusal ServerTextRules knows in the player's language; one it does not know keeps
+        // the server's own sentence (its detail), not the raw answer.
+        internal static string RefusalWords(string resp)
+        {
+            string detail = ServerTextRules.Read(resp)?.Detail;
+            return ServerTextRules.TrRefusal(resp) ?? (string.IsNullOrEmpty(detail) ? resp : I18n.Tr(detail));
+        }
+
         // The language decides the channel: a change starts over on the new one.
         internal static void ResubscribeAndRefresh()
         {

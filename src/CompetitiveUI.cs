@@ -28,6 +28,34 @@ namespace CompetitiveRounds
 
         internal static bool IsChatInputOpen { get; private set; }
 
+        // The chat input: in a room, Enter opens it, the typed characters (Input.inputString)
+        // make the line, Enter sends it through the chat relay and Esc closes it.
+        internal const KeyCode ChatKey = KeyCode.Return;
+        internal static string ChatInputLine { get; private set; } = "";
+
+        private static void ChatInputTick()
+        {
+            bool inRoom = Photon.Pun.PhotonNetwork.InRoom;
+            if (!IsChatInputOpen)
+            {
+                // The opening frame's own Enter is not read as the line's end.
+                if (inRoom && !NativeUI.IsOpen && Input.GetKeyDown(ChatKey)) { IsChatInputOpen = true; ChatInputLine = ""; }
+                return;
+            }
+            if (!inRoom || Input.GetKeyDown(KeyCode.Escape)) { IsChatInputOpen = false; return; }
+            foreach (char c in Input.inputString)
+            {
+                if (c == '\b') ChatInputLine = ChatInputLine.Substring(0, System.Math.Max(0, ChatInputLine.Length - 1));
+                else if (c != '\n' && c != '\r') ChatInputLine += c;
+                else
+                {
+                    IsChatInputOpen = false;
+                    if (ChatInputLine.Trim().Length > 0) ChatClient.Send(ChatInputLine);
+                    return;
+                }
+            }
+        }
+
         // The quick-chat wheel's page (-1: closed) and whether the dance wheel is open.
         internal static int QuickChatWheelPage { get; private set; } = -1;
         internal static bool DanceWheelOpen { get; private set; }
@@ -141,6 +169,7 @@ namespace CompetitiveRounds
             float now = Time.unscaledTime;
             _toasts.RemoveAll(t => t.Until <= now);
             _chatLines.RemoveAll(t => t.Until <= now);
+            ChatInputTick();
             NativeUI.Tick();
         }
 
@@ -167,8 +196,9 @@ namespace CompetitiveRounds
                 GUI.color = Color.white;
                 for (int i = 0; i < _chatLines.Count; i++)
                     GUI.Label(new Rect(8f, Screen.height - 60f - 24f * (_chatLines.Count - i), 600f, 24f), _chatLines[i].Text, _style);
-                if (QuickChatWheelPage >= 0)
-                    GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f - 14f, 300f, 28f), I18n.Tr(QuickChatWheelPage == 0 ? "QUICK CHAT" : "QUICK CHAT — MORE"), _style);
+                if (IsChatInputOpen)
+                    GUI.Label(new Rect(8f, Screen.height - 56f, 600f, 24f), I18n.Tr("Say:") + " " + ChatInputLine + "_", _style);
+                if (QuickChatWheelPage >= 0) DrawQuickChatWheel();
                 if (DanceWheelOpen)
                     GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f + 20f, 300f, 28f), I18n.Tr("DANCES"), _style);
                 try { FfaReadmit.DrawBar(); } catch { }
@@ -179,10 +209,31 @@ namespace CompetitiveRounds
             }
         }
 
-        // Test levers: hold a wheel open as its key would, and let it go.
+        private static string WheelPageName => QuickChatWheelPage == 0 ? "main" : "more";
+
+        // The wheel's title, its page's phrases as buttons (a click sends one) and why the last
+        // one did not go.
+        private static void DrawQuickChatWheel()
+        {
+            float x = Screen.width / 2f - 150f, y = Screen.height / 2f - 14f;
+            GUI.Label(new Rect(x, y, 300f, 28f), I18n.Tr(QuickChatWheelPage == 0 ? "QUICK CHAT" : "QUICK CHAT — MORE"), _style);
+            if (QuickChat.Phrases.TryGetValue(WheelPageName, out var phrases))
+                foreach (KeyValuePair<int, string> p in phrases)
+                {
+                    y += 32f;
+                    if (GUI.Button(new Rect(x, y, 300f, 28f), p.Value, _style))
+                        Plugin.Log.LogInfo("[QUICKCHAT] picked " + p.Key + " (" + p.Value + "): " + (QuickChat.Send(p.Key) ? "sent" : QuickChat.LastRefusal));
+                }
+            if (QuickChat.LastRefusal.Length > 0)
+                GUI.Label(new Rect(x - 100f, y + 32f, 500f, 28f), QuickChat.LastRefusal, _style);
+        }
+
+        // Test levers: hold a wheel open as its key would, and let it go; an opened page asks
+        // the server for its phrases.
         internal static void DevForceQuickChatWheel(int page)
         {
             QuickChatWheelPage = page;
+            QuickChat.FetchPage(WheelPageName);
             Plugin.Log.LogInfo("[QUICKCHAT] wheel forced open, page " + page);
         }
 

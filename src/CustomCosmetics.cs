@@ -66,6 +66,14 @@ namespace CompetitiveRounds
             return def != null;
         }
 
+        // What the shop says the player owns (its items from FirstId up).
+        internal static void SetOwned(List<int> ids)
+        {
+            _owned.Clear();
+            _owned.UnionWith(ids);
+            Plugin.Log.LogInfo("[COSMETIC] " + _owned.Count + " custom item(s) owned");
+        }
+
         internal static List<Def> OwnedItemsFor(CharacterItemType type)
         {
             Initialize();

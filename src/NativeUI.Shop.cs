@@ -66,6 +66,9 @@ namespace CompetitiveRounds
                     UIFactory.AddLE(row, -1, -1, -1, RowHeight, -1, 0);
                     UIFactory.CreateText("Item_" + item.sku + "Text", row.transform,
                         item.name + "   " + (item.owned ? I18n.Tr("Owned") : item.price + "g"), 18f, C_TEXT, 0, new Vector2(RowWidth, RowHeight));
+                    string sku = item.sku;
+                    if (!item.owned)
+                        UIFactory.CreateButton("Buy_" + sku, row.transform, I18n.Tr("Buy"), 14f, C_TEXT, C_FOCUS, () => BuyItem(sku), new Vector2(100f, 28f));
                     row.transform.SetSiblingIndex(sibling++);
                     _shopRows.Add(row);
                 }
@@ -73,6 +76,15 @@ namespace CompetitiveRounds
             TitleLaddersUI.PaintShopEntries(true, sibling, items != null ? ApiClient.ShopBalance : (int?)null);
             UIFactory.SetTextRaw(_shopBalance, items != null ? I18n.TrF("Gold: {0}", ApiClient.ShopBalance) : I18n.Tr("Loading..."));
             UIFactory.SetTextRaw(_shopStatus, ShopStatus);
+        }
+
+        // An ordinary row's buy: the server refuses it unpaid (the refusal goes to the shop's
+        // line); a bought item shows owned once the shop answers again.
+        private static void BuyItem(string sku)
+        {
+            string sid = MatchTracker.LocalSteamId;
+            if (string.IsNullOrEmpty(sid)) return;
+            ApiClient.PurchaseItem(sid, sku, (ok, resp) => { if (ok) SetShopStatus(I18n.Tr("<color=#88FF88>Purchased!</color>")); });
         }
 
         // Test lever for the shop's category; this shop lists every item on one page.

@@ -49,8 +49,14 @@ namespace CompetitiveRounds
         // knows.
         internal static string TrShopRefusal(string resp) => ServerTextRules.TrRefusal(resp);
 
+        // A line from a player this player blocked (ApiClient.BlockedPlayers) is not shown.
         internal static void OnChatMessage(ChatClient.Message m)
         {
+            if (ApiClient.BlockedPlayers.Contains(m.SteamId))
+            {
+                Plugin.Log.LogInfo("[CHAT] a line from blocked player " + m.SteamId + " is not shown");
+                return;
+            }
             string line = (string.IsNullOrEmpty(m.Name) ? m.SteamId : m.Name) + ": " + m.Text;
             Plugin.Log.LogInfo("[CHAT] " + line);
             CompetitiveUI.ShowChatLine(line);

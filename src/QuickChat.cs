@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace CompetitiveRounds
@@ -17,15 +19,29 @@ namespace CompetitiveRounds
             if (Time.realtimeSinceStartup < _nextAt) { LastRefusal = I18n.Tr("Wait a moment before the next quick chat"); return false; }
             _nextAt = Time.realtimeSinceStartup + CooldownSeconds;
             LastRefusal = "";
-            string body = "{\"quick_id\":" + id + ",\"name\":\"" + ApiClient.JsonEscapeFull(MatchTracker.LocalDisplayName)
-                + "\",\"locale\":\"" + ApiClient.JsonEscapeFull(I18n.Locale) + "\"}";
-            ApiClient.Post("/api/v1/chat", body, (status, resp) =>
+            ChatClient.Post("\"quick_id\":" + id, refusal =>
             {
-                if (status == 200) return;
-                LastRefusal = ServerTextRules.TrRefusal(resp) ?? resp;
+                LastRefusal = refusal;
                 Plugin.Log.LogInfo("[QUICKCHAT] refused: " + LastRefusal);
             });
             return true;
+        }
+
+        // The wheel's pages ("main", "more"): each page's phrases (id, text) as the server last
+        // gave them; a page is asked for when the wheel opens on it.
+        internal static readonly Dictionary<string, List<KeyValuePair<int, string>>> Phrases = new Dictionary<string, List<KeyValuePair<int, string>>>();
+
+        internal static void FetchPage(string page)
+        {
+            ApiClient.Get("/api/v1/chat/quick?page=" + Uri.EscapeDataString(page), (status, body) =>
+            {
+                if (status != 200) return;
+                var list = new List<KeyValuePair<int, string>>();
+                foreach (string p in ApiClient.JsonArrayItems(body, "phrases"))
+                    list.Add(new KeyValuePair<int, string>(ApiClient.ExtractJsonInt(p, "id", -1), ApiClient.ExtractJsonString(p, "text")));
+                Phrases[page] = list;
+                Plugin.Log.LogInfo("[QUICKCHAT] page " + page + ": " + list.Count + " phrases");
+            });
         }
     }
 }

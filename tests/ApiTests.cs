@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Threading;
 using CompetitiveRounds.Example;
+using Photon.Pun;
 using Steamworks;
 using UnityEngine;
 using Xunit;
@@ -103,21 +104,101 @@ namespace CompetitiveRounds.Tests
             Assert.Equal("Insufficient gold", NativeUI.ShopStatus);
         }
 
+        // Presses a key a frame for each character, as a player types.
+        private static void Type(string line)
+        {
+            foreach (char c in line)
+            {
+                Input.PressKey(c == ' ' ? KeyCode.Space : (KeyCode)c);
+                EngineLoop.Step();
+            }
+        }
+
+        private static void ChatAs(string token, string name, string text) =>
+            Server.Call("POST", "/api/v1/chat", "{\"name\":\"" + name + "\",\"locale\":\"" + I18n.Locale + "\",\"text\":\"" + text + "\"}", token);
+
         [Fact]
-        public void AChatMessageSentByOnePlayerReachesTheOthersOverlay()
+        public void ALineTypedInARoomReachesTheOtherPlayerAndTheirsThisOverlay()
         {
             SignedIn();
+            string rival = Rival("76561190000000003");
             try
             {
                 NativeUI.SetDataConsent(true);
-                Server.Call("POST", "/api/v1/chat", "{\"name\":\"Rival\",\"locale\":\"" + I18n.Locale + "\",\"text\":\"hello there\"}", Rival("76561190000000003"));
-                Assert.True(QuickChat.Send(1));
-                Until(() => Host.Log.Contains("[CHAT] Rival: hello there") && Host.Log.Contains("[CHAT] " + SteamFriends.PersonaName + ": Nice shot!"));
+                PhotonHost.EnterRoom("ranked_chat");
+                ChatAs(rival, "Rival", "hello there");
+                Input.PressKey(CompetitiveUI.ChatKey);
+                EngineLoop.Step();
+                Assert.True(CompetitiveUI.IsChatInputOpen);
+                Type("gg wpx");
+                Input.PressKey(KeyCode.Backspace);
+                EngineLoop.Step();
+                Input.PressKey(KeyCode.Return);
+                EngineLoop.Step();
+                Assert.False(CompetitiveUI.IsChatInputOpen);
+                Until(() => Server.Call("GET", "/api/v1/chat?locale=" + I18n.Locale, null, rival).body.Contains("\"text\":\"gg wp\""));
+                Until(() => Host.Log.Contains("[CHAT] Rival: hello there") && Host.Log.Contains("[CHAT] " + SteamFriends.PersonaName + ": gg wp"));
                 EngineLoop.Step();
                 Assert.Contains(GUI.Drawn, d => d.text == "Rival: hello there");
             }
             finally
             {
+                NativeUI.SetDataConsent(false);
+                PhotonNetwork.LeaveRoom();
+                Settle();
+            }
+        }
+
+        [Fact]
+        public void ABlockedPlayersLineIsNotShown()
+        {
+            SignedIn();
+            string pest = Rival("76561190000000004"), rival = Rival("76561190000000005");
+            Server.Block(Me, "76561190000000004");
+            try
+            {
+                ApiClient.FetchBlockedPlayers(Me);
+                Until(() => ApiClient.BlockedPlayers.Contains("76561190000000004"));
+                NativeUI.SetDataConsent(true);
+                ChatAs(pest, "Pest", "spam spam");
+                ChatAs(rival, "Rival", "after the spam");
+                Until(() => Host.Log.Contains("[CHAT] Rival: after the spam"));
+                Assert.Contains("[CHAT] a line from blocked player 76561190000000004 is not shown", Host.Log);
+                EngineLoop.Step();
+                Assert.DoesNotContain(GUI.Drawn, d => d.text.Contains("spam spam"));
+            }
+            finally
+            {
+                NativeUI.SetDataConsent(false);
+                Settle();
+            }
+        }
+
+        [Fact]
+        public void APhrasePickedOnTheQuickChatWheelIsSentAndARefusalShowsInWords()
+        {
+            SignedIn();
+            try
+            {
+                NativeUI.SetDataConsent(true);
+                CompetitiveUI.DevForceQuickChatWheel(1);
+                Until(() => QuickChat.Phrases.ContainsKey("more"));
+                EngineLoop.Step();
+                GUI.Drawing thanks = GUI.Drawn.Find(d => d.text == "Thanks!");
+                int sent = Server.Posts("/api/v1/chat").Count;
+                Input.Click(new Vector3(thanks.rect.center.x, Screen.height - thanks.rect.center.y, 0f));
+                EngineLoop.Step();
+                Until(() => Server.Posts("/api/v1/chat").Count == sent + 1);
+                Assert.Contains("\"quick_id\":3", Server.Posts("/api/v1/chat")[sent].Body);
+                EngineLoop.Run(3.5f);
+                Assert.True(QuickChat.Send(99));
+                Until(() => QuickChat.LastRefusal.Length > 0);
+                EngineLoop.Step();
+                Assert.Contains(GUI.Drawn, d => d.text == "Unknown quick chat");
+            }
+            finally
+            {
+                CompetitiveUI.DevReleaseQuickChatWheel();
                 NativeUI.SetDataConsent(false);
                 Settle();
             }

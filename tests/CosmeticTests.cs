@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -39,8 +40,9 @@ namespace CompetitiveRounds.Tests
         }
 
         [Fact]
-        public void MenuOffersNoCustomItemThePlayerDoesNotOwn()
+        public void ACustomItemIsOfferedInTheCharacterCreatorOnceBoughtInTheShop()
         {
+            ApiTests.SignedIn();
             Loader();
             var menu = new GameObject("Menu");
             menu.AddComponent<CharacterCreator>();
@@ -55,6 +57,19 @@ namespace CompetitiveRounds.Tests
             spawner.OpenMenu(CharacterItemType.Detail, 0);
             Assert.Equal(3, list.transform.childCount);
             Assert.Empty(CustomCosmetics.OwnedItemsFor(CharacterItemType.Detail));
+
+            ApiTests.Server.Grant(ApiTests.Me, 200);
+            NativeUI.DevOpenTab(NativeUI.ShopTab);
+            try
+            {
+                ApiTests.Until(() => ApiClient.ShopBalance == 200);
+                EngineLoop.Step();
+                Object.FindObjectsOfType<ClickHandler>().Single(c => c.gameObject.name == "Buy_detail_1000").onClick();
+                ApiTests.Until(() => CustomCosmetics.OwnedItemsFor(CharacterItemType.Detail).Count == 1);
+            }
+            finally { NativeUI.Close(); }
+            spawner.OpenMenu(CharacterItemType.Detail, 0);
+            Assert.Equal(6, list.transform.childCount);
         }
     }
 }

@@ -1,8 +1,10 @@
 // Stand-in for the mod's web API server, not the server itself: a plain HTTP server on loopback
 // (127.0.0.1, a free port) that answers the routes the mod's ApiClient calls from its own state
-// (sessions, queues and room assignment, shop, chat relay, i18n packs) and keeps every POST it
-// receives in Received, where a run or a test can read it. Shop ownership and balance start
-// empty, so a purchase is refused unpaid; only a test's own call (Grant) gives gold.
+// (sessions, queues and room assignment, shop, chat relay, i18n packs, each player's stats,
+// history, blocked list and admin flag) and keeps every POST it receives in Received, where a run
+// or a test can read it; a route it does not serve answers 404. Shop ownership and balance start
+// empty, so a purchase is refused unpaid; only a test's own call (Grant) gives gold, as the
+// other levers (SetStats, AddMatch, Block, SetAdmin) set a player's data.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -62,9 +64,22 @@ namespace CompetitiveRounds.ApiServer
             new Item { Sku = "title_veteran_1", ItemId = 1002, Name = "Veteran", Price = 500 },
             new Item { Sku = "title_rookie_2", ItemId = 1003, Name = "Rookie II", Price = 300 },
             new Item { Sku = "title_veteran_2", ItemId = 1004, Name = "Veteran II", Price = 1500 },
+            // A custom character item (ids from 1000), sold as an ordinary row.
+            new Item { Sku = "detail_1000", ItemId = 1000, Name = "Custom detail", Price = 200 },
         };
-        // The server's quick-chat phrases, by id.
-        public readonly List<string> QuickPhrases = new List<string> { "Good game!", "Nice shot!", "Well played!", "Thanks!", "Oops!" };
+        // The server's quick-chat phrases, by id, each on a page of the wheel.
+        public sealed class QuickPhrase
+        {
+            public string Page;
+            public string Text;
+        }
+
+        public readonly List<QuickPhrase> QuickPhrases = new List<QuickPhrase>
+        {
+            new QuickPhrase { Page = "main", Text = "Good game!" }, new QuickPhrase { Page = "main", Text = "Nice shot!" },
+            new QuickPhrase { Page = "main", Text = "Well played!" }, new QuickPhrase { Page = "more", Text = "Thanks!" },
+            new QuickPhrase { Page = "more", Text = "Oops!" },
+        };
 
         // Title ladders: each line's rungs are shop items, a tier each; a player wears one owned
         // title at a time (the active title, by player).
@@ -127,6 +142,39 @@ namespace CompetitiveRounds.ApiServer
         public void Grant(string steamId, int gold)
         {
             lock (gate) balance[steamId] = Balance(steamId) + gold;
+        }
+
+        // A test's own calls: a player's stats, a game in its history, a player it blocks, and
+        // whether it is an admin.
+        public void SetStats(string steamId, int rating, int wins, int losses)
+        {
+            lock (gate) stats[steamId] = (rating, wins, losses);
+        }
+
+        public void AddMatch(string steamId, string opponent, bool won)
+        {
+            lock (gate) PerPlayer(matches, steamId).Add(new JsonObject { ["opponent_steam_id"] = opponent, ["won"] = won });
+        }
+
+        public void Block(string steamId, string blocked)
+        {
+            lock (gate) PerPlayer(blockedBy, steamId).Add(blocked);
+        }
+
+        public void SetAdmin(string steamId, bool on)
+        {
+            lock (gate) { if (on) admins.Add(steamId); else admins.Remove(steamId); }
+        }
+
+        private readonly Dictionary<string, (int rating, int wins, int losses)> stats = new Dictionary<string, (int, int, int)>();
+        private readonly Dictionary<string, List<JsonObject>> matches = new Dictionary<string, List<JsonObject>>();
+        private readonly Dictionary<string, List<string>> blockedBy = new Dictionary<string, List<string>>();
+        private readonly HashSet<string> admins = new HashSet<string>();
+
+        private static List<T> PerPlayer<T>(Dictionary<string, List<T>> table, string steamId)
+        {
+            if (!table.TryGetValue(steamId, out var list)) table[steamId] = list = new List<T>();
+            return list;
         }
 
         // A test's own call: the server names this account the broadcast identity (or stops).
@@ -287,14 +335,20 @@ namespace CompetitiveRounds.ApiServer
                 activeTitle[me] = item.Sku;
                 return (200, new JsonObject { ["active"] = item.Sku }.ToJsonString());
             }
-            if (seg.Length == 5 && seg[2] == "players")
+            // A player's data, kept per player; a player starts at 1000 with no games, no one
+            // blocked and no admin flag. A player who never signed in is not found.
+            if (seg.Length == 5 && seg[2] == "players" && method == "GET")
             {
+                string sid = seg[3];
+                if (!sessions.ContainsValue(sid)) return (404, Detail("Player not found"));
                 switch (seg[4])
                 {
-                    case "stats": return (200, new JsonObject { ["steam_id"] = seg[3], ["rating"] = 1000, ["wins"] = 0, ["losses"] = 0 }.ToJsonString());
-                    case "matches": return (200, "{\"matches\":[]}");
-                    case "blocked": return (200, "{\"blocked\":[]}");
-                    case "admin": return (200, "{\"admin\":false}");
+                    case "stats":
+                        var (rating, wins, losses) = stats.TryGetValue(sid, out var st) ? st : (1000, 0, 0);
+                        return (200, new JsonObject { ["steam_id"] = sid, ["rating"] = rating, ["wins"] = wins, ["losses"] = losses }.ToJsonString());
+                    case "matches": return (200, new JsonObject { ["matches"] = new JsonArray(PerPlayer(matches, sid).Select(m => (JsonNode)m.DeepClone()).ToArray()) }.ToJsonString());
+                    case "blocked": return (200, new JsonObject { ["blocked"] = new JsonArray(PerPlayer(blockedBy, sid).Select(b => (JsonNode)b).ToArray()) }.ToJsonString());
+                    case "admin": return (200, new JsonObject { ["admin"] = admins.Contains(sid) }.ToJsonString());
                 }
             }
             if (route == "chat" && method == "POST")
@@ -304,7 +358,7 @@ namespace CompetitiveRounds.ApiServer
                 {
                     int id = (int)json["quick_id"];
                     if (id < 0 || id >= QuickPhrases.Count) return (400, Detail("Unknown quick chat"));
-                    text = QuickPhrases[id];
+                    text = QuickPhrases[id].Text;
                 }
                 if (text.Trim().Length == 0) return (400, Detail("Message can't be empty"));
                 var m = new JsonObject { ["id"] = chat.Count + 1, ["steam_id"] = me, ["name"] = Str(json, "name"), ["locale"] = Str(json, "locale"), ["text"] = text };
@@ -320,7 +374,15 @@ namespace CompetitiveRounds.ApiServer
                     if ((int)m["id"] > after && Str(m, "locale") == locale) list.Add(m.DeepClone());
                 return (200, new JsonObject { ["messages"] = list }.ToJsonString());
             }
-            if (method == "POST") return (200, "{\"ok\":true}");
+            // A page of the quick-chat wheel: its phrases with their ids.
+            if (route == "chat/quick" && method == "GET")
+            {
+                string page = args.TryGetValue("page", out string pg) ? pg : "main";
+                var list = new JsonArray();
+                for (int i = 0; i < QuickPhrases.Count; i++)
+                    if (QuickPhrases[i].Page == page) list.Add(new JsonObject { ["id"] = i, ["text"] = QuickPhrases[i].Text });
+                return (200, new JsonObject { ["page"] = page, ["phrases"] = list }.ToJsonString());
+            }
             return (404, Detail("Not found"));
         }
 
@@ -531,7 +593,9 @@ namespace CompetitiveRounds.ApiServer
             // An arrival in the lobby's room is admitted into its game; attempts and failures are kept.
             if (seg[5] == "arrived")
                 return seat == null ? (403, Detail("not_in_lobby")) : (200, new JsonObject { ["status"] = "admitted", ["game"] = lobby.Game }.ToJsonString());
-            if (seg[5] != "readmit") return (200, "{\"ok\":true}");
+            // The lane's attempts and failures are kept in Received.
+            if (seg[5] == "attempt" || seg[5] == "failed") return (200, "{\"ok\":true}");
+            if (seg[5] != "readmit") return (404, Detail("Not found"));
             string step = Str(json, "step");
             int n = (int?)json?["n"] ?? 0, act = (int?)json?["actor"] ?? 0;
             if (seat == null) return Readmit(new JsonObject { ["status"] = "refused", ["reason"] = "other_lobby" });

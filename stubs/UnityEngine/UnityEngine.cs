@@ -584,12 +584,17 @@ namespace UnityEngine
     }
 
     // Keyboard and mouse as the host feeds them: a key or click pressed for a frame reads as
-    // down during that frame only; a held key stays held until the host lets it go.
+    // down during that frame only; a held key stays held until the host lets it go. A pressed
+    // key that types adds its character to the frame's inputString, as Unity's does (a letter,
+    // upper case while Shift is held, a digit or a space; "\b" for Backspace, "\n" for Return).
     public static class Input
     {
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        private static readonly System.Text.StringBuilder typed = new System.Text.StringBuilder();
         private static bool mouseDown;
+
+        public static string inputString => typed.ToString();
 
         public static Vector3 mousePosition;
 
@@ -599,11 +604,18 @@ namespace UnityEngine
         public static bool anyKeyDown => down.Count > 0 || mouseDown;
 
         // The host's side: a press for the next frame, a held key, a click at a screen point.
-        public static void PressKey(KeyCode key) => down.Add(key);
+        public static void PressKey(KeyCode key)
+        {
+            down.Add(key);
+            bool shift = GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift);
+            if (key >= KeyCode.A && key <= KeyCode.Z) typed.Append(shift ? char.ToUpperInvariant((char)key) : (char)key);
+            else if ((key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9) || key == KeyCode.Space || key == KeyCode.Backspace) typed.Append((char)key);
+            else if (key == KeyCode.Return) typed.Append('\n');
+        }
         public static void HoldKey(KeyCode key, bool on) { if (on) held.Add(key); else held.Remove(key); }
         public static void Click(Vector3 position) { mousePosition = position; mouseDown = true; }
 
-        internal static void EndFrame() { down.Clear(); mouseDown = false; }
+        internal static void EndFrame() { down.Clear(); typed.Clear(); mouseDown = false; }
     }
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
