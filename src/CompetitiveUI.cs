@@ -39,10 +39,10 @@ namespace CompetitiveRounds
             if (!IsChatInputOpen)
             {
                 // The opening frame's own Enter is not read as the line's end.
-                if (inRoom && !NativeUI.IsOpen && Input.GetKeyDown(ChatKey)) { IsChatInputOpen = true; ChatInputLine = ""; }
+                if (inRoom && !NativeUI.IsOpen && Input.GetKeyDown(ChatKey)) { IsChatInputOpen = true; ChatInputLine = ""; Plugin.Log.LogInfo("[CHAT] input open"); }
                 return;
             }
-            if (!inRoom || Input.GetKeyDown(KeyCode.Escape)) { IsChatInputOpen = false; return; }
+            if (!inRoom || Input.GetKeyDown(KeyCode.Escape)) { IsChatInputOpen = false; Plugin.Log.LogInfo("[CHAT] input closed"); return; }
             foreach (char c in Input.inputString)
             {
                 if (c == '\b') ChatInputLine = ChatInputLine.Substring(0, System.Math.Max(0, ChatInputLine.Length - 1));
