@@ -197,7 +197,7 @@ namespace CompetitiveRounds
                 for (int i = 0; i < _chatLines.Count; i++)
                     GUI.Label(new Rect(8f, Screen.height - 60f - 24f * (_chatLines.Count - i), 600f, 24f), _chatLines[i].Text, _style);
                 if (IsChatInputOpen)
-                    GUI.Label(new Rect(8f, Screen.height - 56f, 600f, 24f), I18n.Tr("Say:") + " " + ChatInputLine + "_", _style);
+                    GUI.Label(new Rect(8f, Screen.height - 84f - 24f * _chatLines.Count, 600f, 24f), I18n.Tr("Say:") + " " + ChatInputLine + "_", _style);
                 if (QuickChatWheelPage >= 0) DrawQuickChatWheel();
                 if (DanceWheelOpen)
                     GUI.Label(new Rect(Screen.width / 2f - 150f, Screen.height / 2f + 20f, 300f, 28f), I18n.Tr("DANCES"), _style);
@@ -207,6 +207,21 @@ namespace CompetitiveRounds
             {
                 GUI.color = previous;
             }
+        }
+
+        // Test levers: hold a wheel open as its key would, and let it go.
+        internal static void DevForceQuickChatWheel(int page)
+        {
+            QuickChatWheelPage = page;
+            // An opened page asks the server for its phrases.
+            QuickChat.FetchPage(WheelPageName);
+            Plugin.Log.LogInfo("[QUICKCHAT] wheel forced open, page " + page);
+        }
+
+        internal static void DevReleaseQuickChatWheel()
+        {
+            QuickChatWheelPage = -1;
+            Plugin.Log.LogInfo("[QUICKCHAT] wheel released");
         }
 
         private static string WheelPageName => QuickChatWheelPage == 0 ? "main" : "more";
@@ -226,21 +241,6 @@ namespace CompetitiveRounds
                 }
             if (QuickChat.LastRefusal.Length > 0)
                 GUI.Label(new Rect(x - 100f, y + 32f, 500f, 28f), QuickChat.LastRefusal, _style);
-        }
-
-        // Test levers: hold a wheel open as its key would, and let it go; an opened page asks
-        // the server for its phrases.
-        internal static void DevForceQuickChatWheel(int page)
-        {
-            QuickChatWheelPage = page;
-            QuickChat.FetchPage(WheelPageName);
-            Plugin.Log.LogInfo("[QUICKCHAT] wheel forced open, page " + page);
-        }
-
-        internal static void DevReleaseQuickChatWheel()
-        {
-            QuickChatWheelPage = -1;
-            Plugin.Log.LogInfo("[QUICKCHAT] wheel released");
         }
 
         internal static void DevForceDanceWheel()
