@@ -241,8 +241,9 @@ namespace CompetitiveRounds.Tests
             }
         }
 
-        // A queue that gives a seat (FFA here) has the joiner spawn the local fighter once the
-        // lobby admits its arrival; the attempt's timeline ends at the spawn, not at the room.
+        // A queue that gives a seat (FFA here, joined through the view) has the joiner spawn the
+        // local fighter once the lobby admits its arrival; the attempt's timeline ends at the
+        // spawn, not at the room.
         [Fact]
         public void ASeatedJoinSpawnsTheLocalFighterAndItsTimelineEndsThere()
         {
@@ -253,10 +254,9 @@ namespace CompetitiveRounds.Tests
             int mark = Host.Log.Length;
             try
             {
-                PhotonNetwork.LocalPlayer.CustomProperties["u_id"] = ApiTests.Me;
-                Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"" + ApiTests.Me + "\"}", SteamAuth.SessionToken);
                 Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"76561190000000046\"}", ApiTests.Rival("76561190000000046"));
-                ApiClient.FfaStartReadmitPoll();
+                NativeUI.SetDataConsent(true);
+                QueueView("QueueJoin_ffa");
                 ApiTests.Until(() => Plugin.PendingRankedRoom != null);
                 string room = Plugin.PendingRankedRoom;
                 ApiTests.Until(() => PlayerAssigner.instance.hasCreatedLocalPlayer);
@@ -270,7 +270,7 @@ namespace CompetitiveRounds.Tests
             {
                 Server.FfaLobbySize = size;
                 ApiClient.FfaLeaveQueue(ApiTests.Me, "test");
-                PhotonNetwork.LocalPlayer.CustomProperties.Remove("u_id");
+                NativeUI.Close();
                 Plugin.ClearPendingFfaSlot();
                 // Going from the lobby's room straight into another ends its readmission
                 // candidacy, so no readmit discovery of this lobby outlives the test.
