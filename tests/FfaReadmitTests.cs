@@ -82,7 +82,8 @@ namespace CompetitiveRounds.Tests
                 Leave(lobby, rivalToken);
                 ApiTests.Until(() => FfaReadmit.BarVisible);
                 Assert.Equal(lobby, FfaReadmit.State.Lobby);
-                Assert.Contains(GUI.Drawn, d => d.text == "Your FFA match is still running. Rejoin? 30s");
+                // The hold's 30 s count down from the offer: by the time the bar is read it may show a second less.
+                Assert.Contains(GUI.Drawn, d => d.text == "Your FFA match is still running. Rejoin? 30s" || d.text == "Your FFA match is still running. Rejoin? 29s");
                 ClickDrawn("Yes");
                 ApiTests.Until(() => Plugin.PendingRankedRoom == room);
                 Assert.Equal(RdtValue(1, FfaReadmit.State.Token), FfaAssembly.StagedPrejoin[RdtProp]);

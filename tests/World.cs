@@ -9,7 +9,7 @@ namespace CompetitiveRounds.Tests
     {
         private static GameObject managers;
 
-        // A fresh scene: the plugin started, no room, no fighters, no game playing.
+        // A fresh scene: the plugin started, no room, no fighters, no game playing, no score.
         internal static void Reset()
         {
             _ = Host.Plugin;
@@ -24,6 +24,7 @@ namespace CompetitiveRounds.Tests
             foreach (Player p in Object.FindObjectsOfType<Player>()) Object.Destroy(p.gameObject);
             PlayerManager.instance.players.Clear();
             GameManager.instance.isPlaying = false;
+            GM_ArmsRace.instance.p1Points = GM_ArmsRace.instance.p2Points = GM_ArmsRace.instance.p1Rounds = GM_ArmsRace.instance.p2Rounds = 0;
             PhotonNetwork.LeaveRoom();
             EngineLoop.Step();
         }
