@@ -261,9 +261,11 @@ namespace CompetitiveRounds.Tests
                 ApiClient.TickTestStaleToken();
                 Assert.StartsWith("stale-", SteamAuth.SessionToken);
                 ApiClient.FetchPlayerStats(Me);
+                // Another request may meet the stale token first and start the new session; the
+                // stats request's own refusal can come back after it.
+                Until(() => Host.Log.Contains("[API] player_session_required on /api/v1/players/" + Me + "/stats"));
                 Until(() => SteamAuth.SessionToken != null && !SteamAuth.SessionToken.StartsWith("stale-"));
                 Assert.Equal(Server.SessionOf(Me), SteamAuth.SessionToken);
-                Assert.Contains("[API] player_session_required on /api/v1/players/" + Me + "/stats", Host.Log);
                 Until(() => !ReadGateRules.Current.Enforcing);
             }
             finally { Plugin.BroadcastTestStaleToken.Value = ""; }
