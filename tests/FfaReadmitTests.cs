@@ -82,8 +82,11 @@ namespace CompetitiveRounds.Tests
                 Leave(lobby, rivalToken);
                 ApiTests.Until(() => FfaReadmit.BarVisible);
                 Assert.Equal(lobby, FfaReadmit.State.Lobby);
-                // The hold's 30 s count down from the offer: by the time the bar is read it may show a second less.
-                Assert.Contains(GUI.Drawn, d => d.text == "Your FFA match is still running. Rejoin? 30s" || d.text == "Your FFA match is still running. Rejoin? 29s");
+                // A frame on, the bar counts down what the server says is left of the hold's 30 s
+                // (on its own clock, so a slow answer leaves a second or two less).
+                EngineLoop.Step();
+                Assert.InRange(FfaReadmit.BarSeconds, 25, 30);
+                Assert.Contains(GUI.Drawn, d => d.text == "Your FFA match is still running. Rejoin? " + FfaReadmit.BarSeconds + "s");
                 ClickDrawn("Yes");
                 ApiTests.Until(() => Plugin.PendingRankedRoom == room);
                 Assert.Equal(RdtValue(1, FfaReadmit.State.Token), FfaAssembly.StagedPrejoin[RdtProp]);
