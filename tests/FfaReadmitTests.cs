@@ -123,6 +123,9 @@ namespace CompetitiveRounds.Tests
                 PhotonNetwork.LocalPlayer.CustomProperties.Remove("u_id");
                 PhotonNetwork.LocalPlayer.CustomProperties.Remove(RdtProp);
                 Plugin.ClearPendingRoom();
+                // The match's slot outlives the leave (a readmission spawns through it) until the
+                // next join; no other test's scene starts with an FFA match pending.
+                Plugin.ClearPendingFfaSlot();
                 World.Reset();
                 ApiTests.Settle();
             }
