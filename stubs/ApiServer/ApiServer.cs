@@ -218,6 +218,10 @@ namespace CompetitiveRounds.ApiServer
                 byte[] bytes = Encoding.UTF8.GetBytes(answer.text);
                 ctx.Response.StatusCode = answer.status;
                 ctx.Response.ContentType = "application/json";
+                // No kept-alive connection outlives an answer: HttpListener's Close answers each idle
+                // one with a bare 200 as it shuts it, which a client writing on it reads as its own
+                // answer, so a stopped server would seem to take writes; a down server takes none.
+                ctx.Response.KeepAlive = false;
                 if (answer.status == 401) ctx.Response.Headers["Cache-Control"] = "no-store";
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 ctx.Response.Close();
