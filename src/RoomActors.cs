@@ -180,9 +180,13 @@ namespace CompetitiveRounds
             Plugin.Log.LogInfo("[SPECTATE] close " + (sent ? "sent to" : "refused for") + " actor " + p.ActorNumber);
         }
 
+        // A seat the queue placed in a held team room fences it with the roster the queue pinned,
+        // from the join on: whoever else enters is unauthorized, and the master closes on it.
         internal static void OnJoinedNewRoom()
         {
             InvalidateFighterCache();
+            List<string> roster = TeamHoldRules.LockRoster(TeamHoldWriter.CurrentRoom(), null);
+            if (roster != null && roster.Count >= 2) FreezeFighterRoster(roster);
         }
 
         // The room is left: its roster, latches and identities go with it.

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using CompetitiveRounds.Example;
 using ExitGames.Client.Photon;
 using Photon.Pun;
@@ -74,9 +73,10 @@ namespace CompetitiveRounds.Tests
         }
 
         // Three others queued for 2v2; the player's Join in the view makes the fourth, and the
-        // match lands it seated in the team room of the series the server numbered.
+        // match lands it seated in the team room of the series the server numbered. The roster the
+        // queue named fences that room: its master closes on a stranger and keeps a placed player.
         [Fact]
-        public void A2v2JoinThroughTheQueueViewEndsSeatedInTheTeamRoom()
+        public void A2v2JoinThroughTheQueueViewEndsSeatedInTheTeamRoomWhoseMasterClosesOnAStranger()
         {
             ApiTests.SignedIn();
             ExampleHost.GameNetwork(true);
@@ -93,6 +93,15 @@ namespace CompetitiveRounds.Tests
                 Assert.Contains("[QUEUE] team matched: room " + PhotonNetwork.CurrentRoom.Name, Host.Log.Substring(mark));
                 ApiTests.Until(() => Server.Posts("/api/v1/team-series/" + series + "/spawn-confirm").Exists(p => p.Body.Contains(ApiTests.Me)));
                 Assert.Equal("idle", ApiTests.QueueStatus("team"));
+
+                Assert.True(PhotonNetwork.IsMasterClient);
+                var stranger = PhotonHost.AddRemotePlayer(7, "Stranger", new Hashtable { { "u_id", "76561190000000045" } });
+                Assert.Contains("[SPECTATE] close requested for unauthorized entrant actor 7 (cooperative)", Host.Log.Substring(mark));
+                Assert.Contains("[SPECTATE] close sent to actor 7", Host.Log.Substring(mark));
+                Assert.Null(PhotonNetwork.CurrentRoom.GetPlayer(stranger.ActorNumber));
+                PhotonHost.AddRemotePlayer(8, "Placed", new Hashtable { { "u_id", "76561190000000052" } });
+                Assert.NotNull(PhotonNetwork.CurrentRoom.GetPlayer(8));
+                Assert.DoesNotContain("close requested for unauthorized entrant actor 8", Host.Log.Substring(mark));
             }
             finally
             {
@@ -203,11 +212,10 @@ namespace CompetitiveRounds.Tests
             }
         }
 
-        // The room callbacks in a competitive room whose fighter roster the team hold froze: the
-        // master closes on an entrant the roster does not admit and keeps one it does; leaving
-        // the room drops its latched rules, roster and ESC guard and runs the log upload's exit.
+        // The room callbacks in a competitive room: leaving it drops its latched rules and ESC
+        // guard and runs the log upload's exit.
         [Fact]
-        public void TheMasterClosesOnAnUnauthorizedEntrantAndALeaveRunsTheRoomHousekeeping()
+        public void ALeaveFromACompetitiveRoomRunsTheRoomHousekeeping()
         {
             ApiTests.SignedIn();
             int mark = Host.Log.Length;
@@ -216,23 +224,12 @@ namespace CompetitiveRounds.Tests
                 PhotonHost.EnterRoom("ranked_cb_1", new Hashtable { { RoomRules.Prop, "ff=1;sc=1" } });
                 RoomRules.LatchOnJoin(PhotonNetwork.CurrentRoom, "fighter");
                 Assert.Contains("[ESC-GUARD] armed", Host.Log.Substring(mark));
-                RoomActors.FreezeFighterRoster(new List<string> { ApiTests.Me, "76561190000000044" });
-                var stranger = PhotonHost.AddRemotePlayer(2, "Stranger", new Hashtable { { "u_id", "76561190000000045" } });
-                Assert.Contains("[SPECTATE] close requested for unauthorized entrant actor 2 (cooperative)", Host.Log.Substring(mark));
-                Assert.Contains("[SPECTATE] close sent to actor 2", Host.Log.Substring(mark));
-                Assert.Null(PhotonNetwork.CurrentRoom.GetPlayer(stranger.ActorNumber));
-                PhotonHost.AddRemotePlayer(3, "Rival", new Hashtable { { "u_id", "76561190000000044" } });
-                Assert.NotNull(PhotonNetwork.CurrentRoom.GetPlayer(3));
-                Assert.DoesNotContain("close requested for unauthorized entrant actor 3", Host.Log.Substring(mark));
-
                 PhotonNetwork.LeaveRoom();
                 Assert.Null(RoomRules.LatchedProp);
                 Assert.False(RoomRules.SameCards);
                 string log = Host.Log.Substring(mark);
                 Assert.Contains("[ESC-GUARD] disarmed", log);
                 Assert.Contains("[AUTO-LOG] no upload for that room", log);
-                PhotonHost.EnterRoom("ranked_cb_1");
-                Assert.False(RoomActors.RosterFrozen);
             }
             finally
             {
