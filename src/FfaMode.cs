@@ -1,3 +1,5 @@
+using HarmonyLib;
+
 namespace CompetitiveRounds
 {
     // Free-for-all rooms.
@@ -61,6 +63,28 @@ namespace CompetitiveRounds
         internal static void OnMasterClientSwitched()
         {
             if (EngineActive()) PurgeDepartedPlayers("master switched");
+        }
+    }
+
+    // The game's handler ends the match for everyone when a player leaves; an FFA match goes on
+    // for those who stay, without the departed fighter. The team hold's prefix passes the skip on.
+    [HarmonyPatch(typeof(NetworkConnectionHandler), "OnPlayerLeftRoom")]
+    internal static class FfaMode_OnPlayerLeftRoom_Patch
+    {
+        [HarmonyPrefix]
+        [HarmonyPriority(Priority.High)]
+        static bool Prefix()
+        {
+            try
+            {
+                if (!Diag2v2.IsFfa()) return true;
+                FfaMode.PurgeDepartedPlayers("left");
+                return false;
+            }
+            catch
+            {
+                return true;
+            }
         }
     }
 }

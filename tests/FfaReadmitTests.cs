@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using CompetitiveRounds.Example;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using UnityEngine;
@@ -11,42 +12,14 @@ using static CompetitiveRounds.FfaReadmitEntryRules;
 namespace CompetitiveRounds.Tests
 {
     // FFA readmission through the plugin as the example host starts it, against the server
-    // stand-in's FFA lobby and a room of the Photon stand-in: a fighter who left the game is
-    // offered its held seat, takes it and is back in the room as a late entry; an offer taken after
-    // the hold ended is refused. Then the entry rules' and late-entry records' decisions.
+    // stand-in's FFA lobby and rooms of the Photon stand-in: the match goes on past a rival's
+    // leave; a fighter who left is offered its held seat, takes it and is back in the room as a
+    // late entry; an offer taken after the hold ended is refused. Then the entry rules' and
+    // late-entry records' decisions.
     public class FfaReadmitTests
     {
         private static ApiServer.ApiServer Server => ApiTests.Server;
-        private static readonly string[] Rivals = { "76561190000000031", "76561190000000032" };
-
-        private static string SignIn(string sid) =>
-            ApiClient.ExtractJsonString(Server.Call("POST", "/api/v1/session", "{\"steam_id\":\"" + sid + "\",\"ticket\":\"ab\"}", null).body, "token");
-
-        // The join QueueRoomJoiner makes (the staged pre-join properties, the pending FFA room,
-        // the pending room cleared on arrival), done here in the Photon stand-in so that the two
-        // rivals' clients are in the room under actors 1 and 2 while this client stays its master.
-        private static void JoinPendingRoom(int localActor)
-        {
-            string room = Plugin.PendingRankedRoom;
-            if (FfaAssembly.PrejoinAtJoin)
-            {
-                FfaAssembly.PrejoinAtJoin = false;
-                PhotonNetwork.LocalPlayer.SetCustomProperties(FfaAssembly.StagedPrejoin);
-            }
-            PhotonHost.EnterRoom(room, new Hashtable { { "C2", room }, { "cr_ffa_n", 3 } }, localActor);
-            for (int i = 0; i < Rivals.Length; i++)
-                PhotonHost.AddRemotePlayer(i + 1, "Rival" + (i + 1), new Hashtable { { "u_id", Rivals[i] } });
-            Plugin.ClearPendingRoom();
-            EngineLoop.Step();
-        }
-
-        // The local fighter leaves; the room's census from a rival's client no longer has it.
-        private static void Leave(string lobby, string rivalToken)
-        {
-            PhotonNetwork.LeaveRoom();
-            string census = "{\"steam_id\":\"" + Rivals[0] + "\",\"present\":[{\"steam_id\":\"" + Rivals[0] + "\",\"actor\":1},{\"steam_id\":\"" + Rivals[1] + "\",\"actor\":2}]}";
-            Assert.Equal(200, Server.Call("POST", "/api/v1/ffa/lobby/" + lobby + "/presence", census, rivalToken).status);
-        }
+        private static readonly string[] Rivals = { "76561190000000031", "76561190000000032", "76561190000000033" };
 
         // A button of a bar ("Yes"), clicked where it is drawn (GUI y runs down from the top).
         internal static void ClickDrawn(string text)
@@ -57,58 +30,68 @@ namespace CompetitiveRounds.Tests
             EngineLoop.Step();
         }
 
+        // The local fighter leaves the room and asks for its offer, which the server answers with
+        // the seat it now holds.
+        private static void LeaveForTheOffer(string lobby)
+        {
+            PhotonNetwork.LeaveRoom();
+            ApiTests.Until(() => FfaReadmit.BarVisible);
+            Assert.Equal(lobby, FfaReadmit.State.Lobby);
+        }
+
         [Fact]
-        public void AFighterWhoLeftTakesTheOfferAndIsBackInItsSeatLateAndALaterOfferPastTheHoldIsRefused()
+        public void AnFfaMatchGoesOnPastARivalsLeaveAndWhoLeftTakesItsHeldSeatBackLateButNotPastTheHold()
         {
             ApiTests.SignedIn();
+            ExampleHost.GameNetwork(true);
             int size = Server.FfaLobbySize, hold = Server.FfaHoldSeconds;
-            Server.FfaLobbySize = 3;
+            Server.FfaLobbySize = 4;
+            int mark = Host.Log.Length;
             try
             {
-                PhotonNetwork.LocalPlayer.CustomProperties["u_id"] = ApiTests.Me;
-                Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"" + ApiTests.Me + "\"}", SteamAuth.SessionToken);
-                string rivalToken = SignIn(Rivals[0]);
                 foreach (string sid in Rivals)
-                    Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"" + sid + "\"}", SignIn(sid));
-                // The FFA queue's own entry (its menu) is not built: the client's FFA poll is
-                // turned on as the readmit poll turns it on, and picks the match up.
-                ApiClient.FfaStartReadmitPoll();
-                ApiTests.Until(() => Plugin.PendingRankedRoom != null);
-                string room = Plugin.PendingRankedRoom, lobby = FfaAssembly.ReadmitPin.Lobby;
+                    Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"" + sid + "\"}", ApiTests.Rival(sid));
+                NativeUI.SetDataConsent(true);
+                QueueJoinTests.QueueView("QueueJoin_ffa");
+                ApiTests.Until(() => PlayerAssigner.instance.hasCreatedLocalPlayer);
+                string room = PhotonNetwork.CurrentRoom.Name, lobby = FfaAssembly.ReadmitPin.Lobby;
                 int slot = Plugin.PendingFfaSlot;
-                JoinPendingRoom(3);
                 Assert.True(FfaAssembly.ReadmitLobby);
+                var rivals = new Photon.Realtime.Player[Rivals.Length];
+                for (int i = 0; i < Rivals.Length; i++)
+                    rivals[i] = PhotonHost.AddRemotePlayer(i + 2, "Rival" + (i + 1), new Hashtable { { "u_id", Rivals[i] } });
 
-                Leave(lobby, rivalToken);
-                ApiTests.Until(() => FfaReadmit.BarVisible);
-                Assert.Equal(lobby, FfaReadmit.State.Lobby);
+                // A rival leaves; the others' match goes on.
+                PhotonHost.RemovePlayer(rivals[2]);
+                EngineLoop.Run(1f);
+                Assert.Equal(room, PhotonNetwork.CurrentRoom?.Name);
+                Assert.DoesNotContain("<DoDisconnect>", Host.Log.Substring(mark));
+
+                LeaveForTheOffer(lobby);
                 // A frame on, the bar counts down what the server says is left of the hold's 30 s
                 // (on its own clock, so a slow answer leaves a second or two less).
                 EngineLoop.Step();
                 Assert.InRange(FfaReadmit.BarSeconds, 25, 30);
                 Assert.Contains(GUI.Drawn, d => d.text == "Your FFA match is still running. Rejoin? " + FfaReadmit.BarSeconds + "s");
                 ClickDrawn("Yes");
-                ApiTests.Until(() => Plugin.PendingRankedRoom == room);
-                Assert.Equal(RdtValue(1, FfaReadmit.State.Token), FfaAssembly.StagedPrejoin[RdtProp]);
-                JoinPendingRoom(4);
                 ApiTests.Until(() => FfaReadmit.State.State == RdmState.Admitted);
+                Assert.Equal(room, PhotonNetwork.CurrentRoom.Name);
                 // The late entrant's fighter comes into the game; the entry then completes.
                 World.Fighter(World.Local, 401, team: slot);
                 ApiTests.Until(() => FfaReadmit.State.State == RdmState.Entered);
-                Assert.Equal(room, PhotonNetwork.CurrentRoom.Name);
                 Assert.Equal(slot, FfaReadmit.State.Slot);
                 Assert.True(FfaLateEntry.ReadmitEntryCompleted(lobby, 1));
                 FfaLateRules.EpochEntry entry;
                 Assert.True(FfaLateRules.KindREntry(FfaLateEntry.Record, slot, -1, out entry));
-                Assert.Equal(4, entry.Actor);
+                Assert.Equal(PhotonNetwork.LocalPlayer.ActorNumber, entry.Actor);
                 Assert.Contains("[FFA-RDM] bound lobby=" + lobby.Substring(0, 8) + " slot=" + slot + " n=1", Host.Log);
-                Assert.Contains("\"holds\":[]", Server.Call("GET", "/api/v1/ffa/state?steam_id=" + Rivals[0], null, rivalToken).body);
+                // The room's census held the departed rival's seat (slot 2); the seat taken back is no longer held.
+                Assert.Matches("\"holds\":\\[\\{\"slot\":2,\"hold_s\":\\d+\\}\\]", Server.Call("GET", "/api/v1/ffa/state?steam_id=" + Rivals[0], null, ApiTests.Rival(Rivals[0])).body);
 
                 // A second leave under a short hold: the offer shows, but is taken after the
                 // server's hold ended (real time passes while the game's clock stands).
                 Server.FfaHoldSeconds = 1;
-                Leave(lobby, rivalToken);
-                ApiTests.Until(() => FfaReadmit.BarVisible);
+                LeaveForTheOffer(lobby);
                 Assert.Equal(2, FfaReadmit.State.N);
                 Thread.Sleep(1100);
                 ClickDrawn("Yes");
@@ -123,16 +106,21 @@ namespace CompetitiveRounds.Tests
                 Server.FfaLobbySize = size;
                 Server.FfaHoldSeconds = hold;
                 ApiClient.FfaLeaveQueue(ApiTests.Me, "test");
-                PhotonNetwork.LocalPlayer.CustomProperties.Remove("u_id");
+                NativeUI.Close();
+                NativeUI.SetDataConsent(false);
                 PhotonNetwork.LocalPlayer.CustomProperties.Remove(RdtProp);
                 Plugin.ClearPendingRoom();
                 // The match's slot outlives the leave (a readmission spawns through it) until the
                 // next join; no other test's scene starts with an FFA match pending.
                 Plugin.ClearPendingFfaSlot();
+                PhotonHost.EnterRoom("after_ffa");
+                EngineLoop.Step();
+                ExampleHost.GameNetwork(false);
                 World.Reset();
                 ApiTests.Settle();
             }
         }
+
         // The client ladder: an offer installs, repeats refresh or are held; a claim needs its
         // token and room; a bind needs kind "r" and a game; answers of another round are ignored;
         // the one re-bind; a hold running out probes from an offer and leaves from a held rung;

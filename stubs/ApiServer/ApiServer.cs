@@ -499,7 +499,8 @@ namespace CompetitiveRounds.ApiServer
 
         // FFA lobbies: a lobby is made when the FFA queue fills, its seats numbered as placed. A
         // presence census from the lobby's room holds the seat of each member missing from it
-        // for FfaHoldSeconds under a new round n; while held and unclaimed the seat is offered
+        // for FfaHoldSeconds under a new round n, and so does a member's own ask for its offer
+        // (a client asks once it is out of the lobby's room); while held and unclaimed the seat is offered
         // for readmission; a claim gets the seat's token and the room (and the queue's poll
         // answers it matched there); a bind from the room admits it late (kind "r") into the
         // lobby's game, and its entry ends the hold. A hold that ends before the bind releases
@@ -538,6 +539,13 @@ namespace CompetitiveRounds.ApiServer
             return s.Released;
         }
 
+        // A seat neither held nor given up is held anew.
+        private void Hold(FfaSeat s)
+        {
+            if (s.HeldUntil != null || s.Released) return;
+            s.N++; s.HeldUntil = DateTime.UtcNow.AddSeconds(FfaHoldSeconds); s.Claimed = s.Bound = false;
+        }
+
         private static int HoldLeft(FfaSeat s) => s.HeldUntil == null ? 0 : Math.Max(0, (int)Math.Ceiling((s.HeldUntil.Value - DateTime.UtcNow).TotalSeconds));
 
         // A player's lobby is the newest one the queue placed it in.
@@ -570,7 +578,11 @@ namespace CompetitiveRounds.ApiServer
             string route = string.Join("/", seg.Skip(3));
             string sid = args.TryGetValue("steam_id", out string q) && q.Length > 0 ? q : me;
             if (method == "GET" && route == "readmit/offer")
+            {
+                var (_, left) = SeatOf(sid);
+                if (left != null) Hold(left);
                 return (200, (Offer(sid) ?? new JsonObject { ["readmissible"] = 0 }).ToJsonString());
+            }
             if (method == "GET" && route == "state")
             {
                 var (mine, _) = SeatOf(sid);
@@ -593,10 +605,7 @@ namespace CompetitiveRounds.ApiServer
                     {
                         if (s.Bound) { s.HeldUntil = null; seen.Add(new JsonObject { ["actor"] = actor }); }
                     }
-                    else if (s.HeldUntil == null && !s.Released)
-                    {
-                        s.N++; s.HeldUntil = DateTime.UtcNow.AddSeconds(FfaHoldSeconds); s.Claimed = s.Bound = false;
-                    }
+                    else Hold(s);
                 }
                 return (200, new JsonObject { ["seen"] = seen, ["holds"] = Holds(lobby, null) }.ToJsonString());
             }
