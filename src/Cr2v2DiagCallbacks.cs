@@ -224,7 +224,7 @@ namespace CompetitiveRounds
             foreach (var l in plan.Logs) Plugin.Log.LogInfo(l);
             switch (plan.Kind)
             {
-                // StandDown, None and any other kind only log their lines and send nothing.
+                // StandDown, Nothing and any other kind only log their lines and send nothing.
                 default:
                     return;
                 case TeamHoldRules.DcKind.Fallback:

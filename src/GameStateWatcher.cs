@@ -48,6 +48,11 @@ namespace CompetitiveRounds
         private static string _gameRoom = "";
         private static int _gamesInRoom;
         private static int _t0;
+        // The game's other seat, ranked flag and rounds as its room last showed them, so a game
+        // left mid-way can still be dispatched once the room is gone.
+        private static string _gameOther = "";
+        private static bool _gameRanked;
+        private static int _roundsSelf, _roundsOther;
 
         // The server time the game started, as this client saw it ("o"); no master's mark
         // reaches this client as a token.
@@ -63,7 +68,7 @@ namespace CompetitiveRounds
             bool counting = IsInMatch && IsInOnlineRoom;
             if (counting && !IsTracking) StartTracking();
             else if (!counting && IsTracking) StopTracking();
-            if (IsTracking) NotePoints();
+            if (IsTracking) { NotePoints(); NoteSeats(); }
         }
 
         private static void StartTracking()
@@ -80,27 +85,40 @@ namespace CompetitiveRounds
             _gamesInRoom = room == _gameRoom ? _gamesInRoom + 1 : 1;
             _gameRoom = room;
             _t0 = PhotonNetwork.ServerTimestamp;
+            _gameOther = "";
             bool oneVOne = RoomActors.ActiveFighterCount() == 2, ranked = CompetitiveRoomDetect.IsCompetitiveRoom();
             try { SeatEvidence.BeginGame(oneVOne, ranked); } catch { }
             try { CombatEvidence.BeginGame(oneVOne); } catch { }
             try { IdentityClockEvidence.BeginGame(oneVOne, ranked); } catch { }
         }
 
-        // The game's end in its room: each evidence record is dispatched under the game's key,
-        // the room name and its game number there.
-        private static void DispatchEvidence()
+        // The other seat keeps its id once it has left.
+        private static void NoteSeats()
         {
-            string seat = LocalSteamId, other = OpponentSteamId, attach = _gameRoom + "_r" + (_gamesInRoom % 100);
-            bool ranked = CompetitiveRoomDetect.IsCompetitiveRoom();
-            int roundsSelf = 0, roundsOther = 0;
+            string other = OpponentSteamId;
+            if (other.Length > 0) _gameOther = other;
+            _gameRanked = CompetitiveRoomDetect.IsCompetitiveRoom();
             GM_ArmsRace gm = GM_ArmsRace.instance;
             Player me = DanceEmotes.LocalPlayer();
+            _roundsSelf = _roundsOther = 0;
             if (gm != null && me != null)
             {
-                roundsSelf = me.TeamID == 0 ? gm.p1Rounds : gm.p2Rounds;
-                roundsOther = me.TeamID == 0 ? gm.p2Rounds : gm.p1Rounds;
+                _roundsSelf = me.TeamID == 0 ? gm.p1Rounds : gm.p2Rounds;
+                _roundsOther = me.TeamID == 0 ? gm.p2Rounds : gm.p1Rounds;
             }
-            try { SeatEvidence.Dispatch(seat, other, attach, roundsSelf, roundsOther, ranked); } catch { }
+        }
+
+        // The game's end, in its room or after it was left: each evidence record is dispatched
+        // under the game's key, the room name and its game number there.
+        private static void DispatchEvidence()
+        {
+            if (IsInOnlineRoom) NoteSeats();
+            string seat = LocalSteamId, other = _gameOther, attach = _gameRoom + "_r" + (_gamesInRoom % 100);
+            bool ranked = _gameRanked;
+            int[] rounds = { _roundsSelf, _roundsOther };
+            // A game a departure cut short folds its rounds as that rule says.
+            try { if (SeatEvidence.NotedEnd != null) rounds = SeatEvidenceCore.CutScore(_roundsSelf, _roundsOther, SeatEvidence.NotedEnd == "other_left"); } catch { }
+            try { SeatEvidence.Dispatch(seat, other, attach, rounds[0], rounds[1], ranked); } catch { }
             try { CombatEvidence.Dispatch(seat, other, attach, ranked); } catch { }
             try { CardDrawEvidence.Dispatch(seat, other, attach, ranked); } catch { }
             try { IdentityClockEvidence.Dispatch(seat, other, attach, ranked); } catch { }
@@ -115,7 +133,14 @@ namespace CompetitiveRounds
             PerfGate.DumpAndReset();
             if (IsInOnlineRoom) TallySeries();
             if (IsInOnlineRoom) DispatchEvidence();
-            else try { PointEvidence.ResetForRoomExit(); } catch { }
+            else
+            {
+                // A game left mid-way is frozen, then dispatched once, late, with how it ended: the
+                // other seat's leave when that came first, else a lost connection or this seat's leave.
+                try { PointEvidence.ResetForRoomExit(); } catch { }
+                try { SeatEvidence.NoteEnd(!PhotonNetwork.IsConnected && TransportExit.IsFault(PhotonNetwork.NetworkingClient.DisconnectedCause.ToString()) ? "lost" : "left"); } catch { }
+                DispatchEvidence();
+            }
         }
 
         // The counters move only while a match is tracked; callers read the counter back to
@@ -251,8 +276,9 @@ namespace CompetitiveRounds
         // A fighter left the room; a departure mid-game is noted in the match log.
         internal static void NotifyPlayerLeftRoom(Photon.Realtime.Player p)
         {
-            if (IsTracking && p != null)
-                Plugin.Log.LogInfo("[MATCH] fighter left mid-game: actor " + p.ActorNumber + " '" + CleanPlayerName(p.NickName) + "'");
+            if (!IsTracking || p == null) return;
+            Plugin.Log.LogInfo("[MATCH] fighter left mid-game: actor " + p.ActorNumber + " '" + CleanPlayerName(p.NickName) + "'");
+            try { SeatEvidence.NoteEnd("other_left"); } catch { }
         }
 
         // The self-check of how a peer's published game stats (cr_gstats) are read: fields 0 to

@@ -31,7 +31,7 @@ namespace CompetitiveRounds
             return true;
         }
 
-        private static bool IsFault(string cause)
+        internal static bool IsFault(string cause)
         {
             return !string.IsNullOrEmpty(cause) && cause != "None" && cause != "DisconnectByClientLogic";
         }

@@ -11,7 +11,8 @@ namespace CompetitiveRounds.Tests
 {
     // The match evidence through the plugin as the example host starts it: a ranked one-on-one
     // game in the Photon stand-in's room, played to its end, uploads its four records to the API
-    // stand-in with what was played in them; with the server down they wait in the queue.
+    // stand-in with what was played in them; a game left mid-way is sent once, after the leave,
+    // with its end; with the server down the records wait in the queue.
     public class EvidenceTests
     {
         private const string Rival = "76561198000000002";
@@ -19,8 +20,8 @@ namespace CompetitiveRounds.Tests
 
         // The game as it is played: the local fighter takes the second of three cards, shoots
         // twice and blocks; the rival shoots once and hits; the local fighter takes the point,
-        // which ends the game.
-        private static void Play(string room)
+        // which ends a game of one round.
+        private static void Play(string room, int rounds = 1)
         {
             PhotonHost.EnterRoom(room, null, 1);
             Hashtable props = World.Ids(1);
@@ -29,7 +30,8 @@ namespace CompetitiveRounds.Tests
             Player mine = World.Fighter(World.Local, 1001), theirs = World.Fighter(rival, 2001, 5f, 1);
             PhotonView gm = GM_ArmsRace.instance.GetComponent<PhotonView>() ?? GM_ArmsRace.instance.gameObject.AddComponent<PhotonView>();
             gm.ViewID = 5;
-            GM_ArmsRace.instance.roundsToWinGame = GM_ArmsRace.instance.pointsToWinRound = 1;
+            GM_ArmsRace.instance.roundsToWinGame = rounds;
+            GM_ArmsRace.instance.pointsToWinRound = 1;
             CardChoice choice = CardChoice.instance ?? new GameObject("CardChoice").AddComponent<CardChoice>();
             PhotonView offer = choice.GetComponent<PhotonView>() ?? choice.gameObject.AddComponent<PhotonView>();
             offer.ViewID = 6;
@@ -109,8 +111,10 @@ namespace CompetitiveRounds.Tests
             }
         }
 
+        // A game of two rounds, left at 1-0 while the server is down: its records are sent once,
+        // after the leave, and the seat's says it was left.
         [Fact]
-        public void WithTheServerDownTheRecordsWaitInTheQueueAndAreSentWhenItReturns()
+        public void AGameLeftMidWayIsSentOnceWithItsEndAndWithTheServerDownItWaitsInTheQueue()
         {
             ApiTests.SignedIn();
             NativeUI.SetDataConsent(true);
@@ -121,7 +125,10 @@ namespace CompetitiveRounds.Tests
             {
                 ApiTests.Server.Stop();
                 SteamAuth.Reject();
-                Play("ranked_evidence_b");
+                Play("ranked_evidence_b", 2);
+                EngineLoop.Run(1f);
+                Assert.False(File.Exists(queue) && File.ReadAllText(queue).Contains("ranked_evidence_b_r1"));
+                PhotonNetwork.LeaveRoom();
                 ApiTests.Until(() => File.Exists(queue) && File.ReadAllLines(queue).Count(l => l.Contains("ranked_evidence_b_r1")) == 4, 30000);
                 EngineLoop.Run(5f);
                 Assert.Equal(0, Uploaded("ranked_evidence_b_r1"));
@@ -130,6 +137,10 @@ namespace CompetitiveRounds.Tests
                 down = false;
                 ApiTests.Until(() => Uploaded("ranked_evidence_b_r1") == 4, 60000);
                 ApiTests.Until(() => !File.ReadAllText(queue).Contains("ranked_evidence_b_r1"));
+                JsonElement seat = Record("seat-evidence", "ranked_evidence_b_r1");
+                Assert.Equal(new[] { 1, 0 }, Ints(seat.GetProperty("rounds")));
+                Assert.Equal("left", seat.GetProperty("end").GetString());
+                Assert.Equal("left", Record("card-evidence", "ranked_evidence_b_r1").GetProperty("end").GetString());
             }
             finally
             {
