@@ -111,8 +111,8 @@ namespace CompetitiveRounds.Tests
             }
         }
 
-        // A game of two rounds, left at 1-0 while the server is down: its records are sent once,
-        // after the leave, and the seat's says it was left.
+        // Games of two rounds cut short at 1-0 while the server is down, one left by this seat and
+        // one by the rival first: the records are sent once, after the leave, and say which.
         [Fact]
         public void AGameLeftMidWayIsSentOnceWithItsEndAndWithTheServerDownItWaitsInTheQueue()
         {
@@ -130,6 +130,11 @@ namespace CompetitiveRounds.Tests
                 Assert.False(File.Exists(queue) && File.ReadAllText(queue).Contains("ranked_evidence_b_r1"));
                 PhotonNetwork.LeaveRoom();
                 ApiTests.Until(() => File.Exists(queue) && File.ReadAllLines(queue).Count(l => l.Contains("ranked_evidence_b_r1")) == 4, 30000);
+                World.Reset();
+                Play("ranked_evidence_c", 2);
+                PhotonHost.RemovePlayer(PhotonNetwork.CurrentRoom.GetPlayer(2));
+                PhotonNetwork.LeaveRoom();
+                ApiTests.Until(() => File.ReadAllLines(queue).Count(l => l.Contains("ranked_evidence_c_r1")) == 4, 30000);
                 EngineLoop.Run(5f);
                 Assert.Equal(0, Uploaded("ranked_evidence_b_r1"));
 
@@ -141,6 +146,8 @@ namespace CompetitiveRounds.Tests
                 Assert.Equal(new[] { 1, 0 }, Ints(seat.GetProperty("rounds")));
                 Assert.Equal("left", seat.GetProperty("end").GetString());
                 Assert.Equal("left", Record("card-evidence", "ranked_evidence_b_r1").GetProperty("end").GetString());
+                ApiTests.Until(() => Uploaded("ranked_evidence_c_r1") == 4, 60000);
+                Assert.Equal("other_left", Record("seat-evidence", "ranked_evidence_c_r1").GetProperty("end").GetString());
             }
             finally
             {
