@@ -92,7 +92,7 @@ namespace CompetitiveRounds
             try { IdentityClockEvidence.BeginGame(oneVOne, ranked); } catch { }
         }
 
-        // The other seat keeps its id once it has left.
+        // The game's seats as its room shows them; the other seat keeps its id once it has left.
         private static void NoteSeats()
         {
             string other = OpponentSteamId;

@@ -500,11 +500,11 @@ namespace CompetitiveRounds.ApiServer
         // FFA lobbies: a lobby is made when the FFA queue fills, its seats numbered as placed. A
         // presence census from the lobby's room holds the seat of each member missing from it
         // for FfaHoldSeconds under a new round n, and so does a member's own ask for its offer
-        // (a client asks once it is out of the lobby's room); while held and unclaimed the seat is offered
-        // for readmission; a claim gets the seat's token and the room (and the queue's poll
-        // answers it matched there); a bind from the room admits it late (kind "r") into the
-        // lobby's game, and its entry ends the hold. A hold that ends before the bind releases
-        // the seat, and later steps are refused "hold_lapsed".
+        // (a client asks once it is out of the lobby's room); while held and unclaimed the seat
+        // is offered for readmission; a claim gets the seat's token and the room (and the queue's
+        // poll answers it matched there); a bind from the room admits it late (kind "r") into the
+        // lobby's game, and its entry ends the hold. A hold that ends before the bind releases the
+        // seat, and later steps are refused "hold_lapsed".
         public int FfaHoldSeconds = 30;
 
         private sealed class FfaSeat
