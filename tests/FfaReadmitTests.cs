@@ -106,6 +106,8 @@ namespace CompetitiveRounds.Tests
                 Server.FfaLobbySize = size;
                 Server.FfaHoldSeconds = hold;
                 ApiClient.FfaLeaveQueue(ApiTests.Me, "test");
+                foreach (string sid in Rivals)
+                    Server.Call("POST", "/api/v1/queue/ffa/leave", "{\"steam_id\":\"" + sid + "\"}", ApiTests.Rival(sid));
                 NativeUI.Close();
                 NativeUI.SetDataConsent(false);
                 PhotonNetwork.LocalPlayer.CustomProperties.Remove(RdtProp);

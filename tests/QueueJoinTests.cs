@@ -61,15 +61,23 @@ namespace CompetitiveRounds.Tests
             finally { CleanUp(); }
         }
 
-        // The queue view as a player uses it: the settings' Queues button, then a row's button.
+        // The queue view as a player uses it: the settings' Queues button, then a row's Join. An
+        // answer landing meanwhile (the start's shop, a queue's state) repaints the menu under a
+        // click, which the player then makes again.
         internal static void QueueView(string button)
         {
             if (!NativeUI.IsOpen) NativeUI.Open(NativeUI.SettingsTab);
-            EngineLoop.Step();
-            ExampleHost.Click("Queues");
-            EngineLoop.Step();
-            ExampleHost.Click(button);
-            EngineLoop.Step();
+            string pressed = "[UI] queue " + button.Substring("QueueJoin_".Length) + " join pressed";
+            int mark = Host.Log.Length;
+            ApiTests.Until(() =>
+            {
+                EngineLoop.Step();
+                ExampleHost.Click("Queues");
+                EngineLoop.Step();
+                ExampleHost.Click(button);
+                EngineLoop.Step();
+                return Host.Log.Substring(mark).Contains(pressed);
+            });
         }
 
         // Three others queued for 2v2; the player's Join in the view makes the fourth, and the
