@@ -47,10 +47,12 @@ namespace CompetitiveRounds.Tests
         // Toasts and chat lines run out, so the next test's screen is its own.
         internal static void Settle() => EngineLoop.Run(Plugin.ChatOverlaySeconds.Value + 1f);
 
+        // Signed in, with the start's shop answer in: landing later, it would repaint a menu the
+        // test is clicking.
         internal static void SignedIn()
         {
             World.Reset();
-            Until(() => !string.IsNullOrEmpty(SteamAuth.SessionToken));
+            Until(() => !string.IsNullOrEmpty(SteamAuth.SessionToken) && Host.Log.Contains("[SHOP] "));
         }
 
         [Fact]
