@@ -76,6 +76,8 @@ namespace CompetitiveRounds.Tests
                 ClickDrawn("Yes");
                 ApiTests.Until(() => FfaReadmit.State.State == RdmState.Admitted);
                 Assert.Equal(room, PhotonNetwork.CurrentRoom.Name);
+                // The join couriered the claim's round and token.
+                Assert.Equal(RdtValue(1, FfaReadmit.State.Token), PhotonNetwork.LocalPlayer.CustomProperties[RdtProp]);
                 // The late entrant's fighter comes into the game; the entry then completes.
                 World.Fighter(World.Local, 401, team: slot);
                 ApiTests.Until(() => FfaReadmit.State.State == RdmState.Entered);
