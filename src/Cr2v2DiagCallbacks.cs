@@ -172,12 +172,7 @@ namespace CompetitiveRounds
             {
                 // Any one test is enough to treat the leaver as a non-fighter. If a check throws,
                 // the flag stays false and the leave is handled as a fighter's leave.
-                leaverIsSpectator =
-                    RoomActors.IsSpectator(p) ||
-                    (RoomActors.ReplicatedIdentityGuaranteed() && !RoomActors.HasReplicatedFighterIdentity(p)) ||
-                    RoomActors.IsImpostorReplicated(p) ||
-                    RoomActors.IsRejected(p) ||
-                    RoomActors.IsUnauthorized(p);
+                leaverIsSpectator = RoomActors.IsNoFighter(p);
             }
             catch { }
             bool replicatedSpectator = false;

@@ -158,6 +158,18 @@ namespace CompetitiveRounds
             return false;
         }
 
+        // No fighter: a spectator, no fighter identity where replication is complete, or an
+        // impostor, rejected or unauthorized entrant.
+        internal static bool IsNoFighter(Photon.Realtime.Player p)
+        {
+            return
+                IsSpectator(p) ||
+                (ReplicatedIdentityGuaranteed() && !HasReplicatedFighterIdentity(p)) ||
+                IsImpostorReplicated(p) ||
+                IsRejected(p) ||
+                IsUnauthorized(p);
+        }
+
         internal static bool HasReplicatedFighterIdentity(Photon.Realtime.Player p)
         {
             return p != null && !IsSpectator(p) && SteamIdOf(p) != null && !IsImpostorReplicated(p);

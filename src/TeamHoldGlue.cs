@@ -651,8 +651,9 @@ namespace CompetitiveRounds
             try
             {
                 // Returning false skips the stock leave handler. It runs only when the leaver is
-                // not classified as held and holds no other seat.
-                return !TeamHold.Classify(otherPlayer) && !TeamHold.HoldsAnother(otherPlayer);
+                // not classified as held, holds no other seat and was a fighter: a closed
+                // stranger's or a spectator's leave does not end the match.
+                return !TeamHold.Classify(otherPlayer) && !TeamHold.HoldsAnother(otherPlayer) && !RoomActors.IsNoFighter(otherPlayer);
             }
             catch
             {

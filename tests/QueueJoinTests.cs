@@ -82,7 +82,8 @@ namespace CompetitiveRounds.Tests
 
         // Three others queued for 2v2; the player's Join in the view makes the fourth, and the
         // match lands it seated in the team room of the series the server numbered. The roster the
-        // queue named fences that room: its master closes on a stranger and keeps a placed player.
+        // queue named fences that room: its master closes on a stranger, whose leave does not end
+        // the match, and keeps a placed player.
         [Fact]
         public void A2v2JoinThroughTheQueueViewEndsSeatedInTheTeamRoomWhoseMasterClosesOnAStranger()
         {
@@ -107,6 +108,9 @@ namespace CompetitiveRounds.Tests
                 Assert.Contains("[SPECTATE] close requested for unauthorized entrant actor 7 (cooperative)", Host.Log.Substring(mark));
                 Assert.Contains("[SPECTATE] close sent to actor 7", Host.Log.Substring(mark));
                 Assert.Null(PhotonNetwork.CurrentRoom.GetPlayer(stranger.ActorNumber));
+                string room = PhotonNetwork.CurrentRoom.Name;
+                for (int i = 0; i < 5; i++) EngineLoop.Step();
+                Assert.Equal(room, PhotonNetwork.InRoom ? PhotonNetwork.CurrentRoom.Name : null);
                 PhotonHost.AddRemotePlayer(8, "Placed", new Hashtable { { "u_id", "76561190000000052" } });
                 Assert.NotNull(PhotonNetwork.CurrentRoom.GetPlayer(8));
                 Assert.DoesNotContain("close requested for unauthorized entrant actor 8", Host.Log.Substring(mark));
