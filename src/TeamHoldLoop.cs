@@ -103,7 +103,9 @@ namespace CompetitiveRounds
         {
             TeamHoldReturn.InvalidateReplay(ref _survivorReplay);
             _writer = null; ForgetRead(); _ceil = new TeamHoldRules.Ceilings();
-            _wasMaster = false; Shown = '\0'; _room = null; _endingCut = null; _thSent = null;
+            // A closing state ('e' back, 'x' ended) keeps the banner's closing line past a leave.
+            _wasMaster = false; if (Shown != 'e' && Shown != 'x') Shown = '\0';
+            _room = null; _endingCut = null; _thSent = null;
             _ended.Clear(); }
 
         private static string HoldName(string g, int slot) => g + ":" + slot.ToString(CultureInfo.InvariantCulture);

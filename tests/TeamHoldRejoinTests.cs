@@ -150,6 +150,11 @@ namespace CompetitiveRounds.Tests
                 Assert.Equal(('e', 5), (RoomKey().State, RoomKey().BoundActor));
                 Assert.Equal("Leaver is back", TeamHoldBanner.Line(UnityEngine.Time.unscaledTime));
                 Assert.Empty(ApiTests.Server.Posts(DcReports(r.Series)));
+                // The survivor leaving right after the return still reads that line.
+                PhotonNetwork.LeaveRoom();
+                ApiTests.Until(() => !PhotonNetwork.InRoom);
+                UnityEngine.EngineLoop.Step();
+                Assert.Equal("Leaver is back", TeamHoldBanner.Line(UnityEngine.Time.unscaledTime));
             }
             finally { DcReportTests.Done(); }
         }
