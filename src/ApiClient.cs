@@ -319,6 +319,7 @@ namespace CompetitiveRounds
         {
             if (!Enter(Ffa, steamId, true)) return false;
             FfaReadmit.Abandon(null, all: true);
+            FfaAssembly.EndCandidacy();
             return true;
         }
 

@@ -58,6 +58,10 @@ namespace CompetitiveRounds
             Plugin.Log.LogInfo("[FFA-ASM] pinned lobby=" + JoinTimeline.Id8(lobby) + " room=" + room + " readmit=" + (ReadmitPin.Flag ? 1 : 0));
         }
 
+        // A new queue ends the left lobby's candidacy, so its discovery does not run again and
+        // the next lobby's leave asks for its own offer.
+        internal static void EndCandidacy() { _pinnedRoomLeft = null; }
+
         internal static void OweGuardToast(int present, int wanted)
         {
             _owedPresent = present;

@@ -14,7 +14,8 @@ namespace CompetitiveRounds.Tests
     // FFA readmission through the plugin as the example host starts it, against the server
     // stand-in's FFA lobby and rooms of the Photon stand-in: the match goes on past a rival's
     // leave; a fighter who left is offered its held seat, takes it and is back in the room as a
-    // late entry; an offer taken after the hold ended is refused. Then the entry rules' and
+    // late entry; an offer taken after the hold ended is refused, and the next lobby's leave is
+    // offered again. Then the entry rules' and
     // late-entry records' decisions.
     public class FfaReadmitTests
     {
@@ -102,6 +103,17 @@ namespace CompetitiveRounds.Tests
                 Assert.Equal("hold_lapsed", FfaReadmit.State.LastReason);
                 Assert.Contains(GUI.Drawn, d => d.text == "The seat was released before you returned");
                 Assert.False(FfaReadmit.BarVisible);
+
+                // Queued again through the view, the player is seated in another lobby, whose
+                // leave is offered its own seat.
+                Server.FfaHoldSeconds = hold;
+                foreach (string sid in Rivals)
+                    Server.Call("POST", "/api/v1/queue/ffa/join", "{\"steam_id\":\"" + sid + "\"}", ApiTests.Rival(sid));
+                QueueJoinTests.QueueView("QueueJoin_ffa");
+                ApiTests.Until(() => FfaAssembly.ReadmitPin.Lobby != lobby && FfaAssembly.ReadmitLobby);
+                NativeUI.Close();
+                EngineLoop.Step();
+                LeaveForTheOffer(FfaAssembly.ReadmitPin.Lobby);
             }
             finally
             {
