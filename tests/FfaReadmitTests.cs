@@ -15,8 +15,7 @@ namespace CompetitiveRounds.Tests
     // stand-in's FFA lobby and rooms of the Photon stand-in: the match goes on past a rival's
     // leave; a fighter who left is offered its held seat, takes it and is back in the room as a
     // late entry; an offer taken after the hold ended is refused, and the next lobby's leave is
-    // offered again. Then the entry rules' and
-    // late-entry records' decisions.
+    // offered again. Then the entry rules' and late-entry records' decisions.
     public class FfaReadmitTests
     {
         private static ApiServer.ApiServer Server => ApiTests.Server;
