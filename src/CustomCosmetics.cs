@@ -34,11 +34,15 @@ namespace CompetitiveRounds
             if (_initialized) return;
             _initialized = true;
             var blank = Sprite.Create(new Texture2D(1, 1, TextureFormat.ARGB32, false), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, default(Vector4));
+            // The holder hides the templates, which stay active themselves, so a copy the
+            // creator's menu makes of one shows.
+            var holder = new GameObject("CustomItems");
+            Object.DontDestroyOnLoad(holder);
+            holder.SetActive(false);
             foreach (Def def in _defs)
             {
                 var go = new GameObject("CustomItem_" + def.Id);
-                Object.DontDestroyOnLoad(go);
-                go.SetActive(false);
+                go.transform.SetParent(holder.transform, false);
                 go.AddComponent<SpriteRenderer>().sprite = blank;
                 CharacterItem item = go.AddComponent<CharacterItem>();
                 item.sprite = blank;

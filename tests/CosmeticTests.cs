@@ -70,6 +70,8 @@ namespace CompetitiveRounds.Tests
             finally { NativeUI.Close(); }
             spawner.OpenMenu(CharacterItemType.Detail, 0);
             Assert.Equal(6, list.transform.childCount);
+            // The new button's copy of the item shows: the menu finds it among its active items.
+            Assert.Single(list.GetComponentsInChildren<CharacterItem>(false), i => CustomCosmetics.TryGetId(i, out int id) && id == 1000);
         }
     }
 }
