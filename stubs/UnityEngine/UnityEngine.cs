@@ -1,7 +1,8 @@
 // Stand-in for the UnityEngine assembly, not Unity itself: the few engine types the mod calls,
 // plus EngineLoop, the frame loop that the example host and the tests drive in place of the
 // Unity player (Awake/OnEnable on AddComponent, Start before the first Update, then Update,
-// coroutines, LateUpdate and OnGUI each frame; OnDestroy on Destroy and at quit).
+// coroutines, LateUpdate, the layout groups' pass and OnGUI each frame; OnDestroy on Destroy and
+// at quit).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -211,7 +212,8 @@ namespace UnityEngine
         }
     }
 
-    // Positions are kept as set; nothing here composes them down the hierarchy.
+    // Positions are kept as set; nothing here composes them down the hierarchy, save a layout
+    // group's pass, which moves a child's own children along with it.
     public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
@@ -779,6 +781,7 @@ namespace UnityEngine
                 if (!co.done && co.waitingOn == null && Time.time >= co.resumeAt) Advance(co);
             coroutines.RemoveAll(c => c.done);
             ForEachLive("LateUpdate");
+            UI.HorizontalOrVerticalLayoutGroup.LayOutAll(behaviours);
             GUI.Drawn.Clear();
             // GUI space runs top-down, the mouse's screen space bottom-up.
             Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) };
@@ -1038,8 +1041,10 @@ namespace UnityEngine.UI
         public float flexibleHeight { get; set; } = -1f;
     }
 
-    // Layout groups keep their settings; no layout pass runs here, so children keep the
-    // positions they are given.
+    // A layout group places its active children in order, from its top-left corner inside its
+    // padding, one after another with its spacing, each sized to its preferred size (its
+    // LayoutElement's, else its own); nothing expands or flexes. The engine loop runs the pass
+    // each frame before OnGUI, as uGUI's canvas does before it renders.
     public abstract class HorizontalOrVerticalLayoutGroup : MonoBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
@@ -1048,6 +1053,38 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
+
+        internal static void LayOutAll(List<MonoBehaviour> behaviours)
+        {
+            var groups = new List<HorizontalOrVerticalLayoutGroup>();
+            foreach (MonoBehaviour mb in behaviours)
+                if (mb is HorizontalOrVerticalLayoutGroup g && !g.destroyed && g.enabled && g.gameObject.activeInHierarchy && g.transform is RectTransform) groups.Add(g);
+            // Outer groups first, so an inner group places its children from where it was put.
+            groups.Sort((a, b) => Depth(a.transform).CompareTo(Depth(b.transform)));
+            foreach (HorizontalOrVerticalLayoutGroup g in groups) g.Place((RectTransform)g.transform);
+        }
+
+        private static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
+
+        private void Place(RectTransform rt)
+        {
+            float x = rt.position.x - rt.pivot.x * rt.sizeDelta.x + padding.left;
+            float top = rt.position.y + (1f - rt.pivot.y) * rt.sizeDelta.y - padding.top;
+            foreach (Transform child in rt.children)
+            {
+                LayoutElement le = child.GetComponent<LayoutElement>();
+                if (!child.gameObject.activeSelf || !(child is RectTransform c) || le != null && le.ignoreLayout) continue;
+                c.sizeDelta = new Vector2(le != null && le.preferredWidth >= 0f ? le.preferredWidth : c.sizeDelta.x,
+                    le != null && le.preferredHeight >= 0f ? le.preferredHeight : c.sizeDelta.y);
+                Vector3 to = new Vector3(x + c.pivot.x * c.sizeDelta.x, top - (1f - c.pivot.y) * c.sizeDelta.y, c.position.z);
+                // Positions here are world ones, so the child's own children move along with it.
+                foreach (Transform below in c.GetComponentsInChildren<Transform>(true))
+                    if (below != c) below.position += to - c.position;
+                c.position = to;
+                if (this is VerticalLayoutGroup) top -= c.sizeDelta.y + spacing;
+                else x += c.sizeDelta.x + spacing;
+            }
+        }
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
