@@ -63,7 +63,7 @@ namespace CompetitiveRounds
             int digits = FormatDigits(fmt);
             // The caller's string is kept only when its digit equals the capped count. Otherwise
             // an "F<n>" is rebuilt, so "F5" renders as F2 and "junk" renders as F0.
-            string canon = (fmt != null && fmt.Length == 2 && fmt[1] - '0' == digits) ? fmt : "F" + digits;
+            string canon = (fmt != null && fmt.Length == 2 && (fmt[0] == 'F' || fmt[0] == 'f') && fmt[1] - '0' == digits) ? fmt : "F" + digits;
             // CurrentCulture decides the decimal separator, so "16.2" may render as "16,2".
             return (kind == Kind.Damage ? "-" : "+") + magnitude.ToString(canon, System.Globalization.CultureInfo.CurrentCulture);
         }
