@@ -257,7 +257,7 @@ namespace CompetitiveRounds
                         {
                             SourceCheck(s, ph, s, ep);
                         }
-                        if (_game != null)
+                        if (_game != null && ph.Manifest != null)
                         {
                             _game.Manifest[ph.Serial] = new List<int>(ph.Manifest);
                         }
@@ -595,8 +595,8 @@ namespace CompetitiveRounds
                 private void LostChecks(Seat s, Phase ph, Dictionary<int, string> got)
                 {
                     // Runs only in deck-only mode, in checked rooms, when this seat is the actual
-                    // room master.
-                    if (!DeckOnly || s.R == null || !s.R.Checked || !ReferenceEquals(s.R.Master, s))
+                    // room master and the phase has a manifest.
+                    if (!DeckOnly || s.R == null || !s.R.Checked || !ReferenceEquals(s.R.Master, s) || ph.Manifest == null)
                     {
                         return;
                     }
@@ -630,7 +630,7 @@ namespace CompetitiveRounds
                 private static int CountStillPresent(Seat s, List<int> manifest)
                 {
                     int count = 0;
-                    foreach (int actor in manifest)
+                    foreach (int actor in manifest ?? new List<int>())
                     {
                         if (ByActor(s.R, actor) != null)
                         {
