@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CompetitiveRounds.Tests
 {
-    // Competitive-room presentation (ModSource.cs, CardPickBodyTinter.cs) on the game stand-in.
+    // Competitive-room presentation (CompetitiveRoomPatches.cs, CardPickBodyTinter.cs) on the game stand-in.
     public class PresentationTests
     {
         private static Player[] seats;
