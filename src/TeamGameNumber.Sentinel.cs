@@ -301,7 +301,7 @@ namespace CompetitiveRounds
         /// Kind 3 has no boundary: y stays in game 2, its room view is lost for gap readings while
         /// play goes on, and it sends at Continue (Later without last). Returns the token y sends.
         /// </summary>
-        private static string SimulateF28(bool pick, int kind, int gap, bool late, int step, bool last, bool hooks, out bool settled, out bool fromAnother)
+        private static string SimulatePartialBoundary(bool pick, int kind, int gap, bool late, int step, bool last, bool hooks, out bool settled, out bool fromAnother)
         {
             TokenServer srv = new TokenServer { ReadsTokens = true, ReadsOrdinals = true, ReadsSitting = true, ReadsAnchor = true, Stored = "room-f28" };
             TokenSeat o = new TokenSeat { Team = 0, Reporter = true, Srv = srv };
@@ -385,25 +385,25 @@ namespace CompetitiveRounds
             report.Append('\n').Append(ok ? "  ok   " : "  FAIL ").Append(name).Append(": ").Append(counts);
         }
 
-        private static string Counts(F28Tally r)
+        private static string Counts(PartialBoundaryTally r)
         {
             return "timelines=" + Num(r.Timelines) + " across=" + Num(r.Across) + " settledAcross=" + Num(r.SettledAcross)
                 + " carried=" + Num(r.Carried) + "/" + Num(r.Carry) + " carriedGap=" + Num(r.CarriedGap) + "/" + Num(r.CarryGap);
         }
 
-        private static string Counts(F29Tally r)
+        private static string Counts(RehostTally r)
         {
             return "timelines=" + Num(r.Timelines) + " settled=" + Num(r.Settled) + " wrong=" + Num(r.Wrong)
                 + " live=" + Num(r.LiveSettled) + "/" + Num(r.Live) + " carrying=" + Num(r.Carrying) + " reanchored=" + Num(r.ReanchoredCarrying);
         }
 
-        private static string Counts(F30Tally r)
+        private static string Counts(HookLivenessTally r)
         {
             return "timelines=" + Num(r.Timelines) + " sent=" + Num(r.Sent) + " across=" + Num(r.Across) + " settled=" + Num(r.Settled)
                 + " fromAnother=" + Num(r.FromAnother) + " fresh=" + Num(r.Fresh) + " freshMissed=" + Num(r.FreshMissed) + "/" + Num(r.FreshDue);
         }
 
-        private static string Counts(F31Tally r)
+        private static string Counts(ReporterSessionTally r)
         {
             return "timelines=" + Num(r.Timelines) + " settled=" + Num(r.Settled) + " wrong=" + Num(r.Wrong) + " issued=" + Num(r.Issued)
                 + " issuedToLater=" + Num(r.IssuedToLater) + " carrying=" + Num(r.Carrying) + " named=" + Num(r.Named);
@@ -435,7 +435,7 @@ namespace CompetitiveRounds
         /// 2's token is the chained one (no prefix twin), and a settling reporter still holds the
         /// session it was issued (restartBetween restarts seat 1).
         /// </summary>
-        private static TokenTally SweepF31Fresh(bool readsPrefix, bool readsPrefixAnchor, bool readsIssued)
+        private static TokenTally SweepAnchorChain(bool readsPrefix, bool readsPrefixAnchor, bool readsIssued)
         {
             TokenTally r = new TokenTally();
             for (int reporter = 0; reporter < 3; reporter++)
@@ -445,7 +445,7 @@ namespace CompetitiveRounds
             {
                 bool fromAnother;
                 int carrying;
-                bool ok = SimulateF31Fresh(reporter, restart != 0, prefix != 0, readsPrefix, landMode, readsPrefixAnchor, readsIssued, out fromAnother, out carrying);
+                bool ok = SimulateAnchorChain(reporter, restart != 0, prefix != 0, readsPrefix, landMode, readsPrefixAnchor, readsIssued, out fromAnother, out carrying);
                 Count(r, landMode == 0 && prefix == 0 && !(restart != 0 && reporter == 1), ok, fromAnother);
             }
             return r;
@@ -455,7 +455,7 @@ namespace CompetitiveRounds
         /// Only entry 0 is genuine: the reporter asks from the session the queue poll handed the
         /// room to. Entry 1 restarts it after the hand-out, entry 2 never had one.
         /// </summary>
-        private static TokenTally SweepF31Entry(int m1, bool readsSession)
+        private static TokenTally SweepHandoutEntry(int m1, bool readsSession)
         {
             TokenTally r = new TokenTally();
             for (int reporter = 0; reporter < 3; reporter++)
@@ -463,7 +463,7 @@ namespace CompetitiveRounds
             {
                 bool issued, fromAnother;
                 int carrying;
-                bool holds = SimulateF31Entry(reporter, entry, m1, readsSession, out issued, out fromAnother, out carrying);
+                bool holds = SimulateHandoutEntry(reporter, entry, m1, readsSession, out issued, out fromAnother, out carrying);
                 Count(r, entry == 0, holds, fromAnother);
             }
             return r;
@@ -505,60 +505,60 @@ namespace CompetitiveRounds
             pass = true;
             StringBuilder report = new StringBuilder();
 
-            F28Tally f28 = SweepF28(true);
+            PartialBoundaryTally f28 = SweepPartialBoundary(true);
             Line(report, ref pass, "F28 production", f28.Across == 0 && f28.Carried == f28.Carry && f28.CarriedGap == f28.CarryGap, Counts(f28));
-            f28 = SweepF28(false);
+            f28 = SweepPartialBoundary(false);
             Line(report, ref pass, "F28 control, no game hooks: a token crosses into the next game", f28.Across > 0, Counts(f28));
 
-            F29Tally f29 = SweepF29(false, true, true);
+            RehostTally f29 = SweepRehost(false, true, true);
             Line(report, ref pass, "F29 production", f29.Wrong == 0 && f29.LiveSettled == f29.Live, Counts(f29));
-            F29Tally seeded = SweepF29(true, true, true);
+            RehostTally seeded = SweepRehost(true, true, true);
             Line(report, ref pass, "F29 control, count seed: a lagging record settles the wrong game", seeded.Wrong > 0, Counts(seeded));
-            f29 = SweepF29(true, false, true);
+            f29 = SweepRehost(true, false, true);
             Line(report, ref pass, "F29 control, count seed and sitting unread: more wrong settles", f29.Wrong > seeded.Wrong, Counts(f29));
-            f29 = SweepF29(true, true, false);
+            f29 = SweepRehost(true, true, false);
             Line(report, ref pass, "F29 control, count seed and anchor unread: more wrong settles", f29.Wrong > seeded.Wrong, Counts(f29));
 
-            F30Tally f30 = SweepF30(true, true);
+            HookLivenessTally f30 = SweepHookLiveness(true, true);
             Line(report, ref pass, "F30 production", f30.Across == 0 && f30.FromAnother == 0 && f30.FreshDue > 0 && f30.FreshMissed == 0, Counts(f30));
-            f30 = SweepF30(false, false);
+            f30 = SweepHookLiveness(false, false);
             Line(report, ref pass, "F30 production, hooks dead and known dead", f30.Across == 0 && f30.FromAnother == 0, Counts(f30));
-            f30 = SweepF30(false, true);
+            f30 = SweepHookLiveness(false, true);
             Line(report, ref pass, "F30 control, hooks dead but taken as live: a token crosses", f30.Across > 0, Counts(f30));
 
             for (int twin = 0; twin <= 3; twin++)
             {
-                F31Tally f31 = SweepF31(false, true, true, M1Production, twin);
+                ReporterSessionTally f31 = SweepReporterSession(false, true, true, M1Production, twin);
                 Line(report, ref pass, "F31 production, twin " + Num(twin), f31.Wrong == 0 && f31.IssuedToLater == 0, Counts(f31));
                 if (twin == 0) continue;
-                f31 = SweepF31(false, true, true, 0, twin);
+                f31 = SweepReporterSession(false, true, true, 0, twin);
                 Line(report, ref pass, "F31 control, twin " + Num(twin) + " with no server read or hand-out rule: game 1 issued to it",
                     f31.Wrong > 0 && f31.IssuedToLater > 0, Counts(f31));
             }
-            F31Tally f31c = SweepF31(false, true, true, M1Production ^ 8, 3);
+            ReporterSessionTally f31c = SweepReporterSession(false, true, true, M1Production ^ 8, 3);
             Line(report, ref pass, "F31 control, twin 3 and a hand-out that voids nothing", f31c.Wrong > 0, Counts(f31c));
-            f31c = SweepF31(false, true, true, M1Production, 4);
+            f31c = SweepReporterSession(false, true, true, M1Production, 4);
             Line(report, ref pass, "F31 control, twin 4 (never reached the server before its twin): game 1 issued to it",
                 f31c.Wrong > 0 && f31c.IssuedToLater > 0, Counts(f31c));
-            f31c = SweepF31(true, false, true, M1Production, 0);
+            f31c = SweepReporterSession(true, false, true, M1Production, 0);
             Line(report, ref pass, "F31 control, kept boot and anchor unread", f31c.Wrong > 0, Counts(f31c));
-            f31c = SweepF31(true, true, true, M1Production ^ 4, 0);
+            f31c = SweepReporterSession(true, true, true, M1Production ^ 4, 0);
             Line(report, ref pass, "F31 control, kept boot and issued session unread", f31c.Wrong > 0, Counts(f31c));
 
-            TokenTally t = SweepF31Fresh(false, false, true);
+            TokenTally t = SweepAnchorChain(false, false, true);
             Line(report, ref pass, "F31 fresh production", SettlesGenuineOnly(t), Counts(t));
-            t = SweepF31Fresh(true, false, true);
+            t = SweepAnchorChain(true, false, true);
             Line(report, ref pass, "F31 fresh control, chain read by prefix: a twin token settles", t.Settled > t.CleanSettled, Counts(t));
-            t = SweepF31Fresh(false, true, true);
+            t = SweepAnchorChain(false, true, true);
             Line(report, ref pass, "F31 fresh control, anchor landed by prefix: a forged result lands", t.Settled > t.CleanSettled, Counts(t));
-            t = SweepF31Fresh(false, false, false);
+            t = SweepAnchorChain(false, false, false);
             Line(report, ref pass, "F31 fresh control, issued session unread: a later session settles", t.Settled > t.CleanSettled, Counts(t));
 
-            t = SweepF31Entry(M1Production, true);
+            t = SweepHandoutEntry(M1Production, true);
             Line(report, ref pass, "F31 entry production", SettlesGenuineOnly(t), Counts(t));
-            t = SweepF31Entry(M1Production ^ M1HandoutBinds, true);
+            t = SweepHandoutEntry(M1Production ^ M1HandoutBinds, true);
             Line(report, ref pass, "F31 entry control, hand-out binds nothing: a room never handed settles", t.Settled > t.CleanSettled, Counts(t));
-            t = SweepF31Entry(M1Production ^ M1HandoutBinds ^ 8, false);
+            t = SweepHandoutEntry(M1Production ^ M1HandoutBinds ^ 8, false);
             Line(report, ref pass, "F31 entry control, session unread and no hand-out rule: a restarted reporter settles", t.Settled > t.CleanSettled, Counts(t));
 
             int misnumbered, wrongs;

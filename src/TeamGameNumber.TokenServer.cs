@@ -564,7 +564,7 @@ namespace CompetitiveRounds
             public int LiveSettled;
         }
 
-        private sealed class F28Tally
+        private sealed class PartialBoundaryTally
         {
             public int Timelines;
             public int Across;
@@ -575,7 +575,7 @@ namespace CompetitiveRounds
             public int CarriedGap;
         }
 
-        private sealed class F30Tally
+        private sealed class HookLivenessTally
         {
             public int Timelines;
             public int Sent;
@@ -587,7 +587,7 @@ namespace CompetitiveRounds
             public int FreshMissed;
         }
 
-        private sealed class F29Tally
+        private sealed class RehostTally
         {
             public int Timelines;
             public int Settled;
@@ -598,7 +598,7 @@ namespace CompetitiveRounds
             public int LiveSettled;
         }
 
-        private sealed class F31Tally
+        private sealed class ReporterSessionTally
         {
             public int Timelines;
             public int Settled;

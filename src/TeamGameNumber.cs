@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace CompetitiveRounds {
     static partial class TeamGameNumber {
-        static F28Tally SweepF28(bool hooks) {
-            F28Tally r = new F28Tally();
+        static PartialBoundaryTally SweepPartialBoundary(bool hooks) {
+            PartialBoundaryTally r = new PartialBoundaryTally();
             for (int pick = 0; pick < 2; pick++)
             for (int kind = 0; kind < 4; kind++)
             for (int gap = 0; gap < 3; gap++)
@@ -15,7 +15,7 @@ namespace CompetitiveRounds {
                 // counted once rather than four more times under settings it never varies.
                 if (kind == 3 && (late != 0 || step != 0)) continue;
                 bool settled, fromAnother;
-                string t = SimulateF28(pick != 0, kind, gap, late != 0, step, last != 0, hooks, out settled, out fromAnother);
+                string t = SimulatePartialBoundary(pick != 0, kind, gap, late != 0, step, last != 0, hooks, out settled, out fromAnother);
                 r.Timelines++;
                 // Kinds 0 to 2 count any sent or settled token as carried across; kind 3 splits
                 // into carry without a gap and carry with one, and only a settled token from this
@@ -34,7 +34,7 @@ namespace CompetitiveRounds {
             return r;
         }
 
-        static string SimulateF30(bool hooks, bool hooksLive, bool fresh, out bool settled, out bool fromAnother, out bool heldT2) {
+        static string SimulateHookLiveness(bool hooks, bool hooksLive, bool fresh, out bool settled, out bool fromAnother, out bool heldT2) {
             TokenServer srv = new TokenServer();
             srv.ReadsTokens = true; srv.ReadsOrdinals = true;
             srv.ReadsSitting = true; srv.ReadsAnchor = true;
@@ -106,7 +106,7 @@ namespace CompetitiveRounds {
         /// Maps the sweep index 0 to 4 onto the score y sees when its token is read; any other
         /// index gives Played.
         /// </summary>
-        static Score F30Now(int at) {
+        static Score HookLivenessNow(int at) {
             switch (at) {
                 case 3: return Reset;
                 case 2: return Later;
@@ -116,7 +116,7 @@ namespace CompetitiveRounds {
             return Played;
         }
 
-        static string SimulateF30Sweep(int gm, int watch, int roomKind, bool pollFirst, int at, bool landed, bool hooks, bool hooksLive, out string t2, out string t3, out bool settled, out bool fromAnother) {
+        static string SimulateHookLivenessSweep(int gm, int watch, int roomKind, bool pollFirst, int at, bool landed, bool hooks, bool hooksLive, out string t2, out string t3, out bool settled, out bool fromAnother) {
             TokenServer srv = new TokenServer();
             srv.ReadsTokens = true; srv.ReadsOrdinals = true;
             srv.ReadsSitting = true; srv.ReadsAnchor = true;
@@ -175,7 +175,7 @@ namespace CompetitiveRounds {
             y.View = roomKind == 1 ? lost : t2;
             if (watch == 2 || watch == 3) SeatStart(y, "series-f30s", "room-f30s");
 
-            Score now = F30Now(at);
+            Score now = HookLivenessNow(at);
             if (pollFirst) y.Tick("room-f30s", now);
             y.Live = now;
             string g3 = y.Token("series-f30s", "room-f30s");
@@ -183,8 +183,8 @@ namespace CompetitiveRounds {
             return g3;
         }
 
-        static F30Tally SweepF30(bool hooks, bool hooksLive) {
-            F30Tally r = new F30Tally();
+        static HookLivenessTally SweepHookLiveness(bool hooks, bool hooksLive) {
+            HookLivenessTally r = new HookLivenessTally();
             for (int gm = 0; gm < 3; gm++)
             for (int watch = 0; watch < 4; watch++)
             for (int roomKind = 0; roomKind < 3; roomKind++)
@@ -193,7 +193,7 @@ namespace CompetitiveRounds {
             for (int landed = 0; landed < 2; landed++) {
                 string t2, t3;
                 bool settled, fromAnother;
-                string t = SimulateF30Sweep(gm, watch, roomKind, poll != 0, at, landed != 0, hooks, hooksLive, out t2, out t3, out settled, out fromAnother);
+                string t = SimulateHookLivenessSweep(gm, watch, roomKind, poll != 0, at, landed != 0, hooks, hooksLive, out t2, out t3, out settled, out fromAnother);
                 r.Timelines++;
                 if (t.Length > 0) r.Sent++;
                 // A token equal to the new third-game token is counted as fresh, not as one
@@ -215,7 +215,7 @@ namespace CompetitiveRounds {
             return r;
         }
 
-        static bool SimulateF29(int kind, int mask, bool queued, bool restart, bool g3Sent, bool countSeed, bool readsSitting, bool readsAnchor, out bool wrong, out int carrying, out int reanchoredCarrying) {
+        static bool SimulateRehost(int kind, int mask, bool queued, bool restart, bool g3Sent, bool countSeed, bool readsSitting, bool readsAnchor, out bool wrong, out int carrying, out int reanchoredCarrying) {
             TokenServer srv = new TokenServer();
             srv.ReadsTokens = true; srv.ReadsOrdinals = true;
             srv.ReadsSitting = readsSitting; srv.ReadsAnchor = readsAnchor;
@@ -305,8 +305,8 @@ namespace CompetitiveRounds {
             return settled;
         }
 
-        static F29Tally SweepF29(bool countSeed, bool readsSitting, bool readsAnchor) {
-            F29Tally r = new F29Tally();
+        static RehostTally SweepRehost(bool countSeed, bool readsSitting, bool readsAnchor) {
+            RehostTally r = new RehostTally();
             for (int kind = 0; kind <= 2; kind++)
             for (int mask = (kind == 0 ? 1 : 7); mask <= 7; mask++)
             for (int queued = 0; queued < 2; queued++)
@@ -314,7 +314,7 @@ namespace CompetitiveRounds {
             for (int g3sent = 0; g3sent < 2; g3sent++) {
                 bool wrong;
                 int carrying, kept;
-                bool settled = SimulateF29(kind, mask, queued != 0, restart != 0, g3sent != 0, countSeed, readsSitting, readsAnchor, out wrong, out carrying, out kept);
+                bool settled = SimulateRehost(kind, mask, queued != 0, restart != 0, g3sent != 0, countSeed, readsSitting, readsAnchor, out wrong, out carrying, out kept);
                 r.Timelines++;
                 if (settled) r.Settled++;
                 if (wrong) r.Wrong++;
@@ -331,12 +331,12 @@ namespace CompetitiveRounds {
             return r;
         }
 
-        static bool SimulateF31(int reporter, bool g1Issued, bool restartAll, bool land, int dcIn, bool keptBoot, bool readsAnchor, bool ledgerLost, bool ownLands, bool readsSession, int m1, int twin, out bool wrong, out int carrying, out int ordinals) {
+        static bool SimulateReporterSession(int reporter, bool g1Issued, bool restartAll, bool land, int dcIn, bool keptBoot, bool readsAnchor, bool ledgerLost, bool ownLands, bool readsSession, int m1, int twin, out bool wrong, out int carrying, out int ordinals) {
             bool issued, toLater;
-            return SimulateF31(reporter, g1Issued, restartAll, land, dcIn, keptBoot, readsAnchor, ledgerLost, ownLands, readsSession, m1, twin, out wrong, out carrying, out ordinals, out issued, out toLater);
+            return SimulateReporterSession(reporter, g1Issued, restartAll, land, dcIn, keptBoot, readsAnchor, ledgerLost, ownLands, readsSession, m1, twin, out wrong, out carrying, out ordinals, out issued, out toLater);
         }
 
-        static bool SimulateF31(int reporter, bool g1Issued, bool restartAll, bool land, int dcIn, bool keptBoot, bool readsAnchor, bool ledgerLost, bool ownLands, bool readsSession, int m1, int twin, out bool wrong, out int carrying, out int ordinals, out bool issued, out bool toLater) {
+        static bool SimulateReporterSession(int reporter, bool g1Issued, bool restartAll, bool land, int dcIn, bool keptBoot, bool readsAnchor, bool ledgerLost, bool ownLands, bool readsSession, int m1, int twin, out bool wrong, out int carrying, out int ordinals, out bool issued, out bool toLater) {
             TokenServer srv = new TokenServer();
             srv.ReadsTokens = true; srv.ReadsOrdinals = true;
             srv.ReadsSitting = true; srv.ReadsAnchor = readsAnchor;
@@ -480,8 +480,8 @@ namespace CompetitiveRounds {
             return holds;
         }
 
-        static F31Tally SweepF31(bool keptBoot, bool readsAnchor, bool readsSession, int m1, int twin) {
-            F31Tally r = new F31Tally();
+        static ReporterSessionTally SweepReporterSession(bool keptBoot, bool readsAnchor, bool readsSession, int m1, int twin) {
+            ReporterSessionTally r = new ReporterSessionTally();
             for (int reporter = 0; reporter < 3; reporter++)
             for (int g1 = 0; g1 < 2; g1++)
             for (int restartAll = 0; restartAll < 2; restartAll++)
@@ -490,7 +490,7 @@ namespace CompetitiveRounds {
             for (int ledger = 0; ledger < 3; ledger++) {
                 bool wrong, issued, toLater;
                 int carrying, ordinals;
-                bool settled = SimulateF31(reporter, g1 != 0, restartAll != 0, land != 0, dcIn, keptBoot, readsAnchor, ledger != 0, ledger == 1, readsSession, m1, twin, out wrong, out carrying, out ordinals, out issued, out toLater);
+                bool settled = SimulateReporterSession(reporter, g1 != 0, restartAll != 0, land != 0, dcIn, keptBoot, readsAnchor, ledger != 0, ledger == 1, readsSession, m1, twin, out wrong, out carrying, out ordinals, out issued, out toLater);
                 r.Timelines++;
                 if (settled) r.Settled++;
                 if (wrong) r.Wrong++;
@@ -502,7 +502,7 @@ namespace CompetitiveRounds {
             return r;
         }
 
-        static bool SimulateF31Fresh(int reporter, bool restartBetween, bool prefixOnly, bool readsPrefix, int landMode, bool readsPrefixAnchor, bool readsIssued, out bool fromAnother, out int carrying) {
+        static bool SimulateAnchorChain(int reporter, bool restartBetween, bool prefixOnly, bool readsPrefix, int landMode, bool readsPrefixAnchor, bool readsIssued, out bool fromAnother, out int carrying) {
             TokenServer srv = new TokenServer();
             srv.ReadsTokens = true; srv.ReadsOrdinals = true;
             srv.ReadsSitting = true; srv.ReadsAnchor = true;
@@ -570,7 +570,7 @@ namespace CompetitiveRounds {
             return ok;
         }
 
-        static bool SimulateF31Entry(int reporter, int entry, int m1, bool readsSession, out bool issued, out bool fromAnother, out int carrying) {
+        static bool SimulateHandoutEntry(int reporter, int entry, int m1, bool readsSession, out bool issued, out bool fromAnother, out int carrying) {
             TokenServer srv = new TokenServer();
             srv.ReadsTokens = true; srv.ReadsOrdinals = true;
             srv.ReadsSitting = true; srv.ReadsAnchor = true;
