@@ -689,10 +689,10 @@ namespace CompetitiveRounds
 
         // Digest of "rdm1|game|cycle|level_id|slot:rounds:points:tp:kills:D1,D2,...:H1;H2;...:draw|...|L:ledger"
         // with slots ascending, hashed with FNV-64.
-        internal static string ReadmitDigest(int g, int k, string levelId, Tail t)
+        internal static string ReadmitDigest(int game, int cycle, string levelId, Tail t)
         {
             var sb = new StringBuilder();
-            sb.Append("rdm1|").Append(I(g)).Append('|').Append(I(k)).Append('|').Append(levelId ?? "");
+            sb.Append("rdm1|").Append(I(game)).Append('|').Append(I(cycle)).Append('|').Append(levelId ?? "");
             // A null tail is digested as no slots and an empty ledger, so it still yields a
             // digest.
             var ss = new List<TailSlot>(t != null ? t.Slots : new List<TailSlot>());

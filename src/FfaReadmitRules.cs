@@ -144,7 +144,7 @@ namespace CompetitiveRounds
             var rec = new FfaOfferRecord { Epoch = epoch, Game = game, Cycle = cycle, Rule = 's' };
             // This copies the ledger, so the caller's SpendState is left untouched. Picks made
             // here travel only through rec.Ledger until AdoptRecord copies them back.
-            var spendState = new List<string>(spend.Ledger);
+            var ledger = new List<string>(spend.Ledger);
             // Players are walked in ascending id order so every peer spends no-repeat cards from
             // the shared ledger in the same sequence. Without that order the rebuilt records would
             // differ between peers.
@@ -193,14 +193,14 @@ namespace CompetitiveRounds
                             foreach (string a in announced) if (a == n) { dup = true; break; }
                             if (dup) continue;
                             if (pool.NoRepeat.Contains(n) && (seq.UsedNoRepeatFold.Contains(n)
-                                || spendState.Contains(n))) continue;
+                                || ledger.Contains(n))) continue;
                             if (!DeckLegal(deck, c, cand, pool)) continue;
                             pick = c;
                             break;
                         }
                         // Spending is recorded at once so that later players in the same cycle
                         // cannot be offered the same no-repeat card.
-                        if (pick != null) { cand.Add(pick.Name); if (pool.NoRepeat.Contains(pick.Name)) spendState.Add(pick.Name); }
+                        if (pick != null) { cand.Add(pick.Name); if (pool.NoRepeat.Contains(pick.Name)) ledger.Add(pick.Name); }
                         continue;
                     }
                     cand.Add(fc.Name);
@@ -209,7 +209,7 @@ namespace CompetitiveRounds
                 ent.Names.AddRange(cand);
                 rec.Entries[pid] = ent;
             }
-            rec.Ledger.AddRange(spendState);
+            rec.Ledger.AddRange(ledger);
             return rec;
         }
 
@@ -432,16 +432,16 @@ namespace CompetitiveRounds
                 w = z * 1812433253u + 1u;
                 // Eight warm-up steps spread the seed through all four words before the first
                 // draw.
-                for (int i = 0; i < 8; i++) Next8();
+                for (int i = 0; i < 8; i++) Step();
             }
-            uint Next8()
+            uint Step()
             {
                 uint t = x ^ (x << 11);
                 x = y; y = z; z = w;
                 w = w ^ (w >> 19) ^ (t ^ (t >> 8));
                 return w;
             }
-            public uint Next() { return Next8(); }
+            public uint Next() { return Step(); }
             public int NextInt(int maxExclusive) { return maxExclusive <= 0 ? 0 : (int)(Next() % (uint)maxExclusive); }
         }
 
