@@ -42,7 +42,7 @@ namespace CompetitiveRounds
             return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
         }
 
-        // ---- §3.1 numbering ----
+        // ---- numbering ----
 
         // A live ticket's number wins over the published one.
         internal static int Candidate(bool ticketLive, int ticketGame, int published)

@@ -10,7 +10,7 @@ namespace CompetitiveRounds
     internal static class FfaReportRules
     {
         // --- terminal refusals, identical on every seat ------------------------------------
-        #region Section 6 - terminal refusals
+        #region Terminal refusals
         // Several seats report the same finish. The first POST runs; the others receive a
         // settled refusal and must not retry it.
         //
@@ -65,7 +65,7 @@ namespace CompetitiveRounds
         #endregion
 
         // --- the report key ------------------------------------------------------------------
-        #region Section 8.2 - the report key
+        #region The report key
 
         // The key is {roomName}_r{N}, where N is the frozen game number in its room. The number
         // is formatted with the invariant culture so the server can read it back as ascii digits.
@@ -236,7 +236,7 @@ namespace CompetitiveRounds
         #endregion
 
         // the self-test battery
-        #region Section 9 - the four rules, run
+        #region The four rules, run
 
         // Every result carries its rule and the inputs that reached it, so a failure names what ran.
         internal sealed class SelfTestResult
@@ -290,13 +290,13 @@ namespace CompetitiveRounds
 
             // --- the key -----------------------------------------------------------------
 
-            // (a) Two seats that agree on the game agree on the key.
+            // Two seats that agree on the game agree on the key.
             string agreeA = ReportRoomId("ffa_7f3a9c21b4e8", 4);
             string agreeB = ReportRoomId("ffa_7f3a9c21b4e8", 4);
             Check(r, "two seats agree on the key",
                 agreeA == agreeB && agreeA == "ffa_7f3a9c21b4e8_r4", "a=" + agreeA + " b=" + agreeB);
 
-            // (b) The rule is a function of its inputs.
+            // The rule is a function of its inputs.
             string t1 = ReportRoomId("ffa_7f3a9c21b4e8", 4);
             string t2 = ReportRoomId("ffa_7f3a9c21b4e8", 4);
             Check(r, "the key is a pure function of its inputs", t1 == t2, "a=" + t1 + " b=" + t2);
@@ -359,19 +359,19 @@ namespace CompetitiveRounds
                 "key=" + (cleared.Key("ffa_7f3a9c21b4e8", myRoom) ?? "<null>")
                 + " frozen=" + cleared.Frozen(myRoom));
 
-            // (e) A key built from the rolled-over number names a different game.
+            // A key built from the rolled-over number names a different game.
             Check(r, "a seat keying the rolled-over number would file a different game",
                 ReportRoomId("ffa_7f3a9c21b4e8", 7) != ReportRoomId("ffa_7f3a9c21b4e8", 8),
                 ReportRoomId("ffa_7f3a9c21b4e8", 7) + " vs " + ReportRoomId("ffa_7f3a9c21b4e8", 8));
 
-            // (f) Absent means null, and CanFile refuses it.
+            // Absent means null, and CanFile refuses it.
             string none = ReportRoomId("ffa_7f3a9c21b4e8", -1);
             Check(r, "an absent snapshot yields no key and no eligibility",
                 none == null && !FfaReportRules.CanFile(none)
                     && FfaReportRules.CanFile(ReportRoomId("ffa_7f3a9c21b4e8", 0)),
                 "k=" + (none ?? "<null>"));
 
-            // (mixed) Two games and one absent seat, all observable at once.
+            // Two games and one absent seat, all observable at once.
             string mixA = ReportRoomId("ffa_7f3a9c21b4e8", 5);
             string mixB = ReportRoomId("ffa_7f3a9c21b4e8", 6);
             string mixNone = ReportRoomId("ffa_7f3a9c21b4e8", -1);
@@ -392,14 +392,14 @@ namespace CompetitiveRounds
                 "match=" + extracted.Success + " value="
                 + (extracted.Success ? extracted.Groups[1].Value : "-"));
 
-            // (g) The game number is unbounded; the key must still fit the column.
+            // The game number is unbounded; the key must still fit the column.
             string growing = ReportRoomId("ffa_7f3a9c21b4e8", 999);
             // "ffa_7f3a9c21b4e8_r999" is 21 characters; only this room name and game are checked
             // against 64.
             Check(r, "the key fits the column",
                 growing.Length <= 64, "len=" + growing.Length + " k=" + growing);
 
-            // (h) Degenerate inputs are legal or absent, never invented.
+            // Degenerate inputs are legal or absent, never invented.
             string spaced = ReportRoomId(null, 0);
             string noneOut = ReportRoomId(null, -1);
             // A null name with game 0 yields "_r0", which still matches the suffix the server

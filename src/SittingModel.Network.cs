@@ -333,7 +333,7 @@ namespace CompetitiveRounds
                 }
 
                 // ---------------------------------------------------------
-                // The §3.1 rules
+                // The numbering rules
                 // ---------------------------------------------------------
 
                 // The wire game number as this seat reads it from the room.
