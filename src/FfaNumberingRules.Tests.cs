@@ -398,8 +398,8 @@ namespace CompetitiveRounds
                         // Only non-current seats with a number and an edge list form edge groups.
                         // The sorted, joined names make lists with the same members equal
                         // regardless of order.
-                        if (!held.ContainsKey(st) || st.Current || held[st] < 1 || st.EdgeE == null) continue;
-                        List<string> edges = new List<string>(st.EdgeE);
+                        if (!held.ContainsKey(st) || st.Current || held[st] < 1 || st.EdgeWitnesses == null) continue;
+                        List<string> edges = new List<string>(st.EdgeWitnesses);
                         edges.Sort(string.CompareOrdinal);
                         string ek = string.Join(",", edges.ToArray());
                         if (!edgeSeats.ContainsKey(ek))

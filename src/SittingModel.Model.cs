@@ -49,7 +49,7 @@ namespace CompetitiveRounds
                     s.Snap.Clear(s.Obj);
                     s.PinFrozen = -1;
                     s.HeldAtFreeze = false;
-                    s.EdgeE = null;
+                    s.EdgeWitnesses = null;
                     s.CycleNumber = 0;
                     CardSeqReset(s);
                     if (s.Current)

@@ -316,21 +316,21 @@ namespace CompetitiveRounds
                 private static void W74Room(FfaNumberingRules.SittingModel.Model m, bool allOlder)
                 {
                     Room room = m.NewRoom("ffa_2");
-                    Seat Zinner = m.NewSeat("Z", "1000");
+                    Seat Z = m.NewSeat("Z", "1000");
                     Seat X = m.NewSeat("X");
                     Seat P = m.NewSeat("P");
                     Seat Q = m.NewSeat("Q");
-                    Zinner.Current = true;
+                    Z.Current = true;
                     X.Current = allOlder;
                     P.Current = allOlder;
                     Q.Current = allOlder;
                     // The inherited replay lines are registered before the room is set up with S0.
                     m.Inherited("REPLAY Z adopted 3:4 at g4.1 from picks written at g3.4", "REPLAY Z applied 3:4 at g4.1, written at g3.4", "REPLAY P applied 3:4 at g4.1, written at g3.4", "REPLAY Q applied 3:4 at g4.1, written at g3.4");
-                    m.S0(room, "G 0", new Seat[] { Zinner, X, P, Q });
+                    m.S0(room, "G 0", new Seat[] { Z, X, P, Q });
                     // Z, P and Q are set to GameNumber 1, and P and Q also to LocalGameSeq 1. X is
                     // left alone, and in each following round the expected score line shows X two
                     // ahead of the others.
-                    Zinner.GameNumber = 1;
+                    Z.GameNumber = 1;
                     P.GameNumber = 1;
                     P.LocalGameSeq = 1;
                     Q.GameNumber = 1;
@@ -338,7 +338,7 @@ namespace CompetitiveRounds
                     m.Play(room, "G 0; RG 4; F 3; CAND 3; CS Z2 X4 P2 Q2");
                     m.Play(room, "G 0; RG 4; F 4; CAND 4; CS Z4 X5 P4 Q4");
                     m.Play(room, "G 0; RG 5; F 5; CAND 5; CS Z5 X6 P5 Q5");
-                    m.Leave(Zinner);
+                    m.Leave(Z);
                     Opts o = new Opts();
                     // Z has already left, and P leaves after the second cycle of this round, so Q
                     // is the only named seat in the allOlder score lines.
@@ -447,13 +447,13 @@ namespace CompetitiveRounds
                 {
                     Room room = m.NewRoom("ffa_2");
                     Seat X = m.NewSeat("X");
-                    Seat Kz = m.NewSeat("Z");
+                    Seat Z = m.NewSeat("Z");
                     Seat P = m.NewSeat("P");
                     Seat Q = m.NewSeat("Q");
-                    Kz.Current = true;
+                    Z.Current = true;
                     P.Current = allOlder;
                     Q.Current = allOlder;
-                    m.JoinAll(room, X, Kz, P, Q);
+                    m.JoinAll(room, X, Z, P, Q);
                     m.Play(room, "G 0");
                     m.Play(room, "G 0");
                     Opts o = new Opts();
@@ -463,22 +463,22 @@ namespace CompetitiveRounds
                     {
                         if (k == 4)
                         {
-                            m.Stall(P, Kz);
-                            m.Stall(Q, Kz);
+                            m.Stall(P, Z);
+                            m.Stall(Q, Z);
                         }
                     };
                     m.Play(room, "G 0", o);
                     m.Leave(X);
                     // X has left and Z gets injected values before the checked round, and the
                     // expected score line shows Z at 2 against P and Q at 4.
-                    m.Inject(Kz, 1, 1);
+                    m.Inject(Z, 1, 1);
                     Opts o2 = new Opts();
                     o2.AfterEntries = (k) =>
                     {
                         if (k != 1)
                             return;
-                        m.Unstall(P, Kz);
-                        m.Unstall(Q, Kz);
+                        m.Unstall(P, Z);
+                        m.Unstall(Q, Z);
                     };
                     m.Play(room, "G 0; N 4; RG P4 Q4; F 4; CS Z2 P4 Q4", o2);
                     m.StartOnly(room, "G 0; N 5");
@@ -488,10 +488,10 @@ namespace CompetitiveRounds
                 {
                     Room room = m.NewRoom("ffa_2");
                     Seat A = m.NewSeat("A");
-                    Seat Kz = m.NewSeat("Z");
+                    Seat Z = m.NewSeat("Z");
                     Seat P = m.NewSeat("P");
-                    Kz.Current = true;
-                    m.S0(room, "G 0", new Seat[] { A, Kz, P });
+                    Z.Current = true;
+                    m.S0(room, "G 0", new Seat[] { A, Z, P });
                     m.Inject(A, 2, 2);
                     Opts o = new Opts();
                     // A leaves after the first result of the round, and the final line then lists
@@ -516,12 +516,12 @@ namespace CompetitiveRounds
                     W710Replay(m);
                     Room room = m.NewRoom("ffa_2");
                     Seat A = m.NewSeat("A");
-                    Seat Kz = m.NewSeat("Z");
+                    Seat Z = m.NewSeat("Z");
                     Seat P = m.NewSeat("P");
                     A.Current = true;
-                    Kz.Current = true;
+                    Z.Current = true;
                     P.Current = true;
-                    m.S0(room, "G 0", new Seat[] { A, Kz, P });
+                    m.S0(room, "G 0", new Seat[] { A, Z, P });
                     m.Inject(A, 2, 2);
                     Opts o = new Opts();
                     o.AfterResult = (k) => { if (k == 1) { m.Leave(A); } };
@@ -533,10 +533,10 @@ namespace CompetitiveRounds
                 {
                     Room room = m.NewRoom("ffa_2");
                     Seat A = m.NewSeat("A");
-                    Seat Kz = m.NewSeat("Z");
+                    Seat Z = m.NewSeat("Z");
                     Seat P = m.NewSeat("P");
-                    Kz.Current = true;
-                    m.S0(room, "G 0", new Seat[] { A, Kz, P });
+                    Z.Current = true;
+                    m.S0(room, "G 0", new Seat[] { A, Z, P });
                     Opts o = new Opts();
                     o.AfterEntries = (k) =>
                     {

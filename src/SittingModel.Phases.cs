@@ -901,7 +901,7 @@ namespace CompetitiveRounds
                     int frozen = s.Snap.Frozen(s.Obj);
                     List<string> all = new List<string>();
                     List<string> witnesses = new List<string>();
-                    s.EdgeE = new List<string>();
+                    s.EdgeWitnesses = new List<string>();
                     bool tie;
                     string key;
                     foreach (Seat seat in Fighters(room))
@@ -910,7 +910,7 @@ namespace CompetitiveRounds
                         if (FfaNumberingRules.IsWitness(WitnessOf(s, seat), frozen))
                         {
                             witnesses.Add(seat.Steam);
-                            s.EdgeE.Add(seat.Name);
+                            s.EdgeWitnesses.Add(seat.Name);
                         }
                     }
                     string reporter = FfaReportRules.ElectReporter(all, witnesses, out tie);

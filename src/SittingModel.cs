@@ -221,7 +221,7 @@ namespace CompetitiveRounds
                 internal object LastStartObj;
 
                 internal readonly Dictionary<Seat, Dictionary<string, Prov>> ViewProv = new Dictionary<Seat, Dictionary<string, Prov>>();
-                internal List<string> EdgeE = null;
+                internal List<string> EdgeWitnesses = null;
                 internal Dictionary<string, Prov> LocalProv = new Dictionary<string, Prov>();
                 internal Dictionary<string, Prov> AuthProv = new Dictionary<string, Prov>();
                 internal Dictionary<string, Prov> RoomViewProv = new Dictionary<string, Prov>();
