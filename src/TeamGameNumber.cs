@@ -429,10 +429,9 @@ namespace CompetitiveRounds {
                 s.Fetch("series-f31", srv.Recorded, false, srv.AnyTwo);
             }
 
-            int g3 = dcIn;
             // dcIn sets the last game, 3 or 4; the loop breaks at it before that game's game-over,
             // so its token is the one tested.
-            for (int g = 3; g <= g3; g++) {
+            for (int g = 3; g <= dcIn; g++) {
                 Rematch("room-f31", seats);
                 lost = HostStart(o, "series-f31", "room-f31", lost, true, false);
                 if (keptBoot && g == 3) lost = KeptBoot(o, lost);
@@ -566,8 +565,7 @@ namespace CompetitiveRounds {
             carrying = 0;
             foreach (TokenSeat s in seats) if (s.Token("series-f31f", "room-f31f").Length > 0) carrying++;
             // Passing needs a settle, exactly one recorded game and no void on the server.
-            bool ok = srv.Settles(c.Token("series-f31f", "room-f31f"), 2, c.Reporter, c.Session, out fromAnother) && srv.Recorded == 1 && !srv.Voided;
-            return ok;
+            return srv.Settles(c.Token("series-f31f", "room-f31f"), 2, c.Reporter, c.Session, out fromAnother) && srv.Recorded == 1 && !srv.Voided;
         }
 
         static bool SimulateHandoutEntry(int reporter, int entry, int m1, bool readsSession, out bool issued, out bool fromAnother, out int carrying) {
@@ -603,8 +601,7 @@ namespace CompetitiveRounds {
             }
             foreach (TokenSeat s in seats) s.Fetch("series-f31e", 0, false, srv.AnyTwo);
 
-            int g3 = 2;
-            for (int g = 1; g <= g3; g++) {
+            for (int g = 1; g <= 2; g++) {
                 Rematch("room-f31e", seats);
                 lost = HostStart(o, "series-f31e", "room-f31e", lost, true, false);
                 foreach (TokenSeat s in seats) if (s != o) SeatStart(s, "series-f31e", "room-f31e");
@@ -628,8 +625,7 @@ namespace CompetitiveRounds {
             issued = srv.Granted;
             carrying = 0;
             foreach (TokenSeat s in seats) if (s.Token("series-f31e", "room-f31e").Length > 0) carrying++;
-            bool holds = srv.Settles(c.Token("series-f31e", "room-f31e"), 2, c.Reporter, c.Session, out fromAnother) && srv.Recorded == 1 && !srv.Voided;
-            return holds;
+            return srv.Settles(c.Token("series-f31e", "room-f31e"), 2, c.Reporter, c.Session, out fromAnother) && srv.Recorded == 1 && !srv.Voided;
         }
 
         static string PrefixPublish(TokenSeat h, string issued, string value) {
