@@ -247,13 +247,13 @@ namespace CompetitiveRounds
                     // Time moves only in whole half-second beats. The request is rounded to the
                     // nearest beat: 1.2 s gives 2 beats, 0.2 s gives none, and 0.75 s gives 2,
                     // because Math.Round rounds halves to even.
-                    int beats = (int)Math.Round(seconds / 0.5);
+                    int beats = (int)Math.Round(seconds / TickS);
                     for (int i = 0; i < beats; i++) TickOnce();
                 }
 
                 private void TickOnce()
                 {
-                    T += 0.5;
+                    T += TickS;
                     // Delivery runs before the after-result hook and before the pick phases. That
                     // way both see every message that became due on this beat.
                     Deliver();
