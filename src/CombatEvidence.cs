@@ -319,8 +319,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { RpcSentBody(view, method, target); }
-            catch (Exception ex) { Fault(0, ex); }
-            Cost(0, a0);
+            catch (Exception ex) { Fault(K1, ex); }
+            Cost(K1, a0);
         }
 
         static void RpcSentBody(PhotonView view, string method, RpcTarget target)
@@ -365,8 +365,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { state = AttackEnterBody(gun, forceAttack, useAmmo); }
-            catch (Exception ex) { Fault(5, ex); }
-            Cost(5, a0);
+            catch (Exception ex) { Fault(N1, ex); }
+            Cost(N1, a0);
         }
 
         static long AttackEnterBody(Gun gun, bool forceAttack, bool useAmmo)
@@ -394,7 +394,7 @@ namespace CompetitiveRounds
             string method;
             // For the opponent an attack is counted only while executing their Shoot RPC; a second
             // one before an init counts a no-init.
-            if (RpcTop(5, out stamp, out sender, out viewId, out method) && method == "Shoot" && sender == _oppActor)
+            if (RpcTop(N1, out stamp, out sender, out viewId, out method) && method == "Shoot" && sender == _oppActor)
             {
                 if (s.MsgPending) s.Acct.AddNoInit();
                 s.MsgPending = true;
@@ -409,8 +409,8 @@ namespace CompetitiveRounds
             if (!_open || state == 0) return;
             long a0 = Stamp();
             try { AttackExitBody(gun, result, forceAttack); }
-            catch (Exception ex) { Fault(5, ex); }
-            Cost(5, a0);
+            catch (Exception ex) { Fault(N1, ex); }
+            Cost(N1, a0);
         }
 
         static void AttackExitBody(Gun gun, bool result, bool forceAttack)
@@ -466,8 +466,8 @@ namespace CompetitiveRounds
             long a0 = Stamp();
             int state = 0;
             try { state = InitEnterBody(init, senderID, kind); }
-            catch (Exception ex) { Fault(1, ex); }
-            Cost(1, a0);
+            catch (Exception ex) { Fault(K2, ex); }
+            Cost(K2, a0);
             return state;
         }
 
@@ -481,7 +481,7 @@ namespace CompetitiveRounds
             string method;
             // Inits are counted only inside the matching RPC for the same view; kind indexes
             // INIT_METHODS, 0 to 2.
-            if (!RpcTop(1, out stamp, out sender, out viewId, out method) || viewId != pv.ViewID
+            if (!RpcTop(K2, out stamp, out sender, out viewId, out method) || viewId != pv.ViewID
                 || method != INIT_METHODS[kind]) return 0;
             GunState s = GunOfActor(sender);
             if (s == null || senderID != sender) return 0;
@@ -579,8 +579,8 @@ namespace CompetitiveRounds
                     s.RlSw = SwMs;
                 }
             }
-            catch (Exception ex) { Fault(1, ex); }
-            Cost(1, a0);
+            catch (Exception ex) { Fault(K2, ex); }
+            Cost(K2, a0);
         }
 
         static void NoteAnchor(Game g, GameObject obj, int pid, int stamp, bool own)
@@ -652,8 +652,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { ReloadBody(ammo, playSound); }
-            catch (Exception ex) { Fault(6, ex); }
-            Cost(6, a0);
+            catch (Exception ex) { Fault(N2, ex); }
+            Cost(N2, a0);
         }
 
         static void ReloadBody(GunAmmo ammo, bool playSound)
@@ -695,8 +695,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { state = HitBody(ph, point, vel, viewID, wasBlocked); }
-            catch (Exception ex) { Fault(2, ex); }
-            Cost(2, a0);
+            catch (Exception ex) { Fault(K3, ex); }
+            Cost(K3, a0);
         }
 
         static bool IsOwnPlayerView(int viewID)
@@ -721,7 +721,7 @@ namespace CompetitiveRounds
             if (pv == null) return 0;
             int stamp, sender, rpcView;
             string method;
-            if (!RpcTop(2, out stamp, out sender, out rpcView, out method) || method != "RPCA_DoHit"
+            if (!RpcTop(K3, out stamp, out sender, out rpcView, out method) || method != "RPCA_DoHit"
                 || rpcView != pv.ViewID) return 0;
             int pid = pv.ViewID;
             // Opponent hits need a live anchor; an unanchored hit on the local player voids
@@ -1167,8 +1167,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { ContactBody(ph, hit); }
-            catch (Exception ex) { Fault(11, ex); }
-            Cost(11, a0);
+            catch (Exception ex) { Fault(N7, ex); }
+            Cost(N7, a0);
         }
 
         static void ContactBody(ProjectileHit ph, HitInfo hit)
@@ -1224,8 +1224,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { BlockBody(b); }
-            catch (Exception ex) { Fault(3, ex); }
-            Cost(3, a0);
+            catch (Exception ex) { Fault(K4, ex); }
+            Cost(K4, a0);
         }
 
         static void BlockBody(Block b)
@@ -1245,7 +1245,7 @@ namespace CompetitiveRounds
             if (data.view.OwnerActorNr != _oppActor) return;
             int stamp, sender, viewId;
             string method;
-            if (!RpcTop(3, out stamp, out sender, out viewId, out method) || sender != _oppActor
+            if (!RpcTop(K4, out stamp, out sender, out viewId, out method) || sender != _oppActor
                 || viewId != data.view.ViewID || method != "RPCAO_DoBlock" && method != "RPCA_DoBlock") return;
             int now = ServerNow();
             g.B5tot[1]++;
@@ -1324,8 +1324,8 @@ namespace CompetitiveRounds
                     if (ready) ReserveOwnBlock(b, counterMs);
                 }
             }
-            catch (Exception ex) { Fault(10, ex); }
-            Cost(10, a0);
+            catch (Exception ex) { Fault(N6, ex); }
+            Cost(N6, a0);
         }
 
         static void ReserveOwnBlock(Block b, long counterMs)
@@ -1368,8 +1368,8 @@ namespace CompetitiveRounds
             if (!_open || state == 0) return;
             long a0 = Stamp();
             try { TryBlockBody(b, (state & 2) != 0, state >> 2); }
-            catch (Exception ex) { Fault(10, ex); }
-            Cost(10, a0);
+            catch (Exception ex) { Fault(N6, ex); }
+            Cost(N6, a0);
         }
 
         static void TryBlockBody(Block b, bool accepted, long counterMs)
@@ -1442,8 +1442,8 @@ namespace CompetitiveRounds
                     else if (data != null && _oppP != null && data == _oppP.data) g.Opp.Refreshes++;
                 }
             }
-            catch (Exception ex) { Fault(4, ex); }
-            Cost(4, a0);
+            catch (Exception ex) { Fault(K5, ex); }
+            Cost(K5, a0);
         }
 
         // ---- bounces -------------------------------------------------------------
@@ -1453,8 +1453,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { TargetBounceBody(r, newVel); }
-            catch (Exception ex) { Fault(7, ex); }
-            Cost(7, a0);
+            catch (Exception ex) { Fault(N3, ex); }
+            Cost(N3, a0);
         }
 
         static void TargetBounceBody(BounceEffectRetarget r, Vector2 newVel)
@@ -1466,7 +1466,7 @@ namespace CompetitiveRounds
             if (r.view.IsMine)
             {
                 g.P3self[9]++;
-                if (!RpcTop(7, out stamp, out sender, out viewId, out method) || method != "RPCA_RecieveFunction"
+                if (!RpcTop(N3, out stamp, out sender, out viewId, out method) || method != "RPCA_RecieveFunction"
                     || sender != _localActor || viewId != r.view.ViewID) return;
                 int pid = r.view.ViewID;
                 int k = pid & 255;
@@ -1507,7 +1507,7 @@ namespace CompetitiveRounds
             int opid = r.view.ViewID;
             int sInit = 0;
             long sinceHit = -1;
-            bool keyed = RpcTop(7, out stamp, out sender, out viewId, out method) && sender == _oppActor;
+            bool keyed = RpcTop(N3, out stamp, out sender, out viewId, out method) && sender == _oppActor;
             int slot;
             if (g.Slot.TryGetValue(opid, out slot) && g.ALive[slot])
             {
@@ -1545,8 +1545,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { FindTargetBody(r, hit, result); }
-            catch (Exception ex) { Fault(16, ex); }
-            Cost(16, a0);
+            catch (Exception ex) { Fault(S1, ex); }
+            Cost(S1, a0);
         }
 
         static void FindTargetBody(BounceEffectRetarget r, HitInfo hit, Player result)
@@ -1592,8 +1592,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { state = EdgeBounceBody(b); }
-            catch (Exception ex) { Fault(8, ex); }
-            Cost(8, a0);
+            catch (Exception ex) { Fault(N4, ex); }
+            Cost(N4, a0);
         }
 
         static long EdgeBounceBody(ScreenEdgeBounce b)
@@ -1611,7 +1611,7 @@ namespace CompetitiveRounds
             }
             int stamp, sender, viewId;
             string method;
-            if (!RpcTop(8, out stamp, out sender, out viewId, out method) || method != "RPCA_RecieveFunction"
+            if (!RpcTop(N4, out stamp, out sender, out viewId, out method) || method != "RPCA_RecieveFunction"
                 || sender != _localActor || viewId != pv.ViewID) return 0;
             int pid = pv.ViewID;
             int k = pid & 255;
@@ -1661,8 +1661,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { state = ForceBody(hh, force); }
-            catch (Exception ex) { Fault(13, ex); }
-            Cost(13, a0);
+            catch (Exception ex) { Fault(P1, ex); }
+            Cost(P1, a0);
         }
 
         static long ForceBody(HealthHandler hh, Vector2 force)
@@ -1676,7 +1676,7 @@ namespace CompetitiveRounds
             if (!own && !opp) return 0;
             int stamp, sender, viewId;
             string method;
-            if (!RpcTop(13, out stamp, out sender, out viewId, out method) || method != "RPCA_SendTakeForce"
+            if (!RpcTop(P1, out stamp, out sender, out viewId, out method) || method != "RPCA_SendTakeForce"
                 || viewId != data.view.ViewID) return 0;
             CombatEvidenceCore.FixedRows rows;
             int pid, sInit, cord;
@@ -1756,8 +1756,8 @@ namespace CompetitiveRounds
                     Wait(g, 0, rows, o, (state & 2) != 0 ? 1 : 0);
                 }
             }
-            catch (Exception ex) { Fault(13, ex); }
-            Cost(13, a0);
+            catch (Exception ex) { Fault(P1, ex); }
+            Cost(P1, a0);
         }
 
         static void Wait(Game g, int kind, CombatEvidenceCore.FixedRows rows, int o, int player)
@@ -1816,8 +1816,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { state = DamageBody(hh, damage, outOfBounds); }
-            catch (Exception ex) { Fault(14, ex); }
-            Cost(14, a0);
+            catch (Exception ex) { Fault(D1, ex); }
+            Cost(D1, a0);
         }
 
         static long DamageBody(HealthHandler hh, Vector2 damage, bool outOfBounds)
@@ -1837,7 +1837,7 @@ namespace CompetitiveRounds
             else g.LastSrcOpp = src;
             int stamp, sender, viewId;
             string method;
-            if (!RpcTop(14, out stamp, out sender, out viewId, out method) || method != "RPCA_SendTakeDamage"
+            if (!RpcTop(D1, out stamp, out sender, out viewId, out method) || method != "RPCA_SendTakeDamage"
                 || viewId != data.view.ViewID) return 0;
             if (own && sender == _oppActor && g.VcOn && !g.VcDmg)
             {
@@ -1882,8 +1882,8 @@ namespace CompetitiveRounds
                     }
                 }
             }
-            catch (Exception ex) { Fault(14, ex); }
-            Cost(14, a0);
+            catch (Exception ex) { Fault(D1, ex); }
+            Cost(D1, a0);
         }
 
         internal static void Die(HealthHandler hh)
@@ -1891,8 +1891,8 @@ namespace CompetitiveRounds
             if (!_open || PerfSuspend) return;
             long a0 = Stamp();
             try { DieBody(hh); }
-            catch (Exception ex) { Fault(15, ex); }
-            Cost(15, a0);
+            catch (Exception ex) { Fault(X1, ex); }
+            Cost(X1, a0);
         }
 
         static void DieBody(HealthHandler hh)
@@ -2018,8 +2018,8 @@ namespace CompetitiveRounds
                     }
                 }
             }
-            catch (Exception ex) { Fault(9, ex); }
-            Cost(9, a0);
+            catch (Exception ex) { Fault(N5, ex); }
+            Cost(N5, a0);
         }
 
         // ---- tick ---------------------------------------------------------------
@@ -2033,8 +2033,8 @@ namespace CompetitiveRounds
             {
                 long a0 = Stamp();
                 try { TickBody(); }
-                catch (Exception ex) { Fault(12, ex); }
-                Cost(12, a0);
+                catch (Exception ex) { Fault(T, ex); }
+                Cost(T, a0);
             }
             try
             {
@@ -2056,7 +2056,7 @@ namespace CompetitiveRounds
             try { live = SeatEvidence.CombatLive(); }
             catch (Exception ex)
             {
-                Fault(12, ex);
+                Fault(T, ex);
                 return;
             }
             float scale = TimeHandler.timeScale;
@@ -2492,10 +2492,10 @@ namespace CompetitiveRounds
 
         // Section bit -> cost rows that can produce it.
         static readonly int[][] SECTION_ROWS = {
-            new[] { 1, 2, 17, 13, 12 },
-            new[] { 1, 2, 17, 7, 8, 18, 16, 20 },
-            new[] { 0, 1, 2, 17, 14, 11, 5, 12 },
-            new[] { 1, 2, 14, 15 },
+            new[] { K2, K3, H1, P1, T },
+            new[] { K2, K3, H1, N3, N4, E1, S1, G1 },
+            new[] { K1, K2, K3, H1, D1, N7, N1, T },
+            new[] { K2, K3, D1, X1 },
         };
         static readonly long[] SECTION_BITS = { 0x1, 0x2, 0x4, 0x8 };
 
@@ -2537,7 +2537,7 @@ namespace CompetitiveRounds
             long caps = SectionCaps(c.Producers, g.Void, c.Cost) | 0x20;
             // Bit 0x10 (residual sampling) is earned only when row 19 ran at least once and
             // neither it nor the tick row 12 faulted.
-            if (c.Cost[19][0] > 0 && c.Cost[19][3] == 0 && c.Cost[12][3] == 0) caps |= 0x10;
+            if (c.Cost[RX][0] > 0 && c.Cost[RX][3] == 0 && c.Cost[T][3] == 0) caps |= 0x10;
             r["schema"] = 1L; r["consts"] = 1L; r["caps"] = caps;
             r["t0"] = (long)c.T0; r["t0_src"] = c.FromToken ? "m" : "o";
             r["frame_p50_us"] = CombatEvidenceCore.Clamp(g.Frames.Median(), 0, 1_000_000L);
@@ -3257,8 +3257,8 @@ namespace CompetitiveRounds
                 g.RxNextMs = SwMs + RX_PERIOD_MS;
                 RxBody(g, now);
             }
-            catch (Exception ex) { Fault(19, ex); }
-            Cost(19, a0);
+            catch (Exception ex) { Fault(RX, ex); }
+            Cost(RX, a0);
         }
 
         static void RxBody(Game g, int now)
