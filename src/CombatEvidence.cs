@@ -2710,7 +2710,7 @@ namespace CompetitiveRounds
                             Plugin.Log.LogWarning(TAG + " no record: field outside the layout: " + bad); continue; }
                         // The record text is budgeted to 16384 before signing, so the signature
                         // covers exactly the text that is shipped.
-                        string text = CombatEvidenceCore.Budget(r, 16384);
+                        string text = CombatEvidenceCore.Budget(r, CombatEvidenceCore.RECORD_MAX_BYTES);
                         string sig = ApiClient.SeatEvidenceSig(
                             CombatEvidenceCore.Canonical(c.Seat, c.Other, hash, c.Attach, text));
                         string env = CombatEvidenceCore.Envelope(c.Seat, c.Other, hash, c.Attach, text, sig);
@@ -3230,8 +3230,8 @@ namespace CompetitiveRounds
             int hits = Physics2D.RaycastNonAlloc(from, d / n, g.Ray, n, (int)pm.canSeePlayerMask);
             // Eight or more hits can mean the buffer dropped further hits, so the ray-full drop
             // counter is raised.
-            if (hits >= 8) g.Drop[12]++; // the Ray buffer is the only truncation
-            for (int i = 0; i < hits && i < 8; i++)
+            if (hits >= RAY_CAP) g.Drop[D_RAY_FULL]++; // the Ray buffer is the only truncation
+            for (int i = 0; i < hits && i < RAY_CAP; i++)
             {
                 Transform t = g.Ray[i].transform;
                 if (t == null) continue;
@@ -3352,7 +3352,7 @@ namespace CompetitiveRounds
 
         static void DrainResiduals(Game g)
         {
-            for (int done = 0; done < 16; done++)
+            for (int done = 0; done < TICK_ROWS_CAP; done++)
             {
                 int i = g.Res.PopRow();
                 if (i < 0) return;
@@ -3376,10 +3376,10 @@ namespace CompetitiveRounds
                 int mask = known ? g.AMask[ix] : 0;
                 // Rows whose projectile bounced off the screen edge since the last hit are dropped
                 // before integration because their start state does not match the path.
-                if (unattrib) { g.Drop[14]++; continue; } // no honest hit point
+                if (unattrib) { g.Drop[D_RES_INCOMPARABLE]++; continue; } // no honest hit point
                 // Rows whose steering mask was never scanned still feed the top list, marked -1,
                 // but stay out of the histograms.
-                bool drop = !miss; if (drop) g.Drop[13]++;
+                bool drop = !miss; if (drop) g.Drop[D_RES_MASK_UNKNOWN]++;
                 // The span in game seconds is the server gap scaled by time scale; 200 ms at time
                 // scale 0.5 integrates 0.1 s.
                 double ds = Math.Abs(dtS) / 1000.0 * timeScale;
@@ -3433,7 +3433,7 @@ namespace CompetitiveRounds
 
         static void DrainPackages(Game g)
         {
-            for (int done = 0; done < 16; done++)
+            for (int done = 0; done < TICK_ROWS_CAP; done++)
             {
                 int slot = g.Pack.PopSlot();
                 if (slot < 0) return;
