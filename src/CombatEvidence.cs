@@ -3207,7 +3207,7 @@ namespace CompetitiveRounds
             // milliradians, in about -3142 to 3142; a target 90 degrees counter-clockwise gives
             // 1571.
             double e = Math.Atan2(tx * fy - ty * fx, tx * fx + ty * fy) * 1000.0;
-            return CombatEvidenceCore.Clamp((long)CombatEvidenceCore.RoundEven(e), -3142, 3142);
+            return CombatEvidenceCore.Clamp(CombatEvidenceCore.RoundEven(e), -3142, 3142);
         }
 
         static bool Sight(Game g, Vector2 from, Player p)
@@ -3227,7 +3227,7 @@ namespace CompetitiveRounds
             // Zero distance or a NaN length counts as clear, avoiding a division by zero in the
             // direction.
             if (!(n > 0f)) return true;
-            int hits = Physics2D.RaycastNonAlloc(from, d / n, g.Ray, n, (int)pm.canSeePlayerMask);
+            int hits = Physics2D.RaycastNonAlloc(from, d / n, g.Ray, n, pm.canSeePlayerMask);
             // Eight or more hits can mean the buffer dropped further hits, so the ray-full drop
             // counter is raised.
             if (hits >= RAY_CAP) g.Drop[D_RAY_FULL]++; // the Ray buffer is the only truncation
