@@ -3357,7 +3357,7 @@ namespace CompetitiveRounds
                 int i = g.Res.PopRow();
                 if (i < 0) return;
                 double[] r = g.Res.V;
-                int ix = (int)r[i], ownId = (int)r[i + 1], sInit = (int)r[i + 2];
+                int ix = (int)r[i], pid = (int)r[i + 1], sInit = (int)r[i + 2];
                 double dtS = r[i + 3];
                 var hitS = new CombatEvidenceCore.St((float)r[i + 4], (float)r[i + 5],
                     (float)r[i + 6], (float)r[i + 7]);
@@ -3371,15 +3371,15 @@ namespace CompetitiveRounds
                 bool unattrib = r[i + 20] != 0;
                 // The anchor is trusted only if its slot still holds the same projectile id; a
                 // reused slot makes it unknown.
-                bool known = ix >= 0 && ix < ANCHOR_CAP && g.APid[ix] == ownId;
-                bool miss = known && g.AMaskKnown[ix];
+                bool known = ix >= 0 && ix < ANCHOR_CAP && g.APid[ix] == pid;
+                bool maskKnown = known && g.AMaskKnown[ix];
                 int mask = known ? g.AMask[ix] : 0;
                 // Rows whose projectile bounced off the screen edge since the last hit are dropped
                 // before integration because their start state does not match the path.
                 if (unattrib) { g.Drop[D_RES_INCOMPARABLE]++; continue; } // no honest hit point
                 // Rows whose steering mask was never scanned still feed the top list, marked -1,
                 // but stay out of the histograms.
-                bool drop = !miss; if (drop) g.Drop[D_RES_MASK_UNKNOWN]++;
+                bool drop = !maskKnown; if (drop) g.Drop[D_RES_MASK_UNKNOWN]++;
                 // The span in game seconds is the server gap scaled by time scale; 200 ms at time
                 // scale 0.5 integrates 0.1 s.
                 double ds = Math.Abs(dtS) / 1000.0 * timeScale;
@@ -3401,7 +3401,7 @@ namespace CompetitiveRounds
                 // top-N by residual
                 long vs = CombatEvidenceCore.RoundEven(CombatEvidenceCore.Hypot(contactS.VX, contactS.VY) * 100.0);
                 long[] row = g.TopEntry;
-                row[0] = ownId; row[1] = sInit;
+                row[0] = pid; row[1] = sInit;
                 row[2] = CombatEvidenceCore.Clamp(res[0], 0, 9_999_999L);
                 row[3] = CombatEvidenceCore.Clamp(res[1], -9_999_999L, 9_999_999L);
                 row[4] = CombatEvidenceCore.Clamp(res[2], 0, 3142);
@@ -3440,35 +3440,35 @@ namespace CompetitiveRounds
                 SyncProjectile sp = g.PackObj[slot]; g.PackObj[slot] = null;
                 int sb = slot * 4;
                 double[] pv = g.Pack.V;
-                int pid = (int)pv[sb];
+                int anchor = (int)pv[sb];
                 float x = (float)pv[sb + 1], y = (float)pv[sb + 2], td = (float)pv[sb + 3];
                 // public anchors only; unmatched packages stay uncounted
-                if (pid < 0 || pid >= ANCHOR_CAP || !g.ALive[pid]) continue;
-                if (!g.AHomChecked[pid])
+                if (anchor < 0 || anchor >= ANCHOR_CAP || !g.ALive[anchor]) continue;
+                if (!g.AHomChecked[anchor])
                 {
-                    g.AHomChecked[pid] = true;
+                    g.AHomChecked[anchor] = true;
                     Homing h = sp != null ? sp.GetComponentInChildren<Homing>() : null;
                     MoveTransform mt = sp != null ? sp.GetComponent<MoveTransform>() : null;
-                    g.AHomAmount[pid] = h != null ? h.amount : 0f;
-                    g.AHomForce[pid] = mt != null ? mt.localForce.magnitude : 0f;
+                    g.AHomAmount[anchor] = h != null ? h.amount : 0f;
+                    g.AHomForce[anchor] = mt != null ? mt.localForce.magnitude : 0f;
                 }
                 // Homing strength is read once per anchor; projectiles without homing skip all
                 // ratio work.
-                if (g.AHomAmount[pid] == 0f) continue; // no homing on this projectile
-                g.AHomN[pid]++;
+                if (g.AHomAmount[anchor] == 0f) continue; // no homing on this projectile
+                g.AHomN[anchor]++;
                 // A ratio needs two consecutive packages, so the first package of each projectile
                 // only stores its velocity.
-                if (g.AHasPack[pid])
+                if (g.AHasPack[anchor])
                 {
-                    long ratio = CombatEvidenceCore.HomingRatio(td, g.APvx[pid], g.APvy[pid], x, y, g.AHomForce[pid], g.AHomAmount[pid]);
+                    long ratio = CombatEvidenceCore.HomingRatio(td, g.APvx[anchor], g.APvy[anchor], x, y, g.AHomForce[anchor], g.AHomAmount[anchor]);
                     if (ratio >= 0)
                     {
                         g.P3hm[CombatEvidenceCore.Bin(CombatEvidenceCore.HOMING_EDGES, ratio)]++;
-                        if (ratio > g.AHomMax[pid]) g.AHomMax[pid] = ratio;
-                        HtUpsert(g, g.APid[pid], g.ASInit[pid], g.AHomMax[pid], g.AHomN[pid]);
+                        if (ratio > g.AHomMax[anchor]) g.AHomMax[anchor] = ratio;
+                        HtUpsert(g, g.APid[anchor], g.ASInit[anchor], g.AHomMax[anchor], g.AHomN[anchor]);
                     }
                 }
-                g.AHasPack[pid] = true; g.APvx[pid] = x; g.APvy[pid] = y;
+                g.AHasPack[anchor] = true; g.APvx[anchor] = x; g.APvy[anchor] = y;
             }
         }
 
