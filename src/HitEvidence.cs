@@ -33,7 +33,7 @@ namespace CompetitiveRounds {
             = new SeatEvidenceCore.CappedMap<int, HitEvidenceCore.GameTally>(16);
         // Whether the projectile was fired with ammo, keyed by its photon view id.
         private static readonly SeatEvidenceCore.CappedMap<int, bool> _projAmmo
-            = new SeatEvidenceCore.CappedMap<int, bool>(8192);
+            = new SeatEvidenceCore.CappedMap<int, bool>(HitEvidenceCore.PROJ_CAP);
         /// <summary>
         /// Refusal counts taken from maps before they are cleared, so Drain can report them after
         /// the maps are gone.
