@@ -31,8 +31,8 @@ internal sealed class InboundStallCore
     int _frames;
     int _worstFrameMs;
     int _openStreams;
-    readonly int[] _openActors = new int[16]; readonly long[] _openBatches = new long[16];
-    readonly int[] _closeActors = new int[16]; readonly long[] _closeBatches = new long[16];
+    readonly int[] _openActors = new int[MAX_STREAMS]; readonly long[] _openBatches = new long[MAX_STREAMS];
+    readonly int[] _closeActors = new int[MAX_STREAMS]; readonly long[] _closeBatches = new long[MAX_STREAMS];
 
     internal int GameStalls { get; private set; }
     internal long GameLongestMs { get; private set; }
