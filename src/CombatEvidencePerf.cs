@@ -142,7 +142,7 @@ namespace CompetitiveRounds
             if (_window >= 3) { MenuReport(); _done = true; return; }
             // Only the third window, PLANT, carries the busy-wait; windows 0 and 1 are the
             // identical A/A pair.
-            if (_window == 2) Spin(2.0);
+            if (_window == 2) Spin(PLANT_MS);
             Add(us);
             if (_frames >= PERF_WINDOW_CAP) Close(_window == 0 ? "AA1" : _window == 1 ? "AA2" : "PLANT");
         }
