@@ -802,8 +802,8 @@ namespace CompetitiveRounds
             /// <summary>
             /// The array length must match MaxLive; Place and Victim index up to MaxLive.
             /// </summary>
-            internal readonly float[] Born = new float[24];
-            internal readonly bool[] Used = new bool[24];
+            internal readonly float[] Born = new float[MaxLive];
+            internal readonly bool[] Used = new bool[MaxLive];
             internal bool IsLive(int i, float now) { return Used[i] && (now - Born[i]) < Life; }
             internal int Place(float now)
             {

@@ -366,14 +366,14 @@ namespace CompetitiveRounds {
                             continue;
                         }
                         // Full opacity, then a fade over the final FadeTail seconds.
-                        float a = t <= (0.9f - FadeTail)
+                        float a = t <= (DamageNumberRules.Life - FadeTail)
                             ? 1f
-                            : Mathf.Clamp01((0.9f - t) / FadeTail);
+                            : Mathf.Clamp01((DamageNumberRules.Life - t) / FadeTail);
                         // Slots cycle through x offsets of -16, 0 and +16 px (i % 3 - 1), so
                         // numbers landing on one fighter at once don't fully overlap.
                         float x = at.x + (i % 3 - 1) * 16f;
                         // Tiny per-slot offset; the label rises over its lifetime.
-                        float y = Screen.height - at.y - (t / 0.9f) * RisePx;
+                        float y = Screen.height - at.y - (t / DamageNumberRules.Life) * RisePx;
                         Rect rect = new Rect(x - 70f, y - 18f, 140f, 36f);
                         // The shadow pass is drawn first, 1 px down-right, in black at 85 % of the
                         // label's alpha, so the coloured text sits on top.
