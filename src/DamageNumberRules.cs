@@ -255,11 +255,11 @@ namespace CompetitiveRounds
                 List<Emission> mutK = Sim(new SignedOneAccMutant(), mix, 1.0f, "F0", 12);
                 bool pOk = prod.Count == 2 && prod[0].Subject == 1 && Near(prod[0].Signed, -11f) && prod[1].Subject == 2 && Near(prod[1].Signed, -7f);
                 bool pkOk = prodMix.Count == 2 && Near(prodMix[0].Signed, -11f) && Near(prodMix[1].Signed, 7f);
-                bool mubjRed = mut.Count != 2 || !Near(mut[0].Signed, -11f) || !Near(mut[1].Signed, -7f);
+                bool msubjRed = mut.Count != 2 || !Near(mut[0].Signed, -11f) || !Near(mut[1].Signed, -7f);
                 bool mkindRed = mutK.Count != 2 || !Near(mutK[0].Signed, -11f) || !Near(mutK[1].Signed, 7f);
                 List<Emission> ctrl = Sim(new Engine(), new Ev[] { new Ev(0.000f, 1, Kind.Damage, 11f), new Ev(0.050f, 1, Kind.Damage, 7f) }, 1.0f, "F0", 12);
                 Check(result, "A5", "the accumulators are keyed by (subject, kind), each dimension separately",
-                    pOk && pkOk, mubjRed && mkindRed, ctrl.Count == 1 && Near(ctrl[0].Signed, -18f),
+                    pOk && pkOk, msubjRed && mkindRed, ctrl.Count == 1 && Near(ctrl[0].Signed, -18f),
                     "subject: prod=" + Show(prod) + " mutant(key on kind alone)=" + Show(mut)
                     + "; kind: prod=" + Show(prodMix) + " mutant(key on subject alone)=" + Show(mutK) + "; control(two damages, one subject)=" + Show(ctrl));
             }
@@ -277,13 +277,13 @@ namespace CompetitiveRounds
                 };
                 string prod = build(new Engine());
                 string mut = build(new SilentRefusalMutant());
-                Engine e2 = new Engine();
-                for (int i = 1; i <= 11; i++) e2.Note(i, Kind.Damage, 5f, 0f, 12);
-                bool twelfth = e2.Note(12, Kind.Damage, 5f, 0f, 12);
+                Engine ctrlEngine = new Engine();
+                for (int i = 1; i <= 11; i++) ctrlEngine.Note(i, Kind.Damage, 5f, 0f, 12);
+                bool twelfth = ctrlEngine.Note(12, Kind.Damage, 5f, 0f, 12);
                 string want = "12in|0|13out|1|1on";
                 Check(result, "A6", "a subject past SubjectCap is refused and counted; the first 12 keep accumulating",
-                    prod == want, mut != want, twelfth && e2.Refusals == 0,
-                    "prod=" + prod + " mutant(silent refusal)=" + mut + " control(12th admitted)=" + twelfth + "/refusals " + e2.Refusals);
+                    prod == want, mut != want, twelfth && ctrlEngine.Refusals == 0,
+                    "prod=" + prod + " mutant(silent refusal)=" + mut + " control(12th admitted)=" + twelfth + "/refusals " + ctrlEngine.Refusals);
             }
 
             // A7: the cap is FfaLobbyMaxPlayers + 2, ceilinged at 16.
@@ -300,10 +300,10 @@ namespace CompetitiveRounds
                 Func<Ring, string> build = delegate (Ring ring)
                 {
                     for (int i = 0; i < MaxLive; i++) ring.Place(i * 0.001f);
-                    float now2 = 0.024f;
-                    int slot = ring.Place(now2);
-                    bool oldest2 = ring.IsLive(23, now2) && Near(ring.Born[23], 0.023f);
-                    return slot + "|" + (oldest2 ? "newest-live" : "newest-gone");
+                    float now = 0.024f;
+                    int slot = ring.Place(now);
+                    bool newestLive = ring.IsLive(23, now) && Near(ring.Born[23], 0.023f);
+                    return slot + "|" + (newestLive ? "newest-live" : "newest-gone");
                 };
                 string prod = build(new Ring());
                 string mut = build(new NewestFirstRing());
@@ -402,9 +402,9 @@ namespace CompetitiveRounds
                 Ev[] lone = { new Ev(0.000f, 1, Kind.Damage, 12f) };
                 List<Emission> prod = Sim(new Engine(), lone, 1.0f, "F0", 12);
                 List<Emission> mut = Sim(new DrawGatedMutant(), lone, 1.0f, "F0", 12);
-                Engine e5 = new Engine();
-                e5.Note(1, Kind.Damage, 12f, 0f, 12);
-                int inWindow = e5.Tick(0.1f, "F0").Length;
+                Engine ctrlEngine = new Engine();
+                ctrlEngine.Note(1, Kind.Damage, 12f, 0f, 12);
+                int inWindow = ctrlEngine.Tick(0.1f, "F0").Length;
                 Check(result, "A14", "a lone damage with nothing after it is emitted once WindowDamage passes",
                     prod.Count == 1 && Near(prod[0].Signed, -12f), mut.Count == 0, inWindow == 0,
                     "prod=" + Show(prod) + " mutant(emit only after a draw)=" + Show(mut) + " control(inside the window)=" + inWindow + " emitted");
@@ -419,9 +419,9 @@ namespace CompetitiveRounds
                 {
                     return l.Count == 2 && l[0].Text == "-12" && l[1].Text == "+8";
                 };
-                Engine e6 = new Engine();
-                e6.Note(1, Kind.Damage, 12f, 0f, 12);
-                Emission[] fresh = e6.Tick(0.05f, "F0");
+                Engine ctrlEngine = new Engine();
+                ctrlEngine.Note(1, Kind.Damage, 12f, 0f, 12);
+                Emission[] fresh = ctrlEngine.Tick(0.05f, "F0");
                 Check(result, "A15", "Tick returns render-ready text: -12 and +8",
                     ok(prod), !ok(mut), fresh.Length == 0,
                     "prod=" + (prod.Count > 0 ? prod[0].Text : "none") + "," + (prod.Count > 1 ? prod[1].Text : "none") + " mutant(text left for Draw)=" + (mut.Count > 0 ? (mut[0].Text ?? "null") : "none") + " control(unflushed)=" + fresh.Length + " entries");
@@ -447,7 +447,7 @@ namespace CompetitiveRounds
 
             // A17: the visibility matrix, with its boundaries.
             {
-                Func<Func<Mode, int, int, bool>, string> man = delegate (Func<Mode, int, int, bool> f)
+                Func<Func<Mode, int, int, bool>, string> matrix = delegate (Func<Mode, int, int, bool> f)
                 {
                     return "off:" + (!f(Mode.Off, 5, 5) && !f(Mode.Off, 6, 5))
                         + " me:" + (f(Mode.Me, 5, 5) && !f(Mode.Me, 6, 5) && f(Mode.Me, 6, SpectatorSentinel))
@@ -457,7 +457,7 @@ namespace CompetitiveRounds
                 Func<Mode, int, int, bool> mutOff = delegate (Mode mo, int s, int l) { return mo == Mode.Off ? s == l : ShouldShow(mo, s, l); };
                 Func<Mode, int, int, bool> mutMe = delegate (Mode mo, int s, int l) { return mo != Mode.Me ? ShouldShow(mo, s, l) : s == l; };
                 string want = "off:True me:True all:True";
-                string got = man(prod), mOff = man(mutOff), mMe = man(mutMe);
+                string got = matrix(prod), mOff = matrix(mutOff), mMe = matrix(mutMe);
                 bool ctrl = prod(Mode.Everyone, 6, SpectatorSentinel) && mutMe(Mode.Everyone, 6, SpectatorSentinel);
                 Check(result, "A17", "ShouldShow: Off never, Me the local fighter (everyone on a spectator seat), Everyone always",
                     got == want, mOff == "off:False me:True all:True" && mMe != want, ctrl,
@@ -536,21 +536,21 @@ namespace CompetitiveRounds
                 // the bound across a lobby that never repeats an id, mid-window
                 int peak = 0, evictions = 0, held = 0;
                 Dictionary<int, int> m = new Dictionary<int, int>();
-                Engine e7 = new Engine();
+                Engine floodEngine = new Engine();
                 List<int> pend = new List<int>();
                 for (int i = 0; i < 200; i++)
                 {
                     float t = i * 0.1f;
-                    e7.Tick(t, "F0");
-                    int sid7 = 1000 + i;
+                    floodEngine.Tick(t, "F0");
+                    int incoming = 1000 + i;
                     pend.Clear();
-                    foreach (int sid in m.Keys) if (e7.Find(sid) != null) pend.Add(sid);
+                    foreach (int sid in m.Keys) if (floodEngine.Find(sid) != null) pend.Add(sid);
                     int before = m.Count;
-                    CapAnchors(m, sid7, e7);
+                    CapAnchors(m, incoming, floodEngine);
                     if (m.Count < before) evictions++;
                     for (int p = 0; p < pend.Count; p++) if (!m.ContainsKey(pend[p])) held++;
-                    m[sid7] = sid7;
-                    e7.Note(sid7, Kind.Damage, 1f, t, SubjectCeiling);
+                    m[incoming] = incoming;
+                    floodEngine.Note(incoming, Kind.Damage, 1f, t, SubjectCeiling);
                     if (m.Count > peak) peak = m.Count;
                 }
                 // At the cap, a re-stamp of a subject already in the map evicts nothing.

@@ -314,22 +314,22 @@ namespace CompetitiveRounds {
                     return;
                 }
                 // The first live slot sets the font size for this frame.
-                int focusView = -1;
+                int focusSlot = -1;
                 Vector3 screen;
                 for (int i = 0; i < EffectCapacity; i++) {
                     // A slot counts only if it has text and the ring still reports it live at this
                     // time.
                     if (_text[i] != null && ring.IsLive(i, now)) {
-                        focusView = i;
+                        focusSlot = i;
                         break;
                     }
                 }
-                if (focusView < 0) {
+                if (focusSlot < 0) {
                     return;
                 }
-                screen = cam.WorldToScreenPoint(_world[focusView]);
+                screen = cam.WorldToScreenPoint(_world[focusSlot]);
                 // Size follows the rendered body height on screen, clamped to 14-28.
-                float bodyPx = Mathf.Abs(cam.WorldToScreenPoint(_world[focusView] + cam.transform.up).y - screen.y);
+                float bodyPx = Mathf.Abs(cam.WorldToScreenPoint(_world[focusSlot] + cam.transform.up).y - screen.y);
                 // This uses the on-screen length of one world unit along camera-up. For example,
                 // 50 px × 0.42 rounds to 21. At 20 px the value 8.4 is clamped up to 14.
                 int size = Mathf.Clamp(Mathf.RoundToInt(bodyPx * 0.42f), 14, 28);
@@ -359,7 +359,7 @@ namespace CompetitiveRounds {
                             continue;
                         }
                         float t = now - ring.Born[i];
-                        Vector3 at = i == focusView ? screen : cam.WorldToScreenPoint(_world[i]);
+                        Vector3 at = i == focusSlot ? screen : cam.WorldToScreenPoint(_world[i]);
                         // A negative z means the point is behind the camera, where the projected
                         // position is mirrored and meaningless.
                         if (at.z < 0f) {
