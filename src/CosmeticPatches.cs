@@ -15,7 +15,7 @@ namespace CompetitiveRounds
         {
             // IDs below 1000 are left to the original method, so custom IDs must start at 1000 or
             // above.
-            if (itemID < 1000) return true;
+            if (itemID < CustomCosmetics.FirstId) return true;
             // Returning false skips the original GetItem, so __result is the only value the caller
             // receives.
             __result = CustomCosmetics.GetItem(itemID, itemType);
@@ -131,7 +131,7 @@ namespace CompetitiveRounds
                 var creator = __instance.GetComponent<CharacterCreator>();
                 int id = CustomCosmetics.CurrentFaceIdFor(creator, itemType, slotNr);
                 // Vanilla selections are left to the original SelectButton.
-                if (id < 1000) return;
+                if (id < CustomCosmetics.FirstId) return;
                 GameObject source = __instance.sourceButton;
                 if (source == null) return;
                 foreach (Transform child in source.transform.parent) // live buttons only
