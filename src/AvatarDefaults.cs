@@ -415,7 +415,7 @@ namespace CompetitiveRounds
             finally { ownedApplyDepth--; }
             // Verify before reporting success, carrying the reason when the
             // slot did not land.
-            int reads = deferredSelectEdges;
+            int deferredHere = deferredSelectEdges;
             // Puts back the count that was set aside, so this apply's deferrals do not leak into
             // the caller's tally.
             deferredSelectEdges = deferrals;
@@ -426,7 +426,7 @@ namespace CompetitiveRounds
             if (readBack != slot)
             {
                 string reason = notice;
-                if (reads > 0)
+                if (deferredHere > 0)
                     reason = (reason != null ? reason + "; " : "")
                         + "its E9 deferred to this read-back";
                 Line(tag, new AvatarRules().NotCommittedLine(

@@ -333,14 +333,14 @@ namespace CompetitiveRounds
             d.Apply = want;
             // Publish is always set when a face is applied. Switched is recorded only when the
             // applied face is not a return to home.
-            bool publish = want == home;
+            bool returnsHome = want == home;
             if (want == home)
             {
                 home = -1;
             }
 
             d.Publish = true;
-            if (!publish)
+            if (!returnsHome)
             {
                 d.Switched = c == AvatarFacing.Vanilla ? AvatarSwitched.ToVanilla
                     : c == AvatarFacing.Modded ? AvatarSwitched.ToModded
@@ -903,14 +903,14 @@ namespace CompetitiveRounds
             // The floor for a stale check is the later of the pick already held and the seat's
             // current pick. With current pick2.3 and pick2.5 held, a carrier for pick2.4 is
             // refused.
-            string held = e.Value != null && ComparePicks(e.Pick, currentPick) > 0
+            string floor = e.Value != null && ComparePicks(e.Pick, currentPick) > 0
                 ? e.Pick
                 : currentPick;
             // Equal picks pass, so a repeated announcement for the same pick replaces the held
             // value and clear flag.
-            if (ComparePicks(pick, held) < 0)
+            if (ComparePicks(pick, floor) < 0)
             {
-                Say("a carrier bound to " + pick + " arrived from actor " + actor + " after this seat reached " + held + ": stale, never applied; nothing held or owed changes");
+                Say("a carrier bound to " + pick + " arrived from actor " + actor + " after this seat reached " + floor + ": stale, never applied; nothing held or owed changes");
                 return null;
             }
             e.Pick = pick;
