@@ -453,10 +453,10 @@ namespace CompetitiveRounds
             Check(r, "the counterparty's view hashes the same", view == VecDigest1, view);
 
             // The actor's block is the long one and sorts second.
-            string hio = TradeItems(VecS2, new[] { VecD, VecC }, VecS1, new[] { VecB });
-            string hid = TradeDigest(hio);
-            Check(r, "higher actor: items match the server", hio == VecItems3, hio);
-            Check(r, "higher actor: digest matches the server", hid == VecDigest3, hid);
+            string higherItems = TradeItems(VecS2, new[] { VecD, VecC }, VecS1, new[] { VecB });
+            string higherDigest = TradeDigest(higherItems);
+            Check(r, "higher actor: items match the server", higherItems == VecItems3, higherItems);
+            Check(r, "higher actor: digest matches the server", higherDigest == VecDigest3, higherDigest);
 
             // Negative controls: unsorted ids and an uppercase id must miss.
             string unsortedItems = ItemsVersion + "|" + VecS1 + ":" + CanonicalId(VecB) + "," + CanonicalId(VecA) +
@@ -631,16 +631,16 @@ namespace CompetitiveRounds
             foreach (var runOrder in Permutations(new[] { 1, 2, 3, 4 }))
             {
                 tested++;
-                var f2 = new TradeCacheFence();
-                for (int i = 0; i < 4; i++) f2.Dispatch();
+                var runFence = new TradeCacheFence();
+                for (int i = 0; i < 4; i++) runFence.Dispatch();
                 int hSum = 0, hFull = 0;
                 bool monotonic = true, requiredSummarySucceeded = false;
                 foreach (int order in runOrder)
                 {
                     // In this run, odd numbers are summaries and even numbers are fulls.
                     bool isFull = order % 2 == 0;
-                    bool landed = isFull ? f2.TakeFull(order)
-                                         : f2.TakeSummary(order);
+                    bool landed = isFull ? runFence.TakeFull(order)
+                                         : runFence.TakeSummary(order);
                     if (landed)
                     {
                         if (order < hSum || (isFull && order < hFull)) monotonic = false;
@@ -660,31 +660,31 @@ namespace CompetitiveRounds
             Check(r, "cache fence: every landing order of four reads ends on the newest and never goes back",
                 tested == 24 && badOrders == 0, "orders=" + tested + " bad=" + badOrders);
 
-            var fc = new TradeCacheFence();
-            int dA = fc.Dispatch(), dB = fc.Dispatch();
-            bool newer = fc.TakeSummary(dA) && fc.TakeFull(dB) && fc.Summary == dB && fc.Full == dB;
-            TradeCacheFence fd = new TradeCacheFence();
-            int dOne = fd.Dispatch();
-            bool fullOnly = fd.TakeFull(dOne);
-            int dTwo = fd.Dispatch();
-            bool summaryOnly = fd.TakeSummary(dTwo);
-            bool inOrder = fullOnly && summaryOnly && fd.Summary == dTwo && fd.Full == dOne;
-            fd.Clear();
+            var newerFence = new TradeCacheFence();
+            int dA = newerFence.Dispatch(), dB = newerFence.Dispatch();
+            bool newer = newerFence.TakeSummary(dA) && newerFence.TakeFull(dB) && newerFence.Summary == dB && newerFence.Full == dB;
+            TradeCacheFence orderFence = new TradeCacheFence();
+            int dOne = orderFence.Dispatch();
+            bool fullOnly = orderFence.TakeFull(dOne);
+            int dTwo = orderFence.Dispatch();
+            bool summaryOnly = orderFence.TakeSummary(dTwo);
+            bool inOrder = fullOnly && summaryOnly && orderFence.Summary == dTwo && orderFence.Full == dOne;
+            orderFence.Clear();
             // Clear resets what is held but not the dispatch counter, so numbering continues at 3
             // and old answers still read as old.
-            bool cleared = fd.Summary == 0 && fd.Full == 0 && fd.Dispatch() == 3;
+            bool cleared = orderFence.Summary == 0 && orderFence.Full == 0 && orderFence.Dispatch() == 3;
             Check(r, "cache fence: a newer full answer is taken, answers in order are all taken, and a clear forgets",
                 newer && inOrder && cleared, "newer=" + newer + " in_order=" + inOrder + " cleared=" + cleared);
 
             // ---- the overlay's entry edge ----
-            string cEarly = RunEdge(EdgeStep.Tick(0f, true, true), EdgeStep.Tick(2f, true, true), EdgeStep.Tick(4f, true, true), EdgeStep.Close(5f), EdgeStep.Tick(6f, true, true));
+            string closedEarly = RunEdge(EdgeStep.Tick(0f, true, true), EdgeStep.Tick(2f, true, true), EdgeStep.Tick(4f, true, true), EdgeStep.Close(5f), EdgeStep.Tick(6f, true, true));
             Check(r, "entry edge: close and reopen inside five seconds forces the read (the round-1 scenario)",
-                cEarly == "0f,6f", "reads=" + cEarly);
+                closedEarly == "0f,6f", "reads=" + closedEarly);
 
-            string dLeak = RunEdge(EdgeStep.Tick(0f, true, true), EdgeStep.Tick(2f, true, true), EdgeStep.Frame(2.5f, false),
+            string leftBetweenTicks = RunEdge(EdgeStep.Tick(0f, true, true), EdgeStep.Tick(2f, true, true), EdgeStep.Frame(2.5f, false),
                 EdgeStep.Frame(3f, true), EdgeStep.Tick(4f, true, true));
             Check(r, "entry edge: a leave and return between two ticks forces the read",
-                dLeak == "0f,4f", "reads=" + dLeak);
+                leftBetweenTicks == "0f,4f", "reads=" + leftBetweenTicks);
 
             string notReady = RunEdge(EdgeStep.Tick(0f, true, true), EdgeStep.Tick(2f, false, true), EdgeStep.Tick(4f, true, false), EdgeStep.Tick(6f, true, true));
             Check(r, "entry edge: an entry the session was not ready for is served on the next tick",
@@ -838,12 +838,12 @@ namespace CompetitiveRounds
                     bool notMono = false;
                     foreach (int pull in order)
                     {
-                        bool okk, on;
+                        bool ok, enabled;
                         int http;
                         string code;
-                        LandOutcome(names[pull], out okk, out on, out http, out code);
+                        LandOutcome(names[pull], out ok, out enabled, out http, out code);
                         bool isFull = pull % 2 == 0;
-                        bool landed = isFull ? f.LandFull(pull, okk, http, code) : f.LandSummary(pull, okk, http, code);
+                        bool landed = isFull ? f.LandFull(pull, ok, http, code) : f.LandSummary(pull, ok, http, code);
                         if (landed)
                         {
                             // Only landings that bear state must rise monotonically. A non-bearing
@@ -854,7 +854,7 @@ namespace CompetitiveRounds
                                 if (pull < isum) notMono = true;
                                 isum = pull;
                             }
-                            outcome = Classify(outcome, okk, on, http, code);
+                            outcome = Classify(outcome, ok, enabled, http, code);
                         }
                     }
                     if (outcome != expected || notMono) mixedBad++;
