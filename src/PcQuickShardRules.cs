@@ -1250,7 +1250,7 @@ namespace CompetitiveRounds
         /// ready. A traded-away print would then hide the button even when other duplicates are
         /// owned.
         /// </summary>
-        private static bool ReadyAsFixPass1(IList<string> pageFaceKeys, IList<string> pagePrintIds, ICollection<string> livePrintIds)
+        private static bool ReadyOnlyWhenAllLive(IList<string> pageFaceKeys, IList<string> pagePrintIds, ICollection<string> livePrintIds)
         {
             for (int i = 0; i < pageFaceKeys.Count; i++)
             {
@@ -1271,8 +1271,8 @@ namespace CompetitiveRounds
             Check(r, "ownership: a traded-away pack print with other owned duplicates: ready, the other duplicate taken", ready && Ids(dupes) == "[a3]", Ids(dupes));
             Check(r, "ownership: the traded-away print is never in the set", !dupes.Contains("a2"), Ids(dupes));
             Check(r, "ownership: and the button shows", DupesOffered(ready, dupes.Count, 40), "");
-            bool pass1Ready = ReadyAsFixPass1(faces, ids, new HashSet<string>(live, StringComparer.Ordinal));
-            Check(r, "control: fix pass 1's readiness is not ready there, so its button stays hidden", !pass1Ready && !DupesOffered(pass1Ready, pass1Ready ? dupes.Count : 0, 40), pass1Ready.ToString());
+            bool allLiveReady = ReadyOnlyWhenAllLive(faces, ids, new HashSet<string>(live, StringComparer.Ordinal));
+            Check(r, "control: fix pass 1's readiness is not ready there, so its button stays hidden", !allLiveReady && !DupesOffered(allLiveReady, allLiveReady ? dupes.Count : 0, 40), allLiveReady.ToString());
             dupes = Dupes(faces, ids, "A=3,B=1", new[] { "a1", "a2", "a3", "b1" }, out ready);
             Check(r, "ownership: a reacquired print is included", ready && Ids(dupes) == "[a2,a3]", Ids(dupes));
             dupes = Dupes(new[] { "A", "A", "B" }, new[] { "a1", "a2", "b1" }, "A=1,B=1", new[] { "a1", "b1" }, out ready);
