@@ -519,7 +519,7 @@ namespace CompetitiveRounds
                     // Each of the 31 subjects is flushed half a second after its note, so all of
                     // them are stale by the time ids 100 and 200 arrive. The first of those fills
                     // the map to 32, and the second triggers the eviction.
-                    for (int s = 1; s <= 31; s++) { stamp(s, 5f, (float)s); eng.Tick(s + 0.5f, "F0"); }
+                    for (int s = 1; s <= 31; s++) { stamp(s, 5f, s); eng.Tick(s + 0.5f, "F0"); }
                     stamp(100, 7f, 40f); stamp(200, 3f, 40.1f);
                     System.Text.StringBuilder sb = new System.Text.StringBuilder();
                     foreach (Emission em in eng.Tick(40.5f, "F0"))                    // both windows are past
