@@ -271,11 +271,11 @@ namespace CompetitiveRounds
                 if (gm.p1Rounds != gm.p2Rounds) winningTeam = gm.p1Rounds <= gm.p2Rounds ? 1 : 0;
                 else if (gm.p1Points != gm.p2Points) winningTeam = gm.p1Points <= gm.p2Points ? 1 : 0;
                 // This is the same child as primary. It is fetched again for the team path.
-                GameObject hider = __instance.transform.childCount > 0 ? __instance.transform.GetChild(0).gameObject : null;
-                if (hider == null) return false;
+                GameObject crown = __instance.transform.childCount > 0 ? __instance.transform.GetChild(0).gameObject : null;
+                if (crown == null) return false;
                 if (winningTeam == -1)
                 {
-                    if (hider.activeSelf) hider.SetActive(false);
+                    if (crown.activeSelf) crown.SetActive(false);
                     if (mateCrown != null && mateCrown.activeSelf) mateCrown.SetActive(false);
                     return false;
                 }
@@ -294,12 +294,12 @@ namespace CompetitiveRounds
                 // handler stays suppressed.
                 if (a == null)
                 {
-                    if (hider.activeSelf) hider.SetActive(false);
+                    if (crown.activeSelf) crown.SetActive(false);
                     if (mateCrown != null && mateCrown.activeSelf) mateCrown.SetActive(false);
                     return false;
                 }
                 bool aActive = a.gameObject.activeInHierarchy;
-                if (hider.activeSelf != aActive) hider.SetActive(aActive);
+                if (crown.activeSelf != aActive) crown.SetActive(aActive);
                 if (aActive) __instance.transform.position = a.data.GetCrownPos();
 
                 if (b != null)
@@ -309,9 +309,9 @@ namespace CompetitiveRounds
                         // The clone is parented beside the handler and not under it, so it is not
                         // moved with the primary crown. Its scale combines the handler's scale and
                         // the child's scale to match the primary crown's world size.
-                        mateCrown = UnityEngine.Object.Instantiate(hider, __instance.transform.parent);
+                        mateCrown = UnityEngine.Object.Instantiate(crown, __instance.transform.parent);
                         mateCrown.name = "cr_mate_crown";
-                        mateCrown.transform.localScale = Vector3.Scale(__instance.transform.localScale, hider.transform.localScale);
+                        mateCrown.transform.localScale = Vector3.Scale(__instance.transform.localScale, crown.transform.localScale);
                         Plugin.Log.LogInfo("[2v2-CROWN] mate crown cloned");
                     }
                     bool bActive = b.gameObject.activeInHierarchy;
@@ -319,7 +319,7 @@ namespace CompetitiveRounds
                     if (bActive)
                     {
                         // Keep the same offset from the crown position as the primary crown has.
-                        Vector3 delta = hider.transform.position - __instance.transform.position;
+                        Vector3 delta = crown.transform.position - __instance.transform.position;
                         mateCrown.transform.position = b.data.GetCrownPos() + delta;
                     }
                 }
