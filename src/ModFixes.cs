@@ -54,7 +54,7 @@ internal static class SawLiveTargetPatch
                 return;
             }
 
-            var sawIsDead = false;
+            var sawHasDeadVictim = false;
             var sawHasLivingVictim = false;
             var reach = __instance.range * __instance.transform.localScale.x;
             for (var i = 0; i < players.Count; i++)
@@ -86,7 +86,7 @@ internal static class SawLiveTargetPatch
 
                 if (player.data.dead)
                 {
-                    sawIsDead = true;
+                    sawHasDeadVictim = true;
                 }
                 else
                 {
@@ -96,7 +96,7 @@ internal static class SawLiveTargetPatch
 
             // Order only matters when the saw could pick either kind, so one-sided or empty reach
             // leaves the roster alone.
-            if (!sawIsDead || !sawHasLivingVictim)
+            if (!sawHasDeadVictim || !sawHasLivingVictim)
             {
                 return;
             }
