@@ -191,14 +191,14 @@ namespace CompetitiveRounds
     {
         private static bool Prefix(StunPlayer __instance)
         {
-            bool pi = PerfGate.Check(Plugin.PerfStunPlayerNullGuard);
+            bool patchEnabled = PerfGate.Check(Plugin.PerfStunPlayerNullGuard);
             // The cast uses Unity's overloaded equality, so a destroyed object counts as null, not
             // just a C# null.
             bool unityAlive = (UnityEngine.Object)__instance != (UnityEngine.Object)null;
             // Non-short-circuit '&' evaluates both flags; '&&' then guards the
             // GetComponentInParent lookup.
-            bool ok = pi & unityAlive && ((UnityEngine.Object)((Component)__instance).GetComponentInParent<Player>() != (UnityEngine.Object)null);
-            var action = ProximityVictim.NullGuardAction(pi, unityAlive, ok);
+            bool ok = patchEnabled & unityAlive && ((UnityEngine.Object)((Component)__instance).GetComponentInParent<Player>() != (UnityEngine.Object)null);
+            var action = ProximityVictim.NullGuardAction(patchEnabled, unityAlive, ok);
             // A hit is counted only when the original is skipped.
             if (action == ProximityPrefixAction.SkipOriginal) PerfGate.Hit("StunPlayerGoNullGuard");
             return ProximityVictim.PrefixReturn(action);
