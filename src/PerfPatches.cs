@@ -345,7 +345,7 @@ namespace CompetitiveRounds
         private static Exception Finalizer(ScreenEdgeBounce __instance, Exception __exception)
         {
             if (!PerfGate.Check(Plugin.PerfSwallowEdgeBounceNREs)) return __exception;
-            return _PerfHelpers.SwallowAndDestroy(__instance, __exception);
+            return _PerfHelpers.SwallowNullRefs(__instance, __exception);
         }
     }
 
@@ -355,18 +355,18 @@ namespace CompetitiveRounds
         private static Exception Finalizer(ScreenEdgeBounce __instance, Exception __exception)
         {
             if (!PerfGate.Check(Plugin.PerfSwallowEdgeBounceNREs)) return __exception;
-            return _PerfHelpers.SwallowAndDestroy(__instance, __exception);
+            return _PerfHelpers.SwallowNullRefs(__instance, __exception);
         }
     }
 
-    // Static helper, no overloads. Called via _PerfHelpers.SwallowAndDestroy(...).
+    // Static helper, no overloads. Called via _PerfHelpers.SwallowNullRefs(...).
     internal static class _PerfHelpers
     {
         /// <summary>
-        /// Despite the name, this only swallows null and missing-reference exceptions and counts
-        /// them; it destroys nothing, and mb is unused.
+        /// Swallows only null and missing-reference exceptions and counts them; it destroys
+        /// nothing, and mb is unused.
         /// </summary>
-        internal static Exception SwallowAndDestroy(MonoBehaviour mb, Exception ex)
+        internal static Exception SwallowNullRefs(MonoBehaviour mb, Exception ex)
         {
             if (ex is NullReferenceException
                 || ex is UnityEngine.MissingReferenceException)
