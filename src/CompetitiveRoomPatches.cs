@@ -574,7 +574,7 @@ namespace CompetitiveRounds
         static float ColorDist(Color a, Color b)
         {
             float dr = a.r - b.r, dg = a.g - b.g, db = a.b - b.b;
-            return (float)Math.Sqrt((double)(dr * dr + dg * dg + db * db));
+            return (float)Math.Sqrt(dr * dr + dg * dg + db * db);
         }
     }
 

@@ -192,12 +192,11 @@ namespace CompetitiveRounds
         private static bool Prefix(StunPlayer __instance)
         {
             bool patchEnabled = PerfGate.Check(Plugin.PerfStunPlayerNullGuard);
-            // The cast uses Unity's overloaded equality, so a destroyed object counts as null, not
-            // just a C# null.
-            bool unityAlive = (UnityEngine.Object)__instance != (UnityEngine.Object)null;
+            // Unity's overloaded equality counts a destroyed object as null, not just a C# null.
+            bool unityAlive = __instance != null;
             // Non-short-circuit '&' evaluates both flags; '&&' then guards the
             // GetComponentInParent lookup.
-            bool ok = patchEnabled & unityAlive && ((UnityEngine.Object)((Component)__instance).GetComponentInParent<Player>() != (UnityEngine.Object)null);
+            bool ok = patchEnabled & unityAlive && (__instance.GetComponentInParent<Player>() != null);
             var action = ProximityVictim.NullGuardAction(patchEnabled, unityAlive, ok);
             // A hit is counted only when the original is skipped.
             if (action == ProximityPrefixAction.SkipOriginal) PerfGate.Hit("StunPlayerGoNullGuard");
@@ -303,8 +302,8 @@ namespace CompetitiveRounds
                 if (cam == null) return false;
                 Vector3 vp = cam.WorldToScreenPoint(new Vector3(t.position.x, t.position.y, 0f));
                 // Max(1, ...) avoids dividing by zero when the screen size is zero.
-                float xFrac = vp.x / Mathf.Max(1f, (float)Screen.width);
-                float yFrac = vp.y / Mathf.Max(1f, (float)Screen.height);
+                float xFrac = vp.x / Mathf.Max(1f, Screen.width);
+                float yFrac = vp.y / Mathf.Max(1f, Screen.height);
                 return xFrac <= X_MIN || xFrac >= X_MAX || yFrac <= Y_MIN;
             }
             catch { return false; }
