@@ -961,8 +961,7 @@ namespace CompetitiveRounds
             try { TickTestSessionReport(); } catch { }
 
             // Poll when the ranked queue is active.
-            bool _pollRanked = ApiClient.IsQueuePolling;
-            if (_pollRanked)
+            if (ApiClient.IsQueuePolling)
             {
                 try { ApiClient.UpdateQueuePoll(GameStateWatcher.LocalSteamId); } catch { }
             }
