@@ -276,7 +276,7 @@ namespace CompetitiveRounds
                 }
                 // Any ui value other than "close" or "settings" opens tab 18; "settings" opens tab
                 // 5.
-                NativeUI.DevOpenTab(ui == "settings" ? 5 : 18);
+                NativeUI.DevOpenTab(ui == "settings" ? NativeUI.SettingsTab : 18);
                 return;
             }
             if (v.StartsWith("act:", StringComparison.OrdinalIgnoreCase))
@@ -403,14 +403,14 @@ namespace CompetitiveRounds
                     article = v.Substring(v.IndexOf(':') + 1).Trim();
                 else if (tab == 9)
                     metric = v.Substring(v.IndexOf(':') + 1).Trim();
-                else if (tab == 4 && parts[1].Trim().StartsWith("cat", StringComparison.OrdinalIgnoreCase))
+                else if (tab == NativeUI.ShopTab && parts[1].Trim().StartsWith("cat", StringComparison.OrdinalIgnoreCase))
                 {
                     // "cat" is cut by length; a failed parse leaves shopCat at 0, which still
                     // selects category 0.
                     int.TryParse(parts[1].Trim().Substring(3), out shopCat);
                     if (parts.Length > 2) ladderDirective = string.Join(":", parts, 2, parts.Length - 2);
                 }
-                else if (tab == 5 && !float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out scroll))
+                else if (tab == NativeUI.SettingsTab && !float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out scroll))
                 {
                     scroll = -1f;
                     article = v.Substring(v.IndexOf(':') + 1).Trim();

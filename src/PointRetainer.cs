@@ -77,7 +77,7 @@ namespace CompetitiveRounds
         internal static void Note(Kept k, int tick, bool blocked)
         {
             // Ticks outside 0..1023 are not recorded.
-            if (tick < 0 || tick >= 1024) return;
+            if (tick < 0 || tick >= PoisonLedgerCore.MaxTick) return;
             (blocked ? k.Blocked : k.Committed).Add(tick);
         }
 

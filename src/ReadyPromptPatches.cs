@@ -25,7 +25,7 @@ namespace CompetitiveRounds
         /// mapping must be loaded.
         /// </summary>
         static bool Override() =>
-            KeybindRules.ShouldOverrideReadyPrompt(Keybinds.Bound(13))
+            KeybindRules.ShouldOverrideReadyPrompt(Keybinds.Bound(Keybinds.ReadyAction))
             && Keybinds.MappingReady;
 
         // Whether the instance's player reads keyboard input.
