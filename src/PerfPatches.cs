@@ -191,14 +191,13 @@ namespace CompetitiveRounds
     {
         private static bool Prefix(StunPlayer __instance)
         {
-            bool pi = PerfGate.Check(Plugin.PerfStunPlayerNullGuard);
-            // The cast uses Unity's overloaded equality, so a destroyed object counts as null, not
-            // just a C# null.
-            bool unityAlive = (UnityEngine.Object)__instance != (UnityEngine.Object)null;
+            bool patchEnabled = PerfGate.Check(Plugin.PerfStunPlayerNullGuard);
+            // Unity's overloaded equality counts a destroyed object as null, not just a C# null.
+            bool unityAlive = __instance != null;
             // Non-short-circuit '&' evaluates both flags; '&&' then guards the
             // GetComponentInParent lookup.
-            bool ok = pi & unityAlive && ((UnityEngine.Object)((Component)__instance).GetComponentInParent<Player>() != (UnityEngine.Object)null);
-            var action = ProximityVictim.NullGuardAction(pi, unityAlive, ok);
+            bool ok = patchEnabled & unityAlive && (__instance.GetComponentInParent<Player>() != null);
+            var action = ProximityVictim.NullGuardAction(patchEnabled, unityAlive, ok);
             // A hit is counted only when the original is skipped.
             if (action == ProximityPrefixAction.SkipOriginal) PerfGate.Hit("StunPlayerGoNullGuard");
             return ProximityVictim.PrefixReturn(action);
@@ -303,8 +302,8 @@ namespace CompetitiveRounds
                 if (cam == null) return false;
                 Vector3 vp = cam.WorldToScreenPoint(new Vector3(t.position.x, t.position.y, 0f));
                 // Max(1, ...) avoids dividing by zero when the screen size is zero.
-                float xFrac = vp.x / Mathf.Max(1f, (float)Screen.width);
-                float yFrac = vp.y / Mathf.Max(1f, (float)Screen.height);
+                float xFrac = vp.x / Mathf.Max(1f, Screen.width);
+                float yFrac = vp.y / Mathf.Max(1f, Screen.height);
                 return xFrac <= X_MIN || xFrac >= X_MAX || yFrac <= Y_MIN;
             }
             catch { return false; }
@@ -345,7 +344,7 @@ namespace CompetitiveRounds
         private static Exception Finalizer(ScreenEdgeBounce __instance, Exception __exception)
         {
             if (!PerfGate.Check(Plugin.PerfSwallowEdgeBounceNREs)) return __exception;
-            return _PerfHelpers.SwallowAndDestroy(__instance, __exception);
+            return _PerfHelpers.SwallowNullRefs(__instance, __exception);
         }
     }
 
@@ -355,18 +354,18 @@ namespace CompetitiveRounds
         private static Exception Finalizer(ScreenEdgeBounce __instance, Exception __exception)
         {
             if (!PerfGate.Check(Plugin.PerfSwallowEdgeBounceNREs)) return __exception;
-            return _PerfHelpers.SwallowAndDestroy(__instance, __exception);
+            return _PerfHelpers.SwallowNullRefs(__instance, __exception);
         }
     }
 
-    // Static helper, no overloads. Called via _PerfHelpers.SwallowAndDestroy(...).
+    // Static helper, no overloads. Called via _PerfHelpers.SwallowNullRefs(...).
     internal static class _PerfHelpers
     {
         /// <summary>
-        /// Despite the name, this only swallows null and missing-reference exceptions and counts
-        /// them; it destroys nothing, and mb is unused.
+        /// Swallows only null and missing-reference exceptions and counts them; it destroys
+        /// nothing, and mb is unused.
         /// </summary>
-        internal static Exception SwallowAndDestroy(MonoBehaviour mb, Exception ex)
+        internal static Exception SwallowNullRefs(MonoBehaviour mb, Exception ex)
         {
             if (ex is NullReferenceException
                 || ex is UnityEngine.MissingReferenceException)
