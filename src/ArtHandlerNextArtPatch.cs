@@ -20,7 +20,7 @@ namespace CompetitiveRounds
                 string map = CurrentMap(__instance);
                 if (map == null) return;
                 SpectatorCycle++;
-                MapColorState.CurrentSku = map;
+                MapColorState.CurrentMapName = map;
                 MapColorState.ShowToast(map);
                 MapPhysicalColorPatch.QueueTint(map);
             }
@@ -58,7 +58,7 @@ namespace CompetitiveRounds
                 return;
             }
             handler.NextArt();
-            Plugin.Log.LogInfo("[MAPCOLOR] test lever: next art '" + (MapColorState.CurrentSku ?? "-") + "' (#" + SpectatorCycle + ")");
+            Plugin.Log.LogInfo("[MAPCOLOR] test lever: next art '" + (MapColorState.CurrentMapName ?? "-") + "' (#" + SpectatorCycle + ")");
         }
     }
 }

@@ -4,7 +4,7 @@ namespace CompetitiveRounds
 {
     internal static class MapColorState
     {
-        public static string CurrentSku;
+        public static string CurrentMapName;
         public static string ToastText = "";
         /// <summary>
         /// The sentinel sits far in the past, so a toast reads as expired until ShowToast sets a
@@ -33,7 +33,7 @@ namespace CompetitiveRounds
                 // Pending tints are superseded before the map is forgotten, so a late tint cannot
                 // repaint the restored backdrop.
                 MapPhysicalColorPatch.SupersedePendingTints();
-                CurrentSku = null;
+                CurrentMapName = null;
                 MapPhysicalColorPatch.RestoreVanillaBackdrop("spectator session end");
                 ArtHandlerNextArtPatch.ResetSpectatorCycle();
             }

@@ -200,7 +200,7 @@ namespace CompetitiveRounds.Tests
                 Plugin.ChromaticAberration.Value = false;
                 map.Handler.NextArt();
                 EngineLoop.Step();
-                Assert.Equal("Art0", MapColorState.CurrentSku);
+                Assert.Equal("Art0", MapColorState.CurrentMapName);
                 Assert.Contains(GUI.Drawn, d => d.text == "Art0");
                 Assert.Equal(2f, map.Bloom[0].intensity.value);
                 Assert.True(map.Bloom[0].active);
@@ -233,7 +233,7 @@ namespace CompetitiveRounds.Tests
                 map.Handler.NextArt();
                 MapColorState.OnSpectatorSessionEnd();
                 EngineLoop.Step();
-                Assert.Null(MapColorState.CurrentSku);
+                Assert.Null(MapColorState.CurrentMapName);
                 Assert.Equal(0, ArtHandlerNextArtPatch.SpectatorCycle);
                 Assert.Equal(4f, map.Bloom[0].intensity.value);
                 Assert.True(map.Light[0].enabled);
