@@ -6,7 +6,7 @@ namespace CompetitiveRounds
     internal sealed class V3LineLog
     {
         internal const int PER_POINT = 12;
-        private int _point;
+        private int _linesThisPoint;
         private bool _cutMarked;
         private long _suppressed;
         private string _lastState;
@@ -17,7 +17,7 @@ namespace CompetitiveRounds
         {
             // Only the first twelve lines of a point pass; every later one is counted as
             // suppressed.
-            if (_point < PER_POINT) { _point++; return text; }
+            if (_linesThisPoint < PER_POINT) { _linesThisPoint++; return text; }
             _suppressed++;
             // The cut notice is emitted once per point, and it takes the thirteenth slot.
             if (_cutMarked) return null;
@@ -36,7 +36,7 @@ namespace CompetitiveRounds
             if (_capturedBoundaryKill && state == "v3 off why=killed:point-boundary") return null;
             return Note(state);
         }
-        internal void OnPoint() { _point = 0; _cutMarked = false; }
+        internal void OnPoint() { _linesThisPoint = 0; _cutMarked = false; }
         internal string OnPoint(LifeEpoch before, LifeEpoch after, LifeEpoch priorActivation, bool priorLive)
         {
             // Only an epoch later than the one before it counts; an unset after, or one that is
@@ -58,7 +58,7 @@ namespace CompetitiveRounds
         // The session boundary: a fresh run starts with an unspent budget.
         internal void Reset()
         {
-            _point = 0; _cutMarked = false; _suppressed = 0; _lastState = null;
+            _linesThisPoint = 0; _cutMarked = false; _suppressed = 0; _lastState = null;
             _lastEvidencePoint = default(LifeEpoch);
             _capturedBoundaryKill = false;
         }
