@@ -18,7 +18,7 @@ namespace CompetitiveRounds
         // The action whose next key is being captured (the settings' controls rows), -1 for none;
         // the frame the capture began and the frame its key was taken.
         private static int _capturing = -1;
-        private static int _capturedAt = -1;
+        private static int _captureBeganFrame = -1;
         private static int _capturedFrame = -1;
 
         internal static int Capturing => _capturing;
@@ -39,7 +39,7 @@ namespace CompetitiveRounds
         {
             Bound(action);
             _capturing = action;
-            _capturedAt = Time.frameCount;
+            _captureBeganFrame = Time.frameCount;
             Plugin.Log.LogInfo("[KEYBIND] Action" + action + ": press a key");
         }
 
@@ -57,7 +57,7 @@ namespace CompetitiveRounds
         // Per frame: a running capture takes the first key that went down since the frame it began.
         internal static void FrameTick()
         {
-            if (_capturing < 0 || Time.frameCount == _capturedAt) return;
+            if (_capturing < 0 || Time.frameCount == _captureBeganFrame) return;
             foreach (KeyCode key in Enum.GetValues(typeof(KeyCode)))
             {
                 if (key == KeyCode.None || !Input.GetKeyDown(key)) continue;
