@@ -137,7 +137,7 @@ namespace CompetitiveRounds
             // The head gets at most half the cap. Example: cap 100000 and HEAD_KEEP_CHARS 200000
             // give head 50000.
             int head = Math.Max(0, Math.Min(headChars, maxChars / 2));
-            var empty = new CapturedWindow { Cap = maxChars, FileBytes = sampledLength };
+            var window = new CapturedWindow { Cap = maxChars, FileBytes = sampledLength };
             // Strict decoding throws DecoderFallbackException on invalid bytes, which the caller
             // treats as a failed attempt.
             var u8 = new UTF8Encoding(false, true); // BOM stripped explicitly below
@@ -148,12 +148,12 @@ namespace CompetitiveRounds
                 int bom;
                 string whole = ReadWhole(fs, sampledLength, maxChars, out bom);
                 int wholeSplit = PrefixEnd(whole, head);
-                empty.Head = whole.Substring(0, wholeSplit); empty.Tail = whole.Substring(wholeSplit);
+                window.Head = whole.Substring(0, wholeSplit); window.Tail = whole.Substring(wholeSplit);
                 // HeadBytes counts the stripped BOM so byte offsets in the cap marker match
                 // positions in the file.
-                empty.HeadBytes = bom + Encoding.UTF8.GetByteCount(empty.Head);
-                empty.TailStart = empty.HeadBytes;
-                return empty;
+                window.HeadBytes = bom + Encoding.UTF8.GetByteCount(window.Head);
+                window.TailStart = window.HeadBytes;
+                return window;
             }
 
             // Large file: UTF-8 needs up to four bytes per output char; the +3 covers a
@@ -167,14 +167,14 @@ namespace CompetitiveRounds
             int bomBytes = HasUtf8Bom(headRaw, headEnd) ? 3 : 0;
             string headText = u8.GetString(headRaw, bomBytes, headEnd - bomBytes);
             int split = PrefixEnd(headText, head);
-            empty.Head = headText.Substring(0, split);
-            empty.HeadBytes = bomBytes + Encoding.UTF8.GetByteCount(empty.Head);
+            window.Head = headText.Substring(0, split);
+            window.HeadBytes = bomBytes + Encoding.UTF8.GetByteCount(window.Head);
 
             // The tail gets whatever the head left of the cap.
-            int tailChars = Math.Max(0, maxChars - empty.Head.Length);
+            int tailChars = Math.Max(0, maxChars - window.Head.Length);
             // The tail never reaches back into the head bytes. Example: 1000000 sampled bytes,
             // HeadBytes 60000 and tailChars 50000 give 200003 tail bytes starting at 799997.
-            int tailBytes = (int)Math.Min(sampledLength - empty.HeadBytes, 4L * tailChars + 3);
+            int tailBytes = (int)Math.Min(sampledLength - window.HeadBytes, 4L * tailChars + 3);
             long tailStart = sampledLength - tailBytes;
             byte[] raw = ReadExactly(fs, tailStart, tailBytes, sampledLength);
             // Skip continuation bytes of a sequence cut at the tail start.
@@ -182,12 +182,12 @@ namespace CompetitiveRounds
             while (off < raw.Length && off < 3 && (raw[off] & 0xC0) == 0x80) off++;
             string all = u8.GetString(raw, off, raw.Length - off);
             int tailOff = SuffixStart(all, tailChars);
-            empty.Tail = all.Substring(tailOff);
+            window.Tail = all.Substring(tailOff);
             // TailStart is the file byte offset of the first kept tail char, used to size the
             // omitted gap in the marker.
-            empty.TailStart = tailStart + off
+            window.TailStart = tailStart + off
                 + Encoding.UTF8.GetByteCount(all.Substring(0, tailOff));
-            return empty;
+            return window;
         }
 
         private static int PrefixEnd(string text, int chars)
@@ -305,15 +305,15 @@ namespace CompetitiveRounds
             if (info == null) info = new ComposeInfo();
             info.ThreadId = Thread.CurrentThread.ManagedThreadId;
             // Index order is prev, current, Unity; the assemble delegate and PrevCapUsed depend on
-            // cm[0] being the previous log.
-            var cm = new CapturedWindow[]{ CaptureFile(bepPrevPath, capBepPrev, HEAD_KEEP_CHARS, null),
+            // windows[0] being the previous log.
+            var windows = new CapturedWindow[]{ CaptureFile(bepPrevPath, capBepPrev, HEAD_KEEP_CHARS, null),
                 CaptureFile(bepPath, capBep, HEAD_KEEP_CHARS, null), CaptureFile(uniPath, capUni, HEAD_KEEP_CHARS, null)};
-            int previousTailBudget = cm[0].TailBudget;
+            int previousTailBudget = windows[0].TailBudget;
             Func<bool, string> assemble = delegate(bool headsOnly) {
                 return Assemble(bepPath, bepPrevPath, uniPath, audioSnapshot,
-                    cm[1].Render(headsOnly ? 0 : cm[1].TailBudget),
-                    cm[0].Render(headsOnly ? 0 : cm[0].TailBudget),
-                    cm[2].Render(headsOnly ? 0 : cm[2].TailBudget), capBep, capBepPrev, capUni);
+                    windows[1].Render(headsOnly ? 0 : windows[1].TailBudget),
+                    windows[0].Render(headsOnly ? 0 : windows[0].TailBudget),
+                    windows[2].Render(headsOnly ? 0 : windows[2].TailBudget), capBep, capBepPrev, capUni);
             };
             string body = null;
             string headsBody = null;
@@ -326,7 +326,7 @@ namespace CompetitiveRounds
                 body = scrub(assemble(false), out replacements);
                 if (body == null) break;
                 // PrevCapUsed is the previous-log cap less the tail chars trimmed from it so far.
-                info.PrevCapUsed = capBepPrev - (previousTailBudget - cm[0].TailBudget);
+                info.PrevCapUsed = capBepPrev - (previousTailBudget - windows[0].TailBudget);
                 if (body.Length <= totalCap) break;
                 if (headsBody == null)
                 {
@@ -347,14 +347,14 @@ namespace CompetitiveRounds
                 // Share of the tail text that fits. Example: totalCap 1000, heads 400, body 1600
                 // gives fit 0.5.
                 double fit = (double)(totalCap - headsBody.Length) / (double)(body.Length - headsBody.Length);
-                for (int i = 0; i < cm.Length; i++)
+                for (int i = 0; i < windows.Length; i++)
                 {
-                    int budget = cm[i].TailBudget;
+                    int budget = windows[i].TailBudget;
                     // Each tail shrinks by at least one char per pass. Pass 7 drops all tails, so
                     // pass 8 sends heads only.
                     int next = pass == 7
                         ? 0 : Math.Min(Math.Max(0, budget - 1), (int)(budget * fit));
-                    cm[i].FitFileCap(next);
+                    windows[i].FitFileCap(next);
                 }
             }
             if (body == null)
