@@ -988,26 +988,26 @@ namespace CompetitiveRounds
                 }
                 return -1;
             }
-            int e2 = i;
+            int scalarEnd = i;
             // A scalar runs until a separator or whitespace. Its text must then be a literal or a
             // number that double.TryParse accepts, and the leading character check blocks forms
             // such as ".5" or "+1".
-            while (e2 < s.Length && s[e2] != ',' && s[e2] != '}' && s[e2] != ']'
-                && s[e2] != ' ' && s[e2] != '\t' && s[e2] != '\r' && s[e2] != '\n')
+            while (scalarEnd < s.Length && s[scalarEnd] != ',' && s[scalarEnd] != '}' && s[scalarEnd] != ']'
+                && s[scalarEnd] != ' ' && s[scalarEnd] != '\t' && s[scalarEnd] != '\r' && s[scalarEnd] != '\n')
             {
-                e2++;
+                scalarEnd++;
             }
-            string lit = s.Substring(i, e2 - i);
+            string lit = s.Substring(i, scalarEnd - i);
             if (lit == "true" || lit == "false" || lit == "null")
             {
-                return e2;
+                return scalarEnd;
             }
-            double d2;
+            double number;
             if (lit.Length > 0 && (lit[0] == '-' || (lit[0] >= '0' && lit[0] <= '9'))
                 && double.TryParse(lit, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint
-                    | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out d2))
+                    | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out number))
             {
-                return e2;
+                return scalarEnd;
             }
             return -1;
         }
