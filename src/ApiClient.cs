@@ -254,7 +254,7 @@ namespace CompetitiveRounds
             float until = Time.realtimeSinceStartup + SecureTimeoutSeconds;
             while (!task.IsCompleted && Time.realtimeSinceStartup < until) yield return null;
             if (!task.IsCompleted) error = new TimeoutException();
-            else if (task.IsFaulted || task.IsCanceled) error = (Exception)task.Exception?.InnerException ?? new TimeoutException();
+            else if (task.IsFaulted || task.IsCanceled) error = task.Exception?.InnerException ?? new TimeoutException();
             else
             {
                 code = (long)task.Result.StatusCode;

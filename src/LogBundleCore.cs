@@ -346,7 +346,7 @@ namespace CompetitiveRounds
                 }
                 // Share of the tail text that fits. Example: totalCap 1000, heads 400, body 1600
                 // gives fit 0.5.
-                double fit = (double)(totalCap - headsBody.Length) / (double)(body.Length - headsBody.Length);
+                double fit = (double)(totalCap - headsBody.Length) / (body.Length - headsBody.Length);
                 for (int i = 0; i < windows.Length; i++)
                 {
                     int budget = windows[i].TailBudget;
