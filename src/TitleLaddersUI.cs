@@ -733,8 +733,7 @@ namespace CompetitiveRounds
         {
             // Any board, even one with no lines, suppresses the note.
             if (b != null) return null;
-            bool id = LocalId != null;
-            if (!id) return null;
+            if (LocalId == null) return null;
             return EmptyText();
         }
 
