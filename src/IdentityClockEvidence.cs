@@ -113,8 +113,8 @@ namespace CompetitiveRounds
                 int o = outcome == "finding" ? 1 : (outcome == "pass" ? 0 : 2);
                 Proc.Boot(ProcMs(), o, guids, Priv);
             }
-            catch { _cost[9].Fault(); }
-            _cost[9].Add(SwUs - t0);
+            catch { _cost[BOOT].Fault(); }
+            _cost[BOOT].Add(SwUs - t0);
         }
 
         // ---- one game's identifier-free state ------------------------------
@@ -161,8 +161,8 @@ namespace CompetitiveRounds
                 try { PostBoot.ArmFromFile(); } catch { }
                 CheckRun(1, true);
             }
-            catch { _cost[2].Fault(); }
-            _cost[2].Add(SwUs - t0);
+            catch { _cost[K7X].Fault(); }
+            _cost[K7X].Add(SwUs - t0);
         }
 
         // One degree-check run. A place-relevant finding (unauthorised mod key)
@@ -198,12 +198,12 @@ namespace CompetitiveRounds
                     r.NForeign = nf;
                     _lastCensus = cen;
                 }
-                catch { if (r.Outcome != 1) { r.Outcome = 2; hits.Clear(); } _cost[6].Fault(); }
+                catch { if (r.Outcome != 1) { r.Outcome = 2; hits.Clear(); } _cost[C1].Fault(); }
                 Proc.Count(r, hits, Priv);
                 g.Runs.Add(r);
             }
-            catch { _cost[6].Fault(); }
-            _cost[6].Add(SwUs - t0);
+            catch { _cost[C1].Fault(); }
+            _cost[C1].Add(SwUs - t0);
         }
 
         private static List<IdentityClockCore.AsmIn> ReadAssemblies()
@@ -335,8 +335,8 @@ namespace CompetitiveRounds
                         g.Book.CurS.OwnShot(SwMs);
                 }
             }
-            catch { _cost[0].Fault(); }
-            _cost[0].Add(SwUs - t0);
+            catch { _cost[K1X].Fault(); }
+            _cost[K1X].Add(SwUs - t0);
             // Callers pass this mark to ExitRpc, which resets the depth to it.
             return mark;
         }
@@ -376,8 +376,8 @@ namespace CompetitiveRounds
                     _anyDead = false;
                 }
             }
-            catch { _cost[3].Fault(); }
-            _cost[3].Add(SwUs - t0);
+            catch { _cost[N7].Fault(); }
+            _cost[N7].Add(SwUs - t0);
         }
 
         internal static void MovePlayers(SpawnPoint[] points)
@@ -403,8 +403,8 @@ namespace CompetitiveRounds
                     }
                 }
             }
-            catch { _cost[4].Fault(); }
-            _cost[4].Add(SwUs - t0);
+            catch { _cost[N8].Fault(); }
+            _cost[N8].Add(SwUs - t0);
         }
 
         // ---- peer package read (outgoing state, content only) --------------
@@ -433,8 +433,8 @@ namespace CompetitiveRounds
                     }
                 }
             }
-            catch { _cost[1].Fault(); }
-            _cost[1].Add(SwUs - t0);
+            catch { _cost[K6X].Fault(); }
+            _cost[K6X].Add(SwUs - t0);
         }
 
         /// <summary>
@@ -466,13 +466,13 @@ namespace CompetitiveRounds
             int st;
             // A failed combat read is treated as state 2 and passed through CombatRead.Live like
             // any other state.
-            try { st = SeatEvidence.CombatState(); } catch { st = 2; }
+            try { st = SeatEvidence.CombatState(); } catch { st = SeatEvidenceCore.CombatRead.UNKNOWN; }
             bool combat = SeatEvidenceCore.CombatRead.Live(st);
 
             long t0 = SwUs;
             try { Slice(frameUs, combat); }
-            catch { _cost[5].Fault(); }
-            _cost[5].Add(SwUs - t0);
+            catch { _cost[T2].Fault(); }
+            _cost[T2].Add(SwUs - t0);
 
             // In combat the survey only sees the state with a zero budget and
             // nothing else runs; otherwise it advances by one window's budget and
@@ -490,10 +490,10 @@ namespace CompetitiveRounds
                 if (_survey != null && _survey.Running)
                 {
                     _survey.Step(st, SURVEY_STEP_US, () => SwUs);
-                    _cost[7].Add(SwUs - t1);
+                    _cost[C2].Add(SwUs - t1);
                 }
             }
-            catch { _cost[7].Fault(); }
+            catch { _cost[C2].Fault(); }
             // Captures are attempted only outside combat, after the survey step.
             try { BuildCaptures(); } catch { }
         }
@@ -667,7 +667,7 @@ namespace CompetitiveRounds
                 // for it.
                 _survey.Request(g.Gen);
             }
-            catch { _cost[7].Fault(); }
+            catch { _cost[C2].Fault(); }
         }
 
         // Disk observations across combat, as counted by the witness.
@@ -707,8 +707,8 @@ namespace CompetitiveRounds
                 if (_captures.Count >= CAPTURE_CAP) _captures.RemoveAt(0);
                 _captures.Add(c);
             }
-            catch { _cost[8].Fault(); }
-            _cost[8].Add(SwUs - t0);
+            catch { _cost[G1].Fault(); }
+            _cost[G1].Add(SwUs - t0);
         }
 
         // One bounded attempt per second, swallowed. The end census is a run of
@@ -760,13 +760,13 @@ namespace CompetitiveRounds
             }
             catch (Exception ex)
             {
-                _cost[8].Fault();
+                _cost[G1].Fault();
                 // A capture whose build throws is dropped, so one bad capture cannot block the
                 // queue.
                 _captures.RemoveAt(0);
                 try { Plugin.Log.LogWarning(TAG + " no record: " + ex.GetType().Name); } catch { }
             }
-            _cost[8].Add(SwUs - t0);
+            _cost[G1].Add(SwUs - t0);
         }
 
         private static string RecordLine(Capture c, string text)
@@ -788,7 +788,7 @@ namespace CompetitiveRounds
                 delegate (string env) { return SeatEvidence.SpoolClosing("i", env); },
                 RecordLine, delegate(string s) { Plugin.Log.LogInfo((object)(TAG + s)); },
                 delegate(string s) { Plugin.Log.LogWarning((object)(TAG + s)); },
-                delegate { _cost[8].Fault(); }); }
+                delegate { _cost[G1].Fault(); }); }
             catch { }
         }
 
@@ -836,7 +836,7 @@ namespace CompetitiveRounds
                 out surveyRows, out surveyHdr, out surveyRes, out dllIdRec);
             string asmId = "";
             // 6 stays the origin when reading the game assembly throws.
-            int origin = 6;
+            int origin = IdentityClockCore.O_UNREADABLE;
             try
             {
                 System.Reflection.Assembly ca = typeof(GameManager).Assembly;
@@ -861,7 +861,7 @@ namespace CompetitiveRounds
                 envelope, g.Book);
             // The record text is budgeted to 16384 before signing, so the signature covers the
             // exact text sent.
-            text = IdentityClockCore.Budget(rec, 16384);
+            text = IdentityClockCore.Budget(rec, IdentityClockCore.RECORD_MAX_BYTES);
             // The signature covers the same seat, other, stable and attach values the envelope
             // carries, with the text.
             string sig = ApiClient.SeatEvidenceSig(
