@@ -246,14 +246,14 @@ namespace CompetitiveRounds
             {
                 _cost[i * COST_W + 3]++;
                 // Bit 4 marks the record as having a hook fault.
-                _hookInc |= 4;
+                _hookInc |= CardDrawEvidenceCore.INC_FAULT;
                 if (i == 0)
                 {
                     // A C1 fault before the latch opened is carried to the next latch as an
                     // orphan. A fault after the latch opened, but before its first phase was
                     // captured, marks that first phase as missing (bit 1).
                     if (_c1Stage == 0) _hookOrphan = true;
-                    else if (!_hookFirstDone) { _hookInc |= 1; _hookFirstDone = true; }
+                    else if (!_hookFirstDone) { _hookInc |= CardDrawEvidenceCore.INC_FIRST; _hookFirstDone = true; }
                 }
                 // Only the first fault per hook per latch is queued for the log; every later fault
                 // is still counted in _cost.
@@ -360,7 +360,7 @@ namespace CompetitiveRounds
             var e = Push(EV_PHASE);
             // A full ring at the first phase loses the seeding data, so the game is marked as
             // missing its first phase instead of being left open to be seeded later.
-            if (e == null) { if (!_hookFirstDone) { _hookInc |= 1; _hookFirstDone = true; } return; }
+            if (e == null) { if (!_hookFirstDone) { _hookInc |= CardDrawEvidenceCore.INC_FIRST; _hookFirstDone = true; } return; }
             e.First = !_hookFirstDone;
             e.Role = RoleOf(_picker);
             e.Picks = choice.picks;
@@ -476,7 +476,7 @@ namespace CompetitiveRounds
             _hookFirstDone = skipped;
             // An orphan carried over from before this latch becomes bit 1 here and is cleared, so
             // it is charged to exactly one latch.
-            _hookInc = (_hookOrphan ? 1 : 0);
+            _hookInc = (_hookOrphan ? CardDrawEvidenceCore.INC_FIRST : 0);
             _hookOrphan = false;
             _hookLost = 0;
             // Room facts are frozen again for the new latch, and the counters and once-per-latch
@@ -708,7 +708,7 @@ namespace CompetitiveRounds
                     e.Closing = SharedNow(); try { e.RulesProp = RoomRules.LatchedProp; } catch { e.RulesProp = null; } }
                 // The bits combine as 1 for a missing first phase, 2 for lost events and 4 for a
                 // fault.
-                e.Inc = _hookInc | (_hookLost > 0 ? 2 : 0);
+                e.Inc = _hookInc | (_hookLost > 0 ? CardDrawEvidenceCore.INC_LOST : 0);
                 Array.Copy(_cost, e.Cost, COST_W * 6);
                 e.Faulted = false;
             }
@@ -841,7 +841,7 @@ namespace CompetitiveRounds
                 try { Take(e); }
                 catch (Exception ex)
                 {
-                    if (_game != null) _game.Inc |= 4;
+                    if (_game != null) _game.Inc |= CardDrawEvidenceCore.INC_FAULT;
                     try { Plugin.Log.LogWarning(TAG + " event not taken: " + ex.GetType().Name); } catch { }
                 }
             }
@@ -864,7 +864,7 @@ namespace CompetitiveRounds
                     if (!Current(e)) DrainBegin(e);
                     else if (e.Pool != null && e.Pool != _dPool)
                         _game.PoolState = CardDrawEvidenceCore.WorstPool(_game.PoolState, "changed");
-                    if (e.Faulted) _game.Inc |= 4;
+                    if (e.Faulted) _game.Inc |= CardDrawEvidenceCore.INC_FAULT;
                     _game.OpenPhase(e.Role, e.Picks, e.Rs, e.Ro, e.Shared);
                     break;
                 case EV_SEAL:
@@ -874,7 +874,7 @@ namespace CompetitiveRounds
                     if (!Current(e)) break;
                     // A faulted event marks the game but is not used, since its fields may be only
                     // partly filled.
-                    if (e.Faulted) { _game.Inc |= 4; break; }
+                    if (e.Faulted) { _game.Inc |= CardDrawEvidenceCore.INC_FAULT; break; }
                     switch (e.Kind)
                     {
                         case EV_SPAWN:
@@ -895,7 +895,7 @@ namespace CompetitiveRounds
                             int src = IndexOf(e.Src);
                             for (int i = 0; i < e.TgtN && i < TARGET_CAP; i++) _game.Apply(e.Tgt[i], src, e.ApKind, e.Vid, e.Outcome);
                             // Targets past the cap are counted as omitted only for outcome 0.
-                            if (e.TgtN > TARGET_CAP && e.Outcome == 0) _game.ApOmit += e.TgtN - TARGET_CAP;
+                            if (e.TgtN > TARGET_CAP && e.Outcome == CardDrawEvidenceCore.APPLY_DONE) _game.ApOmit += e.TgtN - TARGET_CAP;
                             break;
                         }
                     }
@@ -930,7 +930,7 @@ namespace CompetitiveRounds
             g.PoolState = !cen.Ok ? "not_run" : cen.Collision ? "collision" : "ok";
             // Held cards past the scan cap are counted as omitted.
             for (int r = 0; r < 2; r++) if (seeded && e.HeldN[r] > SLOT_SCAN_CAP) g.Held0Omit[r] += e.HeldN[r] - SLOT_SCAN_CAP;
-            if (!seeded) g.Inc |= 1;
+            if (!seeded) g.Inc |= CardDrawEvidenceCore.INC_FIRST;
             _game = g;
         }
 
@@ -1046,7 +1046,7 @@ namespace CompetitiveRounds
                         pr.Build = SeatEvidenceCore.SplitBuild(build) ?? new[] { "", "", "" };
 
                         // Over budget, the record is reduced to fit.
-                        string jt = CardDrawEvidenceCore.Budget(p.Game.Record(p.End, pr, p.Rule, p.Verdict, p.Cost), 8192);
+                        string jt = CardDrawEvidenceCore.Budget(p.Game.Record(p.End, pr, p.Rule, p.Verdict, p.Cost), CardDrawEvidenceCore.RECORD_MAX_BYTES);
                         string sig = ApiClient.SeatEvidenceSig(CardDrawEvidenceCore.Canonical(p.Seat, p.Other, stable, p.Attach, jt));
                         string env = CardDrawEvidenceCore.Envelope(p.Seat, p.Other, stable, p.Attach, jt, sig);
                         if (env == null) { _pending.RemoveAt(k); Plugin.Log.LogWarning(TAG + " no record: the envelope is outside the contract"); continue; }
