@@ -177,7 +177,7 @@ namespace CompetitiveRounds
         private const int CAPTURE_CAP = 4;
         private static readonly List<Capture> _captures = new List<Capture>();
         private const int NOTES_CAP = 8;
-        private static readonly string[] _notes = new string[8];
+        private static readonly string[] _notes = new string[NOTES_CAP];
         private static int _noteCount;
 
         // ---- static state ----
@@ -1325,7 +1325,7 @@ namespace CompetitiveRounds
         private static void Note(string text)
         {
             // At most 8 notes wait; later ones are dropped until the next drain.
-            if (_noteCount < 8) _notes[_noteCount++] = text;
+            if (_noteCount < NOTES_CAP) _notes[_noteCount++] = text;
         }
 
         private static void DrainNotes()
@@ -1419,7 +1419,7 @@ namespace CompetitiveRounds
 
                 // When a fifth capture arrives the oldest unpersisted one is dropped, so at most
                 // four games wait in memory.
-                if (_captures.Count >= 4) // a hard cap: never grow forever
+                if (_captures.Count >= CAPTURE_CAP) // a hard cap: never grow forever
                 {
                     _captures.RemoveAt(0);
                     Note(" a captured record was dropped before it was persisted: too many waiting");
@@ -1508,7 +1508,7 @@ namespace CompetitiveRounds
                         completed.ForeignAsm = fa; completed.ForeignOwners = fo;
                         // The record body is cut to a 12288 byte budget before it is signed, so
                         // the signature covers exactly the text that is sent.
-                        string json = SeatEvidenceCore.Budget(completed.ToObj(), 12288);
+                        string json = SeatEvidenceCore.Budget(completed.ToObj(), SeatEvidenceCore.RECORD_MAX_BYTES);
                         string sig = ApiClient.SeatEvidenceSig(SeatEvidenceCore.Canonical(
                             cap.Seat, cap.Other, cap.Stable, cap.Attach, json));
                         string env = SeatEvidenceCore.Envelope(

@@ -880,8 +880,8 @@ namespace CompetitiveRounds
         internal sealed class Ordinals
         {
             internal const int KEEP = 1024;
-            readonly Dictionary<string, int> _seen = new Dictionary<string, int>(1024);
-            readonly string[] _ring = new string[1024];
+            readonly Dictionary<string, int> _seen = new Dictionary<string, int>(KEEP);
+            readonly string[] _ring = new string[KEEP];
             int _head;
             internal int Next(long a, long b, long c)
             {
