@@ -31,8 +31,7 @@ namespace CompetitiveRounds
             // Negating v+1 before adding 1 avoids overflow; long.MinValue still becomes
             // 9223372036854775808.
             ulong u = v < 0 ? unchecked((ulong)-(v + 1) + 1) : (ulong)v;
-            // NameMax is 48, the character code of '0', so this adds the digit value to '0'.
-            while (u > 0) { b[--p] = (char)(NameMax + (int)(u % 10)); u /= 10; }
+            while (u > 0) { b[--p] = (char)('0' + (int)(u % 10)); u /= 10; }
             if (v < 0) b[--p] = '-';
             return new string(b, p, b.Length - p);
         }

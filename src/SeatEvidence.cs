@@ -678,8 +678,8 @@ namespace CompetitiveRounds
         private static void Admit(SeatEvidenceCore.HitWindow w, SeatEvidenceCore.EventList list, int tb)
         {
             List<long[]> released = w.Block(tb, 1);
-            // At most QUEUE_CAP released hits are added per block.
-            for (int i = 0; i < released.Count && i < QUEUE_CAP; i++)
+            // At most PENDING_CAP released hits are added per block.
+            for (int i = 0; i < released.Count && i < SeatEvidenceCore.HitWindow.PENDING_CAP; i++)
                 list.Add(released[i]);
         }
 
