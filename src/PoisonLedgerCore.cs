@@ -46,12 +46,12 @@ namespace CompetitiveRounds
         internal bool BoundaryFor(int view, out int b)
         {
             ViewLife l;
-            bool frame = _lives.TryGetValue(view, out l) && l.HasPhoenix;
+            bool hasPhoenix = _lives.TryGetValue(view, out l) && l.HasPhoenix;
             // The later of the Phoenix revive and the point boundary wins, compared with wrap-safe
             // After.
-            if (_hasPoint && frame) { b = After(l.Phoenix, _point) ? l.Phoenix : _point; return true; }
+            if (_hasPoint && hasPhoenix) { b = After(l.Phoenix, _point) ? l.Phoenix : _point; return true; }
             if (_hasPoint) { b = _point; return true; }
-            if (frame) { b = l.Phoenix; return true; }
+            if (hasPhoenix) { b = l.Phoenix; return true; }
             b = 0; return false;
         }
 

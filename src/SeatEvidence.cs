@@ -1443,9 +1443,9 @@ namespace CompetitiveRounds
                 return false;
             var rec = cap.R;
             int t0 = rec.T0;
-            string other = null;
-            try { other = PeerBuild.BuildValue(); } catch { }
-            rec.Build = SeatEvidenceCore.SplitBuild(other) ?? new[] { "", "", "" };
+            string build = null;
+            try { build = PeerBuild.BuildValue(); } catch { }
+            rec.Build = SeatEvidenceCore.SplitBuild(build) ?? new[] { "", "", "" };
             rec.AgeView = cap.AgeView.Four();
             rec.AgeRpc = cap.AgeRpc.Four();
             rec.AgeHit = cap.AgeHit.Three();

@@ -1024,9 +1024,9 @@ namespace CompetitiveRounds
             /// One row per bucket: {bucket, first epoch, last epoch, n, min age, p50 age}.
             internal List<long[]> AgeBuckets(int t0)
             {
-                SortedDictionary<int, List<int>> seg = new SortedDictionary<int, List<int>>();
-                Dictionary<int, int> sep = new Dictionary<int, int>();
-                Dictionary<int, int> sep2 = new Dictionary<int, int>();
+                SortedDictionary<int, List<int>> ages = new SortedDictionary<int, List<int>>();
+                Dictionary<int, int> firstEpoch = new Dictionary<int, int>();
+                Dictionary<int, int> lastEpoch = new Dictionary<int, int>();
                 for (int i = 0; i < Arr.Count; i++)
                 {
                     int k = Index(i, t0);
@@ -1036,17 +1036,17 @@ namespace CompetitiveRounds
                     List<int> v;
                     // The first and last epoch are taken in arrival-log order, not in time order
                     // within the bucket.
-                    if (!seg.TryGetValue(k, out v)) { v = new List<int>(); seg[k] = v; sep[k] = Ep[i]; }
+                    if (!ages.TryGetValue(k, out v)) { v = new List<int>(); ages[k] = v; firstEpoch[k] = Ep[i]; }
                     v.Add(Age[i]);
-                    sep2[k] = Ep[i];
+                    lastEpoch[k] = Ep[i];
                 }
                 List<long[]> o = new List<long[]>();
-                foreach (KeyValuePair<int, List<int>> kv in seg)
+                foreach (KeyValuePair<int, List<int>> kv in ages)
                 {
                     List<int> a = kv.Value;
                     int mn = I32_MAX;
                     foreach (int x in a) if (x < mn) mn = x;
-                    o.Add(new long[] { kv.Key, sep[kv.Key], sep2[kv.Key], Cnt(a.Count), Ms(mn), Ms(Percentile(a, 50)) });
+                    o.Add(new long[] { kv.Key, firstEpoch[kv.Key], lastEpoch[kv.Key], Cnt(a.Count), Ms(mn), Ms(Percentile(a, 50)) });
                 }
                 return o;
             }
