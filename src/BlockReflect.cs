@@ -167,8 +167,8 @@ namespace CompetitiveRounds
                 removed += ScrubDeadDelegateFields(p.GetComponent<PlayerCollision>());
                 removed += ScrubDeadDelegateFields(p.GetComponent<PlayerVelocity>());
                 // ChildRPC may sit on a child object rather than on the player root.
-                Component childRPC = (Component)p.GetComponentInChildren<ChildRPC>(true)
-                    ?? (Component)p.GetComponentInParent<ChildRPC>();
+                Component childRPC = p.GetComponentInChildren<ChildRPC>(true)
+                    ?? p.GetComponentInParent<ChildRPC>();
                 removed += ScrubChildRpcDictionaries(childRPC);
             }
             catch { }

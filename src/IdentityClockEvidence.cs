@@ -52,7 +52,7 @@ namespace CompetitiveRounds
             new IdentityClockCore.KeySource(() =>
             {
                 Dictionary<string, PluginInfo> infos = Chainloader.PluginInfos;
-                return infos != null ? (IList<string>)new List<string>(infos.Keys) : null;
+                return infos != null ? new List<string>(infos.Keys) : null;
             });
 
         // Session-lifetime identifier and anchor. Initialised once at first use;
@@ -786,8 +786,8 @@ namespace CompetitiveRounds
         {
             try { IdentityClockCore.FlushCaptures(_captures, CAPTURE_CAP, BuildAtQuit,
                 delegate (string env) { return SeatEvidence.SpoolClosing("i", env); },
-                RecordLine, delegate(string s) { Plugin.Log.LogInfo((object)(TAG + s)); },
-                delegate(string s) { Plugin.Log.LogWarning((object)(TAG + s)); },
+                RecordLine, delegate(string s) { Plugin.Log.LogInfo(TAG + s); },
+                delegate(string s) { Plugin.Log.LogWarning(TAG + s); },
                 delegate { _cost[G1].Fault(); }); }
             catch { }
         }

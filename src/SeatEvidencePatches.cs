@@ -15,7 +15,7 @@ namespace CompetitiveRounds
                 new[] { typeof(PhotonView), typeof(string), typeof(RpcTarget), typeof(Player), typeof(bool), typeof(object[]) }, null);
             // Throwing makes Harmony fail this patch loudly instead of silently skipping the send
             // stamp when the overload is absent.
-            return m != null ? (MethodBase)m : throw new Exception(
+            return m != null ? m : throw new Exception(
                 "PhotonNetwork.RPC(PhotonView, string, RpcTarget, Player, bool, object[]) not found - no block send stamp");
         }
 
