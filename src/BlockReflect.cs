@@ -56,8 +56,7 @@ namespace CompetitiveRounds
                     BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
                     for (Type cur = t; cur != null && cur != typeof(MonoBehaviour) && cur != typeof(Behaviour) && cur != typeof(object); cur = cur.BaseType)
                     {
-                        FieldInfo[] fs = cur.GetFields(flags);
-                        foreach (FieldInfo fi in fs)
+                        foreach (FieldInfo fi in cur.GetFields(flags))
                         {
                             if (typeof(Delegate).IsAssignableFrom(fi.FieldType)) acc.Add(fi);
                         }
@@ -121,8 +120,7 @@ namespace CompetitiveRounds
                         if (d == null) continue;
                         bool anyAlive = false;
                         bool anyDead = false;
-                        Delegate[] invList = d.GetInvocationList();
-                        foreach (Delegate single in invList)
+                        foreach (Delegate single in d.GetInvocationList())
                         {
                             object tgt = single.Target;
                             if (tgt is UnityEngine.Object uo && uo == null) anyDead = true;

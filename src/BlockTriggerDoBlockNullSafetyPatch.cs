@@ -16,8 +16,7 @@ namespace CompetitiveRounds
         {
             if (__instance == null)
             {
-                string owner = "(GameObject destroyed)";
-                Plugin.Log.LogWarning(string.Format("[BLOCK-SAFETY] DoBlock skipped: triggerType={0} owner={1}. ", triggerType, owner) +
+                Plugin.Log.LogWarning(string.Format("[BLOCK-SAFETY] DoBlock skipped: triggerType={0} owner={1}. ", triggerType, "(GameObject destroyed)") +
                     "If a player's block isn't proccing this round, this is the cause — main BlockTrigger was destroyed.");
                 // Returning false skips the vanilla DoBlock for a trigger that Unity reports as
                 // destroyed.

@@ -1945,8 +1945,7 @@ namespace CompetitiveRounds
             bool ok;
             try
             {
-                string ep = RouteOf(route0);
-                ok = ApiClient.SeatEvidencePost(ep, body0,
+                ok = ApiClient.SeatEvidencePost(RouteOf(route0), body0,
                     () => BeforeSend(route0, body0),
                     route0 == "i" ? (Func<string>)IdentityClockEvidence.ClockHeaderNow : null,
                     (bool left, bool okAns, string text, bool carried) =>

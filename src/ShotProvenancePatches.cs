@@ -12,11 +12,10 @@ namespace CompetitiveRounds
         // Postfix never blocks; the deliberate tag/fire side effects are the admission mechanism.
         static void Postfix(Gun __instance, GameObject obj)
         {
-            GameObject o = obj;
             try
             {
-                if (o == null) return;
-                ProjectileHit ph = o.GetComponent<ProjectileHit>();
+                if (obj == null) return;
+                ProjectileHit ph = obj.GetComponent<ProjectileHit>();
                 if (ph == null) return;
                 // A bullet is deliberate only while a deliberate shot is active for this same gun
                 // instance. Other spawns are tagged but not counted.
