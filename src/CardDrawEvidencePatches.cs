@@ -6,7 +6,7 @@ namespace CompetitiveRounds
     internal static class CardDrawEvidenceTestGate
     {
         /// <summary>
-        /// Always false as written; nothing shown reads this flag or Marker.
+        /// Always false as written.
         /// </summary>
         internal static bool On => false;
 
