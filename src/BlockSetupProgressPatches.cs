@@ -150,7 +150,7 @@ namespace CompetitiveRounds
     [HarmonyPatch]
     internal class BlockDoBlockCounterPatch
     {
-        private static bool _firstEntry;
+        private static bool _firstEntryLogged;
 
         private static MethodBase TargetMethod()
         {
@@ -172,9 +172,9 @@ namespace CompetitiveRounds
 
         private static void Postfix(Block __instance)
         {
-            if (!_firstEntry)
+            if (!_firstEntryLogged)
             {
-                _firstEntry = true;
+                _firstEntryLogged = true;
                 Plugin.Log.LogInfo("[BLOCK] DoBlock Postfix first invocation (patch attached)");
             }
             try
