@@ -142,7 +142,7 @@ namespace CompetitiveRounds
             long t0 = SwUs;
             try
             {
-                bool syn; int t0v = GameStateWatcher.SeatEvidenceT0(out syn);
+                bool fromToken; int t0v = GameStateWatcher.SeatEvidenceT0(out fromToken);
                 _g = new Game
                 {
                     Ranked = ranked, OneVOne = oneVOne, Gen = ++_gen,
@@ -698,9 +698,9 @@ namespace CompetitiveRounds
                 if (g == null || !rankedNow || !g.OneVOne) return;
                 // The open point is closed at dispatch time, not at build time.
                 g.Book.ClosePoint(SwMs);
-                bool sy; int t0v = GameStateWatcher.SeatEvidenceT0(out sy);
+                bool fromToken; int t0v = GameStateWatcher.SeatEvidenceT0(out fromToken);
                 Capture c = new Capture { G = g, Seat = seat, Other = other,
-                    Attach = attach, T0 = t0v, FromToken = sy };
+                    Attach = attach, T0 = t0v, FromToken = fromToken };
                 try { c.SendEnd = PhotonNetwork.SendRate; c.SerEnd = PhotonNetwork.SerializationRate; }
                 catch { }
                 // With four captures waiting, the oldest is dropped to make room.
