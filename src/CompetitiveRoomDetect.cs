@@ -12,13 +12,13 @@ namespace CompetitiveRounds
             try
             {
                 if (!PhotonNetwork.InRoom || PhotonNetwork.CurrentRoom == null) return false;
-                var _p = (PhotonNetwork.CurrentRoom).CustomProperties;
+                var props = (PhotonNetwork.CurrentRoom).CustomProperties;
                 // Checks only that the key is present, whatever its value.
-                if (_p != null && _p.ContainsKey("cr_ff")) return true; // key present, whatever its value
-                string _n = PhotonNetwork.CurrentRoom.Name ?? "";
+                if (props != null && props.ContainsKey("cr_ff")) return true; // key present, whatever its value
+                string name = PhotonNetwork.CurrentRoom.Name ?? "";
                 // An ffa_ room counts as live only while the FFA engine runs. IsModIssuedRoom
                 // accepts every ffa_ name.
-                return _n.StartsWith("ranked_") || _n.StartsWith("team_") || _n.StartsWith("sct-") || _n.StartsWith("ovt_") || (_n.StartsWith("ffa_") && FfaMode.EngineActive());
+                return name.StartsWith("ranked_") || name.StartsWith("team_") || name.StartsWith("sct-") || name.StartsWith("ovt_") || (name.StartsWith("ffa_") && FfaMode.EngineActive());
             }
             catch { return false; }
         }
@@ -29,8 +29,8 @@ namespace CompetitiveRounds
             try
             {
                 if (props != null && props.ContainsKey("cr_ff")) return true;
-                string name2 = name ?? "";
-                return name2.StartsWith("ranked_", StringComparison.Ordinal) || name2.StartsWith("team_", StringComparison.Ordinal) || name2.StartsWith("sct-", StringComparison.Ordinal) || name2.StartsWith("ovt_", StringComparison.Ordinal) || name2.StartsWith("ffa_", StringComparison.Ordinal);
+                string roomName = name ?? "";
+                return roomName.StartsWith("ranked_", StringComparison.Ordinal) || roomName.StartsWith("team_", StringComparison.Ordinal) || roomName.StartsWith("sct-", StringComparison.Ordinal) || roomName.StartsWith("ovt_", StringComparison.Ordinal) || roomName.StartsWith("ffa_", StringComparison.Ordinal);
             }
             catch { return false; }
         }
