@@ -277,8 +277,8 @@ namespace CompetitiveRounds
             if (string.IsNullOrEmpty(leaverUid) || leaverUid.StartsWith("photon_")) return null;
             string myId = MatchTracker.LocalSteamId;
             if (string.IsNullOrEmpty(myId)) return null;
-            long dcSteamId;
-            if (!long.TryParse(myId, out dcSteamId)) return null;
+            long mySteamId;
+            if (!long.TryParse(myId, out mySteamId)) return null;
 
             int leaverTeam = TeamIdOf(p);
             int myTeam = TeamIdOf(PhotonNetwork.LocalPlayer);
@@ -314,7 +314,7 @@ namespace CompetitiveRounds
                 DcSteamId = leaverUid, ObservedRoom = observedRoom, Survivors = survivors };
             // SteamIdOf(p) applies the stricter acceptance rule (a positive long with no "photon_"
             // prefix), so it can be -1 even when leaverUid was accepted above.
-            var prescription = TeamHoldRules.DecideDc(dcSteamId, myTeam, leaverTeam,
+            var prescription = TeamHoldRules.DecideDc(mySteamId, myTeam, leaverTeam,
                 SteamIdOf(p), allCapable, ineligible, survivorInfos, FloorCensus(p));
             plan.Kind = prescription.Kind;
             plan.Census = prescription.Unique;
@@ -477,16 +477,16 @@ namespace CompetitiveRounds
             {
                 // One timestamp is shared by the disconnect note and the notice check, so both see
                 // the same moment.
-                double nowTEO = TransportExit.NowSeconds();
-                string causeTEO = cause.ToString();
-                TransportExit.NoteDisconnect(causeTEO, nowTEO);
-                bool noticeTEO = TransportExit.NoteDisconnectNotice(causeTEO, nowTEO);
-                bool seatCanDrawTEO = false;
+                double now = TransportExit.NowSeconds();
+                string causeText = cause.ToString();
+                TransportExit.NoteDisconnect(causeText, now);
+                bool noticeRaised = TransportExit.NoteDisconnectNotice(causeText, now);
+                bool seatCanDraw = false;
                 // If either flag cannot be read, the seat is logged as unable to draw.
-                try { seatCanDrawTEO = !BroadcastMode.IsBroadcastIdentity && !RoomActors.LocalIsSpectator; }
+                try { seatCanDraw = !BroadcastMode.IsBroadcastIdentity && !RoomActors.LocalIsSpectator; }
                 catch { }
-                Plugin.Log.LogInfo($"[LAG-DIAG] transport notice handover cause={causeTEO} " +
-                    $"raised={noticeTEO} seatCanDraw={seatCanDrawTEO}");
+                Plugin.Log.LogInfo($"[LAG-DIAG] transport notice handover cause={causeText} " +
+                    $"raised={noticeRaised} seatCanDraw={seatCanDraw}");
             }
             catch { }
             try { H2HSummary.Invalidate(); }
@@ -544,13 +544,13 @@ namespace CompetitiveRounds
             try { DcReportSync.ResetForRoomChange(); } catch { }
             try { GameStateWatcher.MintSessionUuid(); } catch { }
             try { MusicStreamProbe.OnRoomJoined(); } catch { }
-            string oldRoom = null;
+            string joinedRoom = null;
             bool hadRoom = false;
-            // Because the current room is read after the join, oldRoom names the room just joined,
-            // and hadRoom is true whenever that room has a name.
-            try { oldRoom = PhotonNetwork.CurrentRoom?.Name; hadRoom = oldRoom != null; }
+            // Because the current room is read after the join, joinedRoom names the room just
+            // joined, and hadRoom is true whenever that room has a name.
+            try { joinedRoom = PhotonNetwork.CurrentRoom?.Name; hadRoom = joinedRoom != null; }
             catch { }
-            try { ApiClient.OnRoomJoined(oldRoom, hadRoom); }
+            try { ApiClient.OnRoomJoined(joinedRoom, hadRoom); }
             catch { }
             try { H2HSummary.OnJoinedRoom(); } catch { }
             try { SpectatorJoiner.NoteJoinSettled("joined"); } catch { }
@@ -605,19 +605,19 @@ namespace CompetitiveRounds
             // Clear stale pending slots when the new room's name doesn't match.
             try
             {
-                var roomName2 = PhotonNetwork.CurrentRoom?.Name ?? "";
-                var rp2 = (PhotonNetwork.CurrentRoom as RoomInfo)?.CustomProperties;
-                bool ffaProp = rp2 != null && rp2.ContainsKey("cr_ff");
+                var roomName = PhotonNetwork.CurrentRoom?.Name ?? "";
+                var roomProps = (PhotonNetwork.CurrentRoom as RoomInfo)?.CustomProperties;
+                bool ffaProp = roomProps != null && roomProps.ContainsKey("cr_ff");
                 // A pending 2v2 slot survives in an FFA-flagged room (cr_ff) as well as in rooms
                 // with the "team_" prefix. The OVT and FFA slots need their own prefixes.
                 if (Plugin.Pending2v2Slot >= 0 && !ffaProp
-                    && !roomName2.StartsWith("team_"))
+                    && !roomName.StartsWith("team_"))
                     Plugin.ClearPending2v2Slot();
                 if (Plugin.PendingOvtSlot >= 0
-                    && !roomName2.StartsWith("ovt_"))
+                    && !roomName.StartsWith("ovt_"))
                     Plugin.ClearPendingOvtSlot();
                 if (Plugin.PendingFfaSlot >= 0
-                    && !roomName2.StartsWith("ffa_"))
+                    && !roomName.StartsWith("ffa_"))
                     Plugin.ClearPendingFfaSlot();
             }
             catch { }
