@@ -606,7 +606,7 @@ namespace CompetitiveRounds
             try
             {
                 var roomName = PhotonNetwork.CurrentRoom?.Name ?? "";
-                var roomProps = (PhotonNetwork.CurrentRoom as RoomInfo)?.CustomProperties;
+                var roomProps = PhotonNetwork.CurrentRoom?.CustomProperties;
                 bool ffaProp = roomProps != null && roomProps.ContainsKey("cr_ff");
                 // A pending 2v2 slot survives in an FFA-flagged room (cr_ff) as well as in rooms
                 // with the "team_" prefix. The OVT and FFA slots need their own prefixes.
