@@ -287,7 +287,7 @@ namespace CompetitiveRounds
             // Tournament safety: a Tourney join must have a server-assigned region
             // before StartNCHConnect()/RegionSelector.region write. Do not substitute
             // the local dropdown after a bounded wait; that could let one client
-            // connect to the wrong cloud and form the wrong Photon room (#49).
+            // connect to the wrong cloud and form the wrong Photon room.
             if (state == JoinState.Idle && !joinInitiated && !GateTournamentRegion(pendingRoom))
             {
                 return;
@@ -533,7 +533,7 @@ namespace CompetitiveRounds
 
                 // Set region before connecting — NCH forces region connection when
                 // m_ForceRegion is true. Never fall back to the local dropdown for
-                // a tournament target: the server decides the cloud (#49).
+                // a tournament target: the server decides the cloud.
                 if (!string.IsNullOrEmpty(targetRegion))
                 {
                     RegionSelector.region = targetRegion;
