@@ -238,7 +238,7 @@ namespace CompetitiveRounds
                 // Detect WHICH queue this was before clearing the pending state.
                 bool wasOvtJoin = (targetRoom ?? "").StartsWith("ovt_") || (pendingRoom ?? "").StartsWith("ovt_");
                 bool wasFfaJoin = (targetRoom ?? "").StartsWith("ffa_") || (pendingRoom ?? "").StartsWith("ffa_");
-                bool wasLeaving2 = (state == JoinState.LeavingRoom);
+                bool leavingAtGiveUp = (state == JoinState.LeavingRoom);
                 Plugin.ClearPendingRoom();
                 joinInitiated = false;
                 state = JoinState.Idle;
@@ -249,7 +249,7 @@ namespace CompetitiveRounds
                 targetRegion = null;
                 // Never clear the restart guard mid-LeavingRoom — same invariant the
                 // soft-retry path above already holds.
-                if (!wasLeaving2) { try { GameStateWatcher.LeavingForRanked = false; } catch { } }
+                if (!leavingAtGiveUp) { try { GameStateWatcher.LeavingForRanked = false; } catch { } }
                 if (wasOvtJoin)
                 {
                     // Leaving the queue with an empty argument is treated by this code as a
@@ -690,14 +690,14 @@ namespace CompetitiveRounds
                 if (isFfaJoin) customProps["cr_ffa_n"] = ffaN;
                 // Example: FFA with 6 players gives MaxPlayers 11, team gives 9, ovt gives 8, and
                 // a plain ranked room gives 7. The (byte) cast wraps if ffaN exceeds 250.
-                int ffaMax = isTeamJoin ? 4
+                int matchSize = isTeamJoin ? 4
                             : isOvtJoin ? 3
                             : isFfaJoin ? ffaN
                             : 2;
                 var roomOptions = new RoomOptions
                 {
                     // Native match size plus five extra slots.
-                    MaxPlayers = (byte)(ffaMax + 5), IsOpen = true, IsVisible = false,
+                    MaxPlayers = (byte)(matchSize + 5), IsOpen = true, IsVisible = false,
                     CustomRoomProperties = customProps,
                     CustomRoomPropertiesForLobby = new string[] { "C2" }
                 };
@@ -785,10 +785,10 @@ namespace CompetitiveRounds
             joinAttempts = 0;
             try { GameStateWatcher.LeavingForRanked = false; } catch { }
             try {
-                var nch0 = NetworkConnectionHandler.instance;
+                var nch = NetworkConnectionHandler.instance;
                 // The force flag is cleared so that later native connects, such as Host Game, use
                 // the player's own region again.
-                if (nch0 != null) nch0.m_ForceRegion = false;
+                if (nch != null) nch.m_ForceRegion = false;
             } catch { }
 
             CompetitiveUI.ShowNotification("Joined the match!", Color.green, 5.0f);
@@ -889,13 +889,13 @@ namespace CompetitiveRounds
                         // Confirm the spawn to the server.
                         try
                         {
-                            string cs64 = MatchTracker.LocalSteamId;
+                            string steamId = MatchTracker.LocalSteamId;
                             string teamSeriesId = ApiClient.ActiveTeamSeriesId;
                             // The spawn confirm is sent only when both the Steam ID and the team
                             // series are known. Otherwise the spawn still stands, but nothing is
                             // reported.
-                            if (!string.IsNullOrEmpty(cs64) && !string.IsNullOrEmpty(teamSeriesId))
-                                ApiClient.SendTeamSpawnConfirm(teamSeriesId, cs64);
+                            if (!string.IsNullOrEmpty(steamId) && !string.IsNullOrEmpty(teamSeriesId))
+                                ApiClient.SendTeamSpawnConfirm(teamSeriesId, steamId);
                         }
                         catch (Exception exm) { Plugin.Log.LogWarning($"[2v2] spawn-confirm send error: {exm.Message}"); }
                         yield break;
