@@ -569,11 +569,11 @@ namespace CompetitiveRounds
                 {
                     // The coroutine runs on the handler, so it continues even though this joiner
                     // changes state while it waits.
-                    try { ((MonoBehaviour)nch).StartCoroutine(JoinWhenMasterReady(capturedRoom, capturedGen)); }
+                    try { nch.StartCoroutine(JoinWhenMasterReady(capturedRoom, capturedGen)); }
                     catch (Exception ex) { Plugin.Log.LogError($"[QUEUE-JOINER] join scheduling failed: {ex.Message}"); }
                 });
 
-                ((MonoBehaviour)nch).StartCoroutine(nch.DoActionWhenConnected(callback));
+                nch.StartCoroutine(nch.DoActionWhenConnected(callback));
 
                 Plugin.Log.LogInfo($"[QUEUE-JOINER] Started NCH connection sequence for room: {targetRoom}");
                 JoinTimeline.Step("nch_start", $"force={(string.IsNullOrEmpty(RegionSelector.region) ? "-" : RegionSelector.region)}");
