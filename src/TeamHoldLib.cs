@@ -388,12 +388,12 @@ namespace CompetitiveRounds
             try { TimeHandler.instance.DoSlowDown(); } catch { }
             // Every client slows time, but only the master sends the round result to all clients.
             if (!PhotonNetwork.IsMasterClient) return;      // NextRound is master-driven
-            int wT, wP;
-            TeamHoldRules.MasterArm(pm.GetLastTeamAlive(), out wT, out wP);
+            int losingTeam, winningTeam;
+            TeamHoldRules.MasterArm(pm.GetLastTeamAlive(), out losingTeam, out winningTeam);
             gm.view.RPC("RPCA_NextRound", RpcTarget.All,
-                wT, wP, gm.p1Points, gm.p2Points, gm.p1Rounds, gm.p2Rounds);
+                losingTeam, winningTeam, gm.p1Points, gm.p2Points, gm.p1Rounds, gm.p2Rounds);
             Plugin.Log.LogInfo("[HOLD] point resolved for the leaver's loss: team "
-                + wP.ToString(CultureInfo.InvariantCulture) + " takes it");
+                + winningTeam.ToString(CultureInfo.InvariantCulture) + " takes it");
         }
 
         internal static void OnRoomLeft()
