@@ -368,7 +368,7 @@ namespace CompetitiveRounds
             // The hold waits at least 0.7 s after the leave. It also waits until the room's hold
             // key for this cut shows 'p', 'o' or 'x'. Until both are true, it retries on the next
             // tick.
-            if (dt < 0.7 || (obs != 'p' && obs != 'o' && obs != 'x')) return;
+            if (dt < TeamHoldRules.PurgeDelay || (obs != 'p' && obs != 'o' && obs != 'x')) return;
             if (!_purged)
             {
                 _purged = true;
