@@ -181,9 +181,9 @@ namespace CompetitiveRounds
                 else if (!string.IsNullOrEmpty(k.HoldId)) VerifyRead(now, k.HoldId);
                 // A state other than 'p' is acted on only after the server read backs it; a failed
                 // verification ends the hold.
-                var lv = TeamHoldRules.Verify(k, _server);
-                if (lv == TeamHoldRules.Verdict.End) { EndLocal(now, k, "unverified_" + k.State); return; }
-                if (lv == TeamHoldRules.Verdict.Act)
+                var verdict = TeamHoldRules.Verify(k, _server);
+                if (verdict == TeamHoldRules.Verdict.End) { EndLocal(now, k, "unverified_" + k.State); return; }
+                if (verdict == TeamHoldRules.Verdict.Act)
                 {
                     // For bound and entered states the actor comes from the verified server
                     // answer, not the room property.
@@ -377,9 +377,9 @@ namespace CompetitiveRounds
                     case TeamHoldRules.Writer.Op.GetByRoom:
                         {
                             var w = _writer;
-                            TeamHoldNet.Call("GET", TeamHoldNet.PathByRoom(cut.Room, cut.G, MatchTracker.LocalSteamId), null, (st, b2) =>
+                            TeamHoldNet.Call("GET", TeamHoldNet.PathByRoom(cut.Room, cut.G, MatchTracker.LocalSteamId), null, (st, body) =>
                             {
-                                TeamHoldNet.StateAnswer s; TeamHoldNet.TryParseState(st, b2, out s);
+                                TeamHoldNet.StateAnswer s; TeamHoldNet.TryParseState(st, body, out s);
                                 if (!ReferenceEquals(w, _writer) || !ReferenceEquals(TeamHold.Cut, cut)) return;
                                 Perform(w.OnByRoom(Now, st, s), cut);
                             });
