@@ -113,8 +113,8 @@ namespace CompetitiveRounds
         /// </summary>
         static bool FirstDealOfPhase(int slot, int k)
         {
-            int base0;
-            return _baseK.TryGetValue(slot, out base0) && base0 == k;
+            int baseDeals;
+            return _baseK.TryGetValue(slot, out baseDeals) && baseDeals == k;
         }
 
         /// <summary>
@@ -224,10 +224,10 @@ namespace CompetitiveRounds
             bool ovt = TeamHoldWriter.RoomProp("cr_ovt_xp") == "True";
             // Fallbacks: every player currently in the roster.
             List<int> fallbacks = new List<int>();
-            PlayerManager bm = PlayerManager.instance;
-            if (bm != null && bm.players != null)
+            PlayerManager pm = PlayerManager.instance;
+            if (pm != null && pm.players != null)
             {
-                foreach (Player p in bm.players)
+                foreach (Player p in pm.players)
                 {
                     if (p != null)
                     {
@@ -467,9 +467,9 @@ namespace CompetitiveRounds
             int dealN = SeatDeckLog.TryGetSeat(slot, out seat) ? seat.Deals : 0;
             // Grants cover consecutive deal numbers starting at the seat's current count. Example:
             // 3 deals and 2 grants give keys "s:3" and "s:4".
-            for (int g2 = 0; g2 < grants; g2++)
+            for (int i = 0; i < grants; i++)
             {
-                int n = dealN + g2;
+                int n = dealN + i;
                 string key = slot.ToString(CultureInfo.InvariantCulture) + ":"
                     + n.ToString(CultureInfo.InvariantCulture);
                 if (!_granted.Add(key))
