@@ -272,7 +272,7 @@ namespace CompetitiveRounds
                 }
                 // A seat's next deal number is its recorded deal count plus one.
                 return TeamHoldRules.BuildOff(g, phase, manifest, same,
-                    s => DealsOf(s) + 1, (Func<int, IList<string>>)DeckOf,
+                    s => DealsOf(s) + 1, DeckOf,
                     basePool, same ? FfaCardSequence.SeqStateNow() : null,
                     5, compose, _spend);
             });
@@ -382,7 +382,7 @@ namespace CompetitiveRounds
             FfaReadmitRules.FfaOfferRecord built = FfaReadmitRules.BuildRuleS(
                 off.Epoch, off.Game, 0,
                 new List<int>(ks.Keys), s => ks[s],
-                (Func<int, IList<string>>)DeckOf,
+                DeckOf,
                 FfaCardSequence.OfferPoolNow(), FfaCardSequence.SeqStateNow(),
                 was);
             foreach (KeyValuePair<int, bool> v in FfaReadmitRules.Audit(off, built))
