@@ -43,7 +43,7 @@ namespace CompetitiveRounds
         /// the leaver's teammate (the server refuses that one if its team is true); otherwise the
         /// floor reports, and with the teams known so does the stayed team's lowest id.
         /// </summary>
-        internal static bool ShouldReport(long myVal, int myTeam, int dcTeam, List<Peer> census,
+        internal static bool ShouldReport(long myId, int myTeam, int dcTeam, List<Peer> census,
             out bool onFloor, out bool mirrors, out bool consistent)
         {
             bool teamsKnown = myTeam >= 0 && dcTeam >= 0;
@@ -51,18 +51,18 @@ namespace CompetitiveRounds
             // Sides count the leaver and this seat; the stayed side must be one team.
             int below = 0, dcSide = mirrors ? 2 : 1, stayed = mirrors ? 0 : 1, stayedTeam = mirrors ? -1 : myTeam;
             bool lowestOfMine = true, readable = census != null && census.Count == 2;
-            var seen = new HashSet<long> { myVal };
+            var seen = new HashSet<long> { myId };
             if (census != null)
                 foreach (var p in census)
                 {
                     long id = IdOf(p);
-                    if (id > 0 && id < myVal) below++;
+                    if (id > 0 && id < myId) below++;
                     if (id <= 0 || p.Team < 0 || !seen.Add(id)) readable = false;
                     if (p.Team == dcTeam) { dcSide++; continue; }
                     if (stayedTeam < 0) stayedTeam = p.Team;
                     if (p.Team != stayedTeam) readable = false;
                     stayed++;
-                    if (p.Team == myTeam && id > 0 && id < myVal) lowestOfMine = false;
+                    if (p.Team == myTeam && id > 0 && id < myId) lowestOfMine = false;
                 }
             onFloor = below < 2;
             consistent = teamsKnown && readable && dcSide == 2 && stayed == 2;

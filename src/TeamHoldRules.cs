@@ -276,48 +276,48 @@ namespace CompetitiveRounds
         /// ids, the local player present under its own id, and a 2-vs-2 split counting the leaver.
         /// Anything else falls through to the floor election.
         /// </summary>
-        internal static DcResult DecideDc(long myVal, int myTeam, int dcTeam,
+        internal static DcResult DecideDc(long myId, int myTeam, int dcTeam,
             long dcId, bool roomWide, int missingCap,
             IList<DcSurvivor> survivors, IEnumerable<DcReporterElection.Peer> floorCensus)
         {
             var r = new DcResult { RoomWide = roomWide, MissingCap = missingCap };
             r.TeamsKnown = dcTeam >= 0 && myTeam >= 0;
             int n = survivors != null ? survivors.Count : 0;
-            bool u = r.TeamsKnown && n == 3 && roomWide;
+            bool unique = r.TeamsKnown && n == 3 && roomWide;
             // dcLive starts at 1 because the leaver counts toward its own team. A valid split
             // therefore ends with dcLive == 2 and otherLive == 2.
             int dcLive = 1, otherLive = 0;
             var seen = new System.Collections.Generic.HashSet<long>();
             bool hasLocal = false;
             long lowestNonDc = long.MaxValue;
-            if (u)
+            if (unique)
             {
                 // The leaver's id is seeded into the set so that a survivor reusing it fails the
                 // duplicate check.
-                if (dcId < 0) u = false; else seen.Add(dcId);
+                if (dcId < 0) unique = false; else seen.Add(dcId);
             }
-            if (u)
+            if (unique)
             {
                 for (int i = 0; i < n; i++)
                 {
                     var s = survivors[i];
-                    if (s.Sid < 0 || s.Team < 0 || !seen.Add(s.Sid)) { u = false; break; }
-                    // The local entry must carry myVal. Otherwise the comparison against
+                    if (s.Sid < 0 || s.Team < 0 || !seen.Add(s.Sid)) { unique = false; break; }
+                    // The local entry must carry myId. Otherwise the comparison against
                     // lowestNonDc below would judge someone else's id.
-                    if (s.Local) { hasLocal = true; if (s.Sid != myVal) { u = false; break; } }
+                    if (s.Local) { hasLocal = true; if (s.Sid != myId) { unique = false; break; } }
                     if (s.Team == dcTeam) dcLive++; else { otherLive++; if (s.Sid < lowestNonDc) lowestNonDc = s.Sid; }
                 }
             }
-            if (u && (!hasLocal || dcLive != 2 || otherLive != 2)) u = false;
-            r.Unique = u;
+            if (unique && (!hasLocal || dcLive != 2 || otherLive != 2)) unique = false;
+            r.Unique = unique;
             r.LowestNonDc = lowestNonDc;
-            if (u)
+            if (unique)
             {
                 // The leaver's teammate never reports. On the opposing team, the survivor with the
                 // lowest id reports directly. The other survivor records that survivor's actor so
                 // it can arm a fallback.
                 if (myTeam == dcTeam) { r.Kind = DcKind.StandDown; return r; }
-                if (myVal == lowestNonDc) { r.Kind = DcKind.Prompt; return r; }
+                if (myId == lowestNonDc) { r.Kind = DcKind.Prompt; return r; }
                 for (int i = 0; i < n; i++)
                     if (survivors[i].Sid == lowestNonDc) { r.ElectedActor = survivors[i].Actor; break; }
                 r.Kind = DcKind.Fallback;
@@ -327,7 +327,7 @@ namespace CompetitiveRounds
                 ? new List<DcReporterElection.Peer>(floorCensus)
                 : new List<DcReporterElection.Peer>();
             bool onFloor, mirrors, consistent;
-            bool report = DcReporterElection.ShouldReport(myVal, myTeam, dcTeam,
+            bool report = DcReporterElection.ShouldReport(myId, myTeam, dcTeam,
                 census, out onFloor, out mirrors, out consistent);
             r.OnFloor = onFloor;
             r.ConsistentView = consistent;
