@@ -444,7 +444,7 @@ namespace CompetitiveRounds
             if (string.IsNullOrEmpty(s)) return false;
             var f = s.Split(':');
             if (f.Length != 11) return false;
-            var out_ = new Snapshot
+            var parsed = new Snapshot
             {
                 HoldId = f[0], G = f[1],
                 R0 = ParseInt(f[2], -1), R1 = ParseInt(f[3], -1),
@@ -457,7 +457,7 @@ namespace CompetitiveRounds
                 {
                     var t = r.Split(',');
                     if (t.Length != 4) return false;
-                    out_.Slots.Add(new SlotState
+                    parsed.Slots.Add(new SlotState
                     {
                         Slot = ParseInt(t[0], -1), Deals = ParseInt(t[1], -1),
                         Deaths = ParseInt(t[2], -1), Names = SplitNames(t[3])
@@ -465,20 +465,20 @@ namespace CompetitiveRounds
                 }
             var b = f[10].Split(',');
             if (b.Length != 6) return false;
-            out_.BR0 = ParseInt(b[0], -1); out_.BR1 = ParseInt(b[1], -1);
-            out_.BP0 = ParseInt(b[2], -1); out_.BP1 = ParseInt(b[3], -1);
-            out_.BDeals = ParseInt(b[4], -1); out_.BNames = SplitNames(b[5]);
-            if (out_.R0 < 0 || out_.R1 < 0 || out_.P0 < 0 || out_.P1 < 0
-                || out_.W0 < 0 || out_.W1 < 0 || out_.BR0 < 0 || out_.BR1 < 0
-                || out_.BP0 < 0 || out_.BP1 < 0 || out_.BDeals < 0) return false;
+            parsed.BR0 = ParseInt(b[0], -1); parsed.BR1 = ParseInt(b[1], -1);
+            parsed.BP0 = ParseInt(b[2], -1); parsed.BP1 = ParseInt(b[3], -1);
+            parsed.BDeals = ParseInt(b[4], -1); parsed.BNames = SplitNames(b[5]);
+            if (parsed.R0 < 0 || parsed.R1 < 0 || parsed.P0 < 0 || parsed.P1 < 0
+                || parsed.W0 < 0 || parsed.W1 < 0 || parsed.BR0 < 0 || parsed.BR1 < 0
+                || parsed.BP0 < 0 || parsed.BP1 < 0 || parsed.BDeals < 0) return false;
             // Each slot's deal count must equal its number of names. Names that are empty or
             // contain separators would break this count, because Format and the digest rely on the
             // same joins.
-            foreach (var sl in out_.Slots)
+            foreach (var sl in parsed.Slots)
                 if (sl.Slot < 0 || sl.Deals < 0 || sl.Deaths < 0
                     || sl.Deals != sl.Names.Count)
                     return false;
-            snap = out_;
+            snap = parsed;
             return true;
         }
 
