@@ -276,48 +276,48 @@ namespace CompetitiveRounds
         /// ids, the local player present under its own id, and a 2-vs-2 split counting the leaver.
         /// Anything else falls through to the floor election.
         /// </summary>
-        internal static DcResult DecideDc(long myVal, int myTeam, int dcTeam,
+        internal static DcResult DecideDc(long myId, int myTeam, int dcTeam,
             long dcId, bool roomWide, int missingCap,
             IList<DcSurvivor> survivors, IEnumerable<DcReporterElection.Peer> floorCensus)
         {
             var r = new DcResult { RoomWide = roomWide, MissingCap = missingCap };
             r.TeamsKnown = dcTeam >= 0 && myTeam >= 0;
             int n = survivors != null ? survivors.Count : 0;
-            bool u = r.TeamsKnown && n == 3 && roomWide;
+            bool unique = r.TeamsKnown && n == 3 && roomWide;
             // dcLive starts at 1 because the leaver counts toward its own team. A valid split
             // therefore ends with dcLive == 2 and otherLive == 2.
             int dcLive = 1, otherLive = 0;
             var seen = new System.Collections.Generic.HashSet<long>();
             bool hasLocal = false;
             long lowestNonDc = long.MaxValue;
-            if (u)
+            if (unique)
             {
                 // The leaver's id is seeded into the set so that a survivor reusing it fails the
                 // duplicate check.
-                if (dcId < 0) u = false; else seen.Add(dcId);
+                if (dcId < 0) unique = false; else seen.Add(dcId);
             }
-            if (u)
+            if (unique)
             {
                 for (int i = 0; i < n; i++)
                 {
                     var s = survivors[i];
-                    if (s.Sid < 0 || s.Team < 0 || !seen.Add(s.Sid)) { u = false; break; }
-                    // The local entry must carry myVal. Otherwise the comparison against
+                    if (s.Sid < 0 || s.Team < 0 || !seen.Add(s.Sid)) { unique = false; break; }
+                    // The local entry must carry myId. Otherwise the comparison against
                     // lowestNonDc below would judge someone else's id.
-                    if (s.Local) { hasLocal = true; if (s.Sid != myVal) { u = false; break; } }
+                    if (s.Local) { hasLocal = true; if (s.Sid != myId) { unique = false; break; } }
                     if (s.Team == dcTeam) dcLive++; else { otherLive++; if (s.Sid < lowestNonDc) lowestNonDc = s.Sid; }
                 }
             }
-            if (u && (!hasLocal || dcLive != 2 || otherLive != 2)) u = false;
-            r.Unique = u;
+            if (unique && (!hasLocal || dcLive != 2 || otherLive != 2)) unique = false;
+            r.Unique = unique;
             r.LowestNonDc = lowestNonDc;
-            if (u)
+            if (unique)
             {
                 // The leaver's teammate never reports. On the opposing team, the survivor with the
                 // lowest id reports directly. The other survivor records that survivor's actor so
                 // it can arm a fallback.
                 if (myTeam == dcTeam) { r.Kind = DcKind.StandDown; return r; }
-                if (myVal == lowestNonDc) { r.Kind = DcKind.Prompt; return r; }
+                if (myId == lowestNonDc) { r.Kind = DcKind.Prompt; return r; }
                 for (int i = 0; i < n; i++)
                     if (survivors[i].Sid == lowestNonDc) { r.ElectedActor = survivors[i].Actor; break; }
                 r.Kind = DcKind.Fallback;
@@ -327,7 +327,7 @@ namespace CompetitiveRounds
                 ? new List<DcReporterElection.Peer>(floorCensus)
                 : new List<DcReporterElection.Peer>();
             bool onFloor, mirrors, consistent;
-            bool report = DcReporterElection.ShouldReport(myVal, myTeam, dcTeam,
+            bool report = DcReporterElection.ShouldReport(myId, myTeam, dcTeam,
                 census, out onFloor, out mirrors, out consistent);
             r.OnFloor = onFloor;
             r.ConsistentView = consistent;
@@ -444,7 +444,7 @@ namespace CompetitiveRounds
             if (string.IsNullOrEmpty(s)) return false;
             var f = s.Split(':');
             if (f.Length != 11) return false;
-            var out_ = new Snapshot
+            var parsed = new Snapshot
             {
                 HoldId = f[0], G = f[1],
                 R0 = ParseInt(f[2], -1), R1 = ParseInt(f[3], -1),
@@ -457,7 +457,7 @@ namespace CompetitiveRounds
                 {
                     var t = r.Split(',');
                     if (t.Length != 4) return false;
-                    out_.Slots.Add(new SlotState
+                    parsed.Slots.Add(new SlotState
                     {
                         Slot = ParseInt(t[0], -1), Deals = ParseInt(t[1], -1),
                         Deaths = ParseInt(t[2], -1), Names = SplitNames(t[3])
@@ -465,20 +465,20 @@ namespace CompetitiveRounds
                 }
             var b = f[10].Split(',');
             if (b.Length != 6) return false;
-            out_.BR0 = ParseInt(b[0], -1); out_.BR1 = ParseInt(b[1], -1);
-            out_.BP0 = ParseInt(b[2], -1); out_.BP1 = ParseInt(b[3], -1);
-            out_.BDeals = ParseInt(b[4], -1); out_.BNames = SplitNames(b[5]);
-            if (out_.R0 < 0 || out_.R1 < 0 || out_.P0 < 0 || out_.P1 < 0
-                || out_.W0 < 0 || out_.W1 < 0 || out_.BR0 < 0 || out_.BR1 < 0
-                || out_.BP0 < 0 || out_.BP1 < 0 || out_.BDeals < 0) return false;
+            parsed.BR0 = ParseInt(b[0], -1); parsed.BR1 = ParseInt(b[1], -1);
+            parsed.BP0 = ParseInt(b[2], -1); parsed.BP1 = ParseInt(b[3], -1);
+            parsed.BDeals = ParseInt(b[4], -1); parsed.BNames = SplitNames(b[5]);
+            if (parsed.R0 < 0 || parsed.R1 < 0 || parsed.P0 < 0 || parsed.P1 < 0
+                || parsed.W0 < 0 || parsed.W1 < 0 || parsed.BR0 < 0 || parsed.BR1 < 0
+                || parsed.BP0 < 0 || parsed.BP1 < 0 || parsed.BDeals < 0) return false;
             // Each slot's deal count must equal its number of names. Names that are empty or
             // contain separators would break this count, because Format and the digest rely on the
             // same joins.
-            foreach (var sl in out_.Slots)
+            foreach (var sl in parsed.Slots)
                 if (sl.Slot < 0 || sl.Deals < 0 || sl.Deaths < 0
                     || sl.Deals != sl.Names.Count)
                     return false;
-            snap = out_;
+            snap = parsed;
             return true;
         }
 
