@@ -159,6 +159,34 @@ namespace CompetitiveRounds.Tests
             finally { DcReportTests.Done(); }
         }
 
+        // A leave that leaves one team standing mid-battle: the master gives that team the point
+        // (here its second, so the round) while the hold waits.
+        [Fact]
+        public void APointTheLeaversTeamCanNoLongerFightGoesToTheTeamStanding()
+        {
+            ApiTests.SignedIn();
+            int mark = Host.Log.Length;
+            try
+            {
+                var (room, _) = DcReportTests.Placed(Mate, Foe, Leaver);
+                var leaver = DcReportTests.Room(room, Mate, foe: Foe, leaver: Leaver);
+                GM_ArmsRace.instance.StartCoroutine(GM_ArmsRace.instance.DoStartGame());
+                ApiTests.Until(() => TeamHoldRules.GidStarted(TeamHoldWriter.RoomProp("cr_tgid"), out _));
+                World.Fighter(World.Local, 1001);
+                World.Fighter(PhotonNetwork.CurrentRoom.GetPlayer(3), 3001, team: 1).data.dead = true;
+                GM_ArmsRace.instance.view.ViewID = 5;
+                UnityEngine.EngineLoop.Step();
+                GM_ArmsRace.instance.p1Points = 1;
+                GameManager.instance.battleOngoing = true;
+
+                PhotonHost.RemovePlayer(leaver);
+                ApiTests.Until(() => Host.Log.Substring(mark).Contains("[HOLD] point resolved for the leaver's loss: team 0 takes it"));
+                ApiTests.Until(() => GM_ArmsRace.instance.p1Rounds + GM_ArmsRace.instance.p2Points > 0);
+                Assert.Equal((1, 0, 0), (GM_ArmsRace.instance.p1Rounds, GM_ArmsRace.instance.p1Points, GM_ArmsRace.instance.p2Points));
+            }
+            finally { GameManager.instance.battleOngoing = false; DcReportTests.Done(); World.Reset(); }
+        }
+
         [Fact]
         public void AReturnerWithoutTheHoldsTokenEndsItAndTheLeaveIsReportedAsItWasJudged()
         {

@@ -254,14 +254,15 @@ public partial class CardChoice
     public CardInfo[] cards = new CardInfo[0];
 }
 
-// A point's end as the master sends it to every client: the winner's team takes the point, a
-// round at pointsToWinRound and the game at roundsToWinGame, which ends play.
+// A point's end as the master sends it to every client, the losing team first (as the team
+// hold's master sends it): the winner's team takes the point, a round at pointsToWinRound and the
+// game at roundsToWinGame, which ends play.
 public partial class GM_ArmsRace
 {
     public int pointsToWinRound = 2;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPCA_NextRound(int winningTeamID, int winningPlayerID, int p1Points, int p2Points, int p1Rounds, int p2Rounds)
+    public void RPCA_NextRound(int losingTeamID, int winningTeamID, int p1Points, int p2Points, int p1Rounds, int p2Rounds)
     {
         this.p1Points = p1Points + (winningTeamID == 0 ? 1 : 0);
         this.p2Points = p2Points + (winningTeamID == 1 ? 1 : 0);

@@ -21,7 +21,12 @@ public partial class GM_ArmsRace : MonoBehaviour
 {
     public static GM_ArmsRace instance;
 
-    private void Awake() => instance = this;
+    // The game mode's own view carries its round RPCs, such as the team hold's RPCA_NextRound.
+    private void Awake()
+    {
+        instance = this;
+        view = GetComponent<PhotonView>() ?? gameObject.AddComponent<PhotonView>();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartGame()
